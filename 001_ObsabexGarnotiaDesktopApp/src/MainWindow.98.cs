@@ -1,0 +1,7 @@
+using Microsoft.UI.Xaml;
+
+namespace Obsabex.Garnotia.Desktop.App;
+
+internal sealed partial class MainWindow : Window
+{
+}

@@ -1,0 +1,395 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Imaging;
+using Microsoft.UI.Dispatching;
+using Windows.Foundation;
+using Windows.Graphics;
+using Microsoft.UI.Input;
+using Microsoft.UI.Windowing;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+using Obsabex.Garnotia.Core;
+
+namespace Obsabex.Garnotia.Desktop.App;
+
+internal sealed partial class MainWindow : Window
+{
+    private Grid aboutOverlay;
+    private Border aboutPanel;
+    private Control aboutOpener;
+    private Button aboutSettingsButton;
+    /// <summary>
+    /// The list reference is fixed by readonly, but its contents can still be added to and cleared.
+    /// </summary>
+    private readonly List<Button> aboutButtons = [];
+    /// <summary>
+    /// Each entry pairs a control with an Enabled flag stored next to it. The flag is kept per
+    /// control rather than as one shared value.
+    /// </summary>
+    private readonly List<(Control Control, bool Enabled)> aboutDisabled = [];
+    private TextBlock aboutCopyStatus;
+    private readonly Dictionary<string, string> automaticOutputNames;
+    private readonly ContentCenteredCatalogPanel centeredGrid;
+    private TextBox centeredSearch;
+    private Button centeredHomeNavigation;
+    private TextBlock centeredCount;
+    private StackPanel centeredEmpty;
+    private string centeredCategory;
+    private string centeredQuery;
+    private readonly Dictionary<string, ToggleButton> centeredFilters;
+    private readonly List<string> homeFiles;
+    private TextBlock homeFileStatus;
+    private readonly Grid quickTools;
+    private bool sidebarCollapsed;
+    private bool messageOpen;
+    private readonly HashSet<string> closedToolSessions;
+    private readonly HashSet<string> removedToolInputs;
+    private string activeToolControls;
+    private bool mergeCloseSaveInProgress;
+    private bool organizerCloseSaveInProgress;
+    private readonly Dictionary<string, SessionSecret> toolSessionSecrets;
+    private readonly HashSet<string> chosenFiles;
+    private readonly Stack<string[]> homeUndo;
+    private readonly Stack<string[]> homeRedo;
+    private readonly List<OrganizerPage> pageLayout;
+    private readonly List<string> organizerSources;
+    private readonly Stack<OrganizerPage[]> layoutUndo;
+    private readonly Stack<OrganizerPage[]> layoutRedo;
+    private readonly HashSet<int> chosenPages;
+    private readonly ScrollViewer pageGrid;
+    private readonly StackPanel sourceSummary;
+    private readonly TextBlock layoutStatus;
+    private bool organizerVisible;
+    private bool importing;
+    private string focusedFile;
+    /// <summary>
+    /// Static, so this counter is shared by every MainWindow instance in the process rather than
+    /// kept per window.
+    /// </summary>
+    private static int previewStorageBackgroundCalls;
+    /// <summary>
+    /// Static like previewStorageBackgroundCalls, so it is also shared across all windows.
+    /// </summary>
+    private static int previewStorageUnsafeCalls;
+    private bool openingEmptyInput;
+    private ToolCard emptyTool;
+    private TextBlock emptyNotice;
+    private Border emptyPanel;
+    private bool acceptingEmptyInput;
+    private bool pickingMergeEmptyInput;
+    private ScrollViewer mergeEmptyDropSurface;
+    private bool mergeEmptyPreviousAllowDrop;
+    private Brush mergeEmptyPreviousBackground;
+    private TextBlock mergeEmptyDropHint;
+    private readonly List<int> extractSelection;
+    private readonly List<(ToggleButton, Image, TextBlock)> extractTiles;
+    private TextBox extractPages;
+    private TextBlock extractSummary;
+    private Button extractRun;
+    private string extractSource;
+    private int extractCount;
+    private int extractGeneration;
+    private bool extractUpdating;
+    private bool extractLoading;
+    private bool pastingDocument;
+    private Action disposeHistoryReader;
+    private int historyNavigationGeneration;
+    private double historyScale;
+    private bool historyDetails;
+    private string historySearch;
+    private int historyFilter;
+    private int historySort;
+    private Grid historyShell;
+    private Grid historyPreview;
+    private Border historyPreviewFrame;
+    private Grid historyLibrary;
+    private ScrollViewer historyViewport;
+    private Canvas historyCanvas;
+    private TextBlock historyNotice;
+    private TextBox historySearchBox;
+    private Action resizeHistory;
+    private Action drawHistory;
+    private string historySelectedPath;
+    private bool historyExpanded;
+    private readonly List<HistoryRow> historyRows;
+    private PdfReaderView historyReadingView;
+    private int historyReaderRequest;
+    private Task historyReaderRender;
+    private ScrollViewer historyReaderViewport;
+    private Image historyReaderImage;
+    private Func<int, Task> historyGoToPage;
+    private UIElement[] jpgPreviousContent;
+    private StackPanel jpgProgressPanel;
+    private LiveEditor liveEditor;
+    private readonly Grid root;
+    private readonly StackPanel body;
+    private readonly Grid historyPage;
+    private ScrollViewer standardPageScroll;
+    private Grid standardPageHeader;
+    private readonly Grid cards;
+    private readonly ObservableCollection<string> files;
+    private readonly ListBox fileList;
+    private readonly TextBox pages;
+    private readonly TextBox watermark;
+    private readonly PasswordBox password;
+    private readonly PasswordBox newPassword;
+    private readonly ComboBox rotation;
+    private readonly NumberBox margin;
+    private readonly TextBox outputName;
+    private readonly TextBlock location;
+    private readonly TextBlock status;
+    private readonly ProgressBar progress;
+    private readonly Button run;
+    private readonly Button cancel;
+    private readonly Button openResult;
+    private readonly List<string> history;
+    private readonly List<Button> navigation;
+    private readonly List<FrameworkElement> editable;
+    private ToolCard selected;
+    private CancellationTokenSource active;
+    private string folder;
+    private string resultPath;
+    private int columns;
+    private string responsiveSignature;
+    private UIElement[] responsiveChildren;
+    private readonly Grid toolWorkspace;
+    private readonly StackPanel toolOptions;
+    private readonly TextBlock sidebarStatus;
+    private string manualUpdateFixtureRoot;
+    private string manualUpdateFixtureBuild;
+    private HttpClient manualUpdateFixtureClient;
+    private string manualUpdateFixtureDataRoot;
+    private Action<string> manualUpdateFixtureStatus;
+    private Action<MergeCloseDialogView> auditOrganizerCloseOpened;
+    private Border mergeReadiness;
+    private TextBlock mergeReadyTitle;
+    private TextBlock mergeReadyDetail;
+    private FontIcon mergeReadyIcon;
+    private Button mergeCancelButton;
+    private GridView mergeTiles;
+    private readonly Dictionary<string, int> mergeAngles;
+    private bool syncingMerge;
+    private readonly Dictionary<string, StackPanel> mergeCards;
+    private TextBlock mergeSummary;
+    private StackPanel mergeInput;
+    private Border mergeProcessing;
+    private readonly Dictionary<UIElement, Visibility> mergeProcessingVisibility;
+    private readonly List<Screen> screens;
+    private readonly Dictionary<string, ToolDraft> toolDrafts;
+    private int screenIndex;
+    private bool travelling;
+    private bool allowClose;
+    private bool closeCheckQueued;
+    private Button backButton;
+    private Button forwardButton;
+    private string organizerOutput;
+    private readonly InfoBar onlineUpdateBanner;
+    private readonly DispatcherTimer onlineUpdateTimer;
+    /// <summary>
+    /// Readonly, so this one token source lasts as long as the window object does.
+    /// </summary>
+    private readonly CancellationTokenSource onlineUpdateLifetime;
+    private bool onlineUpdatesStarted;
+    private bool checkingOnlineUpdate;
+    private bool onlineUpdatesEnabled;
+    private string dismissedOnlineVersion;
+    private string offeredOnlineVersion;
+    private DateTimeOffset lastOnlineAttempt;
+    private TextBlock onlineUpdateStatus;
+    private string onlineUpdateStatusText;
+    private HttpClient notificationFixtureClient;
+    private string notificationFixtureBuild;
+    /// <summary>
+    /// Card width in WinUI effective pixels, which scale with the display setting. The organizer
+    /// layout uses this together with OrganizerCardHeight.
+    /// </summary>
+    private const double OrganizerCardWidth = 184d;
+    /// <summary>
+    /// Card height in the same effective-pixel units as OrganizerCardWidth.
+    /// </summary>
+    private const double OrganizerCardHeight = 250d;
+    private readonly Canvas organizerBoard;
+    /// <summary>
+    /// Keyed by a long value per card, so two cards with the same key cannot both be held here.
+    /// </summary>
+    private readonly Dictionary<long, OrganizerCard> organizerCards;
+    /// <summary>
+    /// Keyed by an (int, int) pair and holding the Task itself rather than the finished image. A
+    /// caller asking for the same key can therefore get the stored task instead of starting a
+    /// second one.
+    /// </summary>
+    private readonly Dictionary<(int, int), Task<ImageSource>> organizerThumbnails;
+    private readonly List<Grid> organizerGaps;
+    private readonly List<TextBlock> organizerSourceLabels;
+    private readonly TextBlock organizerBlankSummary;
+    private readonly Border organizerPlaceholder;
+    private bool organizerConfigured;
+    private OrganizerDragOrder organizerDrag;
+    private OrganizerCard organizerHeld;
+    private Microsoft.UI.Xaml.Input.Pointer organizerPointer;
+    private Point organizerPress;
+    private Point organizerPointerPosition;
+    private Border organizerGhost;
+    private int organizerColumns;
+    private bool organizerValidDrop;
+    private readonly DispatcherTimer organizerScrollTimer;
+    private TextBlock organizerCount;
+    private TextBlock organizerReady;
+    private Action restoreOrganizerPresentation;
+    private StackPanel organizerCanvas;
+    private ScrollViewer organizerSourceViewport;
+    private Button organizerUndoButton;
+    private Button organizerRedoButton;
+    private Point organizerGrabOffset;
+    private string outputQuality;
+    private TextBlock pdfDefaultStatus;
+    private bool configuringPdfDefault;
+    private bool pdfDefaultRefreshAttached;
+    private string pdfDefaultActionMessage;
+    private Grid editorDesign;
+    private StackPanel editorProperties;
+    private readonly Dictionary<string, Button> editorModeButtons;
+    private Button editorSave;
+    private string jpgResultFile;
+    private readonly List<SavedJob> savedJobs;
+    private string libraryNotice;
+    private bool libraryUnreadable;
+    private static string libraryTestPath;
+    private double previewScale;
+    private FrameworkElement organizerZoomHost;
+    private Func<ContentDialog, Task> auditPrintDialog;
+    private bool printOpen;
+    private Func<string[]> auditPrintPrinters;
+    private Func<string, string, Task> auditPrintNotice;
+    private Func<PrintWorker.Request, Action<int>, CancellationToken, Task<int>> auditPrintWorker;
+    private string auditPrintStatus;
+    private bool readerFocus;
+    private readonly HashSet<string> readerResults;
+    private PdfReaderView pdfReader;
+    private Func<PdfReaderView, Task> auditReadDialog;
+    private DispatcherQueueTimer releaseNotesTimer;
+    private ReleaseNotes.Catalog startupNotes;
+    private readonly HashSet<int> removeSelection;
+    private readonly List<(ToggleButton, Image, TextBlock, Border)> removeTiles;
+    private TextBox removePages;
+    private TextBlock removeSummary;
+    private Button removeRun;
+    private string removeSource;
+    private int removeCount;
+    private int removeGeneration;
+    private bool removeUpdating;
+    private bool removeLoading;
+    private readonly Dictionary<string, string> restartSavedTools;
+    private readonly Dictionary<string, int> restartSourcePageCounts;
+    private string restartSavedLayout;
+    private string defaultFolder;
+    private string preferenceNotice;
+    private int jpgAngle;
+    private string jpgSource;
+    private StackPanel sourcePreviewHost;
+    private ComboBox sourceChoice;
+    private string previewSource;
+    private bool updatingSources;
+    private string splitPreviewKey;
+    private string splitPreviewSecret;
+    private readonly Dictionary<int, ImageSource> splitPreviewBitmaps;
+    private SplitMode splitMode;
+    private readonly List<SplitRange> splitRanges;
+    private int splitStep;
+    private string splitSelection;
+    private bool splitCombine;
+    private int splitCount;
+    private string splitSource;
+    private int splitGeneration;
+    private int[][] splitGroups;
+    private StackPanel splitFields;
+    private TextBlock splitSummary;
+    private TextBlock splitError;
+    private TextBlock splitFile;
+    private Button splitRun;
+    private Button splitCancel;
+    private ProgressBar splitProgress;
+    private StackPanel splitResults;
+    private PasswordBox splitPassword;
+    private ContentControl splitInputControls;
+    private ContentControl splitOptionControls;
+    private TextBox splitSelectionBox;
+    private readonly List<(CheckBox, Border, TextBlock)> splitTiles;
+    private bool splitUpdating;
+    private readonly List<ToggleButton> splitTabs;
+    private Button splitFolderButton;
+    private bool startupWindowPrepared;
+    private WindowSizePolicy windowSizePolicy;
+    private Border latestResultCard;
+    private bool restartRequested;
+    private ContentDialog updateCompletion;
+    private string restartFixtureRoot;
+    private static string restartAuditPreference;
+    private bool checkingUpdate;
+    private StackPanel wordSources;
+    private readonly HashSet<string> favorites;
+    private readonly List<(ToolCard, string)> completedActivities;
+    private readonly TextBlock breadcrumb;
+    private readonly Grid homeEntries;
+    private readonly TextBox globalSearch;
+    /// <summary>
+    /// Creates the About action button and also stores it in aboutSettingsButton, so the same
+    /// instance is both returned and kept on the window.
+    /// </summary>
+    private Button BuildAboutSettingsButton()
+    {
+        // The lambda reads the aboutSettingsButton field only when clicked, so ShowAboutDrawer
+        // gets the button assigned on this line rather than the null the field holds beforehand.
+        // Keep the assignment and the lambda together so every click passes the current button.
+        aboutSettingsButton = ActionButton("Tentang OBSABEX GARNOTIA", () => ShowAboutDrawer(aboutSettingsButton));
+        return aboutSettingsButton;
+    }
+    /// <summary>
+    /// Returns ApplicationVersion.Running().Display as it is. Unlike the build ID in
+    /// SafeApplicationInfo, this value does not go through SanitizeRunningVersion.
+    /// </summary>
+    private static string SafeRunningVersion()
+    {
+        return ApplicationVersion.Running().Display;
+    }
+    /// <summary>
+    /// Only a value that ReleaseInfo.ValidVersion accepts is shown as the build ID. Anything else
+    /// appears as the fixed label "Build pengembangan", so the raw build label is never printed
+    /// when it fails validation.
+    /// </summary>
+    private static string SanitizeRunningVersion(string value)
+    {
+        return Obsabex.Garnotia.Distribution.ReleaseInfo.ValidVersion(value)
+            ? value
+            : "Build pengembangan";
+    }
+
+    /// <summary>
+    /// ProcessArchitecture describes the running process, not the operating system. An X64 process
+    /// under emulation on an Arm64 machine still yields "Windows Desktop · X64".
+    /// </summary>
+    private static string AboutPlatform() =>
+        "Windows Desktop · " + System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture;
+    /// <summary>
+    /// Builds the multi-line text for the About surface, one "Label: value" entry per line joined
+    /// with "\n". Each call reads the running version, build label, channel and runtime again, so
+    /// the result reflects the values at the moment it is built.
+    /// </summary>
+    private static string SafeApplicationInfo() =>
+        "OBSABEX GARNOTIA\n" +
+        "Office Tools Organizer\n" +
+        "Versi berjalan: " + SafeRunningVersion() + "\n" +
+        "ID build: " + SanitizeRunningVersion(RunningBuildLabel()) + "\n" +
+        "Channel: " + (ApplicationVersion.Running().Channel ?? "Belum tercatat") + "\n" +
+        "Platform: " + AboutPlatform() + "\n" +
+        "Runtime: .NET " + Environment.Version + "\n" +
+        "Deployment: desktop tanpa paket (unpackaged)";
+}
