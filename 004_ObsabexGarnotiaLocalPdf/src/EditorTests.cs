@@ -39,7 +39,7 @@ static class EditorTests
             new(0, "pen", 40, 430, 160, 40, "", 3, "#111827", [new(0,30),new(40,0),new(80,35),new(160,10)])
         ];
         string output = Path.Combine(root, "edited.pdf");
-        Assert(PdfOperations.Execute(new PdfRequest("edit", [source], output, "", "", 90, 20, "", marks: marks)).Pages == 2, "text shapes stroke output reopens with two pages", ref count);
+        Assert(PdfOperations.Execute(new PdfRequest("edit", [source], output, "", "", 90, 20, "", Marks: marks)).Pages == 2, "text shapes stroke output reopens with two pages", ref count);
         EditorMark[] directedShapes =
         [
             new(0, "rectangle", 40, 140, 180, 100, "", 2, "#111827"),
@@ -48,7 +48,7 @@ static class EditorTests
             new(0, "line", 280, 300, 4, 100, "", 2, "#111827", [new(0, 0), new(0, 100)]),
             new(0, "line", 40, 450, 180, 100, "", 2, "#111827", [new(0, 100), new(180, 0)])
         ];
-        Assert(PdfOperations.Execute(new PdfRequest("edit", [source], Path.Combine(root, "drawn-shapes.pdf"), "", "", 90, 20, "", marks: directedShapes)).Pages == 2, "dragged shapes and directional lines save/reopen", ref count);
+        Assert(PdfOperations.Execute(new PdfRequest("edit", [source], Path.Combine(root, "drawn-shapes.pdf"), "", "", 90, 20, "", Marks: directedShapes)).Pages == 2, "dragged shapes and directional lines save/reopen", ref count);
         // Three bad point lists for a line: a single point, an end point at 300 that lies outside
         // the 180-wide box, and a NaN coordinate.
         foreach (var points in new[] { new[] { new EditorPoint(0, 0) }, new[] { new EditorPoint(0, 0), new EditorPoint(300, 0) }, new[] { new EditorPoint(double.NaN, 0), new EditorPoint(100, 0) } })
@@ -57,7 +57,7 @@ static class EditorTests
             // The file name includes count, so each rejected case checks its own path and cannot
             // be fooled by a file left by an earlier case.
             string invalidShapeOutput = Path.Combine(root, "invalid-line-" + count + ".pdf");
-            try { PdfOperations.Execute(new PdfRequest("edit", [source], invalidShapeOutput, "", "", 90, 20, "", marks: [directedShapes[2] with { Points = points }])); }
+            try { PdfOperations.Execute(new PdfRequest("edit", [source], invalidShapeOutput, "", "", 90, 20, "", Marks: [directedShapes[2] with { Points = points }])); }
             catch (InputException) { invalidShape = true; }
             Assert(invalidShape && !File.Exists(invalidShapeOutput), "invalid directional line rejected without output", ref count);
         }
@@ -81,7 +81,7 @@ static class EditorTests
         {
             string invalidOutput = Path.Combine(root, "invalid-" + count + ".pdf");
             bool invalid = false;
-            try { PdfOperations.Execute(new PdfRequest("edit", [source], invalidOutput, "", "", 90, 20, "", marks: [mark])); }
+            try { PdfOperations.Execute(new PdfRequest("edit", [source], invalidOutput, "", "", 90, 20, "", Marks: [mark])); }
             catch (InputException) { invalid = true; }
             // A rejected edit must leave no output file behind, not even a partial one.
             Assert(invalid && !File.Exists(invalidOutput), "invalid edit rejected before file publication", ref count);
@@ -95,7 +95,7 @@ static class EditorTests
             // for a wrong password.
             PdfOperations.Execute(new PdfRequest(transformed, [source], candidate, "", "", 90, 20, "", "test-only"));
             bool denied = false;
-            try { PdfOperations.Execute(new PdfRequest("edit", [candidate], Path.Combine(root, transformed + "-edit.pdf"), "", "", 90, 20, transformed == "protect" ? "test-only" : "", marks: marks)); }
+            try { PdfOperations.Execute(new PdfRequest("edit", [candidate], Path.Combine(root, transformed + "-edit.pdf"), "", "", 90, 20, transformed == "protect" ? "test-only" : "", Marks: marks)); }
             catch (InputException) { denied = true; }
             Assert(denied, "unsupported " + transformed + " document rejected", ref count);
         }
@@ -103,7 +103,7 @@ static class EditorTests
         bool overwrite = false;
         // Output path equals the source path; the edit must be refused, and the hash check below
         // proves the source bytes were not touched.
-        try { PdfOperations.Execute(new PdfRequest("edit", [source], source, "", "", 90, 20, "", marks: marks)); }
+        try { PdfOperations.Execute(new PdfRequest("edit", [source], source, "", "", 90, 20, "", Marks: marks)); }
         catch (InputException) { overwrite = true; }
         Assert(overwrite && sourceHash.SequenceEqual(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(source))), "source overwrite denied and hash unchanged", ref count);
 
@@ -116,7 +116,7 @@ static class EditorTests
         // mismatched target can be detected.
         var replacement = new EditorMark(0, "replace-text", first.X, first.Y, first.Width, first.Height, "OBSABEX GARNOTIA", first.Size, "#111827", SourceId: first.Id, OriginalText: first.Text);
         string replacedSource = Path.Combine(root, "original-replaced.pdf");
-        PdfOperations.Execute(new PdfRequest("edit", [source], replacedSource, "", "", 90, 20, "", marks: [replacement]));
+        PdfOperations.Execute(new PdfRequest("edit", [source], replacedSource, "", "", 90, 20, "", Marks: [replacement]));
         var replacedRuns = PdfOperations.Execute(new PdfRequest("edit-text-check", [replacedSource], Path.Combine(root, "inspect-after.pdf"), "", "", 0, 20, "")).TextRuns;
         // The second run must keep its text and position, which shows the change stayed within the
         // replaced operand.
@@ -124,7 +124,7 @@ static class EditorTests
 
         string deletedSource = Path.Combine(root, "original-removed.pdf");
         // Empty replacement text means delete, so only one run should remain.
-        PdfOperations.Execute(new PdfRequest("edit", [source], deletedSource, "", "", 90, 20, "", marks: [replacement with { Text = "" }]));
+        PdfOperations.Execute(new PdfRequest("edit", [source], deletedSource, "", "", 90, 20, "", Marks: [replacement with { Text = "" }]));
         Assert(PdfOperations.Execute(new PdfRequest("edit-text-check", [deletedSource], Path.Combine(root, "inspect-deleted.pdf"), "", "", 0, 20, "")).TextRuns.Length == 1, "original text deletion removes operand content", ref count);
         // Each variant must be refused: a character outside the run's encoding, text too long for
         // the run (100 characters), original text that no longer matches, an unknown run id and a
@@ -134,12 +134,12 @@ static class EditorTests
         {
             string candidate = Path.Combine(root, "invalid-original-" + count + ".pdf");
             bool rejected = false;
-            try { PdfOperations.Execute(new PdfRequest("edit", [source], candidate, "", "", 90, 20, "", marks: [mark])); } catch (InputException) { rejected = true; }
+            try { PdfOperations.Execute(new PdfRequest("edit", [source], candidate, "", "", 90, 20, "", Marks: [mark])); } catch (InputException) { rejected = true; }
             Assert(rejected && !File.Exists(candidate), "unsafe original replacement rejected without output", ref count);
         }
         bool duplicateOriginal = false;
         // Two edits aimed at the same original run in one request are refused.
-        try { PdfOperations.Execute(new PdfRequest("edit", [source], Path.Combine(root, "duplicate-original.pdf"), "", "", 90, 20, "", marks: [replacement, replacement])); } catch (InputException) { duplicateOriginal = true; }
+        try { PdfOperations.Execute(new PdfRequest("edit", [source], Path.Combine(root, "duplicate-original.pdf"), "", "", 90, 20, "", Marks: [replacement, replacement])); } catch (InputException) { duplicateOriginal = true; }
         Assert(duplicateOriginal, "duplicate original operand edits rejected", ref count);
         Assert(sourceHash.SequenceEqual(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(source))), "original source hash unchanged after text edits", ref count);
 
@@ -165,7 +165,7 @@ static class EditorTests
         string cidReplaced = Path.Combine(root, "unicode-replaced.pdf");
         // The replacement is reused with the run id from the Unicode file, so only the encoding
         // path differs from the earlier case.
-        PdfOperations.Execute(new PdfRequest("edit", [unicodeSource], cidReplaced, "", "", 90, 20, "", marks: [replacement with { SourceId = unicodeRuns[0].Id }]));
+        PdfOperations.Execute(new PdfRequest("edit", [unicodeSource], cidReplaced, "", "", 90, 20, "", Marks: [replacement with { SourceId = unicodeRuns[0].Id }]));
         var cidAfter = PdfOperations.Execute(new PdfRequest("edit-text-check", [cidReplaced], Path.Combine(root, "cid-verify.pdf"), "", "", 0, 20, "")).TextRuns;
         Assert(cidAfter[0].Text == "OBSABEX GARNOTIA" && cidAfter[1].Text == unicodeRuns[1].Text, "CID replacement retains glyph encoding and neighbor text", ref count);
 
@@ -314,7 +314,14 @@ sealed class LocalEditorFonts : PdfSharp.Fonts.IFontResolver
         return null;
     }
     internal static string NormalizeFamilyName(string value) => value.Replace(" ", "", StringComparison.Ordinal).Replace(",", "", StringComparison.Ordinal).Replace("-", "", StringComparison.Ordinal);
-    public PdfSharp.Fonts.FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic) => familyName.StartsWith("GARNOTIA-LOCAL:", StringComparison.Ordinal) && Read(familyName[10..]) is not null ? new PdfSharp.Fonts.FontResolverInfo(familyName[10..]) : null;
+    /// <summary>
+    /// Answers "GARNOTIA-LOCAL:" faces and plain family names ("Arial" with bold/italic) from the same table.
+    /// </summary>
+    public PdfSharp.Fonts.FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic)
+    {
+        string face = familyName.StartsWith("GARNOTIA-LOCAL:", StringComparison.Ordinal) ? familyName[15..] : familyName + (bold ? " Bold" : "") + (italic ? " Italic" : "");
+        return Read(face) is not null ? new PdfSharp.Fonts.FontResolverInfo(face) : null;
+    }
     /// <summary>
     /// Returns null for unknown or rejected faces, the same as Read.
     /// </summary>

@@ -29,7 +29,7 @@ internal static class OriginalFontBoundaryTests
             PdfOperations.Execute(new PdfRequest("edit", [path], changed, Marks:
             [
                 new(0, "replace-text", run.X, run.Y, run.Width, run.Height,
-                    "RINA", run.Size, "#111827", Id: run.Id, OriginalText: run.Text)
+                    "RINA", run.Size, "#111827", SourceId: run.Id, OriginalText: run.Text)
             ]));
             var replaced = ExtractTextRuns(changed);
             Assert(replaced is [var out1] && out1.Text == "RINA" && out1.Font == run.Font && out1.X == run.X && out1.Y == run.Y,

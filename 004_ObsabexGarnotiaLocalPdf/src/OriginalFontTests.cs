@@ -53,7 +53,7 @@ internal static class OriginalFontTests
 
         // The mark covers the exact box, size and Id of the first run, and carries its original
         // text so the edit can be tied to that run.
-        var mark = new EditorMark(0, "replace-text", source0.X, source0.Y, source0.Width, source0.Height, "OBSABEX GARNOTIA", source0.Size, "#111827", Id: source0.Id, OriginalText: source0.Text);
+        var mark = new EditorMark(0, "replace-text", source0.X, source0.Y, source0.Width, source0.Height, "OBSABEX GARNOTIA", source0.Size, "#111827", SourceId: source0.Id, OriginalText: source0.Text);
         var subset = Path.Combine(directory, "tj-subset.pdf");
         PdfOperations.Execute(new PdfRequest("edit", [tjPath], subset, Marks: [mark]));
         var updated = PdfOperations.Execute(new PdfRequest("edit-text-check", [subset], "unused", Rotation: 0)).TextRuns;

@@ -118,8 +118,8 @@ internal static partial class PdfOperations
             if (result.TryGetValue(code, out char old) && old != (char)value) ambiguous = true;
             result[code] = (char)value;
         }
-        foreach (Match section in FindMatches(text, "")) foreach (Match pair in FindMatches(section.Groups[1].Value, @"<([0-9A-Fa-f]+)>\s*<([0-9A-Fa-f]+)>")) Add(pair.Groups[1].Value, pair.Groups[2].Value);
-        foreach (Match section in FindMatches(text, "")) foreach (Match range in FindMatches(section.Groups[1].Value, @"<([0-9A-Fa-f]+)>\s*<([0-9A-Fa-f]+)>\s*(<([0-9A-Fa-f]+)>|\[([^\]]*)\])"))
+        foreach (Match section in FindMatches(text, "beginbfchar(.*?)endbfchar")) foreach (Match pair in FindMatches(section.Groups[1].Value, @"<([0-9A-Fa-f]+)>\s*<([0-9A-Fa-f]+)>")) Add(pair.Groups[1].Value, pair.Groups[2].Value);
+        foreach (Match section in FindMatches(text, "beginbfrange(.*?)endbfrange")) foreach (Match range in FindMatches(section.Groups[1].Value, @"<([0-9A-Fa-f]+)>\s*<([0-9A-Fa-f]+)>\s*(<([0-9A-Fa-f]+)>|\[([^\]]*)\])"))
         {
             if (range.Groups[1].Length != codeBytes * 2 || range.Groups[2].Length != codeBytes * 2) continue;
             var start = int.Parse(range.Groups[1].Value, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
@@ -203,6 +203,13 @@ internal static partial class PdfOperations
         Regex.Matches(value, pattern, RegexOptions.Singleline | RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
 
     private static readonly string[] StandardFontOverrides = ["/FontDescriptor", "/Widths", "/ToUnicode", "/FirstChar", "/LastChar"];
+    private static SourceFont? ReadStandardSourceFont(PdfDictionary font)
+    {
+        var name = font.Elements.GetName("/BaseFont").TrimStart('/');
+        if (font.Elements.GetName("/Encoding") != "/WinAnsiEncoding" || StandardFontOverrides.Any(font.Elements.ContainsKey) || SearchStandardWidth(name, 32) is null) return null;
+        var codes = Enumerable.Range(32, 95).Select(i => (char)i).ToArray();
+        return new SourceFont(name, codes.ToDictionary(c => c.ToString()), codes.ToDictionary(c => c, c => c.ToString()), codes.ToDictionary(c => c, c => SearchStandardWidth(name, c)!.Value), 1);
+    }
     internal static double? SearchStandardWidth(string name, int code)
     {
         name = name switch { "Helvetica-Oblique" => "Helvetica", "Helvetica-BoldOblique" => "Helvetica-Bold", _ => name };
@@ -519,7 +526,7 @@ internal static partial class PdfOperations
                     {
                         if (unicode.All(source.Widths.ContainsKey))
                         {
-                            var height = state.Size * state.D * tm[3], x = state.A * tm[4] + state.E, y = page.Height.Point - (state.D * tm[5] + state.F) - height;
+                            double height = state.Size * state.D * tm[3], x = state.A * tm[4] + state.E, y = page.Height.Point - (state.D * tm[5] + state.F) - height;
                             var scale = state.Size * state.A * tm[0] / 1000; var width = (unicode.Sum(c => source.Widths[c]) - explicitAmount) * scale + unicode.Length * state.Spacing * state.A * tm[0];
                             var advance = height * 1.3;
                             if (new[] { x, y, width, advance, height }.All(double.IsFinite) && x >= 0 && y >= 0 && width > 0 && x + width <= page.Width.Point && y + advance <= page.Height.Point && candidates.Count < 100)

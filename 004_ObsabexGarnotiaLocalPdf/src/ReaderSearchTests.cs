@@ -167,7 +167,7 @@ internal static class ReaderSearchTests
         // The regex metacharacters must be matched literally. The source text contains no "A.*",
         // so there are no hits.
         Expect(SearchPdf(source, "A.*").Search!.Hits is { Length: 0 }, "query is literal not regular expression");
-        string operators = WriteSource("operators", ["BT /F1 12 Tf 40 700 Td [(PER) 20 (TAMINA) -250 (GARNOTIA)] TJ T* (kedua) ' 0 0 (ketiga) \" ET"]);
+        string operators = WriteSource("operators", ["BT /F1 12 Tf 40 700 Td [(OBS) 20 (ABEX) -250 (GARNOTIA)] TJ T* (kedua) ' 0 0 (ketiga) \" ET"]);
         Expect(SearchPdf(operators, "obsabex garnotia").Search!.Hits is { Length: 1 }, "TJ kerning joins glyphs and inserts word gap");
         Expect(SearchPdf(operators, "kedua ketiga").Search!.Hits is { Length: 1 }, "single and double quote text operators searched");
         // \x80 is written through Latin1 as the single byte 0x80, which WinAnsi maps to the euro

@@ -1,12 +1,3 @@
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Imaging;
-using Microsoft.Win32;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Graphics;
-
 namespace Obsabex.Garnotia.LocalPdf;
 
 internal sealed record EditorPoint(double X, double Y);
@@ -22,4 +13,4 @@ internal sealed record EditorPageSize(double Width, double Height);
 /// Source and Page identify where an output page comes from, and Rotation defaults to 0 when the
 /// page is placed unrotated.
 /// </summary>
-internal sealed record PagePlacement(int Source, int Page, int Rotation = 0);
+internal sealed record PagePlacement(int Source, int Page = 0, int Rotation = 0);
