@@ -58,7 +58,7 @@ internal static class UpdateTests
             Write(Path.Combine(install,"update-source.json"),new LocalAppUpdate.Source(feed));
             Release("20260928-100000-aaaaaaaa");Check(LocalAppUpdate.Install(install)=="20260928-100000-aaaaaaaa","initial install verified");
             Check(LocalAppUpdate.Install(install)=="20260928-100000-aaaaaaaa","same version no-op");
-            Release("");
+            Release("20260928-110000-bbbbbbbb");
             string executable=Path.Combine(feed,"20260928-110000-bbbbbbbb","app","Obsabex.Garnotia.Desktop.App.exe");
             File.AppendAllText(executable,"tamper");Fails(Publish,"damaged payload rejected");
             Check(LocalAppUpdate.VersionAt(install)=="20260928-100000-aaaaaaaa","failed update retains active version");
