@@ -56,7 +56,7 @@ namespace Obsabex.Garnotia.PdfOpener
                     // by reference.
                     foreach (var value in values) using (var candidate = key.OpenSubKey(value.Key)) Check(candidate != null && candidate.GetValueKind(value.Name) == value.Kind && (value.Data is byte[] ? candidate.GetValue(value.Name) is byte[] : Equals(candidate.GetValue(value.Name), value.Data)), "registry round-trip: " + value.Key + " / " + value.Name, ref report);
                 }
-                Check(PdfAssociation.SettingsUri.AbsoluteUri == "ms-settings:defaultapps?registeredAppUser=OBSABEX%20GARNOTIA", "settings URI targets per-user app registration", ref report);
+                Check(PdfAssociation.SettingsUri.AbsoluteUri == "ms-settings:defaultapps?registeredAppUser=DALVIDOR", "settings URI targets per-user app registration", ref report);
 
                 // Exercise selection logic without launching external viewer or changing Windows defaults.
                 foreach (var version in new[]{"20260930-000000-12345678", "20260930-000001-12345678"}) {
