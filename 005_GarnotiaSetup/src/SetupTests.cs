@@ -88,7 +88,7 @@ namespace Garnotia.Setup
                     SetupOperations.Extract(deep, Path.Combine(output, "extract-long"), 4, quiet, CancellationToken.None);
                 // The \\?\ prefix lets the read go past MAX_PATH, so the check does not depend on
                 // the long-path setting of the framework.
-                check(File.ReadAllText(@"\\?\" + Path.GetFullPath(Path.Combine(output, "extract-long", deepRelative))) == "long", "payload extracts under long Windows user/workspace paths");
+                check(File.ReadAllText((Environment.OSVersion.Platform == PlatformID.Win32NT ? @"\\?\" : "") + Path.GetFullPath(Path.Combine(output, "extract-long", deepRelative))) == "long", "payload extracts under long Windows user/workspace paths");
                 using (var duplicate = new MemoryStream())
                 {
                     using (var fixture = new ZipArchive(duplicate, ZipArchiveMode.Create, true))
@@ -134,7 +134,8 @@ namespace Garnotia.Setup
                 using (var tampered = new MemoryStream(bytes)) reject(delegate { TrustedRuntime.VerifyHash(tampered, new string('0', 128)); }, "bad SHA512 rejects downloaded executable");
                 // The test assembly has no Microsoft signature, so the signature check must throw
                 // when given it.
-                reject(delegate { TrustedRuntime.VerifyMicrosoftSignature(Assembly.GetExecutingAssembly().Location); }, "unsigned bootstrapper cannot masquerade as Microsoft runtime");
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) reject(delegate { TrustedRuntime.VerifyMicrosoftSignature(Assembly.GetExecutingAssembly().Location); }, "unsigned bootstrapper cannot masquerade as Microsoft runtime");
+                else results.Add("INFO Authenticode needs Windows: unsigned bootstrapper check not run");
                 using (var http = new HttpClient(new FakeHandler(delegate(HttpRequestMessage request, CancellationToken token)
                 {
                     // Any other URL, method or query string fails the check inside the handler,

@@ -300,7 +300,9 @@ namespace Garnotia.Setup {
         if (!IsHandleCreated) return 96;
         // The value is clamped to at least 96, so Px never makes anything smaller than its design
         // size.
-        return Math.Max(96, GetDpiForWindow(Handle));
+        // Mono has no GetDpiForWindow; there the form's own DPI is used.
+        try { return Math.Max(96, GetDpiForWindow(Handle)); }
+        catch (EntryPointNotFoundException) { using (var graphics = CreateGraphics()) return Math.Max(96, graphics.DpiX); }
       }
     }
 
