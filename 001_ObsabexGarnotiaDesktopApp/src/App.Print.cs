@@ -7,7 +7,7 @@ using Microsoft.UI.Xaml;
 namespace Obsabex.Garnotia.Desktop.App;
 internal sealed partial class MainWindow
 {
-sealed class PrintDialogProbe
+sealed class PrintSendDialogProbe
 {
 public Microsoft.UI.Xaml.Controls.ContentDialog dialog;
 public Microsoft.UI.Xaml.Controls.Button submit;

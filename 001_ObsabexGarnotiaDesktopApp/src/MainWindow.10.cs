@@ -28,7 +28,14 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 sealed partial class MainWindow : Window
 {
+    /// <summary>
+    /// The list reference is fixed by readonly, but its contents can still be added to and cleared.
+    /// </summary>
     readonly List<Button> aboutButtons = [];
+    /// <summary>
+    /// Each entry pairs a control with an Enabled flag stored next to it. The flag is kept per
+    /// control rather than as one shared value.
+    /// </summary>
     readonly List<(Control Control, bool Enabled)> aboutDisabled = [];
     readonly Dictionary<string, string> automaticOutputNames = [];
     readonly ContentCenteredCatalogPanel centeredGrid = new() { Spacing = 12 };
@@ -57,9 +64,9 @@ sealed partial class MainWindow : Window
     /// </summary>
     readonly Stack<OrganizerPage[]> layoutUndo = new(), layoutRedo = new();
     readonly HashSet<int> chosenPages = [];
-    ScrollViewer pageGrid = new() { MaxHeight = 650, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-    StackPanel sourceSummary = new() { Spacing = 10 };
-    TextBlock layoutStatus = new() { TextWrapping = TextWrapping.Wrap };
+    readonly ScrollViewer pageGrid = new() { MaxHeight = 650, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+    readonly StackPanel sourceSummary = new() { Spacing = 10 };
+    readonly TextBlock layoutStatus = new() { TextWrapping = TextWrapping.Wrap };
     readonly List<(ToggleButton Tile, Image Image, TextBlock Number)> extractTiles = [];
     readonly List<int> extractSelection = [];
     TextBox? extractPages = new();
@@ -86,12 +93,12 @@ sealed partial class MainWindow : Window
     readonly HashSet<string> favorites = [];
     readonly List<string> history = [];
     readonly List<(ToolCard Tool, string Time)> completedActivities = [];
-    TextBlock breadcrumb = new() { VerticalAlignment = VerticalAlignment.Center, Foreground = Brush(100, 116, 139) };
+    readonly TextBlock breadcrumb = new() { VerticalAlignment = VerticalAlignment.Center, Foreground = Brush(100, 116, 139) };
     Button? centeredHomeNavigation;
     HttpClient? automaticUpdateHttpClient;
     RadioButton? profileInternal, profileExternal, quickAllTools, quickFavoriteTools;
-    Grid homeEntries = new() { ColumnSpacing = 16, RowSpacing = 16 };
-    TextBox globalSearch = new() { PlaceholderText = "Cari alat atau kategori", MinWidth = 120 };
+    readonly Grid homeEntries = new() { ColumnSpacing = 16, RowSpacing = 16 };
+    readonly TextBox globalSearch = new() { PlaceholderText = "Cari alat atau kategori", MinWidth = 120 };
     StandaloneBoardHost? splitPreviewHost;
     ScrollViewer? splitCenteredList;
     readonly List<(CheckBox Check, Border Card, TextBlock Label)> splitTiles = [];

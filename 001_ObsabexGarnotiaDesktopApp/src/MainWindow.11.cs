@@ -254,15 +254,6 @@ internal sealed partial class MainWindow : Window
         toolOptions.Children.Add(control);
         editable.Add(control);
     }
-    Button ActionButton(string label, Action action, string? accessibleLabel = null)
-    {
-        var b = new Button { Content = label };
-        AutomationProperties.SetName(b, accessibleLabel ?? label);
-        b.Click += (_, _) => action();
-        // Every action button is registered as editable.
-        editable.Add(b);
-        return b;
-    }
 
     void Move(int delta)
     {
@@ -272,40 +263,6 @@ internal sealed partial class MainWindow : Window
         files.Move(i, i + delta);
         // Keeps the moved file selected so repeated presses keep moving it.
         fileList.SelectedIndex = i + delta;
-    }
-    async Task PickFilesAsync()
-    {
-        var p = new Windows.Storage.Pickers.FileOpenPicker();
-        // Desktop WinUI pickers need the window handle before they are shown.
-        InitializeWithWindow.Initialize(p, WinRT.Interop.WindowNative.GetWindowHandle(this));
-        p.ViewMode = Windows.Storage.Pickers.PickerViewMode.List;
-        p.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary;
-        p.FileTypeFilter.Add(".pdf"); p.FileTypeFilter.Add(".png"); p.FileTypeFilter.Add(".jpg"); p.FileTypeFilter.Add(".jpeg"); p.FileTypeFilter.Add(".bmp"); p.FileTypeFilter.Add(".gif"); p.FileTypeFilter.Add(".tif"); p.FileTypeFilter.Add(".tiff"); p.FileTypeFilter.Add(".webp"); p.FileTypeFilter.Add(".docx");
-        // Word-to-PDF uses single selection. A cancelled pick gives an empty list, and the code
-        // falls through to the "no file" branch.
-        var picked = selected?.Id == "word-pdf" ? await p.PickSingleFileAsync() is { } one ? [one] : [] : (await p.PickMultipleFilesAsync()).ToList();
-        if (picked.Count > 0)
-            try
-            {
-                var copied = new List<string>();
-                foreach (var source in picked)
-                    try { copied.Add(await MakeInputCopyAsync(source)); }
-                    catch (Exception ex) { status.Text = selected?.Id == "word-pdf" ? "DOCX tidak dapat disalin sebagai salinan uji. " + ex.Message : "File PDF bukan dokumen PDF atau tidak dapat disalin sebagai salinan uji."; }
-                // When every copy failed, the status from the last failure is left as it is.
-                if (copied.Count == 0) return;
-                var reset = selected?.Id is "merge" or "split";
-                // Skips paths already in the list. Word-to-PDF takes one file. Merge and split may
-                // take 20 without counting existing entries, while other tools take 20 minus the
-                // current count, so 15 listed allow 5 more. A negative count makes Take yield
-                // nothing.
-                foreach (var path in copied.Where(path => !files.Contains(path)).Take(selected?.Id == "word-pdf" ? 1 : 20 - (reset ? 0 : files.Count))) files.Add(path);
-                if (selected?.Id == "word-pdf" && copied.Count > 1) status.Text = "Dokumen Word DOCX dipilih. Satu file diproses sekaligus.";
-                var duplicates = copied.Count - files.Count;
-                if (duplicates > 0) status.Text = $"1 file ditambahkan, {duplicates} file duplikat dilewati.";
-                SaveToolDraft();
-            }
-            catch (Exception ex) { status.Text = "Salinan uji PDF gagal dibuat. “" + ex.Message + "”"; }
-        else if (status.Text.Length == 0) status.Text = "Tidak ada file yang dipilih.";
     }
 
     async Task PickFolderAsync()

@@ -10,8 +10,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Obsabex.Garnotia.Tools;
-using Obsabex.Garnotia.Tools.Protection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Windows.UI.ViewManagement;

@@ -8,8 +8,6 @@ using Microsoft.UI.Xaml.Automation.Provider;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Obsabex.Garnotia.Desktop.App.Interop;
-using Obsabex.Garnotia.Desktop.App.Upgrade;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -13,7 +13,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Obsabex.Garnotia.Desktop.App;
-using Obsabex.Garnotia.Pdf.Core.Documents;
 using Windows.Storage.Pickers;
 using Windows.Graphics;
 using Windows.UI;

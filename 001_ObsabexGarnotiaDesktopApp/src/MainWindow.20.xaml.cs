@@ -162,23 +162,4 @@ sealed partial class MainWindow : Window
         }
     }
 
-    async Task PasteMergeAsync()
-    {
-        if (active != null) return;
-        try
-        {
-            var content = Clipboard.GetContent();
-            if (!content.Contains(StandardDataFormats.StorageItems))
-            {
-                status.Text = "Salin file PDF dari File Explorer terlebih dahulu.";
-                return;
-            }
-            var items = await content.GetStorageItemsAsync();
-            await AcceptMergeFilesAsync(items);
-        }
-        catch (Exception)
-        {
-            status.Text = "Clipboard tidak dapat dibaca.";
-        }
-    }
 }

@@ -15,9 +15,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Text;
-using Obsabex.Garnotia.Desktop.Client;
-using Obsabex.Garnotia.Desktop.Pdf;
-using Obsabex.Garnotia.Desktop.Runtime;
 using Windows.Storage;
 using Windows.Storage.Streams;
 

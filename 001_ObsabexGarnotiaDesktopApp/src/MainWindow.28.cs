@@ -22,9 +22,6 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using Windows.Storage;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.UI.HiDpi;
 
 namespace Obsabex.Garnotia.Desktop.App;
 

@@ -151,15 +151,18 @@ internal sealed partial class MainWindow : Window
         using var writer = new StreamWriter(scope.zip.CreateEntry(name).Open());
         writer.Write(value);
     }
-    internal static Button ActionButton(string label, Action action, bool primary = false)
+    internal Button ActionButton(string label, Action action, string? accessibleLabel = null, bool primary = false)
     {
         var b = new Button { Content = label, MinHeight = 44, Padding = new Thickness(18, 10, 18, 10), CornerRadius = new CornerRadius(7) };
-        AutomationProperties.SetName(b, label);
+        AutomationProperties.SetName(b, accessibleLabel ?? label);
         // The ordinal prefix match is case-sensitive. Only these labels get the icon.
         if (label.StartsWith("Cetak", StringComparison.Ordinal))
             b.Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { new FontIcon { Glyph = "\uE749", FontSize = 18 }, new TextBlock { Text = label } } };
         if (primary) { b.Background = Brush(23, 104, 212); b.Foreground = Brush(255, 255, 255); }
-        b.Click += (_, _) => action(); return b;
+        b.Click += (_, _) => action();
+        // Every action button is registered as editable.
+        editable.Add(b);
+        return b;
     }
     internal static void FireButton(Button button) => ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)).Invoke();
     internal static void RunButton(Button button) => ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)).Invoke();

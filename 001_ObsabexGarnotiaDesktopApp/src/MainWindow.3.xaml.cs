@@ -24,7 +24,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Obsabex.Garnotia.Desktop.Core;
 using Microsoft.Win32;
 
 namespace Obsabex.Garnotia.Desktop.App;

@@ -251,7 +251,7 @@ internal sealed partial class MainWindow : Window
             if (path is null) return;
             string check = Path.Combine(Path.GetTempPath(), "garnotia-inspect-" + Guid.NewGuid().ToString("N") + ".pdf");
             var checkRequest = new PdfRequest("edit-text-check", [path], check, "", "", page, 20, "", "");
-            var reply = await WorkerClient.RunAsync(checkRequest with { Id = "original" });
+            var reply = await WorkerClient.RunAsync(checkRequest with { Quality = "original" });
             originalRuns = reply.TextRuns ?? [];
             localTextFonts = reply.LocalFonts ?? [];
             notice.Text = reply.Message;

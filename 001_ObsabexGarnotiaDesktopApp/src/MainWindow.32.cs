@@ -10,8 +10,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Obsabex.Garnotia.Licensing;
-using Obsabex.Garnotia.Operations;
 
 namespace Obsabex.Garnotia.Desktop.App;
 

@@ -16,7 +16,6 @@ internal sealed partial class MainWindow : Window
     /// in separate arrays are not equal.
     /// </summary>
     private sealed record ToolDraft(string[] Files, string Pages, string Text, string Output, int Rotation, double Margin, string Quality = "medium");
-    private sealed record OnlinePreference(bool Enabled, string DismissedVersion);
     private sealed class OrganizerCard
     {
         internal OrganizerPage Page;

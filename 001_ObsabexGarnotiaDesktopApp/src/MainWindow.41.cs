@@ -241,13 +241,6 @@ sealed unsafe partial class MainWindow : Window
             if(landingDefaultTestStatus is {} testStatus){ApplyLandingDefault(testStatus);return;}
             _=RefreshLandingDefaultAsync(request);
         }
-        async Task RefreshLandingDefaultAsync(int request)
-        {
-            // The association lookup runs off the UI thread.
-            var status=await Task.Run(PdfAssociation.GetDefaultStatus);
-            // The result is dropped if the window is closing or a newer request has started.
-            if(!owner.closing && request==defaultStatusGeneration)ApplyLandingDefault(status);
-        }
         void ApplyLandingDefault(PdfAssociation.DefaultStatus status)
         {
             var isDefault=status==PdfAssociation.DefaultStatus.Garnotia;

@@ -11,8 +11,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Microsoft.Graphics.Canvas;
-using Microsoft.Graphics.Canvas.UI.Xaml;
 using Microsoft.UI;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Composition.SystemBackdrops;
@@ -33,7 +31,6 @@ using Windows.Graphics.Effects;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
-using GammaNode = Microsoft.Graphics.Canvas.Effects.GammaTransferEffect;
 using Windows.UI;
 using WinRT.Interop;
 

@@ -84,19 +84,6 @@ internal sealed partial class MainWindow : Window
             await owner.OpenWorkspaceToolAsync(ToolCatalog.All.First(t => t.Id == id));
         }
 
-        private async Task OpenFolderAsync()
-        {
-            var dir = Path.GetDirectoryName(path);
-            if (dir is null) return;
-            // Release the reader's file lock before Explorer opens the folder.
-            await owner.RefreshPickerAsync(dir);
-            Release();
-            // Waits at most 20 × 50 ms = 1 s; the folder opens either way.
-            for (var attempt = 0; attempt < 20 && document is not null; attempt++) await Task.Delay(50).ConfigureAwait(true);
-            // A directory path can only be started through the shell.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = dir, UseShellExecute = true });
-        }
-
         internal async Task SaveCopyAsync()
         {
             if (path is null || busy) return;

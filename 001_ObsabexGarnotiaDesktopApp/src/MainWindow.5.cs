@@ -221,7 +221,6 @@ internal sealed partial class MainWindow : Window
         body.Children.Add(new TextBlock { Text = "File asli tidak diubah · Versi pengembangan · Gunakan salinan dokumen uji", TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, FontSize = 12 });
     }
     private async Task PickEmptyToolAsync() => await PickAsync(selected!, false);
-    private async Task PasteEmptyToolAsync() => await PasteAsync(selected!);
     private async Task AcceptEmptyInputsAsync(IEnumerable<IStorageItem> items)
     {
         if (selected is null) return;
@@ -305,28 +304,6 @@ internal sealed partial class MainWindow : Window
         toolOptions.Children.Add(status);
     }
 
-    private async Task PickExtractFileAsync()
-    {
-        if (!HasFileChoiceDialog) { ShowError(FileChoiceUnavailableMessage); return; }
-        var choosePdf = new ContentDialog { XamlRoot = XamlRoot, Title = "Pilih sumber PDF", Content = "Pilih file PDF yang akan diambil halamannya.", PrimaryButtonText = "File PDF…", SecondaryButtonText = "Semua file…", CloseButtonText = "Ganti sumber" };
-        ContentDialogResult choice;
-        try { choice = await choosePdf.ShowAsync(); }
-        catch { ShowError(FileChoiceUnavailableMessage); return; }
-        // Closing the dialog returns without picking. The primary button limits the picker to
-        // .pdf, and the secondary button allows any file type.
-        if (choice == ContentDialogResult.None) return; var picker = ConfigureFilePicker(choice == ContentDialogResult.Primary);
-        picker.FileTypeFilter.Add(choice == ContentDialogResult.Secondary ? "*" : ".pdf");
-        StorageFile? picked;
-        try { picked = await picker.PickSingleFileAsync(); }
-        catch { ShowError("Pemilih file belum siap. Mulai ulang aplikasi lalu coba lagi."); SetBusy(false); return; }
-        if (picked is not null) await AcceptExtractFileAsync(new[] { picked });
-    }
-    private async Task PasteExtractFileAsync()
-    {
-        if (PdfInputPackage() is not { } data) { ShowError("Papan klip tidak berisi file PDF."); return; }
-        if (await StoreClipboardAsync(data) is { } storage) await AcceptExtractFileAsync(storage);
-        else ShowError("Tidak ada file yang bisa ditempel.");
-    }
     private async Task AcceptExtractFileAsync(IEnumerable<IStorageItem> items)
     {
         var candidates = new List<StorageFile>();

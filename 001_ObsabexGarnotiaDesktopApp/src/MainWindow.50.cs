@@ -9,8 +9,6 @@ using Microsoft.UI.Dispatching; using Microsoft.UI.Xaml; using Microsoft.UI.Xaml
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Obsabex.Garnotia.Desktop.App.UiFeedback;
-using Obsabex.Garnotia.Presentation;
 using Windows.Graphics;
 using Windows.Storage;
 using Windows.System;

@@ -96,7 +96,7 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private async void ReleaseNotesTimer_Tick(DispatcherQueueTimer timer, object args)
+    private async void ReleaseNotesTimer_Tick(Microsoft.UI.Dispatching.DispatcherQueueTimer timer, object args)
     {
         if (!ReleaseNotesStartupSafe) return;
         // Stopped before the await, so a later tick can't show the notes a second time while they

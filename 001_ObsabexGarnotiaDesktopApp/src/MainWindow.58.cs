@@ -13,7 +13,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json;
 using Windows.Storage;
 using Windows.Storage.Pickers;
-using Obsabex.Garnotia.Contracts;
 using WinRT.Interop;
 #pragma warning disable IL2026,IL3050
 

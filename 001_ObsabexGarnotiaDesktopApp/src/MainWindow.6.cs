@@ -112,13 +112,6 @@ internal sealed partial class MainWindow : Window
     /// </summary>
     private static string HistoryFileSize(long length) => length >= 1048576 ? (length / 1048576.0).ToString("0.#", CultureInfo.GetCultureInfo("id-ID")) + " MB" : (length / 1024d).ToString("0.#", CultureInfo.GetCultureInfo("id-ID")) + " KB";
 
-    private async Task OpenHistoryFolderAsync(string path)
-    {
-        var folder = Path.GetDirectoryName(path);
-        // GetDirectoryName returns null for a root path, and then nothing is opened.
-        if (folder is not null) await Launcher.LaunchFolderAsync(await global::Windows.Storage.StorageFolder.GetFolderFromPathAsync(folder));
-    }
-
     private void SetHistoryNotice(string text)
     {
         if (historyNotice is null) return;

@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Obsabex.Garnotia.Desktop.App.Native;
 using Windows.Data.Pdf;
 using Windows.Foundation;
 using Windows.Storage;

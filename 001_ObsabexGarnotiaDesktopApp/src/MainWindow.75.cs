@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Obsabex.Garnotia.Desktop.App.Interop;
 using System.Text.Json;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;

@@ -9,8 +9,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices.WindowsRuntime;
-using Obsabex.Garnotia.Desktop.Application;
-using Obsabex.Garnotia.Desktop.Infrastructure;
 using Microsoft.UI;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Dispatching;

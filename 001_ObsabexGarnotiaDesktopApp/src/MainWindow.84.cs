@@ -45,7 +45,7 @@ internal sealed partial class MainWindow : Window
             string sourceDigest = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(source)));
             // The fixture is merged with itself, and the gate below expects exactly 6 pages in the
             // result.
-            var reply = await WorkerClient.RunAsync(new PdfRequest("merge", [source, source], targetPdf, Quality: 90, Scale: 20), CancellationToken.None);
+            var reply = await WorkerClient.RunAsync(new PdfRequest("merge", [source, source], targetPdf, Rotation: 90, Margin: 20), CancellationToken.None);
             Gate(reply.Success && reply.Pages == 6, "synthetic saved result generated through existing merge worker");
             string originalDigest = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(targetPdf)));
 

@@ -1,5 +1,3 @@
-using LocalAppUpdate;
-using LocalPdfEditor;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;

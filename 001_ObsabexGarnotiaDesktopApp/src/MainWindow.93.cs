@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Windowing;
 using Microsoft.Win32;
-using Obsabex.Garnotia.Core;
 using Obsabex.Garnotia.Distribution;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;

@@ -2,7 +2,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Data.Pdf;
 using Windows.Storage.FileProperties;
 using Windows.Storage.AccessCache;
-using Obsabex.Garnotia.Desktop.App.Infrastructure;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.UI;

@@ -4,8 +4,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Obsabex.Garnotia.Desktop.Json;
-using Obsabex.Garnotia.Desktop.Pdf;
 using Windows.Storage.Pickers;
 using Windows.Graphics;
 

@@ -1,3 +1,5 @@
+using Microsoft.UI.Xaml;
+
 namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window

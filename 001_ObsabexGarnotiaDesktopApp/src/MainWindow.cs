@@ -16,7 +16,6 @@ using Microsoft.UI.Input;
 using Microsoft.UI.Windowing;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using Obsabex.Garnotia.Core;
 
 namespace Obsabex.Garnotia.Desktop.App;
 
@@ -26,49 +25,17 @@ internal sealed partial class MainWindow : Window
     private Border aboutPanel;
     private Control aboutOpener;
     private Button aboutSettingsButton;
-    /// <summary>
-    /// The list reference is fixed by readonly, but its contents can still be added to and cleared.
-    /// </summary>
-    private readonly List<Button> aboutButtons = [];
-    /// <summary>
-    /// Each entry pairs a control with an Enabled flag stored next to it. The flag is kept per
-    /// control rather than as one shared value.
-    /// </summary>
-    private readonly List<(Control Control, bool Enabled)> aboutDisabled = [];
     private TextBlock aboutCopyStatus;
-    private readonly Dictionary<string, string> automaticOutputNames;
-    private readonly ContentCenteredCatalogPanel centeredGrid;
     private TextBox centeredSearch;
-    private Button centeredHomeNavigation;
     private TextBlock centeredCount;
     private StackPanel centeredEmpty;
-    private string centeredCategory;
-    private string centeredQuery;
-    private readonly Dictionary<string, ToggleButton> centeredFilters;
-    private readonly List<string> homeFiles;
     private TextBlock homeFileStatus;
-    private readonly Grid quickTools;
     private bool sidebarCollapsed;
     private bool messageOpen;
-    private readonly HashSet<string> closedToolSessions;
-    private readonly HashSet<string> removedToolInputs;
     private string activeToolControls;
     private bool mergeCloseSaveInProgress;
     private bool organizerCloseSaveInProgress;
-    private readonly Dictionary<string, SessionSecret> toolSessionSecrets;
-    private readonly HashSet<string> chosenFiles;
-    private readonly Stack<string[]> homeUndo;
-    private readonly Stack<string[]> homeRedo;
-    private readonly List<OrganizerPage> pageLayout;
-    private readonly List<string> organizerSources;
-    private readonly Stack<OrganizerPage[]> layoutUndo;
-    private readonly Stack<OrganizerPage[]> layoutRedo;
-    private readonly HashSet<int> chosenPages;
-    private readonly ScrollViewer pageGrid;
-    private readonly StackPanel sourceSummary;
-    private readonly TextBlock layoutStatus;
     private bool organizerVisible;
-    private bool importing;
     private string focusedFile;
     /// <summary>
     /// Static, so this counter is shared by every MainWindow instance in the process rather than
@@ -89,22 +56,12 @@ internal sealed partial class MainWindow : Window
     private bool mergeEmptyPreviousAllowDrop;
     private Brush mergeEmptyPreviousBackground;
     private TextBlock mergeEmptyDropHint;
-    private readonly List<int> extractSelection;
-    private readonly List<(ToggleButton, Image, TextBlock)> extractTiles;
-    private TextBox extractPages;
-    private TextBlock extractSummary;
-    private Button extractRun;
     private string extractSource;
     private int extractCount;
     private int extractGeneration;
     private bool extractUpdating;
-    private bool extractLoading;
-    private bool pastingDocument;
     private Action disposeHistoryReader;
     private int historyNavigationGeneration;
-    private double historyScale;
-    private bool historyDetails;
-    private string historySearch;
     private int historyFilter;
     private int historySort;
     private Grid historyShell;
@@ -128,9 +85,6 @@ internal sealed partial class MainWindow : Window
     private Func<int, Task> historyGoToPage;
     private UIElement[] jpgPreviousContent;
     private StackPanel jpgProgressPanel;
-    private LiveEditor liveEditor;
-    private readonly Grid root;
-    private readonly StackPanel body;
     private readonly Grid historyPage;
     private ScrollViewer standardPageScroll;
     private Grid standardPageHeader;
@@ -150,11 +104,8 @@ internal sealed partial class MainWindow : Window
     private readonly Button run;
     private readonly Button cancel;
     private readonly Button openResult;
-    private readonly List<string> history;
     private readonly List<Button> navigation;
-    private readonly List<FrameworkElement> editable;
     private ToolCard selected;
-    private CancellationTokenSource active;
     private string folder;
     private string resultPath;
     private int columns;
@@ -175,13 +126,10 @@ internal sealed partial class MainWindow : Window
     private FontIcon mergeReadyIcon;
     private Button mergeCancelButton;
     private GridView mergeTiles;
-    private readonly Dictionary<string, int> mergeAngles;
     private bool syncingMerge;
-    private readonly Dictionary<string, StackPanel> mergeCards;
     private TextBlock mergeSummary;
     private StackPanel mergeInput;
     private Border mergeProcessing;
-    private readonly Dictionary<UIElement, Visibility> mergeProcessingVisibility;
     private readonly List<Screen> screens;
     private readonly Dictionary<string, ToolDraft> toolDrafts;
     private int screenIndex;
@@ -233,7 +181,6 @@ internal sealed partial class MainWindow : Window
     private readonly Border organizerPlaceholder;
     private bool organizerConfigured;
     private OrganizerDragOrder organizerDrag;
-    private OrganizerCard organizerHeld;
     private Microsoft.UI.Xaml.Input.Pointer organizerPointer;
     private Point organizerPress;
     private Point organizerPointerPosition;
@@ -262,84 +209,41 @@ internal sealed partial class MainWindow : Window
     private readonly List<SavedJob> savedJobs;
     private string libraryNotice;
     private bool libraryUnreadable;
-    private static string libraryTestPath;
     private double previewScale;
     private FrameworkElement organizerZoomHost;
-    private Func<ContentDialog, Task> auditPrintDialog;
     private bool printOpen;
-    private Func<string[]> auditPrintPrinters;
     private Func<string, string, Task> auditPrintNotice;
-    private Func<PrintWorker.Request, Action<int>, CancellationToken, Task<int>> auditPrintWorker;
-    private string auditPrintStatus;
     private bool readerFocus;
     private readonly HashSet<string> readerResults;
-    private PdfReaderView pdfReader;
     private Func<PdfReaderView, Task> auditReadDialog;
     private DispatcherQueueTimer releaseNotesTimer;
     private ReleaseNotes.Catalog startupNotes;
-    private readonly HashSet<int> removeSelection;
-    private readonly List<(ToggleButton, Image, TextBlock, Border)> removeTiles;
-    private TextBox removePages;
-    private TextBlock removeSummary;
-    private Button removeRun;
     private string removeSource;
     private int removeCount;
     private int removeGeneration;
     private bool removeUpdating;
-    private bool removeLoading;
-    private readonly Dictionary<string, string> restartSavedTools;
-    private readonly Dictionary<string, int> restartSourcePageCounts;
     private string restartSavedLayout;
     private string defaultFolder;
-    private string preferenceNotice;
     private int jpgAngle;
     private string jpgSource;
     private StackPanel sourcePreviewHost;
     private ComboBox sourceChoice;
     private string previewSource;
     private bool updatingSources;
-    private string splitPreviewKey;
-    private string splitPreviewSecret;
-    private readonly Dictionary<int, ImageSource> splitPreviewBitmaps;
     private SplitMode splitMode;
-    private readonly List<SplitRange> splitRanges;
-    private int splitStep;
-    private string splitSelection;
     private bool splitCombine;
     private int splitCount;
     private string splitSource;
     private int splitGeneration;
-    private int[][] splitGroups;
-    private StackPanel splitFields;
-    private TextBlock splitSummary;
-    private TextBlock splitError;
-    private TextBlock splitFile;
-    private Button splitRun;
-    private Button splitCancel;
-    private ProgressBar splitProgress;
-    private StackPanel splitResults;
-    private PasswordBox splitPassword;
-    private ContentControl splitInputControls;
-    private ContentControl splitOptionControls;
     private TextBox splitSelectionBox;
-    private readonly List<(CheckBox, Border, TextBlock)> splitTiles;
     private bool splitUpdating;
-    private readonly List<ToggleButton> splitTabs;
-    private Button splitFolderButton;
     private bool startupWindowPrepared;
     private WindowSizePolicy windowSizePolicy;
     private Border latestResultCard;
     private bool restartRequested;
     private ContentDialog updateCompletion;
-    private string restartFixtureRoot;
-    private static string restartAuditPreference;
     private bool checkingUpdate;
     private StackPanel wordSources;
-    private readonly HashSet<string> favorites;
-    private readonly List<(ToolCard, string)> completedActivities;
-    private readonly TextBlock breadcrumb;
-    private readonly Grid homeEntries;
-    private readonly TextBox globalSearch;
     /// <summary>
     /// Creates the About action button and also stores it in aboutSettingsButton, so the same
     /// instance is both returned and kept on the window.

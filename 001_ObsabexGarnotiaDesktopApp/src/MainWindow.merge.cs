@@ -24,7 +24,6 @@ using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using Windows.System;
 using Obsabex.Garnotia.LocalPdf;
-using Obsabex.Garnotia.Service;
 namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window
@@ -190,11 +189,12 @@ internal sealed partial class MainWindow : Window
     }
     private async Task PasteMergeAsync()
     {
+        if (active != null) return;
         try
         {
             var package = Clipboard.GetContent();
             if (package.Contains(StandardDataFormats.StorageItems)) { await AcceptMergeFilesAsync(await package.GetStorageItemsAsync()); return; }
-            if (!package.Contains(StandardDataFormats.Text)) return;
+            if (!package.Contains(StandardDataFormats.Text)) { status.Text = "Salin file PDF dari File Explorer terlebih dahulu."; return; }
             // Outer whitespace is removed, then surrounding quotes, so a quoted single path is
             // usable.
             var text = (await package.GetTextAsync()).Trim().Trim('"');

@@ -95,35 +95,6 @@ internal sealed partial class MainWindow : Window {
     /// </summary>
     private void HomeNotice(string message) { if(homeFileStatus is not null) homeFileStatus.Text=message; }
 
-	private async Task PasteHomeAsync()
-	{
-		try
-		{
-			var view=Windows.ApplicationModel.DataTransfer.Clipboard.GetContent();
-			// Bitmap content is checked before storage items, so a clipboard holding both takes
-			// the image path.
-			if(view.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Bitmap))
-			{
-				var reference=await view.GetBitmapAsync();
-				using var stream=await reference.OpenReadAsync();
-				// The first of these names that does not yet exist in SelectedFolder is written,
-				// and the method returns. Existing files are never overwritten.
-				foreach(var kind in new[]{"paste.png","paste.jpg","paste.jpeg","paste.bmp","paste.tiff","paste.tif"})
-				{
-					var target=System.IO.Path.Combine(SelectedFolder,kind);
-					// The stream is rewound before each copy. On success OrganizerPath points at
-					// the new file.
-					if(!System.IO.File.Exists(target)){stream.Seek(0);using var output=System.IO.File.Create(target);await stream.AsStreamForRead().CopyToAsync(output);OrganizerPath=target;HomeNotice(System.IO.Path.GetFileName(target)+" siap diproses.");return;}
-				}
-				// This is reached only when all six names already exist, so nothing was written on
-				// this paste.
-				HomeNotice("Gambar ditempel: "+new System.IO.FileInfo(OrganizerPath).Length.ToString("N0")+" byte. Proses dengan \"Gambar ke PDF\".");return;
-			}
-			if(!view.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems)){HomeNotice("Clipboard berisi teks/gambar yang tidak didukung. Gunakan file PDF atau gambar.");return;}
-			await ReceiveHomeFilesAsync(await view.GetStorageItemsAsync());
-		}catch(Exception ex){HomeNotice("Paste gagal: "+ex.Message);}
-	}
-
 	private async Task ReceiveHomeFilesAsync(IEnumerable<Windows.Storage.IStorageItem> items)
 	{
 		try

@@ -2,6 +2,8 @@ using Obsabex.Garnotia.LocalPdf;
 
 namespace Obsabex.Garnotia.Desktop.App;
 
+internal sealed record SplitExportResult(bool Success, string Message, string[] Files, bool CleanupPending);
+
 internal static class SplitExport
 {
     internal static async Task<SplitExportResult> RunAsync(string source,

@@ -4,6 +4,25 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed record SplitRange(int First, int Last);
 
+/// <summary>
+/// How a PDF is split. The split screens still use older names for the same four modes: a page
+/// range is a custom range, a fixed count or step is a fixed-size range, each page is all pages.
+/// </summary>
+internal enum SplitMode
+{
+    Custom,
+    Fixed,
+    AllPages,
+    SelectedPages,
+    CustomRanges = Custom,
+    PageRange = Custom,
+    FixedRanges = Fixed,
+    FixedCount = Fixed,
+    Step = Fixed,
+    All = AllPages,
+    EachPage = AllPages,
+}
+
 internal static class SplitPlan
 {
     internal static int[] ParseSelection(string text, int count)

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using Obsabex.Garnotia.Updater;
 namespace Obsabex.Garnotia.Distribution;
 internal sealed record DistributionRelease(int Schema,string Product,string ProductVersion,string Version,DateTimeOffset PublishedAt,string Channel,string Architecture,bool RuntimeBundled,int UpdaterProtocol,int MinimumUpdaterBaseline,string ManifestSha256,long ExpandedBytes,string[] Notes,DistributionArtifact OnlineInstaller,DistributionArtifact OfflineInstaller,DistributionArtifact UpdatePayload,string? ReleaseNotesJson=null,string? ReleaseNotesSha256=null){
  internal const int Protocol=2;
