@@ -17,7 +17,7 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow
 {
-    private sealed partial class jr
+    sealed partial class PrintDialogState
     {
         internal async Task RenderPreviewAsync()
         {
@@ -29,11 +29,11 @@ internal sealed partial class MainWindow
             // Each call takes a new version number, so a render that finishes after a later call
             // started can tell it is stale and drop its result.
             int requested = ++version;
-            ebj(false);
+            SetSubmitEnabled(false);
             notice.Visibility = Visibility.Visible;
             try
             {
-                pages = PrintPlan.Pages((string)selection.SelectedItem, custom.Text, (int)pdf.PageCount, ebg.current);
+                pages = PrintPlan.Pages((string)selection.SelectedItem, custom.Text, (int)pdf.PageCount, printerSource.current);
                 PrintDevice.Paper paper = device != null ? papers.SelectedItem as PrintDevice.Paper : null;
                 if (paper == null)
                 {
@@ -49,31 +49,30 @@ internal sealed partial class MainWindow
                     throw new InvalidOperationException("Salinan harus 1–99; maksimal 10.000 lembar.");
                 }
                 device.Configure(paper.Id, orientation.SelectedIndex == 1, color.IsChecked == true, (short)(duplex.SelectedIndex + 1));
-                var area = default(js);
-                area.b = device.Geometry();
+                PrintDevice.Bounds area = device.Geometry();
                 // This needs at least one page. With an empty list the maximum is -1, below the
                 // minimum, so Math.Clamp throws and the catch handles it.
                 cursor = Math.Clamp(cursor, 0, pages.Length - 1);
                 using PdfPage page = pdf.GetPage((uint)pages[cursor]);
-                (double left, double top, double width, double height) = PrintPlan.Placement(page.Size.Width, page.Size.Height, area.b, scaling.SelectedIndex == 1);
-                sheet.Width = ayv(area.b.Width, ref area);
-                sheet.Height = ayw(area.b.Height, ref area);
+                (double left, double top, double width, double height) = PrintPlan.Placement(page.Size.Width, page.Size.Height, area, scaling.SelectedIndex == 1);
+                sheet.Width = ToDipX(area.Width, area);
+                sheet.Height = ToDipY(area.Height, area);
                 image.Clip = new RectangleGeometry
                 {
-                    Rect = new Rect(ayv(area.b.Left - left, ref area), ayw(area.b.Top - top, ref area), ayv(area.b.PrintableWidth, ref area), ayw(area.b.PrintableHeight, ref area))
+                    Rect = new Rect(ToDipX(area.Left - left, area), ToDipY(area.Top - top, area), ToDipX(area.PrintableWidth, area), ToDipY(area.PrintableHeight, area))
                 };
-                image.Width = ayv(width, ref area);
-                image.Height = ayw(height, ref area);
-                Canvas.SetLeft(image, ayv(left, ref area));
-                Canvas.SetTop(image, ayw(top, ref area));
-                boundary.Width = ayv(area.b.PrintableWidth, ref area);
-                boundary.Height = ayw(area.b.PrintableHeight, ref area);
+                image.Width = ToDipX(width, area);
+                image.Height = ToDipY(height, area);
+                Canvas.SetLeft(image, ToDipX(left, area));
+                Canvas.SetTop(image, ToDipY(top, area));
+                boundary.Width = ToDipX(area.PrintableWidth, area);
+                boundary.Height = ToDipY(area.PrintableHeight, area);
                 // The outline widens with the sheet but never drops below 1. For example, a sheet
                 // 800 wide gives a stroke of 2.
                 boundary.StrokeThickness = Math.Max(1.0, sheet.Width / 400.0);
-                Canvas.SetLeft(boundary, ayv(area.b.Left, ref area));
-                Canvas.SetTop(boundary, ayw(area.b.Top, ref area));
-                (uint rasterWidth, uint rasterHeight) = PrintPlan.RasterSize(page.Size.Width, page.Size.Height, 800.0, 1600.0, 2000000.0);
+                Canvas.SetLeft(boundary, ToDipX(area.Left, area));
+                Canvas.SetTop(boundary, ToDipY(area.Top, area));
+                (uint rasterWidth, uint rasterHeight) = PrintPlan.RasterSize(page.Size.Width, page.Size.Height, 800, 1600, 2000000.0);
                 using var stream = new InMemoryRandomAccessStream();
                 await page.RenderToStreamAsync(stream, new PdfPageRenderOptions
                 {
@@ -96,9 +95,9 @@ internal sealed partial class MainWindow
                 prev.IsEnabled = cursor > 0;
                 next.IsEnabled = cursor + 1 < pages.Length;
                 printerStatus.Text = device.Status;
-                if (ebg.ebd.auditPrintStatus != null)
+                if (printerSource.owner.auditPrintStatus != null)
                 {
-                    printerStatus.Text = ebg.ebd.auditPrintStatus;
+                    printerStatus.Text = printerSource.owner.auditPrintStatus;
                 }
                 summary.Text = $"{pages.Length} halaman · {copies.Value:0} salinan · {paper.Name} · {orientation.SelectedItem}";
                 // Readiness comes only from the status text. An audit status replaces the device
@@ -111,7 +110,7 @@ internal sealed partial class MainWindow
                 {
                     notice.Visibility = Visibility.Collapsed;
                 }
-                ebj(ready);
+                SetSubmitEnabled(ready);
                 dialog.Tag = device.Name;
             }
             catch (Exception ex)
@@ -127,11 +126,11 @@ internal sealed partial class MainWindow
     private sealed class SendProgress
     {
         public CancellationTokenSource attempt;
-        public jr owner;
+        public PrintDialogState owner;
 
         internal void Report(int page)
         {
-            owner.ebg.ebd.DispatcherQueue.TryEnqueue(() =>
+            owner.printerSource.owner.DispatcherQueue.TryEnqueue(() =>
             {
                 // This runs later on the UI thread. It skips the update if sending has ended, the
                 // attempt was cancelled, or a newer attempt has replaced this one's token source.
@@ -224,7 +223,7 @@ internal sealed partial class MainWindow
                     return;
                 }
                 using PdfPage page = document.GetPage(0u);
-                (uint rasterWidth, uint rasterHeight) = PrintPlan.RasterSize(page.Size.Width, page.Size.Height, 500.0, 1600.0, 2000000.0);
+                (uint rasterWidth, uint rasterHeight) = PrintPlan.RasterSize(page.Size.Width, page.Size.Height, 500, 1600, 2000000.0);
                 using var stream = new InMemoryRandomAccessStream();
                 await page.RenderToStreamAsync(stream, new PdfPageRenderOptions
                 {
