@@ -129,7 +129,7 @@ internal static class LocalAppUpdate
             }
             catch
             {
-                Directory.Delete(staging, true);
+                if (Directory.Exists(staging)) Directory.Delete(staging, true);
                 throw;
             }
             Directory.Move(staging, target);
