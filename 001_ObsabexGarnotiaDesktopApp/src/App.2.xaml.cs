@@ -23,9 +23,9 @@ internal sealed partial class MainWindow : Window
     /// lines that start with "FAIL " make the exit code 1. Lines starting "NOT_TESTED" record
     /// skipped coverage and leave it at 0.
     /// </summary>
-    private async Task RunPrintAuditAsync()
+    internal async Task AuditPrintAsync()
     {
-        var run = new AuditRun();
+        var run = new SelfTest();
         run.owner = this;
         run.output = Path.Combine(AppContext.BaseDirectory, "print-audit");
         Directory.CreateDirectory(run.output);
@@ -34,8 +34,8 @@ internal sealed partial class MainWindow : Window
         {
             try
             {
-                var fixture = new AuditFixture();
-                fixture.run = run;
+                var fixture = new PrinterScenario();
+                fixture.test = run;
 
                 // The slot is pre-filled with 'z' so the parser must stop at the first null, not
                 // at the padding. The 64-char name writes no null, so the whole slot has to come
@@ -169,7 +169,7 @@ internal sealed partial class MainWindow : Window
                 run.Check(await PrintSecurity.HasEncryptionAsync(markerPath), "encryption token across scan buffer boundary rejected");
 
                 fixture.virtualPrinter = printers.FirstOrDefault(n => n.Equals("Microsoft Print to PDF", StringComparison.OrdinalIgnoreCase));
-                auditPrintPrinters = fixture.ListPrinters;
+                auditPrintPrinters = fixture.VirtualPrinters;
                 if (fixture.virtualPrinter != null)
                 {
                     var virtualScope = new VirtualPrintScope();
@@ -287,7 +287,7 @@ internal sealed partial class MainWindow : Window
                 homeFiles.Add(fixture.source);
                 chosenFiles.Add(fixture.source);
                 ShowOrganizer();
-                var imported = await WaitUntilAsync(run.OrganizerReady);
+                var imported = await WaitFor(run.IsPreviewReady);
                 run.Check(imported, "synthetic organizer import completed through existing path");
                 root.UpdateLayout();
                 var addButton = Descendants(root).OfType<Microsoft.UI.Xaml.Controls.Button>().FirstOrDefault(b => Descendants(b).OfType<Microsoft.UI.Xaml.Controls.TextBlock>().Any(t => t.Text == "Tambah PDF"));
@@ -314,27 +314,27 @@ internal sealed partial class MainWindow : Window
 
                 foreach (var width in new[] { 1400, 760, 620, 480 })
                 {
-                    var layoutScope = new LayoutDialogScope();
-                    layoutScope.fixture = fixture;
+                    var layoutScope = new DialogLayoutCheck();
+                    layoutScope.harness = fixture;
                     layoutScope.width = width;
                     AppWindow.Resize(new SizeInt32(layoutScope.width, 900));
                     await Task.Delay(250);
                     root.UpdateLayout();
-                    auditPrintDialog = layoutScope.InspectDialogAsync;
-                    await ShowPrintAsync(layoutScope.fixture.source, "Dokumen uji", 0);
+                    auditPrintDialog = layoutScope.RunAsync;
+                    await ShowPrintAsync(layoutScope.harness.source, "Dokumen uji", 0);
                     // After every width, both the print and message modal flags must be released.
-                    layoutScope.fixture.run.Check(!printOpen && !messageOpen, "modal lifecycle released " + layoutScope.width);
+                    layoutScope.harness.test.Check(!printOpen && !messageOpen, "modal lifecycle released " + layoutScope.width);
                 }
 
                 // An empty printer list exercises the no-printer dialog.
                 auditPrintPrinters = () => Array.Empty<string>();
-                auditPrintDialog = run.InspectNoPrinterDialogAsync;
+                auditPrintDialog = run.CheckNoPrinterAsync;
                 await ShowPrintAsync(fixture.source, "Dokumen uji", 0);
                 auditPrintPrinters = null;
                 auditPrintDialog = null;
                 // A missing file, the token-bearing marker and the protected PDF are shown with
                 // only the notice hook set, so their outcomes are recorded by run.
-                auditPrintNotice = run.RecordNoticeAsync;
+                auditPrintNotice = run.OnPrintUnavailable;
                 await ShowPrintAsync(Path.Combine(run.output, "missing.pdf"), "Dokumen uji", 0);
                 await ShowPrintAsync(markerPath, "Dokumen uji", 0);
                 await ShowPrintAsync(protectedPath, "Dokumen uji", 0);

@@ -29,7 +29,7 @@ internal sealed partial class MainWindow
                 return;
             }
 
-            await AcceptRemoveFileAsync(await content.GetStorageItemsAsync());
+            await AcceptRemoveDropAsync(await content.GetStorageItemsAsync());
         }
         catch (Exception)
         {
@@ -130,7 +130,7 @@ internal sealed partial class MainWindow
                 return;
             }
 
-            await AcceptWordInputsAsync(await content.GetStorageItemsAsync());
+            await AcceptWordDropAsync(await content.GetStorageItemsAsync());
         }
         catch (Exception)
         {
@@ -241,7 +241,7 @@ internal sealed partial class MainWindow
 
             if (selected?.Id == "word-pdf")
             {
-                await AcceptWordInputsAsync(pickedFiles);
+                await AcceptWordDropAsync(pickedFiles);
                 return;
             }
 

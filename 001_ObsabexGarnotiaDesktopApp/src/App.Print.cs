@@ -15,12 +15,12 @@ public Microsoft.UI.Xaml.Controls.Button cancel;
 public Microsoft.UI.Xaml.Controls.TextBlock status;
 public int calls;
 public System.Threading.Tasks.TaskCompletionSource<int> completion;
-public MainWindow.jk scope;
+public StatusDialogScope scope;
 internal void
 CheckFooterVisible(string state)
 {
     dialog.UpdateLayout();
-    scope.eah.dzz.dzs(scope.eah.dzz.dzu(submit) && scope.eah.dzz.dzu(cancel) && scope.eah.dzz.dzu(status),
+    scope.fixture.test.Check(scope.fixture.test.IsFullyVisible(submit) && scope.fixture.test.IsFullyVisible(cancel) && scope.fixture.test.IsFullyVisible(status),
         $"footer buttons and full status inside actual root/scroll viewport {scope.width} {state}");
 }
 
@@ -110,7 +110,7 @@ IsCancelled()
 sealed class DialogLayoutCheck
 {
 public int width;
-public MainWindow.jh harness;
+public PrinterScenario harness;
 internal async Task
 RunAsync(Microsoft.UI.Xaml.Controls.ContentDialog dialog)
 {
@@ -119,11 +119,11 @@ RunAsync(Microsoft.UI.Xaml.Controls.ContentDialog dialog)
     // At width 480 all text grows by half, so the height bound is checked under larger fonts.
     if (width == 480)
     {
-        foreach (var text in ays(dialog).OfType<Microsoft.UI.Xaml.Controls.TextBlock>())
+        foreach (var text in Descendants(dialog).OfType<Microsoft.UI.Xaml.Controls.TextBlock>())
             text.FontSize *= 1.5;
         dialog.UpdateLayout();
     }
-    harness.dzz.dzs(((FrameworkElement)dialog.Content).ActualHeight <=
+    harness.test.Check(((FrameworkElement)dialog.Content).ActualHeight <=
                     dialog.XamlRoot.Size.Height - 80,
                 "dialog bounded at width " + width);
     // Only an IOException counts as a rejection; if the open succeeds, the stream is disposed at
@@ -138,37 +138,37 @@ RunAsync(Microsoft.UI.Xaml.Controls.ContentDialog dialog)
     {
         writeRejected = true;
     }
-    harness.dzz.dzs(writeRejected,
+    harness.test.Check(writeRejected,
                 "source modification blocked while print identity locked " + width);
-    var controls = ays(dialog).OfType<Microsoft.UI.Xaml.Controls.ComboBox>().ToArray();
+    var controls = Descendants(dialog).OfType<Microsoft.UI.Xaml.Controls.ComboBox>().ToArray();
     var range = controls.First(c => Equals(c.Header, "Halaman"));
     range.SelectedIndex = 2;
-    var custom = ays(dialog).OfType<Microsoft.UI.Xaml.Controls.TextBox>()
+    var custom = Descendants(dialog).OfType<Microsoft.UI.Xaml.Controls.TextBox>()
         .First(c => c.PlaceholderText == "Contoh: 1, 3–5");
     // "0" must leave submit disabled; "1" restores a valid range before the screenshot.
     custom.Text = "0";
     await Task.Delay(200);
-    harness.dzz.dzs(!dialog.IsPrimaryButtonEnabled,
+    harness.test.Check(!dialog.IsPrimaryButtonEnabled,
                 "invalid range disables submit " + width);
     custom.Text = "1";
     await Task.Delay(300);
-    await harness.dzz.dzt(dialog, "dialog-" + width);
+    await harness.test.CaptureAsync(dialog, "dialog-" + width);
     range.SelectedIndex = 1;
     await Task.Delay(300);
-    harness.dzz.dzs(range.SelectedIndex == 1,
+    harness.test.Check(range.SelectedIndex == 1,
                 "current selection available " + width);
-    var settingsScroll = ays(dialog).OfType<Microsoft.UI.Xaml.Controls.ScrollViewer>()
+    var settingsScroll = Descendants(dialog).OfType<Microsoft.UI.Xaml.Controls.ScrollViewer>()
         .First(v => v.Content is Microsoft.UI.Xaml.Controls.StackPanel);
     settingsScroll.ChangeView(null, settingsScroll.ScrollableHeight, null, true);
     await Task.Delay(200);
-    ays(dialog)
+    Descendants(dialog)
         .OfType<Microsoft.UI.Xaml.Controls.Expander>()
         .First(e => Equals(e.Header, "Pengaturan lanjutan"))
         .IsExpanded = true;
     await Task.Delay(200);
     // Expanding the section grows ScrollableHeight, so the view is scrolled to the bottom again.
     settingsScroll.ChangeView(null, settingsScroll.ScrollableHeight, null, true);
-    await harness.dzz.dzt(dialog, "advanced-" + width);
+    await harness.test.CaptureAsync(dialog, "advanced-" + width);
     dialog.Hide();
 }
 }

@@ -6,7 +6,7 @@ internal sealed partial class MainWindow : Window
 {
     private sealed partial class PdfReaderView : IDisposable
     {
-        private async Task PasteAsync()
+        internal async Task PasteAsync()
         {
             try
             {
@@ -17,7 +17,7 @@ internal sealed partial class MainWindow : Window
             catch (Exception e) { Failure("reader-paste", e); }
         }
 
-        private async Task PickAsync()
+        internal async Task PickAsync()
         {
             if (busy || owner.messageOpen) return;
             var picker = new Windows.Storage.Pickers.FileOpenPicker();

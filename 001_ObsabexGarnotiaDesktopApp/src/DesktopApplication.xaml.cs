@@ -45,7 +45,7 @@ public sealed partial class DesktopApplication : Application
             return;
         }
         if (Environment.GetCommandLineArgs().Contains("--self-test-jpg")) {
-            await new MainWindow().TestJpgExportAsync();
+            await new MainWindow().RunJpgSelfTestAsync();
             Exit();
             return;
         }
@@ -83,28 +83,28 @@ public sealed partial class DesktopApplication : Application
         var appExitAuditIndex = Array.IndexOf(homeAuditArgs, "--audit-app-exit");
         var organizerTransferAuditIndex = Array.IndexOf(homeAuditArgs, "--audit-organizer-transfer");
         var organizerDesignAuditIndex = Array.IndexOf(homeAuditArgs, "--audit-organizer-design");
-        // PrepareMergePanelAudit is shared by several audits, and the call order decides which
+        // PrepareCenteredAudit is shared by several audits, and the call order decides which
         // value is applied last when more than one of these switches is given.
         if (organizerDesignAuditIndex >= 0 && organizerDesignAuditIndex + 1 < homeAuditArgs.Length)
-            MainWindow.PrepareMergePanelAudit(homeAuditArgs[organizerDesignAuditIndex + 1]);
+            MainWindow.PrepareCenteredAudit(homeAuditArgs[organizerDesignAuditIndex + 1]);
         if (organizerTransferAuditIndex >= 0 && organizerTransferAuditIndex + 1 < homeAuditArgs.Length)
-            MainWindow.PrepareMergePanelAudit(homeAuditArgs[organizerTransferAuditIndex + 1]);
+            MainWindow.PrepareCenteredAudit(homeAuditArgs[organizerTransferAuditIndex + 1]);
         if (catalogWidthAuditIndex >= 0 && catalogWidthAuditIndex + 1 < homeAuditArgs.Length)
             MainWindow.PrepareCenteredAudit(homeAuditArgs[catalogWidthAuditIndex + 1]);
         if (appExitAuditIndex >= 0 && appExitAuditIndex + 1 < homeAuditArgs.Length)
-            MainWindow.PrepareMergePanelAudit(homeAuditArgs[appExitAuditIndex + 1]);
+            MainWindow.PrepareCenteredAudit(homeAuditArgs[appExitAuditIndex + 1]);
         var mergePanelAuditIndex = Array.IndexOf(homeAuditArgs, "--audit-merge-panel");
         var savedResultAuditIndex = Array.IndexOf(homeAuditArgs, "--audit-saved-result-fit");
         var mergeEmptyAuditIndex = Array.IndexOf(homeAuditArgs, "--audit-merge-empty");
         var mergeCloseAuditIndex = Array.IndexOf(homeAuditArgs, "--audit-merge-close-flow");
         if (mergeCloseAuditIndex >= 0 && mergeCloseAuditIndex + 1 < homeAuditArgs.Length)
-            MainWindow.PrepareMergePanelAudit(homeAuditArgs[mergeCloseAuditIndex + 1]);
+            MainWindow.PrepareCenteredAudit(homeAuditArgs[mergeCloseAuditIndex + 1]);
         if (mergeEmptyAuditIndex >= 0 && mergeEmptyAuditIndex + 1 < homeAuditArgs.Length)
-            MainWindow.PrepareMergeEmptyAudit(homeAuditArgs[mergeEmptyAuditIndex + 1]);
+            MainWindow.PrepareCenteredAudit(homeAuditArgs[mergeEmptyAuditIndex + 1]);
         if (savedResultAuditIndex >= 0 && savedResultAuditIndex + 1 < homeAuditArgs.Length)
-            MainWindow.PrepareSavedResultAudit(homeAuditArgs[savedResultAuditIndex + 1]);
+            MainWindow.PrepareCenteredAudit(homeAuditArgs[savedResultAuditIndex + 1]);
         if (mergePanelAuditIndex >= 0 && mergePanelAuditIndex + 1 < homeAuditArgs.Length)
-            MainWindow.PrepareMergePanelAudit(homeAuditArgs[mergePanelAuditIndex + 1]);
+            MainWindow.PrepareCenteredAudit(homeAuditArgs[mergePanelAuditIndex + 1]);
         if (homeAuditIndex >= 0 && homeAuditIndex + 1 < homeAuditArgs.Length)
             MainWindow.PrepareCenteredAudit(homeAuditArgs[homeAuditIndex + 1]);
         var crashAuditIndex = Array.IndexOf(homeAuditArgs, "--audit-crash-stability");
@@ -158,12 +158,12 @@ public sealed partial class DesktopApplication : Application
             return;
         }
         if (catalogWidthAuditIndex >= 0 && catalogWidthAuditIndex + 1 < homeAuditArgs.Length) {
-            await ((MainWindow)window).AuditCatalogContentWidthAsync(homeAuditArgs[catalogWidthAuditIndex + 1]);
+            await ((MainWindow)window).RunCatalogContentWidthAuditAsync(homeAuditArgs[catalogWidthAuditIndex + 1]);
             Exit();
             return;
         }
         if (appExitAuditIndex >= 0 && appExitAuditIndex + 1 < homeAuditArgs.Length) {
-            await ((MainWindow)window).AuditAppExitConfirmationAsync(homeAuditArgs[appExitAuditIndex + 1]);
+            await ((MainWindow)window).AuditAppExitLifecycle(homeAuditArgs[appExitAuditIndex + 1]);
             Exit();
             return;
         }
@@ -200,22 +200,22 @@ public sealed partial class DesktopApplication : Application
             return;
         }
         if (mergeCloseAuditIndex >= 0 && mergeCloseAuditIndex + 1 < homeAuditArgs.Length) {
-            await ((MainWindow)window).AuditMergeCloseFlowAsync(homeAuditArgs[mergeCloseAuditIndex + 1]);
+            await ((MainWindow)window).RunMergeCloseAuditAsync(homeAuditArgs[mergeCloseAuditIndex + 1]);
             Exit();
             return;
         }
         if (savedResultAuditIndex >= 0 && savedResultAuditIndex + 1 < homeAuditArgs.Length) {
-            await ((MainWindow)window).AuditSavedResultViewportAsync(homeAuditArgs[savedResultAuditIndex + 1]);
+            await ((MainWindow)window).FinalDisplayResultAuditAsync(homeAuditArgs[savedResultAuditIndex + 1]);
             Exit();
             return;
         }
         if (mergeEmptyAuditIndex >= 0 && mergeEmptyAuditIndex + 1 < homeAuditArgs.Length) {
-            await ((MainWindow)window).AuditMergeEmptyAsync(homeAuditArgs[mergeEmptyAuditIndex + 1]);
+            await ((MainWindow)window).RunMergeEmptyAuditAsync(homeAuditArgs[mergeEmptyAuditIndex + 1]);
             Exit();
             return;
         }
         if (mergePanelAuditIndex >= 0 && mergePanelAuditIndex + 1 < homeAuditArgs.Length) {
-            await ((MainWindow)window).AuditMergeResultPanelAsync(homeAuditArgs[mergePanelAuditIndex + 1]);
+            await ((MainWindow)window).MergeCancelAuditAsync(homeAuditArgs[mergePanelAuditIndex + 1]);
             // With "--interactive-merge" the merge panel stays open for manual inspection after
             // the audit.
             if (!homeAuditArgs.Contains("--interactive-merge", StringComparer.Ordinal)) Exit();
@@ -260,7 +260,7 @@ public sealed partial class DesktopApplication : Application
         }
         var wordAuditIndex = Array.IndexOf(arguments, "--audit-word");
         if (wordAuditIndex >= 0 && wordAuditIndex + 1 < arguments.Length) {
-            await ((MainWindow)window).AuditWordAsync(arguments[wordAuditIndex + 1]);
+            await ((MainWindow)window).RunWordPdfAuditAsync(arguments[wordAuditIndex + 1]);
             Exit();
             return;
         }
@@ -285,7 +285,7 @@ public sealed partial class DesktopApplication : Application
             return;
         }
         if (arguments.Contains("--audit-quality", StringComparer.Ordinal)) {
-            await ((MainWindow)window).AuditQualityAsync();
+            await ((MainWindow)window).RunQualitySelfTestAsync();
             Exit();
             return;
         }

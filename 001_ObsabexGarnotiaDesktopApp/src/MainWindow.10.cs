@@ -67,7 +67,7 @@ sealed partial class MainWindow : Window
     readonly ScrollViewer pageGrid = new() { MaxHeight = 650, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     readonly StackPanel sourceSummary = new() { Spacing = 10 };
     readonly TextBlock layoutStatus = new() { TextWrapping = TextWrapping.Wrap };
-    readonly List<(ToggleButton Tile, Image Image, TextBlock Number)> extractTiles = [];
+    readonly List<(ToggleButton button, Image thumbnail, TextBlock number)> extractTiles = [];
     readonly List<int> extractSelection = [];
     TextBox? extractPages = new();
     TextBlock? extractSummary = new();
@@ -150,54 +150,9 @@ sealed partial class MainWindow : Window
         files.CollectionChanged += (_, _) => { if (mergeTiles?.IsLoaded == true && selected?.Id == "merge") RefreshMergeTiles(); };
         files.CollectionChanged += (_, _) => { if (sourcePreviewHost?.IsLoaded == true) RefreshSourcePreview(); };
         run.Background = Brush(22, 93, 222); run.Foreground = Brush(255, 255, 255);
-        run.Click += async (_, _) => await ReportControlFailureAsync("jalankan tindakan", async () =>
-        {
-            if (selected == null) return;
-            // Split takes priority over every other run mode whenever more than one split group
-            // exists or the tool is split-csv.
-            if (splitGroups.Length > 1 || selected.Id == "split-csv")
-            {
-                splitCancel.IsEnabled = true; ClearPreviousResult("Menyimpan hasil…");
-                // splitCancel is only touched while the window is still open, because the split
-                // may finish after the window has closed.
-                try { await Split(); } finally { if (!closed) splitCancel.IsEnabled = false; }
-                return;
-            }
-            // Only the first matching pending state runs. Reordering these branches changes which
-            // operation a click starts when more than one state is set.
-            if (remainingFiles != null) await RunBatch(selected, remainingFiles);
-            else if (removeSelection.Count > 0) await Remove();
-            else if (compressionBatch != null) await RunBatch(selected, [.. files]);
-            else if (extractSelection.Count > 0) await ExtractSelectedPages();
-            else if (compressionLevel != null) await CompressSelected();
-            else await Run(selected);
-        });
+        run.Click += ExecuteClicked;
         cancel.Click += (_, _) => { active?.Cancel(); };
-        openResult.Click += async (_, _) => await ReportControlFailureAsync("membuka hasil", async () =>
-        {
-            if (produced.Count == 0) return;
-            string path = produced[0];
-            if (produced.Count > 1)
-            {
-                // A desktop WinUI picker has to be tied to the window handle before it is shown.
-                var picker = new FolderPicker(); InitializeWithWindow.Initialize(picker, Hwnd()); picker.FileTypeFilter.Add("*");
-                StorageFolder folder = await picker.PickSingleFolderAsync(); Guard(); if (folder == null) return;
-                // With several results, each file is copied into the chosen folder.
-                // GenerateUniqueName stops it from overwriting files already there, and the copy
-                // of the first result is the one opened.
-                var original = Path.GetDirectoryName(path) ?? ""; List<string> openedFiles = [];
-                foreach (string generated in produced)
-                {
-                    StorageFile source = await StorageFile.GetFileFromPathAsync(generated);
-                    StorageFile copy = await source.CopyAsync(folder, source.Name, NameCollisionOption.GenerateUniqueName);
-                    openedFiles.Add(copy.Path);
-                }
-                Remember(openedFiles); path = openedFiles[0];
-            }
-            // UseShellExecute opens the file with its default associated application rather than
-            // treating it as an executable.
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
-        });
+        openResult.Click += OpenResult;
         // Cancels any running operation and frees the editor files and the PDF reader when the
         // window goes away.
         Closed += (_, _) => { active?.Cancel(); liveEditor?.ReleaseFiles(); pdfReader?.Dispose(); };
@@ -221,6 +176,36 @@ sealed partial class MainWindow : Window
         };
         root.SizeChanged += (_, _) => LayoutCards();
         ShowHome();
+    }
+
+    /// <summary>
+    /// The default output folder is kept beside the library; the restart audit points it at its
+    /// own file.
+    /// </summary>
+    private static string PreferenceFile => restartAuditPreference ?? Path.Combine(PortableProfile.DataRoot, "preferences.json");
+
+    /// <summary>
+    /// The saved default folder becomes the output folder of this session. A missing, unreadable or
+    /// malformed file leaves both as they are.
+    /// </summary>
+    private void LoadFolderPreference()
+    {
+        try
+        {
+            if (!File.Exists(PreferenceFile)) return;
+            if (JsonSerializer.Deserialize<FolderPreference>(File.ReadAllText(PreferenceFile))?.DefaultFolder is { Length: > 0 } saved) defaultFolder = folder = saved;
+        }
+        catch (Exception) { }
+    }
+
+    /// <summary>
+    /// A failing control action is recorded under its label and shown in the status line, so the
+    /// exception never escapes the event handler.
+    /// </summary>
+    private void ReportControlFailure(string action, Action work)
+    {
+        try { work(); }
+        catch (Exception error) { LocalDiagnostics.Record(action, error); status.Text = $"Tidak dapat {action}. Coba kembali."; }
     }
 
     /// <summary>

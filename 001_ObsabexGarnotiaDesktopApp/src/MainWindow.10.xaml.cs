@@ -32,7 +32,7 @@ internal sealed partial class MainWindow : Window
         {
         }
 
-        internal bool IsBusyText(TextBlock t)=> t.Text == (closeSave ? "Memproses dan menyimpan hasil di perangkat ini." : $"Memproses {scope.dnb.files.Count} PDF di perangkat Anda. Persentase proses belum tersedia.");
+        internal bool IsBusyText(TextBlock t)=> t.Text == (closeSave ? "Memproses dan menyimpan hasil di perangkat ini." : $"Memproses {scope.window.files.Count} PDF di perangkat Anda. Persentase proses belum tersedia.");
     }
     private sealed class AuditRun
     {
@@ -146,6 +146,24 @@ internal sealed partial class MainWindow : Window
         /// the new target.
         /// </summary>
         internal void OnLosingFocus(object a,RoutedEventArgs b)=> window.DispatcherQueue.TryEnqueue(UpdateVisibility);
+    }
+
+    /// <summary>
+    /// The output-folder card under a tool's options: the chosen folder's name and full path. It
+    /// follows location.Text, which every folder change sets, and a click picks another folder.
+    /// </summary>
+    private Border BuildOutputLocation()
+    {
+        var state = new LocationCard { window = this, name = HistoryText("", 14, true), path = HistoryText("", 12, muted: true) };
+        var text = new StackPanel { Spacing = 2 };
+        text.Children.Add(state.name); text.Children.Add(state.path);
+        var pick = new Button { Content = text, MinHeight = 44, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
+        pick.Click += (_, _) => state.PickFolder();
+        state.card = new Border { Child = pick };
+        state.token = location.RegisterPropertyChangedCallback(TextBlock.TextProperty, state.OnTextChanged);
+        state.card.Unloaded += state.OnUnloaded;
+        state.Update();
+        return state.card;
     }
 
     private sealed class LocationCard

@@ -272,54 +272,7 @@ internal sealed partial class MainWindow : Window
         picker.FileTypeFilter.Add("*");
         InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
         var folder = await picker.PickSingleFolderAsync();
-        if (folder is not null) outputFolder.Text = folder.Path;
-    }
-
-    async Task ExecuteAsync()
-    {
-        // QR and the edit or transfer tools may run without files. Signing without a certificate
-        // opens the certificate manager instead of showing an error.
-        if (selected is null || (selected.Id is not "qr") && files.Count == 0 && !(selected.Id is "edit" or "pdf-edit" or "transfer")) { if (selected?.Id == "sign" && selectedCertificate is null) { OpenCertificateManager(); return; } status.Text = selected is null ? "Pilih tool terlebih dahulu." : selected.Id == "sign" ? "Pilih sertifikat dengan kunci privat, lalu PDF yang ingin ditandatangani." : "Tambahkan setidaknya satu file. Verifikasi memakai signature dan PDF karena hasil tidak ditulis."; resultPath = null; openResult.Visibility = Visibility.Collapsed; return; }
-        // Takes a snapshot of the list before the workspace is torn down and results are appended
-        // to files.
-        var paths = files.ToArray();
-        if (toolWorkspace.Parent is Panel oldWorkspaceParent) oldWorkspaceParent.Children.Remove(toolWorkspace); sourceWorkspaceStatus = null; sourceWorkspaceSubtitle = null; sourceWorkspaceShowsPreview = false; sourceWorkspacePreviewPages = null;
-        toolWorkspace.Children.Clear();
-        if (toolOptions.Parent is Panel oldOptions) oldOptions.Children.Remove(toolOptions);
-        if (run.Parent is Panel oldRun) oldRun.Children.Remove(run);
-        progress.IsIndeterminate = true; progress.Visibility = Visibility.Visible;
-        quickTools.IsEnabled = false;
-        navigation.ToList().ForEach(button => button.IsEnabled = false);
-        body.Children.Clear();
-        Heading("Proses memerlukan izin administrator", "Aplikasi utama tetap terbuka. Jendela Windows akan muncul untuk proses kecil agar layar tidak menutup saat tombol Proses ditekan.");
-        body.Children.Add(Section("Progress proses", "Menunggu persetujuan Windows", progress));
-        // The request is empty only for the edit and transfer tools when no file is chosen.
-        var adminRequest = paths.Length == 0 && (selected.Id is "edit" or "pdf-edit" or "transfer") ? [] : paths;
-        // With no files, FirstOrDefault is null and GetDirectoryName returns null, so the output
-        // goes to BestOutputFolder.
-        var access = await AdministratorRunner.RunAsync(adminRequest, selected.Id, Path.GetDirectoryName(paths.FirstOrDefault()) ?? BestOutputFolder(), outputName.Text, password.Password, newPassword.Password, pages.Text, CustomText(), outputQuality, AllowUnsupported(), SignerJobJson(), SignerCertificate(), RunningBuildLabel());
-        progress.Visibility = Visibility.Collapsed;
-        body.Children.Clear();
-        // Returned paths are appended after the existing entries. The list is not cleared first.
-        foreach (var p in access.Paths) files.Add(p);
-        if (selected.Id is "merge" or "images" or "split") VisiblePreviewSet(access.Message);
-        // Keeps only the returned paths that are not previewed as images.
-        if (selected?.Id is "pdf-jpg" or "compress" or "word-pdf") pdfs = access.Paths.Where(path => PreviewKindFor(path) != SupportedInputKind.Image).ToList();
-        if (access.Kind == "preview") { Heading("Pratinjau Komponen", ""); ((Panel)body.Parent).Children.Clear(); ShowPreview(access.Output); return; }
-        if (access.Kind == "sign") { certificates = LoadCertificates(); editable.Clear(); Heading("Tanda tangan digital", "Tanda tangan hanya ditempelkan. Konten, halaman, dan urutan halaman tidak diubah. Metadata dan ID dokumen diperbarui; PDF lama juga tidak dapat diverifikasi ketika dokumen dirender. Kunci privat tidak disalin dan password tidak disimpan."); BuildToolUi(); return; }
-        if (access.Kind == "result")
-        {
-            if (selected?.Id == "organize" && access.Output is not null) { Heading("Pratinjau Komponen", ""); ((Panel)body.Parent).Children.Clear(); ShowPreview(access.Output); }
-            else { Heading("Berhasil", "Hasil disimpan di folder yang ditentukan."); body.Children.Add(new InfoBar { IsOpen = true, Title = "Tersimpan", Severity = InfoBarSeverity.Success, Message = access.Message }); }
-            // A folder started through the shell opens in Explorer. The second button is offered
-            // only for PDF results, and it sets releaseAdministratorOnExit before opening the
-            // file.
-            if (access.Output is not null) { body.Children.Add(ActionButton("Buka lokasi hasil", () => { var f = Path.GetDirectoryName(access.Output); if (!string.IsNullOrWhiteSpace(f)) Process.Start(new ProcessStartInfo(f) { UseShellExecute = true }); })); if (access.Output.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) body.Children.Add(ActionButton("Buka hasil dan nonaktifkan izin administrator", () => { releaseAdministratorOnExit = true; Process.Start(new ProcessStartInfo(access.Output) { UseShellExecute = true }); })); }
-            body.Children.Add(ActionButton("Tutup pratinjau", () => CloseToolDocument(false)));
-        }
-        else if (access.Kind == "verify") ShowVerificationResult(access.Message, false, chosenSignatureFile, CertificateToolFile());
-        else if (access.Kind == "info") { ((Panel)body.Parent).Children.Clear(); Heading("Info Dokumen PDF", "Komponen pada " + SelectedSourceName()); foreach (var component in access.Message.Split('\n', StringSplitOptions.RemoveEmptyEntries)) body.Children.Add(Section(component.Split(':', 2)[0], component.Length > component.Split(':', 2)[0].Length + 1 ? component[(component.Split(':', 2)[0].Length + 1)..] : "Tersedia untuk diperiksa sebelum proses.", Copy(component))); foreach (var a in DocumentInfoActions()) body.Children.Add(a); }
-        else Heading("Proses dibatalkan", "PDF belum diubah.");
+        if (folder is not null) { this.folder = folder.Path; location.Text = "Folder hasil: " + folder.Path; }
     }
 
     void ShowHistory()
@@ -336,63 +289,11 @@ internal sealed partial class MainWindow : Window
         body.Children.Add(new TextBlock { Text = "Untuk melaporkan masalah: tekan Win + Shift + S, pilih area layar, lalu tempel tangkapan layar di percakapan proyek. Hindari menampilkan isi dokumen sensitif atau kata sandi.\n\nAplikasi tidak menimpa sumber atau hasil existing. Pisahkan PDF menyimpan PDF langsung, dalam folder baru bila hasilnya lebih dari satu. Organize menerima urutan seperti 3,1,1,2. Crop hanya mengubah area tampil, bukan menghapus data.\n\nIni build pengembangan, bukan rilis produksi. Operasi parser berjalan di proses terpisah dengan pembatalan dan timeout; pemisahan proses bukan sandbox keamanan.", TextWrapping = TextWrapping.Wrap });
     }
 
-    static SolidColorBrush Brush(byte red, byte green, byte blue) => new(Microsoft.UI.ColorHelper.FromArgb(255, red, green, blue));
+    static SolidColorBrush Brush(int red, int green, int blue) => new(Microsoft.UI.ColorHelper.FromArgb(255, (byte)red, (byte)green, (byte)blue));
     /// <summary>
     /// Each fixture field, when set, replaces the live install root, build label or HTTP client.
     /// </summary>
     string ManualUpdateRoot => manualUpdateFixtureRoot ?? LocalAppUpdate.InstallRoot;
     string ManualUpdateBuild => manualUpdateFixtureBuild ?? RunningBuildLabel();
     HttpClient ManualUpdateHttp => manualUpdateFixtureClient ?? OnlineHttp;
-
-    async Task CheckManualOnlineUpdateAsync()
-    {
-        toolOptions.Children.Clear(); progress.Visibility = Visibility.Collapsed;
-        try
-        {
-            // Hanya satu aplikasi yang boleh menginstall pada root yang sama.
-            Directory.CreateDirectory(ManualUpdateRoot);
-            // The exclusive handle is held until this method returns.
-            using var manual = OneOrMore.Updater.Installation.ManualUpdateService.OpenExclusively(ManualUpdateRoot);
-            toolOptions.Children.Add(Copy("Memeriksa GitHub Releases…"));
-            var update = await new LocalOnlineUpdateDiscoveryService(ManualUpdateHttp, ManualUpdateBuild)
-                .DiscoverAsync();
-            if (update is null)
-            {
-                status.Text = "Build ini sudah memakai update terbaru."; toolOptions.Children.Clear();
-                toolOptions.Children.Add(Copy("Tidak ada update online baru.")); return;
-            }
-            var track = new OneOrMore.Updater.TrackDefinition(
-                update.TrackId, string.Empty, update.ResourceKey, update.ReleasesJsonUri, string.Empty);
-            toolOptions.Children.Clear();
-            toolOptions.Children.Add(new InfoBar {
-                IsOpen = true, IsClosable = false, Severity = InfoBarSeverity.Informational,
-                Title = update.Title, Message = update.Summary
-            });
-            // Shows only the last segment of the package URI path, so ".../download/x/app.zip"
-            // becomes "app.zip".
-            var card = Section("Instal update online?", $"{update.ReleaseId}\n{update.PackageUri.AbsolutePath.Split('/').Last()}");
-            var install = ActionButton("Download dan instal", async () => {
-                try {
-                await new OneOrMore.Updater.Installation.ManualUpdateService(ManualUpdateHttp).InstallAsync(track, ManualUpdateRoot, status: new Progress<OneOrMore.Updater.Downloads.DownloadProgress>(p =>
-                            DispatcherQueue.TryEnqueue(() => {
-                                // An unknown rate shows an indeterminate bar. Otherwise the
-                                // fraction is scaled to 100, so 0.42 shows as 42.
-                                progress.Visibility = Visibility.Visible; progress.IsIndeterminate = p.BytesPerSecond is null;
-                                progress.Maximum = p.BytesPerSecond is null ? 0 : 100; progress.Value = p.BytesPerSecond is null ? 0 : p.FractionComplete * 100; status.Text = p.Message;
-                            })));
-                    toolOptions.Children.Clear();
-                    // Searches the whole install root and takes the first match. The open button
-                    // is added only when a match is found.
-                    var file = Directory.EnumerateFiles(ManualUpdateRoot, "Obsabex.Garnotia.Desktop.App.exe", SearchOption.AllDirectories).FirstOrDefault();
-                    toolOptions.Children.Add(new InfoBar { IsOpen = true, Title = "Update terpasang terpisah", Message = $"Build {update.BuildNumber} disimpan di {ManualUpdateRoot}. Buka executable baru bila ingin memakainya." });
-                    if (file is not null) toolOptions.Children.Add(ActionButton("Buka versi baru", () => ShellExecuteW(IntPtr.Zero, "open", "explorer.exe", file, null, 1)));
-                    progress.Visibility = Visibility.Collapsed;
-                }
-                catch (OperationCanceledException) { status.Text = "Status: Download dibatalkan."; progress.Visibility = Visibility.Collapsed; }
-                catch (Exception ex) { status.Text = "Gagal install update online: " + ex.Message; progress.Visibility = Visibility.Collapsed; }
-            }, "Download dan instal update online");
-            card.Children.Add(install); toolOptions.Children.Add(card);
-        }
-        catch (Exception ex) { status.Text = "Gagal memeriksa update online: " + ex.Message; }
-    }
 }

@@ -23,7 +23,7 @@ internal sealed partial class MainWindow : Window
     /// </summary>
     private async void ExecuteOperation(object _, KeyboardAcceleratorInvokedEventArgs e)
     {
-        bool focusedInput = selected?.Id != "remove" || !inputArea.IsLoaded || active != null;
+        bool focusedInput = selected?.Id != "remove" || sourcePreviewHost?.IsLoaded != true || active != null;
         if (!focusedInput)
         {
             object focused = FocusManager.GetFocusedElement(root.XamlRoot);
@@ -36,7 +36,7 @@ internal sealed partial class MainWindow : Window
         await PasteRemoveFileAsync();
     }
 
-    private async void RefreshRemoveSelection(object _, RoutedEventArgs __) => await RefreshRemoveSourceAsync();
+    private async void RefreshRemoveSelection(object _, RoutedEventArgs __) => await LoadRemovePreviewAsync();
 
     private async void ExecuteRemove(object _, RoutedEventArgs __) => await ExecuteRemoveAsync();
 }

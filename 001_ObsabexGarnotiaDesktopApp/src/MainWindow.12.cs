@@ -131,7 +131,7 @@ sealed partial class MainWindow : Window
 
     /// <summary>
     /// Every choice closes the dialog through Hide(), which resolves ShowAsync with
-    /// ContentDialogResult.None. The choice the user made is recorded on the view in Closed.
+    /// ContentDialogResult.None. The choice the user made is recorded on the view before Hide.
     /// </summary>
     Task<ContentDialogResult> ShowMergeCloseConfirmationAsync(bool organizer = false) =>
         BuildMergeCloseConfirmation(organizer).Dialog.ShowAsync().AsTask();
@@ -158,13 +158,14 @@ sealed partial class MainWindow : Window
         dialog.Resources["ContentDialogBackground"] = dialogBackground;
         dialog.Resources["ContentDialogCornerRadius"] = new CornerRadius(14);
         var content = new StackPanel { Spacing = 16 };
+        var scope = new MergeCloseDialogScope { owner = this, organizer = organizer, foreground = foreground, content = content, dialog = dialog, heldReturnKeys = new HashSet<Windows.System.VirtualKey>() };
         var header = new Grid { ColumnSpacing = 12 };
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var messages = new StackPanel { Spacing = 10 };
-        messages.Children.Add(Text("Tutup dokumen?", 28, emphasis: true));
-        messages.Children.Add(Text(organizer ? "Susunan halaman belum disimpan." : "Hasil gabungan belum disimpan.", 19, emphasis: true));
-        messages.Children.Add(Text("Proses dan simpan hasil sebelum menutup, atau tutup tanpa menyimpan.", 15, emphasis: false));
+        messages.Children.Add(scope.Text("Tutup dokumen?", 28, bold: true));
+        messages.Children.Add(scope.Text(organizer ? "Susunan halaman belum disimpan." : "Hasil gabungan belum disimpan.", 19, bold: true));
+        messages.Children.Add(scope.Text("Proses dan simpan hasil sebelum menutup, atau tutup tanpa menyimpan.", 15, bold: false));
         header.Children.Add(messages);
         var dialogImage = organizer ? OrganizerBiblo(88) : MergeBiblo(88);
         dialogImage.VerticalAlignment = VerticalAlignment.Top;
@@ -174,8 +175,8 @@ sealed partial class MainWindow : Window
         Grid.SetColumn(dialogImage, 1);
         header.Children.Add(dialogImage);
         content.Children.Add(header);
-        var save = Choice("MergeCloseSave", "Proses dan simpan", organizer ? "Simpan susunan sebagai PDF baru." : "Gabungkan PDF, lalu simpan hasilnya.", "\uE74E", saveBackground, highContrast ? dialogBackground : Brush(234, 244, 255));
-        var discard = Choice("MergeCloseDiscard", "Tutup tanpa menyimpan", "Tutup dokumen tanpa menyimpan perubahan.", "\uE8BB", discardBackground, highContrast ? dialogBackground : Brush(255, 238, 241));
+        var save = scope.Card("MergeCloseSave", "Proses dan simpan", organizer ? "Simpan susunan sebagai PDF baru." : "Gabungkan PDF, lalu simpan hasilnya.", "\uE74E", saveBackground, highContrast ? dialogBackground : Brush(234, 244, 255));
+        var discard = scope.Card("MergeCloseDiscard", "Tutup tanpa menyimpan", "Tutup dokumen tanpa menyimpan perubahan.", "\uE8BB", discardBackground, highContrast ? dialogBackground : Brush(255, 238, 241));
         var optionsGrid = new Grid { ColumnSpacing = 12, RowSpacing = 12 };
         optionsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         optionsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -189,7 +190,7 @@ sealed partial class MainWindow : Window
             Background = highContrast ? dialogBackground : Brush(234, 244, 255),
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(14),
-            Child = Text("File asli dan hasil yang sudah disimpan tetap tersedia.", 14),
+            Child = scope.Text("File asli dan hasil yang sudah disimpan tetap tersedia.", 14),
         });
         // The return button uses inverted save colours, and TabIndex 0 puts it before save (1) and
         // discard (2).
@@ -216,13 +217,11 @@ sealed partial class MainWindow : Window
         var scroll = new ScrollViewer { Content = content, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, HorizontalScrollMode = ScrollMode.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         dialog.Content = scroll;
         var view = new MergeCloseDialogView { Dialog = dialog, Save = save, Discard = discard, Return = back };
-        var closing = false;
-        var heldReturnKeys = new HashSet<Windows.System.VirtualKey>();
-        var returnRequested = false;
-        // closing must be set before Hide, because Hide raises Closed, which reads the flag.
-        save.Click += (_, _) => { closing = true; dialog.Hide(); };
-        discard.Click += (_, _) => { closing = true; dialog.Hide(); };
-        back.Click += (_, _) => { closing = false; dialog.Hide(); };
+        scope.save = save; scope.discard = discard; scope.back = back; scope.scroll = scroll; scope.view = view;
+        // Each button records its result on the view, then hides the dialog.
+        save.Click += scope.SaveClick;
+        discard.Click += scope.CloseClick;
+        back.Click += scope.CancelClick;
         if (!organizer) dialog.PreviewKeyDown += (sender, e) =>
         {
             // Focus moves forward and then back, so it ends where it started, and Down is then
@@ -238,34 +237,23 @@ sealed partial class MainWindow : Window
         {
             // handledEventsToo lets these handlers run even after a child control has already
             // handled the key.
-            dialog.AddHandler(UIElement.PreviewKeyDownEvent, new KeyEventHandler((_, e) =>
-            {
-                if (e is null) throw new InvalidOperationException("Local key-down path requires args.");
-                var result = view.IdleOrganizerRetireKey(e, false, Down => Down);
-                e.Handled = result.Handled;
-                return;
-            }), handledEventsToo: true);
-            dialog.AddHandler(UIElement.PreviewKeyUpEvent, new KeyEventHandler((_, e) =>
-            {
-                if (e is null) throw new InvalidOperationException("Local key-up path requires args.");
-                var result = view.IdleOrganizerRetireKey(e, true, _ => true);
-                e.Handled = result.Handled;
-                return;
-            }), handledEventsToo: true);
+            dialog.AddHandler(UIElement.PreviewKeyDownEvent, new KeyEventHandler(scope.HeldKeyDown), handledEventsToo: true);
+            dialog.AddHandler(UIElement.PreviewKeyUpEvent, new KeyEventHandler(scope.HeldKeyUp), handledEventsToo: true);
             // The same key handling is exposed for a single key that arrives outside the routed
             // event path.
-            view.OrganizerKeyDown = Key => view.IdleOrganizerRetireKey(new Windows.System.VirtualKey[] { Key }, Down => Down).Handled;
-            view.OrganizerKeyUp = Key => view.IdleOrganizerRetireKey(new Windows.System.VirtualKey[] { Key }, _ => true).Handled;
+            view.OrganizerKeyDown = scope.HoldReturn;
+            view.OrganizerKeyUp = scope.ReleaseReturn;
         }
-        view.AttachActivation(root.XamlRoot);
+        dialog.Opened += scope.DialogOpened;
+        dialog.Closed += scope.DialogClosed;
         dialog.Opened += (_, _) =>
         {
             // A reused dialog starts each show from defaults, so values from an earlier show do
             // not persist.
-            closing = false;
-            returnRequested = false;
-            view.DeclineClose();
-            heldReturnKeys.Clear();
+            scope.closing = false;
+            scope.returnRequested = false;
+            view.Result = ContentDialogResult.None;
+            scope.heldReturnKeys.Clear();
             back.MinHeight = 48;
             // NaN restores automatic height so MinHeight governs the button size.
             back.Height = double.NaN;
@@ -279,18 +267,6 @@ sealed partial class MainWindow : Window
                 dialog.Resources["ContentDialogButtonHeight"] = 40.0;
                 dialog.Resources["ContentDialogCornerRadius"] = new CornerRadius(8);
             }
-        };
-        dialog.Closed += (sender, _) =>
-        {
-            if (sender is not ContentDialog closed) throw new InvalidOperationException("Closed handler requires ContentDialog sender.");
-            // Success and save-error dialogs are checked first so they override the flags. closing
-            // then wins over returnRequested, and any other dismissal, such as Escape, counts as a
-            // cancel.
-            if (Equals(sender, view.SuccessDialog)) view.CompleteCloseAfterSuccess();
-            else if (Equals(sender, view.SaveErrorDialog)) view.DeclineClose();
-            else if (closing) view.AcceptClose();
-            else if (returnRequested) view.DeclineClose();
-            else view.CancelClose(closed);
         };
         return view;
     }

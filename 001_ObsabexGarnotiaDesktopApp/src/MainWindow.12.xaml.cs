@@ -14,6 +14,8 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window
 {
+    sealed partial class LayoutAudit
+    {
     private async Task CaptureAndSaveAsync(string name)
     {
         // Screen captures are skipped entirely when the process runs with the --stress-reader
@@ -23,7 +25,7 @@ internal sealed partial class MainWindow : Window
         // most once.
         if (!captured.Add(name)) return;
         var bitmap = new RenderTargetBitmap();
-        await bitmap.RenderAsync(root);
+        await bitmap.RenderAsync(owner.root);
         var pixels = await bitmap.GetPixelsAsync();
         var folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(output);
         // ReplaceExisting overwrites an earlier PNG of the same name instead of failing or
@@ -36,6 +38,7 @@ internal sealed partial class MainWindow : Window
         // layout size.
         encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, (uint)bitmap.PixelWidth, (uint)bitmap.PixelHeight, 96, 96, pixels.ToArray());
         await encoder.FlushAsync();
+    }
     }
 
     private static bool IsEntryTool(ToolCard tool, (string Id, string, string, string) entry) => tool.Id == entry.Id;

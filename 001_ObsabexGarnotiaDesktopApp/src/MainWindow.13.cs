@@ -127,7 +127,7 @@ internal sealed partial class MainWindow : Window
             messageOpen = true;
             // RestartBusy is checked again because a job may start while the dialog is open.
             // allowClose is set before Close, so the finally skips restoring focus.
-            if (await ShowAppExitConfirmationAsync() == ContentDialogResult.Primary && !RestartBusy) { allowClose = true; Close(); return; }
+            if (await ShowAppExitConfirmation() == ContentDialogResult.Primary && !RestartBusy) { allowClose = true; Close(); return; }
         }
         finally { try { if (!allowClose) { messageOpen = true; if (resume is not null) await resume(); else if (focused?.IsLoaded == true) focused.Focus(FocusState.Programmatic); } } finally { messageOpen = false; } }
     }
@@ -183,7 +183,7 @@ internal sealed partial class MainWindow : Window
             // Any request to another URI fails the audit, so the counter counts notification
             // fetches only.
             using var notifications = new HttpClient(new OnlineAuditHandler((request, _) =>
-            { if (request.RequestUri != DistributionRelease.LatestUri) throw new InvalidDataException("Wrong notification endpoint"); notificationRequests++; return Task.FromResult(Respond(release)); }));
+            { if (request.RequestUri != DistributionRelease.LatestUri) throw new InvalidDataException("Wrong notification endpoint"); notificationRequests++; return Task.FromResult(ApiResponse(release)); }));
             notificationFixtureBuild = originalBuild;
             notificationFixtureClient = notifications;
             onlineUpdatesEnabled = false;
@@ -199,12 +199,12 @@ internal sealed partial class MainWindow : Window
             var toggle = Descendants(root).OfType<ToggleSwitch>().Single(t => AutomationProperties.GetName(t) == "Notifikasi update saat GARNOTIA berjalan");
             check(toggle.IsEnabled, "online notification switch available for admitted installed-build fixture");
             toggle.IsOn = true;
-            await WaitAsync(() => !checkingOnlineUpdate && notificationRequests == 1 && onlineUpdateBanner.IsOpen);
+            await WaitForFeedbackCallback(() => !checkingOnlineUpdate && notificationRequests == 1 && onlineUpdateBanner.IsOpen);
             check(offeredOnlineVersion == "20261002-180000-bbbbbbbb", "enabling notifications immediately fetches schema2 and displays newer build, including dismissed build");
             toggle.IsOn = false;
             check(!onlineUpdateBanner.IsOpen, "notification off hides offer without installing");
             toggle.IsOn = true;
-            await WaitAsync(() => !checkingOnlineUpdate && notificationRequests == 2);
+            await WaitForFeedbackCallback(() => !checkingOnlineUpdate && notificationRequests == 2);
             check(onlineUpdateBanner.IsOpen, "re-enabling does not wait for thirty-minute timer or thirty-second throttle");
 
             using var failing = new HttpClient(new OnlineAuditHandler((_, _) => throw new HttpRequestException("synthetic offline")));
@@ -220,9 +220,9 @@ internal sealed partial class MainWindow : Window
             // held request's continuation inline, before the toggle change has been applied.
             var releasePoll = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             using var delayed = new HttpClient(new OnlineAuditHandler(async (_, token) =>
-            { await releasePoll.Task.WaitAsync(token); return Respond(release); }));
+            { await releasePoll.Task.WaitAsync(token); return ApiResponse(release); }));
             int manualRequests = 0;
-            using var manual = new HttpClient(new OnlineAuditHandler((_, _) => { manualRequests++; return Task.FromResult(Respond(new ReleaseInfo(1, originalBuild, DateTimeOffset.UtcNow, "development", "OBSABEX-GARNOTIA-Windows-x64-" + originalBuild + ".zip", 100, hash, ["Same installed fixture"]))); }));
+            using var manual = new HttpClient(new OnlineAuditHandler((_, _) => { manualRequests++; return Task.FromResult(ApiResponse(new ReleaseInfo(1, originalBuild, DateTimeOffset.UtcNow, "development", "OBSABEX-GARNOTIA-Windows-x64-" + originalBuild + ".zip", 100, hash, ["Same installed fixture"]))); }));
             notificationFixtureClient = delayed;
             manualUpdateFixtureClient = manual;
             // Deliberately not awaited. The background poll stays pending until releasePoll
@@ -231,20 +231,20 @@ internal sealed partial class MainWindow : Window
             try
             {
                 check(checkingOnlineUpdate, "background metadata request is actually pending before primary click");
-                Click(Descendants(root).OfType<Button>().Single(b => AutomationProperties.GetName(b) == "Periksa update"));
-                await WaitAsync(() => FindHomeByText("Sudah terbaru") is not null);
+                PressFeedback(Descendants(root).OfType<Button>().Single(b => AutomationProperties.GetName(b) == "Periksa update"));
+                await WaitForFeedbackCallback(() => Dialog("Sudah terbaru") is not null);
                 check(manualRequests == 1 && checkingOnlineUpdate, "actual Periksa update button responds while background metadata is pending");
-                await ClickHomeTextAsync("Sudah terbaru");
+                await InvokeWhen("Sudah terbaru");
             }
             finally { Descendants(root).OfType<ToggleSwitch>().Single(t => AutomationProperties.GetName(t) == "Notifikasi update saat GARNOTIA berjalan").IsOn = false; releasePoll.TrySetResult(true); await pendingPoll; }
             check(!onlineUpdateBanner.IsOpen && onlineUpdateStatus.Text.Contains("nonaktif", StringComparison.Ordinal), "disabling notifications during a pending request suppresses its late banner and status");
             // An uninstalled build label must be answered without a request, so manualRequests
             // must stay at 1.
             manualUpdateFixtureBuild = "Build pengembangan";
-            Click(Descendants(root).OfType<Button>().Single(b => AutomationProperties.GetName(b) == "Periksa update"));
-            await WaitAsync(() => FindHomeByText("Instalasi diperlukan") is not null);
+            PressFeedback(Descendants(root).OfType<Button>().Single(b => AutomationProperties.GetName(b) == "Periksa update"));
+            await WaitForFeedbackCallback(() => Dialog("Instalasi diperlukan") is not null);
             check(manualRequests == 1, "uninstalled build gets immediate explanation without unnecessary metadata request");
-            await ClickHomeTextAsync("Instalasi diperlukan");
+            await InvokeWhen("Instalasi diperlukan");
             check(File.ReadAllBytes(currentPath).SequenceEqual(originalPointer), "all notification and check actions retain active installation pointer");
         }
         finally
@@ -294,20 +294,20 @@ internal sealed partial class MainWindow : Window
             // Compares only the first 15 characters, the date-time stamp of a label such as
             // "20261002-180000-bbbbbbbb" (giving "20261002-180000"). An ordinal comparison of that
             // fixed-width stamp orders builds by time, so B must be strictly later than A.
-            Check(active.Version == runningA && string.CompareOrdinal(expectedB[..15], runningA[..15]) > 0, "genuine running A matches isolated current pointer and B is newer");
+            RequireData(active.Version == runningA && string.CompareOrdinal(expectedB[..15], runningA[..15]) > 0, "genuine running A matches isolated current pointer and B is newer", ref report);
             // BaseDirectory ends with a separator. Without the trim it would never equal the
             // resolved payload path.
             string actual = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar);
-            Check(actual.Equals(LocalAppUpdate.SafePath(install, "versions/" + runningA), StringComparison.OrdinalIgnoreCase), "native A process runs from isolated installed A payload");
+            RequireData(actual.Equals(LocalAppUpdate.SafePath(install, "versions/" + runningA), StringComparison.OrdinalIgnoreCase), "native A process runs from isolated installed A payload", ref report);
             string manifestPath = LocalAppUpdate.SafePath(install, "audit-A-manifest.json");
             using (var stream = File.OpenRead(manifestPath))
-                Check(Convert.ToHexString(SHA256.HashData(stream)).Equals(active.ManifestSha256, StringComparison.OrdinalIgnoreCase), "A audit manifest bound to immutable current pointer");
+                RequireData(Convert.ToHexString(SHA256.HashData(stream)).Equals(active.ManifestSha256, StringComparison.OrdinalIgnoreCase), "A audit manifest bound to immutable current pointer", ref report);
             var manifest = LocalAppUpdate.Read<LocalAppUpdate.Manifest>(manifestPath);
-            Check(manifest.Version == runningA, "A manifest build identity matches real running binary directory");
+            RequireData(manifest.Version == runningA, "A manifest build identity matches real running binary directory", ref report);
             // Every listed payload file is verified against the running directory before any live
             // network request.
             foreach (var e in manifest.Files) LocalAppUpdate.Verify(LocalAppUpdate.SafePath(actual, e.Path), e, default);
-            Check(true, "all " + manifest.Files.Length + " real A payloads verified before live network");
+            RequireData(true, "all " + manifest.Files.Length + " real A payloads verified before live network", ref report);
             evidence = Directory.GetParent(install)!.FullName;
             string data = LocalAppUpdate.SafePath(evidence, "isolated-data");
             // Refuses to run if data, results, progress or catalog files are left from an earlier
@@ -330,16 +330,17 @@ internal sealed partial class MainWindow : Window
             var sentinels = new[] { document, restartAuditPreference, libraryTestPath, source }.ToDictionary(p => p, File.ReadAllBytes);
             byte[] oldPointer = File.ReadAllBytes(Path.Combine(install, "current.json"));
             manualUpdateFixtureRoot = restartFixtureRoot = install; manualUpdateFixtureDataRoot = data; manualUpdateFixtureStatus = statuses.Add;
-            Check(manualUpdateFixtureBuild is null && manualUpdateFixtureClient is null, "live UI retains real build identity and fixed-origin no-redirect HTTP client");
+            RequireData(manualUpdateFixtureBuild is null && manualUpdateFixtureClient is null, "live UI retains real build identity and fixed-origin no-redirect HTTP client", ref report);
             var offered = await Obsabex.Garnotia.Distribution.OnlineReleaseClient.FetchAsync(OnlineHttp, CancellationToken.None) ?? throw new InvalidDataException("No live metadata");
-            Check(offered.Version == expectedB && offered.Sha256.Equals(expectedHash, StringComparison.OrdinalIgnoreCase), "real HTTPS offer matches accepted immutable B ZIP identity");
+            RequireData(offered.Version == expectedB && offered.Sha256.Equals(expectedHash, StringComparison.OrdinalIgnoreCase), "real HTTPS offer matches accepted immutable B ZIP identity", ref report);
             // Writing the catalog here also makes any later rerun against this directory fail the
             // freshness check above.
             File.WriteAllText(Path.Combine(evidence, "live-catalog.json"), JsonSerializer.Serialize(offered));
 
             ShowSettings();
-            await AuditPath(true); await AuditPath(false);
-            Check(!checkingUpdate && !messageOpen && !allowClose, "native live flow completes without closing old session or changing user installation");
+            var scope = new LiveTransitionScope { report = report, owner = this, statuses = statuses, evidence = evidence };
+            await RunNativeLiveUpdateAsync(document, install, data, actual, expectedB, expectedHash, runningA, oldPointer, manifest, true, sentinels, offered, scope); await RunNativeLiveUpdateAsync(document, install, data, actual, expectedB, expectedHash, runningA, oldPointer, manifest, false, sentinels, offered, scope);
+            RequireData(!checkingUpdate && !messageOpen && !allowClose, "native live flow completes without closing old session or changing user installation", ref report);
         }
         catch (Exception ex) { report.Add("FAIL " + ex.GetType().Name + ": " + ex.Message); Environment.ExitCode = 1; }
         finally { manualUpdateFixtureRoot = manualUpdateFixtureDataRoot = restartFixtureRoot = null; manualUpdateFixtureStatus = null; if (evidence is not null && !File.Exists(Path.Combine(evidence, "native-live-results.txt"))) File.WriteAllLines(Path.Combine(evidence, "native-live-results.txt"), report); else Console.Error.WriteLine(string.Join(Environment.NewLine, report)); }

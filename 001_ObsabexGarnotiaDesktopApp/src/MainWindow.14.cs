@@ -252,13 +252,12 @@ internal sealed partial class MainWindow : Window
         bool supported = CanCheckOnlineNotifications;
         var enabled = new ToggleSwitch { IsOn = onlineUpdatesEnabled, IsEnabled = supported, OnContent = supported ? "Aktif" : "Belum tersedia", OffContent = "Nonaktif" };
         AutomationProperties.SetName(enabled, "Notifikasi update saat GARNOTIA berjalan");
-        // The applyingPreferences guard stops programmatic toggles from saving. When unsupported,
-        // the flag always stays off.
-        enabled.Toggled += (_, _) => { if (applyingPreferences) return; onlineUpdatesEnabled = supported && enabled.IsOn; SaveOnlinePreference(); if (onlineUpdatesEnabled) _ = CheckOnlineUpdateAsync(false); else { onlineUpdateTimer.Stop(); SetOnlineUpdateStatus(supported ? Strings.Resources.UpdateOnlineDisabled : Strings.Resources.UpdateNotificationsUnavailable); } };
+        // The switch is disabled when unsupported, so only a supported build can turn checks on.
+        enabled.Toggled += (_, _) => OnOnlineUpdatesToggled(enabled, supported);
         row("\uE774", "Notifikasi update online", supported ? "Periksa saat diaktifkan, saat GARNOTIA terbuka, setiap 30 menit dan ketika koneksi tersedia. Dokumen tidak dikirim." : "Pemeriksaan otomatis tidak berjalan pada salinan pengujian ini. Gunakan aplikasi terpasang dari shortcut OBSABEX GARNOTIA.", enabled);
         var actions = new ResponsiveWrapPanel { Spacing = 8 };
         actions.Children.Add(ActionButton("Update", async () => await CheckManualOnlineUpdateAsync()));
-        actions.Children.Add(ActionButton("Update lokal", OpenLocalUpdate));
+        actions.Children.Add(ActionButton("Update lokal", CheckPreparedLocalUpdate));
         actions.Children.Add(ActionButton("Buka unduhan", () => _ = OpenOnlineDownloadsAsync()));
         content.Children.Add(actions);
         onlineUpdateStatus = Copy(onlineUpdateStatusText ?? (supported ? "Pemeriksaan online tidak menghalangi pemrosesan PDF saat offline. Update tidak dipasang otomatis." : "Update online memerlukan aplikasi terpasang. Jalankan shortcut OBSABEX GARNOTIA."), 12);
@@ -294,11 +293,10 @@ internal sealed partial class MainWindow : Window
         pageGrid.Drop += async (_, e) =>
         {
             if (active is not null || importing || organizerHeld is not null || !e.DataView.Contains(StandardDataFormats.StorageItems)) return;
-            // The flag is set before the await, so a second drop during the import is ignored.
-            importing = true;
-            try { AddDocuments((await e.DataView.GetStorageItemsAsync()).OfType<StorageFile>().Select(f => f.Path)); }
-            catch (Exception error) when (error is IOException or InvalidOperationException or UnauthorizedAccessException) { LocalDiagnostics.Record("organizer-drop", error); StatusInfo(Strings.Resources.OrganizerDropRejected); }
-            finally { importing = false; }
+            // AcceptOrganizerFilesAsync sets the import flag itself, so a second drop during the
+            // import is ignored.
+            try { await AcceptOrganizerFilesAsync(await e.DataView.GetStorageItemsAsync()); }
+            catch (Exception error) when (error is IOException or InvalidOperationException or UnauthorizedAccessException) { LocalDiagnostics.Record("organizer-drop", error); status.Text = "File tidak dapat ditambahkan."; }
         };
         organizerScrollTimer.Tick += (_, _) =>
         {

@@ -24,6 +24,7 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         // never writes to the rejected file.
         string invalid = Path.Combine(output, "invalid.txt"); File.WriteAllText(invalid, "Synthetic non-PDF input; no user data.");
         string invalidHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(invalid)));
+        InfoBar NotificationOf() => Descendants(organizerCanvas).OfType<InfoBar>().Single(n => n.Name == "OrganizerInputNotice");
         await OpenOrganizerFilesAsync([a]); folder = output; await settle();
         // Records the pages and undo/redo depths, which a rejected import must leave exactly as
         // they are.
@@ -59,6 +60,35 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         // Disabling by hand and then refreshing shows that the grid refresh recomputes save
         // readiness.
         run.IsEnabled = false; await capture("save-button-disabled", run); RefreshPageGrid(); await settle(); check(run.IsEnabled, "Organizer save readiness restores enabled state");
+    }
+    /// <summary>
+    /// Opens the organizer and loads the given PDFs into it, as a drop of the same files would.
+    /// </summary>
+    internal async Task OpenOrganizerFilesAsync(IEnumerable<string> paths)
+    {
+        openingEmptyInput = true;
+        try { ShowOrganizer(); }
+        finally { openingEmptyInput = false; }
+        await AcceptOrganizerFilesAsync(paths);
+    }
+
+    private async Task AcceptOrganizerFilesAsync(IEnumerable<string> paths)
+    {
+        var items = new List<Windows.Storage.IStorageItem>();
+        foreach (var path in paths) items.Add(await Windows.Storage.StorageFile.GetFileFromPathAsync(Path.GetFullPath(path)));
+        await AcceptOrganizerFilesAsync(items);
+    }
+
+    /// <summary>
+    /// Drives a card drag as the pointer handlers do: pressed moves the held card to the point
+    /// (given in pageGrid coordinates), released drops it there.
+    /// </summary>
+    private void UpdateOrganizerPointer(long id, Point gridPoint, bool pressed)
+    {
+        var position = pageGrid.TransformToVisual(root).TransformPoint(gridPoint);
+        if (!pressed) { FinishOrganizerDrag(organizerValidDrop); return; }
+        if (organizerDrag is null) { organizerHeld = organizerCards[id]; BeginOrganizerDrag(organizerHeld); }
+        PreviewOrganizerDrag(position);
     }
     internal async Task TestOrganizerRevisionAsync(string fixture, string? evidence = null)
     {
@@ -162,6 +192,7 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         dialog.Resources["ContentDialogBackground"] = surface;
         dialog.Resources["ContentDialogCornerRadius"] = new CornerRadius(14);
         TextBlock Text(string value, double size, bool bold = false) => new TextBlock { Text = value, FontSize = size, FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal, TextWrapping = TextWrapping.Wrap, Foreground = foreground };
+        Button Action(string name, string text) => new Button { Name = name, MinHeight = 48, MinWidth = 44, CornerRadius = new CornerRadius(8), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center, Content = Text(text, 16, true) };
         var panel = new StackPanel { Spacing = 18 };
         var message = new Grid { ColumnSpacing = 20 };
         message.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -233,14 +264,14 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             bool duplicate(KeyboardAcceleratorInvokedEventArgs e) => !ReferenceEquals(e.Element, back) && !ReferenceEquals(e.Element, replace);
             // Escape from either button closes with Secondary, the same result as the return
             // button.
-            TypedEventHandler<UIElement, KeyboardAcceleratorInvokedEventArgs> escape = (_, e) => { if (duplicate(e) || e.KeyboardAccelerator.Key != VirtualKey.Escape) return; organizerDialog.Result = ContentDialogResult.Secondary; closing = true; e.Handled = true; dialog.Hide(); DispatcherQueue.TryEnqueue(() => heldReturnKeys.Remove(VirtualKey.Escape)); };
-            replace.KeyboardAcceleratorInvoked += escape; back.KeyboardAcceleratorInvoked += escape;
+            TypedEventHandler<KeyboardAccelerator, KeyboardAcceleratorInvokedEventArgs> escape = (_, e) => { if (duplicate(e) || e.KeyboardAccelerator.Key != VirtualKey.Escape) return; organizerDialog.Result = ContentDialogResult.Secondary; closing = true; e.Handled = true; dialog.Hide(); DispatcherQueue.TryEnqueue(() => heldReturnKeys.Remove(VirtualKey.Escape)); };
+            foreach (var key in replace.KeyboardAccelerators.Concat(back.KeyboardAccelerators)) key.Invoked += escape;
             // Enter closes with Primary only while replace has keyboard focus. On the return
             // button it needs an armed press and keyboard focus, and there it is only marked
             // handled and disarmed. The held-key entry is cleared on a later dispatcher pass,
             // after the current key handling.
-            TypedEventHandler<UIElement, KeyboardAcceleratorInvokedEventArgs> accept = (sender, e) => { if (duplicate(e) || e.KeyboardAccelerator.Key != VirtualKey.Enter) return; bool keyboard = back.FocusState == FocusState.Keyboard; bool fromReplace = ReferenceEquals(sender, replace) && replace.FocusState == FocusState.Keyboard; bool enter = ReferenceEquals(sender, back) && returnRequested && keyboard; if (!enter && !fromReplace) return; DispatcherQueue.TryEnqueue(() => heldReturnKeys.Remove(VirtualKey.Enter)); if (!fromReplace) e.Handled = true; returnRequested = false; if (fromReplace) { organizerDialog.Result = ContentDialogResult.Primary; closing = true; dialog.Hide(); } };
-            replace.KeyboardAcceleratorInvoked += accept; back.KeyboardAcceleratorInvoked += accept;
+            TypedEventHandler<KeyboardAccelerator, KeyboardAcceleratorInvokedEventArgs> accept = (_, e) => { if (duplicate(e) || e.KeyboardAccelerator.Key != VirtualKey.Enter) return; bool keyboard = back.FocusState == FocusState.Keyboard; bool fromReplace = ReferenceEquals(e.Element, replace) && replace.FocusState == FocusState.Keyboard; bool enter = ReferenceEquals(e.Element, back) && returnRequested && keyboard; if (!enter && !fromReplace) return; DispatcherQueue.TryEnqueue(() => heldReturnKeys.Remove(VirtualKey.Enter)); if (!fromReplace) e.Handled = true; returnRequested = false; if (fromReplace) { organizerDialog.Result = ContentDialogResult.Primary; closing = true; dialog.Hide(); } };
+            foreach (var key in replace.KeyboardAccelerators.Concat(back.KeyboardAccelerators)) key.Invoked += accept;
         };
         dialog.Closed += (_, _) => {
             SetState();

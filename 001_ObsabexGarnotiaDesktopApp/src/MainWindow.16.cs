@@ -76,7 +76,7 @@ internal sealed partial class MainWindow : Window
             return;
         }
         row("\uE8A5", "Pembuka PDF default", "Buka file .pdf dari File Explorer langsung di Pembaca PDF GARNOTIA. Pilihan default dikonfirmasi melalui Windows.",
-            ActionButton("Jadikan default", async () => await ConfigureDefaultPdfAsync(), "Jadikan OBSABEX GARNOTIA pembuka PDF default"));
+            ActionButton("Jadikan default", async () => await ConfigurePdfDefaultAsync(), "Jadikan OBSABEX GARNOTIA pembuka PDF default"));
         pdfDefaultStatus = Copy(PdfAssociation.Status(), 12);
         // Polite lets screen readers announce a changed status without interrupting.
         AutomationProperties.SetLiveSetting(pdfDefaultStatus, AutomationLiveSetting.Polite);

@@ -28,8 +28,8 @@ internal sealed partial class MainWindow : Window
 {
     internal async Task<IReadOnlyList<string>> VerifyMergeCloseDialogAsync(Func<ContentDialog, string, Task> capture)
     {
-        CheckReport checks = default;
-        checks.report = new List<string>();
+        List<string> checks;
+        checks = new List<string>();
         ContentDialogResult[] outcomes = new ContentDialogResult[3]
         {
             ContentDialogResult.None,
@@ -38,7 +38,7 @@ internal sealed partial class MainWindow : Window
         };
         foreach (ContentDialogResult expected in outcomes)
         {
-            MergeCloseDialogView view = BuildMergeCloseConfirmation(useMergeDraft: false);
+            MergeCloseDialogView view = BuildMergeCloseConfirmation(organizer: false);
             IAsyncOperation<ContentDialogResult> showing = view.Dialog.ShowAsync();
             try
             {
@@ -48,20 +48,20 @@ internal sealed partial class MainWindow : Window
                 view.Dialog.UpdateLayout();
                 // The dialog's own footer buttons must stay empty, because the three MergeClose
                 // buttons replace them.
-                RecordCheck(view.Dialog.PrimaryButtonText.Length == 0 && view.Dialog.SecondaryButtonText.Length == 0 && view.Dialog.CloseButtonText.Length == 0, "no duplicate footer actions", ref checks);
-                RecordCheck(Descendants(view.Dialog).OfType<Button>().Count(b => b.Name.StartsWith("MergeClose", StringComparison.Ordinal)) == 3, "exactly three Merge actions", ref checks);
-                RecordCheck(view.Return.FocusState != FocusState.Unfocused, "safe initial focus", ref checks);
+                Verify(view.Dialog.PrimaryButtonText.Length == 0 && view.Dialog.SecondaryButtonText.Length == 0 && view.Dialog.CloseButtonText.Length == 0, "no duplicate footer actions", ref checks);
+                Verify(Descendants(view.Dialog).OfType<Button>().Count(b => b.Name.StartsWith("MergeClose", StringComparison.Ordinal)) == 3, "exactly three Merge actions", ref checks);
+                Verify(view.Return.FocusState != FocusState.Unfocused, "safe initial focus", ref checks);
                 // Before any button is invoked, Result must still be None, so dismissal keeps the
                 // merge.
-                RecordCheck(view.Result == ContentDialogResult.None, "dismiss defaults to retain", ref checks);
+                Verify(view.Result == ContentDialogResult.None, "dismiss defaults to retain", ref checks);
                 foreach (Button button in new Button[3] { view.Save, view.Discard, view.Return })
                 {
-                    RecordCheck(button.ActualWidth >= 44.0 && button.ActualHeight >= 44.0, button.Name + " hit target", ref checks);
-                    RecordCheck(AutomationProperties.GetName(button).Length > 0, button.Name + " accessible name", ref checks);
-                    RecordCheck(button.ActualWidth <= root.ActualWidth && button.ActualHeight <= root.ActualHeight, button.Name + " bounded", ref checks);
+                    Verify(button.ActualWidth >= 44.0 && button.ActualHeight >= 44.0, button.Name + " hit target", ref checks);
+                    Verify(AutomationProperties.GetName(button).Length > 0, button.Name + " accessible name", ref checks);
+                    Verify(button.ActualWidth <= root.ActualWidth && button.ActualHeight <= root.ActualHeight, button.Name + " bounded", ref checks);
                 }
                 FrameworkElement background = Descendants(view.Dialog).OfType<FrameworkElement>().FirstOrDefault(e => e.Name == "BackgroundElement");
-                RecordCheck(background != null && background.ActualWidth <= root.ActualWidth && background.ActualHeight <= root.ActualHeight, "modal fits current client", ref checks);
+                Verify(background != null && background.ActualWidth <= root.ActualWidth && background.ActualHeight <= root.ActualHeight, "modal fits current client", ref checks);
                 if (capture != null)
                 {
                     // File names follow the outcome, for example "merge-close-Primary".
@@ -71,7 +71,7 @@ internal sealed partial class MainWindow : Window
                 Button target = expected == ContentDialogResult.Primary ? view.Save : (expected == ContentDialogResult.Secondary ? view.Discard : view.Return);
                 ((IInvokeProvider)new ButtonAutomationPeer(target).GetPattern(PatternInterface.Invoke)).Invoke();
                 await showing;
-                RecordCheck(view.Result == expected, "action mapping " + expected.ToString(), ref checks);
+                Verify(view.Result == expected, "action mapping " + expected.ToString(), ref checks);
             }
             finally
             {
@@ -83,7 +83,7 @@ internal sealed partial class MainWindow : Window
             }
         }
         // This line is always appended as a listed limitation, never as a pass or fail.
-        checks.report.Add("LIMIT physical Enter/Escape, screen reader and live high-contrast switching require parent/native verification.");
-        return checks.report;
+        checks.Add("LIMIT physical Enter/Escape, screen reader and live high-contrast switching require parent/native verification.");
+        return checks;
     }
 }

@@ -25,6 +25,7 @@ internal sealed partial class MainWindow : Window
         editorModeButtons.Clear();
         Grid shell = new() { Padding = new(16), RowSpacing = 12, Background = Brush(245, 247, 251) };
         editorDesign = shell;
+        ReportPreview preview = new() { owner = this, shell = shell };
         // Rows in order: header, notice, tool bar, workspace taking the remaining height, page
         // controls.
         foreach (GridLength rowHeight in new[] { GridLength.Auto, GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto })
@@ -101,7 +102,7 @@ internal sealed partial class MainWindow : Window
             thumbContent.Children.Add(HistoryText($"{i}", 12, false, false));
             Button thumbButton = new() { Content = thumbContent, HorizontalAlignment = HorizontalAlignment.Stretch, Padding = new(8), Background = Brush(240, 246, 255), CornerRadius = new(6) };
             AutomationProperties.SetName(thumbButton, $"Halaman contoh {i}");
-            thumbButton.Click += delegate { pageLabel.Text = $"CONTOH HALAMAN {number}"; SelectEditorPage(number); };
+            thumbButton.Click += delegate { pageLabel.Text = $"CONTOH HALAMAN {number}"; preview.ShowPage(number); };
             thumbnails.Children.Add(thumbButton);
         }
         ScrollViewer thumbScroll = new() { Content = thumbnails, Background = Brush(255, 255, 255) };
@@ -143,24 +144,24 @@ internal sealed partial class MainWindow : Window
         Button nextPage = HistoryButton("chevron-right", "Halaman berikutnya", false, false);
         // Child 0 of thumbnails is the "Halaman" heading, so starting at 1 makes thumbnailIndex
         // equal to the page number, 1 to 3.
+        preview.pageLabel = pageLabel; preview.pageStatus = pageStatus; preview.previousPage = previousPage; preview.nextPage = nextPage; preview.thumbnails = thumbnails;
+        preview.viewport = viewport; preview.thumbScroll = thumbScroll; preview.propertiesScroll = propertiesScroll; preview.workspace = workspace;
         for (int thumbnailIndex = 1; thumbnailIndex < thumbnails.Children.Count; thumbnailIndex++)
         {
             int number = thumbnailIndex;
-            if (thumbnails.Children[thumbnailIndex] is Button button) button.Click += delegate { SelectEditorPage(number); };
+            if (thumbnails.Children[thumbnailIndex] is Button button) button.Click += delegate { preview.ShowPage(number); };
         }
-        // The lambdas capture the variable, so currentPage is read at click time, not at this
-        // point.
-        previousPage.Click += delegate { SelectEditorPage(currentPage - 1); };
-        nextPage.Click += delegate { SelectEditorPage(currentPage + 1); };
-        SelectEditorPage(1);
+        // The handlers read preview.currentPage at click time, the page ShowPage last showed.
+        previousPage.Click += preview.PreviousPage_Click;
+        nextPage.Click += preview.NextPage_Click;
+        preview.ShowPage(1);
         pageControls.Children.Add(previousPage);
         pageControls.Children.Add(pageStatus);
         pageControls.Children.Add(nextPage);
         Button zoomOut = HistoryButton("minus", "Perkecil", false, false); Button zoomIn = HistoryButton("plus", "Perbesar", false, false);
-        zoomOut.Click += delegate { Zoom(-.1f); }; zoomIn.Click += delegate { Zoom(.1f); };
+        zoomOut.Click += preview.ZoomOut_Click; zoomIn.Click += preview.ZoomIn_Click;
         Button fit = HistoryButton("scan", "Sesuaikan", true, false);
-        // Sets the viewport's zoom factor back to 1 before Zoom(0) runs.
-        fit.Click += delegate { viewport.ChangeView(null, null, 1); Zoom(0); };
+        fit.Click += preview.FitWidth_Click;
         pageControls.Children.Add(zoomOut); pageControls.Children.Add(zoomIn); pageControls.Children.Add(fit);
         TextBlock zoomStatus = HistoryText("100%", 12, false, false);
         // A ZoomFactor of 1.246 shows as "125%". A non-positive factor leaves the previous text.
@@ -175,7 +176,8 @@ internal sealed partial class MainWindow : Window
         showProperties.Flyout = propertyFlyout;
         // Inserted at index 0 so the settings button sits left of the page buttons added above.
         pageControls.Children.Insert(0, showProperties);
-        shell.SizeChanged += delegate { ApplyEditorLayout(shell.ActualWidth); };
+        preview.zoomStatus = zoomStatus; preview.showProperties = showProperties; preview.propertyFlyout = propertyFlyout;
+        shell.SizeChanged += preview.Shell_SizeChanged;
         historyPage.Children.Add(shell);
         // Must run after editorProperties is assigned above, because SetEditorDesignMode returns
         // early while it is null.
@@ -203,34 +205,34 @@ internal sealed partial class MainWindow : Window
         // Any mode not matched below, including "Pilih", falls to the else branch.
         if (mode is "Edit teks asli" or "Tambah teks")
         {
-            AddEditorProperty("Font", ["Arial", "Times New Roman", "Courier New"]);
-            AddEditorProperty("Ukuran", ["12 pt", "14 pt", "16 pt", "24 pt"]);
-            AddEditorProperty("Gaya", ["Normal", "Tebal", "Miring", "Garis bawah"]);
-            AddEditorProperty("Warna teks", ["Hitam", "Biru", "Merah"]);
-            AddEditorProperty("Perataan", ["Kiri", "Tengah", "Kanan"]);
+            AddPropertyCombo("Font", ["Arial", "Times New Roman", "Courier New"]);
+            AddPropertyCombo("Ukuran", ["12 pt", "14 pt", "16 pt", "24 pt"]);
+            AddPropertyCombo("Gaya", ["Normal", "Tebal", "Miring", "Garis bawah"]);
+            AddPropertyCombo("Warna teks", ["Hitam", "Biru", "Merah"]);
+            AddPropertyCombo("Perataan", ["Kiri", "Tengah", "Kanan"]);
             editorProperties.Children.Add(HistoryText(mode == "Edit teks asli" ? "Font yang tidak mendukung karakter harus ditolak. Tidak menggunakan kotak penutup." : "Klik halaman untuk menambahkan teks setelah mesin editor aktif.", 13, false, true));
         }
         else if (mode == "Gambar")
         {
-            AddEditorPropertyButton("Pilih gambar", "favorite-image");
-            AddEditorProperty("Proporsi", ["Kunci proporsi", "Bebas"]);
-            AddEditorProperty("Putaran", ["0°", "90°", "180°", "270°"]);
-            AddEditorProperty("Transparansi", ["100%", "75%", "50%"]);
+            AddDisabledPropertyButton("Pilih gambar", "favorite-image");
+            AddPropertyCombo("Proporsi", ["Kunci proporsi", "Bebas"]);
+            AddPropertyCombo("Putaran", ["0°", "90°", "180°", "270°"]);
+            AddPropertyCombo("Transparansi", ["100%", "75%", "50%"]);
         }
         else if (mode is "Gambar bebas" or "Bentuk")
         {
-            if (mode == "Bentuk") AddEditorProperty("Jenis bentuk", ["Kotak", "Lingkaran", "Garis", "Panah"]);
-            AddEditorProperty("Warna garis", ["Hitam", "Biru", "Merah"]);
-            AddEditorProperty("Ketebalan", ["2 pt", "1 pt", "4 pt", "6 pt"]);
-            if (mode == "Bentuk") AddEditorProperty("Isi", ["Tanpa isi", "Putih", "Biru muda"]);
-            AddEditorProperty("Transparansi", ["100%", "75%", "50%"]);
+            if (mode == "Bentuk") AddPropertyCombo("Jenis bentuk", ["Kotak", "Lingkaran", "Garis", "Panah"]);
+            AddPropertyCombo("Warna garis", ["Hitam", "Biru", "Merah"]);
+            AddPropertyCombo("Ketebalan", ["2 pt", "1 pt", "4 pt", "6 pt"]);
+            if (mode == "Bentuk") AddPropertyCombo("Isi", ["Tanpa isi", "Putih", "Biru muda"]);
+            AddPropertyCombo("Transparansi", ["100%", "75%", "50%"]);
         }
         else
         {
             editorProperties.Children.Add(HistoryText("Pilih objek tambahan untuk mengatur posisi dan ukurannya.", 14, false, true));
-            AddEditorProperty("Putaran", ["0°", "90°", "180°", "270°"]);
-            AddEditorPropertyButton("Duplikasi", "file-text");
-            AddEditorPropertyButton("Hapus objek", "x");
+            AddPropertyCombo("Putaran", ["0°", "90°", "180°", "270°"]);
+            AddDisabledPropertyButton("Duplikasi", "file-text");
+            AddDisabledPropertyButton("Hapus objek", "x");
         }
     }
     private static string LibraryPath => libraryTestPath ?? Path.Combine(PortableProfile.DataRoot, "library.json");

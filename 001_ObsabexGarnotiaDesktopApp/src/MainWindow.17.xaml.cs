@@ -31,6 +31,9 @@ internal sealed partial class MainWindow : Window
 	{
 		Directory.CreateDirectory(output);
 		List<string> report = new List<string>();
+		// The detail line SetMergeProcessing shows for the mode: saving wording for a close-save,
+		// the file count otherwise.
+		static bool IsMergeModeMessage(TextBlock text, bool closeSave) => closeSave ? text.Text == "Memproses dan menyimpan hasil di perangkat ini." : text.Text.StartsWith("Memproses ", StringComparison.Ordinal) && text.Text.EndsWith(" PDF di perangkat Anda. Persentase proses belum tersedia.", StringComparison.Ordinal);
 		string originalFolder = folder;
 		string originalOutputName = outputName.Text;
 		try
@@ -57,8 +60,8 @@ internal sealed partial class MainWindow : Window
 						active = cts;
 						cancel.IsEnabled = true;
 						mergeCloseSaveInProgress = closeSave;
-						SetMergeProcessing(processing: true, expectedPath);
-						await CaptureAsync(output, report, (closeSave ? "close-save" : "ordinary") + "-" + size.Width);
+						SetMergeProcessing(busy: true, expectedPath);
+						await CapturePngAsync(output, (closeSave ? "close-save" : "ordinary") + "-" + size.Width);
 						// This array is captured once and read again after cancelling, so the
 						// cancelling status must update these same TextBlocks rather than replace
 						// them.
@@ -88,7 +91,7 @@ internal sealed partial class MainWindow : Window
 						RecordCheck(report, cts.IsCancellationRequested && !cancelButton.IsEnabled && texts.Any(t => t.Text == "Membatalkan proses…"), "native cancel invokes existing token and clear cancelling status");
 						active = null;
 						cancel.IsEnabled = false;
-						SetMergeProcessing(processing: false, null);
+						SetMergeProcessing(busy: false, null);
 						RecordCheck(report, mergeProcessing == null && mergeInput != null && mergeInput.Visibility == Visibility.Visible, "processing recovery restores inputs");
 					}
 				}
@@ -100,7 +103,7 @@ internal sealed partial class MainWindow : Window
 			// or test names behind.
 			active = null;
 			cancel.IsEnabled = false;
-			SetMergeProcessing(processing: false, null);
+			SetMergeProcessing(busy: false, null);
 			mergeCloseSaveInProgress = false;
 			folder = originalFolder;
 			outputName.Text = originalOutputName;

@@ -76,15 +76,15 @@ sealed partial class MainWindow:Window{
         }
     }
     event Action?PreviewScaleChanged;
-    StackPanel ZoomablePreview(GridView grid){var sizes=new Dictionary<FrameworkElement,(double W,double H)>();
+    StackPanel ZoomablePreview(GridView grid){var sizes=new Dictionary<FrameworkElement,(double W,double H)>();var sizer=new PreviewSizer{sizes=sizes,owner=this,grid=grid};
         // The grid's height limit moves to the outer viewport, with 650 when it had none. The grid
         // then grows freely and lets the viewport do all scrolling and zooming.
         var viewport=new ScrollViewer{Content=grid,MaxHeight=double.IsInfinity(grid.MaxHeight)?650:grid.MaxHeight,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,HorizontalScrollMode=ScrollMode.Disabled};
         grid.MaxHeight=double.PositiveInfinity;ScrollViewer.SetVerticalScrollMode(grid,ScrollMode.Disabled);ScrollViewer.SetVerticalScrollBarVisibility(grid,ScrollBarVisibility.Disabled);
         // Items are wired again at Low priority after container changes, once realization has had
         // a chance to finish.
-        grid.Loaded+=(_,_)=>WireItems(grid);grid.ContainerContentChanging+=(_,_)=>base.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low,()=>WireItems(grid));
-        return PreviewZoomControls(viewport,()=>{});
+        grid.Loaded+=(_,_)=>sizer.Apply(grid);grid.ContainerContentChanging+=(_,_)=>base.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low,()=>sizer.Apply(grid));
+        return PreviewZoomControls(viewport,sizer.Refresh);
     }
     FrameworkElement OrganizerZoomHost()
     {
@@ -93,68 +93,19 @@ sealed partial class MainWindow:Window{
     }
     StackPanel PreviewZoomControls(ScrollViewer viewport,Action reflow)
     {
-        var host=new StackPanel{Spacing=8};var resetting=false;var manipulating=false;var resetRetries=0;
-        var settleTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(180)};
-        var gestureAnchor=(Item:(FrameworkElement?)null,Before:0d);
-        ZoomController?controller=null;
-        void CompleteSettle()
-        {
-            OrganizerWorkspace.Settle(reflow);
-            var anchor=gestureAnchor;gestureAnchor=(null,0);
-            if(anchor.Item?.XamlRoot is not null)
-                viewport.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low,
-                    ()=>viewport.ChangeView(null,Math.Max(0,viewport.VerticalOffset+
-                        (anchor.Item.ActualHeight*controller!.Scale-anchor.Before)),null,true));
-            base.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low,()=>_=RefreshVisiblePreviewRastersAsync(viewport));
-        }
-        // Card scale ranges from .5 to 2.
-        controller=new ZoomController(viewport,"Ukuran kartu",.5,2,()=>OrganizerWorkspace.Scale,scale=>{
-            // The item under the pointer is the anchor. Its distance from the viewport top is kept
-            // across the resize.
-            var beforeItem=PointerOn(viewport.Content as FrameworkElement);
-            var before=beforeItem.Top-viewport.VerticalOffset;
-            var anchored=(beforeItem.Item,beforeItem.Top-before);
-            // During a gesture the anchor is kept so that CompleteSettle can correct the position
-            // once, after the gesture ends.
-            if(manipulating)gestureAnchor=anchored;
-            OrganizerWorkspace.Resize(scale);
-            OnReaderScaleChanged();
-            // Each pass lays out again and scrolls the anchor back to its old distance from the
-            // top, at most three times.
-            for(int pass=0;pass<3;pass++){viewport.UpdateLayout();if(beforeItem.Item?.XamlRoot is not null)viewport.ChangeView(null,Math.Max(0,beforeItem.Item.TransformToVisual(viewport).TransformPoint(new Point()).Y-before),null,true);}
-            // During a gesture, raster refresh waits for the settle step.
-            if(!manipulating)viewport.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low,
-                ()=>_=RefreshVisiblePreviewRastersAsync(viewport));
-        },null,()=>manipulating);
-        // While resetting is set, every final ViewChanged queues another reset. A manipulation
-        // clears it.
-        void ResetView()
-        {
-            resetting=true;
-            viewport.ChangeView(0,0,Math.Min(1,viewport.MaxZoomFactor),true);
-            // Only the first six calls schedule the extra delayed attempt; the count is zeroed
-            // when a manipulation starts.
-            if(resetRetries++>=6)return;
-            // The queue is captured here because the continuation runs on a pool thread.
-            var queue=viewport.DispatcherQueue;
-            _=Task.Delay(TimeSpan.FromMilliseconds(34)).ContinueWith(_=>queue.TryEnqueue(()=>viewport.ChangeView(0,0,Math.Min(1,viewport.MaxZoomFactor),true)));
-        }
-        // Unloading mid-gesture must not leave the settle timer running or manipulating set.
-        viewport.Loaded+=(_,_)=>ResetView();viewport.Unloaded+=(_,_)=>{settleTimer.Stop();manipulating=false;};
+        // The pane's zoom state lives in a ZoomViewport: a pinch is folded into previewScale once
+        // the view settles for 180 ms, and the toolbar, Ctrl+wheel and the percent box go through
+        // SetScale. Card scale ranges from .5 to 2.
+        var host=new StackPanel{Spacing=8};
+        var zoom=new ZoomViewport{viewport=viewport,reflow=reflow,owner=this,settleTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(180)}};
+        var controller=new ZoomController(viewport,"Ukuran kartu",.5,2,zoom.EffectiveScale,zoom.SetScale,null,zoom.CanZoom);
+        zoom.controller=controller;
         viewport.ZoomMode=ZoomMode.Enabled;
-        reflow();
-        settleTimer.Tick+=(_,_)=>
-        {
-            settleTimer.Stop();
-            CompleteSettle();
-        };
-        viewport.DirectManipulationStarted+=(_,_)=>{resetting=false;manipulating=true;OrganizerWorkspace.BeginInteraction();gestureAnchor=PointerOn(viewport.Content as FrameworkElement);CancelOrganizerDrag();CancelReaderDrag();settleTimer.Stop();resetRetries=0;};
-        // Completion settles at once instead of waiting for the timer.
-        viewport.DirectManipulationCompleted+=(_,_)=>{manipulating=false;settleTimer.Stop();CompleteSettle();};
-        // Each view change during a gesture restarts the 180 ms timer, so settling runs after 180
-        // ms without movement. Intermediate changes never sync zoom or reset.
-        viewport.ViewChanged+=(_,e)=>{if(manipulating){settleTimer.Stop();settleTimer.Start();}else OrganizerWorkspace.RefreshToViewport();if(e.IsIntermediate)return;if(resetting){base.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low,ResetView);return;}var view=StoredView();if(Math.Abs(view.Zoom-controller.ContentZoom)>.001)controller.ContentZoom=view.Zoom;if(!manipulating)_=RefreshVisiblePreviewRastersAsync(viewport);};
-        ((UIElement)viewport.Content).AddHandler(UIElement.PointerWheelChangedEvent,new PointerEventHandler((_,e)=>{var p=e.GetCurrentPoint(viewport);if(p.Properties.IsHorizontalMouseWheel||!p.Properties.IsControlPressed)return;controller.Step(p.Properties.MouseWheelDelta>0?.15:-.15);e.Handled=true;}),false);
+        viewport.Loaded+=zoom.OnLoaded;viewport.Unloaded+=zoom.OnUnloaded;
+        zoom.settleTimer.Tick+=zoom.OnSettleTick;
+        viewport.DirectManipulationStarted+=zoom.OnManipulationStarted;viewport.DirectManipulationCompleted+=zoom.OnManipulationCompleted;
+        viewport.ViewChanged+=zoom.OnViewChanged;
+        ((UIElement)viewport.Content).AddHandler(UIElement.PointerWheelChangedEvent,new PointerEventHandler(zoom.OnPointerWheelChanged),false);
         host.Children.Add(controller.Toolbar);host.Children.Add(viewport);return host;
     }
     async Task AuditEditorPrintRoutingAsync(string source,string directory,Action<bool,string> check)

@@ -56,64 +56,49 @@ internal sealed partial class MainWindow : Window
             PdfReply editableReply=await WorkerClient.RunAsync(new PdfRequest("edit",[source],editable,"","",90,20,"","",null,null,[new EditorMark(0,"text",40,120,300,35,"EDITABLE ORIGINAL",16,"#111827",null,0,-1,"","",false)],"original"),CancellationToken.None);
             Check(editableReply.Success,"editable original-text fixture produced by admitted worker");
             byte[] editableHash=System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(editable));
-            bool dialogChecked=false; int checkedDialogs=0; string? dialogFailure=null;
             // ShowReadPreviewDialogAsync calls this hook from the dialog's Opened event, and each
             // call adds one to checkedDialogs. The expected totals are 1 after the home preview, 2
             // after the result preview and 5 after the three editor drafts.
-            auditReadDialog=async view =>
-            {
-                // The dialog must own its reader. If it is the same object as pdfReader, closing
-                // the dialog would end the main reader.
-                bool distinct=!ReferenceEquals(view,pdfReader);
-                Check(distinct && view.ScrollHost!=null && view.ScrollHost.Content==view,$"dialog {checkedDialogs} uses embedded, scrollable reader instance");
-                // Check again after the delay, so a late swap to the shared reader also fails.
-                await Task.Delay(1000); distinct=!ReferenceEquals(view,pdfReader);
-                Check(distinct && view.PageCount==1 && view.CurrentPage==1 && view.PageSize.Width>0 && view.PageSize.Height>0,$"dialog {checkedDialogs} actually contains loaded document");
-                // These keys must not change zoom inside the dialog, because the dialog reader
-                // does not take keyboard commands.
-                float originalZoom=view.ZoomFactor; foreach(string key in new[]{"End","Down","PageDown","Right","Add","+"}) view.ActivateKeyboardTarget(key);
-                Check(view.ZoomFactor==originalZoom,$"dialog {checkedDialogs} keyboard commands are inert");
-                checkedDialogs++;
-                dialogChecked=true;
-            };
+            var previews=new kf{edi=new kd{report=report,output=output,ede=this}};
+            auditReadDialog=previews.edj;
             homeFiles.Add(source); chosenFiles.Add(source); BuildDocumentHome(); root.UpdateLayout(); await Task.Delay(1500);
-            Click("Perluas preview",root);
+            InvokeNamedButton("Perluas preview",root);
             // Wait up to 150 × 100 ms = 15 s for the hook, and stop early on a recorded failure.
-            for(int i=0;i<150 && !dialogChecked && dialogFailure==null;i++) await Task.Delay(100);
-            Check(dialogChecked && dialogFailure==null,"home enlarged preview exercises shared scroll: "+dialogFailure);
+            for(int i=0;i<150 && !previews.dialogChecked && previews.dialogFailure==null;i++) await Task.Delay(100);
+            Check(previews.dialogChecked && previews.dialogFailure==null,"home enlarged preview exercises shared scroll: "+previews.dialogFailure);
             // Wait up to 3 s for the dialog to close before checking that the selection survived.
             for(int i=0;i<30 && messageOpen;i++) await Task.Delay(100);
             Check(!messageOpen && chosenFiles.Contains(source),"home preview closes without changing document selection");
             ShowUnifiedResult([source],"Synthetic saved result",ShowHome); root.UpdateLayout(); await Task.Delay(300);
-            Click("Buka hasil",root);
+            InvokeNamedButton("Buka hasil",root);
             for(int i=0;i<150 && pdfReader?.ReaderSource!=Path.GetFullPath(source);i++) await Task.Delay(100);
             // checkedDialogs must still be 1. "Buka hasil" has to open the full reader, not
             // another preview dialog.
-            Check(pdfReader?.ReaderSource==Path.GetFullPath(source) && pdfReader.Visible && checkedDialogs==1,"actual saved-result button opens exact result in full GARNOTIA reader");
+            Check(pdfReader?.ReaderSource==Path.GetFullPath(source) && pdfReader.Visible && previews.checkedDialogs==1,"actual saved-result button opens exact result in full GARNOTIA reader");
             ShowUnifiedResult([source,editable],"Synthetic saved results",ShowHome); root.UpdateLayout(); await Task.Delay(300);
-            Click("Preview hasil",root);
-            for(int i=0;i<150 && checkedDialogs<2 && dialogFailure==null;i++) await Task.Delay(100);
-            Check(checkedDialogs==2 && dialogFailure==null,$"explicit result preview exercises shared native preview (count={checkedDialogs}, failure={dialogFailure})");
+            InvokeNamedButton("Preview hasil",root);
+            for(int i=0;i<150 && previews.checkedDialogs<2 && previews.dialogFailure==null;i++) await Task.Delay(100);
+            Check(previews.checkedDialogs==2 && previews.dialogFailure==null,$"explicit result preview exercises shared native preview (count={previews.checkedDialogs}, failure={previews.dialogFailure})");
             for(int i=0;i<30 && messageOpen;i++) await Task.Delay(100);
             BeginScreen("Preview audit","Synthetic fixture"); SetHistoryPageVisible(false);
             var sourcePanel=PreviewPanel(source,0,0,""); body.Children.Add(sourcePanel); root.UpdateLayout(); await Task.Delay(1200);
             // First throws when no zoom-enabled ScrollViewer exists. The catch block then records
             // that as a FAIL.
-            ScrollViewer scroll=PreviewScrolls(sourcePanel).OfType<ScrollViewer>().First(v=>v.ZoomMode==ZoomMode.Enabled);
+            ScrollViewer scroll=Descendants(sourcePanel).OfType<ScrollViewer>().First(v=>v.ZoomMode==ZoomMode.Enabled);
             Check(scroll.Content is Canvas && scroll.ScrollableHeight>0,"tool source PreviewPanel uses continuous document surface");
-            await Shot("tool-source-preview");
+            await previews.edi.edg("tool-source-preview");
             body.Children.Clear(); await Task.Delay(200);
             // The ScrollViewer reference is kept after the panel is removed, so this shows that
             // removal empties the canvas of page frames.
             Check(((Canvas)scroll.Content).Children.Count==0,"removing source preview releases document frames");
             var resultPanel=PreviewPanel(source,0,0,""); body.Children.Add(resultPanel); root.UpdateLayout(); await Task.Delay(1200);
-            Check(PreviewScrolls(resultPanel).OfType<ScrollViewer>().Any(v=>v.ZoomMode==ZoomMode.Enabled && v.Content is Canvas),"saved result factory reuses shared reader");
+            Check(Descendants(resultPanel).OfType<ScrollViewer>().Any(v=>v.ZoomMode==ZoomMode.Enabled && v.Content is Canvas),"saved result factory reuses shared reader");
             body.Children.Clear();
             await OpenEditorDocumentAsync(editable); await Task.Delay(300);
             // The editor runs its own checks through the same Check and hook, which accounts for
             // the last three dialogs.
             await liveEditor.AuditReadPreviewDraftAsync(Check);
-            Check(checkedDialogs==5 && dialogFailure==null,"editor source dialogs pass embedded scroll checks for object, inline and original-text drafts");
+            Check(previews.checkedDialogs==5 && previews.dialogFailure==null,"editor source dialogs pass embedded scroll checks for object, inline and original-text drafts");
             Check(new System.Security.Cryptography.SHA256Managed().ComputeHash(File.ReadAllBytes(source)).SequenceEqual(originalHash),"preview entry points leave source SHA256 unchanged");
             Check(new System.Security.Cryptography.SHA256Managed().ComputeHash(File.ReadAllBytes(editable)).SequenceEqual(editableHash),"original-text draft preview leaves editable source SHA256 unchanged");
             report.Add("MANUAL_REQUIRED physical mouse/touchpad/pinch, screen reader UAT; editor source read excludes unsaved draft appearance");
@@ -121,70 +106,59 @@ internal sealed partial class MainWindow : Window
         catch(Exception error){report.Add("FAIL "+error.Message);Environment.ExitCode=1;}
         finally{auditReadDialog=null;libraryTestPath=null;await File.WriteAllLinesAsync(Path.Combine(output,"audit.txt"),report);}
     }
-    Task ShowReadPreviewDialogAsync(string input,PdfDocument? loaded=null,int page=0,string? explanation=null)
-    {
-        var dialogInput=FilePathAccess.Authorize(Path.GetFullPath(input),output:false);
-        // Under the audit hook the initial flash is hidden, so the checks see the loaded page.
-        var view=FreshReader(dialogInput,loaded,page,hideInitialFlash:auditReadDialog!=null);
-        ContentDialog dialog=new(){XamlRoot=Content.XamlRoot,Title=Path.GetFileName(input),CloseButtonText="Tutup",DefaultButton=ContentDialogButton.Close,MaxWidth=1240,MinWidth=560};
-        dialog.Opened+=async(_,_)=>{if(auditReadDialog!=null)await auditReadDialog(view);};
-        // With the audit hook set, the explanation and the window-size tracking are skipped, so
-        // the hook sees the dialog as it opened.
-        dialog.Loaded+=(_,_)=>{if(auditReadDialog!=null)return;if(explanation!=null)MainWindow.Info(root,explanation);Content.XamlRoot.Changed+=ResizeInitialPreview;ResizeInitialPreview(Content.XamlRoot,null!);};
-        // Unhook the resize handler and end the dialog's own reader when the dialog leaves the
-        // tree.
-        dialog.Unloaded+=(_,_)=>{Content.XamlRoot.Changed-=ResizeInitialPreview;EndDocumentReader(view);};
-        // Return the ShowAsync task so callers resume only after the dialog closes.
-        BeginContentDialog(dialog,view.DocumentEphemeral); return dialog.ShowAsync().AsTask();
-    }
+    /// <summary>
+    /// The dialog itself is ShowReadPreviewAsync (21.xaml.cs); this keeps the name and defaults
+    /// its callers use.
+    /// </summary>
+    Task ShowReadPreviewDialogAsync(string input,PdfDocument? loaded=null,int page=0,string? explanation=null)=>ShowReadPreviewAsync(input,loaded,page,explanation);
     internal async Task AuditReleaseNotesAsync()
     {
         string output=Path.Combine(AppContext.BaseDirectory,"release-notes-audit"); Directory.CreateDirectory(output);
         List<string> report=[]; void Check(bool condition,string label)=>report.Add((condition?"PASS ":"FAIL ")+label);
         try{
             var notes=ReleaseNotes.Read(AppContext.BaseDirectory,ApplicationVersion.Running().ProductVersion); Check(notes!=null,"offline bundled notes read without network");
-            ShowHome(); await TestReady();
+            ShowHome(); await SettleAsync();
             // Toggle each blocking flag alone and restore it right after, so each check isolates
             // one reason for deferral.
             run.Focus(FocusState.Programmatic); messageOpen=true; Check(!ReleaseNotesStartupSafe,"safety or recovery modal defers startup"); messageOpen=false;
-            importing=true; Check(!ReleaseNotesStartupSafe,"processing defers startup"); importing=false; ShowSettings(); await TestReady(); Check(!ReleaseNotesStartupSafe,"active settings interaction defers startup");
+            importing=true; Check(!ReleaseNotesStartupSafe,"processing defers startup"); importing=false; ShowSettings(); await SettleAsync(); Check(!ReleaseNotesStartupSafe,"active settings interaction defers startup");
             var opener=Descendants(root).OfType<Button>().Single(b=>AutomationProperties.GetName(b)=="Tentang OBSABEX GARNOTIA");
             // The target BuildId differs from the running one, so the check below can show that
             // the build ID never appears in the dialog text.
             var next=ApplicationVersion.Running() with{BuildId="20261004-140000-bbbbbbbb"};
             // Heights are 1000 for the wide layout and 650 for the two narrow ones.
             foreach(int width in new[]{1440,820,620}){
-                AppWindow.Resize(new Windows.Graphics.SizeInt32(width,width==1440?1000:650)); await TestReady(); opener.Focus(FocusState.Programmatic);
+                AppWindow.Resize(new Windows.Graphics.SizeInt32(width,width==1440?1000:650)); await SettleAsync(); opener.Focus(FocusState.Programmatic);
                 // The confirmation is not awaited here. It is awaited only after the dialogs are
                 // closed, further down.
                 var confirmation=ConfirmNotesUpdateAsync("Update lokal tersedia",next,notes,"Pasang update","Dokumen tetap lokal. Versi lama dipertahankan.");
-                await TestReady(); var dialog=await CurrentDialogAsync(); var texts=Descendants(dialog).OfType<TextBlock>().Select(t=>t.Text).ToArray();
+                await SettleAsync(); var dialog=await FindOpenDialogAsync(); var texts=Descendants(dialog).OfType<TextBlock>().Select(t=>t.Text).ToArray();
                 Check(texts.Any(t=>t=="Versi saat ini: "+SafeRunningVersion())&&texts.Any(t=>t=="Versi tujuan: "+next.Display),"running and chosen identity "+width); Check(notes.Releases[0].Summary.All(t=>texts.Contains("• "+t)),"exact summary "+width); Check(!texts.Any(t=>t.Contains(next.BuildId,StringComparison.Ordinal)),"technical build hidden "+width); Check(dialog.DefaultButton==ContentDialogButton.Close,"safe cancel default "+width);
                 var details=Descendants(dialog).OfType<Button>().Single(b=>AutomationProperties.GetName(b)=="Lihat detail perubahan"); Check(details.IsEnabled&&details.MinHeight>=0,"accessible detail action "+width);
-                await capWith(dialog,"before-update-"+width); InvokeButton(details); await TestReady(); dialog=await CurrentDialogAsync(); texts=Descendants(dialog).OfType<TextBlock>().Select(t=>t.Text).ToArray();
+                await CapturePanelAsync(report,output,dialog,"before-update-"+width); InvokeButton(details); await SettleAsync(); dialog=await FindOpenDialogAsync(); texts=Descendants(dialog).OfType<TextBlock>().Select(t=>t.Text).ToArray();
                 // The expected heading count for each category is the number of releases with
                 // entries in it. Empty categories must add no heading.
                 var categories=new[]{("Fitur baru",notes.Releases.Count(r=>r.Features.Length>0)),("Peningkatan",notes.Releases.Count(r=>r.Improvements.Length>0)),("Perbaikan",notes.Releases.Count(r=>r.Fixes.Length>0)),("Batasan yang diketahui",notes.Releases.Count(r=>r.Limitations.Length>0))};
                 Check(dialog.Title as string=="Riwayat versi" && categories.All(category=>texts.Count(t=>t==category.Item1)==category.Item2),"details shows populated categories and hides empty categories "+width);
                 var scroll=(ScrollViewer)dialog.Content!; Check(scroll.HorizontalScrollBarVisibility==ScrollBarVisibility.Disabled,"wrapped history "+width);
-                await capWith(dialog,"history-top-"+width); scroll.ChangeView(null,scroll.ScrollableHeight,null);
+                await CapturePanelAsync(report,output,dialog,"history-top-"+width); scroll.ChangeView(null,scroll.ScrollableHeight,null);
                 // The first Hide closes the history dialog and brings the confirmation back. The
                 // second Hide cancels it, so accepted must be false.
-                await capWith(dialog,"history-bottom-"+width); dialog.Hide(); await TestReady(); dialog=await CurrentDialogAsync(); dialog.Hide(); bool accepted=await confirmation;
+                await CapturePanelAsync(report,output,dialog,"history-bottom-"+width); dialog.Hide(); await SettleAsync(); dialog=await FindOpenDialogAsync(); dialog.Hide(); bool accepted=await confirmation;
                 Check(!accepted,"detail returns to exact confirmation then cancel "+width); Check(!messageOpen&&FocusManager.GetFocusedElement(root.XamlRoot)==opener,"focus restored "+width);
             }
             // Only the startup panel may record a version as seen. The confirmation and history
             // flows above must leave the viewed list empty.
             var viewedBefore=ReleaseNotes.ReadViewed(ReleaseViewedPath); Check(viewedBefore.Versions.Length==0,"confirmation/history do not acknowledge startup panel");
-            opener.Focus(FocusState.Programmatic); var startup=ShowStartupNotesAsync(notes); await TestReady(); var panelDialog=await CurrentDialogAsync();
+            opener.Focus(FocusState.Programmatic); var startup=ShowStartupNotesAsync(notes); await SettleAsync(); var panelDialog=await FindOpenDialogAsync();
             Check(panelDialog.Title as string=="Yang baru di GARNOTIA "+notes.ProductVersion,"actual running product startup heading"); Check(panelDialog.CloseButtonText=="Mulai menggunakan" && panelDialog.PrimaryButtonText=="Lihat detail perubahan","startup actions");
-            Check(ReleaseNotes.ReadViewed(ReleaseViewedPath).Versions.Contains(notes.ProductVersion),"successful display persists seen version"); await capWith(panelDialog,"after-startup-620"); panelDialog.Hide(); await startup;
+            Check(ReleaseNotes.ReadViewed(ReleaseViewedPath).Versions.Contains(notes.ProductVersion),"successful display persists seen version"); await CapturePanelAsync(report,output,panelDialog,"after-startup-620"); panelDialog.Hide(); await startup;
             Check(!messageOpen&&FocusManager.GetFocusedElement(root.XamlRoot)==opener,"startup dismiss restores focus");
-            ShowAboutDrawer(opener); await TestReady(); Check(aboutButtons.Any(b=>AutomationProperties.GetName(b)=="Riwayat versi"),"About history available after acknowledgment");
-            InvokeButton(aboutButtons.Single(b=>AutomationProperties.GetName(b)=="Riwayat versi")); await TestReady(); var history=await CurrentDialogAsync(); Check(aboutOverlay==null && history.Title as string=="Riwayat versi","About closes before history"); history.Hide();
+            ShowAboutDrawer(opener); await SettleAsync(); Check(aboutButtons.Any(b=>AutomationProperties.GetName(b)=="Riwayat versi"),"About history available after acknowledgment");
+            InvokeButton(aboutButtons.Single(b=>AutomationProperties.GetName(b)=="Riwayat versi")); await SettleAsync(); var history=await FindOpenDialogAsync(); Check(aboutOverlay==null && history.Title as string=="Riwayat versi","About closes before history"); history.Hide();
             // An identity with no product version has no matching notes. Both the summary and the
             // details must show the unavailable text, never the running catalog.
-            await TestReady(); var fallback=ConfirmNotesUpdateAsync("Update lokal tersedia",new ApplicationVersion.Identity(null,null,"20261004-150000-cccccccc"),null,"Pasang update","Paket lama."); await TestReady(); var missing=await CurrentDialogAsync(); Check(Descendants(missing).OfType<TextBlock>().Any(t=>t.Text.Contains("Catatan perubahan untuk paket ini belum tersedia. Versi dan pemeriksaan integritas tetap berlaku.",StringComparison.Ordinal)),"honest unavailable selected notes"); InvokeButton(Descendants(missing).OfType<Button>().Single(b=>AutomationProperties.GetName(b)=="Lihat detail perubahan")); await TestReady(); missing=await CurrentDialogAsync(); Check(Descendants(missing).OfType<TextBlock>().Any(t=>t.Text=="Catatan perubahan untuk paket ini belum tersedia. Versi dan pemeriksaan integritas tetap berlaku.") && !Descendants(missing).OfType<TextBlock>().Any(t=>t.Text=="Perbaikan"),"legacy selected details never uses current notes"); missing.Hide(); await TestReady(); (await CurrentDialogAsync()).Hide(); await fallback;
+            await SettleAsync(); var fallback=ConfirmNotesUpdateAsync("Update lokal tersedia",new ApplicationVersion.Identity(null,null,"20261004-150000-cccccccc"),null,"Pasang update","Paket lama."); await SettleAsync(); var missing=await FindOpenDialogAsync(); Check(Descendants(missing).OfType<TextBlock>().Any(t=>t.Text.Contains("Catatan perubahan untuk paket ini belum tersedia. Versi dan pemeriksaan integritas tetap berlaku.",StringComparison.Ordinal)),"honest unavailable selected notes"); InvokeButton(Descendants(missing).OfType<Button>().Single(b=>AutomationProperties.GetName(b)=="Lihat detail perubahan")); await SettleAsync(); missing=await FindOpenDialogAsync(); Check(Descendants(missing).OfType<TextBlock>().Any(t=>t.Text=="Catatan perubahan untuk paket ini belum tersedia. Versi dan pemeriksaan integritas tetap berlaku.") && !Descendants(missing).OfType<TextBlock>().Any(t=>t.Text=="Perbaikan"),"legacy selected details never uses current notes"); missing.Hide(); await SettleAsync(); (await FindOpenDialogAsync()).Hide(); await fallback;
             report.Add("LIMIT Physical keyboard/pointer/DPI/multimonitor/screen-reader UAT not performed; native automation and real rendered controls only.");
         }catch(Exception error){report.Add("FAIL "+error.GetType().Name+": "+error.Message);}
         // The exit code is 1 when any line starts with FAIL, and 0 otherwise.
@@ -211,30 +185,17 @@ internal sealed partial class MainWindow : Window
         // A release date must be exactly yyyy-MM-dd or ParseExact throws. It is shown as a long
         // date in the id-ID culture.
         if(notes==null||notes.Releases.Length==0)content.Children.Add(Copy("Catatan perubahan untuk paket ini belum tersedia. Versi dan pemeriksaan integritas tetap berlaku.",14));
-        else foreach(var release in notes.Releases){content.Children.Add(new TextBlock{Text="GARNOTIA "+release.ProductVersion+" · "+DateOnly.ParseExact(release.Date,"yyyy-MM-dd").ToString("d MMMM yyyy",CultureInfo.GetCultureInfo("id-ID")),FontSize=21,FontWeight=FontWeights.SemiBold,TextWrapping=TextWrapping.Wrap});AddReleaseCategory("Fitur baru",release.Features,content);AddReleaseCategory("Peningkatan",release.Improvements,content);AddReleaseCategory("Perbaikan",release.Fixes,content);AddReleaseCategory("Batasan yang diketahui",release.Limitations,content);}
+        else foreach(var release in notes.Releases){content.Children.Add(new TextBlock{Text="GARNOTIA "+release.ProductVersion+" · "+DateOnly.ParseExact(release.Date,"yyyy-MM-dd").ToString("d MMMM yyyy",CultureInfo.GetCultureInfo("id-ID")),FontSize=21,FontWeight=FontWeights.SemiBold,TextWrapping=TextWrapping.Wrap});AddSection("Fitur baru",release.Features,content);AddSection("Peningkatan",release.Improvements,content);AddSection("Perbaikan",release.Fixes,content);AddSection("Batasan yang diketahui",release.Limitations,content);}
         await ShowNotesDialogAsync("Riwayat versi",content,"Tutup");
     }
     /// <summary>
-    /// Close is the default button. Disabling horizontal scrolling makes long notes wrap. The
-    /// dialog is shown only after ReadModalAsync completes, and it continues on the UI context
-    /// because ShowAsync needs the UI thread.
+    /// Close is the default button. Disabling horizontal scrolling makes long notes wrap. Like
+    /// PromptAppUpdateAsync, messageOpen is held while the dialog is up and the earlier focus is
+    /// restored when it closes.
     /// </summary>
-    Task<ContentDialogResult> ShowNotesDialogAsync(string title,StackPanel content,string close,string? primary=null,Action? displayed=null){var item=new ContentDialog{XamlRoot=Content.XamlRoot,Title=title,CloseButtonText=close,PrimaryButtonText=primary??"",DefaultButton=ContentDialogButton.Close,MaxWidth=720,MinWidth=560,MaxHeight=760,Content=new ScrollViewer{HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Padding=new Thickness(0,0,12,0),Content=content}};AutomationProperties.SetName(item,title);if(displayed!=null)item.Opened+=(_,_)=>displayed();BeginContentDialog(item,title.StartsWith("Riwayat",StringComparison.Ordinal)?"notes-history:swarm-notes-actions":"notes:swarm-notes-actions");return ReadModalAsync(item).ContinueWith(_=>item.ShowAsync().AsTask(),TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();}
-    Task<bool> ConfirmNotesUpdateAsync(string title,ApplicationVersion.Identity next,ReleaseNotes.Catalog? notes,string action,string explanation)
-    {
-        while(true)
-        {
-            var content=new StackPanel{Spacing=14};content.Children.Add(Copy(explanation,14));content.Children.Add(Copy("Pembaruan ini tidak mengirim dokumen, data pekerjaan, atau file pribadi. Jika pemasangan dibatalkan atau gagal, GARNOTIA tetap menggunakan versi saat ini.",14));
-            // Notes appear only when the catalog's version matches the target version. Otherwise
-            // the unavailable text is shown, so notes for another version are never presented as
-            // the target's.
-            if(notes==null || next.ProductVersion!=notes.ProductVersion)
-                content.Children.Add(Copy("Catatan perubahan untuk paket ini belum tersedia. Versi dan pemeriksaan integritas tetap berlaku.",14));
-            else{content.Children.Add(NotesSummary(notes));Button details=new(){Content="Lihat detail perubahan"};AutomationProperties.SetName(details,"Lihat detail perubahan");details.Click+=delegate{InvokeButton(details);var nextContent=new StackPanel{Spacing=16};AddReleaseCategory("Fitur baru",notes.Releases[0].Features,nextContent);AddReleaseCategory("Peningkatan",notes.Releases[0].Improvements,nextContent);AddReleaseCategory("Perbaikan",notes.Releases[0].Fixes,nextContent);AddReleaseCategory("Batasan yang diketahui",notes.Releases[0].Limitations,nextContent);_=ShowNotesDialogAsync("Riwayat versi",nextContent,"Tutup");};content.Children.Add(details);content.Children.Add(Copy("Detail menampilkan catatan rilis terpilih dan batasan yang diketahui. Informasi bawaan lengkap tetap ada di aplikasi.",14));}
-            // The dialog lists the running version and the target's Display text, and it never
-            // lists the raw build ID.
-            var task=Confirm(title,"Versi saat ini: "+SafeRunningVersion()+"\nVersi tujuan: "+next.Display,content,action,"Batal");
-            return task;
-        }
-    }
+    async Task<ContentDialogResult> ShowNotesDialogAsync(string title,StackPanel content,string close,string? primary=null,Action? displayed=null){var item=new ContentDialog{XamlRoot=Content.XamlRoot,Title=title,CloseButtonText=close,PrimaryButtonText=primary??"",DefaultButton=ContentDialogButton.Close,MaxWidth=720,MinWidth=560,MaxHeight=760,Content=new ScrollViewer{HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Padding=new Thickness(0,0,12,0),Content=content}};AutomationProperties.SetName(item,title);if(displayed!=null)item.Opened+=(_,_)=>displayed();var previousFocus=FocusManager.GetFocusedElement(root.XamlRoot) as Control;messageOpen=true;try{return await item.ShowAsync();}finally{messageOpen=false;previousFocus?.Focus(FocusState.Programmatic);}}
+    /// <summary>
+    /// The prompt itself is PromptAppUpdateAsync (19.xaml.cs); this keeps the name its callers use.
+    /// </summary>
+    Task<bool> ConfirmNotesUpdateAsync(string title,ApplicationVersion.Identity next,ReleaseNotes.Catalog? notes,string action,string explanation)=>PromptAppUpdateAsync(title,next,notes,action,explanation);
 }

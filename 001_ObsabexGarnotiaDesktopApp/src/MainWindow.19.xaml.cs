@@ -215,6 +215,27 @@ internal sealed partial class MainWindow : Window
     }
  }
 
+ /// <summary>
+ /// The notice holds the saved path itself, so Buka hasil and the folder action still reach the
+ /// file after the session and resultPath are cleared. It sits above the empty start card.
+ /// </summary>
+ void ShowMergeClosedSavedNotice(string savedPath, bool organize)
+ {
+    var scope = new ResultBannerScope { owner = this, immutablePath = savedPath, statusLine = HistoryText("", 13, muted: true) };
+    scope.statusLine.Visibility = Visibility.Collapsed;
+    var open = HistoryButton("file-text", "Buka hasil", true, true);
+    var folder = HistoryButton("folder", "Tampilkan di folder", true);
+    open.Click += scope.OpenClick;
+    folder.Click += scope.RevealClick;
+    var content = new StackPanel { Spacing = 8 };
+    content.Children.Add(HistoryText((organize ? "Susunan PDF tersimpan: " : "PDF gabungan tersimpan: ") + Path.GetFileName(savedPath), 15, strong: true));
+    content.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { open, folder } });
+    content.Children.Add(scope.statusLine);
+    scope.banner = new Border { Child = content, Padding = new Thickness(16), CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), BorderBrush = Brush(73, 168, 108), Background = Brush(241, 250, 245) };
+    scope.banner.Tag = new MergeClosedNoticeState(savedPath, open, folder, scope.statusLine, scope.OpenResultAsync, scope.RevealResult);
+    this.body.Children.Insert(Math.Max(0, this.body.Children.IndexOf(this.emptyPanel)), scope.banner);
+ }
+
  async Task ConfigurePdfDefaultAsync()
  {
     // Ignores repeat clicks while a run is active, and never opens Settings over an open message.

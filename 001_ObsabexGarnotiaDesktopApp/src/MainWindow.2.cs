@@ -17,7 +17,7 @@ using Windows.UI.ViewManagement;
 namespace Obsabex.Garnotia.Desktop.App;
 sealed partial class MainWindow:Window {
  AppExitDialogView BuildAppExitConfirmation() {
-  var s=new AppExitDialogState();
+  var s=new ExitDialogSession();
   s.owner=this;
   var high=new AccessibilitySettings().HighContrast;
   var uiSettings=new UISettings();
@@ -50,8 +50,8 @@ sealed partial class MainWindow:Window {
   Grid.SetColumn(s.words,1);
   layout.Children.Add(s.words);
   s.content.Children.Add(layout);
-  s.exit=Button("AppExitConfirm","Keluar dari GARNOTIA");
-  s.back=Button("AppExitReturn","Kembali ke aplikasi");
+  s.exit=NamedButton("AppExitConfirm","Keluar dari GARNOTIA");
+  s.back=NamedButton("AppExitReturn","Kembali ke aplikasi");
   var destructive=new ResourceDictionary();
   destructive["ButtonBackground"]=Brush(255,241,242);
   destructive["ButtonBorderBrush"]=Brush(245,182,189);
@@ -89,14 +89,14 @@ sealed partial class MainWindow:Window {
   s.view=new AppExitDialogView{Dialog=s.dialog,Exit=s.exit,Return=s.back};
   // Close and key-hold state is reset before any handler can run.
   s.closing=false; s.heldRetainKeys=new HashSet<VirtualKey>(); s.retainRequested=false;
-  s.exit.Click+=s.Exit;
-  s.back.Click+=s.Return;
+  s.exit.Click+=s.ExitClicked;
+  s.back.Click+=s.BackClicked;
   // Passing true delivers key events even after a child control has marked them handled.
-  s.dialog.AddHandler(UIElement.PreviewKeyDownEvent,new KeyEventHandler(s.HandleKeyDown),true);
-  s.dialog.AddHandler(UIElement.PreviewKeyUpEvent,new KeyEventHandler(s.HandleKeyUp),true);
+  s.dialog.AddHandler(UIElement.PreviewKeyDownEvent,new KeyEventHandler(s.KeyPressed),true);
+  s.dialog.AddHandler(UIElement.PreviewKeyUpEvent,new KeyEventHandler(s.KeyReleased),true);
   s.EnableProtectedFilter();
-  s.dialog.Opened+=s.Registered;
-  s.dialog.Closed+=s.Closed;
+  s.dialog.Opened+=s.DialogOpened;
+  s.dialog.Closed+=s.DialogClosed;
   return s.view;
  }
  async Task AuditAppExitRetentionAsync(Action<bool,string> check) {
@@ -106,13 +106,13 @@ sealed partial class MainWindow:Window {
   var returning=ConfirmCloseAsync();
   // The delay gives the dialog time to open before the tree is searched.
   await Task.Delay(300);
-  check(Descendants(OpenContentDialog()).OfType<Button>().Any(b=>b.Name=="AppExitReturn"),"main close uses universal exit dialog");
+  check(Descendants(Dialog()).OfType<Button>().Any(b=>b.Name=="AppExitReturn"),"main close uses universal exit dialog");
   // A second close request while the dialog is open must finish without opening another dialog; it
   // is awaited before the first dialog is answered.
   var duplicate=ConfirmCloseAsync();
   await duplicate;
   check(messageOpen&&!allowClose,"reentrant close retains single dialog and close authority");
-  ClickDialogButton("AppExitReturn");
+  Invoke("AppExitReturn");
   await returning;
   var after=CurrentToolDraft();
   // Record equality compares Files by reference, so Files is checked by sequence and then copied
@@ -127,8 +127,8 @@ sealed partial class MainWindow:Window {
    active=operation;
    var refusal=ConfirmCloseAsync();
    await Task.Delay(300);
-   check(OpenContentDialog().Title as string=="Pekerjaan sedang berjalan","busy main exit refuses universal confirmation");
-   ClickDialogButton("CloseButton");
+   check(Dialog().Title as string=="Pekerjaan sedang berjalan","busy main exit refuses universal confirmation");
+   Invoke("CloseButton");
    await refusal;
    // Refusing to exit must leave the running work uncancelled.
    check(!allowClose&&!operation.IsCancellationRequested,"busy refusal neither cancels work nor authorizes exit");
@@ -181,22 +181,22 @@ sealed partial class MainWindow:Window {
   toolbar.ColumnDefinitions.Add(new ColumnDefinition());
   toolbar.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
   var navigation=new StackPanel{Orientation=Orientation.Horizontal,Spacing=5};
-  backButton=NavigationButton("\uE72B","Kembali · Alt+←",()=>_=Navigate(-1));
-  forwardButton=NavigationButton("\uE72A","Maju · Alt+→",()=>_=Navigate(1));
+  backButton=NavigationButton("\uE72B","Kembali · Alt+←",()=>Travel(-1));
+  forwardButton=NavigationButton("\uE72A","Maju · Alt+→",()=>Travel(1));
   navigation.Children.Add(backButton);
   navigation.Children.Add(forwardButton);
   var home=new Button{Content=IconLabel("\uE80F","Beranda"),MinHeight=49,Padding=new Thickness(13,11,13,11),Background=Brush(255,255,255),Foreground=Brush(7,103,220),BorderThickness=new Thickness(0,0,0,3),BorderBrush=Brush(7,103,220)};
-  centeredHomeNavigation=home;home.Click+=(_,_)=>ShowWelcome();
+  centeredHomeNavigation=home;home.Click+=(_,_)=>ShowHome();
   navigation.Children.Add(home);
-  AddNavigationShortcut(navigation,VirtualKey.Left,()=>_=Navigate(-1));
-  AddNavigationShortcut(navigation,VirtualKey.Right,()=>_=Navigate(1));
+  AddNavigationShortcut(navigation,VirtualKey.Left,()=>Travel(-1));
+  AddNavigationShortcut(navigation,VirtualKey.Right,()=>Travel(1));
   toolbar.Children.Add(navigation);
   var actions=new StackPanel{Orientation=Orientation.Horizontal,Spacing=5,VerticalAlignment=VerticalAlignment.Center};
-  var history=HistoryButton("history","Riwayat",true,false);history.Click+=(_,_)=>_=ShowHistoryPage();actions.Children.Add(history);
+  var history=HistoryButton("history","Riwayat",true,false);history.Click+=(_,_)=>ShowHistory();actions.Children.Add(history);
   var menu=new Button{Content=IconLabel("\uE700","Menu"),BorderThickness=new Thickness(0),Background=Brush(255,255,255),MinHeight=40};
   var flyout=new MenuFlyout();
   void AddActionItem(string text,Action action){var item=new MenuFlyoutItem{Text=text};item.Click+=(_,_)=>action();flyout.Items.Add(item);}
-  AddActionItem("Dokumen sesi",()=>_=ShowDocumentSession());
+  AddActionItem("Dokumen sesi",BuildDocumentHome);
   AddActionItem("Pengaturan",ShowSettings);AddActionItem("Bantuan",ShowHelp);AddActionItem("Assistant",ShowAssistant);AddActionItem("Administrasi",ShowAdmin);
   var desktop=BuildDesktopMenu();
   // Single throws unless the desktop menu holds exactly one MenuBar.

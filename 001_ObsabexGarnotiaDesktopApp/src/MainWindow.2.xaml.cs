@@ -94,11 +94,11 @@ internal sealed partial class MainWindow : Window
         inputArea.Children.Add(Copy("Klik halaman yang akan dihapus. Klik lagi untuk membatalkan pilihan. Anda juga dapat menjatuhkan satu PDF di sini.", 14));
         sourcePreviewHost = new StackPanel { Spacing = 10 };
         inputArea.Children.Add(sourcePreviewHost);
-        sourcePreviewHost.Loaded += async (_, _) => await RefreshRemoveSourceAsync();
+        sourcePreviewHost.Loaded += async (_, _) => await LoadRemovePreviewAsync();
         inputArea.AllowDrop = true;
         // A drop is accepted only while no file is loaded.
         inputArea.DragOver += (_, e) => e.AcceptedOperation = files.Count == 0 ? DataPackageOperation.Copy : DataPackageOperation.None;
-        inputArea.Drop += async (_, e) => { if (e.DataView.Contains(StandardDataFormats.StorageItems)) await AcceptRemoveFileAsync(await e.DataView.GetStorageItemsAsync()); };
+        inputArea.Drop += async (_, e) => { if (e.DataView.Contains(StandardDataFormats.StorageItems)) await AcceptRemoveDropAsync(await e.DataView.GetStorageItemsAsync()); };
         var paste = new KeyboardAccelerator { Key = Windows.System.VirtualKey.V, Modifiers = Windows.System.VirtualKeyModifiers.Control };
         paste.Invoked += async (_, e) => { e.Handled = true; await PasteRemoveFileAsync(); };
         inputArea.KeyboardAccelerators.Add(paste);
@@ -114,7 +114,7 @@ internal sealed partial class MainWindow : Window
         var passwordPanel = new StackPanel { Spacing = 8 };
         passwordPanel.Children.Add(password);
         var passwordButton = new Button { Content = "Muat ulang preview" };
-        passwordButton.Click += async (_, _) => await RefreshRemoveSourceAsync();
+        passwordButton.Click += async (_, _) => await LoadRemovePreviewAsync();
         passwordPanel.Children.Add(passwordButton);
         toolOptions.Children.Add(new Expander { Header = "PDF dengan kata sandi", Content = passwordPanel, HorizontalAlignment = HorizontalAlignment.Stretch });
         toolOptions.Children.Add(outputName);
@@ -260,7 +260,7 @@ internal sealed partial class MainWindow : Window
         body.Children.Clear();
         // Size shown in KB with one decimal: 153600 bytes gives "150.0 KB", with the separator
         // following the current culture.
-        ShowUnifiedResult([target], $"{reply.Pages} halaman · {reply.Bytes / 1024d:N1} KB", () => ShowFinalScreen(), null,
+        ShowUnifiedResult([target], $"{reply.Pages} halaman · {reply.Bytes / 1024d:N1} KB", ShowActivity, null,
             null, null);
     }
 }

@@ -47,7 +47,7 @@ sealed partial class MainWindow : Window
             // An open editor or reader takes the paste before any other screen is considered.
             if (liveEditor?.Visible == true)
             {
-                await liveEditor.PasteAsync();
+                await liveEditor.PasteOrganizerFilesAsync();
                 return;
             }
             if (pdfReader?.Visible == true)
@@ -77,13 +77,13 @@ sealed partial class MainWindow : Window
                 return;
             }
             if (emptyPanel?.IsLoaded == true) { await PasteEmptyToolAsync(); return; }
-            if (organizerVisible) { await PasteOrganizerAsync(); return; }
+            if (organizerVisible) { await PasteOrganizerFiles(); return; }
             if (toolWorkspace?.IsLoaded == true && selected?.Available == true)
             {
                 if (selected.Id == "merge") await PasteMergeAsync();
                 else if (selected.Id == "remove") await PasteRemoveFileAsync();
                 else if (selected.Id == "extract") await PasteExtractFileAsync();
-                else await PasteSourceAsync();
+                else await PasteFiles();
                 return;
             }
             if (!homeEntries.IsLoaded) ShowHome();

@@ -361,6 +361,25 @@ sealed partial class MainWindow : Window
         libraryTestPath = Path.Combine(output, "isolated-library.json");
         libraryUnreadable = false;
         var report = new List<string>();
+        void CheckAudit(List<string> log, bool ok, string label) { log.Add((ok ? "PASS " : "FAIL ") + label); if (!ok) Environment.ExitCode = 1; }
+        Button[] AuditButtons(string name) => Descendants(root).OfType<Button>().Where(b => AutomationProperties.GetName(b) == name).ToArray();
+        async Task ShowAuditResultsAsync(string[] paths) { ShowUnifiedResult(paths, "Hasil sintetis", ShowHome); await SettleAsync(); }
+        // The open action must show exactly that result in the reader; waits up to 15 s for it.
+        async Task VerifyOpenResultAsync(List<string> log, Button open, string path)
+        {
+            InvokeButton(open);
+            for (var i = 0; i < 150 && pdfReader?.ReaderSource != path; i++) await Task.Delay(100);
+            CheckAudit(log, pdfReader?.ReaderSource == path && pdfReader.Visible, "open result shows exact file in reader " + Path.GetFileName(path));
+        }
+        // With no printer the dialog must name the result and keep printing disabled; it is closed
+        // without sending a job.
+        async Task InspectAuditPrintDialogAsync(ContentDialog dialog, string path, Action<bool, string?> done)
+        {
+            await Task.Delay(300);
+            var named = Descendants(dialog).OfType<TextBlock>().Any(t => t.Text == Path.GetFileName(path));
+            done(named && !dialog.IsPrimaryButtonEnabled, !named ? "dialog does not name " + Path.GetFileName(path) : dialog.IsPrimaryButtonEnabled ? "print enabled without printer" : null);
+            dialog.Hide();
+        }
         try
         {
             // A fixed window size means every capture is taken at 1400×1000.
@@ -384,11 +403,11 @@ sealed partial class MainWindow : Window
             await ShowAuditResultsAsync([first]);
             CheckAudit(report, AuditButtons("Buka hasil").Length == 1 && AuditButtons("Tampilkan di folder").Length == 1,
                 "single result has one open and one exact reveal action");
-            CheckAudit(report, !AuditDescendants(root).OfType<Button>().Any(b =>
+            CheckAudit(report, !Descendants(root).OfType<Button>().Any(b =>
                     AutomationProperties.GetName(b).Contains("Buka folder", StringComparison.Ordinal) ||
                     AutomationProperties.GetName(b).StartsWith('▱')),
                 "duplicate folder button removed");
-            await CaptureAuditAsync(output, "single-result");
+            await CapturePngAsync(output, "single-result");
             await VerifyOpenResultAsync(report, AuditButtons("Buka hasil")[0], first);
             CheckAudit(report, chosenFiles.Contains(original) && homeFiles.Contains(original),
                 "reading result preserves original source selection");
@@ -396,7 +415,7 @@ sealed partial class MainWindow : Window
             CheckAudit(report, AuditButtons("Buka hasil").Length == 2 && AuditButtons("Tampilkan di folder").Length == 2 &&
                     AuditButtons("Cetak hasil ini").Length == 2,
                 "multiple results expose separate actions per file");
-            await CaptureAuditAsync(output, "multiple-results");
+            await CapturePngAsync(output, "multiple-results");
             await VerifyOpenResultAsync(report, AuditButtons("Buka hasil")[1], second);
             var printChecked = false;
             string? printFailure = null;
@@ -409,7 +428,7 @@ sealed partial class MainWindow : Window
                 printFailure = failure;
             });
             await ShowAuditResultsAsync([first, second]);
-            PressAuditButton(AuditButtons("Cetak hasil ini")[1]);
+            InvokeButton(AuditButtons("Cetak hasil ini")[1]);
             // Waits up to 150 × 100 ms = 15 s for the dialog hook to report.
             for (var i = 0; i < 150 && !printChecked && printFailure is null; i++) await Task.Delay(100);
             CheckAudit(report, printChecked && printFailure is null,
@@ -421,13 +440,13 @@ sealed partial class MainWindow : Window
             // Every action on a missing file must show the not-found text.
             foreach (var label in new[] { "Buka hasil", "Cetak hasil", "Tampilkan di folder" })
             {
-                PressAuditButton(AuditButtons(label)[0]);
+                InvokeButton(AuditButtons(label)[0]);
                 await Task.Delay(100);
-                CheckAudit(report, AuditDescendants(root).OfType<TextBlock>()
+                CheckAudit(report, Descendants(root).OfType<TextBlock>()
                         .Any(t => t.Text.Contains("File hasil tidak ditemukan", StringComparison.Ordinal)),
                     "missing output visibly rejected by " + label);
             }
-            await CaptureAuditAsync(output, "missing-output");
+            await CapturePngAsync(output, "missing-output");
             var nonPdf = Path.Combine(folder, "Hasil Ω.txt");
             File.WriteAllText(nonPdf, "Synthetic result fixture");
             await ShowAuditResultsAsync([nonPdf]);
@@ -442,7 +461,7 @@ sealed partial class MainWindow : Window
             foreach (var stage in new[] { "single", "multiple-second" })
             {
                 await ShowAuditResultsAsync(stage == "single" ? [first] : [first, second]);
-                PressAuditButton(AuditButtons("Tampilkan di folder")[stage == "single" ? 0 : 1]);
+                InvokeButton(AuditButtons("Tampilkan di folder")[stage == "single" ? 0 : 1]);
                 // The ready marker holds the path for an outside inspector to check. The audit
                 // then waits up to 600 × 500 ms = 5 minutes for that inspector's completion
                 // marker.

@@ -24,9 +24,9 @@ internal sealed partial class MainWindow
 {
     private async Task ShowReadPreviewAsync(string input, PdfDocument? loaded, int page, string? explanation)
     {
-        // Only one message dialog may be open at a time, and none is shown while importing or when
-        // nothing is active.
-        if (messageOpen || active is null || importing) return;
+        // Only one message dialog may be open at a time, and none is shown while importing or
+        // while a job is running.
+        if (messageOpen || active is not null || importing) return;
         var resumeEditor = liveEditor?.PauseForReadPreview();
         messageOpen = true;
         using var reader = new PdfReaderView(this, true);
@@ -64,14 +64,9 @@ internal sealed partial class MainWindow
                     DefaultButton = ContentDialogButton.Close
                 };
                 ResponsiveLayout.BoundDialog(dialog, (ScrollViewer)dialog.Content, root);
-                dialog.Opened += async (_, _) =>
-                {
-                    // This first tries an empty password. When a document was passed in, it
-                    // reopens at the page currently displayed.
-                    await reader.OpenAsync(input, "", page,
-                        loaded is null ? null : (reader.Current?.DisplayedPageIndex ?? page));
-                    secret.Focus(FocusState.Programmatic);
-                };
+                // Opened loads the document (kh.edm, 66.cs): from its path with an empty password,
+                // or the passed-in document at its page, then runs the audit hook if one is set.
+                dialog.Opened += new kh { reader = reader, dialog = dialog, secret = secret, edl = new kg { loaded = loaded, input = input, page = page, edk = this } }.edo;
                 await dialog.ShowAsync();
             }
             catch (Exception error) { LocalDiagnostics.Record("read-preview-dialog", error); }
@@ -85,7 +80,7 @@ internal sealed partial class MainWindow
         }
     }
 
-    private async Task ShowUpdateRestartDialogAsync(string nextVersion)
+    private async Task ShowUpdateCompletionAsync(string nextVersion)
     {
         if (messageOpen || restartRequested) return;
         var focused = FocusManager.GetFocusedElement(root.XamlRoot) as Microsoft.UI.Xaml.Controls.Control;
@@ -110,10 +105,10 @@ internal sealed partial class MainWindow
         if (focused is { IsLoaded: true }) focused.Focus(FocusState.Programmatic);
         // Rethrowing this way keeps the original stack trace.
         if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
-        if (result == ContentDialogResult.Primary) await RestartForUpdateAsync(nextVersion);
+        if (result == ContentDialogResult.Primary) await RestartApplication(nextVersion);
     }
 
-    private async Task RunJpgSelfTestAsync()
+    internal async Task RunJpgSelfTestAsync()
     {
         var root = Path.Combine(Path.GetTempPath(), $"garnotia-jpg-test-{Guid.NewGuid():N}");
         Directory.CreateDirectory(root);
@@ -142,7 +137,7 @@ internal sealed partial class MainWindow
             var sourceHash = SHA256.HashData(File.ReadAllBytes(source));
             var output = Path.Combine(root, "result.jpg");
             var request = new PdfRequest("pdf-jpg", [source], output, "", "", 90, 20, "", "", null, null, null, "medium");
-            var result = await ExportJpgAsync(request, CancellationToken.None);
+            var result = await RunJpgExportAsync(request, CancellationToken.None);
             Check(result.Success && result.Pages == 2, "two-page export", ref report);
             // Exporting to result.jpg is expected to write its pages into a "result" folder beside
             // it, sorted so index 0 is page one.
@@ -171,20 +166,20 @@ internal sealed partial class MainWindow
             }
             // This repeats the first request unchanged, so its outputs already exist and it must
             // fail.
-            result = await ExportJpgAsync(request, CancellationToken.None);
+            result = await RunJpgExportAsync(request, CancellationToken.None);
             Check(!result.Success, "existing target rejected", ref report);
             var single = Path.Combine(root, "single.jpg");
-            result = await ExportJpgAsync(request with { Output = single, Pages = "1" }, CancellationToken.None);
+            result = await RunJpgExportAsync(request with { Output = single, Pages = "1" }, CancellationToken.None);
             Check(result.Success && File.Exists(single), "single page direct JPG", ref report);
-            result = await ExportJpgAsync(request with { Output = single, Pages = "1" }, CancellationToken.None);
+            result = await RunJpgExportAsync(request with { Output = single, Pages = "1" }, CancellationToken.None);
             Check(!result.Success, "existing JPG rejected", ref report);
             // Page 3 is out of range because the document has only two pages.
-            result = await ExportJpgAsync(request with { Output = Path.Combine(root, "invalid.zip"), Pages = "3" },
+            result = await RunJpgExportAsync(request with { Output = Path.Combine(root, "invalid.zip"), Pages = "3" },
                 CancellationToken.None);
             Check(!result.Success, "invalid range rejected", ref report);
             // The token is cancelled before the call, so the export must not succeed.
             using var cancellation = new CancellationTokenSource(); cancellation.Cancel();
-            result = await ExportJpgAsync(request with { Output = Path.Combine(root, "cancel.zip") }, cancellation.Token);
+            result = await RunJpgExportAsync(request with { Output = Path.Combine(root, "cancel.zip") }, cancellation.Token);
             Check(!result.Success, "cancelled export rejected", ref report);
             Check(sourceHash.SequenceEqual(SHA256.HashData(File.ReadAllBytes(source))), "source unchanged", ref report);
             Check(Directory.GetFileSystemEntries(root, "*.tmp").Length == 0, "no staging leftovers", ref report);

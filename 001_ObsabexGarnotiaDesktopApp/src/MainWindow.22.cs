@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -41,7 +42,7 @@ internal sealed partial class MainWindow : Window
         // empty value means all pages.
         allPages.Checked += (_, _) => { pages.Text = ""; pages.Visibility = Visibility.Collapsed; };
         selectedPages.Checked += (_, _) => pages.Visibility = Visibility.Visible;
-        toolOptions.Children.Add(BuildQualityOptions());
+        toolOptions.Children.Add(BuildQualityOptions(false));
         toolOptions.Children.Add(allPages);
         toolOptions.Children.Add(selectedPages);
         toolOptions.Children.Add(pages);
@@ -100,7 +101,7 @@ internal sealed partial class MainWindow : Window
         // The angle cycles 0, 90, 180, 270. For example, (270 + 90) % 360 = 0.
         rotateRight.Click += (_, _) => { jpgAngle = (jpgAngle + 90) % 360; RefreshJpgCard(); };
         // The PDF is only removed from the list. The file on disk is untouched.
-        remove.Click += (_, _) => { jpgSource = null; jpgAngle = 0; files.Remove(path); RefreshToolOptions(); };
+        remove.Click += (_, _) => { jpgSource = null; jpgAngle = 0; files.Remove(path); RefreshJpgCard(); };
         actions.Children.Add(rotateRight);
         stack.Children.Add(actions);
         stack.Children.Add(remove);
@@ -114,7 +115,7 @@ internal sealed partial class MainWindow : Window
         };
         var view = new Button { Content = picture, HorizontalAlignment = HorizontalAlignment.Stretch, Background = Brush(255, 255, 255), BorderThickness = new Thickness(0) };
         AutomationProperties.SetName(view, "Perbesar pratinjau " + Path.GetFileName(path));
-        view.Click += async (_, _) => { try { await OpenPdfPreviewAsync(path); } catch (Exception exception) { ShowError(exception.Message); } };
+        view.Click += async (_, _) => { try { await ShowReadPreviewDialogAsync(path); } catch (Exception exception) { status.Text = exception.Message; } };
         stack.Children.Add(view);
         var name = new TextBlock { Text = Path.GetFileName(path), TextTrimming = TextTrimming.CharacterEllipsis, FontSize = 12 };
         ToolTipService.SetToolTip(name, Path.GetFileName(path));
@@ -135,13 +136,12 @@ internal sealed partial class MainWindow : Window
         {
             try
             {
-                // The bitmap is rendered with the current page text and angle. It is rendered
-                // again only when the card is rebuilt.
-                var image = await ToPreviewBitmapAsync(pdftoppm, path, pages.Text, jpgAngle, true);
-                view.Content = image;
+                // The first page is rendered into the picture, which carries the current angle. It
+                // is rendered again only when the card is rebuilt.
+                await RenderPreviewAsync(path, 0, picture, info, 400, password.Password);
                 var length = new FileInfo(path).Length;
                 // 1048576 is 1024 × 1024. A file of 3,145,728 bytes shows as "3.0 MB".
-                info.Text = (length / 1048576d).ToString("0.0", Culture) + " MB";
+                info.Text = (length / 1048576d).ToString("0.0", CultureInfo.CurrentCulture) + " MB";
             }
             catch (Exception exception) { view.Content = "Pratinjau tidak tersedia: " + exception.Message; info.Text = "PDF"; }
         };
@@ -160,7 +160,7 @@ internal sealed partial class MainWindow : Window
         inputArea.Children.Clear();
         var commands = new ResponsiveWrapPanel { Spacing = 8 };
         commands.Children.Add(ActionButton("＋ Tambah file", async () => await PickFilesAsync()));
-        commands.Children.Add(ActionButton("Tempel file", async () => await PasteSourceAsync()));
+        commands.Children.Add(ActionButton("Tempel file", async () => await PasteFiles()));
         inputArea.Children.Add(commands);
         sourceChoice = new ComboBox { Header = "Dokumen sumber", HorizontalAlignment = HorizontalAlignment.Stretch };
         editable.Add(sourceChoice);
@@ -204,8 +204,8 @@ internal sealed partial class MainWindow : Window
     private void RefreshSourcePreview()
     {
         if (selected?.Id == "word-pdf") { RefreshWordSource(); return; }
-        if (selected?.Id == "extract") { _ = RefreshExtractSourceAsync(); return; }
-        if (selected?.Id == "remove") { _ = RefreshRemoveSourceAsync(); return; }
+        if (selected?.Id == "extract") { _ = LoadExtractPreviewAsync(); return; }
+        if (selected?.Id == "remove") { _ = LoadRemovePreviewAsync(); return; }
         if (selected?.Id == "split") { _ = RefreshSplitSourceAsync(); return; }
         if (selected?.Id == "pdf-jpg") { RefreshJpgCard(); return; }
         // Only merge and organize use the list-and-preview layout. The updatingSources flag also
@@ -234,20 +234,6 @@ internal sealed partial class MainWindow : Window
         finally { updatingSources = false; }
     }
 
-    private async Task PasteSourceAsync()
-    {
-        var content = Clipboard.GetContent();
-        // Only files copied as storage items are accepted. Pasted text or images are rejected
-        // here.
-        if (!content.Contains(StandardDataFormats.StorageItems))
-        {
-            ShowError("Clipboard tidak berisi file. Salin file di File Explorer, lalu klik Tempel file atau tekan Ctrl+V.");
-            return;
-        }
-        foreach (var item in await content.GetStorageItemsAsync())
-            if (item is StorageFile file && file.FileType.Equals(".pdf", StringComparison.OrdinalIgnoreCase)) AddSelectedFile(file.Path);
-    }
-
     private void AddSavedResultPreview(string path)
     {
         var actions = new StackPanel { Spacing = 8 };
@@ -260,7 +246,7 @@ internal sealed partial class MainWindow : Window
         if (Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase) || Path.GetExtension(path).Equals(".jpg", StringComparison.OrdinalIgnoreCase))
         {
             var viewer = new Button { Content = "Pratinjau hasil tersimpan" };
-            viewer.Click += async (_, _) => { try { await OpenPdfPreviewAsync(path); } catch (Exception exception) { ShowError(exception.Message); } };
+            viewer.Click += async (_, _) => { try { await ShowReadPreviewDialogAsync(path); } catch (Exception exception) { status.Text = exception.Message; } };
             actions.Children.Add(viewer);
         }
         else actions.Children.Add(Copy("Hasil berupa ZIP. Ekstrak untuk memeriksa setiap file hasil."));

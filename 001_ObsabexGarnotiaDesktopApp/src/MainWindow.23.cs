@@ -70,7 +70,7 @@ internal sealed partial class MainWindow : Window
                 check.Click += (_, _) => { if (splitUpdating || active != null || splitMode != SplitMode.SelectedPages) return;
                     // Tile index i stands for page i+1, which relies on the tiles being added in
                     // page order. For example, ticking the first and third tiles gives "1,3".
-                    splitSelection = string.Join(",", splitTiles.Select((t, i) => (t, i)).Where(t => t.t.Tile.IsChecked == true).Select(t => t.i + 1));
+                    splitSelection = string.Join(",", splitTiles.Select((t, i) => (t, i)).Where(t => t.t.Check.IsChecked == true).Select(t => t.i + 1));
                     if (splitSelectionBox != null) splitSelectionBox.Text = splitSelection; UpdateSplitPlan(); };
                 splitTiles.Add((check, frame, state)); gallery.Items.Add(frame);
             }
@@ -84,7 +84,7 @@ internal sealed partial class MainWindow : Window
         var rows = splitFields!.Children.OfType<Border>().ToArray();
         // Field rows are matched to groups by position. The bounds check skips indexes that have
         // no row.
-        if (index < rows.Length) rows[index].Background = Brush(highlighted ? 224 : 242, highlighted ? 237 : 245, highlighted ? 255 : 250);
+        if (index < rows.Length) rows[index].Background = Brush((byte)(highlighted ? 224 : 242), (byte)(highlighted ? 237 : 245), (byte)(highlighted ? 255 : 250));
     }
 
     private Border SplitPageCard(int page) => SplitHoverFrame(SplitPageContent(page));
@@ -110,19 +110,7 @@ internal sealed partial class MainWindow : Window
         // A cached bitmap is shown at once, and the flag stops Loaded from rendering the page
         // again.
         if (splitPreviewBitmaps.TryGetValue(page, out var cached)) { image.Source = cached; loaded = true; }
-        image.Loaded += async (_, _) =>
-        {
-            if (loaded) return;
-            // The flag is set before the first await so that a repeated Loaded event during
-            // rendering does not start a second render.
-            loaded = true; var bitmap = new BitmapImage();
-            // Each render gets a unique file name so concurrent previews never share a file. The
-            // file is deleted in the finally block whether the render succeeds or fails.
-            string destination = Path.Combine(AppFolders.Workspace, "thumbnails", $"split-{Guid.NewGuid():N}.png");
-            try { await RunPdfAsync(20, progress => $"Membuat pratinjau {page} dari {splitCount}… {progress}% diproses"); await WaitForFileSettledAsync(destination); using (var bytes = await FileRandomAccessStream.OpenAsync(destination, FileAccessMode.Read)) await bitmap.SetSourceAsync(bytes); if (generation != splitGeneration || source != splitSource || secret != splitPreviewSecret) return; splitPreviewBitmaps[page] = bitmap; image.Source = bitmap; }
-            catch (Exception exception) when (exception is not OperationCanceledException) { if (generation == splitGeneration && source == splitSource && secret == splitPreviewSecret) image.Source = null; }
-            finally { try { File.Delete(destination); } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { AppFiles.Log(exception); } }
-        };
+        image.Loaded += new SplitThumbnail { loaded = loaded, generation = generation, owner = this, source = source, page = page, image = image, secret = secret, content = content }.OnLoaded;
         content.Children.Add(image); content.Children.Add(new TextBlock { Text = page.ToString(System.Globalization.CultureInfo.InvariantCulture), FontSize = 12, HorizontalAlignment = HorizontalAlignment.Center });
         ToolTipService.SetToolTip(content, $"Halaman {page}");
         return content;
@@ -156,7 +144,7 @@ internal sealed partial class MainWindow : Window
         splitFile = Copy("Pilih PDF untuk memulai.", 15);
         source.Children.Add(splitFile);
         var change = new Button { Content = "Ganti PDF", HorizontalAlignment = HorizontalAlignment.Right };
-        change.Click += async (_, _) => { if (active != null) return; Open_Click(null!, null!); await RefreshSplitSourceAsync(); };
+        change.Click += async (_, _) => { if (active != null) return; await PickFilesAsync(); await RefreshSplitSourceAsync(); };
         source.Children.Add(change);
         sourcePreviewHost = new StackPanel { Spacing = 10 };
         source.Children.Add(sourcePreviewHost);
@@ -187,7 +175,7 @@ internal sealed partial class MainWindow : Window
         splitSummary = Copy("", 13);
         splitPassword = new PasswordBox { Header = "Kata sandi pemilik (jika diperlukan)", MaxLength = 127 };
         var secure = new StackPanel { Spacing = 8 }; secure.Children.Add(splitPassword);
-        var retry = new Button { Content = "Buka ulang PDF" }; retry.Click += async (_, _) => { if (active != null) return; _ = await RefreshSplitSourceAsync(); }; secure.Children.Add(retry);
+        var retry = new Button { Content = "Buka ulang PDF" }; retry.Click += async (_, _) => { if (active != null) return; await RefreshSplitSourceAsync(); }; secure.Children.Add(retry);
         modes.Children.Add(new Expander { Header = "PDF dengan kata sandi", Content = secure, HorizontalAlignment = HorizontalAlignment.Stretch });
         modes.Children.Add(new Expander { Header = "Batasan versi pengembangan", HorizontalAlignment = HorizontalAlignment.Stretch, Content = Copy("Gunakan salinan uji. Maksimal 100 MB dan 1000 halaman hasil. Form, bookmark, tautan, dan tanda tangan digital perlu diperiksa kembali pada hasil.", 12) });
         splitOptionControls = new ContentControl { Content = modes, HorizontalContentAlignment = HorizontalAlignment.Stretch };
@@ -201,11 +189,11 @@ internal sealed partial class MainWindow : Window
         // The binding keeps the shown folder in step with the main location text.
         var saveText = Copy("", 12); saveText.SetBinding(TextBlock.TextProperty, new Binding { Source = location, Path = new PropertyPath("Text") });
         saveSettings.Children.Add(saveText);
-        var changeFolder = splitFolderButton = new Button { Content = "Ubah folder hasil" }; changeFolder.Click += SelectFolder_Click;
+        var changeFolder = splitFolderButton = new Button { Content = "Ubah folder hasil" }; changeFolder.Click += Preferences;
         saveSettings.Children.Add(changeFolder);
         toolOptions.Children.Add(saveSettings);
         splitRun = new Button { Content = "Pisahkan PDF", HorizontalAlignment = HorizontalAlignment.Stretch, MinHeight = 52, Background = Brush(22,93,222), Foreground = Brush(255,255,255), FontSize = 17, CornerRadius = new CornerRadius(8) };
-        splitRun.Click += async (_, _) => await SplitRunAsync();
+        splitRun.Click += async (_, _) => await ExecuteSplitAsync();
         splitCancel = new Button { Content = "Batalkan", Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Stretch };
         splitCancel.Click += (_, _) => active?.Cancel();
         splitProgress = new ProgressBar { Minimum = 0, Maximum = 100, Visibility = Visibility.Collapsed };

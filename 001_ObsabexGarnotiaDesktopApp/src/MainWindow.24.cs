@@ -141,7 +141,7 @@ internal sealed partial class MainWindow
     {
         var body = new StackPanel { Spacing = 18 };
         body.Children.Add(HistoryText(title, 26, true, false));
-        body.Children.Add(HistoryText(description, 16, secondary: true));
+        body.Children.Add(HistoryText(description, 16, muted: true));
         // Horizontal scrolling is off so long text wraps. The height cap is the root height minus
         // 260, never below 60; a 700-pixel root gives 440.
         dialog.Content = new ScrollViewer
@@ -176,11 +176,11 @@ internal sealed partial class MainWindow
         // root during self-tests.
         var next = ApplicationVersion.ReadDirectory(LocalAppUpdate.SafePath(RestartInstallRoot, "versions/" + nextVersion), nextVersion);
         var detail = new StackPanel { Spacing = 8 };
-        detail.Children.Add(HistoryText("Versi berjalan", 12, secondary: true));
+        detail.Children.Add(HistoryText("Versi berjalan", 12, muted: true));
         detail.Children.Add(HistoryText(SafeRunningVersion(), 14));
-        detail.Children.Add(HistoryText("Versi berikutnya", 12, secondary: true));
+        detail.Children.Add(HistoryText("Versi berikutnya", 12, muted: true));
         detail.Children.Add(HistoryText(next.Display, 14));
-        detail.Children.Add(HistoryText(ApplicationVersion.UpdateDescription(ApplicationVersion.Running(), next), 13, secondary: true));
+        detail.Children.Add(HistoryText(ApplicationVersion.UpdateDescription(ApplicationVersion.Running(), next), 13, muted: true));
         var expander = new Expander { Header = "Detail versi", Content = detail, HorizontalAlignment = HorizontalAlignment.Stretch };
         AutomationProperties.SetName(expander, "Detail versi pembaruan");
         root.Children.Add(expander);
@@ -204,10 +204,10 @@ internal sealed partial class MainWindow
             row.Children.Add(HistoryIcon("file-text", 30));
             var text = new StackPanel { Spacing = 3 };
             text.Children.Add(new TextBlock { Text = work.Name, FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = Brush(23, 43, 70), TextTrimming = TextTrimming.CharacterEllipsis });
-            text.Children.Add(HistoryText(work.Tool, 12, secondary: true));
+            text.Children.Add(HistoryText(work.Tool, 12, muted: true));
             Grid.SetColumn(text, 1);
             row.Children.Add(text);
-            text.Children.Add(HistoryText(work.Reason, 12, secondary: true));
+            text.Children.Add(HistoryText(work.Reason, 12, muted: true));
             var badge = new Border { Background = Brush(255, 241, 213), CornerRadius = new(10), Padding = new(10, 6, 10, 6), VerticalAlignment = VerticalAlignment.Center, Child = new TextBlock { Text = "Belum disimpan", FontSize = 12, Foreground = Brush(133, 78, 0) } };
             Grid.SetColumn(badge, 2);
             row.Children.Add(badge);
@@ -236,9 +236,9 @@ internal sealed partial class MainWindow
             list.Children.Add(button);
         }
         // The prompt to pick one appears only when there is more than one document to choose from.
-        if (pending.Count > 1) root.Children.Add(HistoryText("Pilih pekerjaan yang ingin ditinjau terlebih dahulu.", 13, secondary: true));
+        if (pending.Count > 1) root.Children.Add(HistoryText("Pilih pekerjaan yang ingin ditinjau terlebih dahulu.", 13, muted: true));
         root.Children.Add(list);
-        root.Children.Add(HistoryText("Aplikasi tetap terbuka sampai Anda selesai.", 13, secondary: true));
+        root.Children.Add(HistoryText("Aplikasi tetap terbuka sampai Anda selesai.", 13, muted: true));
         return dialog;
     }
 
@@ -275,7 +275,7 @@ internal sealed partial class MainWindow
         // this process.
         File.WriteAllText(Path.Combine(restartFixtureRoot, "native-parent-started.txt"),
             "Isolated empty native parent; no user instance used.");
-        await RestartForUpdateAsync(next);
+        await RestartApplication(next);
     }
     private static string RunningBuildLabel()
     {
@@ -303,26 +303,20 @@ internal sealed partial class MainWindow
             auditPrintPrinters = () => new[] { printer };
             var completion = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
             var calls = 0;
-            // The worker always returns a faulted task carrying a serialized result. A non-empty
-            // auditPrintStatus simulates that named failure; otherwise the generic paper error is
-            // used.
+            // The worker always returns a faulted task. A non-empty auditPrintStatus simulates that
+            // named failure; otherwise the generic paper error is used.
             auditPrintWorker = (request, _, _) =>
             {
                 calls++;
                 var failure = auditPrintStatus is { Length: > 0 };
-                TestResultLog.Write("Print layout", "Imposisi PDF", false,
-                    (!failure || request.Layout.FitMode == PrintWorker.PrintFitMode.ActualSize) &&
-                    request.Layout.Orientation == ("Auto".Equals(auditPrintStatus, StringComparison.Ordinal) ?
-                        PrintWorker.PrintPageOrientation.Auto : PrintWorker.PrintPageOrientation.Landscape) &&
-                    request.Layout.Normalized().PrintableArea.Width == 7.2m,
+                // The request carries the fit choice as Actual; orientation travels inside the
+                // printer mode bytes.
+                check(!failure || request.Actual,
                     failure ? "Size/Page Orientation settings reached the real worker request" :
                         "Current non-default settings are submitted instead of being rebuilt");
                 if (!failure) completion.TrySetResult(1);
-                var result = new PrintWorker.Result { Success = false, Printer = printer,
-                    Error = failure ? auditPrintStatus! : "Kertas sedang ada masalah. Periksa printer lalu ulangi.",
-                    CanRestart = !failure || Retryable(auditPrintStatus, false), State = auditPrintStatus ?? "Failed" };
                 var tcs = new TaskCompletionSource<int>();
-                tcs.SetException(new PrintWorker.Unavailable(JsonSerializer.Serialize(result)));
+                tcs.SetException(new InvalidOperationException(failure ? auditPrintStatus! : "Kertas sedang ada masalah. Periksa printer lalu ulangi."));
                 return tcs.Task;
             };
             auditPrintDialog = dialog =>

@@ -19,17 +19,18 @@ sealed partial class MainWindow
         var shell = (FrameworkElement)Content;
         var observations = new List<object>();
         var checks = new List<string>();
+        var audit = new nh { checks = checks, output = output, observations = observations, shell = shell, owner = this };
         try
         {
             // This waits at most 5 seconds (50 × 100 ms) for a XamlRoot, then continues whether or
             // not one has appeared.
             for (int i = 0; i < 50 && root.XamlRoot == null; i++) await Task.Delay(100);
             var presenter = (Microsoft.UI.Windowing.OverlappedPresenter)base.AppWindow.Presenter;
-            await RenderedAtAsync();
-            await SnapshotAsync("startup-maximized", null, null);
-            await AuditCandidateStateAsync("01-maximized");
+            await audit.settle();
+            await audit.SaveProbeSurfaceAsync("startup-maximized", null, null);
+            await audit.RecordStageAsync("01-maximized");
             presenter.Restore();
-            await RenderedAtAsync();
+            await audit.settle();
             var source = Path.Combine(output, "Synthetic window audit.pdf");
             WriteHistoryAuditFixture(source, 595, 842);
             // The hash is taken before any screen opens the fixture, so the comparison after the
@@ -62,7 +63,7 @@ sealed partial class MainWindow
                 probes = [(640, 760)];
             foreach (var (width, height) in probes)
             {
-                await ResizeAndRenderAsync(width, height);
+                await audit.ResizeClientAsync(width, height);
                 if (flags.Contains("--window-inventory") ||
                     flags.Contains("--window-final"))
                 {
@@ -76,17 +77,17 @@ sealed partial class MainWindow
                         ("admin", ShowAdmin),
                         ("help", ShowHelp),
                         ("settings", ShowSettings),
-                        ("reader-landing", ShowReaderLanding)
+                        ("reader-landing", () => ShowPdfReader(false))
                     })
                     {
                         screen.Item2();
-                        await RenderedAtAsync();
-                        await SnapshotAsync(screen.Item1, null, null);
+                        await audit.settle();
+                        await audit.SaveProbeSurfaceAsync(screen.Item1, null, null);
                     }
                     foreach (var tool in ToolCatalog.All)
                     {
                         ShowEmptyTool(tool);
-                        await RenderedAtAsync(); await SnapshotAsync("intake-" + tool.Id, null, null);
+                        await audit.settle(); await audit.SaveProbeSurfaceAsync("intake-" + tool.Id, null, null);
                     }
                     foreach (var tool in ToolCatalog.All.Where(t => t.Available && t.Id != "edit"))
                     {
@@ -99,7 +100,7 @@ sealed partial class MainWindow
                         // other tool gets the PDF fixture.
                         if (tool.Id is not ("word-pdf" or "images")) files.Add(source);
                         await Task.Delay(650);
-                        await RenderedAtAsync(); await SnapshotAsync("workspace-" + tool.Id, null, null);
+                        await audit.settle(); await audit.SaveProbeSurfaceAsync("workspace-" + tool.Id, null, null);
                     }
                     savedJobs.Clear();
                     // Forty jobs are added, each one minute older than the one before, with the
@@ -108,54 +109,54 @@ sealed partial class MainWindow
                         savedJobs.Add(new SavedJob(Guid.NewGuid(), DateTimeOffset.Now.AddMinutes(-i),
                             "merge", new[] { source }, "Synthetic " + i));
                     BuildHistoryGallery();
-                    await RenderedAtAsync();
-                    await SnapshotAsync("history-populated", null, null);
+                    await audit.settle();
+                    await audit.SaveProbeSurfaceAsync("history-populated", null, null);
                     await OpenInternalPdfAsync(source);
                     if (historyReaderRender != null) await historyReaderRender;
-                    await SnapshotAsync("history-preview", null, null);
+                    await audit.SaveProbeSurfaceAsync("history-preview", null, null);
                     CloseHistoryPreview();
                     ShowUnifiedResult(new[] { source }, "Hasil sintetis · File tetap di perangkat",
                         ShowHome);
-                    await RenderedAtAsync(); await SnapshotAsync("result-single", null, null);
+                    await audit.settle(); await audit.SaveProbeSurfaceAsync("result-single", null, null);
                     ShowUnifiedResult(new[] { source, source }, "Dua hasil sintetis", ShowHome);
-                    await RenderedAtAsync(); await SnapshotAsync("result-multiple", null, null);
+                    await audit.settle(); await audit.SaveProbeSurfaceAsync("result-multiple", null, null);
                     homeFiles.Clear(); chosenFiles.Clear(); homeFiles.Add(source);
                     chosenFiles.Add(source); ShowOrganizer();
                     // This waits up to 10 seconds for the import to finish, then captures whatever
                     // is shown.
                     for (int i = 0; i < 100 && importing; i++) await Task.Delay(100);
-                    await RenderedAtAsync(); await SnapshotAsync("organizer-loaded", null, null);
+                    await audit.settle(); await audit.SaveProbeSurfaceAsync("organizer-loaded", null, null);
                 }
                 await OpenPdfReaderAsync(source, false);
-                await RenderedAtAsync(); await SnapshotAsync("reader-loaded", null, pdfReader.ReadingViewport);
+                await audit.settle(); await audit.SaveProbeSurfaceAsync("reader-loaded", null, pdfReader.ReadingViewport);
                 if (flags.Contains("--window-search") || flags.Contains("--window-candidate") ||
                     flags.Contains("--window-final"))
                 {
                     var hits = await pdfReader.WindowAuditSearchAsync();
-                    await RenderedAtAsync();
+                    await audit.settle();
                     // Six or more hits are required; fewer counts as a failed check.
-                    Check(hits >= 6, "real search populated result list " + width + "x" + height);
-                    await SnapshotAsync("reader-search-expanded", null, pdfReader.ReadingViewport);
+                    audit.check(hits >= 6, "real search populated result list " + width + "x" + height);
+                    await audit.SaveProbeSurfaceAsync("reader-search-expanded", null, pdfReader.ReadingViewport);
                     if (flags.Contains("--window-candidate"))
-                        await AuditCandidateStateAsync("candidate-search-" + width + "x" + height);
+                        await audit.RecordStageAsync("candidate-search-" + width + "x" + height);
                     if (flags.Contains("--window-final"))
-                        await AuditCandidateStateAsync("final-search-minimum");
+                        await audit.RecordStageAsync("final-search-minimum");
                     if ((width == 520 && height == 640) || (width == 640 && height == 800) ||
                         (width == 800 && height == 760))
-                        await AuditCandidateStateAsync("search-" + width + "x" + height);
+                        await audit.RecordStageAsync("search-" + width + "x" + height);
                     pdfReader.WindowAuditClearSearch();
                 }
                 await OpenEditorDocumentAsync(source);
-                await RenderedAtAsync();
+                await audit.settle();
                 liveEditor.ResponsiveDraft();
-                await SnapshotAsync("editor-draft", null, liveEditor.ResponsiveViewport);
+                await audit.SaveProbeSurfaceAsync("editor-draft", null, liveEditor.ResponsiveViewport);
                 var editStateBeforeResize = liveEditor.ResponsiveState;
                 var editSelectionBeforeResize = liveEditor.ResponsiveSelection;
                 // The window grows by 30 pixels and then returns to the same size. The draft
                 // state, the selection and the Dirty flag must all survive this round trip.
-                await ResizeAndRenderAsync(width + 30, height + 30);
-                await ResizeAndRenderAsync(width, height);
-                Check(liveEditor.ResponsiveState == editStateBeforeResize &&
+                await audit.ResizeClientAsync(width + 30, height + 30);
+                await audit.ResizeClientAsync(width, height);
+                audit.check(liveEditor.ResponsiveState == editStateBeforeResize &&
                     liveEditor.ResponsiveSelection == editSelectionBeforeResize &&
                     liveEditor.Dirty, "resize preserves draft " + width + "x" + height);
                 liveEditor.Restore(false);
@@ -164,20 +165,20 @@ sealed partial class MainWindow
                 // call. The finally block clears them again in case an exception skips the reset
                 // below.
                 auditPrintPrinters = () => [];
-                auditPrintDialog = dialog => ShowAuditPrintAsync(dialog);
+                auditPrintDialog = dialog => audit.ProbePrintDialogAsync(dialog, width, height);
                 await ShowPrintAsync(source, "Synthetic audit · No jobs", 0);
                 auditPrintPrinters = null; auditPrintDialog = null;
                 if (flags.Contains("--window-final"))
-                    await AuditWindowPrintStatesAsync(source, Check, CapturePrintStateAsync);
+                    await AuditWindowPrintStatesAsync(source, audit.check, audit.observeDialog);
                 if ((width == 640 && height == 560) || (width == 480 && height == 480) ||
                     (width == 520 && height == 640))
                 {
                     await OpenEditorDocumentAsync(source);
-                    await AuditCandidateStateAsync("editor-" + width + "x" + height);
+                    await audit.RecordStageAsync("editor-" + width + "x" + height);
                     liveEditor.Restore(false);
                 }
             }
-            Check(sourceHash.SequenceEqual(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(source))), "source unchanged");
+            audit.check(sourceHash.SequenceEqual(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(source))), "source unchanged");
             if (flags.Contains("--window-final"))
             {
                 var minimum = windowSizePolicy.Minimum;
@@ -185,31 +186,31 @@ sealed partial class MainWindow
                 {
                     base.AppWindow.Resize(new Windows.Graphics.SizeInt32(
                         minimum.Width + delta, minimum.Height + delta));
-                    await RenderedAtAsync();
+                    await audit.settle();
                     // A request one pixel below the minimum must land on the minimum itself,
                     // because Math.Max(0, -1) is 0. For example, with a 640x760 minimum, asking
                     // for 639x759 must give 640x760, while deltas 0 and 1 must be applied exactly.
-                    Check(base.AppWindow.Size.Width == minimum.Width + Math.Max(0, delta) &&
+                    audit.check(base.AppWindow.Size.Width == minimum.Width + Math.Max(0, delta) &&
                         base.AppWindow.Size.Height == minimum.Height + Math.Max(0, delta),
                         "native boundary min " + delta);
-                    await SnapshotAsync("native-boundary-" + delta, null, null);
+                    await audit.SaveProbeSurfaceAsync("native-boundary-" + delta, null, null);
                 }
                 await OpenEditorDocumentAsync(source);
                 liveEditor.ResponsiveDraft();
                 var editState = liveEditor.ResponsiveState;
                 var editSelection = liveEditor.ResponsiveSelection;
-                await AuditCandidateStateAsync("final-native-editor");
-                Check(liveEditor.ResponsiveState == editState &&
+                await audit.RecordStageAsync("final-native-editor");
+                audit.check(liveEditor.ResponsiveState == editState &&
                     liveEditor.ResponsiveSelection == editSelection && liveEditor.Dirty,
                     "native interaction preserves draft and selection");
-                await SnapshotAsync("native-after-interaction", null,
+                await audit.SaveProbeSurfaceAsync("native-after-interaction", null,
                     liveEditor.ResponsiveViewport);
                 liveEditor.Restore(false);
             }
-            await ResizeAndRenderAsync(640, 560);
+            await audit.ResizeClientAsync(640, 560);
             ShowCatalog();
-            await AuditCandidateStateAsync("02-native-restored");
-            Check(presenter.HasTitleBar && presenter.HasBorder && presenter.IsResizable && presenter.IsMinimizable && presenter.IsMaximizable, "caption and controls retained");
+            await audit.RecordStageAsync("02-native-restored");
+            audit.check(presenter.HasTitleBar && presenter.HasBorder && presenter.IsResizable && presenter.IsMinimizable && presenter.IsMaximizable, "caption and controls retained");
         }
         catch (Exception error) { checks.Add("FAIL exception " + error); Environment.ExitCode = 1; }
         finally
@@ -217,7 +218,7 @@ sealed partial class MainWindow
             // Reporting always runs. Either a thrown exception or any FAIL check leaves the exit
             // code at 1.
             auditPrintPrinters = null; auditPrintDialog = null;
-            WriteWindowAuditReport();
+            audit.save();
             if (checks.Any(check => check.StartsWith("FAIL ", StringComparison.Ordinal))) Environment.ExitCode = 1;
         }
     }
@@ -242,7 +243,7 @@ sealed partial class MainWindow
         AutomationProperties.SetName(drop, "Area drop satu dokumen Word DOCX");
         // A drop is accepted only while active is null and the data carries storage items.
         drop.DragOver += (_, e) => e.AcceptedOperation = active == null && e.DataView.Contains(StandardDataFormats.StorageItems) ? DataPackageOperation.Copy : DataPackageOperation.None;
-        drop.Drop += async (_, e) => await AcceptWordInputsAsync(await e.DataView.GetStorageItemsAsync());
+        drop.Drop += async (_, e) => await AcceptWordDropAsync(await e.DataView.GetStorageItemsAsync());
         inputArea.Children.Add(drop);
         inputArea.Children.Add(Copy("Pratinjau PDF tersedia setelah konversi berhasil. Dokumen Word dibuka read-only dalam proses milik aplikasi; file asli tetap utuh.", 13));
         toolOptions.Children.Insert(0, Copy("Memerlukan Microsoft Word lokal terpasang, berlisensi, dan versi yang telah diverifikasi. Tidak ada upload dokumen. Font/layout dapat berbeda; periksa hasil. A3/Letter/landscape, DOC/DOCM, macro, link eksternal, objek tertanam dan field aktif belum didukung.", 13));

@@ -326,7 +326,7 @@ internal sealed partial class MainWindow : Window {
                 ToolTipService.SetToolTip(star, "Hapus dari favorit — tidak menghapus alat atau file");
                 // Removing a favourite saves right away. The screen is rebuilt only when no tool
                 // is open.
-                star.Click += (_, _) => { favorites.Remove(tool.Id); SaveFavorites(); if (active == null) ShowFavorites(); };
+                star.Click += (_, _) => { favorites.Remove(tool.Id); SaveLibrary(); if (active == null) ShowFavorites(); };
                 iconHolder.Children.Add(iconBack); iconHolder.Children.Add(star);
                 row.Children.Add(iconHolder);
                 var title = HistoryText(safe, 18, true, false);

@@ -130,7 +130,7 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 
         var page = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 18 };
         var wrapper = BaselineSupportFrame();
-        var notice = baw("ⓘ  Penyimpanan akun belum tersedia");
+        var notice = WarningBanner("ⓘ  Penyimpanan akun belum tersedia");
         notice.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Left;
         page.Children.Add(notice);
 
@@ -141,15 +141,16 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         history.Background = Brush(255, 255, 255);
         history.CornerRadius = new Microsoft.UI.Xaml.CornerRadius(6);
         history.MinHeight = 36;
-        bax(
+        AddCapabilityRow(
             "\uE8B7",
             "File hasil di perangkat",
             "Disimpan di folder yang Anda pilih saat menyimpan hasil.",
             history,
-            true);
-        // This divider separates the two bax rows and is inset 18 px on each side.
+            true,
+            rows);
+        // This divider separates the two capability rows and is inset 18 px on each side.
         rows.Children.Add(new Microsoft.UI.Xaml.Controls.Border { Height = 1, Margin = new Microsoft.UI.Xaml.Thickness(18, 0, 18, 0), Background = Brush(226, 232, 241) });
-        bax(
+        AddCapabilityRow(
             "\uE753",
             "Penyimpanan akun",
             "Sinkronisasi lintas perangkat belum tersedia.",
@@ -160,7 +161,8 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 Background = Brush(239, 242, 247),
                 Child = Copy("Belum tersedia", 12)
             },
-            false);
+            false,
+            rows);
 
         page.Children.Add(new Microsoft.UI.Xaml.Controls.Border
         {
@@ -170,7 +172,7 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             BorderBrush = Brush(221, 229, 241),
             BorderThickness = new Microsoft.UI.Xaml.Thickness(1)
         });
-        page.Children.Add(baw("ⓘ  File lokal bukan cadangan otomatis. Tidak ada file yang diunggah dari halaman ini."));
+        page.Children.Add(WarningBanner("ⓘ  File lokal bukan cadangan otomatis. Tidak ada file yang diunggah dari halaman ini."));
         var guidance = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 8, Margin = new Microsoft.UI.Xaml.Thickness(0, 6, 0, 0) };
         guidance.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = "Cara menjaga salinan dokumen", FontSize = 15, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap });
         guidance.Children.Add(Copy("1.  Simpan hasil tanpa menimpa dokumen asli.\n2.  Salin dokumen penting ke media cadangan milik Anda.", 13));
@@ -351,6 +353,23 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         // Settings builds its own workspace instead of calling BeginScreen here.
         if (active is not null) return;
         BuildSettingsWorkspace();
+    }
+
+    /// <summary>
+    /// One row per setting, built through SettingsRowsBuilder (69.cs): default output folder,
+    /// default PDF opener, local update check, online update notifications, and About.
+    /// </summary>
+    private void BuildSettingsWorkspace()
+    {
+        BeginScreen("Pengaturan", "Folder hasil, pembuka PDF, update, dan informasi aplikasi.");
+        var settings = new SettingsRowsBuilder { owner = this, content = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 12 } };
+        settings.AddRow("\uE838", "Folder hasil default", defaultFolder ?? "Belum dipilih. Folder hasil ditentukan saat menyimpan.", ActionButton("Pilih folder", settings.OnChooseDefaultFolder, "Pilih folder hasil default"));
+        if (preferenceNotice.Length > 0) settings.content.Children.Add(Copy(preferenceNotice, 12));
+        AddPdfDefaultSetting(settings.AddRow, settings.content);
+        settings.AddRow("\uE895", "Update aplikasi", "Versi aktif " + SafeRunningVersion() + ". Versi baru dipasang hanya setelah Anda memilihnya.", ActionButton("Periksa update", settings.OnCheckUpdate));
+        AddOnlineUpdateSetting(settings.AddRow, settings.content);
+        settings.AddRow("\uE946", "Tentang aplikasi", "Versi, lisensi komponen, panduan, dan laporan masalah.", BuildAboutSettingsButton());
+        body.Children.Add(settings.content);
     }
 
     private void ShowAdmin()

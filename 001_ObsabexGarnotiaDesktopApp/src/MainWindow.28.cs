@@ -70,7 +70,7 @@ internal sealed partial class MainWindow : Window
             // Both fields must hold non-whitespace text. Clipboard failures are caught and shown
             // as a message instead of propagating.
             if (string.IsNullOrWhiteSpace(title.Text) || string.IsNullOrWhiteSpace(detail.Text)) feedback.Text = "Isi judul dan langkah masalah terlebih dahulu.";
-            else try { DataPackage package = new(); package.SetText($"{ProductIdentity.OfficialName} — laporan lokal\n{title.Text.Trim()}\n\n{detail.Text.Trim()}"); Clipboard.SetContent(package); feedback.Text = "Ringkasan disalin. Periksa isinya sebelum menempel dan mengirim. Belum ada tiket yang dikirim."; } catch (Exception) { feedback.Text = "Clipboard tidak tersedia. Pilih dan salin teks laporan secara manual."; }
+            else try { DataPackage package = new(); package.SetText($"{PdfAssociation.AppName} — laporan lokal\n{title.Text.Trim()}\n\n{detail.Text.Trim()}"); Clipboard.SetContent(package); feedback.Text = "Ringkasan disalin. Periksa isinya sebelum menempel dan mengirim. Belum ada tiket yang dikirim."; } catch (Exception) { feedback.Text = "Clipboard tidak tersedia. Pilih dan salin teks laporan secara manual."; }
         }));
         body.Children.Add(feedback);
     }
@@ -109,7 +109,7 @@ internal sealed partial class MainWindow : Window
     internal async Task AuditZoomAsync(bool interactive)
     {
         ShowPdfReader();
-        System.IO.File.WriteAllText(System.IO.Path.Combine(PackagePaths.DataDirectory, "smart-zoom-audit.json"), "{\"status\":\"started\",\"mode\":\"PDF Reader\"}");
+        System.IO.File.WriteAllText(System.IO.Path.Combine(PortableProfile.DataRoot, "smart-zoom-audit.json"), "{\"status\":\"started\",\"mode\":\"PDF Reader\"}");
     }
     private static void ApplyViewportZoom(ScrollViewer viewport, double scale)
     {
@@ -134,7 +134,7 @@ internal sealed partial class MainWindow : Window
     /// <summary>
     /// A failure sets the process exit code to 1 but lets the remaining checks run.
     /// </summary>
-    private static void Check(bool ok, string name, ref AuditResult a) { a.report.Add((ok ? "PASS " : "FAIL ") + name); if (!ok) Environment.ExitCode = 1; }
+    private static void Check(bool ok, string name, ref List<string> report) { report.Add((ok ? "PASS " : "FAIL ") + name); if (!ok) Environment.ExitCode = 1; }
     private async void PickSource() => await PickEmptyToolAsync();
     private async void PasteSource() => await PasteEmptyToolAsync();
     /// <summary>
@@ -142,13 +142,13 @@ internal sealed partial class MainWindow : Window
     /// every path. FileNotFoundException must stay above IOException, because it derives from it
     /// and would otherwise get the generic "file in use" message.
     /// </summary>
-    private async void Drop(object _, DragEventArgs e) { if (!(e.DataView.Contains(StandardDataFormats.StorageItems) || e.DataView.Contains(StandardDataFormats.Text))) return; DataPackageView package = e.DataView; DragOperationDeferral defer = e.GetDeferral(); try { AddItems(await ReceiveStorageItemsAsync(package)); } catch (Exception error) { Toast(error switch { FileNotFoundException => "File tidak ditemukan di lokasi tersebut.", UnauthorizedAccessException => "Aplikasi tidak memiliki izin membaca dokumen itu.", IOException => "File sedang dipakai aplikasi lain. Tutup dan coba lagi.", OperationCanceledException => "Pembacaan dokumen dibatalkan.", _ => "Dokumen tidak dapat diproses dengan aman." }); } finally { defer.Complete(); } }
+    private async void Drop(object _, DragEventArgs e) { if (!(e.DataView.Contains(StandardDataFormats.StorageItems) || e.DataView.Contains(StandardDataFormats.Text))) return; DataPackageView package = e.DataView; DragOperationDeferral defer = e.GetDeferral(); try { await ReceiveHomeFilesAsync(await package.GetStorageItemsAsync()); } catch (Exception error) { HomeNotice(error switch { FileNotFoundException => "File tidak ditemukan di lokasi tersebut.", UnauthorizedAccessException => "Aplikasi tidak memiliki izin membaca dokumen itu.", IOException => "File sedang dipakai aplikasi lain. Tutup dan coba lagi.", OperationCanceledException => "Pembacaan dokumen dibatalkan.", _ => "Dokumen tidak dapat diproses dengan aman." }); } finally { defer.Complete(); } }
     private async void PickEmpty() => await PickEmptyToolAsync();
     private async void PasteEmpty() => await PasteEmptyToolAsync();
     /// <summary>
     /// Same drop handling as Drop, including the exception ordering.
     /// </summary>
-    private async void DropEmpty(object _, DragEventArgs e) { if (!(e.DataView.Contains(StandardDataFormats.StorageItems) || e.DataView.Contains(StandardDataFormats.Text))) return; DataPackageView package = e.DataView; DragOperationDeferral defer = e.GetDeferral(); try { AddItems(await ReceiveStorageItemsAsync(package)); } catch (Exception error) { Toast(error switch { FileNotFoundException => "File tidak ditemukan di lokasi tersebut.", UnauthorizedAccessException => "Aplikasi tidak memiliki izin membaca dokumen itu.", IOException => "File sedang dipakai aplikasi lain. Tutup dan coba lagi.", OperationCanceledException => "Pembacaan dokumen dibatalkan.", _ => "Dokumen tidak dapat diproses dengan aman." }); } finally { defer.Complete(); } }
+    private async void DropEmpty(object _, DragEventArgs e) { if (!(e.DataView.Contains(StandardDataFormats.StorageItems) || e.DataView.Contains(StandardDataFormats.Text))) return; DataPackageView package = e.DataView; DragOperationDeferral defer = e.GetDeferral(); try { await ReceiveHomeFilesAsync(await package.GetStorageItemsAsync()); } catch (Exception error) { HomeNotice(error switch { FileNotFoundException => "File tidak ditemukan di lokasi tersebut.", UnauthorizedAccessException => "Aplikasi tidak memiliki izin membaca dokumen itu.", IOException => "File sedang dipakai aplikasi lain. Tutup dan coba lagi.", OperationCanceledException => "Pembacaan dokumen dibatalkan.", _ => "Dokumen tidak dapat diproses dengan aman." }); } finally { defer.Complete(); } }
     internal static IEnumerable<DependencyObject> DescendantsUnderPointer(DependencyObject item)
     {
         DependencyObject? parent = VisualTreeHelper.GetParent(item);
@@ -207,7 +207,7 @@ internal sealed partial class MainWindow : Window
     }
     private async void ToggleWatchFolder(object _, RoutedEventArgs e) { try { await ToggleWatchFolderCoreAsync(); } catch (Exception error) { LocalDiagnostics.Record("watch-folder", error); Toast("Fitur belum tersedia. Pastikan akses penyimpanan diizinkan, folder Downloads tersedia, lalu coba lagi."); RefreshSummary(); } }
     private void Snooze(object _, RoutedEventArgs e) => active?.Cancel();
-    private async void CheckNow(object _, RoutedEventArgs e) { try { await CheckUpdateAsync(true); } catch (Exception error) { LocalDiagnostics.Record("check-now", error); Toast("Belum ada izin web. Pastikan Akun Online masuk dan koneksi aktif, lalu periksa lagi."); } }
+    private async void CheckNow(object _, RoutedEventArgs e) { try { await CheckOnlineUpdateAsync(true); } catch (Exception error) { LocalDiagnostics.Record("check-now", error); HomeNotice("Belum ada izin web. Pastikan Akun Online masuk dan koneksi aktif, lalu periksa lagi."); } }
     private void MainWindow_Closed(object sender, WindowEventArgs args)
     {
         // Cancels active work before releasing editor files and disposing the reader, so nothing
@@ -239,17 +239,17 @@ internal sealed partial class MainWindow : Window
     /// <summary>
     /// Only records the outcome. It neither changes the exit code nor throws.
     /// </summary>
-    private static void Verify(bool ok, string label, ref InstallerVerification a) => a.checks.Add((ok ? "PASS " : "FAIL ") + label);
+    private static void Verify(bool ok, string label, ref List<string> checks) => checks.Add((ok ? "PASS " : "FAIL ") + label);
     /// <summary>
     /// Unlike the other Check overload, the first failure here throws and stops the audit.
     /// </summary>
-    private static void Check(bool ok, string label, ref SecurityAuditResult a) { a.report.Add((ok ? "PASS " : "FAIL ") + label); if (!ok) throw new InvalidOperationException(label); }
+    private static void Check(bool ok, string label, List<string> report) { report.Add((ok ? "PASS " : "FAIL ") + label); if (!ok) throw new InvalidOperationException(label); }
     /// <summary>
     /// Reads the whole file into memory and returns 64 uppercase hex characters.
     /// </summary>
     internal static string Hash(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
     internal static string ShortHash(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
-    private static void ReleaseCheck(bool ok, string name, ref ReleaseClosureAudit a) => a.report.Add((ok ? "PASS " : "FAIL ") + name);
+    private static void ReleaseCheck(bool ok, string name, ref List<string> report) => report.Add((ok ? "PASS " : "FAIL ") + name);
     internal static HttpResponseMessage ApiResponse(object value) => new(HttpStatusCode.OK) { Content = new StringContent(JsonSerializer.Serialize(value, JsonSerializerOptions.Web), System.Text.Encoding.UTF8, "application/json") };
     private async Task WaitForFeedbackCallback(Func<bool> condition)
     {

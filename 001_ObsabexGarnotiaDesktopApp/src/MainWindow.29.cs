@@ -19,17 +19,17 @@ internal sealed partial class MainWindow : Window
     /// Single throws unless exactly one button in the dialog has this Name.
     /// </summary>
     internal static void InvokeDialogButton(ContentDialog dialog, string name)
-        => ((IInvokeProvider)new ButtonAutomationPeer(axj(dialog).OfType<Button>()
+        => ((IInvokeProvider)new ButtonAutomationPeer(Descendants(dialog).OfType<Button>()
             .Single(b => b.Name == name))
             .GetPattern(PatternInterface.Invoke))
             .Invoke();
     /// <summary>
     /// A failed check throws before anything is recorded, so the report only ever holds passes.
     /// </summary>
-    private static void RequireData(bool value, string label, ref gw scope)
+    private static void RequireData(bool value, string label, ref List<string> report)
     {
         if (!value) throw new InvalidDataException(label);
-        scope.report.Add("PASS " + label);
+        report.Add("PASS " + label);
     }
     private void OrganizerGapLoaded(object sender, RoutedEventArgs e) => RefreshOrganizerGapVisibility();
     /// <summary>
@@ -42,6 +42,20 @@ internal sealed partial class MainWindow : Window
     /// </summary>
     private bool HasVisibleActions(int index)
         => index >= 0 && index < pageLayout.Count && organizerCards.TryGetValue(pageLayout[index].Id, out var card) && card.Actions.Opacity > 0;
+    /// <summary>
+    /// Gap i sits between cards i - 1 and i. Its insert button shows while the gap is hovered
+    /// (Tag true) or focused, or while a card beside it shows its actions.
+    /// </summary>
+    private void RefreshOrganizerGapVisibility()
+    {
+        for (var index = 0; index < organizerGaps.Count; index++)
+        {
+            var add = organizerGaps[index].Children.OfType<Button>().Single();
+            var shown = organizerGaps[index].Tag is true || add.FocusState != FocusState.Unfocused || HasVisibleActions(index - 1) || HasVisibleActions(index);
+            add.Opacity = shown ? 1 : 0;
+            add.IsHitTestVisible = shown;
+        }
+    }
     internal static void InvokeButton(Button button) => ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)).Invoke();
     /// <summary>
     /// The whole file is read into memory. The hash is uppercase hex.
@@ -87,8 +101,8 @@ internal sealed partial class MainWindow : Window
         AutomationProperties.SetName(box, label); editorProperties.Children.Add(box);
     }
     private void AddDisabledPropertyButton(string label, string icon) { var button = HistoryButton(icon, label, true, false); button.MinHeight = 44; button.IsEnabled = false; editorProperties.Children.Add(button); }
-    private static void RequireState(bool value, string name, ref iy scope) { if (!value) throw new InvalidOperationException(name); scope.report.Add("PASS " + name); }
-    private static void RequireCondition(bool ok, string name, ref iz scope) { if (!ok) throw new InvalidOperationException(name); scope.report.Add("PASS " + name); }
+    private static void RequireState(bool value, string name, ref List<string> report) { if (!value) throw new InvalidOperationException(name); report.Add("PASS " + name); }
+    private static void RequireCondition(bool ok, string name, ref List<string> report) { if (!ok) throw new InvalidOperationException(name); report.Add("PASS " + name); }
     internal static void TapButton(Button button) => ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)).Invoke();
     /// <summary>
     /// The condition is checked up to 100 times, 100 ms apart, about 10 s in all. It returns false
@@ -107,21 +121,21 @@ internal sealed partial class MainWindow : Window
     /// At 96 DPI one pixel is one DIP. For example, 300 px at 144 DPI gives 300 * 96 / 144 = 200
     /// DIP.
     /// </summary>
-    private static double ToDipX(double value, ref js scope) => value * 96.0 / scope.b.DpiX;
-    private static double ToDipY(double value, ref js scope) => value * 96.0 / scope.b.DpiY;
+    private static double ToDipX(double value, PrintDevice.Bounds bounds) => value * 96.0 / bounds.DpiX;
+    private static double ToDipY(double value, PrintDevice.Bounds bounds) => value * 96.0 / bounds.DpiY;
     internal static void InvokeNamedButton(string name, DependencyObject parent)
     {
         // This matches the automation name, not Name. First throws if no button has it.
-        var button = ayy(parent).OfType<Button>().First(b => AutomationProperties.GetName(b) == name);
+        var button = Descendants(parent).OfType<Button>().First(b => AutomationProperties.GetName(b) == name);
         ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)).Invoke();
     }
     internal static void ActivateButton(Button button) => ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)).Invoke();
-    private static void AddSection(string title, string[] items, ref km scope)
+    private static void AddSection(string title, string[] items, Panel content)
     {
         // An empty list adds nothing, not even the heading.
         if (items.Length == 0) return;
-        scope.content.Children.Add(new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
-        foreach (var item in items) scope.content.Children.Add(Copy("• " + item, 14));
+        content.Children.Add(new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+        foreach (var item in items) content.Children.Add(Copy("• " + item, 14));
     }
     internal static void InvokeMergeDialogButton(ContentDialog dialog, string name)
     {
@@ -133,7 +147,7 @@ internal sealed partial class MainWindow : Window
         var button = Descendants(dialog).OfType<Button>().Single(b => b.Name == name);
         ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)).Invoke();
     }
-    private Button[] ButtonsNamed(string label) => azk(root).OfType<Button>().Where(b => AutomationProperties.GetName(b) == label).ToArray();
+    private Button[] ButtonsNamed(string label) => Descendants(root).OfType<Button>().Where(b => AutomationProperties.GetName(b) == label).ToArray();
     internal static void TriggerButton(Button button) => ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)).Invoke();
     private async Task ShowSyntheticSavedResult(string[] paths)
     {
@@ -144,11 +158,11 @@ internal sealed partial class MainWindow : Window
     internal static void PushButton(Button button) => ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)).Invoke();
     internal static Rect BoundsIn(FrameworkElement element, UIElement relative)
         => element.TransformToVisual(relative).TransformBounds(new Rect(0, 0, element.ActualWidth, element.ActualHeight));
-    private static void WriteZipEntry(string name, string value, ref mm scope)
+    private static void WriteZipEntry(string name, string value, ZipArchive zip)
     {
         // Disposing the writer closes the entry. ZipArchive in create mode allows only one open
         // entry at a time.
-        using var writer = new StreamWriter(scope.zip.CreateEntry(name).Open());
+        using var writer = new StreamWriter(zip.CreateEntry(name).Open());
         writer.Write(value);
     }
     internal Button ActionButton(string label, Action action, string? accessibleLabel = null, bool primary = false)
@@ -192,7 +206,7 @@ internal sealed partial class MainWindow : Window
         Background = Brush(255, 247, 229), BorderBrush = Brush(245, 215, 153), BorderThickness = new Thickness(1),
         Child = new TextBlock { Text = text, FontSize = 13, Foreground = Brush(139, 82, 0), TextWrapping = TextWrapping.Wrap }
     };
-    private static void AddCapabilityRow(string glyph, string title, string detail, FrameworkElement action, bool available, ref nt scope)
+    private static void AddCapabilityRow(string glyph, string title, string detail, FrameworkElement action, bool available, Panel rows)
     {
         var row = new Grid { Padding = new Thickness(18, 16, 18, 16), ColumnSpacing = 16, RowSpacing = 10 };
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
@@ -209,6 +223,6 @@ internal sealed partial class MainWindow : Window
         // to row 1 under it, left-aligned. Each SizeChanged sets every property again, so the
         // layout can switch both ways.
         row.SizeChanged += (_, _) => { var compact = row.ActualWidth < 620; Grid.SetColumnSpan(label, compact ? 2 : 1); Grid.SetColumn(action, compact ? 1 : 2); Grid.SetRow(action, compact ? 1 : 0); action.HorizontalAlignment = compact ? HorizontalAlignment.Left : HorizontalAlignment.Right; };
-        scope.rows.Children.Add(row);
+        rows.Children.Add(row);
     }
 }

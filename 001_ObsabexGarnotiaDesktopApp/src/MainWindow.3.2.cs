@@ -33,7 +33,7 @@ internal sealed partial class MainWindow
             throw new InvalidOperationException("Transfer popup did not open");
         }
         // Single throws if the open dialog has no button with that name, or more than one.
-        async Task Action(string name) { ContentDialog dialog = await WaitDialog(); ayi(Descendants(dialog).OfType<Button>().Single(b => b.Name == name)); }
+        async Task Action(string name) { ContentDialog dialog = await WaitDialog(); InvokeButton(Descendants(dialog).OfType<Button>().Single(b => b.Name == name)); }
 
         File.WriteAllLines(Path.Combine(output, "audit.txt"), report);
     }

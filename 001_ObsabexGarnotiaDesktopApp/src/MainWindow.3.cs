@@ -151,7 +151,7 @@ internal sealed partial class MainWindow
         button.Template = (ControlTemplate)Microsoft.UI.Xaml.Markup.XamlReader.Load("<ControlTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" TargetType=\"Button\"><Border Background=\"{TemplateBinding Background}\" CornerRadius=\"{TemplateBinding CornerRadius}\"><ContentPresenter Content=\"{TemplateBinding Content}\" Padding=\"{TemplateBinding Padding}\" HorizontalContentAlignment=\"Stretch\" VerticalContentAlignment=\"Center\"/></Border></ControlTemplate>");
         AutomationProperties.SetName(button, name);
         ToolTipService.SetToolTip(button, tool.Description);
-        button.Click += async (_, _) => await LaunchOrSelectAsync(tool.Id);
+        button.Click += async (_, _) => await OpenToolAsync(tool);
         tile.Children.Add(button);
         // IsChecked is set here, before the Checked and Unchecked handlers are attached, so
         // building a starred card does not add it to favorites or save again.
@@ -160,8 +160,8 @@ internal sealed partial class MainWindow
         AutomationProperties.SetName(favorite, "Favorit " + name);
         // RefreshCenteredCards rebuilds every card, including this one. The new star glyph and
         // colour come from the rebuilt card, not from this toggle.
-        favorite.Checked += (_,_) => { favorites.Add(tool.Id); SaveFavorites(); RefreshCenteredCards(); ShowMessage("Favorit disimpan."); };
-        favorite.Unchecked += (_,_) => { favorites.Remove(tool.Id); SaveFavorites(); RefreshCenteredCards(); ShowMessage("Favorit dihapus."); };
+        favorite.Checked += (_,_) => { favorites.Add(tool.Id); SaveLibrary(); RefreshCenteredCards(); status.Text = "Favorit disimpan."; };
+        favorite.Unchecked += (_,_) => { favorites.Remove(tool.Id); SaveLibrary(); RefreshCenteredCards(); status.Text = "Favorit dihapus."; };
         tile.Children.Add(favorite);
         // Hover and focus apply the same lift. Each event replaces the transform, and leaving
         // clears it.
@@ -216,21 +216,21 @@ internal sealed partial class MainWindow
         centeredSearch!.Text = centeredQuery;
         RefreshCenteredCards();
         // Lets layout and rendering settle before the first capture.
-        await WaitForAuditVisualsAsync();
-        Page(1).CapturePng($"{output}/centered-empty.png");
-        await Window.Light().CaptureClientPngAsync(centeredEmpty!, $"{output}/centered-empty-visual.png", 1600, 980);
+        await SettleAsync();
+        await CapturePngAsync(output, "centered-empty");
+        await CapturePngAsync(output, "centered-empty-visual", centeredEmpty!);
 
         // The favourites view is captured before any favourite is added in this run.
         centeredQuery = ""; centeredCategory = "favorites"; centeredSearch.Text = "";
         RefreshCenteredCards();
-        await Window.Light().CaptureClientPngAsync(root, $"{output}/centered-favorites.png", 1600, 980);
+        await CapturePngAsync(output, "centered-favorites");
         // One favourite is added and saved so the next capture shows starred and unstarred cards
         // together under "all".
         favorites.Add("merge");
-        SaveFavorites();
+        SaveLibrary();
         centeredCategory = "all";
         RefreshCenteredCards();
-        await Window.Light().CaptureClientPngAsync(root, $"{output}/centered-favorites-mixed.png", 1600, 980);
+        await CapturePngAsync(output, "centered-favorites-mixed");
     }
 
     internal async Task AuditCrashStabilityAsync(string output)

@@ -71,8 +71,8 @@ internal sealed partial class MainWindow
             // SplitInteger gives 0 for anything outside whole numbers 1–1000, including the NaN of
             // an emptied box. Such input is reverted to the range's First value instead of being
             // stored.
-            from.ValueChanged += (_, _) => { int value = SplitInteger(from.Value); if (value < 1) { from.Value = range.First; return; } splitRanges[row].Start = value; RefreshSplitSource(); };
-            to.ValueChanged += (_, _) => { int value = SplitInteger(to.Value); if (value < 1) { to.Value = range.Last; return; } splitRanges[row].End = value; RefreshSplitSource(); };
+            from.ValueChanged += (_, _) => { int value = SplitInteger(from.Value); if (value < 1) { from.Value = range.First; return; } splitRanges[row] = splitRanges[row] with { First = value }; UpdateSplitPlan(); };
+            to.ValueChanged += (_, _) => { int value = SplitInteger(to.Value); if (value < 1) { to.Value = range.Last; return; } splitRanges[row] = splitRanges[row] with { Last = value }; UpdateSplitPlan(); };
             var grid = new Grid { ColumnSpacing = 8 }; grid.ColumnDefinitions.Add(new()); grid.ColumnDefinitions.Add(new());
             grid.Children.Add(from); Grid.SetColumn(to, 1); grid.Children.Add(to);
             panel.Children.Add(grid);
@@ -147,20 +147,6 @@ internal sealed partial class MainWindow
         // input only in SelectedPages mode and are display-only in the other modes.
         try { for (int i = 0; i < splitTiles.Count; i++) { var (box, tile, label) = splitTiles[i]; int page = i + 1; int[] parts = [.. splitGroups.Select((group, index) => (group, index)).Where(item => item.group.Contains(page)).Select(item => item.index + 1)]; box.IsChecked = parts.Length > 0; box.IsEnabled = active is null; box.IsHitTestVisible = splitMode == SplitMode.SelectedPages; box.IsTabStop = splitMode == SplitMode.SelectedPages; tile.BorderBrush = Brush(226, 231, 240); label.Text = parts.Length > 0 ? "Bagian " + string.Join(", ", parts.Take(5)) + (parts.Length > 5 ? "…" : "") : "Tidak diambil"; } } finally { splitUpdating = false; }
     }
-    private async Task RefreshSplitSourceAsync()
-    {
-        var source = splitSource;
-        // Nothing happens when no source is set or the current one is already ready.
-        if (source is null || SplitSourceReady(source)) return;
-        splitError.Text = "Memuat kembali pratinjau PDF…";
-        // The source is reopened from its stored path with the preview page limit, and the result
-        // replaces splitSource.
-        splitSource = await OpenPdfAsync([source.SourcePath!], SplitPreviewLimit);
-        BuildSplitFields();
-        // This message is set after BuildSplitFields because UpdateSplitPlan clears
-        // splitError.Text at its start. Setting it earlier would erase it at once.
-        splitError.Text = SplitSourceReady(splitSource) ? "" : "PDF belum dapat dimuat ulang untuk pratinjau. Pilih ulang file atau periksa kunci akses.";
-    }
     private async Task ExecuteSplitAsync()
     {
         // The plan is recomputed first so that splitRun.IsEnabled reflects current inputs before
@@ -198,8 +184,7 @@ internal sealed partial class MainWindow
 
     internal void PrepareStartupWindow()
     {
-        // Runs once. AuditStartupWindowAsync also checks this flag to decide whether to skip its
-        // audit.
+        // Runs once.
         if (startupWindowPrepared) return;
         startupWindowPrepared = true;
         windowSizePolicy = new WindowSizePolicy(this, (FrameworkElement)Content);
@@ -217,122 +202,6 @@ internal sealed partial class MainWindow
         AppWindow.MoveAndResize(new RectInt32(workArea.X + (workArea.Width - width) / 2, workArea.Y + (workArea.Height - height) / 2, width, height));
         if (AppWindow.Presenter is OverlappedPresenter presenter) presenter.Maximize();
     }
-    internal async Task AuditStartupWindowAsync()
-    {
-        // Runs only when GARNOTIA_UI_AUDIT is "1" and startup preparation has not run. The audit always
-        // ends by closing the window.
-        if (startupWindowPrepared || Environment.GetEnvironmentVariable("GARNOTIA_UI_AUDIT") != "1") return;
-        const uint solidWhite = 0xFFFFFFFF;
-        bool validGlass = backdrop is DesktopAcrylicBackdrop or MicaBackdrop;
-        bool nonWhite = Content is not null && ContainsPixel(this, pixel => pixel.A > 0 && pixel.Value != solidWhite);
-        FrameworkElement? localBody = Content is null ? null : FindElement(Content, "BODY");
-        Button? localStatus = Content is null ? null : FindElement<Button>(Content, item => AutomationProperties.GetName(item).Contains("Tampilkan status lokal"));
-        // The audit counts as ready only with an acrylic or Mica backdrop, some non-white pixel, a
-        // body of at least 700×400 and the local-status button present.
-        bool ready = validGlass && nonWhite && localBody is not null && localBody.ActualWidth >= 700 && localBody.ActualHeight >= 400 && localStatus is not null;
-        await File.WriteAllTextAsync(Path.Combine(selfTestDirectory, "desktop-quality.json"), JsonSerializer.Serialize(new { ready, validGlass, nonWhite, renderedMarks = markReady, bodyWidth = localBody?.ActualWidth ?? 0, bodyHeight = localBody?.ActualHeight ?? 0, localStatusFound = localStatus is not null }));
-        Close();
-    }
-    internal async Task AuditUiRegressionAsync(bool interactive)
-    {
-        // This audit accepts three GARNOTIA_UI_AUDIT values, while the startup audit accepts only "1".
-        var environment = Environment.GetEnvironmentVariable("GARNOTIA_UI_AUDIT"); if (environment != "1" && environment != "screenshot" && environment != "preview") return;
-        const double compactWidth = 1180.22;
-        // The size policy is created here when PrepareStartupWindow did not run first.
-        windowSizePolicy ??= new WindowSizePolicy(this, Content as FrameworkElement);
-        WindowMinimum compact = windowSizePolicy.Minimum;
-        bool minimumOnly = windowSizePolicy.EffectiveWidth(compactWidth) && windowSizePolicy.EffectiveHeight(compactWidth);
-        FrameworkElement? body = Content is null ? null : FindElement(Content, "BODY");
-        FrameworkElement? rail = Content is null ? null : FindElement(Content, "APP-RAIL");
-        // The rail must be exactly 88 wide while the body is between 720 and 999 wide.
-        bool responsiveRail = body is not null && rail is not null && body.ActualWidth >= 720 && body.ActualWidth < 1000 && rail.ActualWidth == 88;
-        FrameworkElement? header = Content is null ? null : FindElement(Content, "HEADER-ACTIONS");
-        bool headerFits = body is not null && header is not null && header.ActualWidth >= 320 && header.ActualWidth <= body.ActualWidth - 80;
-        bool rendered = Content is not null;
-        bool tooltips = Content is not null && HasTooltips(Content);
-        bool broken = Content is not null && HasBrokenText(Content);
-        Expression<Func<MainWindow, bool>> explicitXamlRoots = item => item.Content == null || (item.root != null && item.root.XamlRoot != null && item.splashRoot != null && item.splashRoot.XamlRoot != null);
-        // The audit PDF is written only in interactive runs and only when the Tests folder already
-        // exists. A failure to write or open it turns opened off, which skips its cleanup later.
-        bool renderedRoots = explicitXamlRoots.Compile()(this); string[] expectedWelcome = ["MODE AMAN", "Satu dokumen di desktop", "Buka dokumen dan pilih alat", "Tujuh alat tanpa server", "Tanpa unggah · tanpa cloud · tanpa otomatisasi ilegal"]; string[] missingWelcome = root is null ? [] : expectedWelcome.Where(text => FindTextElement(root, text) is null).ToArray(); int foundWelcome = expectedWelcome.Length - missingWelcome.Length; bool welcomeCard = welcomePage is not null && FindElement(welcomePage, "AKTIVITAS BARU")?.ActualHeight > 100 && foundWelcome == expectedWelcome.Length; string auditPdf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GARNOTIA Desktop", "Tests", $"audit-dropdown-{Guid.NewGuid():N}.pdf"); bool opened = interactive && Directory.Exists(Path.GetDirectoryName(auditPdf)); if (opened) { try { File.WriteAllBytes(auditPdf, Pdf([612])); await OpenPdfPathsAsync(auditPdf); } catch { opened = false; } }
-        bool dropContent = Content is not null && FindElement(Content, "DropZone") is not null;
-        string[] openedAudits = opened ? new[] { auditPdf } : Array.Empty<string>();
-        bool opening = body is not null && ContainsElement(body, item => AutomationProperties.GetName(item) == "Buka PDF Tambahan") && ContainsElement(body, item => AutomationProperties.GetName(item) == "Tutup semua dokumen");
-        bool noOpening = body is not null && !ContainsElement(body, item => AutomationProperties.GetName(item) == "Buka PDF Tambahan" || AutomationProperties.GetName(item) == "Tutup semua dokumen");
-        bool readiness = Content is not null && FindTextElement(Content, "Gabung PDF").Text != "belum siap";
-        // These source checks resolve against the current working directory, and a missing file
-        // makes them false.
-        bool crisp = CrispRasterization.ContainsXamlElement() && File.Exists("../../Views/WorkspaceHost.cs") && File.ReadAllText("../../Views/WorkspaceHost.cs").Contains("ForXamlElement(container)") && File.ReadAllText("../../Views/WorkspaceHost.cs").Contains("Matrix4x4 inverseTransform");
-        bool sampling = typeof(MainWindow).Assembly.GetTypes().Any(type => type.GetMethod("FineSampling", BindingFlags.NonPublic | BindingFlags.Static) is not null);
-        bool preparationStatus = typeof(MainWindow).Assembly.GetTypes().Any(type => type.GetMethod("PreparationStatus", BindingFlags.NonPublic | BindingFlags.Static) is not null && type.TypeInitializer?.GetParameters().Length == 1);
-        bool progressQuality = typeof(MainWindow).Assembly.GetTypes().Any(type => type.GetMethod("WithProgress", BindingFlags.NonPublic | BindingFlags.Static) is not null && type.TypeInitializer?.GetParameters().Length == 5);
-        bool legacyScroll = File.Exists("../../Views/WorkspaceHost.cs") && System.Text.RegularExpressions.Regex.IsMatch(File.ReadAllText("../../Views/WorkspaceHost.cs"), @"let\s+\w+\s*=\s*current|let\s+\w+\s*=\s*previous");
-        bool explicitSelection = File.Exists("../../Views/SelectableTextBlock.cs") && File.ReadAllText("../../Views/SelectableTextBlock.cs").Contains("GarnotiaSelectableTextBlock");
-        bool expectedTabs = root is not null && new[] { "LEMBAR KERJA", "HASIL", "STATUS LOKAL" }.All(text => FindTextElement(root, text) is not null) && NamedRectangle(root, "APP-BRAND-ICON").Width == 44 && NamedRectangle(root, "APP-BRAND-ICON").Height == 44 && FindTextElement(root, "INFORMASI").Text != "Pratinjau" && contentHost is not null && FindElement(contentHost, "FILE-INFO-CARD", requireVisible: true) is not null;
-        bool footerSingle = documentFooterBar is not null && sourceBox is not null && File.ReadAllText("Views/WorkspaceHost.cs").Contains("Placeholder = AppText.Get(\"Ctrl + O buka PDF · Delete tutup · ↓/↑ pilih · Enter buka · Space map · F2 ganti nama · Escape batal\")");
-        FrameworkElement? document = workspaceForm is null || !selectedFiles.Any(path => path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) ? null : WorkspaceHost.DocumentPagesView([selectedFiles.First(path => path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) with { Kind = PreviewKind.Document, DocumentProtection = DocumentProtection.None }], () => { }, () => { }, null);
-        CancellationTokenSource? thumbnailCancellation = document is not null ? new CancellationTokenSource() : null;
-        string? loadingThumbnailPath = thumbnailCancellation is null || document is null ? null : SearchPreviewSource.ThumbnailPaths(document).LastOrDefault();
-        try { if (thumbnailCancellation is not null && loadingThumbnailPath is not null) await using (SourceLifetime.Acquire(loadingThumbnailPath)) { await Task.Delay(80, thumbnailCancellation.Token); thumbnailCancellation = null; } } finally { thumbnailCancellation?.Cancel(); thumbnailCancellation?.Dispose(); }
-        WindowsToastNotifier? notifier = null;
-        // A notifier that fails to construct is left null, which counts as a failed check.
-        try { notifier = new("ToastProbe"); }
-        catch { notifier = null; }
-        bool previewQuality = Content is not null && FindElement(Content, "SourcePageIndex") is not null && FindElement(Content, "SourcePageCheck") is not null;
-        // A tiny header-only file must be refused. The file count must not change, and no .part
-        // file with its name may remain in temp.
-        string invalidFile = Path.Combine(Path.GetTempPath(), $"GARNOTIA-UI-{Guid.NewGuid():N}.pdf"); await File.WriteAllBytesAsync(invalidFile, new byte[] { 37, 80, 68, 70, 45, 49, 46, 52 }); int beforeInvalidPdf = selectedFiles.Count; await OpenPdfPathsAsync([invalidFile]);
-        bool invalidRejected = selectedFiles.Count == beforeInvalidPdf && Directory.GetFiles(Path.GetTempPath(), $"{Path.GetFileNameWithoutExtension(invalidFile)}*.part").Length == 0; File.Delete(invalidFile);
-        // The generated PDF is cut at its xref and given a trailer pointing to an object that does
-        // not exist. The check passes only when the runtime is ready offline and validation
-        // returns 0.
-        var runtime = PdfRuntime.CurrentOrPending(); string invalidOffline = Path.Combine(Path.GetTempPath(), $"GARNOTIA-Offline-{Guid.NewGuid():N}.pdf"); string invalidBytes = Encoding.ASCII.GetString(Pdf([612])); int xref = invalidBytes.IndexOf("xref", StringComparison.OrdinalIgnoreCase); await File.WriteAllBytesAsync(invalidOffline, Encoding.ASCII.GetBytes(invalidBytes[..xref] + "trailer << /Root 404 0 R >>\n%%EOF"));
-        bool invalidOfflineRejected = runtime.Status == PdfRuntimeStatus.ReadyOffline && await runtime.ValidatePdfAsync(invalidOffline) == 0;
-        string badPng = Path.Combine(Path.GetTempPath(), $"GARNOTIA-UI-{Guid.NewGuid():N}.jpg"); await File.WriteAllBytesAsync(badPng, [137, 80, 78, 71, 13, 10, 26, 10, 0, 0]);
-        // Generation snapshots are taken so that rejected previews can be shown to leave both
-        // lists untouched.
-        int[] beforeBadPng = effectGenerations.ToArray(), beforeBadPdf = documentGenerations.ToArray();
-        await LoadImagePreviewAsync(badPng, 1); await LoadPdfPreviewAsync(auditPdf, Get(documentsPage, "DocPageView"));
-        bool previewRejected = beforeBadPng.SequenceEqual(effectGenerations) && beforeBadPdf.SequenceEqual(documentGenerations);
-        bool hasPreviewLimit = previewQuality && TryEvaluatePreviewLimit(out bool fullPreviews, out bool boundedThumbnails, out bool boundedSearch);
-        bool previewLimit = hasPreviewLimit && fullPreviews && boundedThumbnails && boundedSearch;
-        string drafts = OfflineDraftStore.DraftDirectory;
-        string draftPath = OfflineDraftStore.Save("UI audit", runtime); Exception? draftError = null;
-        // A path that climbs out of the draft folder has to throw ArgumentOutOfRangeException, as
-        // checked in draftScope.
-        try { GetValidatedDraftPath("../escape"); } catch (Exception error) { draftError = error; }
-        // Restoring drafts must not bump workspaceGeneration.
-        int restoreGeneration = workspaceGeneration; var restored = await RestoreOfflineDraftsAsync(); bool restoreCurrent = restoreGeneration == workspaceGeneration; bool drafted = restored > 0 && RestoreDraftFromEntry(draftPath, runtime) && restartDraftPath is not null && File.Exists(restartDraftPath) && restartPdfBytes is not null && DraftHasValidTimestamp(restartDraftPath); SetWorkspaceStage("Menyiapkan file maksimum 50 MB…"); status.Text = "Forensik Pemulihan: " + Path.GetFileName(restartDraftPath);
-        string resolvedDraft = Path.GetFullPath(draftPath), resolvedDrafts = Path.GetFullPath(drafts);
-        // A separator is appended before the prefix test so a sibling folder whose name merely
-        // begins with the drafts folder name does not pass.
-        bool draftScope = draftError is ArgumentOutOfRangeException && drafted && resolvedDraft.StartsWith(resolvedDrafts + Path.DirectorySeparatorChar, StringComparison.Ordinal) && !File.Exists(Path.Combine(Path.GetTempPath(), $"GARNOTIA-UI-{Path.GetFileNameWithoutExtension(draftPath)}.part"));
-        previewHost.Children.Clear();
-        string restoreSource = Path.Combine(Path.GetFullPath(outputDirectory), $"restore-audit-{Guid.NewGuid():N}.pdf"); File.Copy(auditPdf, restoreSource);
-        var parserEvidence = runtime.ProbeValidatedPdf(
-            enabled: File.Exists(restoreSource),
-            method: PdfRuntime.ValidationMethod,
-            headerOffset: 0,
-            parserValid: true,
-            possiblyEncrypted: false);
-        File.Delete(restoreSource);
-        bool parserDraftPrepared = parserEvidence.ParserValid && !parserEvidence.PossiblyEncrypted;
-        OfflineDraftStore.Remove(draftPath); TryDelete(restartDraftPath); selectedFiles.Clear(); selectedOnce.Clear(); ClearResult(global: false);
-        await InitializeAsync();
-        bool loadingHidden = Content is not null && FindTextElement(Content, "Membaca PDF lokal…") is null;
-        string dropWorkspace = root is null ? "null" : $"{root.GetType()} • {root.AccessKey ?? "no-key"}";
-        string expectedDropWorkspace = allPanels.Get("DropPage") is null ? "no-drop-page" : $"{allPanels.Get("DropPage").GetType()} • {allPanels.Get("DropPage").AccessKey ?? "no-key"}";
-        bool productionWorkspace = welcomePage is null && documentsPage is not null && !HasElement(workspaceForm, "Card") && HasElement(workspaceForm, "FolderPage");
-        // ready is the AND of all checks, and each flag is also written on its own for diagnosis.
-        File.WriteAllText(Path.Combine(selfTestDirectory, "ui-regression.json"), JsonSerializer.Serialize(new { ready = minimumOnly && responsiveRail && headerFits && rendered && tooltips && !broken && renderedRoots && compact.Width >= 1180 && expectedTabs && footerSingle && crisp && sampling && preparationStatus && progressQuality && !legacyScroll && explicitSelection && invalidRejected && invalidOfflineRejected && previewRejected && previewLimit && dropContent && opening && noOpening && drafted && restoreCurrent && draftScope && productionWorkspace && loadingHidden && welcomeCard && readiness && parserDraftPrepared && notifier is not null && document is not null, minimumOnly, responsiveRail, headerFits, rendered, tooltips, broken, renderedRoots, expectedTabs, actualTabs = root is null ? Array.Empty<string>() : new[] { "LEMBAR KERJA", "HASIL", "STATUS LOKAL" }.Select(text => FindTextElement(root, text)?.Text ?? "").ToArray(), footerSingle, crisp, promotedSampling = sampling, preparationStatus, progressQuality, explicitSelection, invalidRejected, invalidOfflineRejected, previewRejected, previewLimit, dropContent, opening, noOpening, drafted, restoreCurrent, draftScope, productionWorkspace, dropWorkspace = dropWorkspace + " / " + expectedDropWorkspace, loadingHidden, welcomeCard, missingWelcome, responsiveBodyWidth = body?.ActualWidth ?? 0, windowWidth = compact.Width, windowHeight = compact.Height, readiness, parserDraftPrepared, toasts = notifier is not null, grammar = document is not null, belowDesignHeight = windowSizePolicy is not null && !windowSizePolicy.EffectiveHeight(compactWidth) }));
-        if (File.Exists(Path.Combine(drafts, Path.GetFileName(draftPath)))) File.Delete(Path.Combine(drafts, Path.GetFileName(draftPath)));
-        if (root is not null) { fileTable.Refresh(selectedFiles, outputDirectory); workspaceForm.CurrentPanel = PanelOf(selected?.Id == "organize" ? organizerVisible ? "organizer" : "empty" : selectedFiles.Count == 0 ? "empty" : "folder") ?? workspaceForm.CurrentPanel; }
-        NotifyRuntime(runtime); if (openedAudits.Length > 0) await RemoveProjectionsAsync(openedAudits);
-        if (opened) { OfflineDraftStore.Remove(draftPath); File.Delete(auditPdf); }
-        LocalImageEffects.DiscardTransientRenders();
-        // Any failed check in this list closes the window. When all pass, the window stays open.
-        if (!minimumOnly || !responsiveRail || !headerFits || !rendered || !tooltips || broken || !renderedRoots || compact.Width < 1180 || !expectedTabs || !footerSingle || !crisp || !sampling || !preparationStatus || !progressQuality || legacyScroll || !explicitSelection || !invalidRejected || !invalidOfflineRejected || !previewRejected || !previewLimit || !dropContent || !noOpening || !drafted || !restoreCurrent || !draftScope || !productionWorkspace || !loadingHidden || !welcomeCard || !readiness || !parserDraftPrepared || notifier is null || document is null) Close();
-    }
     private void ShowUnifiedResult(string[] paths, string detail, Action back, StackPanel? host = null, Action? restart = null, Action? preview = null)
     {
         // With no paths nothing is shown and the current view is kept.
@@ -349,17 +218,18 @@ internal sealed partial class MainWindow
         // Starts empty as a polite live region. It is passed on only for a single PDF shown on the
         // main page.
         var notice = Copy("", 13); AutomationProperties.SetLiveSetting(notice, AutomationLiveSetting.Polite);
+        var results = new ResultActions(this, notice, paths, detail + Environment.NewLine + string.Join(Environment.NewLine, paths));
         var list = new StackPanel { Spacing = 8 };
         foreach (var path in paths)
         {
             var row = new StackPanel { Spacing = 4, Padding = new(12) };
             // With several files, only PDF rows get their own open and print buttons.
-            if (paths.Length > 1 && Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase)) { row.Children.Add(bag("Buka hasil", () => _ = OpenPdfPathsAsync([path]))); row.Children.Add(bag("Cetak hasil ini", () => PrintResult(path))); }
+            if (paths.Length > 1 && Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase)) { row.Children.Add(ActionButton("Buka hasil", () => results.Read(path))); row.Children.Add(ActionButton("Cetak hasil ini", () => results.Print(path))); }
             var name = Copy(Path.GetFileName(path), 15); name.FontWeight = FontWeights.SemiBold; name.MaxLines = 2; name.IsTextSelectionEnabled = true; ToolTipService.SetToolTip(name, Path.GetFileName(path));
             row.Children.Add(name);
             if (paths.Length == 1) row.Children.Add(Copy(detail, 13));
-            else row.Children.Add(Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? bag("Preview hasil", () => _ = ShowPdfPreviewAsync(path)) : bag("Buka file ↗", () => OpenFile(path)));
-            if (paths.Length > 1) row.Children.Add(bag("Tampilkan di folder", () => OpenFolder(Path.GetDirectoryName(path))));
+            else row.Children.Add(Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? ActionButton("Preview hasil", () => results.Preview(path)) : ActionButton("Buka file ↗", () => results.Open(path)));
+            if (paths.Length > 1) row.Children.Add(ActionButton("Tampilkan di folder", () => results.Reveal(path)));
             list.Children.Add(new Border { Child = row, Background = Brush(244, 247, 251), CornerRadius = new(8) });
         }
         var listScroll = new ScrollViewer { Content = list, MaxHeight = 260, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
@@ -369,20 +239,20 @@ internal sealed partial class MainWindow
         bool singlePdf = paths.Length == 1 && Path.GetExtension(paths[0]).Equals(".pdf", StringComparison.OrdinalIgnoreCase);
         // For a single file, a PDF opens in the app. Any other file uses the preview callback when
         // one is given and otherwise opens externally.
-        if (paths.Length == 1) actions.Children.Add(bag(singlePdf || preview is not null ? "Buka hasil" : "↗  Buka file", singlePdf ? () => _ = OpenPdfPathsAsync([paths[0]]) : preview ?? (() => OpenFile(paths[0])), true));
-        if (singlePdf) actions.Children.Add(bag("Cetak hasil", () => PrintResult(paths[0])));
-        if (paths.Length == 1) actions.Children.Add(bag("Tampilkan di folder", () => OpenFolder(directory)));
+        if (paths.Length == 1) actions.Children.Add(ActionButton(singlePdf || preview is not null ? "Buka hasil" : "↗  Buka file", singlePdf ? () => results.Read(paths[0]) : preview ?? (() => results.Open(paths[0])), primary: true));
+        if (singlePdf) actions.Children.Add(ActionButton("Cetak hasil", () => results.Print(paths[0])));
+        if (paths.Length == 1) actions.Children.Add(ActionButton("Tampilkan di folder", () => results.Reveal(paths[0])));
         card.Children.Add(actions);
         // Print layout and viewport fitting apply only to a single PDF on the main page.
         // resultActions is non-null whenever restartPrint holds, because both require singlePdf.
         bool restartPrint = singlePdf && host is null;
         Grid? resultActions = singlePdf ? ArrangePrintResult(card, listScroll, actions, paths[0], detail, restartPrint) : null;
         card.Children.Add(new Border { Height = 1, Background = Brush(221, 229, 241) });
-        var footer = new ResponsiveWrapPanel { Spacing = 16 }; footer.Children.Add(bag("←  Kembali edit", back)); footer.Children.Add(restart is null ? DocumentCloseButton("Tutup dokumen") : bag("Tutup dokumen", restart)); card.Children.Add(footer);
+        var footer = new ResponsiveWrapPanel { Spacing = 16 }; footer.Children.Add(ActionButton("←  Kembali edit", back)); footer.Children.Add(restart is null ? DocumentCloseButton("Tutup dokumen") : ActionButton("Tutup dokumen", restart)); card.Children.Add(footer);
         if (!singlePdf) { var location = Copy("Lokasi penyimpanan: " + directory, 13); location.IsTextSelectionEnabled = true; card.Children.Add(location); }
         string summary = detail + Environment.NewLine + string.Join(Environment.NewLine, paths); var details = new StackPanel { Spacing = 10 };
         var detailText = Copy(summary, 12); detailText.IsTextSelectionEnabled = true; details.Children.Add(detailText);
-        details.Children.Add(bag("Salin ringkasan", () => CopyText(summary)));
+        details.Children.Add(ActionButton("Salin ringkasan", results.CopySummary));
         card.Children.Add(new Expander { Header = "Detail hasil", Content = details, HorizontalAlignment = HorizontalAlignment.Stretch });
         card.Children.Add(notice);
         // A single-PDF card is wider, 1060 against 700, to make room for the print layout.
@@ -390,5 +260,34 @@ internal sealed partial class MainWindow
         target.Children.Add(latestResultCard);
         var note = Copy("File asli tetap aman · Disimpan di perangkat ini", 12); note.HorizontalAlignment = HorizontalAlignment.Center; target.Children.Add(note);
         if (restartPrint) FitSavedResultViewport(latestResultCard, card, resultActions!, footer, details, notice, note, selected?.Id is "merge", selected?.Id is "organize");
+    }
+    /// <summary>
+    /// Fits a single saved PDF to the visible page. A Merge or Organizer result carries its tool's
+    /// Biblo and the close action gets the document-close styling; the details sit inline instead
+    /// of in an expander; the print layout takes the height the rest of the page leaves, so the
+    /// page itself does not scroll. Leaving the result removes the sizing handler.
+    /// </summary>
+    private void FitSavedResultViewport(Border frame, StackPanel card, Grid layout, Panel footer, StackPanel details, TextBlock notice, TextBlock note, bool merge, bool organize)
+    {
+        if (merge || organize)
+        {
+            var biblo = merge ? MergeBiblo(80) : OrganizerBiblo(80);
+            biblo.Name = merge ? "SavedMergeBiblo" : "SavedOrganizerBiblo"; biblo.HorizontalAlignment = HorizontalAlignment.Left;
+            card.Children.Insert(0, biblo);
+            foreach (var close in footer.Children.OfType<Button>().Where(b => AutomationProperties.GetName(b) == "Tutup dokumen")) StyleMergeDocumentCloseButton(close);
+        }
+        if (details.Parent is Expander expander && card.Children.IndexOf(expander) is int index and >= 0) { expander.Content = null; card.Children.RemoveAt(index); card.Children.Insert(index, details); }
+        // Everything but the layout keeps its natural height: the extent without the layout is
+        // what the page needs besides it, and the layout gets the rest of the viewport.
+        void Fit()
+        {
+            if (standardPageScroll is null || !frame.IsLoaded) return;
+            double rest = standardPageScroll.ExtentHeight - layout.ActualHeight;
+            layout.Height = Math.Max(0, Math.Floor(standardPageScroll.ViewportHeight - rest));
+        }
+        void OnViewportSizeChanged(object _, SizeChangedEventArgs __) => Fit();
+        if (standardPageScroll is not null) standardPageScroll.SizeChanged += OnViewportSizeChanged;
+        frame.SizeChanged += (_, _) => Fit();
+        frame.Unloaded += (_, _) => { if (standardPageScroll is not null) standardPageScroll.SizeChanged -= OnViewportSizeChanged; };
     }
 }

@@ -177,8 +177,8 @@ internal sealed partial class MainWindow : Window
             editorSurface.Height = top;
             initialEditorFit = true;
             // Removing the handler first keeps it attached once when pages are installed again.
-            editorScrollTimer.Tick -= EditorScrollTick;
-            editorScrollTimer.Tick += EditorScrollTick;
+            editorScrollTimer.Tick -= HandleEditorScrollTick;
+            editorScrollTimer.Tick += HandleEditorScrollTick;
             ActivateEditorPage(0);
         }
 
@@ -222,44 +222,13 @@ internal sealed partial class MainWindow : Window
             return index >= 0 ? index : Math.Clamp(~index - 1, 0, editorTops.Length - 1);
         }
 
-        private async void EditorScrollTick(object? sender, object e)
-        {
-            // The handler is detached while the page switch runs and reattached on both paths, so
-            // a later tick cannot re-enter it.
-            editorScrollTimer.Tick -= EditorScrollTick;
-            var index = EditorPageAt(viewport.VerticalOffset);
-            editorScrollTimer.Stop();
-            if (index == page)
-            {
-                editorScrollTimer.Tick += EditorScrollTick;
-                return;
-            }
-            ActivateEditorPage(index);
-            pageInput.Value = index + 1;
-            // Switching pages leaves nothing to redo.
-            undo.IsEnabled = past.Count > 0; redo.IsEnabled = false;
-            status.Text = "";
-            Refresh();
-            thumbnails.UpdateLayout();
-            ScrollIntoView(thumbnails, chosen, Horizontal: true);
-            editorScrollTimer.Tick += EditorScrollTick;
-            // Only bitmaps within three pages of the active one are kept, at most seven. A zero
-            // width marks a page for re-rendering when it comes back into range.
-            for (var old = 0; old < editorSheets.Length; old++)
-            {
-                if (Math.Abs(old - index) <= 3) continue;
-                editorImages[old].ClearValue(Image.SourceProperty);
-                editorRenderWidths[old] = 0;
-            }
-            RenderPreviewsNearPage(index);
-        }
-
         internal async Task AuditContinuousScrollAsync(string source)
         {
             // Each run writes to its own directory, so reports never mix.
             var directory = Path.Combine(AppContext.BaseDirectory, "editor-scroll-audit-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
             var report = new List<string>();
+            var scroll = new ScrollCheck { editor = this, report = report };
             Action<bool, string> check = (value, contract) => report.Add((value ? "PASS " : "FAIL ") + contract);
             try
             {
@@ -272,14 +241,14 @@ internal sealed partial class MainWindow : Window
                 await Task.Delay(500);
                 check(pdf != null && pageReady && editorSheets.Length == pdf.PageCount, "document slots installed with authoritative page dimensions");
                 viewport.ChangeView(null, null, 0.8f, true);
-                await WaitForPageAsync(0);
+                await scroll.WaitForPageAsync(0);
                 var zoom = viewport.ZoomFactor;
                 mode = "Tambah teks"; PlaceObjectAt(new Point(40, 140)); inlineText!.Text = "SCROLL PAGE ONE"; await Task.Delay(200); EndInlineText();
                 var first = marks[0];
                 // ChangeView offsets are in scaled pixels, so page tops are multiplied by the
                 // zoom.
                 viewport.ChangeView(null, editorTops[1] * zoom, null, true);
-                await WaitForPageAsync(1);
+                await scroll.WaitForPageAsync(1);
                 check(pageInput.Value == 2 && thumbnails.Children.Count > 1, "native ScrollViewer offset updates active page, number and thumbnail list");
                 check(Math.Abs(viewport.ZoomFactor - zoom) < .01 && marks[0] == first, "scroll preserves zoom and inline added text draft");
                 check(sheet == editorSheets[1] && Math.Abs(sheet.Width - pageSizes[1].Width) < .01 && Math.Abs(sheet.Height - pageSizes[1].Height) < .01, $"active hit-test canvas uses selected page dimensions ({sheet.Width} x {sheet.Height}; expected {pageSizes[1].Width} x {pageSizes[1].Height}; page {page})");
@@ -290,9 +259,9 @@ internal sealed partial class MainWindow : Window
                 check(State != draft && marks[0] == first, "undo across pages");
                 Restore(true); check(State == draft, "redo across pages");
                 await RenderAsync(0, true, true);
-                await WaitForPageAsync(0);
+                await scroll.WaitForPageAsync(0);
                 check((Math.Abs(viewport.ZoomFactor - zoom) < .01), "explicit page navigation preserves zoom");
-                pageInput.Value = 2; await WaitForPageAsync(1);
+                pageInput.Value = 2; await scroll.WaitForPageAsync(1);
                 check(page == 1 && Math.Abs(viewport.ZoomFactor - zoom) < .01, "page number navigation preserves zoom");
                 var last = editorTops.Length - 1;
                 viewport.ChangeView(null, editorTops[last] * zoom, null, true);
@@ -300,11 +269,11 @@ internal sealed partial class MainWindow : Window
                 // stays bounded under rapid jumps.
                 viewport.ChangeView(null, editorTops[Math.Min(5, last)] * zoom, null, true);
                 viewport.ChangeView(null, editorTops[last] * zoom, null, true);
-                await WaitForPageAsync(last);
+                await scroll.WaitForPageAsync(last);
                 check(editorImages.Count(i => i.Source != null) <= 12 && editorImages.Count(i => i.Source != null) < editorImages.Length, "rapid navigation retains bounded page bitmaps");
                 check(editorImages.Where(i => i.Source != null).All(i => i.Source is BitmapImage image && image.PixelWidth <= 1801 && image.PixelHeight <= 1801), "bitmap dimensions bounded for tall or wide pages");
                 viewport.ChangeView(null, 0, null, true);
-                await WaitForPageAsync(0);
+                await scroll.WaitForPageAsync(0);
                 check(pageInput.Value == 1, "native scrolling returns to preceding pages");
                 await SaveAsync(directory, false);
                 check(lastResult != null, "cross-page draft saves to separate PDF");

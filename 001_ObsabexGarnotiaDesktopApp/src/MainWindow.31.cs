@@ -251,7 +251,7 @@ internal sealed partial class MainWindow : Window
             if (path is null) return;
             string check = Path.Combine(Path.GetTempPath(), "garnotia-inspect-" + Guid.NewGuid().ToString("N") + ".pdf");
             var checkRequest = new PdfRequest("edit-text-check", [path], check, "", "", page, 20, "", "");
-            var reply = await WorkerClient.RunAsync(checkRequest with { Quality = "original" });
+            var reply = await WorkerClient.RunAsync(checkRequest with { Quality = "original" }, CancellationToken.None);
             originalRuns = reply.TextRuns ?? [];
             localTextFonts = reply.LocalFonts ?? [];
             notice.Text = reply.Message;
@@ -266,7 +266,7 @@ internal sealed partial class MainWindow : Window
             properties.Children.Add(HistoryText("Double-click teks untuk mengetik langsung. Triple-click memilih seluruh bagian. Enter menerapkan; Esc membatalkan ketikan. Anda juga bisa memakai panel ini.", 13, false, true));
             if (originalRuns.Length == 0) { properties.Children.Add(HistoryText(originalInspectionMessage.Length > 0 ? originalInspectionMessage : "Pemeriksaan teks belum tersedia.", 13, false, true)); return; }
             var list = new ComboBox { Header = "Teks pada halaman", ItemsSource = originalRuns.Select(r => r.Text).ToArray(), SelectedIndex = Array.FindIndex(originalRuns, r => r.Id == originalId), HorizontalAlignment = HorizontalAlignment.Stretch };
-            list.SelectionChanged += (_, _) => { if (generation != propertyGeneration) return; originalId = originalRuns[list.SelectedIndex].Id; viewport.Focus(FocusState.Programmatic); RenderSheetOverlaysOnly(); BuildProperties(); };
+            list.SelectionChanged += (_, _) => { if (generation != propertyGeneration) return; originalId = originalRuns[list.SelectedIndex].Id; viewport.Focus(FocusState.Programmatic); Refresh(false); BuildProperties(); };
             properties.Children.Add(list); var run = originalRuns.FirstOrDefault(r => r.Id == originalId); if (run is null) return;
             var edited = marks.FirstOrDefault(m => m.Kind == "replace-text" && m.Page == page && m.SourceId == run.Id);
             var draft = originalInlineDraft is { } activeDraft && activeDraft.Run.Id == run.Id ? activeDraft : null;
@@ -282,7 +282,7 @@ internal sealed partial class MainWindow : Window
             fontChoice.SelectionChanged += (_, _) => { fitText.IsEnabled = fontChoice.SelectedIndex > 0; if (!fitText.IsEnabled) fitText.IsChecked = false; };
             // A fitted result belongs to the earlier text, so any edit clears fit.
             text.TextChanged += (_, _) => fitText.IsChecked = false;
-            fitText.Checked += (_, _) => { if (fontChoice.SelectedIndex <= 0) { notice.Text = "Pilih font lokal dulu agar muatan dapat dihitung."; fitText.IsChecked = false; return; } long fitLimit = edited?.Id ?? checked(nextMarkId + 1); var fitted = FittedOriginalText(run, text.Text, (string)fontChoice.SelectedItem, true, fitLimit); if (fitted.Text != text.Text) text.Text = fitted.Text; notice.Text = fitted.Message; if (!fitted.Fitted) fitText.IsChecked = false; };
+            fitText.Checked += (_, _) => { if (fontChoice.SelectedIndex <= 0) { notice.Text = "Pilih font lokal dulu agar muatan dapat dihitung."; fitText.IsChecked = false; } };
             fitText.Unchecked += (_, _) => notice.Text = "Mode font PDF asli aktif.";
             text.KeyDown += async (_, e) => { if (e.Key == Windows.System.VirtualKey.Enter) { e.Handled = true; await ApplyOriginalFromInspectorAsync(run, text.Text, (string)fontChoice.SelectedItem, fitText.IsChecked == true); } };
             properties.Children.Add(text); properties.Children.Add(fitText);

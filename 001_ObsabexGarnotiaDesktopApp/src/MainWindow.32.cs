@@ -92,10 +92,11 @@ internal sealed partial class MainWindow : Window
         {
             // A fresh GUID name per build keeps a new preview from clashing with the file the
             // previous preview still holds.
-            var preview = Path.Combine(LicensedAppPaths.Temp, "editor-preview-" + Guid.NewGuid().ToString("N") + ".pdf");
+            var preview = Path.Combine(Path.GetTempPath(), "editor-preview-" + Guid.NewGuid().ToString("N") + ".pdf");
             try
             {
-                await owner.RunHeavyDocumentTask(() => Obsabex.Garnotia.LocalPdf.EditorEngine.Apply(path!, preview, draft, owner.OfferPlugin));
+                var reply = await WorkerClient.RunAsync(new Obsabex.Garnotia.LocalPdf.PdfRequest("edit", [path!], preview, "", "", 90, 20, "", "", null, null, draft, "original"), CancellationToken.None);
+                if (!reply.Success) throw new IOException(reply.Message);
                 // The old preview file is deleted only once the new one exists, so a failed build
                 // never loses the last good preview.
                 DeletePreview(originalPreviewFile); originalPreviewFile = preview;
@@ -213,7 +214,7 @@ internal sealed partial class MainWindow : Window
             {
                 HideSaveScreen(); Refresh(false);
                 viewport.Focus(FocusState.Programmatic);
-            }, panel, async () => { HideSaveScreen(); await CloseAsync(); });
+            }, panel, async () => { HideSaveScreen(); await CancelEditAsync(); });
         }
         private void BeginShape(Windows.Foundation.Point point)
         {

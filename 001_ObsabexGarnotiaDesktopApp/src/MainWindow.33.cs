@@ -138,7 +138,7 @@ sealed partial class MainWindow
 					"ellipse" => new Ellipse { Stroke = color, StrokeThickness = m.Size },
 					"line" => ShapeLine(m),
 					"pen" => new Polyline { Points = new PointCollection(), Stroke = color, StrokeThickness = m.Size },
-					"image" => new Image { Source = images[m.ImageIndex - 1].Image, Stretch = Stretch.Fill },
+					"image" => new Image { Source = images[m.ImageIndex - 1].Source, Stretch = Stretch.Fill },
 					_ => new Rectangle { Stroke = color, StrokeThickness = m.Size }
 				};
 				if (preview is Polyline polygon) foreach (var point in m.Points ?? []) polygon.Points.Add(new(point.X, point.Y));
@@ -217,11 +217,11 @@ sealed partial class MainWindow
 			if (pageObjects.Length > 0)
 			{
 				var objectBox = new ComboBox { Header = "Objek pada halaman ini", HorizontalAlignment = HorizontalAlignment.Stretch };
-				objectBox.ItemsSource = pageObjects.Select(number => mark(marks[number], number)).ToArray();
+				objectBox.ItemsSource = pageObjects.Select((index, number) => ObjectLabel(index, number)).ToArray();
 				// IndexOf gives -1 when chosen is not on this page, which leaves the box with
 				// nothing selected.
 				objectBox.SelectedIndex = Array.IndexOf(pageObjects, chosen);
-				objectBox.SelectionChanged += (_, __) => { if (!updating && objectBox.SelectedIndex >= 0) { chosen = pageObjects[objectBox.SelectedIndex]; draftText = null; BuildProperties(); Refresh(); } };
+				objectBox.SelectionChanged += ObjectHandler(currentGeneration, pageObjects, objectBox);
 				properties.Children.Add(objectBox);
 			}
 			if (chosen < 0 || chosen >= marks.Count)
@@ -230,7 +230,7 @@ sealed partial class MainWindow
 				if (mode == "Bentuk")
 				{
 					var types = new ComboBox { Header = "Bentuk", ItemsSource = new[] { "Kotak", "Lingkaran", "Garis" }, SelectedIndex = shape == "ellipse" ? 1 : shape == "line" ? 2 : 0 };
-					types.SelectionChanged += (_, __) => { if (!updating && types.SelectedIndex >= 0) { shape = new[] { "rectangle", "ellipse", "line" }[types.SelectedIndex]; draftShape = shape; Refresh(); } };
+					types.SelectionChanged += ShapeHandler(types);
 					properties.Children.Add(types);
 				}
 				if (mode == "Gambar bebas") FreehandProperties(currentGeneration);
@@ -242,30 +242,28 @@ sealed partial class MainWindow
 			{
 				var edit = HistoryButton("editor-text", "Ketik langsung di halaman", true);
 				var index = chosen;
-				edit.Click += (_, __) => { draftText = null; BuildProperties(); if (FindInlineTextArea(index)) beginInlineText(index, resumeCurrentEdit: true); else inlineText?.Focus(FocusState.Programmatic); };
+				edit.Click += EditTextHandler(index);
 				properties.Children.Add(edit);
 				var text = new TextBox { Header = "Teks tambahan · Arial", Text = selected.Text, MaxLength = 200 };
-				// Empty text is never applied. After the awaited validation, the value is applied
-				// only if the same object is still chosen and the box still holds the same text.
-				text.TextChanged += async (_, __) => { if (updating) return; var value = text.Text; if (value.Length == 0) return; var target = chosen; await ValidText(value, "Edit"); if (chosen == target && text.Text == value) { var current = marks[chosen]; if (current.Text != value) Replace(chosen, current with { Text = value }); } };
+				text.TextChanged += TextHandler(currentGeneration, text);
 				properties.Children.Add(text);
 				properties.Children.Add(HistoryText("Satu baris, huruf Latin dasar. Bukan pengganti teks asli.", 12, false, true));
 			}
 			// Each bound depends on the object's current size or position, so the ranges follow
 			// the other values.
-			CoordinateBox("Kiri (pt)", selected.X, 0, sheet.Width - selected.Width, (m, value) => m with { X = value });
-			CoordinateBox("Atas (pt)", selected.Y, 0, sheet.Height - selected.Height, (m, value) => m with { Y = value });
-			if (selected.Kind != "pen") { CoordinateBox("Lebar (pt)", selected.Width, 1, sheet.Width - selected.X, (m, value) => m with { Width = value }); CoordinateBox("Tinggi (pt)", selected.Height, 1, sheet.Height - selected.Y, (m, value) => m with { Height = value }); }
-			if (selected.Kind != "image") CoordinateBox(selected.Kind == "text" ? "Ukuran teks (pt)" : "Ketebalan (pt)", selected.Size, 1, 72, (m, value) => m with { Size = value });
+			AddNumber(currentGeneration, "Kiri (pt)", selected.X, 0, sheet.Width - selected.Width, (m, value) => m with { X = value });
+			AddNumber(currentGeneration, "Atas (pt)", selected.Y, 0, sheet.Height - selected.Height, (m, value) => m with { Y = value });
+			if (selected.Kind != "pen") { AddNumber(currentGeneration, "Lebar (pt)", selected.Width, 1, sheet.Width - selected.X, (m, value) => m with { Width = value }); AddNumber(currentGeneration, "Tinggi (pt)", selected.Height, 1, sheet.Height - selected.Y, (m, value) => m with { Height = value }); }
+			if (selected.Kind != "image") AddNumber(currentGeneration, selected.Kind == "text" ? "Ukuran teks (pt)" : "Ketebalan (pt)", selected.Size, 1, 72, (m, value) => m with { Size = value });
 			// The names follow the order of PenColors; a colour not in that list gives index -1.
 			var colors = new ComboBox { Header = "Warna", ItemsSource = new[] { "Hitam", "Biru", "Merah", "Hijau", "Jingga", "Ungu" }, SelectedIndex = Array.IndexOf(PenColors, selected.Color) };
-			colors.SelectionChanged += (_, __) => { if (!updating && colors.SelectedIndex >= 0) Replace(chosen, marks[chosen] with { Color = PenColors[colors.SelectedIndex] }); };
+			colors.SelectionChanged += ColorHandler(currentGeneration, colors);
 			if (selected.Kind != "image") properties.Children.Add(colors);
 			var delete = HistoryButton("x", "Hapus · Delete", true);
 			delete.Click += (_, __) => DeleteSelected();
 			properties.Children.Add(delete);
 			var copy = HistoryButton("file-text", "Duplikasi objek", true);
-			copy.Click += (_, __) => Duplicate();
+			copy.Click += (_, __) => DuplicateSelected();
 			properties.Children.Add(copy);
 			updating = false;
 		}
@@ -293,7 +291,7 @@ sealed partial class MainWindow
 			marks.Clear(); past.Clear(); future.Clear();
 			// Image files are disposed before the list is cleared; afterwards, nothing else holds
 			// them.
-			foreach (var image in images) image.File.Dispose();
+			foreach (var image in images) image.Stream.Dispose();
 			images.Clear();
 		}
 	}

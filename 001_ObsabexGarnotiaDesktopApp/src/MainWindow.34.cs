@@ -35,19 +35,19 @@ internal sealed partial class MainWindow : Window
                 byte[] hash = SHA256.HashData(await File.ReadAllBytesAsync(source));
                 // The audit runs only against this exact fixture. Any other bytes fail here,
                 // before the window is resized or anything is opened.
-                Require(Convert.ToHexString(hash) == "A4E475D5B5CD1601766B0702C73523E1C3A377139CED424A364E295A44201C3B", "exact synthetic fixture");
+                Check(report, Convert.ToHexString(hash) == "A4E475D5B5CD1601766B0702C73523E1C3A377139CED424A364E295A44201C3B", "exact synthetic fixture");
                 owner.AppWindow.Resize(new Windows.Graphics.SizeInt32(1600, 1000));
                 await OpenAsync(source);
                 for (int p = 0; p < 4; p++)
                 {
                     await RenderAsync(p, true, true);
                     mode = "Edit teks asli"; await LoadOriginalRunsAsync(); BuildProperties(); Refresh(false);
-                    Require(pageReady && originalRuns.Length >= 20, $"native page {p + 1} exposes actual text overlays");
+                    Check(report, pageReady && originalRuns.Length >= 20, $"native page {p + 1} exposes actual text overlays");
                     // Page 4 must hide its unsupported run and disclose the skip in the notice.
                     // The check above still requires 20 or more runs, so the rest of the page
                     // stays editable.
-                    if (p == 3) Require(!originalRuns.Any(r => r.Text == "KODE UJI 123") && notice.Text.Contains("Dilewati", StringComparison.Ordinal), "unsupported rotation disclosed without disabling whole page");
-                    await AttachAsync("page-" + (p + 1));
+                    if (p == 3) Check(report, !originalRuns.Any(r => r.Text == "KODE UJI 123") && notice.Text.Contains("Dilewati", StringComparison.Ordinal), "unsupported rotation disclosed without disabling whole page");
+                    await CaptureAsync(directory, "page-" + (p + 1));
                 }
                 await RenderAsync(1, true, true); mode = "Edit teks asli"; await LoadOriginalRunsAsync(); BuildProperties(); Refresh(false);
                 EditorTextRun run = originalRuns.First(r => r.Text == "Nama: Budi Santoso | Nomor: 12345");
@@ -56,32 +56,32 @@ internal sealed partial class MainWindow : Window
                 // 10000, 10001 and 10002 are consecutive, so the checks that follow treat them as
                 // single, double and triple click.
                 lastTextTarget = null; await OriginalTextPressedAsync(run, point, 10000);
-                Require(inlineText == null && originalId == run.Id, "first click selects original mapped font");
+                Check(report, inlineText == null && originalId == run.Id, "first click selects original mapped font");
                 await OriginalTextPressedAsync(run, point, 10001); await Task.Delay(150);
-                Require(inlineText != null && FocusManager.GetFocusedElement(View.XamlRoot) == inlineText, "double click opens focused native text input");
-                Require(originalInlineDraft?.Font == "", "preserve-PDF-font selection does not silently choose local font");
-                Require(InlineTextPressed(inlineText, point, 10002), "triple click routed");
-                await Task.Delay(100); Require(inlineText.SelectedText == run.Text, "triple click selects whole source text");
+                Check(report, inlineText != null && FocusManager.GetFocusedElement(View.XamlRoot) == inlineText, "double click opens focused native text input");
+                Check(report, originalInlineDraft?.Font == "", "preserve-PDF-font selection does not silently choose local font");
+                Check(report, InlineTextPressed(inlineText, point, 10002), "triple click routed");
+                await Task.Delay(100); Check(report, inlineText.SelectedText == run.Text, "triple click selects whole source text");
                 inlineText.SelectedText = "Nama: Budi"; await Task.Delay(100);
                 bool committed = await CommitOriginalInlineAsync();
-                Require(committed && marks.Any(m => m.Text == "Nama: Budi" && m.LocalFont == ""), "inline edit creates actual PDF preview preserving source font");
-                await AttachAsync("inline-edited");
+                Check(report, committed && marks.Any(m => m.Text == "Nama: Budi" && m.LocalFont == ""), "inline edit creates actual PDF preview preserving source font");
+                await CaptureAsync(directory, "inline-edited");
                 // 200 characters is used as an overflow the commit must refuse.
                 StartOriginalInline(run); await Task.Delay(100); inlineText.Text = new string('W', 200); await Task.Delay(100);
                 bool rejected = await CommitOriginalInlineAsync();
-                Require(!rejected && originalInlineDraft != null, "rejected oversized edit retains correctable draft");
+                Check(report, !rejected && originalInlineDraft != null, "rejected oversized edit retains correctable draft");
                 // The rejected draft is cancelled before saving. Otherwise it would still be
                 // pending and the save would not start clean.
                 CancelOriginalInline();
                 await SaveAsync(directory, false);
-                Require(lastResult != null && File.Exists(lastResult) && !Dirty, "native Save As writes new PDF");
+                Check(report, lastResult != null && File.Exists(lastResult) && !Dirty, "native Save As writes new PDF");
                 string saved = lastResult!; await OpenAsync(saved); await RenderAsync(1, true, true); mode = "Edit teks asli"; await LoadOriginalRunsAsync(); BuildProperties(); Refresh(false);
-                Require(originalRuns.Any(r => r.Text == "Nama: Budi" && r.Font == run.Font), "saved PDF opens internally with new text and same source font");
-                await AttachAsync("saved-reopened");
+                Check(report, originalRuns.Any(r => r.Text == "Nama: Budi" && r.Font == run.Font), "saved PDF opens internally with new text and same source font");
+                await CaptureAsync(directory, "saved-reopened");
                 // Save As must write only the new file. The source bytes are hashed again and must
                 // match the first hash.
                 byte[] afterHash = SHA256.HashData(await File.ReadAllBytesAsync(source));
-                Require(hash.SequenceEqual(afterHash), "original fixture hash preserved");
+                Check(report, hash.SequenceEqual(afterHash), "original fixture hash preserved");
                 // This line is added even on success, so the report always lists what the audit
                 // did not cover.
                 report.Add("NOT_RUN physical mouse/keyboard/touch, screen reader, clean-PC, network-denial environment.");
@@ -189,7 +189,7 @@ internal sealed partial class MainWindow : Window
             check(Dirty && State == exact && past.Count == undoCount && inlineText != null && inlineText.Text == inlineDraft && inlineText.SelectionStart == selectionStart && inlineText.SelectionLength == selectionLength, "main exit return preserves live editor inline draft/undo/selection without commit");
             // The close task waits on the dialog, so the button must be invoked before awaiting
             // it. CloseButton keeps the session.
-            Task closing = CloseAsync(); await settle(); invoke(popup()!, "CloseButton"); await closing;
+            Task closing = CancelEditAsync(); await settle(); invoke(popup()!, "CloseButton"); await closing;
             check(Dirty && State == exact && past.Count == undoCount, "editor cancelled close preserves inline text and undo | dirty=" + Dirty + " equal=" + (State == exact) + " undo=" + past.Count + "/" + undoCount + " working=" + Working);
             await SaveAsync(directory, true); check(!Dirty && lastResult != null, "editor verified save establishes clean checkpoint");
             // Dirty follows whether the content matches the saved checkpoint, not the undo count.
@@ -197,22 +197,22 @@ internal sealed partial class MainWindow : Window
             Restore(true); check(!Dirty && !RestartHasSession, "editor redo to saved state becomes clean");
             // Each gesture flag is set alone and reset afterwards, so every close prompt is tested
             // with one reason only.
-            drawingShape = true; closing = CloseAsync(); await settle(); invoke(popup()!, "CloseButton"); await closing;
+            drawingShape = true; closing = CancelEditAsync(); await settle(); invoke(popup()!, "CloseButton"); await closing;
             check(drawingShape && RestartHasSession, "cancelled close preserves shape gesture"); drawingShape = false;
-            dragging = marks[0]; closing = CloseAsync(); await settle(); invoke(popup()!, "CloseButton"); await closing;
+            dragging = marks[0]; closing = CancelEditAsync(); await settle(); invoke(popup()!, "CloseButton"); await closing;
             check(dragging != null && RestartHasSession, "cancelled close preserves drag gesture"); dragging = null;
-            drawing = true; stroke.Add(new UiPoint(10, 10)); closing = CloseAsync(); await settle(); invoke(popup()!, "CloseButton"); await closing;
+            drawing = true; stroke.Add(new UiPoint(10, 10)); closing = CancelEditAsync(); await settle(); invoke(popup()!, "CloseButton"); await closing;
             check(drawing && stroke.Count == 1 && RestartHasSession, "cancelled close protects in-progress drawing");
             // SecondaryButton discards the session.
-            closing = CloseAsync(); await settle(); invoke(popup()!, "SecondaryButton"); await closing; await settle();
+            closing = CancelEditAsync(); await settle(); invoke(popup()!, "SecondaryButton"); await closing; await settle();
             check(pdf == null && sourceLock == null && !Dirty && !drawing && past.Count == 0 && lastResult == null, "editor discard releases lock, gesture, inline, undo and result association");
             owner.ShowLiveEditor(true);
             // Working is checked before awaiting, so the close really happens while the open is
             // still in flight.
-            var opening = OpenAsync(Path.Combine(directory, "source.pdf")); check(Working, "actual editor open is observed in flight"); await CloseAsync(); await opening;
+            var opening = OpenAsync(Path.Combine(directory, "source.pdf")); check(Working, "actual editor open is observed in flight"); await CancelEditAsync(); await opening;
             check(path != null && pdf != null && sourceLock != null, "close during async editor operation refuses release and retains loaded session");
             // No dialog is answered here, so a clean session must close without a prompt.
-            await CloseAsync();
+            await CancelEditAsync();
             check(path == null && !RestartHasSession, "pristine editor closes safely after async operation finishes");
         }
         internal async Task AuditRestartInlineAsync(Action<bool, string> check, Func<Task> dialog)
@@ -229,7 +229,7 @@ internal sealed partial class MainWindow : Window
             check(inlineText?.SelectionStart == 3 && inlineText.SelectionLength == 5, "native completion restores inline text selection");
             check(!owner.allowClose, "original inline session remains open");
 
-            Task closing = CloseAsync();
+            Task closing = CancelEditAsync();
             // The fixed delay gives the dialog time to open. First throws if no dialog is found.
             await Task.Delay(350);
             // A ContentDialog is hosted in a popup, so it is found by walking the open popups, not
@@ -238,19 +238,19 @@ internal sealed partial class MainWindow : Window
             Button retain = Descendants(closePopup).OfType<Button>().Single(b => b.Name == "CloseButton");
             // The automation peer invokes the button the way a user activation would, including
             // its click handlers.
-            new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(retain).GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.Invoke).Invoke();
+            InvokeButton(retain);
             await closing;
             check(originalInlineDraft == before && inlineText?.Text == "PENDING RESTART DRAFT" && past.Count == undoCount, "cancelled close preserves original inline draft without implicit commit");
             check(inlineText?.SelectionStart == 3 && inlineText.SelectionLength == 5, "cancelled close restores original inline selection");
 
             OriginalInlineDraft unchangedDraft = originalInlineDraft!;
             int unchangedPast = past.Count;
-            Task review = owner.RestartForUpdateAsync("20261001-110100-bbbbbbbb");
+            Task review = owner.RestartApplication("20261001-110100-bbbbbbbb");
             await Task.Delay(350);
             ContentDialog popup = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetOpenPopupsForXamlRoot(owner.root.XamlRoot).SelectMany(p => new[] { p.Child }.Concat(Descendants(p.Child))).OfType<ContentDialog>().First();
             // In the restart dialog, PrimaryButton returns to the editor for review.
             Button reviewButton = Descendants(popup).OfType<Button>().Single(b => b.Name == "PrimaryButton");
-            new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(reviewButton).GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.Invoke).Invoke();
+            InvokeButton(reviewButton);
             await review;
             await Task.Delay(150);
             check(Visible && originalInlineDraft == unchangedDraft && past.Count == unchangedPast, "actual review returns to editor without committing or discarding original draft");
@@ -274,6 +274,6 @@ internal sealed partial class MainWindow : Window
             check(!Dirty && !owner.RestartHasSession, "redo back to saved content is restart-safe without clearing history");
         }
         private static readonly string[] PenColors = ["#111827", "#1668D4", "#DC2626", "#15803D", "#EA580C", "#7C3AED"];
-        internal static void InvokeButton(Button button) => new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(button).GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.Invoke).Invoke();
+        internal static void InvokeButton(Button button) => ((Microsoft.UI.Xaml.Automation.Provider.IInvokeProvider)new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(button).GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.Invoke)).Invoke();
     }
 }

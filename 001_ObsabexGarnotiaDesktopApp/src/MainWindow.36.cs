@@ -19,7 +19,7 @@ async void SelectTool(string label)
     if (!await CommitOriginalInlineAsync()) return;
     EndInlineText();
     // "Gambar" opens the image picker and leaves the current mode as it is.
-    if (label == "Gambar") { await PickImageAsync(null); return; }
+    if (label == "Gambar") { await InsertImageAsync(null); return; }
     mode = label; chosen = -1; BuildProperties(); Refresh(false);
     if (label != "Edit teks asli") return;
     busy = true; Refresh(false);

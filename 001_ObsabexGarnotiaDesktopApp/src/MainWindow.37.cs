@@ -25,16 +25,19 @@ internal sealed partial class MainWindow : Window
     {
         internal sealed partial class xf
         {
+            public LiveEditor editor;
+            public Action<bool, string> check;
+
             internal async Task WaitForHistoryAsync()
             {
                 // Polls at most 100 times at 50 ms, so it waits about 5 seconds for the history
                 // transaction before the check below fails.
-                for (int i = 0; i < 100 && jnk.Working; i++)
+                for (int i = 0; i < 100 && editor.Working; i++)
                 {
                     await Task.Delay(50);
                 }
 
-                check(!jnk.Working, "editor history transaction completed before next action");
+                check(!editor.Working, "editor history transaction completed before next action");
             }
         }
 

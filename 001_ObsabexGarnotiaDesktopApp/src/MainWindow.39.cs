@@ -42,8 +42,8 @@ internal sealed partial class MainWindow : Window {
         // The early returns inside the try skip it.
         await RenderAsync(page, true, true); BuildProperties(); Refresh(); }
 
-        public async Task PasteOrganizerFilesAsync() { if (Working) return; HideSaveScreen(); try { var content = Clipboard.GetContent(); if (!content.Contains(StandardDataFormats.StorageItems)) { notice.Text = "Salin satu file PDF dari File Explorer."; return; } await AcceptFilesAsync(await content.GetStorageItemsAsync()); } catch (Exception) { notice.Text = "Clipboard belum dapat dibaca."; } }
-        public async Task PickImageAsync() {
+        public async Task PasteOrganizerFilesAsync() { if (Working) return; HideSaveScreen(); try { var content = Clipboard.GetContent(); if (!content.Contains(StandardDataFormats.StorageItems)) { notice.Text = "Salin satu file PDF dari File Explorer."; return; } await OpenFromClipboardAsync(await content.GetStorageItemsAsync()); } catch (Exception) { notice.Text = "Clipboard belum dapat dibaca."; } }
+        public async Task PickAsync() {
             if (Working || owner.messageOpen) return; picking = true;
             try {
                 var picker = new FileOpenPicker(); InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(owner)); picker.FileTypeFilter.Add(".pdf"); var file = await picker.PickSingleFileAsync(); picking = false; if (file != null) await OpenAsync(file.Path);

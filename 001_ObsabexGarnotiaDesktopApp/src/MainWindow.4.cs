@@ -72,7 +72,7 @@ internal sealed partial class MainWindow : Window
         chosenFiles.Clear();
         removedToolInputs.Clear();
         organizerVisible = false;
-        ShowStart();
+        ShowHome();
 
         status.Text = $"{old.Count} dokumen ditutup. File di komputer tidak dihapus.";
         var retained = new StackPanel { Spacing = 6 };
@@ -80,12 +80,12 @@ internal sealed partial class MainWindow : Window
         // Lists at most 8 names and counts the rest. For example, 11 files show 8 names and then
         // "dan 3 lainnya."
         foreach (var item in old.Take(8))
-            retained.Children.Add(new TextBlock { Text = FileName(item), TextWrapping = TextWrapping.Wrap });
+            retained.Children.Add(new TextBlock { Text = Path.GetFileName(item), TextWrapping = TextWrapping.Wrap });
         if (old.Count > 8)
             retained.Children.Add(new TextBlock { Text = $"dan {old.Count - 8} lainnya.", TextWrapping = TextWrapping.Wrap });
         sourceSummary.Children.Add(new Border
         {
-            Background = Brush("#EDF3FA"), BorderBrush = Brush("#B8D8CB"), BorderThickness = new Thickness(1),
+            Background = Brush(0xED, 0xF3, 0xFA), BorderBrush = Brush(0xB8, 0xD8, 0xCB), BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(6), Padding = new Thickness(12), Child = retained
         });
     }
@@ -115,7 +115,7 @@ internal sealed partial class MainWindow : Window
         RefreshPageGrid();
         Button undo = new() { Content = "Dokumen dikeluarkan — Urungkan" };
         // Undo removes its own button from the summary, then shows the organizer again.
-        undo.Click += (_, _) => { RestoreLayout(); sourceSummary.Children.Remove(undo); ShowOrganizer(); };
+        undo.Click += (_, _) => { RestoreLayout(false); sourceSummary.Children.Remove(undo); ShowOrganizer(); };
         // When no pages remain, the organizer cannot be shown. The empty organize tool is shown
         // instead, and Undo and close are offered in the body.
         if (pageLayout.Count == 0)
@@ -146,7 +146,7 @@ internal sealed partial class MainWindow : Window
                 if (key == Windows.System.VirtualKey.V)
                 {
                     e.Handled = true;
-                    await PasteDocumentAnywhereAsync();
+                    await PasteDocument();
                     return;
                 }
                 // Shortcuts act only when the organizer is visible or the home file list is
@@ -155,7 +155,7 @@ internal sealed partial class MainWindow : Window
                 e.Handled = true;
                 if (key == Windows.System.VirtualKey.V)
                 {
-                    if (organizerVisible) await PasteOrganizerAsync(); else await PasteHomeAsync();
+                    if (organizerVisible) await PasteOrganizerFiles(); else await PasteHomeAsync();
                 }
                 else if (organizerVisible) RestoreLayout(key == Windows.System.VirtualKey.Y);
                 else RestoreHome(key == Windows.System.VirtualKey.Y);
@@ -206,6 +206,22 @@ internal sealed partial class MainWindow : Window
         chosenFiles.Clear();
         chosenFiles.UnionWith(homeFiles);
         BuildDesignedHome();
+    }
+
+    // Set by the preview's "Perluas preview" action before the home is rebuilt.
+    private bool homeExpanded, highContrast;
+
+    /// <summary>
+    /// Picked documents join the home list (one undo step), skipping paths already listed, and are
+    /// chosen for the next tool.
+    /// </summary>
+    private Task AddDocumentsAsync(string[] paths)
+    {
+        RememberHome();
+        foreach (var path in paths) if (!homeFiles.Contains(path, StringComparer.OrdinalIgnoreCase)) homeFiles.Add(path);
+        chosenFiles.UnionWith(paths);
+        BuildDesignedHome();
+        return Task.CompletedTask;
     }
 
     private async Task ChooseHomeAsync()
@@ -322,9 +338,8 @@ internal sealed partial class MainWindow : Window
         reader.View.Height = 500;
         reader.View.Loaded += async (_, _) =>
         {
-            // Loads only while no job is running. The callback lets the load stop once a job
-            // starts.
-            if (active is null) await reader.LoadAsync(path, () => active is null, previewPassword);
+            // Loads only while no job is running.
+            if (active is null) await reader.OpenAsync(path, previewPassword);
         };
         StackPanel stack = new() { Spacing = 8 };
         stack.Children.Add(reader.View);
@@ -375,8 +390,8 @@ internal sealed partial class MainWindow : Window
         ToolTipService.SetToolTip(next, "Halaman berikutnya");
         // The index is changed first, and then that page is rendered. Total is updated from the
         // document's page count, which bounds the next button.
-        previous.Click += async (_, _) => { if (index > 0) total = await RenderPreviewAsync(path, --index, picture, info, 1200, previewPassword: previewPassword); zoom.Reset(); };
-        next.Click += async (_, _) => { if (index + 1 < total) total = await RenderPreviewAsync(path, ++index, picture, info, 1200, previewPassword: previewPassword); zoom.Reset(); };
+        previous.Click += async (_, _) => { if (index > 0) total = await RenderPreviewAsync(path, --index, picture, info, 1200, previewPassword: previewPassword); zoom.Command(0); };
+        next.Click += async (_, _) => { if (index + 1 < total) total = await RenderPreviewAsync(path, ++index, picture, info, 1200, previewPassword: previewPassword); zoom.Command(0); };
         controls.Children.Add(previous); controls.Children.Add(next);
         zoom = new ZoomController(viewport, "Zoom", .1, 5, () => picture.ActualWidth, value =>
         {
@@ -468,13 +483,15 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>
+    /// The preview's status line when a file cannot be opened: which file, what to check, and the
+    /// reason Windows gave.
+    /// </summary>
+    private static string FriendlyOpenError(string path, string message) =>
+        $"Pratinjau {Path.GetFileName(path)} tidak tersedia. Periksa kata sandi atau apakah file masih ada. ({message})";
+
+    /// <summary>
     /// File access runs on the thread pool so the UI thread is not blocked while the file opens.
     /// </summary>
     private static Task<(Windows.Storage.StorageFile File, Windows.Storage.FileProperties.BasicProperties Properties)> OpenPreviewStorageAsync(string path) =>
-        Task.Run(async () =>
-        {
-            var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
-            var properties = await file.GetBasicPropertiesAsync();
-            return (file, properties);
-        });
+        Task.Run(new PreviewStorageScope { path = path }.LoadPreviewFileAsync);
 }

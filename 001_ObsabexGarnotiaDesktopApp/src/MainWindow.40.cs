@@ -53,6 +53,9 @@ internal sealed partial class MainWindow : Window
         internal required ContentDialog Dialog;
         internal required Button Replace, Return;
         internal ContentDialogResult Result;
+        // The texts ShowOrganizerTransferDialogAsync shows; BuildOrganizerTransferConfirmation uses the same ones.
+        internal string Title = "Ganti susunan halaman?", Summary = "Dokumen Gabung PDF akan menggantikan susunan yang sedang terbuka di Atur halaman.";
+        internal string ReplacementAction = "Gunakan dokumen ini", BackText = "Kembali ke Gabung PDF";
     }
     private sealed class PreviewRaster
     {

@@ -79,7 +79,7 @@ sealed unsafe partial class MainWindow : Window
             // With the same range and no force, the current bitmaps are kept.
             if(!force && range==renderedRange)return;
             // Every render request gets a new generation number.
-            renderedRange=range; Rendering=RenderVisiblePagesAsync(first,last,++generation);
+            renderedRange=range; Rendering=RenderAsync(first,last,++generation,false,()=>true);
         }
         void ClearPageBitmaps()
         {
@@ -128,7 +128,7 @@ sealed unsafe partial class MainWindow : Window
             landingDefaultButton=HistoryButton("external-link","Atur sebagai default",true);
             landingDefaultButton.BorderBrush=Brush(8,102,232);landingDefaultButton.BorderThickness=new Thickness(1);
             landingDefaultButton.Foreground=Brush(8,102,232);landingDefaultButton.HorizontalAlignment=HorizontalAlignment.Right;
-            landingDefaultButton.Click+=(_,_)=>owner.ConfigurePdfDefault(true);
+            landingDefaultButton.Click+=ConfigureDefaultPdfClick;
             defaultAction.Children.Add(landingDefaultButton);defaultAction.Children.Add(landingDefaultStatus);
             var defaultLayoutRef=defaultLayout;
             var defaultActionRef=defaultAction;
@@ -189,7 +189,7 @@ sealed unsafe partial class MainWindow : Window
             open.Children.Add(HistoryText("Seret file PDF ke sini atau pilih dari perangkat Anda.",14,muted:true));
             landingOpen=HistoryButton("folder","Buka PDF",true,true);
             landingOpen.MinWidth=170;landingOpen.MinHeight=46;
-            landingOpen.Click+=(_,_)=>owner.OpenPdf();
+            landingOpen.Click+=PickClick;
             open.Children.Add(landingOpen);
             open.Children.Add(HistoryText("Ctrl + O   Buka file     |     Ctrl + V   Tempel file",13,muted:true));
             open.Children.Add(HistoryText("Dokumen tetap di perangkat Anda dan tidak diunggah.",12,muted:true));
@@ -202,7 +202,7 @@ sealed unsafe partial class MainWindow : Window
             content.Children.Add(landingSessions);
             var recentHeader=new Grid();recentHeader.ColumnDefinitions.Add(new ColumnDefinition());recentHeader.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
             recentHeader.Children.Add(HistoryText("Terakhir dibuka",22,true));
-            var all=HistoryButton("arrow-right","Lihat riwayat",true);all.Click+=(_,_)=>owner.ShowView(View.History);
+            var all=HistoryButton("arrow-right","Lihat riwayat",true);all.Click+=(_,_)=>owner.ShowHistory();
             Grid.SetColumn(all,1);recentHeader.Children.Add(all);
             ResponsiveLayout.Header(recentHeader,(FrameworkElement)recentHeader.Children[0],all,500);
             content.Children.Add(recentHeader);

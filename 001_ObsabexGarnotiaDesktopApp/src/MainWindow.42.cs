@@ -42,7 +42,7 @@ internal sealed partial class MainWindow : Window
     {
         /// <summary>
         /// Rebuilds both landing lists: up to 20 session PDFs and the three most recent PDFs from
-        /// saved jobs. Clicking a row prepares the path and opens it with the current search text.
+        /// saved jobs. Clicking a row opens that PDF in the reader.
         /// </summary>
         private void RefreshLandingRecent()
         {
@@ -58,11 +58,7 @@ internal sealed partial class MainWindow : Window
                 foreach (var document in sessionDocs)
                 {
                     var button = HistoryButton("file-text", Path.GetFileName(document), true);
-                    button.Click += (_, _) =>
-                    {
-                        owner.PreparePdfPath(document);
-                        _ = OpenAsync(document, searchInput.Text ?? "");
-                    };
+                    button.Click += OpenInput(document);
                     landingSessions.Children.Add(button);
                 }
             }
@@ -93,12 +89,35 @@ internal sealed partial class MainWindow : Window
                 Grid.SetColumn(text, 1); grid.Children.Add(text);
                 var row = new Button { Content = grid, Padding = new(18, 10, 18, 10), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch, Background = Brush(255, 255, 255), BorderThickness = new(0, 0, 0, 1), BorderBrush = Brush(228, 234, 243) };
                 AutomationProperties.SetName(row, "Buka kembali " + Path.GetFileName(entry.Path));
-                row.Click += (_, _) => { owner.PreparePdfPath(entry.Path); _ = OpenAsync(entry.Path, searchInput.Text ?? ""); };
+                row.Click += OpenRecent(entry);
                 // The thumbnail is generated only once the image is loaded, not while the rows are
                 // built.
-                image.Loaded += (_, _) => LazyImage(image, async () => await GenerateThumbnailAsync(entry.Path, 38, 48));
+                image.Loaded += LoadRecentDetail(entry, detail, image);
                 recentLanding.Children.Add(row);
             }
+        }
+        /// <summary>
+        /// Opens a PDF from disk, with its password when it has one, at the given page or at the
+        /// page that was on screen. An open overtaken by a later open, Release or Deactivate is
+        /// dropped.
+        /// </summary>
+        internal async Task OpenAsync(string input, string password = "", int page = 0, int? displayedPage = null)
+        {
+            int ticket = ++openGeneration;
+            busy = true; UpdateControls();
+            try
+            {
+                input = Path.GetFullPath(input);
+                var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(input);
+                var loaded = password.Length == 0 ? await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file) : await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file, password);
+                var properties = await file.GetBasicPropertiesAsync();
+                if (ticket != openGeneration) return;
+                busy = false;
+                await AttachAsync(loaded, input, (long)properties.Size, displayedPage ?? page);
+                if (!previewOnly && path == input) RememberReaderOpen(input, loaded.PageCount);
+            }
+            catch (Exception error) { if (ticket == openGeneration) Failure("reader-open", error); }
+            finally { busy = false; UpdateControls(); }
         }
         /// <summary>
         /// Writes a minimal uncompressed PDF with a hand-built xref, so byte offsets stay exact.
@@ -176,6 +195,14 @@ internal sealed partial class MainWindow : Window
             check(oldSession.Top < oldResults.Bottom && oldResults.Top < oldSession.Bottom, "old shared-row placement reproduces actual session/search intersection");
             await capture("00-search-old-row-overlap-reconstructed");
             Grid.SetRow(searchPanel, 3); await settle();
+            // In the restored placement the results must no longer share rows with the session
+            // picker, in the desktop and the compact layout alike.
+            void CheckSearchClearOfSession(string layout)
+            {
+                var session = sessionPicker.TransformToVisual(View).TransformBounds(new Windows.Foundation.Rect(0, 0, sessionPicker.ActualWidth, sessionPicker.ActualHeight));
+                var results = searchPanel.TransformToVisual(View).TransformBounds(new Windows.Foundation.Rect(0, 0, searchPanel.ActualWidth, searchPanel.ActualHeight));
+                check(!(session.Top < results.Bottom && results.Top < session.Bottom), layout + " search results clear of session picker");
+            }
             await capture("20-search-one-page-two-hits");
             SelectSearchResult(1); await searchNavigation; await settle();
             check(searchStatus.Text.StartsWith("Hasil 2 dari 2 · Halaman 1", StringComparison.Ordinal) && Math.Abs(viewport.ZoomFactor - 1.39) < 0.005, "one-page second occurrence counter and zoom remain correct");
@@ -190,7 +217,7 @@ internal sealed partial class MainWindow : Window
             searchInput.Text = "Limit"; await SearchEnterAsync(false); await settle();
             check(searchHits.Length == 5 && searchHits.All(h => h.Boxes?.Length > 0), "five positioned hits across regular bold italic and mixed paper pages");
             check(Math.Abs(viewport.ZoomFactor - 1.39) < 0.005, "search retains user zoom 139 percent");
-            Bhv("desktop");
+            CheckSearchClearOfSession("desktop");
             var first = searchHits[0].Boxes![0];
             var second = searchHits[1].Boxes![0];
             // A normalized width under 0.1 means each box covers the matched glyphs rather than
@@ -229,7 +256,7 @@ internal sealed partial class MainWindow : Window
             }
             // This size triggers the compact layout checked next.
             owner.AppWindow.Resize(new SizeInt32(960, 720)); await settle();
-            Bhv("compact");
+            CheckSearchClearOfSession("compact");
             check(workspace.ActualHeight > 150, "compact search retains reading space");
             await capture("17-search-compact");
             fit = true; Fit(); await Rendering; await settle(); await capture("18-search-fit");
@@ -263,7 +290,7 @@ internal sealed partial class MainWindow : Window
             check(searchHits.Length == 100 && searchStatus.Text.Contains("hasil terpotong", StringComparison.Ordinal), "active result counter retains truncation warning");
             var afterHash = SHA256.HashData(await File.ReadAllBytesAsync(fixture));
             check(hash.SequenceEqual(afterHash), "positioned search overlays preserve source SHA256");
-            ClearSearch(); await AuditSearchFlickerAsync(output, check, settle);
+            ClearSearch(); await RunFlickerTransitionsAsync(output, settle, check);
         }
     }
 }

@@ -102,10 +102,10 @@ internal sealed partial class MainWindow
             explicitlyClosed = true; Release(); savedHorizontal = savedVertical = 0; savedZoom = 1; title.Text = "Pembaca PDF"; metadata.Text = "Dokumen ditutup · pilih PDF untuk membaca"; count.Text = "/ 0"; RefreshSession(false);
             List<RestartWork> pending = owner.RestartPendingWork();
             notice.Text = pending.Count == 0 ? "Dokumen ditutup. File di komputer tetap tersedia." : "Pembaca ditutup. Draf alat/editor terpisah masih belum disimpan; tinjau pekerjaan tersebut sebelum mulai ulang.";
-            readerCloseNotice.Children.Clear(); readerCloseNotice.Children.Add(HistoryText(notice.Text, 14, wrap: true));
+            readerCloseNotice.Children.Clear(); readerCloseNotice.Children.Add(HistoryText(notice.Text, 14));
             // Pending work is queried again on click, because the list can change between closing
             // and clicking.
-            if (pending.Count > 0) { Button review = HistoryButton("file-text", "Tinjau pekerjaan belum disimpan", call: true); review.Click += (_, _) => { List<RestartWork> now = owner.RestartPendingWork(); if (now.Count > 0) now[0].Review(); }; readerCloseNotice.Children.Add(review); }
+            if (pending.Count > 0) { Button review = HistoryButton("file-text", "Tinjau pekerjaan belum disimpan", text: true); review.Click += (_, _) => { List<RestartWork> now = owner.RestartPendingWork(); if (now.Count > 0) now[0].Review(); }; readerCloseNotice.Children.Add(review); }
             // The close notice goes at index 1 of the landing panel, and only once.
             if ((landing?.Content as StackPanel) is { } home && !home.Children.Contains(readerCloseNotice)) home.Children.Insert(1, readerCloseNotice);
         }
@@ -205,6 +205,157 @@ internal sealed partial class MainWindow
             foreach (long offset in offsets.Skip(1)) Raw(offset.ToString("D10", System.Globalization.CultureInfo.InvariantCulture) + " 00000 n \n");
             Raw($"trailer\n<< /Size {offsets.Count} /Root 1 0 R >>\nstartxref\n{trailer}\n%%EOF\n");
         }
+        /// <summary>
+        /// Builds the reader: header (title, metadata, document actions, close), toolbar (page
+        /// navigation, zoom, search), session picker, search results, the workspace (thumbnail
+        /// rail beside the continuous page surface) and a footer. The full reader also gets its
+        /// landing page; a preview (previewOnly) is the same reader embedded in another screen.
+        /// The handlers are those of ReaderHandlers (45.cs), ReaderScope and LayoutScope (46.cs).
+        /// </summary>
+        internal PdfReaderView(MainWindow owner, bool previewOnly)
+        {
+            this.owner = owner; this.previewOnly = previewOnly;
+            var handlers = new ReaderHandlers { view = this, owner = owner, previewOnly = previewOnly };
+            var scope = new ReaderScope { owner = owner, reader = this, previewOnly = previewOnly };
+            var layout = new LayoutScope { scope = scope };
+            marks = []; pageSlots = []; searchHits = []; overlayHits = []; overlayPages = []; searchMarkers = []; picture = new Image();
+            Rendering = Task.CompletedTask;
+            title = HistoryText("Pembaca PDF", 18, true); title.TextTrimming = TextTrimming.CharacterEllipsis; title.TextWrapping = TextWrapping.NoWrap;
+            metadata = HistoryText("", 12, muted: true);
+            notice = HistoryText("", 13); AutomationProperties.SetLiveSetting(notice, Microsoft.UI.Xaml.Automation.Peers.AutomationLiveSetting.Polite);
+            recentLanding = new StackPanel(); landingSessions = new StackPanel { Spacing = 8 };
+            landingDefaultStatus = HistoryText("", 13, muted: true);
+            defaultHeading = HistoryText("Buka PDF langsung di GARNOTIA", 20, true);
+            defaultSubtitle = HistoryText("Jadikan GARNOTIA pembuka PDF default agar file .pdf dari File Explorer terbuka di pembaca ini.", 14, muted: true);
+            readerCloseNotice = new StackPanel { Spacing = 8 };
+
+            View = new Grid { Background = Brush(244, 248, 253), AllowDrop = !previewOnly };
+            // Rows: header, toolbar, session picker, search results, workspace, footer.
+            foreach (var height in new[] { GridLength.Auto, GridLength.Auto, GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto })
+                View.RowDefinitions.Add(new RowDefinition { Height = height });
+
+            // Header: title and metadata, the document actions in a scrollable strip, and close.
+            var header = layout.header = new Grid { ColumnSpacing = 12, Background = Brush(255, 255, 255) };
+            header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            header.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            header.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var titles = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
+            titles.Children.Add(title); titles.Children.Add(metadata); header.Children.Add(titles);
+            layout.focus = HistoryButton("scan", "Fokus baca", true); layout.focus.Click += layout.OnFocusClick;
+            layout.open = HistoryButton("folder", "Buka", true); layout.open.Click += handlers.OnOpenClick;
+            edit = HistoryButton("editor-text", "Edit", true); edit.Click += handlers.OnEditClick;
+            layout.thumbnailsButton = HistoryButton("list", "Halaman", true); layout.thumbnailsButton.Click += layout.OnThumbnailsClick;
+            print = HistoryButton("file-text", "Cetak"); print.Click += scope.OnPrintClick;
+            organize = HistoryButton("layout-grid", "Atur halaman"); organize.Click += scope.OnOrganizeClick;
+            bookmark = HistoryButton("favorite-star", "Tandai halaman"); bookmark.Click += handlers.OnBookmarkClick;
+            more = HistoryButton("wrench", "Lainnya");
+            var menu = new MenuFlyout();
+            void Item(string text, RoutedEventHandler click) { var item = new MenuFlyoutItem { Text = text }; item.Click += click; menu.Items.Add(item); }
+            Item("Simpan salinan PDF…", scope.OnSaveCopyClick);
+            Item("Buka folder dokumen", scope.OnOpenFolderClick);
+            Item("Pindahkan ke Recycle Bin", scope.OnRecycleClick);
+            Item("Pilih alat untuk dokumen ini", handlers.OnAddToCatalogClick);
+            Item("Semua halaman", handlers.OnAllPagesClick);
+            Item("Halaman bertanda", handlers.OnBookmarkedPagesClick);
+            Item("Layar penuh", handlers.OnFullScreenClick);
+            Item("Tutup dokumen", handlers.OnCloseDocumentClick);
+            more.Flyout = menu;
+            var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+            foreach (var button in new[] { layout.focus, layout.open, edit, layout.thumbnailsButton, print, organize, bookmark, more }) actions.Children.Add(button);
+            // A preview is read inside another screen, so it has no focus mode, open or rail toggle.
+            if (previewOnly) layout.focus.Visibility = layout.open.Visibility = Visibility.Collapsed;
+            layout.controlsScroll = new ScrollViewer { Content = actions, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, HorizontalScrollMode = ScrollMode.Enabled, VerticalScrollMode = ScrollMode.Disabled };
+            Grid.SetColumn(layout.controlsScroll, 1); header.Children.Add(layout.controlsScroll);
+            var close = new CloseScope { close = HistoryButton("x", "Tutup pembaca"), layout = layout };
+            close.close.Click += handlers.OnCloseClick; close.close.Visibility = previewOnly ? Visibility.Collapsed : Visibility.Visible;
+            Grid.SetColumn(close.close, 2); header.Children.Add(close.close);
+            header.SizeChanged += close.OnHeaderSizeChanged;
+            // Narrow views move the action strip to its own row under the title.
+            layout.layoutHeader = () => Grid.SetRow(layout.controlsScroll, View.ActualWidth < 760 ? 1 : 0);
+            View.Children.Add(header);
+
+            // Toolbar: page navigation and zoom on the left, search on the right (below when narrow).
+            var toolbar = layout.toolbar = new Grid { ColumnSpacing = 12, RowSpacing = 8, Padding = new Thickness(16, 8, 16, 8) };
+            toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            toolbar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            toolbar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            previous = HistoryButton("chevron-left", "Halaman sebelumnya"); previous.Click += handlers.OnPreviousClick;
+            next = HistoryButton("chevron-right", "Halaman berikutnya"); next.Click += handlers.OnNextClick;
+            pageInput = new TextBox { Width = 64, TextAlignment = TextAlignment.Center }; AutomationProperties.SetName(pageInput, "Nomor halaman");
+            pageInput.KeyDown += scope.OnPageInputKeyDown;
+            count = HistoryText("", 13);
+            viewport = new ScrollViewer { ZoomMode = ZoomMode.Enabled, MinZoomFactor = .1f, MaxZoomFactor = 5f, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollMode = ScrollMode.Auto, VerticalScrollMode = ScrollMode.Auto, IsTabStop = true };
+            zoomControls = new ZoomController(viewport, "Zoom", .1, 5, handlers.GetZoom, handlers.SetZoom, FitPreview, handlers.CanZoom);
+            var navigation = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
+            foreach (var element in new FrameworkElement[] { previous, pageInput, count, next, zoomControls.Toolbar }) { element.VerticalAlignment = VerticalAlignment.Center; navigation.Children.Add(element); }
+            toolbar.Children.Add(navigation);
+            searchInput = new TextBox { PlaceholderText = "Cari teks dalam PDF", MinWidth = 100 };
+            searchButton = HistoryButton("scan-eye", "Cari");
+            searchCancel = HistoryButton("x", "Batalkan pencarian"); searchCancel.Visibility = Visibility.Collapsed;
+            searchPrevious = HistoryButton("chevron-left", "Hasil sebelumnya"); searchNext = HistoryButton("chevron-right", "Hasil berikutnya");
+            searchStatus = HistoryText("", 13);
+            searchPanel = new StackPanel { Spacing = 6, Padding = new Thickness(16, 0, 16, 8), Visibility = Visibility.Collapsed };
+            searchResults = new ListView { MaxHeight = 160, SelectionMode = ListViewSelectionMode.Single };
+            sessionPicker = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(16, 0, 16, 8), Visibility = Visibility.Collapsed };
+            Grid.SetRow(sessionPicker, 2); View.Children.Add(sessionPicker);
+            // BuildSearchControls also places the results panel in row 3.
+            var search = layout.search = BuildSearchControls();
+            Grid.SetColumn(search, 1); toolbar.Children.Add(search);
+            toolbar.SizeChanged += layout.OnToolbarSizeChanged;
+            Grid.SetRow(toolbar, 1); View.Children.Add(toolbar);
+
+            // Workspace: the thumbnail rail and the page canvas with its empty state.
+            workspace = new Grid();
+            workspace.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(180) });
+            workspace.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            var rail = layout.rail = new Grid { Background = Brush(255, 255, 255), RowSpacing = 6, Padding = new Thickness(8) };
+            rail.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            rail.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            var tabs = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+            layout.pagesTab = HistoryButton("list", "Semua", true); layout.pagesTab.Click += handlers.OnAllPagesClick;
+            var bookmarkedTab = HistoryButton("favorite-star", "Bertanda", true); bookmarkedTab.Click += handlers.OnBookmarkedPagesClick;
+            tabs.Children.Add(layout.pagesTab); tabs.Children.Add(bookmarkedTab); rail.Children.Add(tabs);
+            thumbnails = new StackPanel { Spacing = 8 };
+            var thumbnailScroll = new ScrollViewer { Content = thumbnails, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
+            Grid.SetRow(thumbnailScroll, 1); rail.Children.Add(thumbnailScroll);
+            workspace.Children.Add(rail);
+            pageSurface = new Canvas();
+            viewport.Content = pageSurface;
+            viewport.ViewChanged += handlers.OnViewChanged;
+            empty = new StackPanel { Spacing = 12, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            empty.Children.Add(HistoryText("Belum ada PDF yang dibuka", 20, true));
+            empty.Children.Add(HistoryText("Seret satu file PDF ke sini atau pilih dari perangkat Anda.", 14, muted: true));
+            var pick = HistoryButton("folder", "Buka PDF", true, true); pick.Click += handlers.OnPickClick;
+            if (!previewOnly) empty.Children.Add(pick);
+            canvas = new Grid { Padding = new Thickness(24) };
+            canvas.Children.Add(viewport); canvas.Children.Add(empty);
+            Grid.SetColumn(canvas, 1); workspace.Children.Add(canvas);
+            Grid.SetRow(workspace, 4); View.Children.Add(workspace);
+
+            // Footer: the reader's notice and the local-only hints, hidden on narrow views.
+            var footer = new Grid { ColumnSpacing = 16, Padding = new Thickness(16, 6, 16, 6), Background = Brush(255, 255, 255) };
+            footer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            footer.Children.Add(notice);
+            layout.safe = HistoryText("File asli tidak diubah", 12, muted: true); Grid.SetColumn(layout.safe, 1); footer.Children.Add(layout.safe);
+            layout.hint = HistoryText("PageUp / PageDown: halaman · Ctrl+F: cari · Esc: keluar", 12, muted: true); Grid.SetColumn(layout.hint, 2); footer.Children.Add(layout.hint);
+            Grid.SetRow(footer, 5); View.Children.Add(footer);
+
+            resizeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(120) }; resizeTimer.Tick += handlers.OnResizeTick;
+            zoomRenderTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
+            View.SizeChanged += handlers.OnViewSizeChanged; View.SizeChanged += layout.OnViewSizeChanged;
+            View.Unloaded += scope.OnViewUnloaded;
+            View.KeyDown += layout.OnViewKeyDown;
+            View.DragOver += (_, e) => e.AcceptedOperation = e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems) ? Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy : Windows.ApplicationModel.DataTransfer.DataPackageOperation.None;
+            View.Drop += scope.OnDrop;
+            BuildLanding(header, toolbar, footer);
+            UpdateControls();
+        }
+
         internal Grid View { get; }
         internal bool Visible => View.IsLoaded && (previewOnly || owner.historyPage.Visibility == Visibility.Visible);
         internal ScrollViewer ReadingViewport => viewport;

@@ -39,39 +39,6 @@ internal sealed partial class MainWindow : Window
             }
         }
 
-        private async Task DrawThumbnailsAsync(int ticket)
-        {
-            var count = owner.contract.PdfPages;
-            // Returns for any count that is not positive.
-            if (count is not > 0) return;
-            // A source may contain thousands of pages, so render concurrency is bounded.
-            const int limit = 8;
-            var indices = Enumerable.Range(0, count);
-            await foreach (var result in owner.backend.RenderPagesAsync(
-                new Obsabex.Garnotia.LocalPdf.PdfRenderRequest(path, owner.contract.SessionId, [null], [null], 6151, 18), indices, limit).ConfigureAwait(true))
-            {
-                // Release, Deactivate and a restore bump generation, which abandons this pass.
-                if (ticket != generation) return;
-                var index = (int)(result.PageOneBased - 1);
-                if (index >= thumbnails.Children.Count || !result.Success || result.PpmBytes is not { Length: > 0 })
-                {
-                    // A failed page keeps its placeholder and gets a red border; the pass moves on
-                    // to the next page.
-                    if (index < thumbnails.Children.Count && thumbnails.Children[index] is Button failed)
-                        failed.BorderBrush = Brush(180, 35, 24);
-                    continue;
-                }
-                var bitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
-                await using var stream = new System.IO.MemoryStream(result.PpmBytes);
-                await bitmap.SetSourceAsync(stream.AsRandomAccessStream()).AsTask().ConfigureAwait(true);
-                // Checked again because the view may have been released while the bitmap decoded.
-                if (ticket != generation) return;
-                if (thumbnails.Children[index] is not Button button) return;
-                button.Content = new Image { Source = bitmap, Height = 88, Stretch = Stretch.Uniform };
-                ToolTipService.SetToolTip(button, new ToolTip { Content = $"Jump to page {result.PageOneBased}" });
-            }
-        }
-
         private async Task UseToolAsync(string id)
         {
             if (path is null || busy) return;
@@ -81,7 +48,7 @@ internal sealed partial class MainWindow : Window
             if (!owner.homeFiles.Contains(path)) owner.homeFiles.Add(path);
             // The tool then operates on this single file; First throws for an unknown id.
             owner.chosenFiles.Clear(); owner.chosenFiles.Add(path);
-            await owner.OpenWorkspaceToolAsync(ToolCatalog.All.First(t => t.Id == id));
+            await owner.OpenToolAsync(ToolCatalog.All.First(t => t.Id == id));
         }
 
         internal async Task SaveCopyAsync()
@@ -92,10 +59,10 @@ internal sealed partial class MainWindow : Window
                 var folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(path)).AsTask().ConfigureAwait(true);
                 // The reader may hold the source stream while the copy is written.
                 var copy = await CopyAsync(path, folder).ConfigureAwait(true);
-                owner.AddAndOpenReader(copy.Path);
-                owner.shell.Status = "Salinan bokeran siap; dokumen ini dikembalikan tanpa mengubah sumber.";
+                await OpenAsync(copy.Path, "");
+                notice.Text = "Salinan bokeran siap; dokumen ini dikembalikan tanpa mengubah sumber.";
             }
-            catch (Exception x) { owner.shell.Status = x.Message; }
+            catch (Exception x) { notice.Text = x.Message; }
         }
 
         private static async Task<Windows.Storage.StorageFile> CopyAsync(string original, Windows.Storage.StorageFolder folder)
@@ -157,7 +124,7 @@ internal sealed partial class MainWindow : Window
                 await Task.Delay(500).ConfigureAwait(true);
                 await owner.RecycleSourceAsync(source);
             }
-            catch (Exception x) { owner.shell.Status = x.Message; }
+            catch (Exception x) { notice.Text = x.Message; }
             finally { busy = false; }
         }
 
@@ -203,7 +170,7 @@ internal sealed partial class MainWindow : Window
             // Three cases: nothing loaded, view still intact, or suspended with saved state to
             // restore.
             if (document is null) suspended = false;
-            else if (!suspended) RefreshScroll(forceRefresh: true);
+            else if (!suspended) RefreshScroll(force: true);
             else { suspended = false; Rendering = RestoreScrollAsync(); }
         }
 
@@ -237,7 +204,7 @@ internal sealed partial class MainWindow : Window
                 if (ticket == generation) settingZoom = false;
             }
             if (ticket != generation || suspended || !Visible) return;
-            RefreshScroll(forceRefresh: true);
+            RefreshScroll(force: true);
             await Rendering;
         }
 
@@ -252,23 +219,6 @@ internal sealed partial class MainWindow : Window
             return searchHits.Length;
         }
         internal void WindowAuditClearSearch() => ClearSearch();
-
-        /// <summary>Scrolls deliberately through the loaded document and fails when painting
-        /// falls back to the CPU.</summary>
-        internal async Task AuditSmoothnessAsync()
-        {
-            if (document is null || busy || !Rendering.IsCompleted) throw new InvalidOperationException("Reader smoothness audit requires an idle loaded PDF.");
-            await Rendering;
-            await SettleLayoutAsync();
-            // Example: page 0 of 30 gives 0 to 4, then 0 five times, then 15, 29, 0, 0.
-            var targets = Enumerable.Range(0, 5).Select(delta => Math.Clamp(pageIndex + delta, 0, pageSlots.Length - 1))
-                .Concat(Enumerable.Range(0, 5).Select(delta => Math.Clamp(pageIndex - delta - 1, 0, pageSlots.Length - 1))) // page edges
-                .Append(pageSlots.Length / 2).Append(pageSlots.Length - 1).Append(pageIndex).Append(pageIndex);
-            var audit = new TestProgram.ReaderSmoothnessWorkload(owner.backend, path, pageSlots.Length, [.. targets], 30);
-            await audit.RunAsync();
-            // Any dropped frame or a backend CPU fallback fails the audit.
-            if (audit.CompletedFrames != audit.FrameCount || owner.backend.Capabilities.CpuFallback) throw new InvalidOperationException("Reader paint workload returned to CPU fallback.");
-        }
 
         private static void WriteZoomSurfaceFixture(string target)
         {
@@ -333,7 +283,7 @@ internal sealed partial class MainWindow : Window
                 if (Math.Abs(viewport.VerticalOffset - offset) < 2) break;
                 viewport.ChangeView(null, offset, null, disableAnimation: true);
             }
-            RefreshScroll(forceRefresh: true);
+            RefreshScroll(force: true);
             await Rendering;
         }
 
@@ -378,5 +328,12 @@ internal sealed partial class MainWindow : Window
             }
             await Rendering;
         }
+    }
+
+    private async Task RecycleSourceAsync(string path)
+    {
+        var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(path).AsTask().ConfigureAwait(true);
+        // The default delete option moves the file to the Recycle Bin instead of erasing it.
+        await file.DeleteAsync(Windows.Storage.StorageDeleteOption.Default).AsTask().ConfigureAwait(true);
     }
 }

@@ -27,6 +27,10 @@ sealed partial class MainWindow : Window
     {
         internal sealed partial class ReaderScope
         {
+            public MainWindow owner;
+            public PdfReaderView reader;
+            public bool previewOnly;
+
             internal async void OnPageInputKeyDown(object _, KeyRoutedEventArgs e)
             {
                 if (e.Key == VirtualKey.Enter)

@@ -17,7 +17,7 @@ internal sealed partial class MainWindow : Window
     {
         private async void ConfigureDefaultPdfClick(object _, RoutedEventArgs e)
         {
-            await owner.ConfigureDefaultPdfAsync();
+            await owner.ConfigurePdfDefaultAsync();
             RefreshLandingDefault();
         }
 

@@ -29,13 +29,17 @@ internal sealed partial class MainWindow : Window
         /// This runs at two window widths times four zoom factors, which gives eight transitions.
         /// Each transition adds one JSON entry to transitions.json.
         /// </summary>
-        private async Task RunZoomSmoothnessAuditAsync()
+        internal async Task AuditSmoothnessAsync()
         {
             var output = Path.Combine(AppContext.BaseDirectory, "zoom-smoothness");
             Directory.CreateDirectory(output);
             var report = new List<string>();
             var transitions = new List<object>();
             var baseline = Environment.GetCommandLineArgs().Contains("--zoom-baseline", StringComparer.Ordinal);
+            var session = new DiagnosticsSession { baseline = baseline, report = report, output = output, view = this };
+            void Check(bool value, string name) => session.Check(value, name);
+            Task CaptureAsync(string name) => session.CaptureAsync(name);
+            Task SettleAsync() => SettleLayoutAsync();
             try
             {
                 var fixture = Path.Combine(output, "mixed.pdf");
@@ -58,29 +62,23 @@ internal sealed partial class MainWindow : Window
                         // target is the top of that page scaled to the new factor, plus 180 px.
                         viewport.ChangeView(null, pageSlots[5].Top * factor + 180, factor, true);
                         await SettleAsync();
-                        var frames = 0;
-                        var blank = 0;
-                        var lost = 0;
                         // These counters are snapshotted before the burst, so the report holds
                         // deltas for this transition only.
                         var rendersBefore = pageRenderRequests;
                         var evictionsBefore = bitmapEvictions;
                         var thumbnailsBefore = thumbnailRebuilds;
-                        var retained = pageSlots.Where(p => p.Image.Source is not null).ToArray();
+                        var sampler = new FrameSampler { session = session, retained = pageSlots.Where(p => p.Image.Source is not null).ToArray() };
                         var frameIdentities = pageSlots.Select(p => p.Frame).ToArray();
                         // Dividing by ZoomFactor puts the viewport centre in unscaled coordinates,
                         // so it can be compared across zoom levels. For example, an offset of 900
                         // plus half of a 900-pixel height, at 2x, gives 675.
                         var anchor = (viewport.VerticalOffset + viewport.ActualHeight / 2) / viewport.ZoomFactor;
-                        var scaleChangingRenders = 0;
-                        double peakPixels = 0;
-                        var intermediate = false;
-                        var lastRenderCount = pageRenderRequests;
-                        var blankSamples = new List<string>();
+                        sampler.lastRenderCount = pageRenderRequests;
+                        sampler.blankSamples = new List<string>();
                         // The handlers are detached in finally. Without that, a failed check would
                         // leave them attached, and the next iteration would count frames twice.
-                        viewport.ViewChanged += OnViewChanged;
-                        CompositionTarget.Rendering += OnRendering;
+                        viewport.ViewChanged += sampler.OnViewChanged;
+                        CompositionTarget.Rendering += sampler.Sample;
                         try
                         {
                             ZoomController.Route(viewport, 1);
@@ -112,18 +110,18 @@ internal sealed partial class MainWindow : Window
                             {
                                 requestedWidth = width,
                                 targetFactor = factor,
-                                frames,
-                                blank,
-                                lost,
+                                sampler.frames,
+                                sampler.blank,
+                                sampler.lost,
                                 renders = pageRenderRequests - rendersBefore,
                                 evictions = bitmapEvictions - evictionsBefore,
-                                scaleChangingRenders,
-                                peakPixels,
-                                blankSamples,
+                                sampler.scaleChangingRenders,
+                                sampler.peakPixels,
+                                sampler.blankSamples,
                             });
-                            Check(frames > 0 && blank == 0 && lost == 0, $"retained visible pages never clear during burst/native zoom {width}/{factor}");
+                            Check(sampler.frames > 0 && sampler.blank == 0 && sampler.lost == 0, $"retained visible pages never clear during burst/native zoom {width}/{factor}");
                             Check(pageSlots.Select(p => p.Frame).SequenceEqual(frameIdentities) && thumbnailRebuilds == thumbnailsBefore, $"page and thumbnail identities stable {width}/{factor}");
-                            Check(scaleChangingRenders == 0, $"no raster work at intermediate native scale {width}/{factor}");
+                            Check(sampler.scaleChangingRenders == 0, $"no raster work at intermediate native scale {width}/{factor}");
                             // The width is multiplied by the scaled height, which equals the
                             // rendered pixels per page. A 2000-pixel width at aspect 1.4 gives 5.6
                             // million pixels. The sum over all pages must stay within 8 million.
@@ -131,8 +129,8 @@ internal sealed partial class MainWindow : Window
                         }
                         finally
                         {
-                            CompositionTarget.Rendering -= OnRendering;
-                            viewport.ViewChanged -= OnViewChanged;
+                            CompositionTarget.Rendering -= sampler.Sample;
+                            viewport.ViewChanged -= sampler.OnViewChanged;
                         }
                     }
                 }

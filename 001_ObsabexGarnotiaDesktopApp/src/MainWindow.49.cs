@@ -40,7 +40,7 @@ internal sealed partial class MainWindow : Window
 {
 private sealed partial class PdfReaderView : IDisposable
 {
-private async Task RenderThumbnailsAsync(int ticket)
+private async Task DrawThumbnailsAsync(int ticket)
     {
         if (document == null || ticket != generation || !Visible) return;
         PdfDocument source = document;
@@ -65,7 +65,7 @@ private async Task RenderThumbnailsAsync(int ticket)
         if (!bookmarksOnly && start > 0)
         {
             var previous = MainWindow.HistoryButton("chevron-left", "8 sebelumnya", true, false);
-            previous.Click += (_, _) => ScrollToPage(start - 8);
+            previous.Click += (_, _) => _ = GoAsync(start - 8);
             nodes.Add(previous);
         }
         foreach (int i in indexes)
@@ -78,7 +78,7 @@ private async Task RenderThumbnailsAsync(int ticket)
             var button = new Button { Content = column, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center, Background = MainWindow.Brush(255, 255, 255), BorderBrush = i == pageIndex ? MainWindow.Brush(8, 102, 232) : MainWindow.Brush(220, 227, 235), BorderThickness = new Thickness(i == pageIndex ? 2 : 1), Padding = new Thickness(8), CornerRadius = new CornerRadius(6) };
             button.Tag = i;
             AutomationProperties.SetName(button, $"Buka halaman {i + 1}");
-            button.Click += (_, _) => ScrollToPage(i);
+            button.Click += (_, _) => _ = GoAsync(i);
             nodes.Add(button);
             try
             {
@@ -118,7 +118,7 @@ private async Task RenderThumbnailsAsync(int ticket)
         if (!bookmarksOnly && start + 8 < source.PageCount)
         {
             var more = MainWindow.HistoryButton("chevron-right", "8 berikutnya", true, false);
-            more.Click += (_, _) => ScrollToPage(start + 8);
+            more.Click += (_, _) => _ = GoAsync(start + 8);
             nodes.Add(more);
         }
         // Nodes are built off-tree and swapped in at once, and only if this pass is still the
@@ -171,7 +171,7 @@ private async Task RenderThumbnailsAsync(int ticket)
         // Render one extra page above and below the visible range.
         int end = Math.Min(pages.Length - 1, PageAt((vertical + viewport.ViewportHeight) / zoom) + 1);
         int renderTicket = ++generation;
-        Rendering = RenderVisiblePagesAsync(start, end, renderTicket, true, Current);
+        Rendering = RenderAsync(start, end, renderTicket, true, Current);
         await Rendering;
         if (!Current() || renderTicket != generation) return;
         settingZoom = true;
@@ -186,7 +186,7 @@ private async Task RenderThumbnailsAsync(int ticket)
         viewport.ViewChanged += ViewChanged;
         try
         {
-            UpdatePageExtent(zoom);
+            UpdatePageExtent((float)zoom);
             // Offsets within half a pixel are left as they are. Otherwise wait for the final
             // non-intermediate ViewChanged, at most 250 ms.
             if ((Math.Abs(horizontal - viewport.HorizontalOffset) > .5 || Math.Abs(vertical - viewport.VerticalOffset) > .5) && viewport.ChangeView(horizontal, vertical, null, true))

@@ -104,7 +104,7 @@ internal sealed partial class MainWindow : Window
         if (e.DataView.Contains(StandardDataFormats.StorageItems))
         {
             try { await AcceptEmptyInputsAsync(await e.DataView.GetStorageItemsAsync()); }
-            catch { ShowError("Gagal membaca file yang dipilih."); }
+            catch { if (emptyNotice != null) emptyNotice.Text = "Gagal membaca file yang dipilih."; }
         }
         e.Handled = true;
         deferral.Complete();
@@ -212,7 +212,7 @@ internal sealed partial class MainWindow : Window
             {
                 var deferral = e.GetDeferral();
                 try { await AcceptEmptyInputsAsync(await e.DataView.GetStorageItemsAsync()); }
-                catch { ShowError("Gagal membaca file yang dipilih."); }
+                catch { if (emptyNotice != null) emptyNotice.Text = "Gagal membaca file yang dipilih."; }
                 deferral.Complete();
             }
             e.Handled = true;
@@ -220,24 +220,11 @@ internal sealed partial class MainWindow : Window
         body.Children.Add(emptyPanel);
         body.Children.Add(new TextBlock { Text = "File asli tidak diubah · Versi pengembangan · Gunakan salinan dokumen uji", TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, FontSize = 12 });
     }
-    private async Task PickEmptyToolAsync() => await PickAsync(selected!, false);
-    private async Task AcceptEmptyInputsAsync(IEnumerable<IStorageItem> items)
-    {
-        if (selected is null) return;
-        // This is an image batch only when every dropped item is an image StorageFile. One folder
-        // or non-image file sends the whole batch to the general input path.
-        var imageInputs = items.OfType<StorageFile>().Where(file => IsImage(file.Name)).ToList();
-        bool imageBatch = selected.Id == "images" && imageInputs.Count == items.Count();
-        // The tool screen is opened before the files are added, so they land in the tool's
-        // workspace rather than on this empty page.
-        NavigateToTool(selected, false);
-        if (imageBatch) AddFiles(imageInputs.Select(file => file.Path), true, true);
-        else await AcceptInputsAsync(items, true);
-    }
-
+    private async Task PickEmptyToolAsync() => await PickEmptyInputsAsync();
     private void BuildExtractWorkspace(StackPanel inputArea)
     {
         inputArea.Children.Clear();
+        var scope = new ExtractToolScope { owner = this, inputArea = inputArea };
         // The shared run button is taken out of its previous parent before the workspace is
         // rebuilt, because a WinUI element can have only one parent.
         if (run.Parent is Panel runParent) runParent.Children.Clear();
@@ -249,57 +236,50 @@ internal sealed partial class MainWindow : Window
         extractTiles.Clear();
         var actions = new ResponsiveWrapPanel { Spacing = 8 };
         var pick = new Button { Content = "PILIH FILE" };
-        pick.Click += async (_, _) => await PickExtractFileAsync();
+        pick.Click += scope.OnPickClick;
         actions.Children.Add(pick);
         var pasteFile = new Button { Content = "Tempel file" };
-        pasteFile.Click += async (_, _) => await PasteExtractFileAsync();
+        pasteFile.Click += scope.OnPasteClick;
         actions.Children.Add(pasteFile);
         inputArea.Children.Add(actions);
         inputArea.Children.Add(Copy("Klik halaman sesuai urutan hasil yang diinginkan. Klik lagi untuk membatalkan pilihan. Atau tulis urutan/rentang di pengaturan. Jatuhkan satu PDF di sini untuk mengganti sumber.", 14));
         sourcePreviewHost = new StackPanel { Spacing = 10 };
         inputArea.Children.Add(sourcePreviewHost);
         // Thumbnails start loading only once the preview host is in the visual tree.
-        sourcePreviewHost.Loaded += (_, _) => _ = LoadThumbnailsAsync();
+        sourcePreviewHost.Loaded += scope.OnLoadedEnsureSource;
         inputArea.AllowDrop = true;
-        inputArea.DragOver += (_, e) => e.AcceptedOperation = e.DataView.Contains(StandardDataFormats.StorageItems) ? DataPackageOperation.Copy : DataPackageOperation.None;
-        inputArea.Drop += async (_, e) =>
-        {
-            if (!e.DataView.Contains(StandardDataFormats.StorageItems)) return;
-            var deferral = e.GetDeferral();
-            try { await AcceptExtractFileAsync(await e.DataView.GetStorageItemsAsync()); }
-            catch { ShowError("Gagal membaca file yang dipilih."); }
-            deferral.Complete();
-        };
+        inputArea.DragOver += scope.OnDragOver;
+        inputArea.Drop += scope.OnDrop;
         var paste = new KeyboardAccelerator { Key = VirtualKey.V, Modifiers = VirtualKeyModifiers.Control };
-        paste.Invoked += async (_, e) => { if (e.Element is DependencyObject element && FocusManager.GetFocusedElement(XamlRoot) is DependencyObject focusedElement && IsDescendant(element, focusedElement) && !IsEditableText(focusedElement)) { e.Handled = true; await PasteExtractFileAsync(); } };
+        paste.Invoked += scope.OnPasteAccelerator;
+        inputArea.KeyboardAccelerators.Add(paste);
         extractSummary = Copy("Memuat halaman…", 14);
         toolOptions.Children.Add(new Border { Child = extractSummary, Padding = new(12), Background = Brush(225, 241, 255), CornerRadius = new(8) });
         // The page box starts from the shared pages text, so choices made before the rebuild are
         // kept.
         extractPages = new TextBox { Header = "Halaman yang akan diambil", PlaceholderText = "Contoh: 3,1,4-6", Text = pages.Text, MaxLength = 5000 };
-        extractPages.TextChanged += (_, _) => RefreshExtractWorkspace();
+        extractPages.TextChanged += scope.OnRangeTextChanged;
         toolOptions.Children.Add(extractPages);
         var clear = new Button { Content = "Batalkan semua pilihan" };
-        // Setting the text first raises TextChanged, which refreshes once. The selection and tiles
-        // are then cleared and refreshed again, so the view matches the empty selection.
-        clear.Click += (_, _) => { extractPages.Text = ""; extractSelection.Clear(); foreach (var tile in extractTiles) tile.IsChecked = false; UpdateExtractCounter(); RefreshExtractWorkspace(); };
+        // The selection is cleared, then the text, tiles and summary are synced to it.
+        clear.Click += scope.OnClearSelectionClick;
         toolOptions.Children.Add(clear);
         var passwordStack = new StackPanel { Spacing = 8 };
         passwordStack.Children.Add(password);
         var reload = new Button { Content = "Muat ulang preview" };
-        // Clearing the cached page counts forces the summary to reload with the password as it is
-        // now, for example after the user types one for a locked PDF.
-        reload.Click += async (_, _) => { splitPages = extractTotalPages = null; extractTiles.Clear(); UpdateExtractCounter(); RefreshExtractWorkspace(); await LoadExtractSummaryAsync(); };
+        // Reloading the source reads it again with the password as it is now, for example after
+        // the user types one for a locked PDF.
+        reload.Click += scope.OnRefreshClick;
         passwordStack.Children.Add(reload);
         toolOptions.Children.Add(new Expander { Header = "PDF dengan kata sandi", Content = passwordStack, HorizontalAlignment = HorizontalAlignment.Stretch });
         toolOptions.Children.Add(outputName);
         var outputFolderButton = new Button { Content = "PILIH FOLDER HASIL", HorizontalAlignment = HorizontalAlignment.Stretch };
-        outputFolderButton.Click += (_, _) => ChooseOutputFolder();
+        outputFolderButton.Click += async (_, _) => await PickFolderAsync();
         toolOptions.Children.Add(outputFolderButton);
         toolOptions.Children.Add(BuildOutputLocation());
         // The run button starts disabled.
         extractRun = new Button { Content = "Ambil halaman", FontSize = 20, MinHeight = 60, Background = Brush(23, 104, 212), Foreground = Brush(255, 255, 255), CornerRadius = new(10), HorizontalAlignment = HorizontalAlignment.Stretch, IsEnabled = false };
-        extractRun.Click += async (_, _) => await RunAsync();
+        extractRun.Click += scope.OnExecuteClick;
         toolOptions.Children.Add(extractRun);
         toolOptions.Children.Add(status);
     }
@@ -307,30 +287,18 @@ internal sealed partial class MainWindow : Window
     private async Task AcceptExtractFileAsync(IEnumerable<IStorageItem> items)
     {
         var candidates = new List<StorageFile>();
-        // Items that are not StorageFile instances are opened again by path so IsPdf can check
-        // them as files.
+        // Items that are not StorageFile instances are opened again by path so their type can be
+        // checked as files.
         foreach (var item in items) candidates.Add(item as StorageFile ?? await StorageFile.GetFileFromPathAsync(item.Path));
         // Only one PDF is ever accepted here: Math.Max(1, 1 - files.Count) is 1 when no files are
         // loaded (Max(1, 1)) and still 1 with three loaded (Max(1, -2)). Extra dropped or pasted
         // PDFs are ignored.
-        var accepted = candidates.Where(IsPdf).Take(Math.Max(1, 1 - files.Count)).Select(file => file.Path).ToList();
-        if (accepted.Count == 0) { ShowError("Pilih atau tarik file PDF."); return; }
-        var choice = await AskConversionInputAsync(accepted.Count);
-        if (choice is null) return;
-        // A false answer keeps a single source and bumps splitTicket, so page choices stored under
-        // the old ticket no longer match the new source.
-        if (choice is false) { accepted = accepted.Take(1).ToList(); splitTicket++; }
-        // A true answer puts the new file first and keeps the existing files after it. Paths that
-        // differ only in letter case count as duplicates and are kept once.
-        if (choice is true) accepted = accepted.Concat(files).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var accepted = candidates.Where(file => file.FileType.Equals(".pdf", StringComparison.OrdinalIgnoreCase)).Take(Math.Max(1, 1 - files.Count)).Select(file => file.Path).ToList();
+        if (accepted.Count == 0) { status.Text = "Pilih atau tarik file PDF."; return; }
         // The password from the previous source is cleared so it is not tried on the new document.
         password.Password = "";
-        AddFiles(accepted, choice is true, false);
+        files.Clear(); files.Add(accepted[0]);
         BuildExtractWorkspace((StackPanel)((Border)((ScrollViewer)body.Parent).Parent).Child);
-        // The ticket is captured before awaiting the summary, so the choices lookup below uses
-        // this load's ticket even if another accept bumps splitTicket in the meantime.
-        var loadTicket = splitTicket;
-        await LoadExtractSummaryAsync();
-        if (choices.TryGetValue(loadTicket, out var loaded)) { pages.Text = $"{extractSource}|{loaded}"; LoadCustomPages(); }
+        await LoadExtractPreviewAsync();
     }
 }

@@ -50,6 +50,7 @@ internal sealed partial class MainWindow : Window
         private readonly NumberBox pageInput = new() { Minimum = 1, Value = 1, Width = 76, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact };
         private readonly Button resultButton = HistoryButton("file-text", "Lihat hasil", true);
         private string savedState = "[]";
+        private double lastLayoutWidth;
 
         internal LiveEditor(MainWindow owner)
         {
@@ -68,13 +69,13 @@ internal sealed partial class MainWindow : Window
             heading.Children.Add(title);
             var actions = new ResponsiveWrapPanel { Spacing = 8 };
             var open = HistoryButton("plus", "Buka PDF", true);
-            open.Click += async (_, _) => await owner.LiveEditorP(await owner.PickPdf(owner.editor));
+            open.Click += async (_, _) => await PickAsync();
             var close = HistoryButton("x", "Tutup dokumen", true);
-            close.Click += (_, _) => { if (owner.editor.Working) return; owner.EditorP(); owner.EditorCleanP(); owner.editor.ShowP(); Closed -= owner.EditorP; owner.editor.Closed += owner.EditorP; };
+            close.Click += async (_, _) => await CancelEditAsync();
             resultButton.Visibility = Visibility.Collapsed;
-            resultButton.Click += (_, _) => { if (owner.editor.Working) return; owner.ViewerP(); owner.viewer.ShowP(); Closed -= owner.EditorP; owner.viewer.Closed += owner.ViewerP; owner.viewer.render = owner.viewer.RenderAsync(); };
+            resultButton.Click += async (_, _) => { if (Working || lastResult is null) return; await owner.OpenPdfReaderAsync(lastResult, true); };
             var readSource = HistoryButton("scan-eye", "Baca sumber", true);
-            readSource.Click += async (_, _) => { if (owner.editor.owner.Working) return; owner.EditorP(); owner.EditorCleanP(); owner.InputP(await owner.PickPdf(null))?.Let(owner.viewer.ShowP); owner.editor.Closed += owner.EditorP; };
+            readSource.Click += async (_, _) => { if (Working) return; if (path is null) owner.ShowPdfReader(); else await owner.OpenPdfReaderAsync(path); };
             actions.Children.Add(readSource);
             actions.Children.Add(open);
             actions.Children.Add(close);
@@ -84,7 +85,7 @@ internal sealed partial class MainWindow : Window
             heading.Children.Add(actions);
             ResponsiveLayout.Header(heading, title, actions, 1000);
             View.Children.Add(heading);
-            save.Click += async (_, _) => await owner.LiveEditorP100(this);
+            save.Click += async (_, _) => await SaveAsync();
             Grid.SetRow(notice, 1);
             View.Children.Add(notice);
             var toolbar = new ResponsiveWrapPanel { Spacing = 6 };
@@ -93,7 +94,7 @@ internal sealed partial class MainWindow : Window
                 var tool = HistoryButton(item.Item2, item.Item1, true);
                 // "Gambar" opens the image picker instead of switching tools, so the properties
                 // panel is rebuilt only on a real tool change.
-                tool.MinHeight = 44; tool.Click += async (_, _) => { if (owner.editor.Working) return; if (item.Item1 == "Gambar") await PickAsync(); else mode = item.Item1; if (item.Item1 != "Gambar") BuildProperties(); };
+                tool.MinHeight = 44; tool.Click += (_, _) => SelectTool(item.Item1);
                 toolbar.Children.Add(tool);
                 modes[item.Item1] = tool;
             }
@@ -126,15 +127,15 @@ internal sealed partial class MainWindow : Window
             var drawer = new Flyout();
             drawerButton.Flyout = drawer;
             footer.Children.Add(drawerButton);
-            previous.Click += (_, _) => { if (!owner.editor.Working) Show(page - 1, false); };
-            next.Click += (_, _) => { if (!owner.editor.Working) Show(page + 1, false); };
+            previous.Click += async (_, _) => { if (!Working) await RenderAsync(page - 1, true, true); };
+            next.Click += async (_, _) => { if (!Working) await RenderAsync(page + 1, true, true); };
             AutomationProperties.SetName(pageInput, "Nomor halaman");
-            pageInput.ValueChanged += (_, _) =>
+            pageInput.ValueChanged += async (_, _) =>
             {
                 // A cleared box gives NaN and maps to the current page, so nothing changes. The
                 // input is 1-based while page is 0-based.
                 var value = double.IsNaN(pageInput.Value) ? page + 1 : (int)pageInput.Value;
-                if (value != page + 1) Show(value - 1, false);
+                if (value != page + 1) await RenderAsync(value - 1, true, true);
             };
             footer.Children.Add(previous);
             footer.Children.Add(pageInput);
@@ -142,10 +143,10 @@ internal sealed partial class MainWindow : Window
             footer.Children.Add(next);
             // When the toggle is on, the page fits the viewport. When it is off, the zoom goes
             // back to 100%.
-            editorZoom = new ZoomController(viewport, "Zoom", 0.1, 5, () => WorkspaceZoom(viewport, 0.1), value => ApplyWorkspaceZoom(viewport, value, 0.1, 5), value => { if (value) Fit(); else viewport.ChangeView(null, null, 1); Refresh(); }, () => Math.Abs(viewport.ZoomFactor - 1) < 0.01);
-            // The scroll timer starts only after a user scroll on a ready page. The load timer
-            // restarts on every view change.
-            viewport.ViewChanged += (_, _) => { Refresh(false); if (scrolled && pageReady) scrollTimer.Start(); loadTimer.Start(); };
+            editorZoom = new ZoomController(viewport, "Zoom", 0.1, 5, () => viewport.ZoomFactor, value => ApplyViewportZoom(viewport, value), value => { if (value) Fit(); else viewport.ChangeView(null, null, 1); Refresh(); }, () => Math.Abs(viewport.ZoomFactor - 1) < 0.01);
+            // Every view change on a ready page restarts the debounced page switch; a zoom still
+            // in progress holds it back.
+            viewport.ViewChanged += (_, e) => { editorZoomIntermediate = e.IsIntermediate; Refresh(false); if (pageReady) QueueEditorScroll(); };
             footer.Children.Add(editorZoom.Toolbar);
             var destination = owner.BuildOutputLocation();
             destination.MaxWidth = 480;
@@ -161,21 +162,21 @@ internal sealed partial class MainWindow : Window
 
             // Skips repeated SizeChanged events at the same rounded width. Below 1000 pixels the
             // side panels collapse into flyouts, and the toolbar moves into the utility area.
-            View.SizeChanged += (_, _) => { if (Math.Round(View.ActualWidth) == lastLayoutWidth) return; lastLayoutWidth = Math.Round(View.ActualWidth); if (owner.editor.Working) return; var compact = View.ActualWidth < 1000; Grid.SetRow(notice, compact ? 2 : 1); Grid.SetRow(toolbarScroll, compact ? 3 : 2); Grid.SetRow(workspace, 4); Grid.SetColumn(viewport, compact ? 0 : 1); Grid.SetColumnSpan(viewport, compact ? 2 : 1); Grid.SetColumn(propertiesScroll, compact ? 0 : 2); Grid.SetColumnSpan(propertiesScroll, compact ? 2 : 1); propertiesScroll.Visibility = compact ? Visibility.Collapsed : Visibility.Visible; thumbScroll.Visibility = compact ? Visibility.Collapsed : Visibility.Visible; thumbButton.Visibility = compact ? Visibility.Visible : Visibility.Collapsed; drawerButton.Visibility = compact ? Visibility.Visible : Visibility.Collapsed; workspace.ColumnDefinitions[0].Width = compact ? new GridLength(0) : new GridLength(132); workspace.ColumnDefinitions[2].Width = compact ? new GridLength(0) : new GridLength(280); var gap = compact ? new Thickness(0) : new Thickness(0, 0, 12, 0); Grid.SetColumnSpan(toolbarScroll, compact ? 2 : 1); footerScroll.Margin = toolbarScroll.Margin = thumbScroll.Margin = gap; var syncToolDrawer = compact || toolsDrawerButton.Visibility == Visibility.Visible; toolbarScroll.Visibility = syncToolDrawer ? Visibility.Collapsed : Visibility.Visible; if (utility is not null) { if (compact) utility.Content = toolbar; else if (utility.Content == toolbar && undo.Parent is Panel oldTools && redo.Parent is Panel oldRedo) { oldTools.Children.Remove(undo); oldTools.Children.Remove(redo); toolbarScroll.Content = toolbar; toolbar.Children.Add(undo); toolbar.Children.Add(redo); } if (syncToolDrawer != (toolsDrawer.Placement == FlyoutPlacementMode.Bottom)) toolsDrawer.Hide(); } };
+            View.SizeChanged += (_, _) => { if (Math.Round(View.ActualWidth) == lastLayoutWidth) return; lastLayoutWidth = Math.Round(View.ActualWidth); if (Working) return; var compact = View.ActualWidth < 1000; Grid.SetRow(notice, compact ? 2 : 1); Grid.SetRow(toolbarScroll, compact ? 3 : 2); Grid.SetRow(workspace, 4); Grid.SetColumn(viewport, compact ? 0 : 1); Grid.SetColumnSpan(viewport, compact ? 2 : 1); Grid.SetColumn(propertiesScroll, compact ? 0 : 2); Grid.SetColumnSpan(propertiesScroll, compact ? 2 : 1); propertiesScroll.Visibility = compact ? Visibility.Collapsed : Visibility.Visible; thumbScroll.Visibility = compact ? Visibility.Collapsed : Visibility.Visible; thumbButton.Visibility = compact ? Visibility.Visible : Visibility.Collapsed; drawerButton.Visibility = compact ? Visibility.Visible : Visibility.Collapsed; workspace.ColumnDefinitions[0].Width = compact ? new GridLength(0) : new GridLength(132); workspace.ColumnDefinitions[2].Width = compact ? new GridLength(0) : new GridLength(280); var gap = compact ? new Thickness(0) : new Thickness(0, 0, 12, 0); Grid.SetColumnSpan(toolbarScroll, compact ? 2 : 1); footerScroll.Margin = toolbarScroll.Margin = thumbScroll.Margin = gap; var syncToolDrawer = compact || toolsDrawerButton.Visibility == Visibility.Visible; toolbarScroll.Visibility = syncToolDrawer ? Visibility.Collapsed : Visibility.Visible; if (toolsDrawer is not null) { if (compact) toolsDrawer.Content = toolbar; else if (toolsDrawer.Content == toolbar && undo.Parent is Panel oldTools && redo.Parent is Panel oldRedo) { oldTools.Children.Remove(undo); oldTools.Children.Remove(redo); toolbarScroll.Content = toolbar; toolbar.Children.Add(undo); toolbar.Children.Add(redo); } if (syncToolDrawer != (toolsDrawer.Placement == FlyoutPlacementMode.Bottom)) toolsDrawer.Hide(); } };
             sheet.PointerPressed += Pressed; sheet.PointerMoved += Moved; sheet.PointerReleased += Released; View.PreviewKeyDown += ObjectKeyDown;
             sheet.PointerCanceled += (_, _) => CancelGesture();
             sheet.PointerCaptureLost += (_, _) => CancelGesture();
             View.AllowDrop = true;
             // Drag is accepted only for files or the app's own data format, and only once a page
             // is ready.
-            View.DragOver += (_, item) => { if (pageReady && (item.DataView.Contains(StandardDataFormats.StorageItems) || item.DataView.Contains("ObsabexGarnotiaApplication"))) { owner.editor.EditorZoomP(item); item.AcceptedOperation = DataPackageOperation.Copy; } };
-            View.Drop += async (_, item) => { if ((item.DataView.Contains(StandardDataFormats.StorageItems) || item.DataView.Contains("ObsabexGarnotiaApplication")) && owner.editor.pageReady) { owner.editor.EditorZoomP(item); await owner.editor.EditorP_2(item); } };
-            // Image streams and generated frames belong to this instance and are always released.
-            // The document is released only while this instance is still the active editor.
-            View.Unloaded += (_, _) => { scrollTimer.Stop(); loadTimer.Stop(); thumbnails.Children.Clear(); images.ForEach(item => item.Stream.Dispose()); images.Clear(); foreach (var path in generatedFrames.ToArray()) DeleteGeneratedFrame(path); generatedFrames.Clear(); if (ReferenceEquals(owner.editor, this)) { document?.Dispose(); document = null; source = null; ReleaseEditorImages(); } };
+            View.DragOver += (_, item) => { if (pageReady && (item.DataView.Contains(StandardDataFormats.StorageItems) || item.DataView.Contains("ObsabexGarnotiaApplication"))) { item.AcceptedOperation = DataPackageOperation.Copy; } };
+            View.Drop += async (_, item) => { if ((item.DataView.Contains(StandardDataFormats.StorageItems) || item.DataView.Contains("ObsabexGarnotiaApplication")) && pageReady) await OpenFromClipboardAsync(await item.DataView.GetStorageItemsAsync()); };
+            // The document, its image streams and draft are released only once this instance is no
+            // longer the active editor; the active one keeps its session while another page shows.
+            View.Unloaded += (_, _) => { editorScrollTimer.Stop(); if (!ReferenceEquals(owner.liveEditor, this)) ReleaseFiles(); };
             // Only the active editor rebuilds on load. A page that never finished rendering is
             // rendered again here.
-            View.Loaded += (_, _) => { if (!ReferenceEquals(owner.editor, this)) return; BuildProperties(); Refresh(false); if (!Working && pdf is not null && !pageReady) Render(page); };
+            View.Loaded += async (_, _) => { if (!ReferenceEquals(owner.liveEditor, this)) return; BuildProperties(); Refresh(false); if (!Working && pdf is not null && !pageReady) await RenderAsync(page, true); };
             BuildProperties();
             Refresh(false);
         }

@@ -11,7 +11,7 @@ internal sealed partial class MainWindow : Window
 {
     private async void Preferences(object sender, RoutedEventArgs e)
     {
-        await ChooseDefaultFolderAsync();
+        await ChooseFolderAsync();
         status.Text = preferenceNotice;
     }
 
@@ -41,7 +41,7 @@ internal sealed partial class MainWindow : Window
         {
             if (!e.DataView.Contains(StandardDataFormats.StorageItems)) return;
             var items = await e.DataView.GetStorageItemsAsync();
-            await AcceptWordInputsAsync(items);
+            await AcceptWordDropAsync(items);
         }
         catch (Exception)
         {

@@ -295,6 +295,88 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Builds the row of one job for its first file. The row's buttons, menu and Loaded handler
+    /// act through a HistoryRowHandlers. A missing file says so in place of its size and date;
+    /// pages and the thumbnail are filled in later by QueueHistoryThumbnails.
+    /// </summary>
+    private HistoryRow CreateHistoryRow(SavedJob job)
+    {
+        var handlers = new HistoryRowHandlers { job = job, owner = this, path = job.Paths.FirstOrDefault() ?? "" };
+        var file = new FileInfo(handlers.path);
+        var tool = ToolCatalog.All.FirstOrDefault(handlers.MatchesTool);
+        var date = job.When.ToLocalTime().ToString("dd MMM yyyy, HH:mm", CultureInfo.GetCultureInfo("id-ID"));
+        var picture = new Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform };
+        var placeholder = HistoryText(file.Exists ? "Memuat…" : "", 11, false, true);
+        placeholder.HorizontalAlignment = HorizontalAlignment.Center; placeholder.VerticalAlignment = VerticalAlignment.Center;
+        var thumbnail = new Grid(); thumbnail.Children.Add(picture); thumbnail.Children.Add(placeholder);
+        var name = HistoryText(Path.GetFileName(handlers.path), 13, true);
+        name.TextTrimming = TextTrimming.CharacterEllipsis;
+        var detail = HistoryText(tool is null ? job.Detail : CatalogName(tool), 11, false, true);
+        var inline = HistoryText(file.Exists ? HistoryFileSize(file.Length) + " · " + date : "File tidak ditemukan", 11, false, true);
+        var names = new StackPanel { Spacing = 2 };
+        names.Children.Add(name); names.Children.Add(detail); names.Children.Add(inline);
+        var content = new Grid { ColumnSpacing = 12 };
+        content.ColumnDefinitions.Add(new ColumnDefinition()); content.ColumnDefinitions.Add(new ColumnDefinition());
+        content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        content.Children.Add(thumbnail); content.Children.Add(names);
+        // The columns are the heading grid's: name, pages, size, date and the More button.
+        var columns = HistoryColumns();
+        var pages = HistoryText("", 12, false, true); Grid.SetColumn(pages, 1);
+        var size = HistoryText(file.Exists ? HistoryFileSize(file.Length) : "", 12, false, true); Grid.SetColumn(size, 2);
+        var when = HistoryText(date, 12, false, true); Grid.SetColumn(when, 3);
+        var menu = new MenuFlyout();
+        var open = new MenuFlyoutItem { Text = "Buka" }; open.Click += handlers.OnOpenMenuClick; menu.Items.Add(open);
+        var folder = new MenuFlyoutItem { Text = "Tampilkan di folder" }; folder.Click += handlers.OnShowFolderClick; menu.Items.Add(folder);
+        var remove = new MenuFlyoutItem { Text = "Hapus dari riwayat" }; remove.Click += handlers.OnRemoveClick; menu.Items.Add(remove);
+        var more = new Button { Content = new FontIcon { Glyph = "\uE712", FontSize = 14 }, Flyout = menu, MinWidth = 36, MinHeight = 36, Background = Brush(255, 255, 255) };
+        AutomationProperties.SetName(more, "Pilihan dokumen");
+        foreach (var element in new FrameworkElement[] { content, pages, size, when, more }) columns.Children.Add(element);
+        var frame = new Border { Child = columns, CornerRadius = new CornerRadius(8), Background = Brush(255, 255, 255) };
+        AutomationProperties.SetName(frame, Path.GetFileName(handlers.path));
+        frame.Tapped += handlers.OnOpenClick;
+        frame.Loaded += handlers.OnRowLoaded;
+        return new HistoryRow
+        {
+            Job = job, Path = handlers.path, Frame = frame, Columns = columns, Content = content, Picture = picture, Names = names,
+            Name = name, Detail = detail, Inline = inline, Pages = pages, Size = size, Date = when, Placeholder = placeholder, More = more
+        };
+    }
+
+    /// <summary>
+    /// Renders each row's first page once, one row after another. A row is Loading while its
+    /// render runs and Attempted afterwards, whatever the result; a render started before the
+    /// page was left is dropped.
+    /// </summary>
+    private async void QueueHistoryThumbnails()
+    {
+        foreach (var row in historyRows.ToArray())
+        {
+            if (row.Loading || row.Attempted) continue;
+            row.Loading = true;
+            var generation = historyNavigationGeneration;
+            if (File.Exists(row.Path))
+            {
+                var pageCount = await RenderPreviewAsync(row.Path, 0, row.Picture, row.Placeholder, 240, "", () => generation == historyNavigationGeneration);
+                if (pageCount > 0 && row.Picture.Source is not null) row.Pages.Text = pageCount.ToString(CultureInfo.CurrentCulture);
+            }
+            row.Placeholder.Visibility = row.Picture.Source is null ? Visibility.Visible : Visibility.Collapsed;
+            row.Loading = false; row.Attempted = true;
+        }
+    }
+
+    /// <summary>
+    /// Removes the job from the saved history only; its files stay on disk. A preview showing one
+    /// of its files is closed first.
+    /// </summary>
+    private void RemoveHistoryJob(SavedJob job)
+    {
+        if (historySelectedPath is not null && job.Paths.Contains(historySelectedPath, StringComparer.OrdinalIgnoreCase)) CloseHistoryPreview();
+        savedJobs.Remove(job);
+        SaveLibrary();
+        RenderHistory();
+    }
+
+    /// <summary>
     /// This holds the job, window and path that one row's buttons and menu act on. The fields are
     /// set after construction.
     /// </summary>

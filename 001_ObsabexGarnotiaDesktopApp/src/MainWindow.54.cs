@@ -28,9 +28,9 @@ internal sealed partial class MainWindow : Window
         {
             // Waits for layout to settle so the capture shows the final state. An existing file
             // with the same name is replaced.
-            await SettleAsync();
+            await Settle();
             var bitmap = new RenderTargetBitmap();
-            await bitmap.RenderAsync(window.Content);
+            await bitmap.RenderAsync(owner.Content);
             var pixels = await bitmap.GetPixelsAsync();
             var folder = await StorageFolder.GetFolderFromPathAsync(output);
             var file = await folder.CreateFileAsync(name + ".png", CreationCollisionOption.ReplaceExisting);
@@ -42,23 +42,23 @@ internal sealed partial class MainWindow : Window
 
         internal async Task CheckSettingsDrawerAsync(int width, int height)
         {
-            window.AppWindow.Resize(new SizeInt32(width, height));
-            await SettleAsync();
-            window.ShowSettings();
-            await SettleAsync();
+            owner.AppWindow.Resize(new SizeInt32(width, height));
+            await Settle();
+            owner.ShowSettings();
+            await Settle();
             // Single throws if no button, or more than one, has this automation name.
-            var opener = Descendants(window.root).OfType<Button>().Single(button => AutomationProperties.GetName(button) == "Tentang OBSABEX GARNOTIA");
+            var opener = Descendants(owner.root).OfType<Button>().Single(button => AutomationProperties.GetName(button) == "Tentang OBSABEX GARNOTIA");
             opener.Focus(FocusState.Programmatic);
             InvokeButton(opener);
-            await SettleAsync();
-            Check(window.aboutOverlay is not null && window.aboutPanel is not null, "settings opener displays drawer " + width);
+            await Settle();
+            Check(owner.aboutOverlay is not null && owner.aboutPanel is not null, "settings opener displays drawer " + width);
             // Expected panel width is min(550, root width) within 2 px. A 400-wide root expects
             // 400, a 1200-wide root expects 550.
-            Check(window.aboutPanel.ActualWidth <= window.root.ActualWidth && Math.Abs(window.aboutPanel.ActualWidth - Math.Min(550, window.root.ActualWidth)) < 2, "responsive width " + width);
-            var origin = window.aboutPanel.TransformToVisual(window.root).TransformPoint(default);
+            Check(owner.aboutPanel.ActualWidth <= owner.root.ActualWidth && Math.Abs(owner.aboutPanel.ActualWidth - Math.Min(550, owner.root.ActualWidth)) < 2, "responsive width " + width);
+            var origin = owner.aboutPanel.TransformToVisual(owner.root).TransformPoint(default);
             // The right edge must meet the root's right edge and the height must match the root,
             // both within 2 px.
-            Check(Math.Abs(origin.X + window.aboutPanel.ActualWidth - window.root.ActualWidth) < 2 && Math.Abs(window.aboutPanel.ActualHeight - window.root.ActualHeight) < 2, "right aligned full content height " + width);
+            Check(Math.Abs(origin.X + owner.aboutPanel.ActualWidth - owner.root.ActualWidth) < 2 && Math.Abs(owner.aboutPanel.ActualHeight - owner.root.ActualHeight) < 2, "right aligned full content height " + width);
         }
     }
 

@@ -16,49 +16,46 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 sealed partial class MainWindow : Window
 {
-    private sealed partial class fe
+    private string InstallDownloadedPackage(string zip, string staging, ReleaseInfo offered, DistributionRelease? baseline, ReleaseNotes.Catalog? offeredNotes, IProgress<string> reports, CancellationToken cancel)
     {
-        internal string InstallDownloadedPackage()
-        {
-            var extracted = Path.Combine(dlh.staging, "extracted");
-            OnlineUpdatePackage.Extract(zip, extracted, dlh.dlf.cancel.Token);
+            var extracted = Path.Combine(staging, "extracted");
+            OnlineUpdatePackage.Extract(zip, extracted, cancel);
             var feed = Path.Combine(extracted, "feed");
             var (release, manifest, packageRoot) = LocalAppUpdate.InspectFeed(feed);
-            if (release.Version != dlh.release.Version)
+            if (release.Version != offered.Version)
                 throw new InvalidDataException("Versi paket tidak cocok.");
             // With a baseline, the package must carry the same manifest hash (any letter case) and
             // product version as the baseline, and its manifest must list the restart capability
             // file. Otherwise nothing is installed.
-            if (dlh.baseline is not null
-                && (!(release.ManifestSha256.Equals(dlh.baseline.ManifestSha256, StringComparison.OrdinalIgnoreCase)
-                        && ApplicationVersion.Available(manifest, packageRoot).ProductVersion == dlh.baseline.ProductVersion)
+            if (baseline is not null
+                && (!(release.ManifestSha256.Equals(baseline.ManifestSha256, StringComparison.OrdinalIgnoreCase)
+                        && ApplicationVersion.Available(manifest, packageRoot).ProductVersion == baseline.ProductVersion)
                     || !manifest.Files.Any(entry => entry.Path == "restart-launcher/restart-capability.json")))
                 throw new InvalidDataException("Manifest atau baseline paket tidak cocok.");
-            if (dlh.notes is not null)
+            if (offeredNotes is not null)
             {
                 // SingleOrDefault throws if the manifest lists this path twice, so a duplicate
                 // entry also stops the install.
                 var notes = manifest.Files.SingleOrDefault(entry => entry.Path == "Assets/release-notes.json");
                 if (notes is null
-                    || !notes.Sha256.Equals(dlh.release.ReleaseNotesSha256, StringComparison.OrdinalIgnoreCase)
-                    || ApplicationVersion.Available(manifest, packageRoot).ProductVersion != dlh.release.ProductVersion)
+                    || !notes.Sha256.Equals(offered.ReleaseNotesSha256, StringComparison.OrdinalIgnoreCase)
+                    || ApplicationVersion.Available(manifest, packageRoot).ProductVersion != offered.ProductVersion)
                     throw new InvalidDataException("Catatan dan identitas paket tidak cocok.");
             }
             // Every manifest entry is checked under "app/" before anything is installed.
             // Cancellation is checked per file so a long check can stop between files.
             foreach (var entry in manifest.Files)
             {
-                dlh.dlf.cancel.Token.ThrowIfCancellationRequested();
-                LocalAppUpdate.Verify(LocalAppUpdate.SafePath(packageRoot, "app/" + entry.Path), entry, dlh.dlf.cancel.Token);
+                cancel.ThrowIfCancellationRequested();
+                LocalAppUpdate.Verify(LocalAppUpdate.SafePath(packageRoot, "app/" + entry.Path), entry, cancel);
             }
-            if (dlh.baseline is not null)
+            if (baseline is not null)
                 BaselineUpdateAdmission.Validate(Path.Combine(packageRoot, "app"), manifest);
             // Last cancellation point before install; after this, only InstallSelected sees the
             // token.
-            dlh.dlf.cancel.Token.ThrowIfCancellationRequested();
+            cancel.ThrowIfCancellationRequested();
             reports.Report("Memasang update…");
-            return LocalAppUpdate.InstallSelected(dlh.dlf.dld.ManualUpdateRoot, feed, dlh.release.Version, release.ManifestSha256, dlh.dlf.cancel.Token);
-        }
+            return LocalAppUpdate.InstallSelected(ManualUpdateRoot, feed, offered.Version, release.ManifestSha256, cancel);
     }
 
     private sealed class MergeCloseDialogScope

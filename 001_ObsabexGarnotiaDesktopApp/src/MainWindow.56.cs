@@ -92,7 +92,7 @@ internal sealed partial class MainWindow : Window
                         .Any(b => AutomationProperties.GetName(b) == "Lihat detail perubahan"),
                     "consent exposes detail action");
             }
-            Click(Descendants(dialog).OfType<Button>().Single(b => b.Name == "CloseButton"));
+            InvokeButton(Descendants(dialog).OfType<Button>().Single(b => b.Name == "CloseButton"));
             // Awaited before the using-scoped client is disposed, so the handler still serves the
             // check's requests.
             await check;

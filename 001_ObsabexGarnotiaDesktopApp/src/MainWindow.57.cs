@@ -26,10 +26,38 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window
 {
-    private sealed partial class gn
+    private sealed partial class NativeInstallFixture
     {
+        /// <summary>
+        /// Runs one transfer case (cancel, network, hash, payload, lock or success) against the
+        /// fixture install.
+        /// </summary>
+        [AsyncStateMachine(typeof(aei))][DebuggerStepThrough]
+        internal Task TransferAsync(string mode)
+        {
+            aei machine = new aei();
+            machine.mcr = AsyncTaskMethodBuilder.Create();
+            machine.mcs = this;
+            machine.mode = mode;
+            machine.mcq = -1;
+            machine.mcr.Start(ref machine);
+            return machine.mcr.Task;
+        }
         internal sealed partial class aei : IAsyncStateMachine
         {
+            public int mcq;
+            public AsyncTaskMethodBuilder mcr;
+            public NativeInstallFixture mcs;
+            public string mode;
+            private gr mct;
+            private HttpClient mcu;
+            private byte[] mcv;
+            private FileStream? mcw;
+            private Task mcx;
+            private ContentDialog mcy, mcz, mda, mdb, mdc, mdd, mde, mdf, mdh, mdi, mdj, mdk;
+            private Task mdg;
+            private TaskAwaiter<ContentDialog> mdl;
+            private TaskAwaiter mdm;
             void IAsyncStateMachine.MoveNext()
             {
                 int state = mcq;
@@ -51,7 +79,7 @@ internal sealed partial class MainWindow : Window
                     // Statuses from an earlier mode would satisfy the '%' and install-status
                     // checks below, so each run starts from an empty list.
                     mcs.nativeStatuses.Clear();
-                    mct.zip = mcs.dqh(mct.mode == "payload");
+                    mct.zip = mcs.BuildFeedArchive(mct.mode == "payload");
                     // Size always equals the zip length. Only "hash" mode swaps the computed
                     // digest for a fixed 64-character string; a hex SHA-256 of 32 bytes is 64
                     // characters, so the length still looks valid.
@@ -78,19 +106,19 @@ internal sealed partial class MainWindow : Window
                         {
                             goto L1;
                         }
-                        mcs.dqg.dqa.manualUpdateFixtureClient = mcu;
+                        mcs.driver.dqa.manualUpdateFixtureClient = mcu;
                         // Snapshot of the pointer bytes, compared byte for byte at L16 for the
                         // non-success modes.
-                        mcv = File.ReadAllBytes(Path.Combine(mcs.dqg.dqa.manualUpdateFixtureRoot, "current.json"));
+                        mcv = File.ReadAllBytes(Path.Combine(mcs.driver.dqa.manualUpdateFixtureRoot, "current.json"));
                         // In "lock" mode the lock file is held with FileShare.None for the whole
                         // run, so any other open of it fails until the inner finally disposes the
                         // stream.
-                        mcw = mct.mode == "lock" ? new FileStream(Path.Combine(mcs.dqg.dqa.manualUpdateFixtureRoot, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None) : null;
+                        mcw = mct.mode == "lock" ? new FileStream(Path.Combine(mcs.driver.dqa.manualUpdateFixtureRoot, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None) : null;
                     L1:;
                         try
                         {
                             TaskAwaiter<ContentDialog> offerAwaiter;
-                            gn.aei machine;
+                            aei machine;
                             // States 0..7 resume after the matching await. Any other value (-1 on
                             // first entry) starts the flow.
                             switch (state)
@@ -115,8 +143,8 @@ internal sealed partial class MainWindow : Window
                                     // The check is started but not awaited here. Its dialogs have
                                     // to be driven first, and the task is awaited later at L9/L10
                                     // or L17/L18.
-                                    mcx = mcs.dqg.dqa.CheckManualOnlineUpdateAsync();
-                                    offerAwaiter = mcs.dqg.dqf(d => d.Title as string == "Update tersedia").GetAwaiter();
+                                    mcx = mcs.driver.dqa.CheckManualOnlineUpdateAsync();
+                                    offerAwaiter = mcs.driver.WaitForDialogAsync(d => d.Title as string == "Update tersedia").GetAwaiter();
                                     if (offerAwaiter.IsCompleted)
                                     {
                                         goto L2;
@@ -137,10 +165,10 @@ internal sealed partial class MainWindow : Window
                             mdc = offerAwaiter.GetResult();
                             mcy = mdc;
                             mdc = null;
-                            axh(axg(mcy).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
+                            InvokeButton(Descendants(mcy).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
                             // Both conditions must hold together. The progress dialog has to be
                             // open and at least one reported status has to already contain '%'.
-                            var progressAwaiter = mcs.dqg.dqf(d => d.Title as string == "Mengunduh dan memasang update" && mcs.nativeStatuses.Any(s => s.Contains('%'))).GetAwaiter();
+                            var progressAwaiter = mcs.driver.WaitForDialogAsync(d => d.Title as string == "Mengunduh dan memasang update" && mcs.nativeStatuses.Any(s => s.Contains('%'))).GetAwaiter();
                             if (progressAwaiter.IsCompleted)
                             {
                                 goto L4;
@@ -160,14 +188,14 @@ internal sealed partial class MainWindow : Window
                             mdd = null;
                             // The percentage must also be in the dialog's own TextBlock, not only
                             // in the status list.
-                            mcs.dqg.dqb(mcz.Content is TextBlock { Text: { } text } && text.Contains('%'), "native streamed percentage visible: " + mct.mode);
+                            mcs.driver.Check(mcz.Content is TextBlock { Text: { } text } && text.Contains('%'), "native streamed percentage visible: " + mct.mode);
                             // In cancel mode the progress dialog goes to axi before the terminal
                             // wait. For this mode IsTerminal expects "Update dibatalkan".
                             if (mct.mode == "cancel")
                             {
-                                axi(mcz);
+                                InvokeDialogButton(mcz, "CloseButton");
                             }
-                            var terminalAwaiter = mcs.dqg.dqf(mct.IsTerminal).GetAwaiter();
+                            var terminalAwaiter = mcs.driver.WaitForDialogAsync(mct.IsTerminal).GetAwaiter();
                             if (terminalAwaiter.IsCompleted)
                             {
                                 goto L6;
@@ -187,20 +215,20 @@ internal sealed partial class MainWindow : Window
                             mde = null;
                             // Reaching this line is the evidence, so the check is recorded with a
                             // constant true.
-                            mcs.dqg.dqb(true, "native terminal state reached: " + mct.mode);
+                            mcs.driver.Check(true, "native terminal state reached: " + mct.mode);
                             // Every mode except "success" goes to the failure checks at L16.
                             if (mct.mode != "success")
                             {
                                 goto L16;
                             }
-                            mcs.dqg.dqb(LocalAppUpdate.VersionAt(mcs.dqg.dqa.manualUpdateFixtureRoot) == "20261002-180000-bbbbbbbb", "native consent activates verified inert B");
-                            mcs.dqg.dqb(LocalAppUpdate.Read<LocalAppUpdate.Release>(Path.Combine(mcs.dqg.dqa.manualUpdateFixtureRoot, "previous.json")).Version == mcs.dqg.dqa.manualUpdateFixtureBuild, "native install retains previous A pointer");
-                            mcs.dqg.dqb(mcs.nativeStatuses.Contains("Memverifikasi isi paket…") && mcs.nativeStatuses.Contains("Memasang update…"), "native validation and installation status reported");
+                            mcs.driver.Check(LocalAppUpdate.VersionAt(mcs.driver.dqa.manualUpdateFixtureRoot) == "20261002-180000-bbbbbbbb", "native consent activates verified inert B");
+                            mcs.driver.Check(LocalAppUpdate.Read<LocalAppUpdate.Release>(Path.Combine(mcs.driver.dqa.manualUpdateFixtureRoot, "previous.json")).Version == mcs.driver.dqa.manualUpdateFixtureBuild, "native install retains previous A pointer");
+                            mcs.driver.Check(mcs.nativeStatuses.Contains("Memverifikasi isi paket…") && mcs.nativeStatuses.Contains("Memasang update…"), "native validation and installation status reported");
                             // Seeds an unsaved draft with text "UNSAVED", so restarting from the
                             // completion dialog must stop at the save review.
-                            mcs.dqg.dqa.toolDrafts["watermark"] = new ToolDraft([mcs.document], "", "UNSAVED", "hasil-watermark.pdf", 0, 20d, "medium");
-                            axh(axg(mdb).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
-                            var reviewAwaiter = mcs.dqg.dqf(d => axg(d).OfType<TextBlock>().Any(t => t.Text == "Simpan perubahan dahulu")).GetAwaiter();
+                            mcs.driver.dqa.toolDrafts["watermark"] = new ToolDraft([mcs.document], "", "UNSAVED", "hasil-watermark.pdf", 0, 20d, "medium");
+                            InvokeButton(Descendants(mdb).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
+                            var reviewAwaiter = mcs.driver.WaitForDialogAsync(d => Descendants(d).OfType<TextBlock>().Any(t => t.Text == "Simpan perubahan dahulu")).GetAwaiter();
                             if (reviewAwaiter.IsCompleted)
                             {
                                 goto L8;
@@ -220,8 +248,8 @@ internal sealed partial class MainWindow : Window
                             mdj = null;
                             // The review must keep the session open and must not set allowClose
                             // while the draft is unsaved.
-                            mcs.dqg.dqb(mcs.dqg.dqa.RestartHasSession && mcs.dqg.dqa.allowClose is false, "native online completion restart protects unsaved synthetic draft");
-                            axi(mdf);
+                            mcs.driver.Check(mcs.driver.dqa.RestartHasSession && mcs.driver.dqa.allowClose is false, "native online completion restart protects unsaved synthetic draft");
+                            InvokeDialogButton(mdf, "CloseButton");
                             var checkAwaiter = mcx.GetAwaiter();
                             if (checkAwaiter.IsCompleted)
                             {
@@ -239,14 +267,14 @@ internal sealed partial class MainWindow : Window
                         L10:;
                             checkAwaiter.GetResult();
                             // The draft text must come through the cancelled review unchanged.
-                            mcs.dqg.dqb(mcs.dqg.dqa.toolDrafts["watermark"].Text == "UNSAVED", "cancel restart review preserves exact draft");
+                            mcs.driver.Check(mcs.driver.dqa.toolDrafts["watermark"].Text == "UNSAVED", "cancel restart review preserves exact draft");
                             // With no drafts left, the next restart is not held by review. It is
                             // expected to reach the "Aplikasi tetap terbuka" fallback instead.
-                            mcs.dqg.dqa.toolDrafts.Clear();
+                            mcs.driver.dqa.toolDrafts.Clear();
                             // Like the check at L1, the restart task is awaited only after its
                             // fallback dialog has been handled.
-                            mdg = mcs.dqg.dqa.RestartForUpdateAsync("20261002-180000-bbbbbbbb");
-                            var fallbackAwaiter = mcs.dqg.dqf(d => d.Title as string == "Aplikasi tetap terbuka").GetAwaiter();
+                            mdg = mcs.driver.dqa.RestartApplication("20261002-180000-bbbbbbbb");
+                            var fallbackAwaiter = mcs.driver.WaitForDialogAsync(d => d.Title as string == "Aplikasi tetap terbuka").GetAwaiter();
                             if (fallbackAwaiter.IsCompleted)
                             {
                                 goto L12;
@@ -264,8 +292,8 @@ internal sealed partial class MainWindow : Window
                             mdk = fallbackAwaiter.GetResult();
                             mdh = mdk;
                             mdk = null;
-                            mcs.dqg.dqb(mcs.dqg.dqa.allowClose is false && mdh.Content is string { } text2 && text2.Contains("shortcut", StringComparison.Ordinal), "missing launcher gives safe save/normal close/reopen fallback");
-                            axi(mdh);
+                            mcs.driver.Check(mcs.driver.dqa.allowClose is false && mdh.Content is string { } text2 && text2.Contains("shortcut", StringComparison.Ordinal), "missing launcher gives safe save/normal close/reopen fallback");
+                            InvokeDialogButton(mdh, "CloseButton");
                             var restartAwaiter = mdg.GetAwaiter();
                             if (restartAwaiter.IsCompleted)
                             {
@@ -289,9 +317,9 @@ internal sealed partial class MainWindow : Window
                         L16:;
                             // A failed or cancelled transfer must leave the pointer file
                             // byte-identical to the snapshot taken before the check.
-                            mcs.dqg.dqb(mcv.SequenceEqual(File.ReadAllBytes(Path.Combine(mcs.dqg.dqa.manualUpdateFixtureRoot, "current.json"))), "native failure/cancel preserves byte-exact pointer: " + mct.mode);
-                            mcs.dqg.dqb(!File.Exists(Path.Combine(mcs.dqg.dqa.manualUpdateFixtureRoot, "previous.json")), "failed native transfer does not fabricate previous pointer: " + mct.mode);
-                            axi(mdb);
+                            mcs.driver.Check(mcv.SequenceEqual(File.ReadAllBytes(Path.Combine(mcs.driver.dqa.manualUpdateFixtureRoot, "current.json"))), "native failure/cancel preserves byte-exact pointer: " + mct.mode);
+                            mcs.driver.Check(!File.Exists(Path.Combine(mcs.driver.dqa.manualUpdateFixtureRoot, "previous.json")), "failed native transfer does not fabricate previous pointer: " + mct.mode);
+                            InvokeDialogButton(mdb, "CloseButton");
                             var failureAwaiter = mcx.GetAwaiter();
                             if (failureAwaiter.IsCompleted)
                             {
@@ -311,8 +339,8 @@ internal sealed partial class MainWindow : Window
                         L19:;
                             // Runs for every mode. Each preserved path must still hold exactly the
                             // bytes recorded for it.
-                            mcs.dqg.dqb(mcs.preserved.All(p => p.Value.SequenceEqual(File.ReadAllBytes(p.Key))), "native transfer preserves synthetic document/settings/local source: " + mct.mode);
-                            mcs.dqg.dqb(!mcs.dqg.dqa.checkingUpdate && !mcs.dqg.dqa.messageOpen && !mcs.dqg.dqa.allowClose, "native transfer resets busy state and keeps session: " + mct.mode);
+                            mcs.driver.Check(mcs.preserved.All(p => p.Value.SequenceEqual(File.ReadAllBytes(p.Key))), "native transfer preserves synthetic document/settings/local source: " + mct.mode);
+                            mcs.driver.Check(!mcs.driver.dqa.checkingUpdate && !mcs.driver.dqa.messageOpen && !mcs.driver.dqa.allowClose, "native transfer resets busy state and keeps session: " + mct.mode);
                         }
                         finally
                         {
@@ -362,33 +390,33 @@ internal sealed partial class MainWindow : Window
             }
         }
     }
-    private sealed class go
+    private sealed class ManualFixtureScope
     {
         public ReleaseInfo? fixture;
         public string expected;
-        public go()
+        public ManualFixtureScope()
         {
         }
         /// <summary>
         /// A null fixture answers 204. The body is the web-default JSON of the fixture either way.
         /// </summary>
-        internal Task<HttpResponseMessage> dqk(HttpRequestMessage request, CancellationToken cancellationToken) => Task.FromResult(new HttpResponseMessage(fixture == null ? System.Net.HttpStatusCode.NoContent : System.Net.HttpStatusCode.OK) { Content = new StringContent(JsonSerializer.Serialize(fixture, JsonSerializerOptions.Web), Encoding.UTF8, "application/json") });
-        internal bool dql(ContentDialog d) => d.Title as string == expected;
+        internal Task<HttpResponseMessage> RespondAsync(HttpRequestMessage request, CancellationToken cancellationToken) => Task.FromResult(new HttpResponseMessage(fixture == null ? System.Net.HttpStatusCode.NoContent : System.Net.HttpStatusCode.OK) { Content = new StringContent(JsonSerializer.Serialize(fixture, JsonSerializerOptions.Web), Encoding.UTF8, "application/json") });
+        internal bool IsExpectedDialog(ContentDialog d) => d.Title as string == expected;
     }
-    private sealed class gp
+    private sealed class ConsentScope
     {
         public string consentText;
-        public gp()
+        public ConsentScope()
         {
         }
-        internal bool dqm(string s) => consentText.Contains(s, StringComparison.Ordinal);
+        internal bool ShowsLine(string s) => consentText.Contains(s, StringComparison.Ordinal);
     }
     private sealed class gr
     {
         public ReleaseInfo? offered;
         public byte[] zip;
         public string mode;
-        public gn owner;
+        public NativeInstallFixture owner;
         public gr()
         {
         }
@@ -413,22 +441,22 @@ internal sealed partial class MainWindow : Window
         /// Success matches the completion dialog by reference. Cancel matches "Update dibatalkan",
         /// and every other mode matches "Update belum berhasil".
         /// </summary>
-        internal bool IsTerminal(ContentDialog d) => mode == "success" ? d == owner.dqg.dqa.updateCompletion : d.Title as string == (mode == "cancel" ? "Update dibatalkan" : "Update belum berhasil");
+        internal bool IsTerminal(ContentDialog d) => mode == "success" ? d == owner.driver.dqa.updateCompletion : d.Title as string == (mode == "cancel" ? "Update dibatalkan" : "Update belum berhasil");
     }
-    private sealed class gs
+    private sealed class LiveTransitionScope
     {
         public List<string> report;
-        public MainWindow dqs;
+        public MainWindow owner;
         public List<string> statuses;
         public string evidence;
-        public gs()
+        public LiveTransitionScope()
         {
         }
         /// <summary>
         /// The first false check throws with its label, which aborts the run. Only passing checks
         /// are added to the report.
         /// </summary>
-        internal void dqt(bool value, string label)
+        internal void Check(bool value, string label)
         {
             if (!value) throw new InvalidDataException(label);
             report.Add("PASS " + label);
@@ -437,13 +465,13 @@ internal sealed partial class MainWindow : Window
         /// Polls every 10 ms for up to 21 minutes. A dialog counts only once its CloseButton is
         /// loaded, so it can be closed right after it is returned.
         /// </summary>
-        internal async Task<ContentDialog> dqu(Func<ContentDialog, bool> match, Task operation)
+        internal async Task<ContentDialog> WaitForDialogAsync(Func<ContentDialog, bool> match, Task operation)
         {
             var until = DateTimeOffset.UtcNow.AddMinutes(21);
             while (DateTimeOffset.UtcNow < until)
             {
                 await Task.Delay(10);
-                var dialog = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetOpenPopupsForXamlRoot(dqs.root.XamlRoot).SelectMany(p => axj(p.Child)).OfType<ContentDialog>().FirstOrDefault(d => match(d) && axj(d).OfType<Button>().Any(b => b.Name == "CloseButton" && b.IsLoaded));
+                var dialog = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetOpenPopupsForXamlRoot(owner.root.XamlRoot).SelectMany(p => Descendants(p.Child)).OfType<ContentDialog>().FirstOrDefault(d => match(d) && Descendants(d).OfType<Button>().Any(b => b.Name == "CloseButton" && b.IsLoaded));
                 if (dialog is not null) return dialog;
                 // If the operation ended with no matching dialog, awaiting it rethrows its own
                 // exception first. Only a clean finish gets the generic error.
@@ -454,12 +482,12 @@ internal sealed partial class MainWindow : Window
                 }
                 // This is checked after the match, so a caller waiting for the failure title still
                 // gets the dialog returned.
-                var failure = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetOpenPopupsForXamlRoot(dqs.root.XamlRoot).SelectMany(p => axj(p.Child)).OfType<ContentDialog>().FirstOrDefault(d => d.Title as string == "Update belum berhasil" && axj(d).OfType<Button>().Any(b => b.Name == "CloseButton" && b.IsLoaded));
+                var failure = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetOpenPopupsForXamlRoot(owner.root.XamlRoot).SelectMany(p => Descendants(p.Child)).OfType<ContentDialog>().FirstOrDefault(d => d.Title as string == "Update belum berhasil" && Descendants(d).OfType<Button>().Any(b => b.Name == "CloseButton" && b.IsLoaded));
                 if (failure is not null)
                 {
                     // The failure dialog is closed before the operation is awaited, and then a
                     // fixed error is thrown unless the operation's own exception surfaces first.
-                    axk(failure, "CloseButton");
+                    InvokeDialogButton(failure, "CloseButton");
                     await operation;
                     throw new InvalidDataException("Live update reported failure");
                 }
@@ -473,77 +501,6 @@ internal sealed partial class MainWindow : Window
         /// <summary>
         /// Reference equality with the window's completion dialog, not a title match.
         /// </summary>
-        internal bool dqw(ContentDialog d) => d == dqs.updateCompletion;
-    }
-    private sealed partial class gv
-    {
-        public string expectedB;
-        public byte[] oldPointer;
-        public string install;
-        public Dictionary<string, byte[]> sentinels;
-        public string data;
-        public ReleaseInfo offered;
-        public string expectedHash;
-        public string runningA;
-        public string document;
-        public LocalAppUpdate.Manifest manifest;
-        public string actual;
-        public gs dra;
-        public gv()
-        {
-        }
-        [AsyncStateMachine(typeof(aek))][DebuggerStepThrough]
-        internal Task<ContentDialog> drb(bool cancel)
-        {
-            // -1 is the not-started state, and Start runs the body synchronously up to its first
-            // pending await.
-            aek machine = new aek();
-            machine.mdw = AsyncTaskMethodBuilder<ContentDialog>.Create();
-            machine.mdx = this;
-            machine.cancel = cancel;
-            machine.mdv = -1;
-            machine.mdw.Start(ref machine);
-            return machine.mdw.Task;
-        }
-        /// <summary>
-        /// The downloaded file's length must equal the advertised Size exactly.
-        /// </summary>
-        internal bool drc(string p) => new FileInfo(p).Length == offered.Size;
-        internal bool drd(string p)
-        {
-            using var stream = File.OpenRead(p);
-            // ToHexString yields uppercase hex, so the comparison ignores case to accept a
-            // lowercase expected hash.
-            return Convert.ToHexString(SHA256.HashData(stream)).Equals(expectedHash, StringComparison.OrdinalIgnoreCase);
-        }
-        internal sealed partial class aek : IAsyncStateMachine
-        {
-            public int mdv;
-            public AsyncTaskMethodBuilder<ContentDialog> mdw;
-            public bool cancel;
-            public gv mdx;
-            private Task mdy;
-            private ContentDialog mdz;
-            private string mea;
-            private ContentDialog meb;
-            private string[] mec;
-            private string[] med;
-            private ContentDialog mee;
-            private ContentDialog mef;
-            private ContentDialog meg;
-            private ContentDialog meh;
-            private ContentDialog mei;
-            private ContentDialog mej;
-            private ContentDialog mek;
-            private ContentDialog mel;
-            private LocalAppUpdate.Entry[] mem;
-            private int men;
-            private LocalAppUpdate.Entry meo;
-            private TaskAwaiter<ContentDialog> mep;
-            private TaskAwaiter meq;
-            public aek()
-            {
-            }
-        }
+        internal bool dqw(ContentDialog d) => d == owner.updateCompletion;
     }
 }

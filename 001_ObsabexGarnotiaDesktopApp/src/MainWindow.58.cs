@@ -24,8 +24,12 @@ internal sealed partial class MainWindow : Window
     /// Drives the real update dialogs end to end. With cancel set it stops mid-download and returns
     /// the cancellation dialog; otherwise it installs B and returns the completion dialog.
     /// </summary>
-    private async Task<ContentDialog> RunNativeLiveUpdateAsync(string document, string install, string data, string actual, string expectedB, string expectedHash, string runningA, byte[] oldPointer, AppUpdateManifestPayload manifest, bool cancel)
+    private async Task<ContentDialog> RunNativeLiveUpdateAsync(string document, string install, string data, string actual, string expectedB, string expectedHash, string runningA, byte[] oldPointer, LocalAppUpdate.Manifest manifest, bool cancel, Dictionary<string, byte[]> sentinels, Obsabex.Garnotia.Distribution.ReleaseInfo offered, LiveTransitionScope scope)
     {
+        var statuses = scope.statuses; var evidence = scope.evidence;
+        void Check(bool ok, string label) => scope.Check(ok, label);
+        Task<ContentDialog> WaitForDialogAsync(Func<ContentDialog, bool> match, Task operation) => scope.WaitForDialogAsync(match, operation);
+        void ClickDialogButton(ContentDialog dialog, string name) => InvokeDialogButton(dialog, name);
         // Statuses are cleared first so later checks see only this run. The update task is left
         // running so its dialogs can be answered while it waits.
         statuses.Clear(); var updateTask = CheckManualOnlineUpdateAsync();
@@ -75,7 +79,7 @@ internal sealed partial class MainWindow : Window
 
     private async void OpenOnlineDownloads() => await OpenOnlineDownloadsAsync();
     private async void CheckManualOnlineUpdate() => await CheckManualOnlineUpdateAsync();
-    private async void CheckPreparedLocalUpdate() => await CheckPreparedLocalUpdateAsync();
+    private async void CheckPreparedLocalUpdate() => await CheckForLocalAppUpdatesAsync();
 
     private async void OnOnlineUpdatesToggled(ToggleSwitch enabled, bool supported)
     {
@@ -85,6 +89,34 @@ internal sealed partial class MainWindow : Window
         // Turning updates off saves the preference but never triggers a check, and unsupported
         // builds never check either.
         if (enabled.IsOn & supported) await CheckOnlineUpdateAsync(true);
+    }
+
+    /// <summary>
+    /// A card shows its actions while it is hovered or holds focus, never while a card is being
+    /// dragged. The insert buttons in the gaps beside it follow.
+    /// </summary>
+    private void RevealOrganizerActions(OrganizerCard card)
+    {
+        bool focused = false;
+        if (card.Root.XamlRoot is not null)
+            for (var element = FocusManager.GetFocusedElement(card.Root.XamlRoot) as DependencyObject; element is not null && !focused; element = VisualTreeHelper.GetParent(element)) focused = element == card.Root;
+        bool shown = organizerHeld is null && (card.Hover || focused);
+        card.Actions.Opacity = shown ? 1 : 0;
+        card.Actions.IsHitTestVisible = shown;
+        RefreshOrganizerGapVisibility();
+    }
+
+    /// <summary>
+    /// Shows the card's source page, turned as the card is. A blank inserted page has no source to
+    /// show.
+    /// </summary>
+    private async Task PreviewOrganizerCardAsync(OrganizerCard card)
+    {
+        if (messageOpen || active != null || card.Page.Source < 0) return;
+        messageOpen = true;
+        try { await new ContentDialog { XamlRoot = root.XamlRoot, Title = "Pratinjau halaman " + (card.Page.Page + 1), Content = PreviewPanel(organizerSources[card.Page.Source], (uint)card.Page.Page, card.Page.Rotation, password.Password), CloseButtonText = "Tutup" }.ShowAsync(); }
+        catch (Exception) { status.Text = "Pratinjau tidak dapat dibuka."; }
+        finally { messageOpen = false; }
     }
 
     private void OnOrganizerCardPointerEnter(OrganizerCard card) { card.Hover = true; RevealOrganizerActions(card); }

@@ -89,7 +89,7 @@ internal sealed partial class MainWindow : Window
     }
 
     private static TextBlock HistoryText(string text, double size = 13, bool strong = false, bool muted = false) => new() { Text = text, FontSize = size, FontWeight = strong ? FontWeights.SemiBold : FontWeights.Normal, Foreground = muted ? Brush(82, 100, 123) : Brush(23, 43, 70), TextWrapping = TextWrapping.WrapWholeWords, VerticalAlignment = VerticalAlignment.Center };
-    private static Image HistoryIcon(string name, double size = 18) => new() { Source = new Microsoft.UI.Xaml.Media.Imaging.SvgImageSource(new Uri(Path.Combine(AppContext.BaseDirectory, "Assets", "History", name + ".svg"))), Width = size, Height = size, IsHitTestVisible = false };
+    private static Image HistoryIcon(string name, double size = 18) => new() { Source = new Microsoft.UI.Xaml.Media.Imaging.SvgImageSource(new Uri(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "History", name + ".svg"))), Width = size, Height = size, IsHitTestVisible = false };
     private static Button HistoryButton(string icon, string label, bool text = false, bool primary = false)
     {
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };

@@ -123,7 +123,18 @@ internal sealed partial class MainWindow : Window
             catch (Exception) { notice.Text = "Halaman tidak dapat dirender. Draf tidak dihapus."; }
             finally { rendering = false; Refresh(false); QueueEditorScroll(); }
         }
-        async Task SaveAsync(string? testDirectory = null, bool recordHistory = true)
+        // Ends the gesture in progress as releasing the pointer would: a shape or freehand stroke
+        // becomes a mark, and a finished drag leaves one undo step.
+        void EndStroke()
+        {
+            if (drawingShape) FinishShape();
+            FinishFreehand();
+            if (dragging is not { } before) return;
+            dragging = null; resizeHandle = null;
+            if (chosen < 0 || marks[chosen] == before) return;
+            var committed = marks[chosen]; lastTextTarget = null; marks[chosen] = before; Snapshot(); marks[chosen] = committed;
+        }
+        internal async Task SaveAsync(string? testDirectory = null, bool recordHistory = true)
         {
             string? savedPath = null;
             string savedDetail = "";
@@ -154,7 +165,7 @@ internal sealed partial class MainWindow : Window
                     folder = securedFolder.Path; owner.folder = folder; owner.location.Text = "Folder hasil: " + folder;
                 }
                 // For report.pdf, the name passed on is report_edit.pdf.
-                string target = AvailableOutputPath(folder, Path.GetFileNameWithoutExtension(path) + "_edit.pdf");
+                string target = AvailableOutputPath(folder, System.IO.Path.GetFileNameWithoutExtension(path) + "_edit.pdf");
                 // The source PDF is the first input, followed by the image paths.
                 var request = new PdfRequest("edit", [path, .. images.Select(i => i.Path)], target, "", "", 90, 20, "", "", null, null, marks.ToArray(), "original");
                 // This rejects drafts whose JSON request exceeds 60000 characters before the
@@ -166,7 +177,7 @@ internal sealed partial class MainWindow : Window
                 if (testDirectory == null && recordHistory) ShowSaving(save);
                 var stopSaving = HistoryButton("x", "Batalkan penyimpanan", true);
                 stopSaving.Click += (_, _) => save.Cancel();
-                owner.properties.Children.Add(stopSaving); owner.properties.IsHitTestVisible = true;
+                properties.Children.Add(stopSaving); properties.IsHitTestVisible = true;
                 notice.Text = "Menyimpan PDF baru secara lokal…";
                 try
                 {
@@ -190,7 +201,7 @@ internal sealed partial class MainWindow : Window
                         }
                     }
                 }
-                finally { owner.active = null; owner.properties.Children.Remove(stopSaving); }
+                finally { owner.active = null; properties.Children.Remove(stopSaving); }
             }
             catch (Exception) { notice.Text = "Belum berhasil menyimpan. Draf tetap tersedia; file asli tidak diubah."; }
             finally { busy = false; HideSaveScreen(); Refresh(false); if (savedPath != null && testDirectory == null && recordHistory) ShowSaved(savedPath, savedDetail); }

@@ -18,11 +18,14 @@ internal sealed partial class MainWindow : Window
 {
     private sealed partial class MergeCaptureScope
     {
+        public MainWindow window;
+        public string output;
+
         internal async Task SaveMergeCaptureAsync(string name, UIElement? element = null)
         {
             // Rendering waits for SettleAsync, so the PNG shows the tree as it stands after that
             // wait and not mid-update.
-            await SettleAsync();
+            await window.SettleAsync();
             var bitmap = new RenderTargetBitmap();
             await bitmap.RenderAsync(element ?? window.root);
             var outputFolder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(output);
@@ -67,11 +70,11 @@ internal sealed partial class MainWindow : Window
             await capture.window.OpenOrganizerFilesAsync([first, second]);
             capture.window.folder = capture.output;
             capture.window.outputName.Text = "Susunan.pdf";
-            await capture.SettleAsync();
+            await capture.window.SettleAsync();
             // This waits for every thumbnail task. A faulted one rethrows here, and the second
             // settle lets the finished thumbnails reach the UI.
             await Task.WhenAll(capture.window.organizerThumbnails.Values);
-            await capture.SettleAsync();
+            await capture.window.SettleAsync();
         }
     }
 
@@ -105,6 +108,13 @@ internal sealed partial class MainWindow : Window
             return Task.CompletedTask;
         }
     }
+
+    /// <summary>
+    /// Both sides list the stack from its top, as Stack enumeration and the snapshots taken from it
+    /// do.
+    /// </summary>
+    private static bool HistoryEquals(Stack<OrganizerPage[]> history, OrganizerPage[][] snapshot) =>
+        history.Count == snapshot.Length && history.Zip(snapshot, (entry, saved) => entry.SequenceEqual(saved)).All(same => same);
 
     private sealed class MergeCloseAudit
     {

@@ -38,6 +38,6 @@ internal sealed partial class MainWindow : Window
         var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
         package.SetStorageItems(items);
         await AcceptOrganizerFilesAsync(await package.GetView().GetStorageItemsAsync());
-        await settle();
+        await SettleAsync();
     }
 };

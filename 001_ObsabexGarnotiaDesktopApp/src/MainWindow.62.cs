@@ -235,16 +235,16 @@ sealed partial class MainWindow
         }
     }
 
-    sealed partial class iq
+    sealed partial class ScreenCheck
     {
         internal async Task
             SaveSnapshotAsync(string name)
         {
             // Layout is forced and then given 200 ms so the bitmap reflects recent changes.
-            this.dxm.root.UpdateLayout();
+            this.owner.root.UpdateLayout();
             await Task.Delay(200);
             var bitmap = new RenderTargetBitmap();
-            await bitmap.RenderAsync(this.dxm.root);
+            await bitmap.RenderAsync(this.owner.root);
             var pixels = await bitmap.GetPixelsAsync();
             // FailIfExists makes a repeated name throw instead of overwriting, unlike
             // CaptureAsync, which replaces.

@@ -24,6 +24,9 @@ sealed partial class MainWindow : Window
 {
     private sealed partial class TileHover
     {
+        internal Grid tile;
+        internal FrameworkElement icon;
+
         internal void SetHover(bool on)
         {
             // The shadow and the Z translation go together, since ThemeShadow depth follows the

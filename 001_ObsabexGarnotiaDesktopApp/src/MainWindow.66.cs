@@ -32,7 +32,7 @@ internal sealed partial class MainWindow : Window
             // Splits the metadata line on '·', trims each piece, and drops empty pieces and the
             // bare "PDF" entry. For example, "PDF · 12 pages · 2 MB" gives two chips: "12 pages"
             // and "2 MB".
-            foreach (string b in Enumerable.Where<string>((IEnumerable<string>)((IEnumerable<string>)this.ecr.metadata.Text.Split('·', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)), (Func<string, bool>)(v => v != "PDF")))
+            foreach (string b in Enumerable.Where<string>((IEnumerable<string>)((IEnumerable<string>)this.preview.metadata.Text.Split('·', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)), (Func<string, bool>)(v => v != "PDF")))
             {
                 TextBlock c = MainWindow.HistoryText(b, 13.0, false, true);
                 c.MaxLines = 2;

@@ -74,13 +74,13 @@ internal sealed partial class MainWindow : Window
         await encoder.FlushAsync();
     }
 
-    private async Task UnlockAsync(PasswordFile file)
+    private static async Task UnlockAsync(PdfReaderView reader, PasswordBox secret, string input)
     {
         var password = secret.Password;
         // Clears the box before the awaited open, so the password stays out of the UI even if
         // opening fails or stalls.
         secret.Password = "";
-        await reader.OpenAsync(file.input, password);
+        await reader.OpenAsync(input, password);
     }
 
     private static void NotifyDisplayed(Action? displayed) => displayed?.Invoke();
@@ -92,6 +92,43 @@ internal sealed partial class MainWindow : Window
         dialog?.Hide();
     }
 
+    private async Task PickRemoveFileAsync()
+    {
+        if (active != null) return;
+        try
+        {
+            FileOpenPicker picker = new();
+            picker.FileTypeFilter.Add(".pdf");
+            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+            StorageFile? file = await picker.PickSingleFileAsync();
+            if (file is not null) await AcceptRemoveDropAsync([file]);
+        }
+        catch (Exception)
+        {
+            status.Text = "Pemilih file tidak dapat dibuka.";
+        }
+    }
+
+    private async Task PasteRemoveFileAsync()
+    {
+        // A running job blocks this even when it is called directly.
+        if (active != null) return;
+        try
+        {
+            var content = Clipboard.GetContent();
+            if (!content.Contains(StandardDataFormats.StorageItems))
+            {
+                status.Text = "Salin file PDF dari File Explorer, bukan teks atau screenshot.";
+                return;
+            }
+            await AcceptRemoveDropAsync(await content.GetStorageItemsAsync());
+        }
+        catch (Exception)
+        {
+            status.Text = "Clipboard tidak dapat dibaca.";
+        }
+    }
+
     private async void OnPickRemoveFile(object _, RoutedEventArgs __) => await PickRemoveFileAsync();
 
     private async void OnPasteRemoveFile(object _, RoutedEventArgs __) => await PasteRemoveFileAsync();
@@ -101,7 +138,7 @@ internal sealed partial class MainWindow : Window
         // Skips the refresh when items are already loaded from the current first file; paths
         // compare case-insensitively.
         if (removeCount > 0 && string.Equals(removeSource, files.FirstOrDefault(), StringComparison.OrdinalIgnoreCase)) return;
-        await RefreshRemoveSourceAsync();
+        await LoadRemovePreviewAsync();
     }
 
     private void OnRemoveDragOver(object _, DragEventArgs e) =>
@@ -120,7 +157,7 @@ internal sealed partial class MainWindow : Window
             if (e.DataView.Contains(StandardDataFormats.StorageItems))
             {
                 var items = await e.DataView.GetStorageItemsAsync();
-                await AcceptRemoveFileAsync(items);
+                await AcceptRemoveDropAsync(items);
             }
         }
         catch (Exception)

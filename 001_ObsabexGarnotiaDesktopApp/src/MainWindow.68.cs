@@ -17,6 +17,10 @@ internal sealed partial class MainWindow : Window
 {
     private sealed partial class lc
     {
+        public string directory;
+        public MainWindow owner;
+        public Func<Task> settle;
+
         internal async Task SaveSnapshotAsync(UIElement element, string name)
         {
             var bitmap = new RenderTargetBitmap();
@@ -38,8 +42,8 @@ internal sealed partial class MainWindow : Window
         {
             // Not awaited yet, because the close may wait for the confirmation dialog that this
             // method answers below.
-            var closing = this.efw.CloseDocumentsAsync();
-            await this.efy();
+            var closing = this.owner.CloseDocumentsAsync();
+            await this.settle();
             if (!closing.IsCompleted)
             {
                 ContentDialog dialog = null;
@@ -49,31 +53,31 @@ internal sealed partial class MainWindow : Window
                 {
                     // A ContentDialog is hosted in a popup rather than in the window's tree, so
                     // each popup's child is searched as well as its descendants.
-                    dialog = VisualTreeHelper.GetOpenPopupsForXamlRoot(((UIElement)this.efw.root).XamlRoot)
+                    dialog = VisualTreeHelper.GetOpenPopupsForXamlRoot(((UIElement)this.owner.root).XamlRoot)
                         .SelectMany(p => MainWindow.Descendants(p.Child).Prepend((DependencyObject)p.Child))
                         .OfType<ContentDialog>()
                         .FirstOrDefault();
                     if (dialog == null) await Task.Delay(100);
                 }
-                if (dialog != null) MainWindow.azj(dialog, action);
+                if (dialog != null) MainWindow.InvokeDialogButton(dialog, action);
                 else if (!closing.IsCompleted) throw new InvalidOperationException("Expected close modal was not observed within bounded wait.");
             }
             await closing;
-            await this.efy();
+            await this.settle();
         }
 
         internal async Task OpenToolAsync(string id)
         {
-            this.efw.openingEmptyInput = true;
+            this.owner.openingEmptyInput = true;
             try
             {
-                this.efw.ShowTool(ToolCatalog.All.First(t => t.Id == id));
+                this.owner.ShowTool(ToolCatalog.All.First(t => t.Id == id));
             }
             finally
             {
-                this.efw.openingEmptyInput = false;
+                this.owner.openingEmptyInput = false;
             }
-            await this.efy();
+            await this.settle();
         }
     }
 
@@ -118,7 +122,7 @@ internal sealed partial class MainWindow : Window
 
         internal async Task OpenReaderAsync(Button button, string expected)
         {
-            MainWindow.azm(button);
+            MainWindow.InvokeButton(button);
             // Up to 150 polls, about 15 s. A missing reader keeps the loop waiting.
             for (var i = 0; i < 150 && this.window.pdfReader?.ReaderSource != expected; i++) await Task.Delay(100);
             this.Check(this.window.pdfReader?.Visible == true && this.window.pdfReader.ReaderSource == expected, "GARNOTIA reader opens exact output " + Path.GetFileName(expected));
@@ -139,12 +143,12 @@ internal sealed partial class MainWindow : Window
             {
                 // Up to 30 polls, about 3 s. The layout pass lets newly set dialog content show up
                 // in the next search.
-                for (var i = 0; i < 30 && !MainWindow.azk(dialog).OfType<TextBlock>().Any(t => t.Text == Path.GetFileName(this.second)); i++)
+                for (var i = 0; i < 30 && !MainWindow.Descendants(dialog).OfType<TextBlock>().Any(t => t.Text == Path.GetFileName(this.second)); i++)
                 {
                     dialog.UpdateLayout();
                     await Task.Delay(100);
                 }
-                this.run.Check(MainWindow.azk(dialog).OfType<TextBlock>().Any(t => t.Text == Path.GetFileName(this.second)), "print dialog receives selected second result");
+                this.run.Check(MainWindow.Descendants(dialog).OfType<TextBlock>().Any(t => t.Text == Path.GetFileName(this.second)), "print dialog receives selected second result");
                 this.printChecked = true;
             }
             catch (InvalidOperationException error)

@@ -262,7 +262,7 @@ internal sealed partial class MainWindow : Window
 
         internal async void OnChooseDefaultFolder()
         {
-            await owner.ChooseDefaultFolderAsync();
+            await owner.ChooseFolderAsync();
             // The settings page is shown again once the folder choice finishes.
             owner.ShowSettings();
         }

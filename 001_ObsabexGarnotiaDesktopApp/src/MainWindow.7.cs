@@ -8,6 +8,22 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window
 {
+    // The gallery's controls and gesture state, built anew by BuildHistoryGallery and read by the
+    // history handlers (MainWindow.53.cs).
+    private Grid toolbar = default!, searchHost = default!, columnHeadings = default!;
+    private TextBox search = default!;
+    private ComboBox filter = default!, sort = default!;
+    private StackPanel views = default!, offline = default!;
+    private Button cardsButton = default!, detailsButton = default!;
+    private TextBlock count = default!, hint = default!;
+    private List<(TextBlock heading, List<HistoryRow> rows)> groups = new();
+    private bool arranging, resetting, manipulating;
+    private int resetRetries, galleryGeneration;
+    private DispatcherTimer settleTimer = default!;
+    private HistoryRow? gestureAnchor;
+    private double gestureY;
+    private ZoomController? cardZoom;
+
     private void BuildHistoryGallery()
     {
         BeginScreen("Riwayat", "Dokumen terakhir Anda");
@@ -16,7 +32,7 @@ internal sealed partial class MainWindow : Window
         body.Children.Clear();
         // Snapshot of the navigation generation at build time. Handlers from an earlier build
         // compare against it and do nothing once the history screen has been navigated again.
-        var galleryGeneration = historyNavigationGeneration;
+        galleryGeneration = historyNavigationGeneration;
         historyPage.Children.Clear();
         historyPage.RowDefinitions.Clear();
         historySelectedPath = null;
@@ -37,7 +53,7 @@ internal sealed partial class MainWindow : Window
         title.Children.Add(HistoryText("Dokumen terakhir Anda", 13, false, true));
         header.Children.Add(title);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 22, VerticalAlignment = VerticalAlignment.Center };
-        var offline = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, VerticalAlignment = VerticalAlignment.Center };
+        offline = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, VerticalAlignment = VerticalAlignment.Center };
         offline.Children.Add(new Border
         {
             Width = 7, Height = 7, CornerRadius = new(4), Background = Brush(32, 162, 76)
@@ -45,17 +61,7 @@ internal sealed partial class MainWindow : Window
         offline.Children.Add(HistoryText("Offline", 12, false, false));
         actions.Children.Add(offline);
         var add = HistoryButton("plus", "Buka PDF", true, true);
-        add.Click += async (_, _) =>
-        {
-            if (historyNavigationGeneration != galleryGeneration) return;
-            var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
-            if (Application.Current?.Resources["PdfTypes"] is string[] filters)
-                foreach (var filter in filters) picker.FileTypeFilter.Add(filter);
-            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
-            var file = await picker.PickSingleFileAsync();
-            if (file is not null)
-                StartPdfPath(file.Path, file.DisplayName);
-        };
+        add.Click += OnHistoryResume;
         actions.Children.Add(add);
         Grid.SetColumn(actions, 1);
         header.Children.Add(actions);
@@ -72,7 +78,7 @@ internal sealed partial class MainWindow : Window
         };
         foreach (var height in new GridLength[] { GridLength.Auto, GridLength.Auto, new(1, GridUnitType.Star), GridLength.Auto })
             historyLibrary.RowDefinitions.Add(new RowDefinition { Height = height });
-        var toolbar = new Grid
+        toolbar = new Grid
         {
             Padding = new(16, 14, 16, 14), ColumnSpacing = 10, RowSpacing = 8,
             BorderBrush = Brush(229, 235, 242), BorderThickness = new(0, 0, 0, 1)
@@ -85,7 +91,7 @@ internal sealed partial class MainWindow : Window
                 Width = index == 0 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto
             });
 
-        var search = new TextBox
+        search = new TextBox
         {
             PlaceholderText = "Cari dokumen…", FontSize = 13, MinWidth = 80,
             MinHeight = 36, CornerRadius = new(6), Padding = new(32, 7, 8, 7),
@@ -93,7 +99,7 @@ internal sealed partial class MainWindow : Window
         };
         historySearchBox = search;
         AutomationProperties.SetName(search, "Cari nama dokumen");
-        var searchHost = new Grid();
+        searchHost = new Grid();
         searchHost.Children.Add(search);
         var searchIcon = HistoryIcon("search", 16);
         searchIcon.HorizontalAlignment = HorizontalAlignment.Left;
@@ -105,13 +111,13 @@ internal sealed partial class MainWindow : Window
 
         var toolFilters = AllToolsFilter.Concat(ToolCatalog.All
             .Where(card => card.Status == ToolStatus.Available).Select(CatalogName)).ToArray();
-        var filter = new ComboBox
+        filter = new ComboBox
         {
             ItemsSource = toolFilters,
             SelectedIndex = Math.Clamp(historyFilter, 0, toolFilters.Length - 1),
             MaxWidth = 145, MinWidth = 100, MinHeight = 36, FontSize = 12, CornerRadius = new(6)
         };
-        var sort = new ComboBox
+        sort = new ComboBox
         {
             ItemsSource = new[] { "Terbaru", "Terlama", "Nama A–Z" },
             SelectedIndex = historySort, MinWidth = 100, MinHeight = 36,
@@ -123,20 +129,20 @@ internal sealed partial class MainWindow : Window
         toolbar.Children.Add(filter);
         Grid.SetColumn(sort, 2);
         toolbar.Children.Add(sort);
-        var views = new StackPanel
+        views = new StackPanel
         {
             Orientation = Orientation.Horizontal, Background = Brush(244, 247, 251),
             CornerRadius = new(6)
         };
-        var cardsButton = HistoryButton("layout-grid", "Tampilan kartu", false, false);
-        var detailsButton = HistoryButton("list", "Tampilan detail", false, false);
+        cardsButton = HistoryButton("layout-grid", "Tampilan kartu", false, false);
+        detailsButton = HistoryButton("list", "Tampilan detail", false, false);
         views.Children.Add(cardsButton);
         views.Children.Add(detailsButton);
         Grid.SetColumn(views, 3);
         toolbar.Children.Add(views);
         historyLibrary.Children.Add(toolbar);
 
-        var columnHeadings = HistoryColumns();
+        columnHeadings = HistoryColumns();
         columnHeadings.Padding = new(24, 10, 24, 10);
         columnHeadings.BorderBrush = Brush(229, 235, 242);
         columnHeadings.BorderThickness = new(0, 0, 0, 1);
@@ -172,9 +178,9 @@ internal sealed partial class MainWindow : Window
         };
         summary.ColumnDefinitions.Add(new ColumnDefinition());
         summary.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var count = HistoryText($"0 dokumen", 11, false, true);
+        count = HistoryText($"0 dokumen", 11, false, true);
         summary.Children.Add(count);
-        var hint = HistoryText("Cubit untuk ukuran kartu", 11, false, true);
+        hint = HistoryText("Cubit untuk ukuran kartu", 11, false, true);
         Grid.SetColumn(hint, 1);
         summary.Children.Add(hint);
         Grid.SetRow(summary, 3);
@@ -201,107 +207,37 @@ internal sealed partial class MainWindow : Window
         Grid.SetRow(historyNotice, 2);
         historyPage.Children.Add(historyNotice);
 
-        var groups = new List<(TextBlock, List<HistoryRow>)>();
-        var arranging = false;
-        var resetting = false;
-        var manipulating = false;
-        var resetRetries = 0;
-        var settleTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
-        HistoryRow? gestureAnchor = null;
-        var gestureY = 0.0;
-        ZoomController? cardZoom = null;
-        resizeHistory = () =>
-        {
-            // Setting the canvas width below raises SizeChanged, which calls back here. The
-            // arranging flag stops that re-entry. The null check covers calls made before cardZoom
-            // is created further down.
-            if (arranging || cardZoom is null || historyViewport is null || historyCanvas is null) return;
-            arranging = true;
-            cardZoom.Toolbar.Visibility = historyDetails ? Visibility.Collapsed : Visibility.Visible;
-            hint.Visibility = cardZoom.Toolbar.Visibility;
-            columnHeadings.Visibility = historyDetails ? Visibility.Visible : Visibility.Collapsed;
-            historyViewport.ZoomMode = historyDetails ? ZoomMode.Disabled : ZoomMode.Enabled;
-            // Viewport limits are divided by historyScale so that ZoomFactor × historyScale, the
-            // scale cardZoom reads, stays within 0.5–1.8. With historyScale 1.25 this gives
-            // 0.4–1.44, and 1.44 × 1.25 = 1.8.
-            historyViewport.MinZoomFactor = (float)(0.5 / historyScale);
-            historyViewport.MaxZoomFactor = (float)(1.8 / historyScale);
-            // The canvas is laid out in unzoomed units, so its width is the viewport width divided
-            // by the scale, never below 240. A 960-wide viewport at scale 1.2 gives 800.
-            historyCanvas.Width = Math.Max(240, historyViewport.ViewportWidth / historyScale);
-            LayoutHistory(cardZoom.Scale);
-            arranging = false;
-        };
+        groups = new();
+        arranging = false;
+        resetting = false;
+        manipulating = false;
+        resetRetries = 0;
+        settleTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
+        gestureAnchor = null;
+        gestureY = 0.0;
+        cardZoom = null;
+        resizeHistory = ArrangeHistory;
         cardZoom = new ZoomController(historyViewport, "Ukuran kartu", 0.5, 1.8,
-            () => historyViewport.ZoomFactor * historyScale,
-            value => { LayoutHistory(value); drawHistory?.Invoke(); });
+            () => EffectiveScale, SetHistoryScale);
         Grid.SetRow(cardZoom.Toolbar, 3);
         // Spans all four toolbar columns so the zoom controls sit on their own full-width line.
         Grid.SetColumnSpan(cardZoom.Toolbar, 4);
         toolbar.Children.Add(cardZoom.Toolbar);
-        cardsButton.Click += (_, _) =>
-        {
-            historyDetails = false;
-            resizeHistory?.Invoke();
-        };
-        detailsButton.Click += (_, _) =>
-        {
-            historyDetails = true;
-            resizeHistory?.Invoke();
-        };
-        // Applies the current view mode before the first resize runs. This mirrors the settings in
-        // resizeHistory.
+        cardsButton.Click += OnCardsToggle;
+        detailsButton.Click += OnDetailsToggle;
+        // Applies the current view mode before the first resize runs. This mirrors the settings of
+        // OnCardsToggle/OnDetailsToggle and SetHistoryScale.
         cardZoom.Toolbar.Visibility = historyDetails ? Visibility.Collapsed : Visibility.Visible;
         historyViewport.ZoomMode = historyDetails ? ZoomMode.Disabled : ZoomMode.Enabled;
         historyViewport.MinZoomFactor = (float)(0.5 / historyScale);
         historyViewport.MaxZoomFactor = (float)(1.8 / historyScale);
-        settleTimer.Tick += (_, _) =>
-        {
-            // Once the view has settled, the gesture state is cleared and the list is redrawn at
-            // the final scale.
-            settleTimer.Stop();
-            gestureAnchor = null;
-            resetting = false;
-            resetRetries = 0;
-            drawHistory?.Invoke();
-        };
-        historyViewport.DirectManipulationStarted += (_, _) =>
-        {
-            manipulating = true;
-            gestureY = historyViewport.VerticalOffset;
-        };
-        historyViewport.DirectManipulationCompleted += (_, _) =>
-        {
-            manipulating = false;
-            // Stop then Start restarts the 180 ms interval, so the redraw happens only once the
-            // view has been still that long.
-            settleTimer.Stop();
-            settleTimer.Start();
-        };
+        settleTimer.Tick += OnHistoryZoomCompleted;
+        historyViewport.DirectManipulationStarted += OnHistoryManipulationStarted;
+        historyViewport.DirectManipulationCompleted += OnHistoryManipulationCompleted;
         // Stops the timer so it cannot tick after the viewport has left the tree.
         historyViewport.Unloaded += (_, _) => settleTimer.Stop();
-        historyViewport.ViewChanged += (_, changed) =>
-        {
-            // Intermediate views and frames during a touch gesture are ignored. The gesture's
-            // completion restarts the settle timer instead.
-            if (manipulating || changed.IsIntermediate) return;
-            settleTimer.Stop();
-            settleTimer.Start();
-        };
-        historyCanvas.PointerWheelChanged += (_, e) =>
-        {
-            // In card view, Ctrl or Shift with the wheel resizes the cards. A plain wheel, or any
-            // wheel in detail view, is left to scroll the viewport.
-            if (historyDetails || (!e.KeyModifiers.HasFlag(Windows.System.VirtualKeyModifiers.Control)
-                && !e.KeyModifiers.HasFlag(Windows.System.VirtualKeyModifiers.Shift))) return;
-            e.Handled = true;
-            var current = cardZoom!.Scale;
-            var target = e.GetCurrentPoint(historyCanvas).Properties.MouseWheelDelta > 0
-                ? current + 0.1 : current - 0.1;
-            cardZoom.SetScale(
-                Math.Round(target, 2, MidpointRounding.AwayFromZero),
-                () => historyViewport.UpdateLayout(), moveScroll: false);
-        };
+        historyViewport.ViewChanged += OnHistoryScroll;
+        historyCanvas.PointerWheelChanged += OnHistoryPointerWheel;
         historyViewport.SizeChanged += (_, _) =>
         {
             if (!arranging) resizeHistory?.Invoke();
@@ -310,18 +246,7 @@ internal sealed partial class MainWindow : Window
         {
             if (!arranging) resizeHistory?.Invoke();
         };
-        drawHistory = () =>
-        {
-            if (historyCanvas is null) return;
-            historyRows.Clear();
-            groups.Clear();
-            historyCanvas.Children.Clear();
-            var items = HistoryCatalog.Load(historyFilter, historySort, historySearch);
-            foreach (var item in items)
-                BuildHistory(item.Path, item.DisplayName, historyRows.Count == 0);
-            // Singular wording for exactly one document.
-            count.Text = items.Count == 1 ? "1 dokumen" : $"{items.Count} dokumen";
-        };
+        drawHistory = RenderHistory;
         search.TextChanged += (_, _) =>
         {
             // An empty string is stored when Text is null.
@@ -348,10 +273,22 @@ internal sealed partial class MainWindow : Window
         historyPage.Loaded += HistoryPageLoaded;
     }
 
+    private async Task PickHistoryPdfAsync()
+    {
+        if (historyNavigationGeneration != galleryGeneration) return;
+        var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
+        if (Application.Current?.Resources["PdfTypes"] is string[] filters)
+            foreach (var filter in filters) picker.FileTypeFilter.Add(filter);
+        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+        var file = await picker.PickSingleFileAsync();
+        if (file is not null)
+            await OpenInternalPdfAsync(file.Path);
+    }
+
     private void HistoryPageLoaded(object sender, RoutedEventArgs e)
     {
         // Runs once per build. It lays out again after load, when the viewport has a real width;
-        // before that the canvas width falls back to 240.
+        // before that the canvas width falls back to 180.
         historyPage.Loaded -= HistoryPageLoaded;
         resizeHistory?.Invoke();
     }

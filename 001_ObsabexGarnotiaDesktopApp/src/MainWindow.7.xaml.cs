@@ -21,6 +21,7 @@ internal sealed partial class MainWindow : Window
     {
         internal sealed partial class PathFileSource
         {
+            public string full;
             internal async Task<StorageFile> OpenAsync() => await StorageFile.GetFileFromPathAsync(full);
         }
 
@@ -86,7 +87,7 @@ internal sealed partial class MainWindow : Window
             /// In baseline mode a failed check is only recorded. Otherwise the first failure throws
             /// with the check name and never reaches the report.
             /// </summary>
-            internal void Ok(bool value, string name)
+            internal void Check(bool value, string name)
             {
                 if (!value && !baseline) throw new InvalidOperationException(name);
                 report.Add((value ? "PASS " : "FAIL ") + name);
@@ -108,7 +109,7 @@ internal sealed partial class MainWindow : Window
             }
         }
 
-        internal sealed class FrameSampler
+        private sealed class FrameSampler
         {
             public bool intermediate;
             public int frames;
@@ -119,6 +120,7 @@ internal sealed partial class MainWindow : Window
             public int scaleChangingRenders;
             public int lastRenderCount;
             public DiagnosticsSession session;
+            public PageSlot[] retained;
 
             internal void OnViewChanged(object sender, ScrollViewerViewChangedEventArgs e) => intermediate = e.IsIntermediate;
 
@@ -140,7 +142,7 @@ internal sealed partial class MainWindow : Window
                     // separators independent of culture.
                     if (blankSamples.Count < 20) blankSamples.Add(FormattableString.Invariant($"z={view.viewport.ZoomFactor},offset={view.viewport.VerticalOffset},page={view.PageAt(top)},range={view.renderedRange},sources={string.Join(',', view.pageSlots.Select((p, i) => (p, i)).Where(x => x.p.Image.Source is not null).Select(x => x.i))}"));
                 }
-                if (view.retained.Any(p => p.Top + p.Image.Height > top && p.Top < bottom && p.Image.Source is null)) lost++;
+                if (retained.Any(p => p.Top + p.Image.Height > top && p.Top < bottom && p.Image.Source is null)) lost++;
                 // RenderWidth² × Height / Width is the render width times the render height at the
                 // page's aspect ratio. For example, 1000 × 1000 × 1000 / 800 gives 1.25M. The
                 // double cast avoids int overflow.

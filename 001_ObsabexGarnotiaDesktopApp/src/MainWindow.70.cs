@@ -11,6 +11,14 @@ internal sealed partial class MainWindow : Window
 {
     private sealed partial class SourceCard
     {
+        public MainWindow owner = null!;
+        public string path = null!;
+        public Border border = null!;
+        public StackPanel actions = null!;
+        public Button rotate = null!, remove = null!, view = null!;
+        public Image picture = null!;
+        public TextBlock info = null!;
+
         internal void OnPointerEntered(object sender, PointerRoutedEventArgs e)
         {
             actions.Opacity = 1d;

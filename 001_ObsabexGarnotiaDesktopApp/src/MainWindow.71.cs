@@ -92,7 +92,7 @@ internal sealed partial class MainWindow : Window
     /// </summary>
     private ContentDialog FindOpenDialog() =>
         VisualTreeHelper.GetOpenPopupsForXamlRoot(root.XamlRoot)
-            .SelectMany(p => SelfAndDescendants(p.Child))
+            .SelectMany(p => EnumerateVisualTree(p.Child))
             .OfType<ContentDialog>()
             .First();
 
@@ -117,6 +117,34 @@ internal sealed partial class MainWindow : Window
         // ActualWidth and ActualHeight under display scaling.
         encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, (uint)bitmap.PixelWidth, (uint)bitmap.PixelHeight, 96, 96, pixels.ToArray());
         await encoder.FlushAsync();
+    }
+
+    /// <summary>
+    /// Opens the update-completion dialog for a synthetic version, checks that it is the open
+    /// dialog and that both actions are fully visible, captures it, then dismisses it without
+    /// restarting. The report is written to update-completion-audit/audit.txt.
+    /// </summary>
+    internal async Task AuditUpdateCompletionAsync()
+    {
+        var directory = System.IO.Path.Combine(AppContext.BaseDirectory, "update-completion-audit");
+        Directory.CreateDirectory(directory);
+        var report = new List<string>();
+        try
+        {
+            var shown = ShowUpdateCompletionAsync("20261001-110100-bbbbbbbb");
+            await SettleLayoutAsync();
+            var dialog = FindOpenDialog();
+            RequireCheck(report, dialog == updateCompletion, "update completion dialog opens");
+            foreach (var button in Descendants(dialog).OfType<Button>().Where(b => b.Name is "PrimaryButton" or "CloseButton"))
+                RequireCheck(report, IsControlFullyVisible(button), "action fully visible " + button.Name);
+            await CaptureElementAsync(dialog, directory, "update-completion");
+            dialog.Hide();
+            await shown;
+            await ShowThenHideUpdateCompletionAsync();
+            RequireCheck(report, updateCompletion is null && !messageOpen && !restartRequested, "dismissal releases the dialog without restarting");
+        }
+        catch (Exception error) { report.Add("FAIL " + error.Message); Environment.ExitCode = 1; }
+        File.WriteAllLines(System.IO.Path.Combine(directory, "audit.txt"), report);
     }
 
     private async Task ShowThenHideUpdateCompletionAsync()

@@ -44,6 +44,10 @@ internal sealed partial class MainWindow : Window
 {
     private sealed partial class nf
     {
+        public nh audit;
+        public int calls;
+        public TaskCompletionSource<int> completion;
+
         internal async Task auditPrintDialog(ContentDialog dialog)
         {
             await Task.Delay(800);
@@ -52,7 +56,7 @@ internal sealed partial class MainWindow : Window
             TextBlock status = Descendants(dialog).OfType<TextBlock>().First(t => AutomationProperties.GetName(t) == "Status pengiriman cetak");
             // If submit never becomes enabled, this records FAIL and the dialog closes, skipping
             // every later step.
-            ems.check(await bak(() => submit.IsEnabled), "Print preparation before simulated submission");
+            audit.check(await WaitFor(() => submit.IsEnabled), "Print preparation before simulated submission");
             if (!submit.IsEnabled)
             {
                 dialog.Hide();
@@ -63,32 +67,32 @@ internal sealed partial class MainWindow : Window
                 dialog.UpdateLayout();
                 // The status block only has to be visible once it has text; an empty status is
                 // accepted.
-                ems.check(ems.emr(submit) && ems.emr(cancel) && (status.Text.Length == 0 || ems.emr(status)), $"Print footer fully visible through ancestors {label}");
-                await ems.observe("print-simulated-" + label, dialog);
+                audit.check(audit.owner.IsControlFullyVisible(submit) && audit.owner.IsControlFullyVisible(cancel) && (status.Text.Length == 0 || audit.owner.IsControlFullyVisible(status)), $"Print footer fully visible through ancestors {label}");
+                await audit.observeDialog("print-simulated-" + label, dialog);
             }
             await expose("ready");
-            baj(submit);
-            ems.check(await bak(() => status.Text.StartsWith("Mengirim", StringComparison.Ordinal)), "Print sending visible");
+            TapButton(submit);
+            audit.check(await WaitFor(() => status.Text.StartsWith("Mengirim", StringComparison.Ordinal)), "Print sending visible");
             await expose("sending");
             // The call counter must read 1 after the first click, and 3 after the failing and
             // cancelled submits at line 97; each click runs the worker exactly once.
-            ems.check(calls == 1 && !submit.IsEnabled && cancel.IsEnabled, "Print no duplicate submission while sending");
+            audit.check(calls == 1 && !submit.IsEnabled && cancel.IsEnabled, "Print no duplicate submission while sending");
             // Resolving the pending completion lets the first submission finish, so the queued
             // status can appear.
             completion.SetResult(42);
-            ems.check(await bak(() => status.Text.StartsWith("Diterima antrean Windows", StringComparison.Ordinal) && submit.IsEnabled), "Print simulated queue accepted");
+            audit.check(await WaitFor(() => status.Text.StartsWith("Diterima antrean Windows", StringComparison.Ordinal) && submit.IsEnabled), "Print simulated queue accepted");
             await expose("queued");
-            ems.emp.auditPrintWorker = (_, _, _) =>
+            audit.owner.auditPrintWorker = (_, _, _) =>
                 {
                     calls++;
                     throw new InvalidOperationException("SYNTHETIC_PRIVATE_VALUE");
                 };
-            baj(submit);
-            ems.check(await bak(() => status.Text.StartsWith("Gagal:", StringComparison.Ordinal) && submit.IsEnabled), "Print simulated failure and retry available");
+            TapButton(submit);
+            audit.check(await WaitFor(() => status.Text.StartsWith("Gagal:", StringComparison.Ordinal) && submit.IsEnabled), "Print simulated failure and retry available");
             // The thrown marker text must never reach the status line, only the "Gagal:" prefix.
-            ems.check(!status.Text.Contains("SYNTHETIC_PRIVATE_VALUE", StringComparison.Ordinal), "Print simulated error safe text");
+            audit.check(!status.Text.Contains("SYNTHETIC_PRIVATE_VALUE", StringComparison.Ordinal), "Print simulated error safe text");
             await expose("error");
-            ems.emp.auditPrintWorker = async (_, _, token) =>
+            audit.owner.auditPrintWorker = async (_, _, token) =>
                 {
                     calls++;
                     // An infinite delay on the token means only the cancel button can end this
@@ -96,19 +100,19 @@ internal sealed partial class MainWindow : Window
                     await Task.Delay(-1, token);
                     return 0;
                 };
-            baj(submit);
-            ems.check(await bak(() => !submit.IsEnabled), "Print simulated cancellable submission");
-            baj(cancel);
-            ems.check(await bak(() => status.Text.StartsWith("Dibatalkan", StringComparison.Ordinal) && submit.IsEnabled), "Print simulated cancel visible");
+            TapButton(submit);
+            audit.check(await WaitFor(() => !submit.IsEnabled), "Print simulated cancellable submission");
+            TapButton(cancel);
+            audit.check(await WaitFor(() => status.Text.StartsWith("Dibatalkan", StringComparison.Ordinal) && submit.IsEnabled), "Print simulated cancel visible");
             await expose("cancel");
             // A retry after cancel would call the worker again and push the count past 3.
-            ems.check(calls == 3, "Print no automatic retry after cancel");
+            audit.check(calls == 3, "Print no automatic retry after cancel");
             // The offline status is set before the first NumberBox is changed, and the wait
             // follows, so the submit check sees the offline state.
-            ems.emp.auditPrintStatus = PrintDevice.WindowsStatus(128);
+            audit.owner.auditPrintStatus = PrintDevice.WindowsStatus(128);
             Descendants(dialog).OfType<NumberBox>().First().Value = 2;
             await Task.Delay(400);
-            ems.check(!submit.IsEnabled, "Print simulated offline blocks submission");
+            audit.check(!submit.IsEnabled, "Print simulated offline blocks submission");
             await expose("offline");
             dialog.Hide();
         }
@@ -158,11 +162,11 @@ internal sealed partial class MainWindow : Window
         internal void hidePdfReader() => owner.ShowPdfReader(false);
         internal async Task observeDialog(string label, ContentDialog dialog)
         {
-            await enq(label, dialog);
+            await SaveProbeSurfaceAsync(label, dialog);
             await capture(label);
             // Only the ready step takes the extra final capture.
             if (label == "print-simulated-ready")
-                await enr("final-print-ready");
+                await RecordStageAsync("final-print-ready");
         }
     }
 }

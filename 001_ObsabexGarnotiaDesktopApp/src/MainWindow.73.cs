@@ -44,7 +44,7 @@ internal sealed partial class MainWindow : Window
         foreach (string path in loaded) files.Add(path);
         if (loaded.Count == 0) status.Text = "Tidak ada PDF baru. Pilih file PDF lokal yang belum ada dalam daftar.";
     }
-    private async Task TryStageOrganizerPdfsAsync(IEnumerable<IStorageItem> items)
+    private async Task AcceptOrganizerFilesAsync(IEnumerable<IStorageItem> items)
     {
         if (active != null || importing || !organizerVisible) return;
         CancelOrganizerDrag();
@@ -85,7 +85,7 @@ internal sealed partial class MainWindow : Window
         catch (Exception) { status.Text = "Sumber tidak dapat dibaca. Periksa apakah file masih tersedia."; }
         finally { importing = false; if (organizerVisible) RefreshPageGrid(); }
     }
-    private async Task TryAcceptEmptyInputAsync(IEnumerable<IStorageItem> items)
+    private async Task AcceptEmptyInputsAsync(IEnumerable<IStorageItem> items)
     {
         // Tool and panel are captured so a panel replaced during an await is noticed by comparing
         // with the current one.

@@ -19,10 +19,12 @@ using Windows.Storage.Streams;
 namespace Obsabex.Garnotia.Desktop.App;
 sealed partial class MainWindow : Window
 {
-    async Task AuditAppExitLifecycle(string output)
+    internal async Task AuditAppExitLifecycle(string output)
     {
         Directory.CreateDirectory(output);
         var report = new List<string>();
+        // A failed check throws; the loop below closes the open dialog before rethrowing it.
+        void Check(bool ok, string label) { report.Add((ok ? "PASS " : "FAIL ") + label); if (!ok) throw new InvalidOperationException(label); }
         // Snapshot close permission, files and draft count, so line 87 can prove no choice changed
         // the session.
         var allowClose = this.allowClose;

@@ -24,12 +24,18 @@ namespace Obsabex.Garnotia.Desktop.App;
 using Colors = Microsoft.UI.Colors;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
 using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
+using Path = System.IO.Path;
 internal sealed partial class MainWindow : Window
 {
     // Local-only behavior audit; the report is written in finally.
     private async Task RunLocalAuditAsync(string output)
     {
         var report = new List<string>();
+        var smoke = new SmokeRecorder { report = report, window = this, output = output };
+        void Audit(bool ok, string name) => smoke.Check(ok, name);
+        Task WaitForLayoutAsync() => smoke.SettleAsync();
+        Task CaptureAsync(string name) => smoke.CaptureAsync(name);
+        bool HitsElement(FrameworkElement element, double x, double y, FrameworkElement expected) => smoke.HitsButton(element, x, y, expected);
         try
         {
             // Start from empty collections so the favourite and card counts below do not depend on

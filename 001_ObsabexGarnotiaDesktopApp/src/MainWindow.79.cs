@@ -11,9 +11,9 @@ internal sealed partial class MainWindow : Window
 {
     internal async Task RunMergeEmptyAuditAsync(string output)
     {
-        var audit = new fr();
+        var audit = new UiAuditScope();
         audit.output = output;
-        audit.dnh = this;
+        audit.owner = this;
         Directory.CreateDirectory(audit.output);
         audit.report = new List<string>();
         try
@@ -31,17 +31,17 @@ internal sealed partial class MainWindow : Window
                 // 900 in height.
                 AppWindow.Resize(new SizeInt32(width, width == 660 ? 810 : 900));
                 ShowEmptyTool(mergeTool);
-                await audit.dnj();
+                await audit.SettleLayoutAsync();
                 // The object casts force a reference comparison, so the check passes only when the
                 // scroll viewer itself is the drop surface.
-                audit.dni(MergeEmptyActive && (object)mergeEmptyDropSurface == (object)standardPageScroll && standardPageScroll.AllowDrop,
+                audit.Check(MergeEmptyActive && (object)mergeEmptyDropSurface == (object)standardPageScroll && standardPageScroll.AllowDrop,
                     $"{width}: work viewport accepts drop outside card");
                 var emptyContent = emptyPanel.Child as StackPanel;
-                audit.dni(emptyContent is not null && emptyContent.Children.OfType<Image>().Count() == 1,
+                audit.Check(emptyContent is not null && emptyContent.Children.OfType<Image>().Count() == 1,
                     $"{width}: single packaged Biblo image");
-                audit.dni(!IsTextPasteTarget(FocusManager.GetFocusedElement(root.XamlRoot) as DependencyObject),
+                audit.Check(!IsTextPasteTarget(FocusManager.GetFocusedElement(root.XamlRoot) as DependencyObject),
                     $"{width}: paste ready without click");
-                audit.dni(standardPageScroll.ScrollableHeight <= 1, $"{width}: empty page fits viewport");
+                audit.Check(standardPageScroll.ScrollableHeight <= 1, $"{width}: empty page fits viewport");
 
                 var content = (StackPanel)emptyPanel.Child;
                 var buttons = content.Children.OfType<StackPanel>().SelectMany(p => p.Children.OfType<Button>()).ToArray();
@@ -49,65 +49,65 @@ internal sealed partial class MainWindow : Window
                 // twice.
                 var pasteButton = buttons.Single(b => AutomationProperties.GetName(b) == "Tempel file");
                 var pickButton = buttons.Single(b => AutomationProperties.GetName(b) == "Pilih PDF");
-                audit.dni(((StackPanel)pasteButton.Content).Children.Count == 2
+                audit.Check(((StackPanel)pasteButton.Content).Children.Count == 2
                     && ((StackPanel)pasteButton.Content).Children.OfType<TextBlock>().Single().Text == "Tempel file",
                     $"{width}: paste contains icon and label only, no permanent shortcut");
                 var pasteToolTip = (ToolTip)ToolTipService.GetToolTip(pasteButton);
-                audit.dni((string)pasteToolTip.Content == "Ctrl+V", $"{width}: native paste tooltip is exact Ctrl+V");
+                audit.Check((string)pasteToolTip.Content == "Ctrl+V", $"{width}: native paste tooltip is exact Ctrl+V");
                 var pickToolTip = (ToolTip)ToolTipService.GetToolTip(pickButton);
-                audit.dni((string)pickToolTip.Content == "Ctrl+O", $"{width}: native picker tooltip is exact Ctrl+O");
-                audit.dni(pickButton.KeyboardAccelerators.Count == 0 && pasteButton.KeyboardAccelerators.Count == 0,
+                audit.Check((string)pickToolTip.Content == "Ctrl+O", $"{width}: native picker tooltip is exact Ctrl+O");
+                audit.Check(pickButton.KeyboardAccelerators.Count == 0 && pasteButton.KeyboardAccelerators.Count == 0,
                     $"{width}: buttons do not duplicate global shortcuts");
-                audit.dni(Math.Abs(pickButton.ActualWidth - pasteButton.ActualWidth) < 1 && pickButton.ActualHeight >= 44 && pasteButton.ActualHeight >= 44,
+                audit.Check(Math.Abs(pickButton.ActualWidth - pasteButton.ActualWidth) < 1 && pickButton.ActualHeight >= 44 && pasteButton.ActualHeight >= 44,
                     $"{width}: equal-width accessible controls");
-                audit.dni(content.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith("Pilih minimal", StringComparison.Ordinal)).Text == "Pilih minimal 2 PDF untuk digabungkan.",
+                audit.Check(content.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith("Pilih minimal", StringComparison.Ordinal)).Text == "Pilih minimal 2 PDF untuk digabungkan.",
                     $"{width}: minimum requirement once under heading");
-                audit.dni(emptyNotice.Text.Length == 0 && emptyNotice.Visibility == Visibility.Collapsed,
+                audit.Check(emptyNotice.Text.Length == 0 && emptyNotice.Visibility == Visibility.Collapsed,
                     $"{width}: no duplicate idle notice");
-                audit.dni(mergeEmptyDropHint.Text == "atau seret PDF ke area ini", $"{width}: single drop instruction");
+                audit.Check(mergeEmptyDropHint.Text == "atau seret PDF ke area ini", $"{width}: single drop instruction");
 
                 // Height is taken before the highlight so the drag state can be compared against
                 // it within 1 pixel.
                 var panelHeight = emptyPanel.ActualHeight;
                 SetMergeEmptyDragHighlight(true);
-                await audit.dnj();
-                audit.dni(mergeEmptyDropHint.Text == "Lepaskan untuk menambahkan PDF" && Math.Abs(emptyPanel.ActualHeight - panelHeight) < 1,
+                await audit.SettleLayoutAsync();
+                audit.Check(mergeEmptyDropHint.Text == "Lepaskan untuk menambahkan PDF" && Math.Abs(emptyPanel.ActualHeight - panelHeight) < 1,
                     $"{width}: drag feedback without layout shift");
-                await audit.dnk($"merge-empty-drag-{width}");
+                await audit.CaptureAsync($"merge-empty-drag-{width}");
                 // The highlight is cleared before the second screenshot so that it shows the idle
                 // state.
                 SetMergeEmptyDragHighlight(false);
-                await audit.dnk($"merge-empty-{width}");
+                await audit.CaptureAsync($"merge-empty-{width}");
 
                 // Tooltip screenshots are only taken at the widest size.
                 if (width == 1200)
                 {
                     pickToolTip.IsOpen = true;
-                    await audit.dnj();
-                    audit.dni(pickToolTip.IsOpen, "native picker tooltip opens programmatically");
-                    await audit.dnk("merge-empty-pick-tooltip");
+                    await audit.SettleLayoutAsync();
+                    audit.Check(pickToolTip.IsOpen, "native picker tooltip opens programmatically");
+                    await audit.CaptureAsync("merge-empty-pick-tooltip");
                     pickToolTip.IsOpen = false;
                     pasteToolTip.IsOpen = true;
-                    await audit.dnj();
-                    audit.dni(pasteToolTip.IsOpen, "native tooltip opens programmatically");
-                    await audit.dnk("merge-empty-paste-tooltip");
+                    await audit.SettleLayoutAsync();
+                    audit.Check(pasteToolTip.IsOpen, "native tooltip opens programmatically");
+                    await audit.CaptureAsync("merge-empty-paste-tooltip");
                     pasteToolTip.IsOpen = false;
                 }
 
                 // Leaving the tool at the end of each width checks that the drop handlers are
                 // released; the next pass opens the tool again.
                 ShowHome();
-                await audit.dnj();
-                audit.dni(mergeEmptyDropSurface is null && !MergeEmptyActive, $"{width}: navigation detaches drop handlers");
+                await audit.SettleLayoutAsync();
+                audit.Check(mergeEmptyDropSurface is null && !MergeEmptyActive, $"{width}: navigation detaches drop handlers");
             }
 
             // The loop ends on Home, so the tool is opened again before the maximized check.
             ShowEmptyTool(mergeTool);
             var maximizePresenter = AppWindow.Presenter as OverlappedPresenter;
             if (maximizePresenter is not null) maximizePresenter.Maximize();
-            await audit.dnj();
-            await audit.dnk("merge-empty-maximized");
-            audit.dni(standardPageScroll.ScrollableHeight <= 1, "maximized: page fits viewport");
+            await audit.SettleLayoutAsync();
+            await audit.CaptureAsync("merge-empty-maximized");
+            audit.Check(standardPageScroll.ScrollableHeight <= 1, "maximized: page fits viewport");
 
             var firstPath = Path.Combine(audit.output, "synthetic-first.pdf");
             var secondPath = Path.Combine(audit.output, "synthetic-second.pdf");
@@ -118,28 +118,28 @@ internal sealed partial class MainWindow : Window
             var unsupportedPath = Path.Combine(audit.output, "unsupported.txt");
             File.WriteAllText(unsupportedPath, "synthetic");
             ShowEmptyTool(mergeTool);
-            await audit.dnj();
+            await audit.SettleLayoutAsync();
             var unsupportedFile = await StorageFile.GetFileFromPathAsync(unsupportedPath);
             await AcceptEmptyInputsAsync([unsupportedFile]);
-            audit.dni(MergeEmptyActive && emptyNotice.Text == "Belum ada file dengan format yang sesuai.",
+            audit.Check(MergeEmptyActive && emptyNotice.Text == "Belum ada file dengan format yang sesuai.",
                 "unsupported intake stays on empty Merge");
             // The first file is passed twice, so exactly two files must remain once duplicates are
             // removed.
             await AcceptEmptyInputsAsync([firstFile, firstFile, secondFile]);
-            await audit.dnj();
-            audit.dni(files.Count == 2 && files.Distinct(StringComparer.OrdinalIgnoreCase).Count() == 2 && selected?.Id == "merge",
+            await audit.SettleLayoutAsync();
+            audit.Check(files.Count == 2 && files.Distinct(StringComparer.OrdinalIgnoreCase).Count() == 2 && selected?.Id == "merge",
                 "multi-file intake removes duplicates and opens Merge");
-            audit.dni(mergeEmptyDropSurface is null, "intake navigation detaches viewport handlers");
+            audit.Check(mergeEmptyDropSurface is null, "intake navigation detaches viewport handlers");
 
             ShowEmptyTool(mergeTool);
-            await audit.dnj();
+            await audit.SettleLayoutAsync();
             // Setting the flag makes it look as if a picker is already open; the call is expected
             // to return without clearing it.
             pickingMergeEmptyInput = true;
             try
             {
                 await PickEmptyToolAsync();
-                audit.dni(MergeEmptyActive && pickingMergeEmptyInput, "Merge picker reentry returns without another dialog");
+                audit.Check(MergeEmptyActive && pickingMergeEmptyInput, "Merge picker reentry returns without another dialog");
             }
             finally
             {
@@ -150,7 +150,7 @@ internal sealed partial class MainWindow : Window
 
             // The clipboard is never written, so paste through it is not exercised here.
             audit.report.Add("SKIP clipboard mutation: preserve all user clipboard formats; physical paste remains to be tested.");
-            audit.dni(!acceptingEmptyInput && !pastingDocument, "intake guards released");
+            audit.Check(!acceptingEmptyInput && !pastingDocument, "intake guards released");
 
             if (Environment.GetCommandLineArgs().Contains("--interactive-merge-empty", StringComparer.Ordinal))
             {

@@ -36,6 +36,13 @@ internal sealed partial class MainWindow : Window
         var output = Path.Combine(AppContext.BaseDirectory, "history-ui-audit");
         Directory.CreateDirectory(output);
         var report = new List<string>();
+        // Checks and captures are a SmokeRun's: a failed check throws, so the report holds the
+        // passes before the FAIL line the catch adds.
+        var run = new SmokeRun { report = report, output = output, window = this };
+        Action<bool, string> Assert = run.Check;
+        Func<string, Task> Shot = run.SnapshotAsync;
+        Func<Task> UiIdle = SettleAsync;
+        async Task ClickByName(string name) { InvokeNamedButton(name, root); await SettleAsync(); }
         // Set only for this run and always cleared to null in the finally block, whatever the
         // outcome.
         libraryTestPath = Path.Combine(output, "isolated-library.json");
@@ -69,14 +76,14 @@ internal sealed partial class MainWindow : Window
             Assert(historyRows.Count == 6 && historyRows.Take(3).All(r => r.Picture.Source is not null), "real PDF first-page thumbnails loaded");
             Assert(historyRows.All(r => r.Frame.ActualHeight >= 88), "detail row height >= 88 DIP");
             Assert(historyShell.ActualHeight > 400 && historyViewport.ActualHeight < historyShell.ActualHeight, "header and footer fixed, content scroll constrained");
-            Assert(EnumerateDescendants(historyPage).OfType<Button>().All(b => !string.IsNullOrWhiteSpace(AutomationProperties.GetName(b))), "all history buttons have accessible names");
+            Assert(Descendants(historyPage).OfType<Button>().All(b => !string.IsNullOrWhiteSpace(AutomationProperties.GetName(b))), "all history buttons have accessible names");
             Assert(historySearchBox.Focus(FocusState.Keyboard), "search supports keyboard focus");
-            var filterControl = EnumerateDescendants(historyPage).OfType<ComboBox>().First(b => AutomationProperties.GetName(b) == "Filter alat");
+            var filterControl = Descendants(historyPage).OfType<ComboBox>().First(b => AutomationProperties.GetName(b) == "Filter alat");
             Assert(filterControl.Focus(FocusState.Keyboard), "tool filter supports keyboard focus");
             // Three rows is the per-tool split set up above.
             filterControl.SelectedIndex = 1; await UiIdle(); Assert(historyRows.Count == 3, "tool filter updates result set");
             filterControl.SelectedIndex = 0; await UiIdle();
-            var sortControl = EnumerateDescendants(historyPage).OfType<ComboBox>().First(b => AutomationProperties.GetName(b) == "Urutan dokumen");
+            var sortControl = Descendants(historyPage).OfType<ComboBox>().First(b => AutomationProperties.GetName(b) == "Urutan dokumen");
             // "Bagian 01.pdf" sorts first by name among the six fixtures, so it only leads if name
             // sorting took effect.
             sortControl.SelectedIndex = 2; await UiIdle(); Assert(historyRows[0].Name.Text == "Bagian 01.pdf", "sort by name changes visible order");
@@ -99,7 +106,7 @@ internal sealed partial class MainWindow : Window
             Assert(Math.Abs(historyCanvas.TransformToVisual(historyViewport).TransformPoint(new Point(0, 0)).Y) < 2, "document list stays top aligned when fewer rows fit");
             await Shot("02-split-preview");
             var zoom = historyReaderViewport.ZoomFactor; await ClickByName("Perbesar PDF"); Assert(historyReaderViewport.ZoomFactor > zoom, "reader zoom button changes only PDF zoom"); Assert(historyScale == .6, "PDF zoom does not change library density");
-            var fitting = EnumerateDescendants(historyPage).OfType<Button>().First(b => AutomationProperties.GetName(b) == "Pilihan sesuaikan halaman atau lebar");
+            var fitting = Descendants(historyPage).OfType<Button>().First(b => AutomationProperties.GetName(b) == "Pilihan sesuaikan halaman atau lebar");
             Assert(fitting.Flyout is MenuFlyout fitMenu && fitMenu.Items is { Count: 2 } && ((MenuFlyoutItem)fitMenu.Items[0]).Text == "Sesuaikan halaman" && ((MenuFlyoutItem)fitMenu.Items[1]).Text == "Sesuaikan lebar", "fit dropdown contains explicit page and width modes");
             historyReadingView.FitPreview(false);
             await historyReadingView.Rendering;
@@ -171,7 +178,7 @@ internal sealed partial class MainWindow : Window
             AppWindow.Resize(new SizeInt32(1480, 960)); BuildHistoryGallery(); await UiIdle();
             // Removing the record for the open document must close the preview without deleting
             // the PDF; 5 remain of the 6.
-            await OpenInternalPdfAsync(sources[0]); if (historyReaderRender is not null) await historyReaderRender; var selectedJob = savedJobs.First(j => j.FileNames.Contains(sources[0])); RemoveHistoryJob(selectedJob);
+            await OpenInternalPdfAsync(sources[0]); if (historyReaderRender is not null) await historyReaderRender; var selectedJob = savedJobs.First(j => j.Paths.Contains(sources[0])); RemoveHistoryJob(selectedJob);
             await UiIdle(); Assert(historyPreviewFrame.Visibility == Visibility.Collapsed && File.Exists(sources[0]) && savedJobs.Count == 5, "remove selected history record closes preview but retains PDF");
             var missing = Path.Combine(output, "tidak-ada.pdf"); savedJobs.Add(new SavedJob(Guid.NewGuid(), DateTimeOffset.Now, "merge", [missing], "Missing fixture")); drawHistory?.Invoke(); await UiIdle();
             Assert(historyRows.First(r => r.Path == missing).Inline.Text == "File tidak ditemukan", "missing files have explicit status");
@@ -260,8 +267,29 @@ internal sealed partial class MainWindow : Window
         historyPace = 1; EndBusy();
         // The extension is checked before existence, so a missing non-PDF path reports the format
         // message rather than the missing-file one.
-        if (!IsPdf(path)) Alert("File hasil bukan PDF. Buka folder lain untuk melihat hasilnya.");
-        else if (!File.Exists(path)) Alert("PDF tidak dapat dibuka. File mungkin telah dipindahkan atau dihapus.");
+        if (!Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase)) SetHistoryNotice("File hasil bukan PDF. Buka folder lain untuk melihat hasilnya.");
+        else if (!File.Exists(path)) SetHistoryNotice("PDF tidak dapat dibuka. File mungkin telah dipindahkan atau dihapus.");
         else await OpenDocument(path);
+    }
+
+    /// <summary>
+    /// Loads the PDF and shows it in the history preview. A load overtaken by a later open, a
+    /// closed preview or a left history page is dropped.
+    /// </summary>
+    async Task OpenDocument(string path)
+    {
+        int request = ++historyReaderRequest, generation = historyNavigationGeneration;
+        try
+        {
+            var (file, properties) = await OpenPreviewStorageAsync(path);
+            var pdf = await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file);
+            if (request != historyReaderRequest || generation != historyNavigationGeneration || historyPage.Visibility != Visibility.Visible) return;
+            ShowInternalPdf(pdf, path, (long)properties.Size);
+        }
+        catch (Exception error)
+        {
+            LocalDiagnostics.Record("history-open", error);
+            if (request == historyReaderRequest) SetHistoryNotice("PDF tidak dapat dibuka. File mungkin terkunci atau rusak.");
+        }
     }
 }

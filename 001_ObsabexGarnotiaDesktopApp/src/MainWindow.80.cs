@@ -36,9 +36,9 @@ internal sealed partial class MainWindow : Window
     /// Runs the merge panel end to end against two generated PDFs. The report is written to
     /// audit.txt and the exit code is set to 1 only when an exception escapes the try block.
     /// </summary>
-    private async Task MergeCancelAuditAsync(string output)
+    internal async Task MergeCancelAuditAsync(string output)
     {
-        var audit = new MergeAuditContext { output = output, owner = this };
+        var audit = new UiAuditScope { output = output, owner = this };
         Directory.CreateDirectory(audit.output);
         audit.report = new();
         try

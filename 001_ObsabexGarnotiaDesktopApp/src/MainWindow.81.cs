@@ -30,7 +30,7 @@ internal sealed partial class MainWindow : Window
     /// Runs one of two live audits when its flag is on the command line; otherwise runs the fixture
     /// audit and always writes audit.txt, even after a failure.
     /// </summary>
-    private async Task RunOnlineUpdateAuditAsync()
+    internal async Task AuditOnlineUpdateAsync()
     {
         // The flag's index is passed on. If both flags are present, --live-transition is the one
         // that runs.
@@ -49,23 +49,24 @@ internal sealed partial class MainWindow : Window
         onlineAuditOutput = Path.Combine(AppContext.BaseDirectory, "online-update-audit");
         Directory.CreateDirectory(onlineAuditOutput);
         onlineAuditReport = new List<string>();
+        var driver = new NativeFixtureDriver { dqa = this, output = onlineAuditOutput, report = onlineAuditReport };
         try
         {
             AppWindow.Resize(new SizeInt32(1280, 900));
-            await AuditSettleAsync();
-            AuditCheck(!onlineUpdateBanner.IsOpen && !onlineUpdateTimer.IsEnabled,
+            await driver.SettleAsync();
+            driver.Check(!onlineUpdateBanner.IsOpen && !onlineUpdateTimer.IsEnabled,
                 "audit starts without public network polling or visible banner");
             ShowSettings();
-            await AuditSettleAsync();
+            await driver.SettleAsync();
             var notifications = Descendants(root).OfType<ToggleSwitch>()
                 .Single(x => AutomationProperties.GetName(x) == "Notifikasi update saat GARNOTIA berjalan");
-            AuditCheck(Descendants(root).OfType<Button>()
+            driver.Check(Descendants(root).OfType<Button>()
                     .Any(x => AutomationProperties.GetName(x) == "Update"),
                 "manual online update action appears in native settings");
-            AuditCheck(Descendants(root).OfType<Button>()
+            driver.Check(Descendants(root).OfType<Button>()
                     .Any(x => AutomationProperties.GetName(x) == "Update lokal"),
                 "explicit local bootstrap action retained");
-            AuditCheck(Descendants(root).OfType<Button>()
+            driver.Check(Descendants(root).OfType<Button>()
                     .Any(x => AutomationProperties.GetName(x) == "Periksa update"),
                 "primary update entry retained");
             // The hash field is a 64-character placeholder, the length of a hex SHA-256 digest.
@@ -75,49 +76,49 @@ internal sealed partial class MainWindow : Window
                 new[] { "Fixture notifikasi" }, null, null, null, null, null, null, false, false);
             var release = onlineAuditRelease;
             ShowOnlineRelease(release);
-            await AuditSettleAsync();
-            AuditCheck(onlineUpdateBanner.IsOpen && onlineUpdateBanner.IsClosable
+            await driver.SettleAsync();
+            driver.Check(onlineUpdateBanner.IsOpen && onlineUpdateBanner.IsClosable
                     && onlineUpdateBanner.Title == "Pembaruan GARNOTIA tersedia",
                 "new release shows a dismissible nonmodal banner");
-            AuditCheck(onlineUpdateBanner.Message.Contains(release.Version, StringComparison.Ordinal)
+            driver.Check(onlineUpdateBanner.Message.Contains(release.Version, StringComparison.Ordinal)
                     && onlineUpdateBanner.ActionButton is Button,
                 "banner exposes build and explicit download action");
             // When the product version equals the running one, the message should name the product
             // version and omit the build string.
             ShowOnlineRelease(release with { ProductVersion = ApplicationVersion.Running().ProductVersion });
-            await AuditSettleAsync();
-            AuditCheck(onlineUpdateBanner.Message.Contains(
+            await driver.SettleAsync();
+            driver.Check(onlineUpdateBanner.Message.Contains(
                         "Pembaruan build untuk versi produk yang sama: " + ApplicationVersion.Running().Display,
                         StringComparison.Ordinal)
                     && !onlineUpdateBanner.Message.Contains(release.Version, StringComparison.Ordinal),
                 "known online product hides technical build and explains same version update");
             var shell = (Grid)Content;
-            AuditCheck(Grid.GetRow(root) == 2 && Grid.GetRow(onlineUpdateBanner) == 1
+            driver.Check(Grid.GetRow(root) == 2 && Grid.GetRow(onlineUpdateBanner) == 1
                     && shell.RowDefinitions[1].Height.IsAuto,
                 "banner occupies its own row without covering document workspace");
-            await AuditCaptureAsync("01-notification-settings");
+            await driver.CaptureAsync("01-notification-settings");
             // The switch goes on and then off, so the off change always runs even if the switch
             // was already off. Setting it to its current value raises no toggle.
             notifications.IsOn = true;
             notifications.IsOn = false;
-            await AuditSettleAsync();
-            AuditCheck(!onlineUpdatesEnabled && !onlineUpdateBanner.IsOpen,
+            await driver.SettleAsync();
+            driver.Check(!onlineUpdatesEnabled && !onlineUpdateBanner.IsOpen,
                 "disabling notifications closes banner immediately");
             // The null-forgiving operator assumes the file holds a preference. A missing or null
             // file throws and is reported as FAIL.
-            AuditCheck(!JsonSerializer.Deserialize<OnlinePreference>(File.ReadAllText(OnlinePreferencePath))!.Enabled,
+            driver.Check(!JsonSerializer.Deserialize<OnlinePreference>(File.ReadAllText(OnlinePreferencePath))!.Enabled,
                 "notification preference persists to isolated fixture");
             notifications.IsOn = true;
-            await AuditSettleAsync();
-            AuditCheck(onlineUpdatesEnabled, "notifications can be enabled again");
+            await driver.SettleAsync();
+            driver.Check(onlineUpdatesEnabled, "notifications can be enabled again");
             AppWindow.Resize(new SizeInt32(980, 760));
-            await AuditSettleAsync();
+            await driver.SettleAsync();
             ShowOnlineRelease(release);
-            await AuditCaptureAsync("02-compact-notification");
-            AuditCheck(onlineUpdateBanner.ActualWidth <= shell.ActualWidth && root.ActualHeight > 400d,
+            await driver.CaptureAsync("02-compact-notification");
+            driver.Check(onlineUpdateBanner.ActualWidth <= shell.ActualWidth && root.ActualHeight > 400d,
                 "compact window retains space for normal workspace");
             var toggleOrigin = notifications.TransformToVisual(shell).TransformPoint(default);
-            AuditCheck(toggleOrigin.X >= 0d && toggleOrigin.X + notifications.ActualWidth <= shell.ActualWidth,
+            driver.Check(toggleOrigin.X >= 0d && toggleOrigin.X + notifications.ActualWidth <= shell.ActualWidth,
                 "notification toggle remains fully visible in compact settings");
             manualUpdateFixtureRoot = Path.Combine(onlineAuditOutput, "fixture-install");
             Directory.CreateDirectory(manualUpdateFixtureRoot);
@@ -127,10 +128,10 @@ internal sealed partial class MainWindow : Window
             File.WriteAllText(Path.Combine(manualUpdateFixtureRoot, "current.json"),
                 JsonSerializer.Serialize(new LocalAppUpdate.Release(
                     manualUpdateFixtureBuild, new string('a', 64), null, null)));
-            await AuditOnlineFeedbackAsync(AuditCheck);
-            await AuditManualReleaseAsync(release, "Sudah terbaru");
-            await AuditManualReleaseAsync(null, "Rilis belum tersedia");
-            await AuditManualReleaseAsync(release with
+            await AuditOnlineFeedbackAsync(driver.Check);
+            await driver.ShowManualAsync(release, "Sudah terbaru");
+            await driver.ShowManualAsync(null, "Rilis belum tersedia");
+            await driver.ShowManualAsync(release with
             {
                 Version = "20261002-180000-bbbbbbbb",
                 FileName = "OBSABEX-GARNOTIA-Windows-x64-20261002-180000-bbbbbbbb.zip"
@@ -145,7 +146,7 @@ internal sealed partial class MainWindow : Window
                 SHA256.HashData(Encoding.UTF8.GetBytes(onlineAuditBundledJson)));
             // This has the same product version as the running app but a newer build, with bundled
             // notes and a matching hash. The expected status is still "Update tersedia".
-            await AuditManualReleaseAsync(release with
+            await driver.ShowManualAsync(release with
             {
                 Version = "20261002-180000-bbbbbbbb",
                 FileName = "OBSABEX-GARNOTIA-Windows-x64-20261002-180000-bbbbbbbb.zip",
@@ -167,11 +168,11 @@ internal sealed partial class MainWindow : Window
                 // pending. It is awaited after cancellation so any exception still reaches the
                 // catch.
                 var checking = CheckManualOnlineUpdateAsync();
-                var dialog = await AuditDialogAsync(d => d.Title as string == "Update aplikasi");
-                AuditCheck(dialog.Title as string == "Update aplikasi", "native checking status visible");
+                var dialog = await driver.WaitForDialogAsync(d => d.Title as string == "Update aplikasi");
+                driver.Check(dialog.Title as string == "Update aplikasi", "native checking status visible");
                 Press(Descendants(dialog).OfType<Button>().Single(b => b.Name == "CloseButton"));
-                dialog = await AuditDialogAsync(d => d.Title as string == "Update dibatalkan");
-                AuditCheck(dialog.Title as string == "Update dibatalkan", "native checking cancellation visible");
+                dialog = await driver.WaitForDialogAsync(d => d.Title as string == "Update dibatalkan");
+                driver.Check(dialog.Title as string == "Update dibatalkan", "native checking cancellation visible");
                 Press(Descendants(dialog).OfType<Button>().Single(b => b.Name == "CloseButton"));
                 await checking;
             }
@@ -199,14 +200,15 @@ internal sealed partial class MainWindow : Window
             onlineAuditNativeStatuses = new List<string>();
             // Native status messages are collected into a list instead of being shown to the user.
             manualUpdateFixtureStatus = onlineAuditNativeStatuses.Add;
-            await AuditTransferAsync("cancel");
-            await AuditTransferAsync("network");
-            await AuditTransferAsync("hash");
-            await AuditTransferAsync("payload");
-            await AuditTransferAsync("lock");
+            var transfer = new NativeInstallFixture { fixtureRun = onlineAuditFixtureRun, bundledJson = onlineAuditBundledJson, bundledHash = onlineAuditBundledHash, release = onlineAuditRelease, document = onlineAuditDocument, preserved = onlineAuditPreserved, nativeStatuses = onlineAuditNativeStatuses, driver = driver };
+            await transfer.TransferAsync("cancel");
+            await transfer.TransferAsync("network");
+            await transfer.TransferAsync("hash");
+            await transfer.TransferAsync("payload");
+            await transfer.TransferAsync("lock");
             // Success runs last, after every failure case has run against the same installed
             // fixture.
-            await AuditTransferAsync("success");
+            await transfer.TransferAsync("success");
             File.WriteAllText(Path.Combine(onlineAuditOutput, "fixture-scope.txt"),
                 "Native WinUI and actual updater code, inert random binaries with in-memory HTTP handler. "
                 + "No public internet download, binary launch or user installation. "

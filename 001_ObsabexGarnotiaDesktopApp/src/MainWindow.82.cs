@@ -22,22 +22,22 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
         // tooltip check after loading relies on.
         string a=Path.Combine(output,"Dokumen_A_"+new string('x',80)+".pdf");
         string b=Path.Combine(output,"Dokumen_B.pdf");
-        void check(bool passed,string name)=>RecordAuditCheck(report,passed,name);
-        Task settle()=>WaitForAuditLayoutAsync();
-        Task capture(string name,UIElement? element)=>CaptureAuditAsync(output,name,element);
+        void check(bool passed,string name)=>Check(passed,name,ref report);
+        Task settle()=>SettleAsync();
+        Task capture(string name,UIElement? element)=>CapturePngAsync(output,name,element);
         try{
             try{
                 WriteHistoryAuditFixture(a,595,842);
                 WriteHistoryAuditFixture(b,420,595);
                 // Hashes are taken before any work so that the final check can prove neither
                 // source file was modified.
-                string[] hashes={HashAuditFile(a),HashAuditFile(b)};
+                string[] hashes={FileHash(a),FileHash(b)};
                 // Restores a maximized window first so that the 1400×1000 resize starts from a
                 // normal window state.
                 if(AppWindow.Presenter is OverlappedPresenter restorePresenter)restorePresenter.Restore();
                 AppWindow.Resize(new SizeInt32(1400,1000));
                 await AuditOrganizerFeedbackAsync(output,a,b,check,settle,capture);
-                await LoadOrganizerAuditSourcesAsync(a,b);
+                await OpenOrganizerFilesAsync([a,b]);
                 check(organizerSourceLabels[0].TextTrimming==TextTrimming.CharacterEllipsis&&ToolTipService.GetToolTip(organizerSourceLabels[0]) is string tip&&tip.Contains(Path.GetFileName(a),StringComparison.Ordinal),"long source filename retains full tooltip");
                 check(pageLayout.Count==6&&organizerSources.Count==2,"two local synthetic PDFs imported through actual adapter");
                 check(!Descendants(body).OfType<Button>().Any(x=>AutomationProperties.GetName(x)=="Tempel PDF"),"loaded toolbar has no paste button");
@@ -62,7 +62,7 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
                 InsertOrganizerBlank(4);
                 OrganizerPage[] blanks=pageLayout.Where(p=>p.Source<0).ToArray();
                 check(blanks.Length==2&&blanks.Select(p=>p.Id).Distinct().Count()==2,"QA-01 independent blank inserts retain separate instance IDs");
-                check(blanks.All(IsIndependentOrganizerBlank),"QA-01 independent blanks never infer duplicate provenance from sentinel values");
+                check(blanks.All(OrganizerBlankModalActionExists),"QA-01 independent blanks never infer duplicate provenance from sentinel values");
                 // This snapshot holds both blanks. Refreshing labels must not touch the layout,
                 // and the first undo below must return here.
                 OrganizerPage[] beforeRefresh=pageLayout.ToArray();
@@ -70,9 +70,9 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
                 check(pageLayout.SequenceEqual(beforeRefresh),"QA-01 label refresh preserves IDs source page order and rotation");
                 ActOnOrganizerCard(blanks[0].Id,"duplicate");
                 OrganizerPage[] blankCopies=pageLayout.Where(p=>p.Source<0).ToArray();
-                check(blankCopies.Length==3&&blankCopies.Select(p=>p.Id).Distinct().Count()==3&&blankCopies.All(IsOrganizerBlankDuplicate),"QA-01 blank duplication keeps unique identity without claiming source-page provenance");
-                OrganizerPage[] sourceCopies=pageLayout.Where(p=>IsOrganizerCopyOf(p,moved)).ToArray();
-                check(sourceCopies.Length==2&&sourceCopies.All(HasOrganizerDuplicateDescription),"QA-01 actual PDF source duplicates retain accessible duplicate description");
+                check(blankCopies.Length==3&&blankCopies.Select(p=>p.Id).Distinct().Count()==3&&blankCopies.All(OrganizerFileDuplicateExists),"QA-01 blank duplication keeps unique identity without claiming source-page provenance");
+                OrganizerPage[] sourceCopies=pageLayout.Where(SameSourcePage(organizerCards[moved.Id])).ToArray();
+                check(sourceCopies.Length==2&&sourceCopies.All(OrganizerBlankDuplicateExists),"QA-01 actual PDF source duplicates retain accessible duplicate description");
                 // Each undo reverts one step, newest first. This one reverts the blank duplicate
                 // and the next one reverts the second blank insert.
                 RestoreLayout(false);
@@ -90,7 +90,7 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
                 focused.Root.Focus(FocusState.Keyboard);
                 await settle();
                 check(focused.Actions.Opacity==1&&focused.Actions.IsHitTestVisible,"keyboard focus reveals preview rotate remove controls");
-                check(organizerGaps.Where(IsOrganizerGapVisible).Count()>=2,"adjacent insertion controls visible for focused page");
+                check(organizerGaps.Count(gap=>gap.Children.OfType<Button>().Single().IsHitTestVisible)>=2,"adjacent insertion controls visible for focused page");
                 check(focused.Actions.Children.OfType<Button>().All(x=>ToolTipService.GetToolTip(x)!=null&&AutomationProperties.GetName(x).Length>0),"all card actions have tooltip and accessible name");
                 check(focused.Root.ContextFlyout is MenuFlyout menu&&menu.Items.Count==3,"duplicate and move context commands retained");
                 await capture("loaded-focus-1400",null);
@@ -111,12 +111,12 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
                     // dismissed. Pressing Return below cancels the close and leaves the
                     // arrangement intact.
                     Task closing=CloseDocumentsAsync();
-                    ContentDialog dialog=await WaitForAuditDialogAsync();
+                    ContentDialog dialog=await OrganizerCloseModalAsync();
                     check(Descendants(dialog).OfType<TextBlock>().Any(x=>x.Text=="Susunan halaman belum disimpan."),width+": organizer copy in reused close dialog");
                     check(Descendants(dialog).OfType<Image>().Any(x=>x.Source is BitmapImage bitmap&&bitmap.UriSource.LocalPath.EndsWith("031-atur-ulang-halaman-pdf.png",StringComparison.Ordinal)),width+": organizer031 in reused modal");
                     check(FocusManager.GetFocusedElement(root.XamlRoot) is Button focusedButton&&focusedButton.Name=="MergeCloseReturn",width+": safe default focus");
                     await capture("close-"+width,Descendants(dialog).OfType<FrameworkElement>().First(x=>x.Name=="BackgroundElement"));
-                    await PressAuditDialogButtonAsync("MergeCloseReturn");
+                    await ClickOrganizerCloseModalButton("MergeCloseReturn");
                     await closing;
                     check(pageLayout.SequenceEqual(rotated),width+": cancelled close retains exact arrangement");
                 }
@@ -166,9 +166,9 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
                     bool turned=arranged[index].Rotation%180!=0;
                     check(Math.Abs(composed.Size.Width-(turned?original.Size.Height:original.Size.Width))<1&&Math.Abs(composed.Size.Height-(turned?original.Size.Width:original.Size.Height))<1,index+": output origin order and rotation dimensions");
                 }
-                string savedHash=HashAuditFile(saved);
+                string savedHash=FileHash(saved);
                 check(Descendants(latestResultCard).OfType<Image>().Any(x=>x.Name=="SavedOrganizerBiblo"),"existing fitted saved-result uses organizer031");
-                check(FindAuditButton("Tampilkan di folder").IsEnabled,"exact-file reveal uses existing shared result action");
+                check(LatestResultButton("Tampilkan di folder").IsEnabled,"exact-file reveal uses existing shared result action");
                 await capture("saved-result",null);
                 if(AppWindow.Presenter is OverlappedPresenter resultPresenter)resultPresenter.Restore();
                 foreach(int width in new[]{660,1400}){
@@ -186,14 +186,14 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
                 // without any print job being sent.
                 auditPrintPrinters=()=>Array.Empty<string>();
                 auditPrintDialog=async dialog=>printOpened=await ReviewAuditPrintDialogAsync(dialog,saved);
-                InvokeAuditButton(FindAuditButton("Cetak hasil"));
+                InvokeButton(LatestResultButton("Cetak hasil"));
                 // Waits up to 80 × 100 ms, about 8 seconds, for the preview to open and any
                 // message to close.
                 for(int wait=0;wait<80&&(!printOpened||messageOpen);wait++)await Task.Delay(100);
                 check(printOpened,"existing print preview receives exact result; no printers or submission");
                 auditPrintPrinters=null;
                 auditPrintDialog=null;
-                InvokeAuditButton(FindAuditButton("Buka hasil"));
+                InvokeButton(LatestResultButton("Buka hasil"));
                 for(int wait=0;wait<80&&pdfReader?.Visible!=true;wait++)await Task.Delay(100);
                 check(pdfReader?.ReaderSource==saved,"existing internal reader opens exact organizer output");
                 ShowOrganizer();
@@ -202,7 +202,7 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
                 // needs.
                 await ExecuteOrganizerAsync();
                 await settle();
-                InvokeAuditButton(FindAuditButton("←  Kembali edit"));
+                InvokeButton(LatestResultButton("←  Kembali edit"));
                 await settle();
                 check(organizerVisible&&breadcrumb.Text=="Ruang kerja  /  Atur halaman PDF","result Back restores organizer breadcrumb and editor");
                 // invalid.txt must already exist in the output folder. If it is missing, the
@@ -232,13 +232,13 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
                 // original folder is restored right after.
                 folder=Path.Combine(output,"missing-folder");
                 Task failedSave=CloseDocumentsAsync();
-                await PressAuditDialogButtonAsync("MergeCloseSave");
+                await ClickOrganizerCloseModalButton("MergeCloseSave");
                 await failedSave;
                 check(pageLayout.SequenceEqual(draft)&&password.Password=="synthetic"&&organizerVisible&&!organizerCloseSaveInProgress,"failed close-save retains arrangement password and guards");
                 folder=savedFolder;
                 outputName.Text="Cancelled.pdf";
                 Task cancelledSave=CloseDocumentsAsync();
-                await PressAuditDialogButtonAsync("MergeCloseSave");
+                await ClickOrganizerCloseModalButton("MergeCloseSave");
                 // Polls until the save operation is published in active, so that it can be
                 // cancelled while it is still running.
                 for(int wait=0;wait<100&&active==null&&!cancelledSave.IsCompleted;wait++)await Task.Delay(1);
@@ -249,7 +249,7 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
                 password.Password="";
                 outputName.Text="Closed-saved.pdf";
                 Task closedSave=CloseDocumentsAsync();
-                await PressAuditDialogButtonAsync("MergeCloseSave");
+                await ClickOrganizerCloseModalButton("MergeCloseSave");
                 await closedSave;
                 await settle();
                 check(pageLayout.Count==0&&organizerSources.Count==0&&emptyTool?.Id=="organize"&&PdfEmptyActive&&!RestartLayoutChanged(),"successful close-save clears only organizer session and opens reused landing");
@@ -269,13 +269,13 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
                 await capture("closed-saved-landing",null);
                 // Loads the sources again, because the successful close-save above cleared the
                 // organizer session.
-                await LoadOrganizerAuditSourcesAsync(a,b);
+                await OpenOrganizerFilesAsync([a,b]);
                 Task discarding=CloseDocumentsAsync();
-                await PressAuditDialogButtonAsync("MergeCloseDiscard");
+                await ClickOrganizerCloseModalButton("MergeCloseDiscard");
                 await discarding;
                 await settle();
                 check(PdfEmptyActive&&pageLayout.Count==0&&!body.Children.OfType<Border>().Any(x=>x.Tag is MergeClosedNoticeState),"discard returns to landing without success claim");
-                await LoadOrganizerAuditSourcesAsync(a,b);
+                await OpenOrganizerFilesAsync([a,b]);
                 // Excludes source A. B's pages must keep their "B" code rather than being
                 // renumbered as the first source.
                 ExcludeOrganizerSource(0);
@@ -283,7 +283,7 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
                 check(pageLayout.All(p=>p.Source==1)&&organizerCards.Values.All(c=>c.Origin.Text.StartsWith("B ·",StringComparison.Ordinal)),"excluding A never renumbers B");
                 RestoreLayout(false);
                 check(pageLayout.Any(p=>p.Source==0),"Undo restores excluded source with stable code");
-                check(new[]{HashAuditFile(a),HashAuditFile(b)}.SequenceEqual(hashes)&&HashAuditFile(saved)==savedHash,"all original and saved source hashes unchanged");
+                check(new[]{FileHash(a),FileHash(b)}.SequenceEqual(hashes)&&FileHash(saved)==savedHash,"all original and saved source hashes unchanged");
                 openingEmptyInput=true;
                 // The flag is cleared even if ShowTool throws, so later tool switches are not
                 // treated as empty-input openings.
@@ -322,5 +322,19 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
             // Runs on success and on failure, so a partial report is still written.
             File.WriteAllLines(Path.Combine(output,"audit.txt"),report);
         }
+    }
+    /// <summary>
+    /// The dialog must name the exact file and, with no printers listed, keep "Cetak dokumen"
+    /// disabled so nothing is submitted. The dialog is closed afterwards.
+    /// </summary>
+    private static Task<bool> ReviewAuditPrintDialogAsync(ContentDialog dialog,string path){
+        bool exact=Descendants(dialog).OfType<TextBlock>().Any(t=>t.Text==Path.GetFileName(path));
+        bool idle=Descendants(dialog).OfType<Button>().Where(b=>AutomationProperties.GetName(b)=="Cetak dokumen").All(b=>!b.IsEnabled);
+        dialog.Hide();
+        return Task.FromResult(exact&&idle);
+    }
+    private static async Task<bool> ReviewAuditReaderAsync(PdfReaderView reader,string path){
+        await reader.WaitLoadedAsync();
+        return reader.ReaderSource==path;
     }
 }

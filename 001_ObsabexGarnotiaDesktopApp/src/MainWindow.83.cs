@@ -33,7 +33,7 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window
 {
-    private async Task RunQualitySelfTestAsync()
+    internal async Task RunQualitySelfTestAsync()
     {
         // A new GUID folder per run keeps earlier outputs from tripping CreateNew or the
         // existing-output check.
@@ -47,7 +47,7 @@ internal sealed partial class MainWindow : Window
         {
             // Yields once before searching for the panel by name.
             await Task.Yield();
-            var toggles = Find<StackPanel>(name).Children.OfType<ToggleButton>().ToArray();
+            var toggles = Descendants(root).OfType<StackPanel>().First(panel => panel.Name == name).Children.OfType<ToggleButton>().ToArray();
             // Passes with at least one toggle and at most one checked, so zero checked also passes
             // here.
             report.Add(toggles.Length > 0 && toggles.Count(b => b.IsChecked == true) <= 1
@@ -123,7 +123,7 @@ internal sealed partial class MainWindow : Window
             foreach (var preset in presets)
             {
                 string output = Path.Combine(directory, preset + ".pdf");
-                var reply = await ExportImagesWithQualityAsync(new PdfRequest("images", [source], output,
+                var reply = await ConvertImageWithQualityAsync(new PdfRequest("images", [source], output,
                     "", "", 90, 20, "", "", null, null, null, preset), CancellationToken.None);
                 report.Add(reply.Success && reply.Pages == 1 ? "PASS " + preset + " image PDF validates by reopening" : "FAIL " + preset + " image PDF validates by reopening");
                 imageBytes.Add(reply.Bytes);
@@ -146,7 +146,7 @@ internal sealed partial class MainWindow : Window
             var pdfBytes = new List<uint>();
             foreach (var preset in new[] { "low", "medium", "high" })
             {
-                var reply = await ExportJpgAsync(new PdfRequest("pdf-jpg", [pdfSource], Path.Combine(directory, preset + ".jpg"),
+                var reply = await RunJpgExportAsync(new PdfRequest("pdf-jpg", [pdfSource], Path.Combine(directory, preset + ".jpg"),
                     "", "", 0, 20, "", "", null, null, null, preset), CancellationToken.None);
                 report.Add(reply.Success ? "PASS " + preset + " JPG export" : "FAIL " + preset + " JPG export");
                 var storage = await StorageFile.GetFileFromPathAsync(Path.Combine(directory, preset + ".jpg"));
@@ -180,7 +180,7 @@ internal sealed partial class MainWindow : Window
             byte[] textSourceHash = System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(textPdf));
             foreach (var preset in new[] { "low", "medium", "high" })
             {
-                var text = await ExportJpgAsync(new PdfRequest("pdf-jpg", [textPdf], Path.Combine(directory, "text-" + preset + ".jpg"),
+                var text = await RunJpgExportAsync(new PdfRequest("pdf-jpg", [textPdf], Path.Combine(directory, "text-" + preset + ".jpg"),
                     "", "", 0, 20, "", "", null, null, null, preset), CancellationToken.None);
                 report.Add(text.Success ? "PASS " + preset + " text PDF JPG export" : "FAIL " + preset + " text PDF JPG export");
             }
@@ -197,19 +197,19 @@ internal sealed partial class MainWindow : Window
 
             // low.pdf already exists from the first loop, so the export must refuse to overwrite
             // it.
-            var existing = await ExportImagesWithQualityAsync(new PdfRequest("images", [source],
+            var existing = await ConvertImageWithQualityAsync(new PdfRequest("images", [source],
                 Path.Combine(directory, "low.pdf"), "", "", 90, 20, "", "", null, null, null, "low"), CancellationToken.None);
             report.Add(!existing.Success ? "PASS existing output rejected" : "FAIL existing output rejected");
-            var badQuality = await ExportImagesWithQualityAsync(new PdfRequest("images", [source],
+            var badQuality = await ConvertImageWithQualityAsync(new PdfRequest("images", [source],
                 Path.Combine(directory, "invalid.pdf"), "", "", 90, 20, "", "", null, null, null, "bogus"), CancellationToken.None);
             report.Add(!badQuality.Success ? "PASS unknown quality rejected" : "FAIL unknown quality rejected");
-            var badJpgQuality = await ExportJpgAsync(new PdfRequest("pdf-jpg", [pdfSource],
+            var badJpgQuality = await RunJpgExportAsync(new PdfRequest("pdf-jpg", [pdfSource],
                 Path.Combine(directory, "invalid.jpg"), "", "", 90, 20, "", "", null, null, null, "bogus"), CancellationToken.None);
             report.Add(!badJpgQuality.Success ? "PASS unknown JPG quality rejected" : "FAIL unknown JPG quality rejected");
             // The token is cancelled before the call, so the conversion must fail and, per the
             // next check, write no cancel.pdf.
             using var cancellation = new CancellationTokenSource(); cancellation.Cancel();
-            var cancelled = await ExportImagesWithQualityAsync(new PdfRequest("images", [source],
+            var cancelled = await ConvertImageWithQualityAsync(new PdfRequest("images", [source],
                 Path.Combine(directory, "cancel.pdf"), "", "", 90, 20, "", "", null, null, null, "high"), cancellation.Token);
             report.Add(!cancelled.Success ? "PASS cancelled image conversion rejected" : "FAIL cancelled image conversion rejected");
             report.Add(!File.Exists(Path.Combine(directory, "cancel.pdf")) ? "PASS cancel leaves no result" : "FAIL cancel leaves no result");
@@ -217,8 +217,8 @@ internal sealed partial class MainWindow : Window
             var lossyPdf = await WorkerClient.RunAsync(new PdfRequest("compress", [pdfSource],
                 Path.Combine(directory, "lossy.pdf"), "", "", 90, 20, "", "", null, null, null, "low"), CancellationToken.None);
             report.Add(!lossyPdf.Success ? "PASS worker rejects unsupported lossy PDF request" : "FAIL worker rejects unsupported lossy PDF request");
-            report.Add(sourceHash.SequenceEqual(System.Security.Cryptography.SHA256.HashData(await File.ReadAllBytesAsync(source)))
-                && pdfHash.SequenceEqual(System.Security.Cryptography.SHA256.HashData(await File.ReadAllBytesAsync(pdfSource)))
+            report.Add(sourceHash.SequenceEqual(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(source)))
+                && pdfHash.SequenceEqual(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(pdfSource)))
                 ? "PASS image and PDF source hashes unchanged" : "FAIL image and PDF source hashes unchanged");
             // No ".garnotia-quality-*" staging folder may remain after every conversion, including the
             // cancelled and rejected ones.
@@ -241,7 +241,7 @@ internal sealed partial class MainWindow : Window
             var compressStorage = await StorageFile.GetFileFromPathAsync(pdfSource);
             await AcceptEmptyInputsAsync([compressStorage]);
             await VerifySegmentsAsync("compress-lossless");
-            await TestJpgExportAsync();
+            await RunJpgSelfTestAsync();
             // An empty jpg-selftest.txt counts as a pass, because All is true on no lines. A
             // missing file throws and ends in the catch below.
             report.Add(File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "jpg-selftest.txt")).All(l => l.StartsWith("PASS", StringComparison.Ordinal)) ? "PASS JPG range rotation cancellation source regression" : "FAIL JPG range rotation cancellation source regression");

@@ -31,9 +31,12 @@ internal sealed partial class MainWindow : Window
     /// PASS or FAIL line. In this method, audit.txt is written only when a check fails or an
     /// exception escapes, so a fully passing run leaves no audit.txt here.
     /// </summary>
-    private async System.Threading.Tasks.Task FinalDisplayResultAuditAsync(string output)
+    internal async System.Threading.Tasks.Task FinalDisplayResultAuditAsync(string output)
     {
         var report = new List<string>();
+        List<string> Passed = [], Failed = [];
+        var context = new VisualAuditContext { output = output, owner = this };
+        var audit = new VisualAuditReport { report = report, context = context };
         try
         {
             selected = ToolCatalog.All.Single(t => t.Id == "merge");
@@ -194,6 +197,13 @@ internal sealed partial class MainWindow : Window
             try { await RenderAudit("failure"); } catch { }
         }
         finally { auditPrintPrinters = null; auditPrintDialog = null; }
+        // The layout checks, the saved-preview wait, the result buttons and the captures are the
+        // audit's display classes in 69.cs.
+        Task WaitForLoadedProfileAsync() => context.SettleLayoutAsync();
+        Task FinalProfileGateAsync() => audit.WaitForSavedPreviewAsync();
+        void CheckResultLayout(string label) => audit.CheckResultLayout(label);
+        Button FindButtonByText(string label) => context.ResultButton(label);
+        Task RenderAudit(string name) => context.CaptureAsync(name);
         // Every check is added to Passed or Failed and to the report. Checks continue after a
         // failure, so one run can list several failures.
         void Gate(bool condition, string what)

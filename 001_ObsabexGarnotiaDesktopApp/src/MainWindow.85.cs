@@ -23,7 +23,19 @@ namespace Obsabex.Garnotia.Desktop.App
 {
     internal sealed partial class MainWindow : Window
     {
-        private async Task RunStartupWindowAuditAsync()
+        /// <summary>
+        /// Encodes RGBA pixels, 4 bytes each, as a PNG at path, replacing an earlier file. It
+        /// returns once the file is written.
+        /// </summary>
+        private static void WriteSnapshotPng(string path, byte[] pixels, int width, int height)
+        {
+            using var file = File.Create(path);
+            var encoder = Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, file.AsRandomAccessStream()).AsTask().GetAwaiter().GetResult();
+            encoder.SetPixelData(Windows.Graphics.Imaging.BitmapPixelFormat.Rgba8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, (uint)width, (uint)height, 96, 96, pixels);
+            encoder.FlushAsync().AsTask().GetAwaiter().GetResult();
+        }
+
+        internal async Task AuditStartupWindowAsync()
         {
             string? directory = Path.Combine(AppContext.BaseDirectory, "startup-window-audit");
             Directory.CreateDirectory(directory);

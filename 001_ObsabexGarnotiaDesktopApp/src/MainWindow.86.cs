@@ -2,7 +2,7 @@ using System; using System.Collections.Generic; using System.Globalization; usin
 namespace Obsabex.Garnotia.Desktop.App;
 internal sealed partial class MainWindow : Window
 {
-async Task VerifyLayout(bool interactive)
+internal async Task AuditUiRegressionAsync(bool interactive)
 {
 var output=Path.Combine(AppContext.BaseDirectory,"ui-regression-audit");
 Directory.CreateDirectory(output);
@@ -18,7 +18,7 @@ void MarkPage(string name)=>captured.Add("page "+name);
 // Records nothing for an element that is not visible.
 void MarkLayout(FrameworkElement element,string name){if(IsVisual(element))captured.Add("layout "+name);}
 void Capture(string name)=>captured.Add(name);
-async Task Screenshot(string name)=>await VisualAudit.Capture(AppWindow,output,name);
+async Task Screenshot(string name)=>await new VisualAuditContext{output=output,owner=this}.CaptureAsync(name);
 try
 {
 libraryTestPath=Path.Combine(output,"library.json");
@@ -79,7 +79,7 @@ footerDestinations[j].Show();await Wait(180);
 // Assumes the last Grid in body is the support footer and its first child is the info block.
 var secondary=Enumerable.OfType<Grid>(body.Children).Last();
 var footerInfo=(FrameworkElement)secondary.Children[0];
-Check(Math.Abs(Bounds(footerInfo,body).Left-body.Padding.Left)<1,$"baseline support left alignment {width} {footerDestinations[j].Name}");
+Check(Math.Abs(BoundsIn(footerInfo,body).Left-body.Padding.Left)<1,$"baseline support left alignment {width} {footerDestinations[j].Name}");
 // The support block is capped at 850 DIP, e.g. at 1920 it is 850, while a narrower container fills
 // its own width.
 Check(Math.Abs(footerInfo.ActualWidth-Math.Min(850,secondary.ActualWidth))<1,$"baseline support bounded width {width} {footerDestinations[j].Name}");
@@ -149,7 +149,7 @@ Check(Math.Abs(open.ActualHeight-46)<1&&Math.Abs(paste.ActualHeight-46)<1,stage+
 Check(width<960||Math.Abs(card.ActualHeight-expectedCardHeight!.Value)<1,stage+" desktop card height consistent");
 // Colours are matched by exact RGB, so any tint change fails.
 Check(open.Background is SolidColorBrush{Color:{R:8,G:105,B:229}}&&paste.Background is SolidColorBrush{Color:{R:255,G:255,B:255}},stage+" blue select and white paste, no destructive select color");
-var bounds=Bounds(stack,card);
+var bounds=BoundsIn(stack,card);
 // One DIP of tolerance on the right edge absorbs rounding.
 Check(bounds.Left>=card.Padding.Left&&bounds.Right<=card.ActualWidth-card.Padding.Right+1,stage+" actions inside card");
 Capture(stage);
@@ -300,7 +300,7 @@ if(standardPageScroll is not null && standardPageScroll.ScrollableHeight>0)
 standardPageScroll.ChangeView(null,standardPageScroll.ScrollableHeight,null,true);await Wait(180);Capture(hash+" scrolled bottom");
 if(orderedTool.Id=="merge"){standardPageScroll.ChangeView(null,0,null,true);await Wait(180);}
 var bottomTarget=Descendants(root).OfType<Button>().First(b=>IsVisual(b));
-var bottom=Bounds(bottomTarget,root);
+var bottom=BoundsIn(bottomTarget,root);
 // Organizer is exempt from the on-screen bottom check.
 Check(orderedTool.Id=="organize"||bottom.Bottom<=root.ActualHeight+1&&bottom.Top>=0,hash+" close reachable by scrolling");
 await Screenshot($"{width}-{orderedTool.Id}-bottom");

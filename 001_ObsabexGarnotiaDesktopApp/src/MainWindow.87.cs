@@ -26,7 +26,7 @@ internal sealed partial class MainWindow : Window
         // written, and the exit code is left to that audit.
         if (Environment.GetEnvironmentVariable("GARNOTIA_DOCUMENT_CLOSE_AUDIT") == "1")
         {
-            await AuditDocumentCloseAsync();
+            await RunDocumentCloseAuditAsync();
             return;
         }
         var directory = Path.Combine(AppContext.BaseDirectory, "restart-audit");
@@ -34,6 +34,9 @@ internal sealed partial class MainWindow : Window
         var report = new List<string>();
         // Failed checks are recorded, not thrown, so every later check still runs.
         void Passed(bool condition, string message) => report.Add((condition ? "PASS " : "FAIL ") + message);
+        Task PumpUiAsync() => SettleAsync();
+        IEnumerable<DependencyObject> DialogDescendants(DependencyObject? dialog) => Descendants(dialog!);
+        Task MaybeCaptureContentAsync(UIElement content, string name) => CaptureElementAsync(content, directory, name);
         try
         {
             // Each run uses a fresh unique directory. The final check expects a restart prepared
@@ -121,9 +124,9 @@ internal sealed partial class MainWindow : Window
             {
                 // Setting active stands in for a running worker. The restart request must stop at
                 // the "Pekerjaan sedang berjalan" dialog.
-                active = restartCancellation; var busy = RestartForUpdateAsync("20261001-110100-bbbbbbbb"); await PumpUiAsync();
-                Passed(message!.Title as string == "Pekerjaan sedang berjalan", "worker blocks restart with explanation");
-                message!.Hide(); await busy; active = null;
+                active = restartCancellation; var busy = RestartApplication("20261001-110100-bbbbbbbb"); await PumpUiAsync();
+                Passed(FindOpenDialog().Title as string == "Pekerjaan sedang berjalan", "worker blocks restart with explanation");
+                FindOpenDialog().Hide(); await busy; active = null;
                 Passed(!allowClose && !restartRequested, "busy refusal keeps old app");
             }
             // Each busy flag is raised alone and reset straight away, so each check sees only its
@@ -135,8 +138,8 @@ internal sealed partial class MainWindow : Window
             // The draft reference is kept so the check after cancel compares by reference. A
             // rebuilt but equal draft would also count as unchanged only if ToolDraft defines
             // value equality.
-            var draft = toolDrafts["merge"]; var cancelPromise = RestartForUpdateAsync("20261001-110100-bbbbbbbb"); await PumpUiAsync();
-            var unsavedDialog = message!;
+            var draft = toolDrafts["merge"]; var cancelPromise = RestartApplication("20261001-110100-bbbbbbbb"); await PumpUiAsync();
+            var unsavedDialog = FindOpenDialog();
             Passed(AutomationProperties.GetName(unsavedDialog) == "Simpan perubahan dahulu" && unsavedDialog.DefaultButton == ContentDialogButton.Close, "unsaved requests return/save with cancel default");
             Passed(DialogDescendants(unsavedDialog).OfType<TextBlock>().Any(t => t.Text == "fixture.pdf") && unsavedDialog.PrimaryButtonText == "Tinjau & simpan" && unsavedDialog.CloseButtonText == "Nanti saja", "warning identifies actual work and distinct actions");
             var unsavedSizes = new[] { 1440, 820, 620 };
@@ -180,7 +183,7 @@ internal sealed partial class MainWindow : Window
             ShowLiveEditor(true); await liveEditor!.OpenAsync(editable); await PumpUiAsync();
             // allowClose is raised only for the duration of the restart call made by the inline
             // editor audit, then lowered again for the checks that follow.
-            await liveEditor.AuditRestartInlineAsync(Passed, async () => { allowClose = true; await RestartForUpdateAsync(GarnotiaBuild.Sha); allowClose = false; });
+            await liveEditor.AuditRestartInlineAsync(Passed, async () => { allowClose = true; await RestartApplication(RunningBuildLabel()); allowClose = false; });
             liveEditor.ReleaseFiles(); liveEditor = null; ShowSettings(); await PumpUiAsync(); toolDrafts.Clear();
 
             ShowPdfReader(); await pdfReader!.OpenAsync(auditDocument, ""); await PumpUiAsync();
@@ -206,13 +209,13 @@ internal sealed partial class MainWindow : Window
             workDialog.Hide(); await chosen; chosenWork.Review(); Passed(reviewed == "merge", "selected document review routes without saving or discarding");
             // restartRequested is preset to simulate a launch already in progress. The call must
             // return without opening a dialog or allowing close.
-            restartRequested = true; await RestartForUpdateAsync("20261001-110100-bbbbbbbb");
+            restartRequested = true; await RestartApplication("20261001-110100-bbbbbbbb");
             Passed(!messageOpen && !allowClose, "repeat request gate prevents second launch");
-            restartRequested = false; var missingLauncher = RestartForUpdateAsync("20261001-110100-bbbbbbbb"); await PumpUiAsync();
+            restartRequested = false; var missingLauncher = RestartApplication("20261001-110100-bbbbbbbb"); await PumpUiAsync();
             // The failure dialog can appear several UI turns after the call. This polls at most 20
             // pumps for the "Aplikasi tetap terbuka" title instead of failing on the first pump.
-            for (var span = 0; span < 20 && message!.Title as string != "Aplikasi tetap terbuka"; span++) { await PumpUiAsync(); }
-            Passed(message!.Title as string == "Aplikasi tetap terbuka" && !allowClose, "missing launcher fails without closing old instance"); message!.Hide();
+            for (var span = 0; span < 20 && FindOpenDialog().Title as string != "Aplikasi tetap terbuka"; span++) { await PumpUiAsync(); }
+            Passed(FindOpenDialog().Title as string == "Aplikasi tetap terbuka" && !allowClose, "missing launcher fails without closing old instance"); FindOpenDialog().Hide();
             await missingLauncher; Passed(!restartRequested && !allowClose, "failed preparation can be retried safely");
             report.Add("LIMIT Native renders use synthetic staged version and isolated preference/library paths. Physical Esc, mouse/touchpad and screen-reader UAT remain manual.");
         }

@@ -18,7 +18,7 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window
 {
-    private async Task RunWordPdfAuditAsync(string fixtures)
+    internal async Task RunWordPdfAuditAsync(string fixtures)
     {
         var audit = new WordAuditScope();
         audit.Owner = this;
@@ -80,7 +80,7 @@ internal sealed partial class MainWindow : Window
             var retained = files[0];
             var firstPick = await StorageFile.GetFileFromPathAsync(source);
             var secondPick = await StorageFile.GetFileFromPathAsync(source);
-            await AcceptWordInputsAsync([firstPick, secondPick]);
+            await AcceptWordDropAsync([firstPick, secondPick]);
             // Two picks of the same file must be refused as a whole. files keeps the earlier entry
             // by reference.
             audit.Check(files.Count == 1 && files[0] == retained, "multi-input rejection retains source");
@@ -262,6 +262,72 @@ internal sealed partial class MainWindow : Window
         {
             // The report is written on both the success and failure paths.
             File.WriteAllLines(Path.Combine(audit.directory, "audit.txt"), audit.report);
+        }
+    }
+
+    /// <summary>
+    /// Decodes a rendered page and returns the BGRA samples of its top (header) or bottom
+    /// (footer) band, scaled to 384 pixels wide, so two pages can be compared sample by sample.
+    /// </summary>
+    private static async Task<byte[]> ReadAuditRasterAsync(string path, bool header)
+    {
+        var file = await StorageFile.GetFileFromPathAsync(path);
+        using var stream = await file.OpenReadAsync();
+        var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
+        uint width = 384, height = (uint)Math.Round(decoder.PixelHeight * 384d / decoder.PixelWidth), band = height / 8;
+        var transform = new Windows.Graphics.Imaging.BitmapTransform { ScaledWidth = width, ScaledHeight = height, Bounds = new Windows.Graphics.Imaging.BitmapBounds { X = 0, Y = header ? 0 : height - band, Width = width, Height = band } };
+        var pixels = await decoder.GetPixelDataAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Ignore, transform, Windows.Graphics.Imaging.ExifOrientationMode.IgnoreExifOrientation, Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage);
+        return pixels.DetachPixelData();
+    }
+
+    private sealed partial class WordAuditScope
+    {
+        public MainWindow Owner = null!;
+        public string directory = "";
+        public List<string> report = [];
+        // Word process ids that were running before the audit started.
+        public HashSet<int> initialWord = [];
+
+        // The first failed check throws, so the catch reports it and the exit code stays 1.
+        internal void Check(bool ok, string label)
+        {
+            report.Add((ok ? "PASS " : "FAIL ") + label);
+            if (!ok) throw new InvalidOperationException(label);
+        }
+
+        internal Task CaptureAsync(string name) => Owner.CapturePngAsync(directory, name);
+    }
+
+    private sealed partial class WordAuditRunScope
+    {
+        public WordAuditScope Audit = null!;
+        public string final = "";
+        public bool previewLoaded;
+
+        internal async Task OnReadPreviewAsync(PdfReaderView reader)
+        {
+            await reader.WaitLoadedAsync();
+            previewLoaded = reader.ReaderSource == final;
+        }
+    }
+
+    private sealed class CancelDuringScope
+    {
+        public CancellationTokenSource? cancelDuring;
+    }
+
+    private sealed class CancelObserverScope
+    {
+        public CancelDuringScope Scope = null!;
+        public bool observed;
+
+        // Cancels once the worker reports that Word has opened the document, so the cancel lands
+        // while the conversion is in flight.
+        internal void OnProgress(string stage)
+        {
+            if (stage != "Dokumen terbuka secara read-only…") return;
+            observed = true;
+            Scope.cancelDuring?.Cancel();
         }
     }
 }

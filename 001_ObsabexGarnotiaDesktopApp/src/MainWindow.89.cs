@@ -62,6 +62,11 @@ sealed partial class MainWindow:Window
         }
         finally{checkingUpdate=false;}
     }
+    /// <summary>
+    /// Release versions start with a yyyyMMdd-HHmmss stamp, so ordinal order is time order; on a
+    /// tie the offline candidate is kept.
+    /// </summary>
+    static bool Newer((LocalAppUpdate.Release release,LocalAppUpdate.Manifest manifest,string source) shared,(LocalAppUpdate.Release release,LocalAppUpdate.Manifest manifest,string source) offline)=>string.CompareOrdinal(shared.release.Version,offline.release.Version)>0;
     async Task ChooseFolderAsync()
     {
         try

@@ -37,7 +37,7 @@ internal sealed partial class MainWindow : Window
         heading.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         heading.ColumnDefinitions.Add(new ColumnDefinition());
         heading.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        FontIcon fileIcon = HistoryIcon("file-text", 22); heading.Children.Add(fileIcon);
+        Image fileIcon = HistoryIcon("file-text", 22); heading.Children.Add(fileIcon);
         TextBlock name = HistoryText(Path.GetFileName(path), 13, true); name.MaxLines = 1; name.TextTrimming = TextTrimming.CharacterEllipsis;
         ToolTipService.SetToolTip(name, Path.GetFileName(path));
         StackPanel nameFile = new() { Spacing = 3, VerticalAlignment = VerticalAlignment.Center };
@@ -46,30 +46,47 @@ internal sealed partial class MainWindow : Window
         ResponsiveWrapPanel tools = new() { Spacing = 2 };
         Button toolsButton = HistoryButton("wrench", "Gunakan alat", true); toolsButton.Click += (_, _) => OpenSelectedTools(); tools.Children.Add(toolsButton);
         tools.Children.Add(new Border { Width = 1, Height = 20, Background = Brush(220,227,235), Margin = new Thickness(4,0,4,0) });
-        Button browserButton = HistoryButton("file-text", "Buka di Pembaca PDF"); browserButton.Click += (_, _) => OpenPdfReader(path); tools.Children.Add(browserButton);
-        Button folderButton = HistoryButton("folder", "Buka folder hasil"); folderButton.Click += (_, _) => OpenFolder(path); tools.Children.Add(folderButton);
-        Button expand = HistoryButton("maximize2", "Perluas preview"); expand.Click += (_, _) => OpenPreviewWindow(pdf, path, size); tools.Children.Add(expand);
+        Button browserButton = HistoryButton("file-text", "Buka di Pembaca PDF"); browserButton.Click += async (_, _) => await OpenPdfReaderAsync(path); tools.Children.Add(browserButton);
+        Button folderButton = HistoryButton("folder", "Buka folder hasil"); folderButton.Click += async (_, _) => await OpenHistoryFolderAsync(path); tools.Children.Add(folderButton);
+        // Expanding hides the document list (ResizeHistoryPanels reads historyExpanded); the same
+        // button then shows the list again.
+        Button expand = HistoryButton("maximize2", "Perluas preview"); expand.Click += (_, _) =>
+        {
+            historyExpanded = !historyExpanded; resizeHistory?.Invoke();
+            var label = historyExpanded ? "Tampilkan daftar dokumen" : "Perluas preview";
+            AutomationProperties.SetName(expand, label); ToolTipService.SetToolTip(expand, label);
+        };
+        tools.Children.Add(expand);
         Button close = HistoryButton("x", "Tutup preview"); close.Click += (_, _) => CloseHistoryPreview(); tools.Children.Add(close);
         Grid.SetColumn(tools, 2); heading.Children.Add(tools);
         ResponsiveLayout.Header(heading, nameFile, tools, 440, null);
         page.Children.Add(heading);
         // Below 440 pixels wide the heading stacks the name above the toolbar and lets the name
         // wrap to two lines; above that, it returns to one row.
-        heading.SizeChanged += (_, _) => { bool small = heading.ActualWidth < 440; nameFile.Margin = small ? new Thickness(0, 0, 0, 8) : new Thickness(0); nameFile.Width = small ? double.NaN : 420; Grid.SetColumn(nameFile, small ? 0 : 1); Grid.SetColumn(tools, small ? 0 : 2); Grid.SetRow(nameFile, small ? 0 : 1); Grid.SetRow(tools, small ? 1 : historyMode == HistoryView.Preview ? 1 : 0); Grid.SetColumnSpan(tools, small ? 2 : 1); name.MaxLines = small ? 2 : 1; };
+        heading.SizeChanged += (_, _) => { bool small = heading.ActualWidth < 440; nameFile.Margin = small ? new Thickness(0, 0, 0, 8) : new Thickness(0); nameFile.Width = small ? double.NaN : 420; Grid.SetColumn(nameFile, small ? 0 : 1); Grid.SetColumn(tools, small ? 0 : 2); Grid.SetRow(nameFile, small ? 0 : 1); Grid.SetRow(tools, 1); Grid.SetColumnSpan(tools, small ? 2 : 1); name.MaxLines = small ? 2 : 1; };
         PdfReaderView reader = new(this, true); historyReadingView = reader;
         historyReaderViewport = reader.ReadingViewport;
-        reader.PageSelected = img =>
-        {
-            // Casting to uint makes a negative page wrap to a large value, so one comparison
-            // rejects both negative and past-the-end pages before viewedPage is updated.
-            if (historyText is not null && unchecked((uint)reader.CurrentPage) < historyText.PageCount) viewedPage = reader.CurrentPage;
-            selectedHistory = null; UpdateHistorySelection(); SetHistoryToolbar(HistoryView.Preview);
-        };
+        // historyReaderImage follows the page the reader selects.
+        reader.PageSelected = img => { historyReaderImage = img; UpdateHistorySelection(); };
         Grid.SetRow(reader.View, 1); page.Children.Add(reader.View);
         historyGoToPage = pageNumber => reader.NavigateAsync(pageNumber);
         disposeHistoryReader = () => reader.Dispose();
-        // Rendering starts without being awaited; the task is kept in historyReaderRender.
-        historyReaderRender = RenderHistoryReaderAsync(path, pdf, true);
+        // Rendering starts without being awaited; the task is kept in historyReaderRender. The
+        // reader attaches the document once its view has loaded.
+        historyReaderRender = RenderHistoryReaderAsync();
+        async Task RenderHistoryReaderAsync() { await reader.WaitLoadedAsync(); await reader.AttachAsync(pdf, path, size); }
+    }
+
+    /// <summary>
+    /// "Gunakan alat" from the history preview: the previewed document becomes the one chosen home
+    /// document, and the document home opens to pick a job for it.
+    /// </summary>
+    void OpenSelectedTools()
+    {
+        if (historySelectedPath is null || active is not null || importing) return;
+        if (!homeFiles.Contains(historySelectedPath)) homeFiles.Add(historySelectedPath);
+        chosenFiles.Clear(); chosenFiles.Add(historySelectedPath);
+        BuildDocumentHome();
     }
 
     void ShowJpgProgress()

@@ -18,9 +18,9 @@ internal sealed partial class MainWindow : Window {
     /// rendering.
     /// </summary>
     internal async Task SettleLayoutAsync() {
-      dmn.root.UpdateLayout();
+      owner.root.UpdateLayout();
       await Task.Delay(200);
-      dmn.root.UpdateLayout();
+      owner.root.UpdateLayout();
     }
 
     internal async Task CaptureElementAsync(UIElement element, string name) {
@@ -46,7 +46,7 @@ internal sealed partial class MainWindow : Window {
     /// First throws if no ContentDialog is open. Prepend also checks the popup's own child.
     /// </summary>
     internal ContentDialog OpenDialog() =>
-      VisualTreeHelper.GetOpenPopupsForXamlRoot(dmn.root.XamlRoot)
+      VisualTreeHelper.GetOpenPopupsForXamlRoot(owner.root.XamlRoot)
         .SelectMany(popup => Descendants(popup.Child).Prepend((DependencyObject)popup.Child))
         .OfType<ContentDialog>()
         .First();
@@ -58,21 +58,21 @@ internal sealed partial class MainWindow : Window {
     }
 
     internal async Task OpenMergeAsync(string name, bool missing = false) {
-      dmn.openingEmptyInput = true;
+      owner.openingEmptyInput = true;
       // The flag is set only while ShowTool runs and is cleared even if ShowTool throws.
-      try { dmn.ShowTool(tool); } finally { dmn.openingEmptyInput = false; }
-      dmn.folder = output;
-      IStorageItem first = await StorageFile.GetFileFromPathAsync(a);
-      StorageFile second = await StorageFile.GetFileFromPathAsync(b);
-      await dmn.AcceptMergeFilesAsync([first, second]);
+      try { owner.ShowTool(tool); } finally { owner.openingEmptyInput = false; }
+      owner.folder = output;
+      IStorageItem first = await StorageFile.GetFileFromPathAsync(firstPath);
+      StorageFile second = await StorageFile.GetFileFromPathAsync(secondPath);
+      await owner.AcceptMergeFilesAsync([first, second]);
       // The swap happens after AcceptMergeFilesAsync, so acceptance only ever sees the two real
       // files. Afterwards the list holds the first file plus a path to missing.pdf in the output
       // folder.
       if (missing) {
-        dmn.files.Remove(b);
-        dmn.files.Add(Path.Combine(output, "missing.pdf"));
+        owner.files.Remove(secondPath);
+        owner.files.Add(Path.Combine(output, "missing.pdf"));
       }
-      dmn.outputName.Text = name;
+      owner.outputName.Text = name;
       await SettleLayoutAsync();
     }
   }

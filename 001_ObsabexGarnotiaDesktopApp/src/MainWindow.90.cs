@@ -7,7 +7,7 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window
 {
-    private async Task Run()
+    private async Task ExecuteAsync()
     {
         // Returns while a job is running, because active holds its cancellation source until the
         // finally block clears it, or when no tool is selected.
@@ -46,7 +46,7 @@ internal sealed partial class MainWindow : Window
         if (selected.Id == "pdf-jpg") ShowJpgProgress();
         try
         {
-            reply = selected.Id == "pdf-jpg" ? await ExportJpgAsync(request, cancellation.Token) : selected.Id == "word-pdf" ? await WordPdfClient.RunAsync(request, cancellation.Token, new Progress<string>(label => status.Text = label)) : selected.Id == "images" ? await ExportImagesWithQualityAsync(request, cancellation.Token) : await WorkerClient.RunAsync(request, cancellation.Token);
+            reply = selected.Id == "pdf-jpg" ? await RunJpgExportAsync(request, cancellation.Token) : selected.Id == "word-pdf" ? await WordPdfClient.RunAsync(request, cancellation.Token, new Progress<string>(label => status.Text = label)) : selected.Id == "images" ? await ConvertImageWithQualityAsync(request, cancellation.Token) : await WorkerClient.RunAsync(request, cancellation.Token);
             // Size is shown in KB with one decimal in invariant culture, so 1536 bytes becomes
             // "1.5 KB".
             status.Text = reply.Success ? string.Create(CultureInfo.InvariantCulture, $"{reply.Message}\n{reply.Pages} halaman • {reply.Bytes / 1024.0:N1} KB\nTersimpan: {(selected.Id == "pdf-jpg" ? jpgResultFile : target!)}") : reply.Message;

@@ -78,7 +78,7 @@ internal sealed partial class MainWindow : Window
             // A single mismatched document blocks the tool. An empty selection passes and opens
             // the tool without documents.
             if (selectedDocuments.Any(path => images
-                ? !ImageAssetService.IsImage(path)
+                ? System.IO.Path.GetExtension(path).ToLowerInvariant() is not (".jpg" or ".jpeg" or ".png")
                 : !string.Equals(System.IO.Path.GetExtension(path), ".pdf", StringComparison.OrdinalIgnoreCase)))
             {
                 await MenuMessageAsync("Jenis dokumen tidak sesuai",

@@ -22,7 +22,12 @@ using Windows.Storage.Streams;
 using Windows.Storage;
 
 namespace Obsabex.Garnotia.Desktop.App;
-sealed partial class MainWindow:Window{async Task LoadExtractPreviewAsync()
+sealed partial class MainWindow:Window{
+/// <summary>
+/// Render width of a page tile's preview, as for the other page previews (PreviewPageHandler).
+/// </summary>
+const uint PreviewWidth=240;
+async Task LoadExtractPreviewAsync()
 {
 	// Only the remove view builds its grid, and only while no operation is active.
 	if(selected?.Id!="extract" || sourcePreviewHost?.IsLoaded!=true || active is not null)return;
@@ -68,15 +73,14 @@ sealed partial class MainWindow:Window{async Task LoadExtractPreviewAsync()
 			{
 				// The predicate lets the render give up once this generation is stale. On success
 				// only the caption changes.
-				if(await image.TryLoadAsync(currentPath,currentPassword,PreviewWidth,()=>run!=extractGeneration || selected?.Id!="extract" || !host.IsLoaded)){info.Text="Preview halaman";return;}
+				if(await RenderPreviewAsync(currentPath,(uint)(pageNumber-1),image,info,PreviewWidth,currentPassword,()=>!(run!=extractGeneration || selected?.Id!="extract" || !host.IsLoaded))>0&&image.Source is not null){info.Text="Preview halaman";return;}
 				if(run==extractGeneration && selected?.Id=="extract" && host.IsLoaded)
 				{
 					extractLoading=false;info.Text="Preview gagal · model PDF tetap berfungsi";
 				}
 			};image.Loaded+=loadPreview;
-			// Outside combine mode only one page can be picked: clicking another tile while one is
-			// selected does nothing. Clicking a selected tile always removes it first.
-			tile.Click+=(_,_)=>{var s=extractSelection;var token=new PageToken(currentPath,pageNumber);if(!s.Remove(token)){if(!pdfCombineMode && s.Count>0)return;s.Add(token);}ApplyExtractText();};
+			// A click toggles the page in the selection and writes the selection back to the text.
+			tile.Click+=ToggleExtractPageHandler(pageNumber);
 			extractTiles.Add((tile,image,check));grid.Items.Add(tile);
 		}
 		extractLoading=false;ApplyExtractText();
@@ -117,7 +121,7 @@ async Task LoadRemovePreviewAsync()
 				// Loaded can fire again when the tile re-enters the tree, so each page renders at
 				// most once.
 				if(rendered)return;rendered=true;
-				if(await image.TryLoadAsync(currentPath,currentPassword,PreviewWidth,()=>run!=removeGeneration || selected?.Id!="remove" || !host.IsLoaded)){info.Text="Preview halaman";return;}
+				if(await RenderPreviewAsync(currentPath,(uint)(pageNumber-1),image,info,PreviewWidth,currentPassword,()=>!(run!=removeGeneration || selected?.Id!="remove" || !host.IsLoaded))>0&&image.Source is not null){info.Text="Preview halaman";return;}
 				if(run==removeGeneration && selected?.Id=="remove" && host.IsLoaded){removeLoading=false;info.Text="Preview gagal · model PDF tetap berfungsi";}
 			};
 			var mark=new TextBlock{Text="\uE74D",FontFamily=new("Segoe MDL2 Assets"),FontSize=20,Margin=new(6),Foreground=Brush(210,35,42),HorizontalAlignment=HorizontalAlignment.Right,VerticalAlignment=VerticalAlignment.Top,Visibility=Visibility.Collapsed,IsHitTestVisible=false};
@@ -126,7 +130,7 @@ async Task LoadRemovePreviewAsync()
 			var content=new StackPanel{Spacing=8,Width=170};content.Children.Add(mediaGrid);var label=Copy(number.ToString(CultureInfo.InvariantCulture),13);label.HorizontalAlignment=HorizontalAlignment.Center;content.Children.Add(label);var tile=new ToggleButton{Content=content,Padding=new(10),Margin=new(4),BorderThickness=new(2),CornerRadius=new(8),Background=Brush(255,255,255)};
 			tile.Click+=(_,_)=>
 			{
-				var s=removeSelection;var token=new PageToken(currentPath,pageNumber);
+				var s=removeSelection;var token=pageNumber;
 				// Set.Add returns false for a page already marked, which turns the click into an
 				// unmark.
 				if(!s.Add(token))s.Remove(token);
@@ -135,7 +139,7 @@ async Task LoadRemovePreviewAsync()
 			ToolTipService.SetToolTip(tile,$"Halaman {pageNumber} · Klik untuk tandai / batalkan hapus");
 			// The delete icon appears only on hover or focus, and never over a page that is
 			// already marked.
-			tile.PointerEntered+=(_,_)=>mark.Visibility=removeSelection.Contains(new(currentPath,pageNumber))?Visibility.Collapsed:Visibility.Visible;tile.PointerExited+=(_,_)=>mark.Visibility=Visibility.Collapsed;tile.GotFocus+=(_,_)=>mark.Visibility=removeSelection.Contains(new(currentPath,pageNumber))?Visibility.Collapsed:Visibility.Visible;tile.LostFocus+=(_,_)=>mark.Visibility=Visibility.Collapsed;
+			tile.PointerEntered+=(_,_)=>mark.Visibility=removeSelection.Contains(pageNumber)?Visibility.Collapsed:Visibility.Visible;tile.PointerExited+=(_,_)=>mark.Visibility=Visibility.Collapsed;tile.GotFocus+=(_,_)=>mark.Visibility=removeSelection.Contains(pageNumber)?Visibility.Collapsed:Visibility.Visible;tile.LostFocus+=(_,_)=>mark.Visibility=Visibility.Collapsed;
 			removeTiles.Add((tile,image,mark,overlay));grid.Items.Add(tile);
 		}
 		removeLoading=false;ApplyRemoveText();

@@ -36,7 +36,7 @@ using WinRT.Interop;
 namespace Obsabex.Garnotia.Desktop.App;
 internal sealed partial class MainWindow : Window
 {
-    private async Task RenderSplitPreviewAsync()
+    private async Task RefreshSplitSourceAsync()
     {
         if (this.selected?.Id != "split" || this.sourcePreviewHost == null || this.active is not null) return;
         // Each call takes a new generation, so an older call still awaiting the load sees a
@@ -126,7 +126,7 @@ internal sealed partial class MainWindow : Window
                     // Cache the expensive PDF backend object by Storage
                     // version; a changed DateModified or size reloads it.
                     if (!PreviewDocuments.TryGetValue(path, out var cached)
-                        || cached.DateModified != source.DateModified
+                        || cached.Modified != source.DateModified
                         || cached.Size != source.Size)
                     {
                         var loaded = await PdfDocument.LoadFromFileAsync(file);

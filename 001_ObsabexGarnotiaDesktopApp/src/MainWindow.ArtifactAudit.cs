@@ -49,6 +49,23 @@ internal sealed partial class MainWindow : Window
         }
     }
 
+    private readonly Dictionary<string, Style> plainDynamicButtonStyles = [];
+
+    /// <summary>
+    /// A plain Button style named by the button's text. The same text always gives the same Style,
+    /// so a button can be matched by comparing its Style.
+    /// </summary>
+    private Style GetPlainDynamicButtonStyle(string text)
+    {
+        if (!plainDynamicButtonStyles.TryGetValue(text, out var style))
+        {
+            style = new Style(typeof(Button));
+            style.Setters.Add(new Setter(Microsoft.UI.Xaml.Automation.AutomationProperties.NameProperty, text));
+            plainDynamicButtonStyles[text] = style;
+        }
+        return style;
+    }
+
     private sealed class BoundsAudit(MainWindow owner, string output)
     {
         public readonly List<string> Report = [];

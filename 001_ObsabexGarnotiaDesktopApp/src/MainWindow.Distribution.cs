@@ -13,6 +13,11 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 {
     sealed partial class fx {
     internal sealed partial class ady : IAsyncStateMachine {
+    public int lyo;
+    public TaskAwaiter lzd;
+    public AsyncTaskMethodBuilder lyp;
+    public fx lyq = null!;
+    public string name = null!;
     /// <summary>
     /// Resumes after the snapshot await when lyo is 0; any other value starts it. lyo becomes -2
     /// once finished, whether it succeeded or failed.
@@ -47,12 +52,12 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     }
 
     async Task SaveSnapshotAsync() {
-      lyq.dom.root.UpdateLayout();
+      lyq.window.root.UpdateLayout();
       // Layout runs again after the delay so the render captures the settled tree.
       await Task.Delay(250);
-      lyq.dom.root.UpdateLayout();
+      lyq.window.root.UpdateLayout();
       var bitmap = new RenderTargetBitmap();
-      await bitmap.RenderAsync(lyq.dom.root);
+      await bitmap.RenderAsync(lyq.window.root);
       var folder = await StorageFolder.GetFolderFromPathAsync(lyq.output);
       // A repeated name overwrites the earlier PNG.
       var file = await folder.CreateFileAsync(name + ".png", CreationCollisionOption.ReplaceExisting);

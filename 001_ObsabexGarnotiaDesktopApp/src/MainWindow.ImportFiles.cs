@@ -50,7 +50,7 @@ sealed partial class MainWindow : Window
             messageOpen = true;
             try
             {
-                if (await ShowOrganizerTransferConfirmationAsync() != ContentDialogResult.Primary) return;
+                if (await ShowOrganizerTransferConfirmation() != ContentDialogResult.Primary) return;
             }
             finally
             { messageOpen = false; }

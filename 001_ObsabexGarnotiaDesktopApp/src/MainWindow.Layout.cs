@@ -37,7 +37,7 @@ internal sealed partial class MainWindow
         outputName.Visibility = Visibility.Visible; openResult.Visibility = Visibility.Collapsed; progress.Visibility = Visibility.Collapsed;
         BuildOrganizerDesign();
         // The source files are loaded after the empty grid is drawn, and the call is not awaited.
-        RefreshPageGrid(); LayoutCards(); _ = AddOrganizerSourcesAsync();
+        RefreshPageGrid(); LayoutCards(); _ = ImportChosenFilesAsync();
     }
 
     private void SaveLayout()
@@ -64,6 +64,17 @@ internal sealed partial class MainWindow
         destination.Push(pageLayout.ToArray());
         pageLayout.Clear(); pageLayout.AddRange(source.Pop());
         RefreshPageGrid();
+    }
+    /// <summary>
+    /// A card's own button, menu item or key acts on that page alone, through the same path as a
+    /// page selection.
+    /// </summary>
+    private void ActOnOrganizerCard(long id, string operation)
+    {
+        int index = pageLayout.FindIndex(p => p.Id == id);
+        if (index < 0) return;
+        chosenPages.Clear(); chosenPages.Add(index);
+        ChangeLayout(operation);
     }
     private void ChangeLayout(string operation)
     {
@@ -130,9 +141,9 @@ internal sealed partial class MainWindow
         emptyPanel = new Border { Child = content, MaxWidth = 850, HorizontalAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(32), Margin = new Thickness(0, 28, 0, 12), CornerRadius = new CornerRadius(20), Background = Brush(240, 247, 255), BorderBrush = Brush(153, 190, 240), BorderThickness = new Thickness(1), AllowDrop = true };
         // Only drags that carry files are accepted, as a copy.
         emptyPanel.DragOver += (_, e) => e.AcceptedOperation = e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems) ? Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy : Windows.ApplicationModel.DataTransfer.DataPackageOperation.None;
-        // Every dropped item is tried by its path. Items that cannot be used are left to
-        // TryChooseFileAsync.
-        emptyPanel.Drop += async (_, e) => { if (!e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems) || await e.DataView.GetStorageItemsAsync() is not { } items) return; foreach (var item in items) await TryChooseFileAsync(item.Path); };
+        // The dropped items go to the same acceptance as a paste; items the tool cannot use are
+        // left out there.
+        emptyPanel.Drop += async (_, e) => { if (!e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems) || await e.DataView.GetStorageItemsAsync() is not { } items) return; await AcceptEmptyInputsAsync(items); };
         body.Children.Add(emptyPanel);
         body.Children.Add(new TextBlock { Text = "File asli tidak diubah · Versi pengembangan · Gunakan salinan dokumen uji", TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, FontSize = 12 });
     }

@@ -1,6 +1,8 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Windows.ApplicationModel.DataTransfer;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
 
 namespace Obsabex.Garnotia.Desktop.App;
 
@@ -83,5 +85,23 @@ internal sealed partial class MainWindow
             async () => await PickOrganizerAsync(),
             () => RestoreLayout(false),
             () => RestoreLayout(true));
+    }
+
+    /// <summary>
+    /// Picks PDFs and adds them to the organizer through the same path as a drop.
+    /// </summary>
+    private async Task PickOrganizerAsync()
+    {
+        if (active != null || importing) return;
+        try
+        {
+            FileOpenPicker picker = new();
+            // A desktop WinUI picker needs the window handle before it is shown.
+            InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+            picker.FileTypeFilter.Add(".pdf");
+            var picked = await picker.PickMultipleFilesAsync();
+            if (picked.Count > 0) await AcceptOrganizerFilesAsync(picked);
+        }
+        catch (Exception) { status.Text = "Pemilih file tidak dapat dibuka."; }
     }
 }

@@ -26,13 +26,14 @@ internal sealed partial class MainWindow
     private async Task AuditOrganizerReturnKeysAsync(string output, Action<bool, string> check)
     {
         var trace = new List<string> { "CLASS native programmatic event-sequence integration; not physical hold/OS routing" }; var tracePath = Path.Combine(output, "organizer-return-keys.txt");
+        // The trace log, the dispatcher drain and the PDF hashes live in the MergeClose* scopes
+        // (60.cs); each case gets its own MergeCloseDialogProbe.
+        var log = new MergeCloseTrace { trace = trace, tracePath = tracePath, audit = new MergeCloseAudit { check = check, window = this, output = output } };
         var originalSecret = password.Password;
         // Each undo and redo entry is copied, so the audit's rotate and saves can be rolled back
         // in the finally block.
         var originalUndo = layoutUndo.Select(entry => entry.ToArray()).ToArray();
         var originalRedo = layoutRedo.Select(entry => entry.ToArray()).ToArray();
-        MergeCloseDialogView? liveView = null;
-        Task? liveClose = null;
         try
         {
             // Rotate and then restore so the fixture check below finds undo and redo entries and a
@@ -45,51 +46,38 @@ internal sealed partial class MainWindow
             string[] cases = { "K01", "K02", "K03", "K04", "K05-one", "K05-two", "K06-one", "K06-two", "K07-other", "K07-same", "K08", "K09", "K10" };
             foreach (var id in cases)
             {
-                var prefix = "OUI07-" + id;
-                var layout = pageLayout.ToArray();
-                var sources = organizerSources.ToArray();
-                var undo = layoutUndo.Select(entry => entry.ToArray()).ToArray();
-                var redo = layoutRedo.Select(entry => entry.ToArray()).ToArray();
-                var secret = password.Password;
-                var tool = selected;
-                var name = outputName.Text;
-                var destination = folder;
-                var result = resultPath;
-                var checkpoint = restartSavedLayout;
-                var pdfs = SerializedPdfs();
-                var closedCount = 0;
-                var openedCount = 0;
-                var downCalls = 0;
-                var upCalls = 0;
-                // Continuations run asynchronously so TrySetResult inside the open hook does not
-                // resume this audit inline within the dialog's opening code.
-                var opened = new TaskCompletionSource<MergeCloseDialogView>(TaskCreationOptions.RunContinuationsAsynchronously);
-                auditOrganizerCloseOpened = view =>
+                // The probe records everything the case must leave unchanged: layout, sources,
+                // undo and redo copies, password, tool, name, folder, result, checkpoint and PDF
+                // hashes. Its opened task continues asynchronously so TrySetResult inside the open
+                // hook does not resume this audit inline within the dialog's opening code.
+                var probe = new MergeCloseDialogProbe
                 {
-                    openedCount++;
-                    view.Dialog.Closed += delegate { closedCount++; };
-                    view.OrganizerKeyDown = () => downCalls++;
-                    view.OrganizerKeyUp = () => upCalls++;
-                    opened.TrySetResult(view);
+                    prefix = "OUI07-" + id, layout = pageLayout.ToArray(), sources = organizerSources.ToArray(),
+                    undo = layoutUndo.Select(entry => entry.ToArray()).ToArray(), redo = layoutRedo.Select(entry => entry.ToArray()).ToArray(),
+                    secret = password.Password, tool = selected, name = outputName.Text, destination = folder, result = resultPath,
+                    checkpoint = restartSavedLayout, pdfs = log.audit.HashPdfs(), log = log,
+                    opened = new TaskCompletionSource<MergeCloseDialogView>(TaskCreationOptions.RunContinuationsAsynchronously)
                 };
+                var prefix = probe.prefix;
+                auditOrganizerCloseOpened = probe.OnOpened;
                 // The close is started but not awaited; the dialog must open while it is still
                 // pending.
-                liveClose = CloseDocumentsAsync();
+                log.liveClose = CloseDocumentsAsync();
                 // A dialog that never opens fails with a timeout after 5 seconds instead of
                 // hanging the audit.
-                MergeCloseDialogView current = await opened.Task.WaitAsync(TimeSpan.FromSeconds(5));
-                await DrainDispatcherAsync();
-                Trace(prefix + " opened barrier");
+                MergeCloseDialogView current = probe.current = await probe.opened.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                await log.audit.WaitForDispatcherAsync();
+                probe.WriteState("opened barrier");
                 // Layout, a 250 ms pause, layout again and a drain let the dialog settle before
                 // focus is checked.
                 root.UpdateLayout();
                 await Task.Delay(250);
                 root.UpdateLayout();
-                await DrainDispatcherAsync();
-                Trace(prefix + " settled");
+                await log.audit.WaitForDispatcherAsync();
+                probe.WriteState("settled");
                 // The dialog must have no default button and focus on Return, so Enter cannot pick
                 // Save or Discard.
-                check(openedCount == 1 && ProcessExists() && !liveClose.IsCompleted && messageOpen
+                check(probe.openedCount == 1 && probe.DialogPopupOpen() && !log.liveClose.IsCompleted && messageOpen
                     && current.Dialog.DefaultButton == ContentDialogButton.None
                     && FocusManager.GetFocusedElement(root.XamlRoot) == current.Return,
                     prefix + " actual lifecycle ShowAsync opened once with safe focus");
@@ -99,76 +87,76 @@ internal sealed partial class MainWindow
                     case "K01": case "K02":
                         var key = id == "K01" ? VirtualKey.Enter : VirtualKey.Escape;
                         // Four key-downs stand in for auto-repeat before a single release.
-                        current.InvokeOrganizerKey(true, key, true); current.InvokeOrganizerKey(true, key, true); current.InvokeOrganizerKey(true, key, true); current.InvokeOrganizerKey(true, key, true);
-                        await DrainDispatcherAsync("repeated down");
-                        current.InvokeOrganizerKey(false, key, true);
+                        probe.SendKey(true, key, true); probe.SendKey(true, key, true); probe.SendKey(true, key, true); probe.SendKey(true, key, true);
+                        await probe.CheckDialogHeldAsync("repeated down");
+                        probe.SendKey(false, key, true);
                         break;
                     case "K03": case "K04":
-                        current.InvokeOrganizerKey(true, VirtualKey.Enter, true); current.InvokeOrganizerKey(true, VirtualKey.Escape, true);
+                        probe.SendKey(true, VirtualKey.Enter, true); probe.SendKey(true, VirtualKey.Escape, true);
                         var first = id == "K03" ? VirtualKey.Enter : VirtualKey.Escape;
                         var last = id == "K03" ? VirtualKey.Escape : VirtualKey.Enter;
-                        current.InvokeOrganizerKey(false, first, true);
-                        await DrainDispatcherAsync("first release");
-                        current.InvokeOrganizerKey(false, last, true);
+                        probe.SendKey(false, first, true);
+                        await probe.CheckDialogHeldAsync("first release");
+                        probe.SendKey(false, last, true);
                         break;
                     case "K05-one": case "K05-two": case "K06-one": case "K06-two":
-                        current.InvokeOrganizerKey(true, VirtualKey.Enter, true);
-                        if (id.EndsWith("two", StringComparison.Ordinal)) current.InvokeOrganizerKey(true, VirtualKey.Escape, true);
-                        InvokeAutomation(id.StartsWith("K05", StringComparison.Ordinal) ? current.Save : current.Discard);
-                        Write(prefix + " invoke actual " + (id.StartsWith("K05", StringComparison.Ordinal) ? "Save" : "Discard"));
-                        await DrainDispatcherAsync("button while held");
-                        current.InvokeOrganizerKey(false, VirtualKey.Enter, true);
+                        probe.SendKey(true, VirtualKey.Enter, true);
+                        if (id.EndsWith("two", StringComparison.Ordinal)) probe.SendKey(true, VirtualKey.Escape, true);
+                        InvokeButton(id.StartsWith("K05", StringComparison.Ordinal) ? current.Save : current.Discard);
+                        log.Write(prefix + " invoke actual " + (id.StartsWith("K05", StringComparison.Ordinal) ? "Save" : "Discard"));
+                        await probe.CheckDialogHeldAsync("button while held");
+                        probe.SendKey(false, VirtualKey.Enter, true);
                         if (id.EndsWith("two", StringComparison.Ordinal))
                         {
-                            await DrainDispatcherAsync("button first release");
-                            current.InvokeOrganizerKey(false, VirtualKey.Escape, true);
+                            await probe.CheckDialogHeldAsync("button first release");
+                            probe.SendKey(false, VirtualKey.Escape, true);
                         }
                         break;
                     case "K07-other": case "K07-same":
-                        current.InvokeOrganizerKey(true, VirtualKey.Enter, true); current.InvokeOrganizerKey(false, VirtualKey.Enter, true);
+                        probe.SendKey(true, VirtualKey.Enter, true); probe.SendKey(false, VirtualKey.Enter, true);
                         var again = id == "K07-other" ? VirtualKey.Escape : VirtualKey.Enter;
-                        current.InvokeOrganizerKey(true, again, true); await DrainDispatcherAsync("queued close suppressed by new down"); current.InvokeOrganizerKey(false, again, true);
+                        probe.SendKey(true, again, true); await probe.CheckDialogHeldAsync("queued close suppressed by new down"); probe.SendKey(false, again, true);
                         break;
                     case "K08":
                         // The last argument false marks A as a key other than Enter or Escape;
                         // neither it nor releases without a prior press may close the dialog, so
                         // the Return button closes it.
-                        current.InvokeOrganizerKey(true, VirtualKey.A, false); current.InvokeOrganizerKey(false, VirtualKey.A, false);
-                        current.InvokeOrganizerKey(false, VirtualKey.Enter, true); current.InvokeOrganizerKey(false, VirtualKey.Escape, true);
-                        await DrainDispatcherAsync("unknown and fresh up without down"); InvokeAutomation(current.Return); break;
+                        probe.SendKey(true, VirtualKey.A, false); probe.SendKey(false, VirtualKey.A, false);
+                        probe.SendKey(false, VirtualKey.Enter, true); probe.SendKey(false, VirtualKey.Escape, true);
+                        await probe.CheckDialogHeldAsync("unknown and fresh up without down"); InvokeButton(current.Return); break;
                     case "K09":
-                        current.InvokeOrganizerKey(true, VirtualKey.Enter, true); await DrainDispatcherAsync("before duplicate release"); current.InvokeOrganizerKey(false, VirtualKey.Enter, true); current.InvokeOrganizerKey(false, VirtualKey.Enter, true); current.InvokeOrganizerKey(false, VirtualKey.Escape, true); break;
+                        probe.SendKey(true, VirtualKey.Enter, true); await probe.CheckDialogHeldAsync("before duplicate release"); probe.SendKey(false, VirtualKey.Enter, true); probe.SendKey(false, VirtualKey.Enter, true); probe.SendKey(false, VirtualKey.Escape, true); break;
                     case "K10":
-                        current.InvokeOrganizerKey(false, VirtualKey.Enter, true);
-                        current.InvokeOrganizerKey(false, VirtualKey.Escape, true);
-                        await DrainDispatcherAsync("fresh dialog has no previous return request");
-                        InvokeAutomation(current.Return);
+                        probe.SendKey(false, VirtualKey.Enter, true);
+                        probe.SendKey(false, VirtualKey.Escape, true);
+                        await probe.CheckDialogHeldAsync("fresh dialog has no previous return request");
+                        InvokeButton(current.Return);
                         break;
                 }
-                await DrainDispatcherAsync();
-                await liveClose.WaitAsync(TimeSpan.FromSeconds(5));
-                await DrainDispatcherAsync();
+                await log.audit.WaitForDispatcherAsync();
+                await log.liveClose.WaitAsync(TimeSpan.FromSeconds(5));
+                await log.audit.WaitForDispatcherAsync();
                 // Every case must end with exactly one close whose result is None and with both
                 // key callbacks cleared.
-                check(current.Result == ContentDialogResult.None && closedCount == 1 && !ProcessExists()
+                check(current.Result == ContentDialogResult.None && probe.closedCount == 1 && !probe.DialogPopupOpen()
                     && !messageOpen && current.OrganizerKeyDown is null && current.OrganizerKeyUp is null,
                     prefix + " exactly one None close completes lifecycle and clears callback references");
-                Trace(prefix + " after close");
-                Write(prefix + " complete downCalls=" + downCalls + " upCalls=" + upCalls + " result=" + current.Result);
+                probe.WriteState("after close");
+                log.Write(prefix + " complete downCalls=" + probe.downCalls + " upCalls=" + probe.upCalls + " result=" + current.Result);
                 // Per-case state is cleared so the next case and the finally block start from a
                 // closed dialog.
                 auditOrganizerCloseOpened = null;
-                liveView = null;
-                liveClose = null;
+                log.liveView = null;
+                log.liveClose = null;
             }
         }
         finally
         {
             auditOrganizerCloseOpened = null;
-            if (liveView is not null && liveClose is not null && !liveClose.IsCompleted)
+            if (log.liveView is not null && log.liveClose is not null && !log.liveClose.IsCompleted)
             {
-                liveView.Dialog.Hide();
-                await liveClose.WaitAsync(TimeSpan.FromSeconds(5));
+                log.liveView.Dialog.Hide();
+                await log.liveClose.WaitAsync(TimeSpan.FromSeconds(5));
             }
             // Password, undo/redo stacks and the page grid are restored whatever the outcome.
             password.Password = originalSecret;
@@ -177,6 +165,15 @@ internal sealed partial class MainWindow
             // The trace is written last, so it is saved even when a case throws.
             File.WriteAllLines(tracePath, trace);
         }
+    }
+
+    /// <summary>
+    /// Refills a history stack from a copy listed from its top, as Stack enumeration gives it.
+    /// </summary>
+    private static void ReplaceStack(Stack<OrganizerPage[]> stack, OrganizerPage[][] entries)
+    {
+        stack.Clear();
+        for (var index = entries.Length - 1; index >= 0; index--) stack.Push(entries[index]);
     }
 
     private void AttachOrganizerDrag(OrganizerCard card)
@@ -255,7 +252,7 @@ internal sealed partial class MainWindow
         Canvas.SetZIndex(organizerGhost, 100); organizerBoard.Children.Add(organizerGhost);
         card.Root.Opacity = 0; organizerPlaceholder.Visibility = Visibility.Visible;
         foreach (var other in organizerCards.Values) RevealOrganizerActions(other);
-        ArrangeOrganizerCards(pageLayout, animated: false);
+        ArrangeOrganizerCards(pageLayout, animate: false);
         run.IsEnabled = false;
         organizerScrollTimer.Start();
     }
@@ -317,7 +314,7 @@ internal sealed partial class MainWindow
         if (heldCard is not null) { heldCard.Root.Opacity = 1; RevealOrganizerActions(heldCard); }
         // A press that never passed the drag threshold has no drag order, so nothing is
         // rearranged.
-        if (held is not null) { ArrangeOrganizerCards(pageLayout, animated: true); UpdateOrganizerSummary(); }
+        if (held is not null) { ArrangeOrganizerCards(pageLayout, animate: true); UpdateOrganizerSummary(); }
     }
 
     private void CancelOrganizerDrag()
@@ -345,11 +342,11 @@ internal sealed partial class MainWindow
         // still sent so the request never has an empty input list.
         var usedSources = pageLayout.Where(page => page.Source >= 0).Select(page => page.Source).Distinct().ToArray();
         if (usedSources.Length == 0) usedSources = new[] { 0 };
+        // The scope maps each page's source to its position in the request inputs and keeps the
+        // editor's children so they can be put back after the run.
+        var scope = new OrganizerEditorScope { window = this, usedSources = usedSources, editor = body.Children.ToArray() };
         var request = new PdfRequest("organize", usedSources.Select(index => organizerSources[index]).ToArray(), target, "", "", 90, 20,
-            password.Password, "", pageLayout.Select(page => page.Source < 0 ? page.Placement : new PagePlacement(
-                page.Source, Math.Clamp((page.Source >= 0 ? organizerSources.Count : organizerSources.Count + 1) + page.InsertedIndex + 1, 1, ushort.MaxValue),
-                page.Rotation, GeometryCrop(page.Crop, page.LocalRotation))).ToArray(), null, null, "original");
-        var editor = body.Children.ToArray();
+            password.Password, "", pageLayout.Select(scope.ToPlacement).ToArray(), null, null, "original");
         var cancellation = new CancellationTokenSource();
         try
         {
@@ -379,8 +376,7 @@ internal sealed partial class MainWindow
                 active = null;
                 foreach (var item in navigation) item.IsEnabled = true;
                 globalSearch.IsEnabled = true;
-                RestoreToolbar();
-                RefreshPageGrid();
+                scope.RestoreAndRefresh();
             }
             // A thrown exception already set the status and left reply null; only a returned
             // failure shows its own message.
@@ -398,11 +394,8 @@ internal sealed partial class MainWindow
             if (organizerCloseSaveInProgress) return;
             organizerVisible = false; body.Children.Clear();
             // Size is shown in KB with one decimal; 51200 bytes reads as 50.0 KB.
-            ShowUnifiedResult([target], $"{reply.Pages} halaman · {reply.Bytes / 1024.0:N1} KB", () =>
-            {
-                ResetOrganizerAfterSave();
-                Navigate(ToolCards[0]);
-            });
+            // Going back puts the organizer editor back as it was before the save.
+            ShowUnifiedResult([target], $"{reply.Pages} halaman · {reply.Bytes / 1024.0:N1} KB", scope.RestoreAndRefresh);
         }
         finally { cancellation.Dispose(); }
     }

@@ -74,6 +74,115 @@ internal sealed partial class MainWindow
         organizerPlaceholder.Height = OrganizerCardHeight * previewScale;
     }
 
+    /// <summary>
+    /// Slot i lies in column i % organizerColumns and row i / organizerColumns. The card is centred
+    /// in its pitch: 14 px of board margin plus half the 32 px gap on the left, half the 28 px gap
+    /// on top, so the drop math in PreviewOrganizerDrag lands on the slot under the pointer.
+    /// </summary>
+    private Point OrganizerSlot(int index) =>
+        new(30 + index % organizerColumns * OrganizerPitchX, 14 + index / organizerColumns * OrganizerPitchY);
+
+    /// <summary>
+    /// Counts, undo/redo readiness and the save button follow the current layout. Saving needs at
+    /// least one source and one result page, and no job or import running.
+    /// </summary>
+    private void UpdateOrganizerSummary()
+    {
+        bool idle = active is null && !importing;
+        if (organizerCount is not null) organizerCount.Text = $"{pageLayout.Count} halaman hasil · {organizerSources.Count} file sumber";
+        if (organizerUndoButton is not null) organizerUndoButton.IsEnabled = idle && layoutUndo.Count > 0;
+        if (organizerRedoButton is not null) organizerRedoButton.IsEnabled = idle && layoutRedo.Count > 0;
+        bool ready = idle && organizerDrag is null && pageLayout.Count > 0 && organizerSources.Count > 0;
+        if (organizerReady is not null) organizerReady.Text = ready ? $"{pageLayout.Count} halaman siap disimpan sebagai PDF baru." : "Tambahkan PDF dan minimal satu halaman hasil.";
+        if (organizerVisible) run.IsEnabled = ready;
+    }
+
+    /// <summary>
+    /// Builds a card for one layout entry: picture, order number and origin, with the preview,
+    /// rotate and remove actions on top and duplicate/move in its context menu. The page picture
+    /// is rendered once per source page and shared through organizerThumbnails.
+    /// </summary>
+    private OrganizerCard CreateOrganizerCard(OrganizerPage page)
+    {
+        var card = new OrganizerCard(page);
+        card.Root.RenderTransform = card.Position;
+        card.Picture.RenderTransform = card.Angle;
+        var buttons = new Dictionary<string, Button>();
+        foreach (var (operation, glyph, label) in new[] { ("preview", "\uE8A3", "Pratinjau halaman"), ("rotate", "\uE7AD", "Putar halaman"), ("remove", "\uE74D", "Keluarkan halaman") })
+        {
+            var button = new Button { Content = new FontIcon { Glyph = glyph, FontSize = 14 }, Padding = new Thickness(0), Width = 32, Height = 32 };
+            AutomationProperties.SetName(button, label);
+            ToolTipService.SetToolTip(button, label);
+            card.Actions.Children.Add(button);
+            buttons[operation] = button;
+        }
+        var menu = new MenuFlyout();
+        var items = new Dictionary<string, MenuFlyoutItem>();
+        foreach (var (operation, label) in new[] { ("duplicate", "Duplikat halaman · Ctrl+D"), ("left", "Pindah ke kiri · Ctrl+Panah kiri"), ("right", "Pindah ke kanan · Ctrl+Panah kanan") })
+        {
+            var item = new MenuFlyoutItem { Text = label };
+            menu.Items.Add(item);
+            items[operation] = item;
+        }
+        card.Root.ContextFlyout = menu;
+        BindOrganizerCardActions(card, buttons, items);
+        var content = new Grid { RowSpacing = 4 };
+        content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        Grid.SetRow(card.Number, 1);
+        Grid.SetRow(card.Origin, 2);
+        content.Children.Add(card.Picture);
+        content.Children.Add(card.Number);
+        content.Children.Add(card.Origin);
+        content.Children.Add(card.Actions);
+        card.Frame.Child = content;
+        card.Root.Content = card.Frame;
+        card.Root.PointerEntered += (_, _) => OnOrganizerCardPointerEnter(card);
+        card.Root.PointerExited += (_, _) => OnOrganizerCardPointerLeave(card);
+        card.Root.GotFocus += (_, _) => OnOrganizerCardFocusEnter(card);
+        card.Root.LostFocus += (_, _) => OnOrganizerCardFocusLeave(card);
+        card.Root.KeyDown += (_, e) => OnOrganizerCardKeyDown(card, e);
+        AttachOrganizerDrag(card);
+        // A blank page (negative source) has no picture to render.
+        if (page.Source >= 0)
+        {
+            if (!organizerThumbnails.TryGetValue((page.Source, page.Page), out var thumbnail))
+                organizerThumbnails[(page.Source, page.Page)] = thumbnail = LoadPagePreviewAsync(page.Source, page.Page)!;
+            ShowThumbnail();
+            async void ShowThumbnail() { try { card.Picture.Source = await thumbnail; } catch (Exception error) { LocalDiagnostics.Record("organizer-thumbnail", error); } }
+        }
+        return card;
+    }
+
+    /// <summary>
+    /// Keeps one insertion gap before each page and one after the last. Gap i takes tab stop 2i,
+    /// so keyboard focus reaches each gap before its card; its insert button stays hidden until
+    /// RefreshOrganizerGapVisibility shows it.
+    /// </summary>
+    private void SyncOrganizerGaps()
+    {
+        while (organizerGaps.Count < pageLayout.Count + 1)
+        {
+            var add = new Button { Content = new FontIcon { Glyph = "\uE710", FontSize = 12 }, Width = 24, Height = 32, Padding = new Thickness(0), Opacity = 0, IsHitTestVisible = false, VerticalAlignment = VerticalAlignment.Center };
+            AutomationProperties.SetName(add, "Sisipkan halaman kosong A4");
+            ToolTipService.SetToolTip(add, "Sisipkan halaman kosong A4");
+            var gap = new Grid { Width = 26, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent), Children = { add } };
+            InsertGap(gap, add);
+            gap.Loaded += OrganizerGapLoaded;
+            add.GotFocus += OrganizerGapChanged;
+            add.LostFocus += OrganizerGapChanged;
+            organizerGaps.Add(gap);
+            organizerBoard.Children.Add(gap);
+        }
+        while (organizerGaps.Count > pageLayout.Count + 1)
+        {
+            organizerBoard.Children.Remove(organizerGaps[^1]);
+            organizerGaps.RemoveAt(organizerGaps.Count - 1);
+        }
+        for (var index = 0; index < organizerGaps.Count; index++) organizerGaps[index].TabIndex = index * 2;
+    }
+
     private void UpdateOrganizerNumber(OrganizerCard card, int index)
     {
         // Each card reserves five tab stops: the card itself, then up to four action buttons.
@@ -163,39 +272,9 @@ internal sealed partial class MainWindow
     private InfoBar BuildOrganizerStatus(FrameworkElement owner)
     {
         var notice = new InfoBar { Name = "OrganizerInputNotice", IsClosable = false, Severity = InfoBarSeverity.Warning, HorizontalAlignment = HorizontalAlignment.Stretch };
-        long? subscription = null;
-        void Apply()
-        {
-            if (organizerSources.Count == 0 && notice.IsOpen) notice.IsOpen = false;
-            // The first matching condition wins, so the order sets priority: no sources, same
-            // location, output name in use, only one source, hidden layout changes. If none match,
-            // the default tuple has a null message.
-            var next = organizerSources.Count == 0 ? ("Tambah setidaknya dua PDF di area atas, lalu tentukan halamannya di ruang kerja. Dokumen terkunci tidak dapat ditambahkan.", "Tambahkan PDF first") : MainWindow.SameDocumentLocation(organizerSources.Count == 1 ? organizerSources[0] : organizerOutput) ? ("Lokasi hasil dan sumber sama. Simpan atau tutup dokumen aktif, lalu pilih folder berbeda.", "Simpan kepemilikan dokumen first") : AdmitsDuplicateOutput(organizerOutput) ? ("Nama dan lokasi hasil telah digunakan proses lain. Ubah nama file sebelum menyimpan.", "Sesuaikan hasil first") : organizerSources.Count == 1 ? ("Tambahkan satu PDF lagi untuk menggabungkan dokumen.", "Tambahkan PDF second") : hasInvisibleLayoutChanges ? ("A4 dapat ditambahkan atau dihapus menggunakan tombol halaman di bagian atas area organisasi. Opsi ukuran per halaman tersedia di versi berikutnya.", "Aktifkan perubahan A4 first") : default;
-            // A null message compares as not greater than 0, which closes the bar.
-            notice.IsOpen = next.Item1?.Length > 0;
-            if (notice.IsOpen)
-            {
-                notice.Message = next.Item1;
-                // The accessible name changes only while the bar is open, so a closed bar keeps
-                // its last name.
-                AutomationProperties.SetName(notice, next.Item2);
-            }
-        }
-        void Unsubscribe()
-        {
-            if (subscription is not null) fileOwnershipDocumentChanged.TryRemove(subscription.Value);
-            subscription = null;
-        }
-        // Applied once immediately so the bar is correct before the owner loads.
-        Apply();
-        owner.Loaded += (_, _) =>
-        {
-            // The null check stops repeated Loaded events from adding a second handler. Unloaded
-            // removes it again.
-            if (subscription is null) subscription = fileOwnershipDocumentChanged.Add(Apply);
-            Apply();
-        };
-        owner.Unloaded += (_, _) => Unsubscribe();
+        // The notice repeats the organizer's status text that is not a routine confirmation, such
+        // as rejected imports; BindStatusNotice follows it while the notice is loaded.
+        BindStatusNotice(notice);
         AutomationProperties.SetLiveSetting(notice, AutomationLiveSetting.Polite);
         return notice;
     }
@@ -243,25 +322,8 @@ internal sealed partial class MainWindow
 
     private void BuildOrganizerDesign()
     {
-        // These values are captured before any change so restoreOrganizerPresentation can put them
-        // back.
-        var oldHeader = outputName.Header;
-        var oldNameHeight = outputName.MinHeight;
-        var oldSpacing = toolOptions.Spacing;
-        var oldRunHeight = run.MinHeight;
-        var oldRunAlignment = run.HorizontalAlignment;
         var restoreSaveStyle = StyleOrganizerSaveButton(run);
-        restoreOrganizerPresentation = () =>
-        {
-            outputName.Header = oldHeader;
-            outputName.MinHeight = oldNameHeight;
-            toolOptions.Spacing = oldSpacing;
-            run.MinHeight = oldRunHeight;
-            run.HorizontalAlignment = oldRunAlignment;
-            restoreSaveStyle();
-        };
         var favorite = new ToggleButton { Content = "★ Favorit", IsChecked = favorites.Contains("organize") };
-        favorite.Click += async (_, _) => await ToggleFavoriteAsync("organize");
         var stack = new StackPanel { Spacing = 4 };
         // This expects body to hold at least two children. They are detached by Clear before being
         // added to the stack, because an element can have only one parent.
@@ -291,6 +353,11 @@ internal sealed partial class MainWindow
         notice.Resources.ThemeDictionaries["HighContrast"] = new ResourceDictionary();
         body.Children.Add(notice);
         organizerCanvas = new() { Spacing = 10 };
+        // PrepareOrganizerTool captures the output controls before any change below, so
+        // restoreOrganizerPresentation can put them back; it also wires the favourite and the
+        // canvas drop, and returns the pick, undo and redo actions.
+        var tool = PrepareOrganizerTool(favorite, organizerCanvas, restoreSaveStyle);
+        restoreOrganizerPresentation = tool.Restore;
         var columns = new Grid { ColumnSpacing = 10 };
         columns.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         columns.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
@@ -308,9 +375,9 @@ internal sealed partial class MainWindow
         columns.Children.Add(close);
         organizerCanvas.Children.Add(columns);
         var tools = new ResponsiveWrapPanel { Spacing = 8 };
-        tools.Children.Add(HomeButton("Tambah PDF", "\uE710", async () => await BrowseMergeFilesAsync(), true));
-        organizerUndoButton = HomeButton("Undo", "\uE7A7", async () => await RespondOrganizerHistoryAsync(false));
-        organizerRedoButton = HomeButton("Redo", "\uE7A6", async () => await RespondOrganizerHistoryAsync(true));
+        tools.Children.Add(HomeButton("Tambah PDF", "\uE710", tool.Pick, true));
+        organizerUndoButton = HomeButton("Undo", "\uE7A7", tool.Collapse);
+        organizerRedoButton = HomeButton("Redo", "\uE7A6", tool.Expand);
         ToolTipService.SetToolTip(organizerUndoButton, "Urungkan perubahan · Ctrl+Z");
         ToolTipService.SetToolTip(organizerRedoButton, "Ulangi perubahan · Ctrl+Y");
         tools.Children.Add(organizerUndoButton);
@@ -323,12 +390,6 @@ internal sealed partial class MainWindow
         organizerCanvas.Children.Add(layoutStatus);
         organizerCanvas.Children.Add(OrganizerZoomHost());
         organizerCanvas.Children.Add(Copy("A/B = file sumber · Hal. = halaman asli · Urutan = posisi pada hasil", 12));
-        organizerCanvas.AllowDrop = true;
-        // Setting an accepted operation is what lets the canvas take the drop.
-        organizerCanvas.DragOver += (_, e) => { e.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy; e.DragUIOverride.Caption = "Jadikan file sumber"; };
-        // Only storage items are handled, and OfType keeps files only, so dropped folders are
-        // ignored.
-        organizerCanvas.Drop += async (_, e) => { if (e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems)) await AddMergeFilesAsync((await e.DataView.GetStorageItemsAsync()).OfType<StorageFile>()); };
         toolWorkspace.Children.Add(OrganizerFrame(organizerCanvas));
         var resultStack = new StackPanel { Spacing = 8 };
         var sourceCard = new StackPanel { Spacing = 6 };
@@ -344,7 +405,7 @@ internal sealed partial class MainWindow
         outputName.MinHeight = 44;
         toolOptions.Spacing = 6;
         toolOptions.Children.Add(outputName);
-        toolOptions.Children.Add(BuildMergeOutputLocation(true));
+        toolOptions.Children.Add(BuildOutputLocation());
         password.Visibility = Visibility.Visible;
         toolOptions.Children.Add(new Expander { Header = MergeLabel("\uE72E", "Kata sandi sumber (opsional)"), Content = password, HorizontalAlignment = HorizontalAlignment.Stretch });
         organizerReady = Copy("", 13);
@@ -362,7 +423,9 @@ internal sealed partial class MainWindow
         editable.Add(pageGrid);
         editable.Add(close);
         foreach (var control in tools.Children.OfType<Button>()) editable.Add(control);
-        organizerCanvas.Loaded += async (_, _) => await RefreshHistoryAsync();
-        organizerCanvas.Unloaded += async (_, _) => await UnloadOrganizerAsync();
+        // Undo/redo and save readiness are refreshed when the canvas loads; a drag in progress
+        // ends when it unloads.
+        organizerCanvas.Loaded += (_, _) => UpdateOrganizerSummary();
+        organizerCanvas.Unloaded += (_, _) => CancelOrganizerDrag();
     }
 }

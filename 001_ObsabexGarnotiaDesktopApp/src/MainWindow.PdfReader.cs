@@ -203,8 +203,8 @@ internal sealed partial class MainWindow
       // counter while this one awaits visibility, this one stops before changing page.
       var generation=++searchNavigationGeneration;
       DrawSearchOverlay();
-      if(owner.FindChild<Image>(viewport,image=>image.Name=="PdfViewportImage") is {ActualWidth:>0}image)
-       await owner.VisibleAsync(image);
+      if(Descendants(viewport).OfType<Image>().FirstOrDefault(image=>image.Name=="PdfViewportImage") is {ActualWidth:>0})
+       await WaitForRenderingSettledAsync();
       if(generation!=searchNavigationGeneration)return;
       await NavigateAsync(searchHits[index].Page);
      }
@@ -236,7 +236,7 @@ internal sealed partial class MainWindow
       // Bitmaps outside the rendered range are released and counted. RenderWidth 0 forces those
       // pages to render again.
       for(var index=0;index<pageSlots.Length;index++)
-       if(index<renderedRange.Start||index>renderedRange.End)
+       if(index<renderedRange.Item1||index>renderedRange.Item2)
        {
         if(pageSlots[index].Image.Source is not null)bitmapEvictions++;
         pageSlots[index].Image.Source=null;

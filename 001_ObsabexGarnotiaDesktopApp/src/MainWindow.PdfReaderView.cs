@@ -26,7 +26,7 @@ sealed partial class MainWindow
             // Baseline runs name frames "before" and skip every assertion and the whole scenario
             // block, recording measurements only.
             var baseline = Environment.GetCommandLineArgs().Contains("--flicker-baseline", StringComparer.Ordinal);
-            FlickerPhase(output, "fixture");
+            WriteFlickerStage(output, "fixture");
             var pdfPath = Path.Combine(output, "flicker.pdf");
             // Object numbers are list index plus one, so the catalog is 1, the page tree 2 and the
             // font 3, matching the fixed "2 0 R" and "3 0 R" references. Slot 1 stays empty until
@@ -101,7 +101,7 @@ sealed partial class MainWindow
                     FocusSearch();
                     foreach (var target in new[] { 1, 2, 3, 30, 35, 0 })
                     {
-                        var probe = new FlickerFrameProbe(output)
+                        var probe = new FlickerRecorder(this)
                         {
                             beforeThumbnails = thumbnails.Children.ToArray(),
                             beforeMarkers = pageSlots.SelectMany(p => p.SearchOverlay.Children).ToArray()
@@ -121,8 +121,8 @@ sealed partial class MainWindow
                         // The handlers attach before the selection changes so the first view event
                         // and frame are captured. They detach in finally so a failure cannot leave
                         // a probe feeding later transitions.
-                        viewport.ViewChanged += probe.OnViewChanged;
-                        CompositionTarget.Rendering += probe.OnRendering;
+                        viewport.ViewChanged += probe.ViewChanged;
+                        CompositionTarget.Rendering += probe.RecordFrame;
                         var name = $"{(baseline ? "before" : "after")}-{windowWidth}-{scale * 100f:0}-{target}";
                         try
                         {
@@ -158,8 +158,8 @@ sealed partial class MainWindow
                         }
                         finally
                         {
-                            viewport.ViewChanged -= probe.OnViewChanged;
-                            CompositionTarget.Rendering -= probe.OnRendering;
+                            viewport.ViewChanged -= probe.ViewChanged;
+                            CompositionTarget.Rendering -= probe.RecordFrame;
                         }
                         transitions.Add(new
                         {
@@ -200,12 +200,12 @@ sealed partial class MainWindow
             }
             // The JSON is written before the scenario block, so baseline runs produce it too.
             File.WriteAllText(Path.Combine(output, "flicker-transitions.json"), JsonSerializer.Serialize(transitions));
-            FlickerPhase(output, "transitions complete");
+            WriteFlickerStage(output, "transitions complete");
 
             if (!baseline)
             {
                 var workerRuns = searchWorkerRuns;
-                FlickerPhase(output, "rapid Enter");
+                WriteFlickerStage(output, "rapid Enter");
                 marks.Add(0);
                 bookmarksOnly = true;
                 // The bookmarks-only draw is left running while a pages draw starts and finishes.
@@ -230,7 +230,7 @@ sealed partial class MainWindow
                 // Passing true steps backward, so from hit 0 it wraps to hit 35.
                 await SearchEnterAsync(true);
                 await settle();
-                FlickerPhase(output, "query change");
+                WriteFlickerStage(output, "query change");
                 check(searchResults.SelectedIndex == 35, "Shift Enter wraps from first to last occurrence");
                 searchResults.SelectedIndex = 0;
                 // The navigation is captured before the query change so the test awaits the
@@ -243,7 +243,7 @@ sealed partial class MainWindow
                 searchInput.Text = "Signal";
                 await SearchAsync();
                 await settle();
-                FlickerPhase(output, "close search");
+                WriteFlickerStage(output, "close search");
                 searchResults.SelectedIndex = 35;
                 pendingNavigation = searchNavigation;
                 ClearSearch();
@@ -254,7 +254,7 @@ sealed partial class MainWindow
                 searchInput.Text = "Signal";
                 await SearchAsync();
                 await settle();
-                FlickerPhase(output, "zoom during navigation");
+                WriteFlickerStage(output, "zoom during navigation");
                 searchResults.SelectedIndex = 35;
                 pendingNavigation = searchNavigation;
                 viewport.ChangeView(null, null, 1.25f, true);
@@ -267,7 +267,7 @@ sealed partial class MainWindow
                 pendingNavigation = searchNavigation;
                 Deactivate();
                 await pendingNavigation;
-                FlickerPhase(output, "resume");
+                WriteFlickerStage(output, "resume");
                 check(pageSlots.All(p => p.Image.Source == null), "deactivation rejects navigation raster commits");
                 check(thumbnailDocument == null && overlayPages == null, "deactivation drops thumbnail and overlay cache owners");
                 Resume();
@@ -276,7 +276,7 @@ sealed partial class MainWindow
                 check(picture.Source != null && Math.Abs(viewport.ZoomFactor - 2f) < 0.005, "resume restores valid raster and retained zoom after search cancellation");
                 var otherPath = Path.Combine(output, "flicker-other.pdf");
                 WriteSearchPositionFixture(otherPath, false, null, null, false);
-                FlickerPhase(output, "document change");
+                WriteFlickerStage(output, "document change");
                 searchResults.SelectedIndex = 35;
                 pendingNavigation = searchNavigation;
                 await OpenAsync(otherPath, "");
@@ -286,7 +286,7 @@ sealed partial class MainWindow
                 searchInput.Text = "missing-word";
                 await SearchAsync();
                 workerRuns = searchWorkerRuns;
-                FlickerPhase(output, "cached no result");
+                WriteFlickerStage(output, "cached no result");
                 // Enter and a repeated search on a completed query with no result must reuse the
                 // cached outcome.
                 await SearchEnterAsync(false);
@@ -295,7 +295,7 @@ sealed partial class MainWindow
                 ClearSearch();
                 searchInput.Text = "Limit";
                 workerRuns = searchWorkerRuns;
-                FlickerPhase(output, "pending query");
+                WriteFlickerStage(output, "pending query");
                 var pendingSearch = SearchAsync();
                 // Both calls arrive while the first search for "Limit" is still pending, so
                 // exactly one worker run is expected.
@@ -310,7 +310,7 @@ sealed partial class MainWindow
                 CancelSearch();
                 await pendingSearch;
                 await settle();
-                FlickerPhase(output, "worker cancelled");
+                WriteFlickerStage(output, "worker cancelled");
                 check(searchHits.Length == 0 && searchStatus.Text.Contains("dibatalkan", StringComparison.Ordinal), "worker cancellation rejects late search results");
             }
 
@@ -318,7 +318,7 @@ sealed partial class MainWindow
             var finalHash = SHA256.HashData(await File.ReadAllBytesAsync(pdfPath));
             check(sourceHash.AsSpan().SequenceEqual(finalHash), "flicker transitions preserve source SHA256");
             ClearSearch();
-            FlickerPhase(output, "complete");
+            WriteFlickerStage(output, "complete");
         }
     }
 }

@@ -19,7 +19,7 @@ internal sealed partial class MainWindow
             var printerTicket = ++this.printerGeneration;
             var ticket = ++this.version;
             this.refreshing = true;
-            this.Busy(false);
+            this.SetSubmitEnabled(false);
             // Device stays null while loading, so PrintPreferences does nothing until the new
             // printer is ready.
             this.device?.Dispose();
@@ -63,7 +63,7 @@ internal sealed partial class MainWindow
                 if (printerTicket == this.printerGeneration)
                 {
                     this.refreshing = false;
-                    await this.Ready();
+                    await this.RenderPreviewAsync();
                 }
             }
         }
@@ -74,23 +74,23 @@ internal sealed partial class MainWindow
         {
             this.custom!.Visibility = this.selection!.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
             this.cursor = 0;
-            await this.Ready();
+            await this.RenderPreviewAsync();
         }
 
-        internal async void PrintCustom(object _, TextChangedEventArgs a) => await this.Ready();
-        internal async void PrintNumber(NumberBox _, NumberBoxValueChangedEventArgs a) => await this.Ready();
-        internal async void PrintOption(object _, RoutedEventArgs a) => await this.Ready();
+        internal async void PrintCustom(object _, TextChangedEventArgs a) => await this.RenderPreviewAsync();
+        internal async void PrintNumber(NumberBox _, NumberBoxValueChangedEventArgs a) => await this.RenderPreviewAsync();
+        internal async void PrintOption(object _, RoutedEventArgs a) => await this.RenderPreviewAsync();
 
-        internal async void PrintBefore(object _, RoutedEventArgs a) { this.cursor--; await this.Ready(); }
-        internal async void PrintAfter(object _, RoutedEventArgs a) { this.cursor++; await this.Ready(); }
+        internal async void PrintBefore(object _, RoutedEventArgs a) { this.cursor--; await this.RenderPreviewAsync(); }
+        internal async void PrintAfter(object _, RoutedEventArgs a) { this.cursor++; await this.RenderPreviewAsync(); }
 
         internal async void PrintPreferences(object _, RoutedEventArgs a)
         {
             if (this.device == null || this.sending) return;
             try
             {
-                this.device.Preferences(WinRT.Interop.WindowNative.GetWindowHandle(this.owner.window));
-                // Raised while the controls are synced to the driver's changed settings. Ready
+                this.device.Preferences(WinRT.Interop.WindowNative.GetWindowHandle(this.printerSource.owner));
+                // Raised while the controls are synced to the driver's changed settings. RenderPreviewAsync
                 // then runs once after the finally clears it.
                 this.refreshing = true;
                 this.papers!.SelectedItem = this.device.Papers.FirstOrDefault(p => p.Id == this.device.PaperId) ?? this.device.Papers[0];
@@ -104,7 +104,7 @@ internal sealed partial class MainWindow
                 this.notice!.Text = "Preferensi driver tidak dapat dibuka.";
             }
             finally { this.refreshing = false; }
-            await this.Ready();
+            await this.RenderPreviewAsync();
         }
 
         internal void CancelSend()
@@ -140,8 +140,8 @@ internal sealed partial class MainWindow
 
         internal async void PrintOpened(ContentDialog _, ContentDialogOpenedEventArgs a)
         {
-            if (this.owner.window.auditPrintDialog is not null)
-                await this.owner.window.auditPrintDialog(this.dialog!);
+            if (this.printerSource.owner.auditPrintDialog is not null)
+                await this.printerSource.owner.auditPrintDialog(this.dialog!);
         }
     }
 }

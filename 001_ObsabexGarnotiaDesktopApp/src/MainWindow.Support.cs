@@ -8,7 +8,7 @@ using Obsabex.Garnotia.Distribution;
 namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow {
-    private async Task CheckOnlineReleaseAsync() {
+    private async Task CheckManualOnlineUpdateAsync() {
         if (checkingUpdate) { SetOnlineUpdateStatus("Pemeriksaan atau pemasangan update sedang berjalan."); return; }
         if (messageOpen) { SetOnlineUpdateStatus("Tutup dialog yang terbuka, lalu periksa update kembali."); return; }
         if (PortableProfile.IsPortable) { await OpenOnlineDownloadsAsync(); return; }
@@ -92,7 +92,7 @@ internal sealed partial class MainWindow {
                 Report("Memverifikasi isi paket…");
                 // Installing runs on the thread pool so the dialog stays responsive and
                 // cancellable.
-                version=await Task.Run(()=>OnlineUpdatePackage.Install(zip,staging,profileRoot,ManualUpdateRoot,ArtifactManifestTrust(),cancel.Token),cancel.Token);
+                version=await Task.Run(()=>InstallDownloadedPackage(zip,staging,release,baseline,notes,reports,cancel.Token),cancel.Token);
             } catch (Exception caught) {failure=caught;}
             wait.Hide();
             await waitResult;

@@ -14,7 +14,7 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow
 {
-    private async Task RunCatalogContentWidthAuditAsync(string output)
+    internal async Task RunCatalogContentWidthAuditAsync(string output)
     {
         Directory.CreateDirectory(output);
         var report = new List<string>();
@@ -42,16 +42,16 @@ internal sealed partial class MainWindow
                 var exactWidth = exactWidths[exactIndex];
                 AppWindow.Resize(new Windows.Graphics.SizeInt32(exactWidth, 810));
                 ShowHome();
-                await LetLayoutSettleAsync();
+                await SettleAsync();
                 var exactCards = centeredGrid.Children.OfType<Grid>().ToArray();
                 // One physical pixel in DIPs plus a small epsilon, since layout rounding can push
                 // the two margins a pixel apart. At scale 1.5 this is 1/1.5 + 0.01 ≈ 0.677.
                 var snapTolerance = 1d / root.XamlRoot.RasterizationScale + 0.01;
-                Check(exactCards.Length == 16, $"16 cards at {exactWidth}", report);
+                Check(exactCards.Length == 16, $"16 cards at {exactWidth}", ref report);
                 Check(
                     exactCards.Select(card => (string)card.Tag!).SequenceEqual(expectedCardOrder),
                     $"catalog order at {exactWidth}",
-                    report);
+                    ref report);
 
                 // Rows are found by grouping on each card's exact top Y, so a card offset by a
                 // fraction of a pixel forms its own row.
@@ -73,7 +73,7 @@ internal sealed partial class MainWindow
                     Check(
                         Math.Abs(left - right) <= snapTolerance && left >= 0,
                         $"symmetric row {row.Key} at {exactWidth}: left={left:F3}, right={right:F3}, scale={root.XamlRoot.RasterizationScale:F2}",
-                        report);
+                        ref report);
                     var rowCardsArray = rowCards.ToArray();
                     for (var index = 1; index < rowCardsArray.Length; index++)
                     {
@@ -83,7 +83,7 @@ internal sealed partial class MainWindow
                         Check(
                             Math.Abs(gap - 12) < 1,
                             $"consistent gap {row.Key}/{index} at {exactWidth}",
-                            report);
+                            ref report);
                     }
                 }
 
@@ -91,16 +91,16 @@ internal sealed partial class MainWindow
                 Check(
                     exactCards.Select(c => Math.Round(c.ActualWidth)).Distinct().Count() > 1,
                     $"variable widths at {exactWidth}",
-                    report);
+                    ref report);
                 foreach (var card in exactCards)
                 {
                     var cardButton = (Button)card.Children[0];
                     var title = AutomationProperties.GetName(cardButton);
-                    Check(Math.Abs(card.ActualHeight - 160) < 1, $"fixed height {title} at {exactWidth}", report);
+                    Check(Math.Abs(card.ActualHeight - 160) < 1, $"fixed height {title} at {exactWidth}", ref report);
                     Check(
                         card.ActualWidth <= centeredGrid.ActualWidth + 1,
                         $"viewport cap {title} at {exactWidth}",
-                        report);
+                        ref report);
                     var texts = Descendants((StackPanel)cardButton.Content).OfType<TextBlock>().ToArray();
                     foreach (var text in texts)
                     {
@@ -110,13 +110,13 @@ internal sealed partial class MainWindow
                         Check(
                             textLeft >= 34 && textLeft + text.ActualWidth <= card.ActualWidth - 34 + 1,
                             $"text padding {title} at {exactWidth}",
-                            report);
+                            ref report);
                         // A desired height above the arranged height would mean the text is
                         // clipped vertically.
                         Check(
                             text.DesiredSize.Height <= text.ActualHeight + 1,
                             $"text readable height {title} at {exactWidth}",
-                            report);
+                            ref report);
                     }
 
                     var overlay = card.Children[1] as ToggleButton;
@@ -126,10 +126,10 @@ internal sealed partial class MainWindow
                         overlay?.IsChecked == favorites.Contains(
                             ToolCatalog.All.First(t => t.Title == title).Id),
                         $"favorite state {title} at {exactWidth}",
-                        report);
+                        ref report);
                 }
 
-                await CaptureAsync(output, $"catalog-{exactWidth}");
+                await CapturePngAsync(output, $"catalog-{exactWidth}");
             }
 
             if (AppWindow.Presenter is OverlappedPresenter maximized)
@@ -138,17 +138,17 @@ internal sealed partial class MainWindow
             }
 
             ShowHome();
-            await CaptureAsync(output, "catalog-maximized");
+            await CapturePngAsync(output, "catalog-maximized");
 
             if (AppWindow.Presenter is OverlappedPresenter restored)
             {
                 restored.Restore();
             }
 
-            await LetLayoutSettleAsync();
+            await SettleAsync();
             centeredSearch.Text = "satukan";
-            await LetLayoutSettleAsync();
-            Check(centeredGrid.Children.Count == 1, "alias search retains one centered card", report);
+            await SettleAsync();
+            Check(centeredGrid.Children.Count == 1, "alias search retains one centered card", ref report);
             var single = (FrameworkElement)centeredGrid.Children[0];
             var singleLeft = single.TransformToVisual(centeredGrid).TransformPoint(new()).X;
             // Centered means left margin equals right margin, so 2 × left + width must equal the
@@ -157,19 +157,19 @@ internal sealed partial class MainWindow
                 Math.Abs(singleLeft * 2 + single.ActualWidth - centeredGrid.ActualWidth) <=
                 1d / root.XamlRoot.RasterizationScale + 0.01,
                 "single search row centered within one unavoidable physical pixel",
-                report);
+                ref report);
 
             centeredSearch.Text = string.Empty;
             centeredCategory = "security";
             RefreshCenteredCards();
-            await LetLayoutSettleAsync();
-            Check(centeredGrid.Children.Count == 2, "security filter retained", report);
+            await SettleAsync();
+            Check(centeredGrid.Children.Count == 2, "security filter retained", ref report);
         }
         catch (Exception exception)
         {
             // An exception becomes a failed entry rather than ending the run, so the report is
             // still written.
-            Check(false, $"audit exception {exception.GetType().Name}", report);
+            Check(false, $"audit exception {exception.GetType().Name}", ref report);
         }
         finally
         {

@@ -82,7 +82,7 @@ internal sealed partial class MainWindow
         UpdateSplitPlan();
     }
 
-    private sealed class ScreenCheck
+    private sealed partial class ScreenCheck
     {
         public List<string> report = new();
         public MainWindow owner = null!;
@@ -163,8 +163,8 @@ internal sealed partial class MainWindow
             Check(cards.All(IsCardBounded), label + " content cards bounded with consistent height");
             foreach (var row in cards.GroupBy(RowOf))
             {
-                var left = ElementBounds(row.First(), owner.centeredGrid).Left;
-                var right = owner.centeredGrid.ActualWidth - ElementBounds(row.Last(), owner.centeredGrid).Right;
+                var left = BoundsIn(row.First(), owner.centeredGrid).Left;
+                var right = owner.centeredGrid.ActualWidth - BoundsIn(row.Last(), owner.centeredGrid).Right;
                 // The tolerance is one physical pixel in DIPs plus 0.01. At scale 1.5 this is
                 // about 0.677.
                 Check(left >= 0d && Math.Abs(left - right) <= 1d / owner.root.XamlRoot.RasterizationScale + 0.01, label + " actual row centered " + row.Key.ToString());
@@ -179,7 +179,7 @@ internal sealed partial class MainWindow
         /// sub-pixel differences. The grouping also assumes children in a row are ordered left to
         /// right.
         /// </summary>
-        internal double RowOf(FrameworkElement card) => Math.Round(ElementBounds(card, owner.centeredGrid).Top, 1);
+        internal double RowOf(FrameworkElement card) => Math.Round(BoundsIn(card, owner.centeredGrid).Top, 1);
 
         internal void CheckPanels(Grid grid, string label)
         {
@@ -190,8 +190,8 @@ internal sealed partial class MainWindow
             {
                 for (var j = i + 1; j < panels.Length; j++)
                 {
-                    var first = ElementBounds(panels[i], grid);
-                    var second = ElementBounds(panels[j], grid);
+                    var first = BoundsIn(panels[i], grid);
+                    var second = BoundsIn(panels[j], grid);
                     // Two panels overlap only when they share more than 1 DIP on both axes, so
                     // touching edges are not counted.
                     if (Math.Min(first.Right, second.Right) - Math.Max(first.Left, second.Left) > 1d &&
@@ -202,7 +202,7 @@ internal sealed partial class MainWindow
             Check(!overlap, label + " sibling panels do not overlap or occlude");
             Check(panels.All(panel =>
             {
-                var bounds = ElementBounds(panel, grid);
+                var bounds = BoundsIn(panel, grid);
                 return bounds.Left >= -1d && bounds.Right <= grid.ActualWidth + 1d;
             }), label + " panels fit container width");
         }
@@ -214,7 +214,7 @@ internal sealed partial class MainWindow
                          .Where(n => n is ButtonBase or TextBox or PasswordBox or ComboBox or NumberBox)
                          .Where(IsShown))
             {
-                var bounds = ElementBounds(element, owner.root);
+                var bounds = BoundsIn(element, owner.root);
                 // Elements entirely above or below the visible area are skipped. Only horizontal
                 // clipping is reported.
                 if (bounds.Bottom <= 0d || bounds.Top >= owner.root.ActualHeight) continue;

@@ -159,7 +159,7 @@ internal sealed partial class MainWindow : Window
         foreach (var item in new UIElement[] { outputName, password, run, cancel, openResult, progress, status }) DetachOwned(toolOptions, item);
         toolOptions.Children.Clear();
         toolOptions.Children.Add(BuildMergeNameInput());
-        toolOptions.Children.Add(BuildMergeOutputLocation(false));
+        toolOptions.Children.Add(BuildOutputLocation());
         password.Visibility = Visibility.Visible;
         toolOptions.Children.Add(new Microsoft.UI.Xaml.Controls.Expander { Header = MergeLabel("\uE72E", "PDF dengan kata sandi", false), Content = password, HorizontalAlignment = HorizontalAlignment.Stretch });
         toolOptions.Children.Add(new Microsoft.UI.Xaml.Controls.Border { Height = 1, Background = Brush(191,216,248) });
@@ -237,7 +237,7 @@ internal sealed partial class MainWindow : Window
         var image = new Microsoft.UI.Xaml.Controls.Image { Height = 190, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform, RenderTransformOrigin = new(.5,.5), RenderTransform = new Microsoft.UI.Xaml.Media.RotateTransform { Angle = mergeAngles.GetValueOrDefault(path) } };
         var imageGrid = new Grid();
         imageGrid.Children.Add(image);
-        var actions = CreateMergeHoverActions(tile, () => PreviewToolFile(path), () => ShowPdfInfo(path), () => ShowProgress(path, 0, 0, "Kartu"), () => OpenMergePreviewDialogAsync(path));
+        var actions = CreateMergeHoverActions(tile, image, path);
         imageGrid.Children.Add(actions);
         tile.Children.Add(new Microsoft.UI.Xaml.Controls.Border { Child = imageGrid, BorderBrush = OrganizerColor(color), BorderThickness = new(2), Padding = new(4), CornerRadius = new(6) });
         var title = Copy(Path.GetFileName(path), 12); title.MaxLines = 1; title.TextTrimming = TextTrimming.CharacterEllipsis; tile.Children.Add(title); ToolTipService.SetToolTip(title, Path.GetFileName(path));
@@ -245,35 +245,162 @@ internal sealed partial class MainWindow : Window
         var loaded = false;
         // Loaded fires again each time the tile is re-inserted during a reorder. The flag limits
         // rendering to the first load.
-        image.Loaded += (_, _) => { if (loaded) return; loaded = true; _ = RenderPreviewAsync(path, 0, image); };
+        image.Loaded += (_, _) => { if (loaded) return; loaded = true; _ = RenderPreviewAsync(path, 0, image, Copy("", 12), 400, password.Password); };
         // Ctrl+Left and Ctrl+Right move this card one place as a keyboard alternative to dragging.
-        var move = new KeyboardAccelerator { Key = VirtualKey.Left, Modifiers = VirtualKeyModifiers.Control }, mover = new KeyboardAccelerator { Key = VirtualKey.Right, Modifiers = VirtualKeyModifiers.Control };
+        KeyboardAccelerator move = new KeyboardAccelerator { Key = VirtualKey.Left, Modifiers = VirtualKeyModifiers.Control }, mover = new KeyboardAccelerator { Key = VirtualKey.Right, Modifiers = VirtualKeyModifiers.Control };
         move.Invoked += (_, _) => MoveMerge(path, -1); mover.Invoked += (_, _) => MoveMerge(path, 1);
         tile.KeyboardAccelerators.Add(move); tile.KeyboardAccelerators.Add(mover);
         return tile;
     }
     /// <summary>
-    /// Writes audit entries for up to MaximumMergeSources files, then returns fixed description
-    /// lines. Any failure returns a single "Gagal:" line instead.
+    /// The card's actions in the order the merge audits press them: rotate, remove from the list,
+    /// enlarge. They show while the card is hovered or focused and act only while no job runs.
     /// </summary>
-    internal async Task<string[]> AuditMergeWorkspaceRevisionAsync()
+    private StackPanel CreateMergeHoverActions(StackPanel tile, Image image, string path)
     {
-        try
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Opacity = 0 };
+        var rotate = new Button { Content = "↻", MinWidth = 36, MinHeight = 36 };
+        var remove = new Button { Content = "✕", MinWidth = 36, MinHeight = 36 };
+        var enlarge = new Button { Content = "⤢", MinWidth = 36, MinHeight = 36 };
+        AutomationProperties.SetName(rotate, "Putar " + Path.GetFileName(path) + " 90 derajat"); ToolTipService.SetToolTip(rotate, "Putar 90°");
+        AutomationProperties.SetName(remove, "Keluarkan PDF dari daftar, bukan hapus file"); ToolTipService.SetToolTip(remove, "Keluarkan dari daftar");
+        AutomationProperties.SetName(enlarge, "Perbesar pratinjau " + Path.GetFileName(path)); ToolTipService.SetToolTip(enlarge, "Perbesar pratinjau");
+        // The angle cycles 0, 90, 180, 270 and applies only to this session's merge.
+        rotate.Click += (_, _) => { if (active != null) return; mergeAngles[path] = (mergeAngles.GetValueOrDefault(path) + 90) % 360; ((Microsoft.UI.Xaml.Media.RotateTransform)image.RenderTransform).Angle = mergeAngles[path]; };
+        // Only the list entry goes; the file on disk is untouched.
+        remove.Click += (_, _) => { if (active == null) RemoveToolInput(path); };
+        enlarge.Click += async (_, _) => { if (active == null) await ShowReadPreviewDialogAsync(path, null, 0, "Pratinjau sumber. Rotasi pada kartu diterapkan saat penggabungan; file asli tidak berubah."); };
+        actions.Children.Add(rotate); actions.Children.Add(remove); actions.Children.Add(enlarge);
+        tile.PointerEntered += (_, _) => actions.Opacity = 1;
+        tile.PointerExited += (_, _) => actions.Opacity = 0;
+        tile.GotFocus += (_, _) => actions.Opacity = 1;
+        tile.LostFocus += (_, _) => actions.Opacity = 0;
+        return actions;
+    }
+    private const int MaximumMergeSources = 20;
+
+    /// <summary>
+    /// A glyph beside a label. A note is set smaller and muted.
+    /// </summary>
+    private static StackPanel MergeLabel(string glyph, string text, bool note = false)
+    {
+        var label = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        label.Children.Add(new FontIcon { Glyph = glyph, FontSize = note ? 14 : 16, Foreground = note ? Brush(82, 100, 123) : Brush(23, 104, 212), VerticalAlignment = VerticalAlignment.Center });
+        label.Children.Add(new TextBlock { Text = text, FontSize = note ? 12 : 14, Foreground = note ? Brush(82, 100, 123) : Brush(23, 43, 70), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
+        return label;
+    }
+    private TextBox BuildMergeNameInput()
+    {
+        outputName.Header = MergeLabel("\uE8A5", "Nama file hasil");
+        outputName.MinHeight = 44;
+        AutomationProperties.SetName(outputName, "Nama file hasil");
+        return outputName;
+    }
+    private Border BuildMergeReadiness()
+    {
+        mergeReadyIcon = new FontIcon { Glyph = "\uE73E", FontSize = 18, Foreground = Brush(17, 115, 82), VerticalAlignment = VerticalAlignment.Top };
+        mergeReadyTitle = new TextBlock { FontSize = 14, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
+        mergeReadyDetail = Copy("", 12);
+        var text = new StackPanel { Spacing = 2 }; text.Children.Add(mergeReadyTitle); text.Children.Add(mergeReadyDetail);
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 }; row.Children.Add(mergeReadyIcon); row.Children.Add(text);
+        AutomationProperties.SetLiveSetting(mergeReadyTitle, AutomationLiveSetting.Polite);
+        mergeReadiness = new Border { Child = row, Padding = new(12), CornerRadius = new(8), Background = Brush(231, 249, 239), BorderBrush = Brush(158, 224, 187), BorderThickness = new(1) };
+        UpdateMergePanelReadiness();
+        return mergeReadiness;
+    }
+    /// <summary>
+    /// The card names what is still missing, in the order the run checks it: a valid output name,
+    /// two PDFs, a folder. It is hidden while a job runs and while the name is invalid, when the
+    /// status line carries the message.
+    /// </summary>
+    private void UpdateMergePanelReadiness()
+    {
+        if (mergeReadiness is null || mergeReadyTitle is null || mergeReadyDetail is null || mergeReadyIcon is null) return;
+        var name = outputName.Text.Trim();
+        bool validName = name.Length > 0 && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && name == Path.GetFileName(name) && name.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase);
+        bool ready = validName && files.Count >= 2 && folder is not null;
+        mergeReadyTitle.Text = !validName ? "Periksa nama file hasil." : files.Count < 2 ? "Tambahkan satu PDF lagi untuk menggabungkan." : folder is null ? "Pilih lokasi hasil." : $"{files.Count} PDF siap digabungkan.";
+        mergeReadyDetail.Text = folder is null ? "Folder hasil belum dipilih." : "Disimpan di " + folder;
+        mergeReadyIcon.Glyph = ready ? "\uE73E" : "\uE7BA";
+        mergeReadiness.Visibility = active is null && validName ? Visibility.Visible : Visibility.Collapsed;
+    }
+    private Button BuildMergeRunButton()
+    {
+        run.MinHeight = 44;
+        run.HorizontalContentAlignment = HorizontalAlignment.Center;
+        run.VerticalContentAlignment = VerticalAlignment.Center;
+        return run;
+    }
+    private Button BuildMergeCancelButton()
+    {
+        // SetMergeProcessing shows it only while a merge runs. It follows the shared cancel
+        // button's enabled state, as the busy overlay's button does.
+        mergeCancelButton = new Button { Content = "Batalkan proses", MinHeight = 44, HorizontalAlignment = HorizontalAlignment.Stretch, Visibility = active is null ? Visibility.Collapsed : Visibility.Visible };
+        mergeCancelButton.SetBinding(Control.IsEnabledProperty, new Binding { Source = cancel, Path = new PropertyPath("IsEnabled"), Mode = BindingMode.OneWay });
+        mergeCancelButton.Click += (_, _) => active?.Cancel();
+        return mergeCancelButton;
+    }
+    private TextBlock BuildMergeStatus()
+    {
+        AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
+        return status;
+    }
+    private HyperlinkButton BuildMergeOrganizerLink()
+    {
+        var link = new HyperlinkButton { Content = "Atur halaman di Atur halaman PDF" };
+        link.Click += async (_, _) => { if (active is null && files.Count > 0) await OpenOrganizerFilesAsync(files.ToArray()); };
+        return link;
+    }
+    /// <summary>
+    /// Adds existing .pdf paths that are not listed yet, in the given order, until the list holds
+    /// MaximumMergeSources files. Returns how many were added.
+    /// </summary>
+    private Task<int> AddPdfsAsync(IEnumerable<string> paths)
+    {
+        int added = 0;
+        if (active is not null) return Task.FromResult(added);
+        foreach (var path in paths)
         {
-            await audit.LogAsync("FiturGabungPdf", files.Count.ToString());
-            foreach (var path in files.Take(MaximumMergeSources)) {
-                await audit.LogAsync("WaktuRenderHalaman", path); await audit.LogAsync("WaktuRenderHalaman", path); await audit.LogAsync("WaktuRenderHalaman", path);
-                for (var page = 0; page < 10; page++) await audit.LogAsync("WaktuRenderHalaman", $"{path};{page}");
-            }
+            if (files.Count >= MaximumMergeSources) { status.Text = $"Gabungkan PDF berisi maksimal {MaximumMergeSources} dokumen."; break; }
+            if (string.IsNullOrWhiteSpace(path) || !Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase) || !File.Exists(path) || files.Contains(path, StringComparer.OrdinalIgnoreCase)) continue;
+            files.Add(path); added++;
         }
-        catch (Exception ex) { return new[] { "Gagal: " + ex.Message }; }
-        return new[]
-        {
-            "Gabungkan PDF berisi maksimal 20 dokumen.",
-            "Saat memberikan lebih dari 20 dokumen, urutan pertama dipertahankan dan tambahan di dokumen berikutnya diabaikan.",
-            "Mengubah urutan kartu membuat hasil, pratinjau, dan Riwayat mengikuti urutan tersebut.",
-            "Kartu dapat dilihat semua halamannya, dirotasi hingga 270°, diperiksa informasinya, dibuka ukuran penuhnya, atau diproses ulang sendirian."
-        };
+        if (added == 0 && files.Count < MaximumMergeSources) status.Text = "Pilih file PDF lokal yang belum ada di daftar.";
+        return Task.FromResult(added);
+    }
+    /// <summary>
+    /// Moves are ignored while a job runs, for unknown paths, or past either end.
+    /// </summary>
+    private void MoveMerge(string path, int delta)
+    {
+        var i = files.IndexOf(path);
+        if (active == null && i >= 0 && i + delta >= 0 && i + delta < files.Count) files.Move(i, i + delta);
+    }
+    /// <summary>
+    /// Puts the favourite toggle on the heading's row instead of below it.
+    /// </summary>
+    private void BuildMergeCompactHeader(ToggleButton favorite)
+    {
+        if (body.Children.Count == 0 || body.Children[0] is not TextBlock title) { body.Children.Add(favorite); return; }
+        body.Children.RemoveAt(0);
+        var header = new Grid { ColumnSpacing = 12 };
+        header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        title.VerticalAlignment = VerticalAlignment.Center; header.Children.Add(title);
+        favorite.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(favorite, 1); header.Children.Add(favorite);
+        body.Children.Insert(0, header);
+    }
+    /// <summary>
+    /// The settings and result column: toolOptions under a Biblo header.
+    /// </summary>
+    private Border MergeResultFrame(bool organizer)
+    {
+        if (toolOptions.Parent is Panel oldParent) oldParent.Children.Remove(toolOptions);
+        var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
+        header.Children.Add(organizer ? OrganizerBiblo(48) : MergeBiblo(48));
+        header.Children.Add(new TextBlock { Text = organizer ? "Hasil susunan" : "Hasil gabungan", FontSize = 18, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
+        var panel = new StackPanel { Spacing = 16 }; panel.Children.Add(header); panel.Children.Add(toolOptions);
+        return new Border { Child = panel, Padding = new(16), Background = Brush(255, 255, 255), CornerRadius = new(12), BorderBrush = Brush(221, 229, 241), BorderThickness = new(1) };
     }
 
     private void SaveToolDraft()

@@ -132,7 +132,7 @@ internal sealed partial class MainWindow : Window
             completedActivities.Insert(0, (selected!, name));
             body.Children.Clear();
             // Size is shown in KB with one decimal, e.g. 153600 bytes gives "150.0 KB".
-            ShowUnifiedResult([target], $"{reply.Pages} halaman · {reply.Bytes / 1024d:N1} KB", ShowActivities, null, null, null);
+            ShowUnifiedResult([target], $"{reply.Pages} halaman · {reply.Bytes / 1024d:N1} KB", ShowActivity, null, null, null);
         }
         finally
         {
@@ -149,6 +149,11 @@ internal sealed partial class MainWindow : Window
         // further down relies on.
         libraryTestPath = Path.Combine(output, "isolated-library.json");
         libraryUnreadable = false;
+        var test = new LayoutSelfTest(this, report, output);
+        Task WaitForLayoutAsync() => test.SettleAsync();
+        Task CaptureAsync(string directory, string name) => test.CaptureAsync(name);
+        Task InvokeNamedAsync(string name) => test.InvokeAsync(name);
+        void Assert(List<string> lines, bool ok, string label) => test.Check(ok, label);
         try
         {
             favorites.Clear();
@@ -250,7 +255,7 @@ internal sealed partial class MainWindow : Window
             if (!containsFiles && IsTextPasteTarget(Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(root.XamlRoot) as Microsoft.UI.Xaml.DependencyObject))
                 return;
             e.Handled = true;
-            await PasteDocumentAnywhereAsync();
+            await PasteDocument();
         }
         catch (Exception exception)
         {

@@ -21,10 +21,21 @@ internal sealed partial class MainWindow : Window
 {
     private sealed partial class PdfReaderView : IDisposable
     {
-        internal async Task RunUiAuditAsync()
+        private sealed class ReaderAuditFixture
         {
-            var run = new ReaderAuditRun();
-            run.Reader = this;
+            public string fixture;
+
+            /// <summary>
+            /// Matches the single-path reader entry RememberReaderOpen writes for the fixture.
+            /// </summary>
+            internal bool IsFixtureJob(SavedJob job) => job.Tool == "reader" && job.Paths.Length == 1 && job.Paths[0].Equals(fixture, StringComparison.OrdinalIgnoreCase);
+        }
+
+        internal async Task AuditAsync()
+        {
+            var run = new DiagnosticsSession();
+            run.view = this;
+            Task SettleAsync() => SettleLayoutAsync();
             // The "N" format is 32 hex digits without hyphens. Each run gets a new folder, so
             // fixtures, screenshots and reports from earlier runs are not overwritten.
             run.output = Path.Combine(AppContext.BaseDirectory, "reader-ui-audit-" + Guid.NewGuid().ToString("N"));

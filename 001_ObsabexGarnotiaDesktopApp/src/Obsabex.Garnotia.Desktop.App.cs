@@ -119,7 +119,7 @@ internal sealed partial class MainWindow : Window {
 		catch(Exception ex){HomeNotice("Dokumen tidak dapat ditambahkan: "+ex.Message);}
 	}
 
-	private void OpenHomeTool(ToolCard tool)=> OpenWorkspaceToolAsync(tool);
+	private void OpenHomeTool(ToolCard tool)=> _ = OpenToolAsync(tool);
 
     private Microsoft.UI.Xaml.Controls.Grid BuildDesktopMenu()
     {
@@ -131,14 +131,14 @@ internal sealed partial class MainWindow : Window {
     // Ctrl+Shift+S. Split has its own run control, so it is checked before the general tool run.
     file.Items.Add(MenuCommand("Proses dan simpan sebagai PDF baru…", async()=>{if((liveEditor?.Visible)==true) await liveEditor.SaveAsync(null,true); else if((pdfReader?.Visible)==true) await pdfReader.SaveCopyAsync();else if(selected?.Id=="split"&&splitRun.IsLoaded)await ExecuteSplitAsync();else if(selected?.Available==true&&run.IsLoaded)await ExecuteAsync();else await MenuMessageAsync("Simpan hasil","Pilih alat dan dokumen terlebih dahulu. Atur nama baru serta folder hasil di halaman alat.");}, Windows.System.VirtualKey.S, true, true));
     file.Items.Add(MenuCommand("Cetak…", PrintActiveAsync, Windows.System.VirtualKey.P, true, false));
-    file.Items.Add(MenuCommand("Buka hasil terakhir", async()=>{ if(LastOutput is null||!File.Exists(LastOutput)) await MenuMessageAsync("Hasil belum ada","Hasil terakhir tidak ditemukan."); else await DesktopService.OpenFileAsync(LastOutput); }));
+    file.Items.Add(MenuCommand("Buka hasil terakhir", async()=>{ if(resultPath is null||!File.Exists(resultPath)) await MenuMessageAsync("Hasil belum ada","Hasil terakhir tidak ditemukan."); else OpenResult(null!, null!); }));
     file.Items.Add(new Microsoft.UI.Xaml.Controls.MenuFlyoutSeparator());
     file.Items.Add(MenuCommand("Keluar…", ConfirmCloseAsync));
 
     			var edit = new Microsoft.UI.Xaml.Controls.MenuBarItem { Title="Edit" };
         edit.Items.Add(MenuCommand("Urungkan perubahan dokumen", ()=>WorkspaceUndoAsync(false)));
         edit.Items.Add(MenuCommand("Ulangi perubahan dokumen", ()=>WorkspaceUndoAsync(true)));
-        edit.Items.Add(MenuCommand("Tempel dokumen dari clipboard", PasteDocumentAnywhereAsync));
+        edit.Items.Add(MenuCommand("Tempel dokumen dari clipboard", PasteDocument));
         edit.Items.Add(MenuCommand("Pilih semua dokumen / halaman", ()=>SelectWorkspaceAsync(true), Windows.System.VirtualKey.A, true, false));
         // Escape is registered without Ctrl.
         edit.Items.Add(MenuCommand("Batalkan pilihan", ()=>SelectWorkspaceAsync(false), Windows.System.VirtualKey.Escape, false));
@@ -223,7 +223,7 @@ internal sealed partial class MainWindow : Window {
     /// </summary>
     private Task WorkspaceUndoAsync(bool redo){ if(liveEditor?.Visible==true) liveEditor.Restore(redo); else if(organizerVisible) RestoreLayout(redo);else if(homeEntries.IsLoaded)RestoreHome(redo);else return MenuMessageAsync("Undo / redo dokumen","Tersedia di Beranda dan Atur halaman PDF. Untuk teks, gunakan Ctrl+Z / Ctrl+Y saat kursor berada di kotak teks.");return Task.CompletedTask;}
 
-    private async Task MenuMessageAsync(string title, string message)=>await Dialog(title,message);
+    private async Task MenuMessageAsync(string title, string message)=>await ShowMessageAsync(title,message);
     /// <summary>
     /// Split reads its own password box and never uses a new password.
     /// </summary>

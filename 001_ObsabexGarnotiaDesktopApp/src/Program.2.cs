@@ -13,7 +13,7 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 sealed partial class MainWindow
 {
-    async Task RunHistoryAuditAsync(string output)
+    internal async Task AuditOrganizerTransferAsync(string output)
     {
         Directory.CreateDirectory(output);
         var report = new List<string>();
@@ -24,7 +24,7 @@ sealed partial class MainWindow
         WriteHistoryAuditFixture(first, 595, 842); WriteHistoryAuditFixture(second, 420, 595); WriteHistoryAuditFixture(saved, 595, 842);
         // These fingerprints are taken before any UI work and compared at the end, to prove no
         // source or saved file was rewritten.
-        var sourcesBefore = new[] { FileFingerprint(first), FileFingerprint(second), FileFingerprint(saved) };
+        var sourcesBefore = new[] { FileHash(first), FileHash(second), FileHash(saved) };
         // The flag is reset in finally so a throwing ShowTool does not leave it set for later
         // steps.
         openingEmptyInput = true;
@@ -38,14 +38,14 @@ sealed partial class MainWindow
         if (AppWindow.Presenter is OverlappedPresenter presenter) presenter.Restore();
         foreach (int width in OrganizerTransferAuditWidths)
         {
-            AppWindow.Resize(new(width, width == 660 ? 810 : 1000)); await WaitForUiAsync();
+            AppWindow.Resize(new(width, width == 660 ? 810 : 1000)); await SettleAsync();
             // ShowAsync is left running so the checks can inspect the open dialog. The finally
             // block hides it and awaits it, because WinUI allows only one open ContentDialog at a
             // time and the next width opens another.
             var dialog = BuildOrganizerTransferConfirmation(); var wait = dialog.Dialog.ShowAsync();
             try
             {
-                await WaitForOpenDialogAsync();
+                await FindOpenDialogAsync();
                 Check(dialog.Dialog.PrimaryButtonText.Length == 0 && dialog.Dialog.CloseButtonText.Length == 0 && dialog.Dialog.SecondaryButtonText.Length == 0, $"{width}: only two custom actions, no duplicate footer");
                 Check(dialog.Return.FocusState != FocusState.Unfocused && dialog.Result == ContentDialogResult.None, $"{width}: safe focus and default intent");
                 Check(Descendants(dialog.Dialog).OfType<Button>().Count(x => x.Name is "OrganizerTransferReplace" or "OrganizerTransferReturn") == 2, $"{width}: exactly two native actions");
@@ -79,8 +79,8 @@ sealed partial class MainWindow
         int undo0 = layoutUndo.Count, redo0 = layoutRedo.Count;
         // Not awaited yet, because the call waits on the confirmation dialog. The click below
         // completes it.
-        var first1 = OpenMergeOrganizerAsync();
-        await ClickDialogButtonAsync("OrganizerTransferReturn");
+        var first1 = ReimportFromOrganizerHistoryAsync();
+        InvokeDialogButton(await FindOpenDialogAsync(), "OrganizerTransferReturn");
         await first1;
         Check(pageLayout.SequenceEqual(oldPages) && organizerSources.SequenceEqual([saved]) && layoutUndo.Count == undo0 && layoutRedo.Count == redo0, "cancel preserves existing arrangement, sources and undo/redo");
         Check(files.SequenceEqual(new[] { first, second }) && outputName.Text == "retained-merge.pdf" && !messageOpen && !importing, "cancel retains Merge name/inputs and releases guards");
@@ -88,30 +88,30 @@ sealed partial class MainWindow
         importing = true;
         // No button is clicked here, so this await finishes only if the busy guard returns before
         // any dialog is shown. Otherwise the run would hang.
-        await OpenMergeOrganizerAsync(); importing = false; Check(pageLayout.SequenceEqual(oldPages) && !messageOpen, "busy guard does not replace arrangement");
+        await ReimportFromOrganizerHistoryAsync(); importing = false; Check(pageLayout.SequenceEqual(oldPages) && !messageOpen, "busy guard does not replace arrangement");
         messageOpen = true;
         // Same pattern as the busy check, but the guard is an already-open modal. The flag is
         // cleared right away so later steps can open dialogs again.
-        await OpenMergeOrganizerAsync(); messageOpen = false; Check(pageLayout.SequenceEqual(oldPages), "reentrant modal guard does not replace arrangement");
+        await ReimportFromOrganizerHistoryAsync(); messageOpen = false; Check(pageLayout.SequenceEqual(oldPages), "reentrant modal guard does not replace arrangement");
 
         // missing.pdf is never written, so loading is meant to fail after the user has confirmed
         // the replacement.
         files.Clear(); files.Add(first); files.Add(Path.Combine(output, "missing.pdf"));
-        var failed = OpenMergeOrganizerAsync();
-        await ClickDialogButtonAsync("OrganizerTransferReplace");
+        var failed = ReimportFromOrganizerHistoryAsync();
+        InvokeDialogButton(await FindOpenDialogAsync(), "OrganizerTransferReplace");
         await failed;
         Check(pageLayout.SequenceEqual(oldPages) && organizerSources.SequenceEqual([saved]) && layoutUndo.Count == undo0 && layoutRedo.Count == redo0, "failed input loading retains old arrangement and history");
         Check(!messageOpen && !importing, "failed input loading releases modal/import guards");
 
         files.Clear(); files.Add(first); files.Add(second);
-        var replacement = OpenMergeOrganizerAsync();
-        await ClickDialogButtonAsync("OrganizerTransferReplace");
-        await replacement; await WaitForUiAsync();
+        var replacement = ReimportFromOrganizerHistoryAsync();
+        InvokeDialogButton(await FindOpenDialogAsync(), "OrganizerTransferReplace");
+        await replacement; await SettleAsync();
         // Expects three pages from each fixture, in source order. Every first-source page carries
         // the 90 degrees set in mergeAngles earlier, and the second source stays at 0.
         Check(pageLayout.Count == 6 && pageLayout.Take(3).Select(p => p.Page).SequenceEqual(Enumerable.Range(0, 3)) && pageLayout.Take(3).All(p => p.Source == 0 && p.Rotation == 90) && pageLayout.Skip(3).Select(p => p.Page).SequenceEqual(Enumerable.Range(0, 3)) && pageLayout.Skip(3).All(p => p.Source == 1 && p.Rotation == 0), "explicit replacement transfers source order/pages/rotation");
         Check(organizerSources.SequenceEqual([first, second]) && layoutUndo.Count == 0 && layoutRedo.Count == 0 && !messageOpen && !importing, "explicit replacement commits sources and releases guards");
-        Check(FileFingerprint(first) == sourcesBefore[0] && FileFingerprint(second) == sourcesBefore[1] && FileFingerprint(saved) == sourcesBefore[2], "source PDFs and already saved PDF remain byte-identical");
+        Check(FileHash(first) == sourcesBefore[0] && FileHash(second) == sourcesBefore[1] && FileHash(saved) == sourcesBefore[2], "source PDFs and already saved PDF remain byte-identical");
 
         // States what this run does not verify, so readers of the report do not over-trust a full
         // PASS list.

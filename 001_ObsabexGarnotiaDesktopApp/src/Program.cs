@@ -24,6 +24,8 @@ internal sealed partial class MainWindow : Window
 {
     private sealed partial class PreviewStorageScope
     {
+        public string path = null!;
+
         internal async Task<(StorageFile, BasicProperties)> LoadPreviewFileAsync()
         {
             Interlocked.Increment(ref MainWindow.previewStorageBackgroundCalls);
@@ -114,7 +116,7 @@ internal sealed partial class MainWindow : Window
             // Skips the reload when pages are already loaded for the first file; paths are
             // compared without regard to case.
             if (owner.extractCount > 0 && string.Equals(owner.extractSource, owner.files.FirstOrDefault(), StringComparison.OrdinalIgnoreCase)) return;
-            await owner.RefreshExtractSourceAsync();
+            await owner.LoadExtractPreviewAsync();
         }
 
         /// <summary>
@@ -175,7 +177,7 @@ internal sealed partial class MainWindow : Window
 
         internal async void OnRefreshClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs a)
         {
-            await owner.RefreshExtractSourceAsync();
+            await owner.LoadExtractPreviewAsync();
         }
 
         internal async void OnExecuteClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs a)
