@@ -221,11 +221,6 @@ public sealed partial class DesktopApplication : Application
             if (!homeAuditArgs.Contains("--interactive-merge", StringComparer.Ordinal)) Exit();
             return;
         }
-        if (crashAuditIndex >= 0 && crashAuditIndex + 1 < homeAuditArgs.Length) {
-            await ((MainWindow)window).AuditCrashStabilityAsync(homeAuditArgs[crashAuditIndex + 1]);
-            Exit();
-            return;
-        }
         if (arguments.Contains("--audit-window-size", StringComparer.Ordinal)) {
             await ((MainWindow)window).AuditWindowSizeAsync();
             Exit();

@@ -158,14 +158,17 @@ sealed partial class MainWindow : Window
         dialog.Resources["ContentDialogBackground"] = dialogBackground;
         dialog.Resources["ContentDialogCornerRadius"] = new CornerRadius(14);
         var content = new StackPanel { Spacing = 16 };
-        var scope = new MergeCloseDialogScope { owner = this, organizer = organizer, foreground = foreground, content = content, dialog = dialog, heldReturnKeys = new HashSet<Windows.System.VirtualKey>() };
+        var scope = new MergeCloseDialogScope { owner = this, organizer = organizer, foreground = foreground, content = content, dialog = dialog };
+        // Texts and the two choice cards come from the dialog's scope (55.cs), in its foreground.
+        TextBlock Text(string value, double size, bool emphasis = false) => scope.Text(value, size, emphasis);
+        Button Choice(string name, string label, string detail, string glyph, SolidColorBrush color, SolidColorBrush fill) => scope.Card(name, label, detail, glyph, color, fill);
         var header = new Grid { ColumnSpacing = 12 };
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var messages = new StackPanel { Spacing = 10 };
-        messages.Children.Add(scope.Text("Tutup dokumen?", 28, bold: true));
-        messages.Children.Add(scope.Text(organizer ? "Susunan halaman belum disimpan." : "Hasil gabungan belum disimpan.", 19, bold: true));
-        messages.Children.Add(scope.Text("Proses dan simpan hasil sebelum menutup, atau tutup tanpa menyimpan.", 15, bold: false));
+        messages.Children.Add(Text("Tutup dokumen?", 28, emphasis: true));
+        messages.Children.Add(Text(organizer ? "Susunan halaman belum disimpan." : "Hasil gabungan belum disimpan.", 19, emphasis: true));
+        messages.Children.Add(Text("Proses dan simpan hasil sebelum menutup, atau tutup tanpa menyimpan.", 15, emphasis: false));
         header.Children.Add(messages);
         var dialogImage = organizer ? OrganizerBiblo(88) : MergeBiblo(88);
         dialogImage.VerticalAlignment = VerticalAlignment.Top;
@@ -175,8 +178,8 @@ sealed partial class MainWindow : Window
         Grid.SetColumn(dialogImage, 1);
         header.Children.Add(dialogImage);
         content.Children.Add(header);
-        var save = scope.Card("MergeCloseSave", "Proses dan simpan", organizer ? "Simpan susunan sebagai PDF baru." : "Gabungkan PDF, lalu simpan hasilnya.", "\uE74E", saveBackground, highContrast ? dialogBackground : Brush(234, 244, 255));
-        var discard = scope.Card("MergeCloseDiscard", "Tutup tanpa menyimpan", "Tutup dokumen tanpa menyimpan perubahan.", "\uE8BB", discardBackground, highContrast ? dialogBackground : Brush(255, 238, 241));
+        var save = Choice("MergeCloseSave", "Proses dan simpan", organizer ? "Simpan susunan sebagai PDF baru." : "Gabungkan PDF, lalu simpan hasilnya.", "\uE74E", saveBackground, highContrast ? dialogBackground : Brush(234, 244, 255));
+        var discard = Choice("MergeCloseDiscard", "Tutup tanpa menyimpan", "Tutup dokumen tanpa menyimpan perubahan.", "\uE8BB", discardBackground, highContrast ? dialogBackground : Brush(255, 238, 241));
         var optionsGrid = new Grid { ColumnSpacing = 12, RowSpacing = 12 };
         optionsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         optionsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -190,7 +193,7 @@ sealed partial class MainWindow : Window
             Background = highContrast ? dialogBackground : Brush(234, 244, 255),
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(14),
-            Child = scope.Text("File asli dan hasil yang sudah disimpan tetap tersedia.", 14),
+            Child = Text("File asli dan hasil yang sudah disimpan tetap tersedia.", 14),
         });
         // The return button uses inverted save colours, and TabIndex 0 puts it before save (1) and
         // discard (2).
@@ -217,7 +220,8 @@ sealed partial class MainWindow : Window
         var scroll = new ScrollViewer { Content = content, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, HorizontalScrollMode = ScrollMode.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         dialog.Content = scroll;
         var view = new MergeCloseDialogView { Dialog = dialog, Save = save, Discard = discard, Return = back };
-        scope.save = save; scope.discard = discard; scope.back = back; scope.scroll = scroll; scope.view = view;
+        var heldReturnKeys = new HashSet<Windows.System.VirtualKey>();
+        scope.save = save; scope.discard = discard; scope.back = back; scope.scroll = scroll; scope.view = view; scope.heldReturnKeys = heldReturnKeys;
         // Each button records its result on the view, then hides the dialog.
         save.Click += scope.SaveClick;
         discard.Click += scope.CloseClick;
@@ -253,7 +257,7 @@ sealed partial class MainWindow : Window
             scope.closing = false;
             scope.returnRequested = false;
             view.Result = ContentDialogResult.None;
-            scope.heldReturnKeys.Clear();
+            heldReturnKeys.Clear();
             back.MinHeight = 48;
             // NaN restores automatic height so MinHeight governs the button size.
             back.Height = double.NaN;

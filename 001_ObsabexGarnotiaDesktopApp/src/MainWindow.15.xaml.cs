@@ -7,7 +7,9 @@ namespace Obsabex.Garnotia.Desktop.App;internal sealed partial class MainWindow:
         var report = new List<string>(); var directory = Path.Combine(AppContext.BaseDirectory, "document-close-audit"); Directory.CreateDirectory(directory);
         void Check(bool ok, string label) { report.Add((ok ? "PASS " : "FAIL ") + label); if (!ok) Environment.ExitCode = 1; }
         async Task FreshAsync(string id) { openingEmptyInput = true; try { ShowTool(ToolCatalog.All.First(t => t.Id == id)); } finally { openingEmptyInput = false; } await SettleAsync(); }
-        async Task CloseWithAsync(string button) { var closing = CloseDocumentsAsync(); await SettleAsync(); InvokeDialogButton(FindOpenDialog(), button); await closing; await SettleAsync(); }
+        ContentDialog GetCloseDialog() => FindOpenDialog();
+        Task AuditOpenDialogAsync(FrameworkElement background, string name) => CaptureElementAsync(background, directory, name);
+        async Task CloseWithAsync(string button) { var closing = CloseDocumentsAsync(); await SettleAsync(); InvokeDialogButton(GetCloseDialog(), button); await closing; await SettleAsync(); }
         try
         {
             var source = Path.Combine(directory, "source.pdf"); WriteHistoryAuditFixture(source, 595, 842); var sourceHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(source)));
@@ -15,13 +17,13 @@ namespace Obsabex.Garnotia.Desktop.App;internal sealed partial class MainWindow:
             openingEmptyInput=true; try{ShowTool(ToolCatalog.All.First(t=>t.Id=="watermark"));}finally{openingEmptyInput=false;} files.Add(source); watermark.Text="UNSAVED"; outputName.Text="custom.pdf";
             await SettleAsync();
             Check(RestartHasSession,"real source/options guarded before close");
-            var close=CloseDocumentsAsync(); await SettleAsync(); var dialog=FindOpenDialog();
+            var close=CloseDocumentsAsync(); await SettleAsync(); var dialog=GetCloseDialog();
             Check(dialog.DefaultButton==ContentDialogButton.Close,"close defaults to retain");
             var presenter=(AppWindow.Presenter as OverlappedPresenter); presenter?.Restore();
-            foreach(var width in new[]{1440,640}){AppWindow.Resize(new SizeInt32(width,760));await SettleAsync();report.Add("VIEW root DIP "+root.ActualWidth.ToString(CultureInfo.InvariantCulture)+"x"+root.ActualHeight.ToString(CultureInfo.InvariantCulture));var background=Descendants(dialog).OfType<FrameworkElement>().First(e=>e.Name=="BackgroundElement");Check(background.ActualWidth<=root.ActualWidth && background.ActualHeight<=root.ActualHeight,"native close dialog fits viewport "+width);Check(dialog.PrimaryButtonText=="Proses dan simpan" && dialog.SecondaryButtonText=="Tutup tanpa menyimpan","visible explicit save/discard labels "+width);await CaptureElementAsync(background,directory,"close-"+width);}
+            foreach(var width in new[]{1440,640}){AppWindow.Resize(new SizeInt32(width,760));await SettleAsync();report.Add("VIEW root DIP "+root.ActualWidth.ToString(CultureInfo.InvariantCulture)+"x"+root.ActualHeight.ToString(CultureInfo.InvariantCulture));var background=Descendants(dialog).OfType<FrameworkElement>().First(e=>e.Name=="BackgroundElement");Check(background.ActualWidth<=root.ActualWidth && background.ActualHeight<=root.ActualHeight,"native close dialog fits viewport "+width);Check(dialog.PrimaryButtonText=="Proses dan simpan" && dialog.SecondaryButtonText=="Tutup tanpa menyimpan","visible explicit save/discard labels "+width);await AuditOpenDialogAsync(background,"close-"+width);}
             InvokeDialogButton(dialog,"CloseButton"); await close;
             Check(files.SequenceEqual(new[]{source}) && watermark.Text=="UNSAVED" && RestartHasSession,"cancel preserves exact draft");
-            close=CloseDocumentsAsync(); await SettleAsync(); InvokeDialogButton(FindOpenDialog(),"SecondaryButton"); await close; await SettleAsync();
+            close=CloseDocumentsAsync(); await SettleAsync(); InvokeDialogButton(GetCloseDialog(),"SecondaryButton"); await close; await SettleAsync();
             report.Add("STATE after-close "+string.Join(",",RestartPendingWork().Select(w=>w.Name+":"+w.Tool)));
             Check(!RestartHasSession,"explicit close plus discard removes pending work on empty screen");
             ShowSettings(); await SettleAsync(); Check(!RestartHasSession,"closed work stays absent after settings navigation");
@@ -38,13 +40,13 @@ namespace Obsabex.Garnotia.Desktop.App;internal sealed partial class MainWindow:
             Check(RestartHasSession && !restartSavedTools.ContainsKey("watermark") && password.Password.Length>0,"cancelled actual export retains secret and never establishes saved checkpoint");
             await CloseWithAsync("SecondaryButton"); await FreshAsync("watermark"); files.Add(source); watermark.Text="KEEP OTHER"; ShowEmptyTool(ToolCatalog.All.First(t=>t.Id=="compress")); ShowSettings(); Check(RestartPendingWork().Count==1 && !toolDrafts.ContainsKey("compress"),"empty tool cannot capture detached options from another tool");
             RestartPendingWork()[0].Review(); await SettleAsync();
-            using(var cancelBusy=new CancellationTokenSource()){active=cancelBusy;var closeWhileBusy=CloseDocumentsAsync();await SettleAsync();InvokeDialogButton(FindOpenDialog(),"CloseButton");await closeWhileBusy;active=null;Check(files.Count==1 && watermark.Text=="KEEP OTHER" && RestartHasSession,"busy close refusal preserves active tool work");}
+            using(var cancelBusy=new CancellationTokenSource()){active=cancelBusy;var closeWhileBusy=CloseDocumentsAsync();await SettleAsync();InvokeDialogButton(GetCloseDialog(),"CloseButton");await closeWhileBusy;active=null;Check(files.Count==1 && watermark.Text=="KEEP OTHER" && RestartHasSession,"busy close refusal preserves active tool work");}
             await FreshAsync("rotate"); files.Add(source); ((Selector)rotation).SelectedIndex=1; Check(RestartPendingWork().Count==2 && RestartPendingWork().All(w=>w.Name=="source.pdf"),"two actual tool sessions identified independently by filename");
             var restartWork=RestartPendingWork();
             var restartRows=BuildRestartWorkDialog(restartWork,_=>{});
             var restartPending=restartRows.ShowAsync(); await SettleAsync();
             Check(Descendants(restartRows).OfType<TextBlock>().Any(t=>t.Text.Contains("Diproses")), "restart rows explain valid pending reason");
-            await CaptureElementAsync(Descendants(restartRows).OfType<FrameworkElement>().First(e=>e.Name=="BackgroundElement"),directory,"pending-tools"); restartRows.Hide();
+            await AuditOpenDialogAsync(Descendants(restartRows).OfType<FrameworkElement>().First(e=>e.Name=="BackgroundElement"),"pending-tools"); restartRows.Hide();
             await restartPending;
             await CloseWithAsync("SecondaryButton");
             Check(RestartPendingWork().Count==1 && RestartPendingWork()[0].Tool=="Watermark", "closing one tool preserves other tool draft");
@@ -64,7 +66,7 @@ namespace Obsabex.Garnotia.Desktop.App;internal sealed partial class MainWindow:
             Check(pdfReader.ReaderSource is null,"async reader open completed after close cannot reattach source");
             RestartPendingWork()[0].Review(); await SettleAsync(); await CloseWithAsync("SecondaryButton");
             await FreshAsync("watermark"); files.Add(second); watermark.Text="EDITOR OTHER TOOL"; ShowLiveEditor(true); await liveEditor.OpenAsync(source); await SettleAsync();
-            await liveEditor.AuditDocumentCloseEditorAsync(directory,Check,SettleAsync,FindOpenDialog,InvokeDialogButton);
+            await liveEditor.AuditDocumentCloseEditorAsync(directory,Check,SettleAsync,GetCloseDialog,InvokeDialogButton);
             Check(RestartPendingWork().Count==1 && RestartPendingWork()[0].Tool=="Watermark","closed editor preserves other document/tool draft and removes only editor work");
             RestartPendingWork()[0].Review(); await SettleAsync(); await CloseWithAsync("SecondaryButton");
             Check(!RestartHasSession,"closing remaining tool releases final pending work");

@@ -30,6 +30,8 @@ internal sealed partial class MainWindow : Window
     {
         List<string> checks;
         checks = new List<string>();
+        // Each check adds a PASS or FAIL line through Verify (28.cs); nothing throws.
+        void RecordCheck(bool ok, string label, ref List<string> lines) => Verify(ok, label, ref lines);
         ContentDialogResult[] outcomes = new ContentDialogResult[3]
         {
             ContentDialogResult.None,
@@ -48,20 +50,20 @@ internal sealed partial class MainWindow : Window
                 view.Dialog.UpdateLayout();
                 // The dialog's own footer buttons must stay empty, because the three MergeClose
                 // buttons replace them.
-                Verify(view.Dialog.PrimaryButtonText.Length == 0 && view.Dialog.SecondaryButtonText.Length == 0 && view.Dialog.CloseButtonText.Length == 0, "no duplicate footer actions", ref checks);
-                Verify(Descendants(view.Dialog).OfType<Button>().Count(b => b.Name.StartsWith("MergeClose", StringComparison.Ordinal)) == 3, "exactly three Merge actions", ref checks);
-                Verify(view.Return.FocusState != FocusState.Unfocused, "safe initial focus", ref checks);
+                RecordCheck(view.Dialog.PrimaryButtonText.Length == 0 && view.Dialog.SecondaryButtonText.Length == 0 && view.Dialog.CloseButtonText.Length == 0, "no duplicate footer actions", ref checks);
+                RecordCheck(Descendants(view.Dialog).OfType<Button>().Count(b => b.Name.StartsWith("MergeClose", StringComparison.Ordinal)) == 3, "exactly three Merge actions", ref checks);
+                RecordCheck(view.Return.FocusState != FocusState.Unfocused, "safe initial focus", ref checks);
                 // Before any button is invoked, Result must still be None, so dismissal keeps the
                 // merge.
-                Verify(view.Result == ContentDialogResult.None, "dismiss defaults to retain", ref checks);
+                RecordCheck(view.Result == ContentDialogResult.None, "dismiss defaults to retain", ref checks);
                 foreach (Button button in new Button[3] { view.Save, view.Discard, view.Return })
                 {
-                    Verify(button.ActualWidth >= 44.0 && button.ActualHeight >= 44.0, button.Name + " hit target", ref checks);
-                    Verify(AutomationProperties.GetName(button).Length > 0, button.Name + " accessible name", ref checks);
-                    Verify(button.ActualWidth <= root.ActualWidth && button.ActualHeight <= root.ActualHeight, button.Name + " bounded", ref checks);
+                    RecordCheck(button.ActualWidth >= 44.0 && button.ActualHeight >= 44.0, button.Name + " hit target", ref checks);
+                    RecordCheck(AutomationProperties.GetName(button).Length > 0, button.Name + " accessible name", ref checks);
+                    RecordCheck(button.ActualWidth <= root.ActualWidth && button.ActualHeight <= root.ActualHeight, button.Name + " bounded", ref checks);
                 }
                 FrameworkElement background = Descendants(view.Dialog).OfType<FrameworkElement>().FirstOrDefault(e => e.Name == "BackgroundElement");
-                Verify(background != null && background.ActualWidth <= root.ActualWidth && background.ActualHeight <= root.ActualHeight, "modal fits current client", ref checks);
+                RecordCheck(background != null && background.ActualWidth <= root.ActualWidth && background.ActualHeight <= root.ActualHeight, "modal fits current client", ref checks);
                 if (capture != null)
                 {
                     // File names follow the outcome, for example "merge-close-Primary".
@@ -71,7 +73,7 @@ internal sealed partial class MainWindow : Window
                 Button target = expected == ContentDialogResult.Primary ? view.Save : (expected == ContentDialogResult.Secondary ? view.Discard : view.Return);
                 ((IInvokeProvider)new ButtonAutomationPeer(target).GetPattern(PatternInterface.Invoke)).Invoke();
                 await showing;
-                Verify(view.Result == expected, "action mapping " + expected.ToString(), ref checks);
+                RecordCheck(view.Result == expected, "action mapping " + expected.ToString(), ref checks);
             }
             finally
             {

@@ -50,7 +50,7 @@ internal sealed partial class MainWindow : Window
         ContentDialogResult choice;
         if (card.Id is "merge" or "organize")
         {
-          choice = await this.ShowMergeCloseConfirmationAsync(card.Id == "organize");
+          choice = await this.ShowMergeCloseConfirmation(card.Id == "organize");
         }
         else
         {

@@ -362,6 +362,10 @@ sealed partial class MainWindow : Window
         libraryUnreadable = false;
         var report = new List<string>();
         void CheckAudit(List<string> log, bool ok, string label) { log.Add((ok ? "PASS " : "FAIL ") + label); if (!ok) Environment.ExitCode = 1; }
+        // The tree walk, invoke and capture of this audit are the shared ones.
+        IEnumerable<DependencyObject> AuditDescendants(DependencyObject start) => Descendants(start);
+        void PressAuditButton(Button button) => InvokeButton(button);
+        Task CaptureAuditAsync(string directory, string name) => CapturePngAsync(directory, name);
         Button[] AuditButtons(string name) => Descendants(root).OfType<Button>().Where(b => AutomationProperties.GetName(b) == name).ToArray();
         async Task ShowAuditResultsAsync(string[] paths) { ShowUnifiedResult(paths, "Hasil sintetis", ShowHome); await SettleAsync(); }
         // The open action must show exactly that result in the reader; waits up to 15 s for it.
@@ -403,11 +407,11 @@ sealed partial class MainWindow : Window
             await ShowAuditResultsAsync([first]);
             CheckAudit(report, AuditButtons("Buka hasil").Length == 1 && AuditButtons("Tampilkan di folder").Length == 1,
                 "single result has one open and one exact reveal action");
-            CheckAudit(report, !Descendants(root).OfType<Button>().Any(b =>
+            CheckAudit(report, !AuditDescendants(root).OfType<Button>().Any(b =>
                     AutomationProperties.GetName(b).Contains("Buka folder", StringComparison.Ordinal) ||
                     AutomationProperties.GetName(b).StartsWith('▱')),
                 "duplicate folder button removed");
-            await CapturePngAsync(output, "single-result");
+            await CaptureAuditAsync(output, "single-result");
             await VerifyOpenResultAsync(report, AuditButtons("Buka hasil")[0], first);
             CheckAudit(report, chosenFiles.Contains(original) && homeFiles.Contains(original),
                 "reading result preserves original source selection");
@@ -415,7 +419,7 @@ sealed partial class MainWindow : Window
             CheckAudit(report, AuditButtons("Buka hasil").Length == 2 && AuditButtons("Tampilkan di folder").Length == 2 &&
                     AuditButtons("Cetak hasil ini").Length == 2,
                 "multiple results expose separate actions per file");
-            await CapturePngAsync(output, "multiple-results");
+            await CaptureAuditAsync(output, "multiple-results");
             await VerifyOpenResultAsync(report, AuditButtons("Buka hasil")[1], second);
             var printChecked = false;
             string? printFailure = null;
@@ -428,7 +432,7 @@ sealed partial class MainWindow : Window
                 printFailure = failure;
             });
             await ShowAuditResultsAsync([first, second]);
-            InvokeButton(AuditButtons("Cetak hasil ini")[1]);
+            PressAuditButton(AuditButtons("Cetak hasil ini")[1]);
             // Waits up to 150 × 100 ms = 15 s for the dialog hook to report.
             for (var i = 0; i < 150 && !printChecked && printFailure is null; i++) await Task.Delay(100);
             CheckAudit(report, printChecked && printFailure is null,
@@ -440,13 +444,13 @@ sealed partial class MainWindow : Window
             // Every action on a missing file must show the not-found text.
             foreach (var label in new[] { "Buka hasil", "Cetak hasil", "Tampilkan di folder" })
             {
-                InvokeButton(AuditButtons(label)[0]);
+                PressAuditButton(AuditButtons(label)[0]);
                 await Task.Delay(100);
-                CheckAudit(report, Descendants(root).OfType<TextBlock>()
+                CheckAudit(report, AuditDescendants(root).OfType<TextBlock>()
                         .Any(t => t.Text.Contains("File hasil tidak ditemukan", StringComparison.Ordinal)),
                     "missing output visibly rejected by " + label);
             }
-            await CapturePngAsync(output, "missing-output");
+            await CaptureAuditAsync(output, "missing-output");
             var nonPdf = Path.Combine(folder, "Hasil Ω.txt");
             File.WriteAllText(nonPdf, "Synthetic result fixture");
             await ShowAuditResultsAsync([nonPdf]);
@@ -461,7 +465,7 @@ sealed partial class MainWindow : Window
             foreach (var stage in new[] { "single", "multiple-second" })
             {
                 await ShowAuditResultsAsync(stage == "single" ? [first] : [first, second]);
-                InvokeButton(AuditButtons("Tampilkan di folder")[stage == "single" ? 0 : 1]);
+                PressAuditButton(AuditButtons("Tampilkan di folder")[stage == "single" ? 0 : 1]);
                 // The ready marker holds the path for an outside inspector to check. The audit
                 // then waits up to 600 × 500 ms = 5 minutes for that inspector's completion
                 // marker.

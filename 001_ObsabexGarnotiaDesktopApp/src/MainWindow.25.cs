@@ -19,18 +19,26 @@ sealed partial class MainWindow
         var shell = (FrameworkElement)Content;
         var observations = new List<object>();
         var checks = new List<string>();
+        // The audit's steps are members of nh, this audit's display class (72.cs, 13.xaml.cs).
         var audit = new nh { checks = checks, output = output, observations = observations, shell = shell, owner = this };
+        Func<Task> RenderedAtAsync = audit.settle;
+        Func<string, FrameworkElement?, FrameworkElement?, Task> SnapshotAsync = audit.SaveProbeSurfaceAsync;
+        Func<string, Task> AuditCandidateStateAsync = audit.RecordStageAsync;
+        Func<int, int, Task> ResizeAndRenderAsync = audit.ResizeClientAsync;
+        Action<bool, string> Check = audit.check;
+        Func<string, ContentDialog, Task> CapturePrintStateAsync = audit.observeDialog;
+        Action WriteWindowAuditReport = audit.save;
         try
         {
             // This waits at most 5 seconds (50 × 100 ms) for a XamlRoot, then continues whether or
             // not one has appeared.
             for (int i = 0; i < 50 && root.XamlRoot == null; i++) await Task.Delay(100);
             var presenter = (Microsoft.UI.Windowing.OverlappedPresenter)base.AppWindow.Presenter;
-            await audit.settle();
-            await audit.SaveProbeSurfaceAsync("startup-maximized", null, null);
-            await audit.RecordStageAsync("01-maximized");
+            await RenderedAtAsync();
+            await SnapshotAsync("startup-maximized", null, null);
+            await AuditCandidateStateAsync("01-maximized");
             presenter.Restore();
-            await audit.settle();
+            await RenderedAtAsync();
             var source = Path.Combine(output, "Synthetic window audit.pdf");
             WriteHistoryAuditFixture(source, 595, 842);
             // The hash is taken before any screen opens the fixture, so the comparison after the
@@ -63,7 +71,7 @@ sealed partial class MainWindow
                 probes = [(640, 760)];
             foreach (var (width, height) in probes)
             {
-                await audit.ResizeClientAsync(width, height);
+                await ResizeAndRenderAsync(width, height);
                 if (flags.Contains("--window-inventory") ||
                     flags.Contains("--window-final"))
                 {
@@ -81,13 +89,13 @@ sealed partial class MainWindow
                     })
                     {
                         screen.Item2();
-                        await audit.settle();
-                        await audit.SaveProbeSurfaceAsync(screen.Item1, null, null);
+                        await RenderedAtAsync();
+                        await SnapshotAsync(screen.Item1, null, null);
                     }
                     foreach (var tool in ToolCatalog.All)
                     {
                         ShowEmptyTool(tool);
-                        await audit.settle(); await audit.SaveProbeSurfaceAsync("intake-" + tool.Id, null, null);
+                        await RenderedAtAsync(); await SnapshotAsync("intake-" + tool.Id, null, null);
                     }
                     foreach (var tool in ToolCatalog.All.Where(t => t.Available && t.Id != "edit"))
                     {
@@ -100,7 +108,7 @@ sealed partial class MainWindow
                         // other tool gets the PDF fixture.
                         if (tool.Id is not ("word-pdf" or "images")) files.Add(source);
                         await Task.Delay(650);
-                        await audit.settle(); await audit.SaveProbeSurfaceAsync("workspace-" + tool.Id, null, null);
+                        await RenderedAtAsync(); await SnapshotAsync("workspace-" + tool.Id, null, null);
                     }
                     savedJobs.Clear();
                     // Forty jobs are added, each one minute older than the one before, with the
@@ -109,54 +117,54 @@ sealed partial class MainWindow
                         savedJobs.Add(new SavedJob(Guid.NewGuid(), DateTimeOffset.Now.AddMinutes(-i),
                             "merge", new[] { source }, "Synthetic " + i));
                     BuildHistoryGallery();
-                    await audit.settle();
-                    await audit.SaveProbeSurfaceAsync("history-populated", null, null);
+                    await RenderedAtAsync();
+                    await SnapshotAsync("history-populated", null, null);
                     await OpenInternalPdfAsync(source);
                     if (historyReaderRender != null) await historyReaderRender;
-                    await audit.SaveProbeSurfaceAsync("history-preview", null, null);
+                    await SnapshotAsync("history-preview", null, null);
                     CloseHistoryPreview();
                     ShowUnifiedResult(new[] { source }, "Hasil sintetis · File tetap di perangkat",
                         ShowHome);
-                    await audit.settle(); await audit.SaveProbeSurfaceAsync("result-single", null, null);
+                    await RenderedAtAsync(); await SnapshotAsync("result-single", null, null);
                     ShowUnifiedResult(new[] { source, source }, "Dua hasil sintetis", ShowHome);
-                    await audit.settle(); await audit.SaveProbeSurfaceAsync("result-multiple", null, null);
+                    await RenderedAtAsync(); await SnapshotAsync("result-multiple", null, null);
                     homeFiles.Clear(); chosenFiles.Clear(); homeFiles.Add(source);
                     chosenFiles.Add(source); ShowOrganizer();
                     // This waits up to 10 seconds for the import to finish, then captures whatever
                     // is shown.
                     for (int i = 0; i < 100 && importing; i++) await Task.Delay(100);
-                    await audit.settle(); await audit.SaveProbeSurfaceAsync("organizer-loaded", null, null);
+                    await RenderedAtAsync(); await SnapshotAsync("organizer-loaded", null, null);
                 }
                 await OpenPdfReaderAsync(source, false);
-                await audit.settle(); await audit.SaveProbeSurfaceAsync("reader-loaded", null, pdfReader.ReadingViewport);
+                await RenderedAtAsync(); await SnapshotAsync("reader-loaded", null, pdfReader.ReadingViewport);
                 if (flags.Contains("--window-search") || flags.Contains("--window-candidate") ||
                     flags.Contains("--window-final"))
                 {
                     var hits = await pdfReader.WindowAuditSearchAsync();
-                    await audit.settle();
+                    await RenderedAtAsync();
                     // Six or more hits are required; fewer counts as a failed check.
-                    audit.check(hits >= 6, "real search populated result list " + width + "x" + height);
-                    await audit.SaveProbeSurfaceAsync("reader-search-expanded", null, pdfReader.ReadingViewport);
+                    Check(hits >= 6, "real search populated result list " + width + "x" + height);
+                    await SnapshotAsync("reader-search-expanded", null, pdfReader.ReadingViewport);
                     if (flags.Contains("--window-candidate"))
-                        await audit.RecordStageAsync("candidate-search-" + width + "x" + height);
+                        await AuditCandidateStateAsync("candidate-search-" + width + "x" + height);
                     if (flags.Contains("--window-final"))
-                        await audit.RecordStageAsync("final-search-minimum");
+                        await AuditCandidateStateAsync("final-search-minimum");
                     if ((width == 520 && height == 640) || (width == 640 && height == 800) ||
                         (width == 800 && height == 760))
-                        await audit.RecordStageAsync("search-" + width + "x" + height);
+                        await AuditCandidateStateAsync("search-" + width + "x" + height);
                     pdfReader.WindowAuditClearSearch();
                 }
                 await OpenEditorDocumentAsync(source);
-                await audit.settle();
+                await RenderedAtAsync();
                 liveEditor.ResponsiveDraft();
-                await audit.SaveProbeSurfaceAsync("editor-draft", null, liveEditor.ResponsiveViewport);
+                await SnapshotAsync("editor-draft", null, liveEditor.ResponsiveViewport);
                 var editStateBeforeResize = liveEditor.ResponsiveState;
                 var editSelectionBeforeResize = liveEditor.ResponsiveSelection;
                 // The window grows by 30 pixels and then returns to the same size. The draft
                 // state, the selection and the Dirty flag must all survive this round trip.
-                await audit.ResizeClientAsync(width + 30, height + 30);
-                await audit.ResizeClientAsync(width, height);
-                audit.check(liveEditor.ResponsiveState == editStateBeforeResize &&
+                await ResizeAndRenderAsync(width + 30, height + 30);
+                await ResizeAndRenderAsync(width, height);
+                Check(liveEditor.ResponsiveState == editStateBeforeResize &&
                     liveEditor.ResponsiveSelection == editSelectionBeforeResize &&
                     liveEditor.Dirty, "resize preserves draft " + width + "x" + height);
                 liveEditor.Restore(false);
@@ -169,16 +177,16 @@ sealed partial class MainWindow
                 await ShowPrintAsync(source, "Synthetic audit · No jobs", 0);
                 auditPrintPrinters = null; auditPrintDialog = null;
                 if (flags.Contains("--window-final"))
-                    await AuditWindowPrintStatesAsync(source, audit.check, audit.observeDialog);
+                    await AuditWindowPrintStatesAsync(source, Check, CapturePrintStateAsync);
                 if ((width == 640 && height == 560) || (width == 480 && height == 480) ||
                     (width == 520 && height == 640))
                 {
                     await OpenEditorDocumentAsync(source);
-                    await audit.RecordStageAsync("editor-" + width + "x" + height);
+                    await AuditCandidateStateAsync("editor-" + width + "x" + height);
                     liveEditor.Restore(false);
                 }
             }
-            audit.check(sourceHash.SequenceEqual(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(source))), "source unchanged");
+            Check(sourceHash.SequenceEqual(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(source))), "source unchanged");
             if (flags.Contains("--window-final"))
             {
                 var minimum = windowSizePolicy.Minimum;
@@ -186,31 +194,31 @@ sealed partial class MainWindow
                 {
                     base.AppWindow.Resize(new Windows.Graphics.SizeInt32(
                         minimum.Width + delta, minimum.Height + delta));
-                    await audit.settle();
+                    await RenderedAtAsync();
                     // A request one pixel below the minimum must land on the minimum itself,
                     // because Math.Max(0, -1) is 0. For example, with a 640x760 minimum, asking
                     // for 639x759 must give 640x760, while deltas 0 and 1 must be applied exactly.
-                    audit.check(base.AppWindow.Size.Width == minimum.Width + Math.Max(0, delta) &&
+                    Check(base.AppWindow.Size.Width == minimum.Width + Math.Max(0, delta) &&
                         base.AppWindow.Size.Height == minimum.Height + Math.Max(0, delta),
                         "native boundary min " + delta);
-                    await audit.SaveProbeSurfaceAsync("native-boundary-" + delta, null, null);
+                    await SnapshotAsync("native-boundary-" + delta, null, null);
                 }
                 await OpenEditorDocumentAsync(source);
                 liveEditor.ResponsiveDraft();
                 var editState = liveEditor.ResponsiveState;
                 var editSelection = liveEditor.ResponsiveSelection;
-                await audit.RecordStageAsync("final-native-editor");
-                audit.check(liveEditor.ResponsiveState == editState &&
+                await AuditCandidateStateAsync("final-native-editor");
+                Check(liveEditor.ResponsiveState == editState &&
                     liveEditor.ResponsiveSelection == editSelection && liveEditor.Dirty,
                     "native interaction preserves draft and selection");
-                await audit.SaveProbeSurfaceAsync("native-after-interaction", null,
+                await SnapshotAsync("native-after-interaction", null,
                     liveEditor.ResponsiveViewport);
                 liveEditor.Restore(false);
             }
-            await audit.ResizeClientAsync(640, 560);
+            await ResizeAndRenderAsync(640, 560);
             ShowCatalog();
-            await audit.RecordStageAsync("02-native-restored");
-            audit.check(presenter.HasTitleBar && presenter.HasBorder && presenter.IsResizable && presenter.IsMinimizable && presenter.IsMaximizable, "caption and controls retained");
+            await AuditCandidateStateAsync("02-native-restored");
+            Check(presenter.HasTitleBar && presenter.HasBorder && presenter.IsResizable && presenter.IsMinimizable && presenter.IsMaximizable, "caption and controls retained");
         }
         catch (Exception error) { checks.Add("FAIL exception " + error); Environment.ExitCode = 1; }
         finally
@@ -218,7 +226,7 @@ sealed partial class MainWindow
             // Reporting always runs. Either a thrown exception or any FAIL check leaves the exit
             // code at 1.
             auditPrintPrinters = null; auditPrintDialog = null;
-            audit.save();
+            WriteWindowAuditReport();
             if (checks.Any(check => check.StartsWith("FAIL ", StringComparison.Ordinal))) Environment.ExitCode = 1;
         }
     }

@@ -95,12 +95,12 @@ internal sealed partial class MainWindow : Window
             !configuringPdfDefault && pdfDefaultStatus?.IsLoaded == true)
             pdfDefaultStatus.Text = PdfAssociation.Status();
     }
-    private void AddPropertyCombo(string label, params string[] values)
+    private void AddEditorProperty(string label, params string[] values)
     {
         var box = new ComboBox { Header = label, ItemsSource = values, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch, MinHeight = 44 };
         AutomationProperties.SetName(box, label); editorProperties.Children.Add(box);
     }
-    private void AddDisabledPropertyButton(string label, string icon) { var button = HistoryButton(icon, label, true, false); button.MinHeight = 44; button.IsEnabled = false; editorProperties.Children.Add(button); }
+    private void AddEditorPropertyButton(string label, string icon) { var button = HistoryButton(icon, label, true, false); button.MinHeight = 44; button.IsEnabled = false; editorProperties.Children.Add(button); }
     private static void RequireState(bool value, string name, ref List<string> report) { if (!value) throw new InvalidOperationException(name); report.Add("PASS " + name); }
     private static void RequireCondition(bool ok, string name, ref List<string> report) { if (!ok) throw new InvalidOperationException(name); report.Add("PASS " + name); }
     internal static void TapButton(Button button) => ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)).Invoke();

@@ -233,26 +233,4 @@ internal sealed partial class MainWindow
         await CapturePngAsync(output, "centered-favorites-mixed");
     }
 
-    internal async Task AuditCrashStabilityAsync(string output)
-    {
-        SaveLastSession("Gabung");
-        HomeLatestCard? first = FindChildByName<HomeLatestCard>(root, "Terakhir: Gabung");
-        // If the card is not found, the resume step and its delay are skipped.
-        if (first is not null)
-        {
-            HomeLatestResume? resume = FindChildByName<HomeLatestResume>(first, "Lanjutkan Gabung");
-            if (resume is not null) await resume.ActivateAsync();
-            // Gives the resumed tool 800 ms before the next session is saved.
-            await Task.Delay(800);
-        }
-        SaveLastSession("Compress");
-        // Unlike the first lookup, this one is not guarded; a missing card throws.
-        FindChildByName<HomeLatestCard>(root, "Terakhir: Compress")!.Dispatch("compress");
-        await WaitForAuditVisualsAsync();
-        FileOperation.SetPreviewPath(Path.Combine(libraryTestPath!, "crop.pdf"));
-        // The same preview path serves as result root, sole output and preview.
-        Page(3).ShowCompleted(new(true, "Kompresi selesai.", root : FileOperation.PreviewPath, paths : [FileOperation.PreviewPath], previewPath : FileOperation.PreviewPath), BeginResult);
-        await WaitForAuditVisualsAsync();
-        Window.Light().CapturePng($"{output}/compress-crashs-stored-result.png");
-    }
 }

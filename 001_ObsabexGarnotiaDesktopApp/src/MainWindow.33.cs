@@ -204,6 +204,7 @@ sealed partial class MainWindow
 			// Each rebuild gets a new generation number, which is passed to FreehandProperties;
 			// ReleaseFiles also bumps it.
 			int currentGeneration = ++propertyGeneration;
+			void CoordinateBox(string label, double value, double minimum, double maximum, Func<Obsabex.Garnotia.LocalPdf.EditorMark, double, Obsabex.Garnotia.LocalPdf.EditorMark> apply) => AddNumber(currentGeneration, label, value, minimum, maximum, apply);
 			if (mode == "Edit teks asli")
 			{
 				// updating stays true while controls are filled so their change handlers ignore
@@ -251,10 +252,10 @@ sealed partial class MainWindow
 			}
 			// Each bound depends on the object's current size or position, so the ranges follow
 			// the other values.
-			AddNumber(currentGeneration, "Kiri (pt)", selected.X, 0, sheet.Width - selected.Width, (m, value) => m with { X = value });
-			AddNumber(currentGeneration, "Atas (pt)", selected.Y, 0, sheet.Height - selected.Height, (m, value) => m with { Y = value });
-			if (selected.Kind != "pen") { AddNumber(currentGeneration, "Lebar (pt)", selected.Width, 1, sheet.Width - selected.X, (m, value) => m with { Width = value }); AddNumber(currentGeneration, "Tinggi (pt)", selected.Height, 1, sheet.Height - selected.Y, (m, value) => m with { Height = value }); }
-			if (selected.Kind != "image") AddNumber(currentGeneration, selected.Kind == "text" ? "Ukuran teks (pt)" : "Ketebalan (pt)", selected.Size, 1, 72, (m, value) => m with { Size = value });
+			CoordinateBox("Kiri (pt)", selected.X, 0, sheet.Width - selected.Width, (m, value) => m with { X = value });
+			CoordinateBox("Atas (pt)", selected.Y, 0, sheet.Height - selected.Height, (m, value) => m with { Y = value });
+			if (selected.Kind != "pen") { CoordinateBox("Lebar (pt)", selected.Width, 1, sheet.Width - selected.X, (m, value) => m with { Width = value }); CoordinateBox("Tinggi (pt)", selected.Height, 1, sheet.Height - selected.Y, (m, value) => m with { Height = value }); }
+			if (selected.Kind != "image") CoordinateBox(selected.Kind == "text" ? "Ukuran teks (pt)" : "Ketebalan (pt)", selected.Size, 1, 72, (m, value) => m with { Size = value });
 			// The names follow the order of PenColors; a colour not in that list gives index -1.
 			var colors = new ComboBox { Header = "Warna", ItemsSource = new[] { "Hitam", "Biru", "Merah", "Hijau", "Jingga", "Ungu" }, SelectedIndex = Array.IndexOf(PenColors, selected.Color) };
 			colors.SelectionChanged += ColorHandler(currentGeneration, colors);

@@ -38,26 +38,28 @@ namespace Obsabex.Garnotia.Desktop.App;
 internal sealed partial class MainWindow : Window {
 internal async Task RunMergeCloseAuditAsync(string output) {
 var audit = new fl(); audit.output = output; audit.owner = this; Directory.CreateDirectory(audit.output); audit.report = new List<string>(); audit.tool = ToolCatalog.All.Single(t => t.Id == "merge"); audit.firstPath = Path.Combine(audit.output, "synthetic-first.pdf"); audit.secondPath = Path.Combine(audit.output, "synthetic-second.pdf");
+// File hashes are FileHash's (29.cs): SHA-256 of the whole file, uppercase hex.
+static string ComputeFileHash(string path) => FileHash(path);
 try { try {
                 // Hashes are taken before any close flow so the final check can show sources were
                 // never rewritten. The two fixtures have different page sizes, which lets the
                 // order check tell which source a saved page came from.
-                var session = new ReaderOpenState(); session.scenario = audit; WriteHistoryAuditFixture(audit.firstPath, 595, 842); WriteHistoryAuditFixture(audit.secondPath, 420, 595); string[] sourceHashes = new[] { FileHash(audit.firstPath), FileHash(audit.secondPath) };
+                var session = new ReaderOpenState(); session.scenario = audit; WriteHistoryAuditFixture(audit.firstPath, 595, 842); WriteHistoryAuditFixture(audit.secondPath, 420, 595); string[] sourceHashes = new[] { ComputeFileHash(audit.firstPath), ComputeFileHash(audit.secondPath) };
                 // Restoring first lets the explicit sizes below take effect if the window is
                 // maximized.
                 AppWindowPresenter presenter = AppWindow.Presenter; (presenter as OverlappedPresenter)?.Restore();
                 // Each width runs the full load and confirmation checks on a freshly loaded
                 // session.
                 foreach (int width in new[] { 1400, 660 }) { var pass = new DialogCaptureState(); pass.readerState = session; pass.width = width; AppWindow.Resize(new SizeInt32(width, width == 660 ? 810 : 1100));
-                await audit.OpenMergeAsync("retained.pdf", false);
+                await audit.LoadSessionAsync("retained.pdf", false);
                 foreach (string line in await AuditMergeRevision()) { audit.Check(line.StartsWith("PASS ", StringComparison.Ordinal), $"{width}: {line}"); }
-                Expander limits = body.Children.OfType<Expander>().Single(); limits.IsExpanded = true; await audit.CaptureElementAsync(root, "limits-expanded-" + width);
+                Expander limits = body.Children.OfType<Expander>().Single(); limits.IsExpanded = true; await audit.CaptureAsync(root, "limits-expanded-" + width);
                 limits.IsExpanded = false;
                 foreach (string line in AuditMergeCloseButton()) { audit.Check(line.StartsWith("PASS ", StringComparison.Ordinal), $"{width}: {line}"); }
-                await audit.CaptureElementAsync(root, "loaded-" + width);
+                await audit.CaptureAsync(root, "loaded-" + width);
                 foreach (string line in await VerifyMergeCloseDialogAsync(pass.CaptureDialogAsync)) { if (line.StartsWith("PASS ", StringComparison.Ordinal)) audit.Check(true, $"{width}: {line}"); } }
                 AppWindow.Resize(new SizeInt32(1400, 1100));
-                await audit.OpenMergeAsync("retained.pdf", false);
+                await audit.LoadSessionAsync("retained.pdf", false);
                 await AuditAppExitRetentionAsync(audit.Check);
                 // Buttons are invoked through automation peers. From the checks below, index 0
                 // rotates, 1 removes and 2 enlarges.
@@ -66,17 +68,17 @@ try { try {
                 audit.Check(mergeAngles[audit.firstPath] == 90 && files.SequenceEqual(new[] { audit.firstPath, audit.secondPath }), "hover rotate updates only session angle and preserves order");
                 // Waits up to 100 × 100 ms for the preview hook to fire and any message to close.
                 session.openedSource = false; auditReadDialog = session.MarkSourceOpened; try { ((IInvokeProvider)new ButtonAutomationPeer(hoverButtons[2]).GetPattern(PatternInterface.Invoke)).Invoke(); for (int attempt = 0; attempt < 100 && (!session.openedSource || messageOpen); attempt++) { await Task.Delay(100); } } finally { auditReadDialog = null; }
-                audit.Check(session.openedSource && !messageOpen && files.Count == 2, "hover enlarge uses internal source preview and retains session"); ((IInvokeProvider)new ButtonAutomationPeer(hoverButtons[1]).GetPattern(PatternInterface.Invoke)).Invoke(); await audit.SettleLayoutAsync();
+                audit.Check(session.openedSource && !messageOpen && files.Count == 2, "hover enlarge uses internal source preview and retains session"); ((IInvokeProvider)new ButtonAutomationPeer(hoverButtons[1]).GetPattern(PatternInterface.Invoke)).Invoke(); await audit.SettleAsync();
                 // The first source goes back at index 0 with angle 0 so the later close-save
                 // merges both sources in their original order. The close task is started but not
                 // awaited because it blocks until a dialog button is invoked.
                 audit.Check(files.SequenceEqual(new[] { audit.secondPath }) && File.Exists(audit.firstPath), "hover remove excludes input only and preserves source"); files.Insert(0, audit.firstPath); mergeAngles[audit.firstPath] = 0; RefreshMergeTiles(); Task returnClose = CloseDocumentsAsync();
-                await audit.SettleLayoutAsync();
+                await audit.SettleAsync();
                 audit.InvokeDialogButton("MergeCloseReturn"); await returnClose;
                 audit.Check(files.Count == 2 && outputName.Text == "retained.pdf" && !mergeCloseSaveInProgress && !messageOpen, "return retains session, name and releases close guards");
-                Task saveClose = CloseDocumentsAsync(); await audit.SettleLayoutAsync();
+                Task saveClose = CloseDocumentsAsync(); await audit.SettleAsync();
                 audit.InvokeDialogButton("MergeCloseSave"); await saveClose;
-                await audit.SettleLayoutAsync();
+                await audit.SettleAsync();
                 string savedPath = Path.Combine(audit.output, "retained.pdf"); audit.Check(File.Exists(savedPath) && files.Count == 0 && resultPath == null && MergeEmptyActive && !RestartHasSession, "actual close-save persists result then clears only session and returns to empty Merge");
                 // Single throws unless exactly one saved notice exists.
                 Border noticeBorder = body.Children.OfType<Border>().Single(b => b.Tag is MergeClosedNoticeState); MergeClosedNoticeState notice = (MergeClosedNoticeState)noticeBorder.Tag; audit.Check(notice.SavedPath == savedPath && !mergeCloseSaveInProgress && !messageOpen, "success banner keeps exact immutable saved path after result cleared");
@@ -85,36 +87,36 @@ try { try {
                 PdfDocument secondDocument = await PdfDocument.LoadFromFileAsync(await StorageFile.GetFileFromPathAsync(audit.secondPath));
                 // Comparing page index 3 with the second source's first page assumes the first
                 // fixture contributes exactly three pages.
-                using (var savedFirstPage = savedDocument.GetPage(0)) using (var savedFourthPage = savedDocument.GetPage(3)) using (var firstPage = firstDocument.GetPage(0)) using (var secondPage = secondDocument.GetPage(0)) { audit.Check(savedFirstPage.Size == firstPage.Size && savedFourthPage.Size == secondPage.Size, "close-save preserves document order"); } await audit.CaptureElementAsync(root, "closed-saved-success");
+                using (var savedFirstPage = savedDocument.GetPage(0)) using (var savedFourthPage = savedDocument.GetPage(3)) using (var firstPage = firstDocument.GetPage(0)) using (var secondPage = secondDocument.GetPage(0)) { audit.Check(savedFirstPage.Size == firstPage.Size && savedFourthPage.Size == secondPage.Size, "close-save preserves document order"); } await audit.CaptureAsync(root, "closed-saved-success");
                 // resultPath is already null here, so opening must rely on the path captured in
                 // the notice.
                 session.previewOpened = false; auditReadDialog = session.MarkPreviewOpened; try { await notice.OpenAsync(); } finally { auditReadDialog = null; } audit.Check(session.previewOpened && resultPath == null, "success Buka hasil uses captured path and internal preview");
                 // The hash of retained.pdf is captured here so the discard, failed and cancelled
                 // flows can be shown not to overwrite it.
-                string savedHash = FileHash(savedPath); await audit.OpenMergeAsync("discarded.pdf", false);
-                Task discardClose = CloseDocumentsAsync(); await audit.SettleLayoutAsync();
+                string savedHash = ComputeFileHash(savedPath); await audit.LoadSessionAsync("discarded.pdf", false);
+                Task discardClose = CloseDocumentsAsync(); await audit.SettleAsync();
                 audit.InvokeDialogButton("MergeCloseDiscard"); await discardClose;
-                await audit.SettleLayoutAsync();
-                audit.Check(files.Count == 0 && MergeEmptyActive && !body.Children.OfType<Border>().Any(x => x.Tag is MergeClosedNoticeState) && !File.Exists(Path.Combine(audit.output, "discarded.pdf")) && FileHash(savedPath) == savedHash, "discard closes without success claim and keeps previous saved output");
-                await audit.OpenMergeAsync("failed.pdf", true);
-                Task failedClose = CloseDocumentsAsync(); await audit.SettleLayoutAsync();
+                await audit.SettleAsync();
+                audit.Check(files.Count == 0 && MergeEmptyActive && !body.Children.OfType<Border>().Any(x => x.Tag is MergeClosedNoticeState) && !File.Exists(Path.Combine(audit.output, "discarded.pdf")) && ComputeFileHash(savedPath) == savedHash, "discard closes without success claim and keeps previous saved output");
+                await audit.LoadSessionAsync("failed.pdf", true);
+                Task failedClose = CloseDocumentsAsync(); await audit.SettleAsync();
                 audit.InvokeDialogButton("MergeCloseSave"); await failedClose;
-                await audit.SettleLayoutAsync();
+                await audit.SettleAsync();
                 audit.Check(files.Count == 2 && outputName.Text == "failed.pdf" && !MergeEmptyActive && !mergeCloseSaveInProgress && !messageOpen && !File.Exists(Path.Combine(audit.output, "failed.pdf")), "failed close-save retains input/settings and no success");
-                await audit.CaptureElementAsync(root, "failed-retained");
+                await audit.CaptureAsync(root, "failed-retained");
                 // The failed session is discarded so the cancelled case starts from a clean load.
-                Task failedDiscardClose = CloseDocumentsAsync(); await audit.SettleLayoutAsync();
+                Task failedDiscardClose = CloseDocumentsAsync(); await audit.SettleAsync();
                 audit.InvokeDialogButton("MergeCloseDiscard"); await failedDiscardClose;
-                await audit.OpenMergeAsync("cancelled.pdf", false);
-                Task cancelledClose = CloseDocumentsAsync(); await audit.SettleLayoutAsync();
+                await audit.LoadSessionAsync("cancelled.pdf", false);
+                Task cancelledClose = CloseDocumentsAsync(); await audit.SettleAsync();
                 // Cancelling only tests the processing path once the save has created its
                 // cancellable operation, so this polls until `active` is set or the close
                 // finishes. Task.Delay(1) usually waits longer than 1 ms.
                 audit.InvokeDialogButton("MergeCloseSave"); for (int attempt = 0; attempt < 200 && active == null && !cancelledClose.IsCompleted; attempt++) { await Task.Delay(1); }
                 audit.Check(active != null && mergeCloseSaveInProgress, "actual close-save enters cancellable processing mode"); active.Cancel(); await cancelledClose;
-                await audit.SettleLayoutAsync();
+                await audit.SettleAsync();
                 audit.Check(files.Count == 2 && outputName.Text == "cancelled.pdf" && !mergeCloseSaveInProgress && !messageOpen && !File.Exists(Path.Combine(audit.output, "cancelled.pdf")) && !MergeEmptyActive, "cancelled close-save retains draft and source settings");
-                audit.Check(new[] { FileHash(audit.firstPath), FileHash(audit.secondPath) }.SequenceEqual(sourceHashes) && FileHash(savedPath) == savedHash, "all source and prior saved hashes unchanged across save/discard/fail/cancel");
+                audit.Check(new[] { ComputeFileHash(audit.firstPath), ComputeFileHash(audit.secondPath) }.SequenceEqual(sourceHashes) && ComputeFileHash(savedPath) == savedHash, "all source and prior saved hashes unchanged across save/discard/fail/cancel");
                 await VerifyMergeProcessingAsync(Path.Combine(audit.output, "processing"));
                 // This only records a pass because a failing processing audit throws into the
                 // catch below.
@@ -151,5 +153,11 @@ finally { auditReadDialog = null; AppWindow.Resize(size); File.WriteAllLines(Pat
 /// <summary>
 /// The two synthetic sources RunMergeCloseAuditAsync writes and OpenMergeAsync loads.
 /// </summary>
-private sealed partial class fl { public string firstPath = null!; public string secondPath = null!; }
+private sealed partial class fl {
+    public string firstPath = null!; public string secondPath = null!;
+    // The names RunMergeCloseAuditAsync uses for OpenMergeAsync, CaptureElementAsync and SettleLayoutAsync (9.xaml.cs).
+    internal Task LoadSessionAsync(string name, bool missing) => OpenMergeAsync(name, missing);
+    internal Task CaptureAsync(UIElement element, string name) => CaptureElementAsync(element, name);
+    internal Task SettleAsync() => SettleLayoutAsync();
+}
 }

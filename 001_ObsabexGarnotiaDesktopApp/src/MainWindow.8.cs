@@ -43,6 +43,7 @@ internal sealed partial class MainWindow : Window
         Func<string, Task> Shot = run.SnapshotAsync;
         Func<Task> UiIdle = SettleAsync;
         async Task ClickByName(string name) { InvokeNamedButton(name, root); await SettleAsync(); }
+        static IEnumerable<DependencyObject> EnumerateDescendants(DependencyObject node) => Descendants(node);
         // Set only for this run and always cleared to null in the finally block, whatever the
         // outcome.
         libraryTestPath = Path.Combine(output, "isolated-library.json");
@@ -76,14 +77,14 @@ internal sealed partial class MainWindow : Window
             Assert(historyRows.Count == 6 && historyRows.Take(3).All(r => r.Picture.Source is not null), "real PDF first-page thumbnails loaded");
             Assert(historyRows.All(r => r.Frame.ActualHeight >= 88), "detail row height >= 88 DIP");
             Assert(historyShell.ActualHeight > 400 && historyViewport.ActualHeight < historyShell.ActualHeight, "header and footer fixed, content scroll constrained");
-            Assert(Descendants(historyPage).OfType<Button>().All(b => !string.IsNullOrWhiteSpace(AutomationProperties.GetName(b))), "all history buttons have accessible names");
+            Assert(EnumerateDescendants(historyPage).OfType<Button>().All(b => !string.IsNullOrWhiteSpace(AutomationProperties.GetName(b))), "all history buttons have accessible names");
             Assert(historySearchBox.Focus(FocusState.Keyboard), "search supports keyboard focus");
-            var filterControl = Descendants(historyPage).OfType<ComboBox>().First(b => AutomationProperties.GetName(b) == "Filter alat");
+            var filterControl = EnumerateDescendants(historyPage).OfType<ComboBox>().First(b => AutomationProperties.GetName(b) == "Filter alat");
             Assert(filterControl.Focus(FocusState.Keyboard), "tool filter supports keyboard focus");
             // Three rows is the per-tool split set up above.
             filterControl.SelectedIndex = 1; await UiIdle(); Assert(historyRows.Count == 3, "tool filter updates result set");
             filterControl.SelectedIndex = 0; await UiIdle();
-            var sortControl = Descendants(historyPage).OfType<ComboBox>().First(b => AutomationProperties.GetName(b) == "Urutan dokumen");
+            var sortControl = EnumerateDescendants(historyPage).OfType<ComboBox>().First(b => AutomationProperties.GetName(b) == "Urutan dokumen");
             // "Bagian 01.pdf" sorts first by name among the six fixtures, so it only leads if name
             // sorting took effect.
             sortControl.SelectedIndex = 2; await UiIdle(); Assert(historyRows[0].Name.Text == "Bagian 01.pdf", "sort by name changes visible order");
@@ -106,7 +107,7 @@ internal sealed partial class MainWindow : Window
             Assert(Math.Abs(historyCanvas.TransformToVisual(historyViewport).TransformPoint(new Point(0, 0)).Y) < 2, "document list stays top aligned when fewer rows fit");
             await Shot("02-split-preview");
             var zoom = historyReaderViewport.ZoomFactor; await ClickByName("Perbesar PDF"); Assert(historyReaderViewport.ZoomFactor > zoom, "reader zoom button changes only PDF zoom"); Assert(historyScale == .6, "PDF zoom does not change library density");
-            var fitting = Descendants(historyPage).OfType<Button>().First(b => AutomationProperties.GetName(b) == "Pilihan sesuaikan halaman atau lebar");
+            var fitting = EnumerateDescendants(historyPage).OfType<Button>().First(b => AutomationProperties.GetName(b) == "Pilihan sesuaikan halaman atau lebar");
             Assert(fitting.Flyout is MenuFlyout fitMenu && fitMenu.Items is { Count: 2 } && ((MenuFlyoutItem)fitMenu.Items[0]).Text == "Sesuaikan halaman" && ((MenuFlyoutItem)fitMenu.Items[1]).Text == "Sesuaikan lebar", "fit dropdown contains explicit page and width modes");
             historyReadingView.FitPreview(false);
             await historyReadingView.Rendering;
@@ -267,9 +268,12 @@ internal sealed partial class MainWindow : Window
         historyPace = 1; EndBusy();
         // The extension is checked before existence, so a missing non-PDF path reports the format
         // message rather than the missing-file one.
-        if (!Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase)) SetHistoryNotice("File hasil bukan PDF. Buka folder lain untuk melihat hasilnya.");
-        else if (!File.Exists(path)) SetHistoryNotice("PDF tidak dapat dibuka. File mungkin telah dipindahkan atau dihapus.");
+        if (!IsPdf(path)) Alert("File hasil bukan PDF. Buka folder lain untuk melihat hasilnya.");
+        else if (!File.Exists(path)) Alert("PDF tidak dapat dibuka. File mungkin telah dipindahkan atau dihapus.");
         else await OpenDocument(path);
+        // Both messages go to the history notice line.
+        static bool IsPdf(string file) => Path.GetExtension(file).Equals(".pdf", StringComparison.OrdinalIgnoreCase);
+        void Alert(string text) => SetHistoryNotice(text);
     }
 
     /// <summary>

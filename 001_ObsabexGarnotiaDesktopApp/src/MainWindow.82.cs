@@ -15,7 +15,7 @@ internal sealed partial class MainWindow:Microsoft.UI.Xaml.Window{
     /// behind, so reordering steps changes what later checks compare against. The report is always
     /// written, and any exception sets exit code 1.
     /// </summary>
-    private async Task AuditOrganizerAsync(string output,bool interactive){
+    internal async Task AuditOrganizerDesignAsync(string output,bool interactive){
         Directory.CreateDirectory(output);
         var report=new List<string>();
         // The 80-character name is there to force ellipsis trimming on the source label, which the
