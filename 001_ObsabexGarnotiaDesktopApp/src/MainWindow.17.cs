@@ -205,34 +205,34 @@ internal sealed partial class MainWindow : Window
         // Any mode not matched below, including "Pilih", falls to the else branch.
         if (mode is "Edit teks asli" or "Tambah teks")
         {
-            AddPropertyCombo("Font", ["Arial", "Times New Roman", "Courier New"]);
-            AddPropertyCombo("Ukuran", ["12 pt", "14 pt", "16 pt", "24 pt"]);
-            AddPropertyCombo("Gaya", ["Normal", "Tebal", "Miring", "Garis bawah"]);
-            AddPropertyCombo("Warna teks", ["Hitam", "Biru", "Merah"]);
-            AddPropertyCombo("Perataan", ["Kiri", "Tengah", "Kanan"]);
+            AddEditorProperty("Font", ["Arial", "Times New Roman", "Courier New"]);
+            AddEditorProperty("Ukuran", ["12 pt", "14 pt", "16 pt", "24 pt"]);
+            AddEditorProperty("Gaya", ["Normal", "Tebal", "Miring", "Garis bawah"]);
+            AddEditorProperty("Warna teks", ["Hitam", "Biru", "Merah"]);
+            AddEditorProperty("Perataan", ["Kiri", "Tengah", "Kanan"]);
             editorProperties.Children.Add(HistoryText(mode == "Edit teks asli" ? "Font yang tidak mendukung karakter harus ditolak. Tidak menggunakan kotak penutup." : "Klik halaman untuk menambahkan teks setelah mesin editor aktif.", 13, false, true));
         }
         else if (mode == "Gambar")
         {
-            AddDisabledPropertyButton("Pilih gambar", "favorite-image");
-            AddPropertyCombo("Proporsi", ["Kunci proporsi", "Bebas"]);
-            AddPropertyCombo("Putaran", ["0°", "90°", "180°", "270°"]);
-            AddPropertyCombo("Transparansi", ["100%", "75%", "50%"]);
+            AddEditorPropertyButton("Pilih gambar", "favorite-image");
+            AddEditorProperty("Proporsi", ["Kunci proporsi", "Bebas"]);
+            AddEditorProperty("Putaran", ["0°", "90°", "180°", "270°"]);
+            AddEditorProperty("Transparansi", ["100%", "75%", "50%"]);
         }
         else if (mode is "Gambar bebas" or "Bentuk")
         {
-            if (mode == "Bentuk") AddPropertyCombo("Jenis bentuk", ["Kotak", "Lingkaran", "Garis", "Panah"]);
-            AddPropertyCombo("Warna garis", ["Hitam", "Biru", "Merah"]);
-            AddPropertyCombo("Ketebalan", ["2 pt", "1 pt", "4 pt", "6 pt"]);
-            if (mode == "Bentuk") AddPropertyCombo("Isi", ["Tanpa isi", "Putih", "Biru muda"]);
-            AddPropertyCombo("Transparansi", ["100%", "75%", "50%"]);
+            if (mode == "Bentuk") AddEditorProperty("Jenis bentuk", ["Kotak", "Lingkaran", "Garis", "Panah"]);
+            AddEditorProperty("Warna garis", ["Hitam", "Biru", "Merah"]);
+            AddEditorProperty("Ketebalan", ["2 pt", "1 pt", "4 pt", "6 pt"]);
+            if (mode == "Bentuk") AddEditorProperty("Isi", ["Tanpa isi", "Putih", "Biru muda"]);
+            AddEditorProperty("Transparansi", ["100%", "75%", "50%"]);
         }
         else
         {
             editorProperties.Children.Add(HistoryText("Pilih objek tambahan untuk mengatur posisi dan ukurannya.", 14, false, true));
-            AddPropertyCombo("Putaran", ["0°", "90°", "180°", "270°"]);
-            AddDisabledPropertyButton("Duplikasi", "file-text");
-            AddDisabledPropertyButton("Hapus objek", "x");
+            AddEditorProperty("Putaran", ["0°", "90°", "180°", "270°"]);
+            AddEditorPropertyButton("Duplikasi", "file-text");
+            AddEditorPropertyButton("Hapus objek", "x");
         }
     }
     private static string LibraryPath => libraryTestPath ?? Path.Combine(PortableProfile.DataRoot, "library.json");

@@ -42,12 +42,16 @@ internal sealed partial class MainWindow : Window
         // This records where this run's report lands. Each run overwrites it.
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "quality-audit-path.txt"), directory);
         var report = new List<string>();
+        Task<PdfReply> ExportImagesWithQualityAsync(PdfRequest request, CancellationToken token) => ConvertImageWithQualityAsync(request, token);
+        Task<PdfReply> ExportJpgAsync(PdfRequest request, CancellationToken token) => RunJpgExportAsync(request, token);
+        Task TestJpgExportAsync() => RunJpgSelfTestAsync();
+        T Find<T>(string name) where T : FrameworkElement => Descendants(root).OfType<T>().First(element => element.Name == name);
 
         async Task VerifySegmentsAsync(string name)
         {
             // Yields once before searching for the panel by name.
             await Task.Yield();
-            var toggles = Descendants(root).OfType<StackPanel>().First(panel => panel.Name == name).Children.OfType<ToggleButton>().ToArray();
+            var toggles = Find<StackPanel>(name).Children.OfType<ToggleButton>().ToArray();
             // Passes with at least one toggle and at most one checked, so zero checked also passes
             // here.
             report.Add(toggles.Length > 0 && toggles.Count(b => b.IsChecked == true) <= 1
@@ -123,7 +127,7 @@ internal sealed partial class MainWindow : Window
             foreach (var preset in presets)
             {
                 string output = Path.Combine(directory, preset + ".pdf");
-                var reply = await ConvertImageWithQualityAsync(new PdfRequest("images", [source], output,
+                var reply = await ExportImagesWithQualityAsync(new PdfRequest("images", [source], output,
                     "", "", 90, 20, "", "", null, null, null, preset), CancellationToken.None);
                 report.Add(reply.Success && reply.Pages == 1 ? "PASS " + preset + " image PDF validates by reopening" : "FAIL " + preset + " image PDF validates by reopening");
                 imageBytes.Add(reply.Bytes);
@@ -146,7 +150,7 @@ internal sealed partial class MainWindow : Window
             var pdfBytes = new List<uint>();
             foreach (var preset in new[] { "low", "medium", "high" })
             {
-                var reply = await RunJpgExportAsync(new PdfRequest("pdf-jpg", [pdfSource], Path.Combine(directory, preset + ".jpg"),
+                var reply = await ExportJpgAsync(new PdfRequest("pdf-jpg", [pdfSource], Path.Combine(directory, preset + ".jpg"),
                     "", "", 0, 20, "", "", null, null, null, preset), CancellationToken.None);
                 report.Add(reply.Success ? "PASS " + preset + " JPG export" : "FAIL " + preset + " JPG export");
                 var storage = await StorageFile.GetFileFromPathAsync(Path.Combine(directory, preset + ".jpg"));
@@ -180,7 +184,7 @@ internal sealed partial class MainWindow : Window
             byte[] textSourceHash = System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(textPdf));
             foreach (var preset in new[] { "low", "medium", "high" })
             {
-                var text = await RunJpgExportAsync(new PdfRequest("pdf-jpg", [textPdf], Path.Combine(directory, "text-" + preset + ".jpg"),
+                var text = await ExportJpgAsync(new PdfRequest("pdf-jpg", [textPdf], Path.Combine(directory, "text-" + preset + ".jpg"),
                     "", "", 0, 20, "", "", null, null, null, preset), CancellationToken.None);
                 report.Add(text.Success ? "PASS " + preset + " text PDF JPG export" : "FAIL " + preset + " text PDF JPG export");
             }
@@ -197,19 +201,19 @@ internal sealed partial class MainWindow : Window
 
             // low.pdf already exists from the first loop, so the export must refuse to overwrite
             // it.
-            var existing = await ConvertImageWithQualityAsync(new PdfRequest("images", [source],
+            var existing = await ExportImagesWithQualityAsync(new PdfRequest("images", [source],
                 Path.Combine(directory, "low.pdf"), "", "", 90, 20, "", "", null, null, null, "low"), CancellationToken.None);
             report.Add(!existing.Success ? "PASS existing output rejected" : "FAIL existing output rejected");
-            var badQuality = await ConvertImageWithQualityAsync(new PdfRequest("images", [source],
+            var badQuality = await ExportImagesWithQualityAsync(new PdfRequest("images", [source],
                 Path.Combine(directory, "invalid.pdf"), "", "", 90, 20, "", "", null, null, null, "bogus"), CancellationToken.None);
             report.Add(!badQuality.Success ? "PASS unknown quality rejected" : "FAIL unknown quality rejected");
-            var badJpgQuality = await RunJpgExportAsync(new PdfRequest("pdf-jpg", [pdfSource],
+            var badJpgQuality = await ExportJpgAsync(new PdfRequest("pdf-jpg", [pdfSource],
                 Path.Combine(directory, "invalid.jpg"), "", "", 90, 20, "", "", null, null, null, "bogus"), CancellationToken.None);
             report.Add(!badJpgQuality.Success ? "PASS unknown JPG quality rejected" : "FAIL unknown JPG quality rejected");
             // The token is cancelled before the call, so the conversion must fail and, per the
             // next check, write no cancel.pdf.
             using var cancellation = new CancellationTokenSource(); cancellation.Cancel();
-            var cancelled = await ConvertImageWithQualityAsync(new PdfRequest("images", [source],
+            var cancelled = await ExportImagesWithQualityAsync(new PdfRequest("images", [source],
                 Path.Combine(directory, "cancel.pdf"), "", "", 90, 20, "", "", null, null, null, "high"), cancellation.Token);
             report.Add(!cancelled.Success ? "PASS cancelled image conversion rejected" : "FAIL cancelled image conversion rejected");
             report.Add(!File.Exists(Path.Combine(directory, "cancel.pdf")) ? "PASS cancel leaves no result" : "FAIL cancel leaves no result");
@@ -241,7 +245,7 @@ internal sealed partial class MainWindow : Window
             var compressStorage = await StorageFile.GetFileFromPathAsync(pdfSource);
             await AcceptEmptyInputsAsync([compressStorage]);
             await VerifySegmentsAsync("compress-lossless");
-            await RunJpgSelfTestAsync();
+            await TestJpgExportAsync();
             // An empty jpg-selftest.txt counts as a pass, because All is true on no lines. A
             // missing file throws and ends in the catch below.
             report.Add(File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "jpg-selftest.txt")).All(l => l.StartsWith("PASS", StringComparison.Ordinal)) ? "PASS JPG range rotation cancellation source regression" : "FAIL JPG range rotation cancellation source regression");

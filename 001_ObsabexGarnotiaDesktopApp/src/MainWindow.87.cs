@@ -37,6 +37,7 @@ internal sealed partial class MainWindow : Window
         Task PumpUiAsync() => SettleAsync();
         IEnumerable<DependencyObject> DialogDescendants(DependencyObject? dialog) => Descendants(dialog!);
         Task MaybeCaptureContentAsync(UIElement content, string name) => CaptureElementAsync(content, directory, name);
+        Task RestartForUpdateAsync(string next) => RestartApplication(next);
         try
         {
             // Each run uses a fresh unique directory. The final check expects a restart prepared
@@ -124,7 +125,7 @@ internal sealed partial class MainWindow : Window
             {
                 // Setting active stands in for a running worker. The restart request must stop at
                 // the "Pekerjaan sedang berjalan" dialog.
-                active = restartCancellation; var busy = RestartApplication("20261001-110100-bbbbbbbb"); await PumpUiAsync();
+                active = restartCancellation; var busy = RestartForUpdateAsync("20261001-110100-bbbbbbbb"); await PumpUiAsync();
                 Passed(FindOpenDialog().Title as string == "Pekerjaan sedang berjalan", "worker blocks restart with explanation");
                 FindOpenDialog().Hide(); await busy; active = null;
                 Passed(!allowClose && !restartRequested, "busy refusal keeps old app");
@@ -138,7 +139,7 @@ internal sealed partial class MainWindow : Window
             // The draft reference is kept so the check after cancel compares by reference. A
             // rebuilt but equal draft would also count as unchanged only if ToolDraft defines
             // value equality.
-            var draft = toolDrafts["merge"]; var cancelPromise = RestartApplication("20261001-110100-bbbbbbbb"); await PumpUiAsync();
+            var draft = toolDrafts["merge"]; var cancelPromise = RestartForUpdateAsync("20261001-110100-bbbbbbbb"); await PumpUiAsync();
             var unsavedDialog = FindOpenDialog();
             Passed(AutomationProperties.GetName(unsavedDialog) == "Simpan perubahan dahulu" && unsavedDialog.DefaultButton == ContentDialogButton.Close, "unsaved requests return/save with cancel default");
             Passed(DialogDescendants(unsavedDialog).OfType<TextBlock>().Any(t => t.Text == "fixture.pdf") && unsavedDialog.PrimaryButtonText == "Tinjau & simpan" && unsavedDialog.CloseButtonText == "Nanti saja", "warning identifies actual work and distinct actions");
@@ -183,7 +184,7 @@ internal sealed partial class MainWindow : Window
             ShowLiveEditor(true); await liveEditor!.OpenAsync(editable); await PumpUiAsync();
             // allowClose is raised only for the duration of the restart call made by the inline
             // editor audit, then lowered again for the checks that follow.
-            await liveEditor.AuditRestartInlineAsync(Passed, async () => { allowClose = true; await RestartApplication(RunningBuildLabel()); allowClose = false; });
+            await liveEditor.AuditRestartInlineAsync(Passed, async () => { allowClose = true; await RestartForUpdateAsync(RunningBuildLabel()); allowClose = false; });
             liveEditor.ReleaseFiles(); liveEditor = null; ShowSettings(); await PumpUiAsync(); toolDrafts.Clear();
 
             ShowPdfReader(); await pdfReader!.OpenAsync(auditDocument, ""); await PumpUiAsync();
@@ -209,9 +210,9 @@ internal sealed partial class MainWindow : Window
             workDialog.Hide(); await chosen; chosenWork.Review(); Passed(reviewed == "merge", "selected document review routes without saving or discarding");
             // restartRequested is preset to simulate a launch already in progress. The call must
             // return without opening a dialog or allowing close.
-            restartRequested = true; await RestartApplication("20261001-110100-bbbbbbbb");
+            restartRequested = true; await RestartForUpdateAsync("20261001-110100-bbbbbbbb");
             Passed(!messageOpen && !allowClose, "repeat request gate prevents second launch");
-            restartRequested = false; var missingLauncher = RestartApplication("20261001-110100-bbbbbbbb"); await PumpUiAsync();
+            restartRequested = false; var missingLauncher = RestartForUpdateAsync("20261001-110100-bbbbbbbb"); await PumpUiAsync();
             // The failure dialog can appear several UI turns after the call. This polls at most 20
             // pumps for the "Aplikasi tetap terbuka" title instead of failing on the first pump.
             for (var span = 0; span < 20 && FindOpenDialog().Title as string != "Aplikasi tetap terbuka"; span++) { await PumpUiAsync(); }

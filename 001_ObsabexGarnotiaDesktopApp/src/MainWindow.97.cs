@@ -47,7 +47,7 @@ internal sealed partial class MainWindow : Window
         ContentDialog dialog = new()
         {
             XamlRoot = root.XamlRoot,
-            Title = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Children = { new FontIcon { Glyph = "\uE749", FontSize = 28 }, HistoryText("Cetak dokumen", 22, strong: true) } },
+            Title = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Children = { new FontIcon { Glyph = "\uE749", FontSize = 28 }, HistoryText("Cetak dokumen", 22, bold: true) } },
             DefaultButton = ContentDialogButton.None,
             IsPrimaryButtonEnabled = false
         };
@@ -65,7 +65,7 @@ internal sealed partial class MainWindow : Window
         Button cancelButton = new() { Content = "Batal", MinWidth = 96, MinHeight = 40 };
         AutomationProperties.SetName(submit, "Cetak dokumen");
         TextBlock notice = HistoryText("Menyiapkan dokumen dan printer…", 13, muted: true);
-        TextBlock jobNotice = HistoryText("", 13, strong: true);
+        TextBlock jobNotice = HistoryText("", 13, bold: true);
         jobNotice.Visibility = Visibility.Collapsed;
         AutomationProperties.SetName(jobNotice, "Status pengiriman cetak");
         AutomationProperties.SetLiveSetting(jobNotice, AutomationLiveSetting.Polite);
@@ -81,7 +81,7 @@ internal sealed partial class MainWindow : Window
         content.RowDefinitions.Add(new RowDefinition());
         content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         StackPanel documentDetails = new() { Spacing = 4 };
-        TextBlock documentName = HistoryText(Path.GetFileName(path), 16, strong: true);
+        TextBlock documentName = HistoryText(Path.GetFileName(path), 16, bold: true);
         documentName.MaxLines = 2;
         documentName.TextTrimming = TextTrimming.CharacterEllipsis;
         documentDetails.Children.Add(documentName);
@@ -153,7 +153,7 @@ internal sealed partial class MainWindow : Window
         previewPane.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         previewPane.RowDefinitions.Add(new RowDefinition());
         previewPane.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        previewPane.Children.Add(HistoryText("Pratinjau cetak", 15, strong: true));
+        previewPane.Children.Add(HistoryText("Pratinjau cetak", 15, bold: true));
         Canvas sheet = new() { Background = Brush(255, 255, 255) };
         Image image = new() { Stretch = Stretch.Fill };
         Microsoft.UI.Xaml.Shapes.Rectangle boundary = new() { Stroke = Brush(122, 150, 188), StrokeThickness = 1, StrokeDashArray = [4, 3], IsHitTestVisible = false };
@@ -174,7 +174,7 @@ internal sealed partial class MainWindow : Window
         AutomationProperties.SetName(next, "Halaman pratinjau berikutnya");
 
         StackPanel footer = new() { Spacing = 4 };
-        TextBlock summary = HistoryText("", 13, strong: true);
+        TextBlock summary = HistoryText("", 13, bold: true);
         summary.MaxLines = 2;
         summary.TextTrimming = TextTrimming.CharacterEllipsis;
         footer.Children.Add(summary);

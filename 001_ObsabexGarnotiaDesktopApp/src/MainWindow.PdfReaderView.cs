@@ -26,7 +26,8 @@ sealed partial class MainWindow
             // Baseline runs name frames "before" and skip every assertion and the whole scenario
             // block, recording measurements only.
             var baseline = Environment.GetCommandLineArgs().Contains("--flicker-baseline", StringComparer.Ordinal);
-            WriteFlickerStage(output, "fixture");
+            static void FlickerPhase(string directory, string stage) => WriteFlickerStage(directory, stage);
+            FlickerPhase(output, "fixture");
             var pdfPath = Path.Combine(output, "flicker.pdf");
             // Object numbers are list index plus one, so the catalog is 1, the page tree 2 and the
             // font 3, matching the fixed "2 0 R" and "3 0 R" references. Slot 1 stays empty until
@@ -200,12 +201,12 @@ sealed partial class MainWindow
             }
             // The JSON is written before the scenario block, so baseline runs produce it too.
             File.WriteAllText(Path.Combine(output, "flicker-transitions.json"), JsonSerializer.Serialize(transitions));
-            WriteFlickerStage(output, "transitions complete");
+            FlickerPhase(output, "transitions complete");
 
             if (!baseline)
             {
                 var workerRuns = searchWorkerRuns;
-                WriteFlickerStage(output, "rapid Enter");
+                FlickerPhase(output, "rapid Enter");
                 marks.Add(0);
                 bookmarksOnly = true;
                 // The bookmarks-only draw is left running while a pages draw starts and finishes.
@@ -230,7 +231,7 @@ sealed partial class MainWindow
                 // Passing true steps backward, so from hit 0 it wraps to hit 35.
                 await SearchEnterAsync(true);
                 await settle();
-                WriteFlickerStage(output, "query change");
+                FlickerPhase(output, "query change");
                 check(searchResults.SelectedIndex == 35, "Shift Enter wraps from first to last occurrence");
                 searchResults.SelectedIndex = 0;
                 // The navigation is captured before the query change so the test awaits the
@@ -243,7 +244,7 @@ sealed partial class MainWindow
                 searchInput.Text = "Signal";
                 await SearchAsync();
                 await settle();
-                WriteFlickerStage(output, "close search");
+                FlickerPhase(output, "close search");
                 searchResults.SelectedIndex = 35;
                 pendingNavigation = searchNavigation;
                 ClearSearch();
@@ -254,7 +255,7 @@ sealed partial class MainWindow
                 searchInput.Text = "Signal";
                 await SearchAsync();
                 await settle();
-                WriteFlickerStage(output, "zoom during navigation");
+                FlickerPhase(output, "zoom during navigation");
                 searchResults.SelectedIndex = 35;
                 pendingNavigation = searchNavigation;
                 viewport.ChangeView(null, null, 1.25f, true);
@@ -267,7 +268,7 @@ sealed partial class MainWindow
                 pendingNavigation = searchNavigation;
                 Deactivate();
                 await pendingNavigation;
-                WriteFlickerStage(output, "resume");
+                FlickerPhase(output, "resume");
                 check(pageSlots.All(p => p.Image.Source == null), "deactivation rejects navigation raster commits");
                 check(thumbnailDocument == null && overlayPages == null, "deactivation drops thumbnail and overlay cache owners");
                 Resume();
@@ -276,7 +277,7 @@ sealed partial class MainWindow
                 check(picture.Source != null && Math.Abs(viewport.ZoomFactor - 2f) < 0.005, "resume restores valid raster and retained zoom after search cancellation");
                 var otherPath = Path.Combine(output, "flicker-other.pdf");
                 WriteSearchPositionFixture(otherPath, false, null, null, false);
-                WriteFlickerStage(output, "document change");
+                FlickerPhase(output, "document change");
                 searchResults.SelectedIndex = 35;
                 pendingNavigation = searchNavigation;
                 await OpenAsync(otherPath, "");
@@ -286,7 +287,7 @@ sealed partial class MainWindow
                 searchInput.Text = "missing-word";
                 await SearchAsync();
                 workerRuns = searchWorkerRuns;
-                WriteFlickerStage(output, "cached no result");
+                FlickerPhase(output, "cached no result");
                 // Enter and a repeated search on a completed query with no result must reuse the
                 // cached outcome.
                 await SearchEnterAsync(false);
@@ -295,7 +296,7 @@ sealed partial class MainWindow
                 ClearSearch();
                 searchInput.Text = "Limit";
                 workerRuns = searchWorkerRuns;
-                WriteFlickerStage(output, "pending query");
+                FlickerPhase(output, "pending query");
                 var pendingSearch = SearchAsync();
                 // Both calls arrive while the first search for "Limit" is still pending, so
                 // exactly one worker run is expected.
@@ -310,7 +311,7 @@ sealed partial class MainWindow
                 CancelSearch();
                 await pendingSearch;
                 await settle();
-                WriteFlickerStage(output, "worker cancelled");
+                FlickerPhase(output, "worker cancelled");
                 check(searchHits.Length == 0 && searchStatus.Text.Contains("dibatalkan", StringComparison.Ordinal), "worker cancellation rejects late search results");
             }
 
@@ -318,7 +319,7 @@ sealed partial class MainWindow
             var finalHash = SHA256.HashData(await File.ReadAllBytesAsync(pdfPath));
             check(sourceHash.AsSpan().SequenceEqual(finalHash), "flicker transitions preserve source SHA256");
             ClearSearch();
-            WriteFlickerStage(output, "complete");
+            FlickerPhase(output, "complete");
         }
     }
 }

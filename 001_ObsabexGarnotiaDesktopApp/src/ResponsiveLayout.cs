@@ -40,6 +40,28 @@ internal static class ResponsiveLayout
         return Apply;
     }
 
+    /// <summary>
+    /// The narrowest width a reading pane is laid out at.
+    /// </summary>
+    internal const double MinReadablePaneWidth=320;
+
+    /// <summary>
+    /// Page padding for a page of the given width, as the main body uses it: 18 up to 800 wide,
+    /// 28 above.
+    /// </summary>
+    internal static Thickness PagePadding(double width)=>new(width<=800?18:28);
+
+    /// <summary>
+    /// The left and right parts of a thickness together, e.g. the horizontal margin of a page.
+    /// </summary>
+    internal static double Horizontal(Thickness thickness)=>thickness.Left+thickness.Right;
+
+    /// <summary>
+    /// The lower bound for a pane's content width: the minimum, or the pane's whole viewport when
+    /// that is narrower.
+    /// </summary>
+    internal static double PaneLeading(ScrollViewer pane, double minimum)=>Math.Min(minimum,pane.ViewportWidth);
+
     internal static void BoundDialog(ContentDialog dialog, FrameworkElement content, FrameworkElement viewport)
     {
         void Apply()
