@@ -99,7 +99,6 @@ sealed partial class MainWindow : Window
     RadioButton? profileInternal, profileExternal, quickAllTools, quickFavoriteTools;
     readonly Grid homeEntries = new() { ColumnSpacing = 16, RowSpacing = 16 };
     readonly TextBox globalSearch = new() { PlaceholderText = "Cari alat atau kategori", MinWidth = 120 };
-    StandaloneBoardHost? splitPreviewHost;
     ScrollViewer? splitCenteredList;
     readonly List<(CheckBox Check, Border Card, TextBlock Label)> splitTiles = [];
     readonly List<ToggleButton> splitTabs = [];
@@ -108,11 +107,7 @@ sealed partial class MainWindow : Window
     PasswordBox splitPassword = new();
     ComboBox? mergeFolderMode, mergeSourceOrder;
     Button? mergeFolderButton;
-    StandaloneBoardHost? mergePreviewHost;
     ScrollViewer? mergeFileList;
-    LayoutLedgerScope? mergeFileListLayoutLedger;
-    LayoutLedgerScope? splitFileListLayoutLedger;
-    LayoutLedgerScope? sourceThumbnailLayoutLedger;
 
     internal MainWindow()
     {

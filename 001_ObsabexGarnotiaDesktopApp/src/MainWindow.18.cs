@@ -196,7 +196,7 @@ sealed partial class MainWindow:Window{
                 AddChip(parts.Length>2?parts[2]:path.EndsWith(".pdf",StringComparison.OrdinalIgnoreCase)?"PDF":"Hasil",path.EndsWith(".pdf",StringComparison.OrdinalIgnoreCase)?"\uEA90":"\uE8B9");
                 if(parts.Length>1)AddChip(parts[1],"\uE8A5");
                 if(parts.Length>4)for(int i=4;i<parts.Length;i++)AddChip(parts[i]);
-                else AddChip("Hasil baru",Obsabex.Garnotia.Desktop.App.OrganizerPage.Outline("spark","#1768D4"));
+                else AddChip("Hasil baru");
             }RebuildChips();
             DependencyPropertyChangedCallback resultMetadataChanged=(_,_)=>RebuildChips();
             // The chips follow any later change to the metadata text.

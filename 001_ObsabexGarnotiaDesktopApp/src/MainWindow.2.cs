@@ -94,7 +94,6 @@ sealed partial class MainWindow:Window {
   // Passing true delivers key events even after a child control has marked them handled.
   s.dialog.AddHandler(UIElement.PreviewKeyDownEvent,new KeyEventHandler(s.KeyPressed),true);
   s.dialog.AddHandler(UIElement.PreviewKeyUpEvent,new KeyEventHandler(s.KeyReleased),true);
-  s.EnableProtectedFilter();
   s.dialog.Opened+=s.DialogOpened;
   s.dialog.Closed+=s.DialogClosed;
   return s.view;

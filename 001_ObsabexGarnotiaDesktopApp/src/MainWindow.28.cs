@@ -205,7 +205,6 @@ internal sealed partial class MainWindow : Window
         // Skips the refresh while the preview host is not in the loaded tree.
         if (sourcePreviewHost is not null && sourcePreviewHost.IsLoaded) RefreshSourcePreview();
     }
-    private async void ToggleWatchFolder(object _, RoutedEventArgs e) { try { await ToggleWatchFolderCoreAsync(); } catch (Exception error) { LocalDiagnostics.Record("watch-folder", error); Toast("Fitur belum tersedia. Pastikan akses penyimpanan diizinkan, folder Downloads tersedia, lalu coba lagi."); RefreshSummary(); } }
     private void Snooze(object _, RoutedEventArgs e) => active?.Cancel();
     private async void CheckNow(object _, RoutedEventArgs e) { try { await CheckOnlineUpdateAsync(true); } catch (Exception error) { LocalDiagnostics.Record("check-now", error); HomeNotice("Belum ada izin web. Pastikan Akun Online masuk dan koneksi aktif, lalu periksa lagi."); } }
     private void MainWindow_Closed(object sender, WindowEventArgs args)

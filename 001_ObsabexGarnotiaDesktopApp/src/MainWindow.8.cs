@@ -102,7 +102,7 @@ internal sealed partial class MainWindow : Window
             Assert(historyReaderImage.ActualHeight * historyReaderViewport.ZoomFactor <= historyReaderViewport.ActualHeight + 2, "initial PDF fits vertically");
             Assert(historyReaderImage.ActualWidth * historyReaderViewport.ZoomFactor <= historyReaderViewport.ActualWidth + 2, "initial PDF fits horizontally");
             Assert(historyRows[0].Frame.BorderThickness.Left == 3, "selected row has blue left indicator");
-            await historyReadingView.AuditEmbeddingAsync(Assert, ReleaseAndClear);
+            await historyReadingView.AuditEmbeddingAsync(Assert);
             await historyGoToPage(0); await UiIdle(); Assert(historyRows.Select(r => r.Frame).SequenceEqual(originalRows), "continuous scroll retains history rows and selected document");
             Assert(Math.Abs(historyCanvas.TransformToVisual(historyViewport).TransformPoint(new Point(0, 0)).Y) < 2, "document list stays top aligned when fewer rows fit");
             await Shot("02-split-preview");
@@ -265,7 +265,6 @@ internal sealed partial class MainWindow : Window
 
     async Task OpenInternalPdfAsync(string path)
     {
-        historyPace = 1; EndBusy();
         // The extension is checked before existence, so a missing non-PDF path reports the format
         // message rather than the missing-file one.
         if (!IsPdf(path)) Alert("File hasil bukan PDF. Buka folder lain untuk melihat hasilnya.");

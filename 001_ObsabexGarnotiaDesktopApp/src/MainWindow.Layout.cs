@@ -11,6 +11,9 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow
 {
+    // Nothing turns diagnostic mode on, so the merge-empty card keeps its notice hidden.
+    private bool DiagnosticMode;
+
     private void ShowOrganizer()
     {
         // Does nothing while a job is running or files are being imported.

@@ -103,18 +103,8 @@ internal sealed partial class MainWindow : Window {
 			// Folders and other files are dropped.
 			var files=items.OfType<Windows.Storage.StorageFile>().Where(x=>(new[]{".pdf",".png",".jpg",".jpeg",".bmp",".tif",".tiff"}).Contains(System.IO.Path.GetExtension(x.Path)?.ToLowerInvariant())).ToArray();
 			if(files.Length==0){HomeNotice("Dokumen yang didukung: PDF, PNG, JPG, JPEG, BMP, TIFF.");return;}
-			Directory.CreateDirectory(SelectedFolder);FileDocument? last=null;
-			foreach(var file in files)
-			{
-				var target=WorkspacePath(file.Name);
-				// The copy is skipped when the source already is the workspace target, compared by
-				// full path ignoring case. Otherwise a same-named workspace file is replaced.
-				if(!string.Equals(Path.GetFullPath(file.Path),Path.GetFullPath(target),StringComparison.OrdinalIgnoreCase)) await file.CopyAsync(await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(target)!),Path.GetFileName(target),Windows.Storage.NameCollisionOption.ReplaceExisting);
-				last=AddOrImportDocument(target,false);
-			}
-			// OrganizerPath follows the last imported document. It keeps its old value if none was
-			// returned.
-			OrganizerPath=last?.Path??OrganizerPath;HomeNotice((files.Length==1?Path.GetFileName(files[0].Path):files.Length+" dokumen")+" siap. Dokumen lain tetap tersedia sebagai snapshot di Berkas kerja.");
+			await AddDocumentsAsync(files.Select(file=>file.Path).ToArray());
+			HomeNotice((files.Length==1?Path.GetFileName(files[0].Path):files.Length+" dokumen")+" siap.");
 		}
 		catch(Exception ex){HomeNotice("Dokumen tidak dapat ditambahkan: "+ex.Message);}
 	}
