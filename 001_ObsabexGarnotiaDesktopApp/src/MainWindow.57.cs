@@ -189,7 +189,7 @@ internal sealed partial class MainWindow : Window
                             // The percentage must also be in the dialog's own TextBlock, not only
                             // in the status list.
                             mcs.driver.Check(mcz.Content is TextBlock { Text: { } text } && text.Contains('%'), "native streamed percentage visible: " + mct.mode);
-                            // In cancel mode the progress dialog goes to axi before the terminal
+                            // In cancel mode the progress dialog's close button is invoked before the terminal
                             // wait. For this mode IsTerminal expects "Update dibatalkan".
                             if (mct.mode == "cancel")
                             {
