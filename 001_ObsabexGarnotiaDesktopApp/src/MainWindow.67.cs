@@ -109,25 +109,10 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private async Task PasteRemoveFileAsync()
-    {
-        // A running job blocks this even when it is called directly.
-        if (active != null) return;
-        try
-        {
-            var content = Clipboard.GetContent();
-            if (!content.Contains(StandardDataFormats.StorageItems))
-            {
-                status.Text = "Salin file PDF dari File Explorer, bukan teks atau screenshot.";
-                return;
-            }
-            await AcceptRemoveDropAsync(await content.GetStorageItemsAsync());
-        }
-        catch (Exception)
-        {
-            status.Text = "Clipboard tidak dapat dibaca.";
-        }
-    }
+    /// <summary>
+    /// The remove tool's paste is PasteRemoveFiles (App.MemoryInput.SourceSelection.cs).
+    /// </summary>
+    private Task PasteRemoveFileAsync() => PasteRemoveFiles();
 
     private async void OnPickRemoveFile(object _, RoutedEventArgs __) => await PickRemoveFileAsync();
 
