@@ -164,6 +164,8 @@ internal sealed partial class MainWindow : Window
         shell.RowDefinitions.Insert(1, new RowDefinition { Height = GridLength.Auto });
         Grid.SetRow(root, 2); Grid.SetRow(onlineUpdateBanner, 1); shell.Children.Add(onlineUpdateBanner);
         onlineUpdateBanner.ActionButton = ActionButton("Update", async () => await CheckManualOnlineUpdateAsync());
+        // Every 30 minutes while the window is open; CheckOnlineUpdateAsync's own gates decide whether it asks.
+        onlineUpdateTimer.Tick += async (_, _) => await CheckOnlineUpdateAsync(false);
         // Only a close-button dismissal is saved. It stores the offered version, and automatic
         // checks then stay quiet for that version.
         onlineUpdateBanner.Closed += (_, e) => { if (e.Reason == InfoBarCloseReason.CloseButton && offeredOnlineVersion is not null) { dismissedOnlineVersion = offeredOnlineVersion; SaveOnlinePreference(); } };

@@ -48,8 +48,8 @@ internal sealed partial class MainWindow : Window
         if (allowOriginal)
         {
             var original = new ToggleButton { Content = "Asli · tanpa encoding ulang", IsChecked = outputQuality == "original" };
-            original.Click += (_, _) => { if (!updating) { updating = true; foreach (var choice in choices) choice.IsChecked = false; outputQuality = "original"; updating = false; } };
-            original.Checked += (_, _) => { if (!updating) { outputQuality = "original"; updating = true; foreach (var choice in choices) choice.IsChecked = false; updating = false; } };
+            original.Click += (_, _) => { if (!updating) { updating = true; foreach (var choice in choices) choice.IsChecked = choice == original; outputQuality = "original"; updating = false; } };
+            original.Checked += (_, _) => { if (!updating) { outputQuality = "original"; updating = true; foreach (var choice in choices) choice.IsChecked = choice == original; updating = false; } };
             // Clearing Asli with no preset checked stores "high" as the quality.
             original.Unchecked += (_, _) => { if (!updating && choices.All(choice => choice.IsChecked != true)) { outputQuality = "high"; original.IsChecked = false; } };
             choices.Add(original);

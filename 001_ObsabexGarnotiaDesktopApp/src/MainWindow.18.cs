@@ -227,6 +227,10 @@ sealed partial class MainWindow:Window{
             }
         }
         panel.Children.Insert(index,layout);
+        // The preview renders page 1 once loaded (a protected PDF loses its print actions), and the
+        // columns follow the layout's width.
+        var result=new ResultPreview{metadata=metadata,fitViewport=fitViewport,layout=layout,info=info,name=name,well=well,bitmap=bitmap,path=path,actions=actions!,previewText=previewText};
+        layout.SizeChanged+=result.OnLayoutSizeChanged;bitmap.Loaded+=result.OnPreviewLoaded;
         // This is the nearest ScrollViewer ancestor, or null when the layout is not hosted in one.
         static ScrollViewer? HostViewport(DependencyObject? item){while(item!=null&&item is not ScrollViewer)item=VisualTreeHelper.GetParent(item);return item as ScrollViewer;}
         layout.SizeChanged+=(_,_)=>{if(HostViewport(layout) is ScrollViewer host)layout.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low,()=>_=RefreshVisiblePreviewRastersAsync(host));};

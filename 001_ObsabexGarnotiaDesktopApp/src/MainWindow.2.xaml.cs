@@ -44,10 +44,11 @@ internal sealed partial class MainWindow : Window
                     ReleaseNotes.MarkViewed(ReleaseViewedPath, product.ProductVersion);
                 return;
             }
-            // Delays the dialog by 2 seconds. Closing the window stops the timer.
+            // Looks every 2 seconds and shows the dialog once the window is idle on home
+            // (ReleaseNotesTimer_Tick). Closing the window stops the timer.
             releaseNotesTimer = DispatcherQueue.CreateTimer();
             releaseNotesTimer.Interval = TimeSpan.FromSeconds(2);
-            releaseNotesTimer.Tick += async (_, _) => await ShowStartupNotesAsync(startupNotes);
+            releaseNotesTimer.Tick += ReleaseNotesTimer_Tick;
             Closed += (_, _) => releaseNotesTimer?.Stop();
             releaseNotesTimer.Start();
         }

@@ -32,8 +32,8 @@ internal sealed partial class MainWindow
     private bool extractLoading;
     private bool pastingDocument;
     private LiveEditor? liveEditor;
-    private readonly Grid root;
-    private readonly StackPanel body;
+    private readonly Grid root = new();
+    private readonly StackPanel body = new();
     private readonly List<FrameworkElement> editable = [];
     private CancellationTokenSource? active;
     private OrganizerCard? organizerHeld;

@@ -68,7 +68,7 @@ internal sealed partial class MainWindow : Window
             if (draft.Count > 100) { notice.Text = "Maksimal 100 perubahan/objek."; return false; }
             // The preview is built before Snapshot and before the marks change. If the build
             // fails, history and the current marks stay as they were.
-            if (!await BuildOriginalPreviewAsync(draft.ToArray())) return false;
+            if (!await Reload(draft.ToArray())) return false;
             Snapshot(); marks.Clear(); marks.AddRange(draft);
             await RenderAsync(page, false, false); originalId = run.Id; BuildProperties(); Refresh(false);
             notice.Text = "Teks asli diperbarui pada preview. Simpan PDF baru untuk menyimpan hasilnya.";
@@ -79,7 +79,7 @@ internal sealed partial class MainWindow : Window
             var from = forward ? future : past; var to = forward ? past : future;
             if (from.Count == 0) return;
             var candidate = from.Peek();
-            if (!await BuildOriginalPreviewAsync(candidate)) return;
+            if (!await Reload(candidate)) return;
             // The current marks go onto the opposite stack and the entry leaves its own stack only
             // after its preview has built. A failed preview therefore leaves both history stacks
             // and the marks unchanged.

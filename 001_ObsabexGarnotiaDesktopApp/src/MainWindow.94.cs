@@ -134,7 +134,7 @@ async Task LoadRemovePreviewAsync()
 				// Set.Add returns false for a page already marked, which turns the click into an
 				// unmark.
 				if(!s.Add(token))s.Remove(token);
-				ApplyRemoveText();
+				SyncRemoveSelection();
 			};
 			ToolTipService.SetToolTip(tile,$"Halaman {pageNumber} · Klik untuk tandai / batalkan hapus");
 			// The delete icon appears only on hover or focus, and never over a page that is

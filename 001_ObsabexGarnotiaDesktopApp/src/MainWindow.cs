@@ -76,7 +76,7 @@ internal sealed partial class MainWindow : Window
     private Action drawHistory;
     private string historySelectedPath;
     private bool historyExpanded;
-    private readonly List<HistoryRow> historyRows;
+    private readonly List<HistoryRow> historyRows = [];
     private PdfReaderView historyReadingView;
     private int historyReaderRequest;
     private Task historyReaderRender;
@@ -85,35 +85,35 @@ internal sealed partial class MainWindow : Window
     private Func<int, Task> historyGoToPage;
     private UIElement[] jpgPreviousContent;
     private StackPanel jpgProgressPanel;
-    private readonly Grid historyPage;
+    private readonly Grid historyPage = new() { Visibility = Visibility.Collapsed };
     private ScrollViewer standardPageScroll;
     private Grid standardPageHeader;
-    private readonly Grid cards;
-    private readonly ObservableCollection<string> files;
-    private readonly ListBox fileList;
-    private readonly TextBox pages;
-    private readonly TextBox watermark;
-    private readonly PasswordBox password;
-    private readonly PasswordBox newPassword;
-    private readonly ComboBox rotation;
-    private readonly NumberBox margin;
-    private readonly TextBox outputName;
-    private readonly TextBlock location;
-    private readonly TextBlock status;
-    private readonly ProgressBar progress;
-    private readonly Button run;
-    private readonly Button cancel;
-    private readonly Button openResult;
-    private readonly List<Button> navigation;
+    private readonly Grid cards = new() { ColumnSpacing = 16, RowSpacing = 16 };
+    private readonly ObservableCollection<string> files = [];
+    private readonly ListBox fileList = new() { MinHeight = 120 };
+    private readonly TextBox pages = new() { Header = "Halaman", PlaceholderText = "Contoh: 1,3-5", MaxLength = 5000 };
+    private readonly TextBox watermark = new() { Header = "Teks watermark", MaxLength = 200 };
+    private readonly PasswordBox password = new() { Header = "Kata sandi PDF", MaxLength = 127 };
+    private readonly PasswordBox newPassword = new() { Header = "Kata sandi baru (minimal 8 karakter)", MaxLength = 127 };
+    private readonly ComboBox rotation = new() { Header = "Rotasi (derajat)", ItemsSource = new[] { 90, 180, 270 }, SelectedIndex = 0 };
+    private readonly NumberBox margin = new() { Header = "Margin potong (pt)", Value = 20, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact };
+    private readonly TextBox outputName = new() { Header = "Nama file hasil" };
+    private readonly TextBlock location = new() { TextWrapping = TextWrapping.Wrap };
+    private readonly TextBlock status = new() { TextWrapping = TextWrapping.Wrap };
+    private readonly ProgressBar progress = new() { IsIndeterminate = true, Visibility = Visibility.Collapsed };
+    private readonly Button run = new() { Content = "Proses dan simpan hasil" };
+    private readonly Button cancel = new() { Content = "Batal", IsEnabled = false };
+    private readonly Button openResult = new() { Content = "Buka hasil", Visibility = Visibility.Collapsed };
+    private readonly List<Button> navigation = [];
     private ToolCard selected;
     private string folder;
     private string resultPath;
     private int columns;
     private string responsiveSignature;
     private UIElement[] responsiveChildren;
-    private readonly Grid toolWorkspace;
-    private readonly StackPanel toolOptions;
-    private readonly TextBlock sidebarStatus;
+    private readonly Grid toolWorkspace = new() { ColumnSpacing = 24, RowSpacing = 24 };
+    private readonly StackPanel toolOptions = new() { Spacing = 16 };
+    private readonly TextBlock sidebarStatus = new();
     private string manualUpdateFixtureRoot;
     private string manualUpdateFixtureBuild;
     private HttpClient manualUpdateFixtureClient;
@@ -130,21 +130,21 @@ internal sealed partial class MainWindow : Window
     private TextBlock mergeSummary;
     private StackPanel mergeInput;
     private Border mergeProcessing;
-    private readonly List<Screen> screens;
-    private readonly Dictionary<string, ToolDraft> toolDrafts;
-    private int screenIndex;
+    private readonly List<Screen> screens = [];
+    private readonly Dictionary<string, ToolDraft> toolDrafts = [];
+    private int screenIndex = -1;
     private bool travelling;
     private bool allowClose;
     private bool closeCheckQueued;
     private Button backButton;
     private Button forwardButton;
-    private string organizerOutput;
-    private readonly InfoBar onlineUpdateBanner;
-    private readonly DispatcherTimer onlineUpdateTimer;
+    private string organizerOutput = "hasil-organize.pdf";
+    private readonly InfoBar onlineUpdateBanner = new();
+    private readonly DispatcherTimer onlineUpdateTimer = new() { Interval = TimeSpan.FromMinutes(30) };
     /// <summary>
     /// Readonly, so this one token source lasts as long as the window object does.
     /// </summary>
-    private readonly CancellationTokenSource onlineUpdateLifetime;
+    private readonly CancellationTokenSource onlineUpdateLifetime = new();
     private bool onlineUpdatesStarted;
     private bool checkingOnlineUpdate;
     private bool onlineUpdatesEnabled;
@@ -164,21 +164,21 @@ internal sealed partial class MainWindow : Window
     /// Card height in the same effective-pixel units as OrganizerCardWidth.
     /// </summary>
     private const double OrganizerCardHeight = 250d;
-    private readonly Canvas organizerBoard;
+    private readonly Canvas organizerBoard = new();
     /// <summary>
     /// Keyed by a long value per card, so two cards with the same key cannot both be held here.
     /// </summary>
-    private readonly Dictionary<long, OrganizerCard> organizerCards;
+    private readonly Dictionary<long, OrganizerCard> organizerCards = [];
     /// <summary>
     /// Keyed by an (int, int) pair and holding the Task itself rather than the finished image. A
     /// caller asking for the same key can therefore get the stored task instead of starting a
     /// second one.
     /// </summary>
-    private readonly Dictionary<(int, int), Task<ImageSource>> organizerThumbnails;
-    private readonly List<Grid> organizerGaps;
-    private readonly List<TextBlock> organizerSourceLabels;
+    private readonly Dictionary<(int, int), Task<ImageSource>> organizerThumbnails = [];
+    private readonly List<Grid> organizerGaps = [];
+    private readonly List<TextBlock> organizerSourceLabels = [];
     private readonly TextBlock organizerBlankSummary;
-    private readonly Border organizerPlaceholder;
+    private readonly Border organizerPlaceholder = new() { Visibility = Visibility.Collapsed, BorderBrush = Brush(23, 104, 212), BorderThickness = new(2), CornerRadius = new(8) };
     private bool organizerConfigured;
     private OrganizerDragOrder organizerDrag;
     private Microsoft.UI.Xaml.Input.Pointer organizerPointer;
@@ -187,7 +187,7 @@ internal sealed partial class MainWindow : Window
     private Border organizerGhost;
     private int organizerColumns;
     private bool organizerValidDrop;
-    private readonly DispatcherTimer organizerScrollTimer;
+    private readonly DispatcherTimer organizerScrollTimer = new() { Interval = TimeSpan.FromMilliseconds(80) };
     private TextBlock organizerCount;
     private TextBlock organizerReady;
     private Action restoreOrganizerPresentation;
@@ -196,25 +196,25 @@ internal sealed partial class MainWindow : Window
     private Button organizerUndoButton;
     private Button organizerRedoButton;
     private Point organizerGrabOffset;
-    private string outputQuality;
+    private string outputQuality = "medium";
     private TextBlock pdfDefaultStatus;
     private bool configuringPdfDefault;
     private bool pdfDefaultRefreshAttached;
     private string pdfDefaultActionMessage;
     private Grid editorDesign;
     private StackPanel editorProperties;
-    private readonly Dictionary<string, Button> editorModeButtons;
+    private readonly Dictionary<string, Button> editorModeButtons = [];
     private Button editorSave;
     private string jpgResultFile;
-    private readonly List<SavedJob> savedJobs;
+    private readonly List<SavedJob> savedJobs = [];
     private string libraryNotice;
     private bool libraryUnreadable;
-    private double previewScale;
+    private double previewScale = 1;
     private FrameworkElement organizerZoomHost;
     private bool printOpen;
     private Func<string, string, Task> auditPrintNotice;
     private bool readerFocus;
-    private readonly HashSet<string> readerResults;
+    private readonly HashSet<string> readerResults = new(StringComparer.OrdinalIgnoreCase);
     private Func<PdfReaderView, Task> auditReadDialog;
     private DispatcherQueueTimer releaseNotesTimer;
     private ReleaseNotes.Catalog startupNotes;

@@ -38,7 +38,7 @@ namespace Obsabex.Garnotia.Desktop.App
             {
                 PortableProfile.ValidateStartup();
             }
-            catch (Exception startupProfileException) when (startupProfileException is IOException || startupProfileException is UnauthorizedAccessException || startupProfileException is System.Text.Json.JsonException || startupProfileException is InvalidOperationException || startupProfileException is System.Collections.Generic.KeyNotFoundException)
+            catch (Exception startupProfileException) when (startupProfileException is IOException || startupProfileException is InvalidDataException || startupProfileException is UnauthorizedAccessException || startupProfileException is System.Text.Json.JsonException || startupProfileException is InvalidOperationException || startupProfileException is System.Collections.Generic.KeyNotFoundException)
             {
                 Environment.ExitCode = 1;
                 _ = PortableStartupMessage(
