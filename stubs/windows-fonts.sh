@@ -6,7 +6,7 @@
 set -eu
 mkdir -p "$HOME/.fonts"
 while read -r windows debian; do
-  [ -f "$debian" ] && ln -sf "$debian" "$HOME/.fonts/$windows"
+  if [ -f "$debian" ]; then ln -sf "$debian" "$HOME/.fonts/$windows"; fi
 done <<'LIST'
 arial.ttf /usr/share/fonts/truetype/liberation/LiberationSans-Regular.ttf
 arialbd.ttf /usr/share/fonts/truetype/liberation/LiberationSans-Bold.ttf

@@ -13,7 +13,12 @@ public sealed partial class DesktopApplication : IXamlMetadataProvider
 {
     private XamlControlsXamlMetaDataProvider? controlsMetadata;
 
-    private void InitializeComponent() => Resources.MergedDictionaries.Add(new XamlControlsResources());
+    private void InitializeComponent()
+    {
+        Resources.MergedDictionaries.Add(new XamlControlsResources());
+        // The file types of the history screen's PDF picker (PickHistoryPdfAsync).
+        Resources["PdfTypes"] = new[] { ".pdf" };
+    }
 
     public IXamlType GetXamlType(Type type) => (controlsMetadata ??= new()).GetXamlType(type);
 

@@ -208,9 +208,9 @@ internal sealed partial class MainWindow : Window
         if (selected?.Id == "remove") { _ = LoadRemovePreviewAsync(); return; }
         if (selected?.Id == "split") { _ = RefreshSplitSourceAsync(); return; }
         if (selected?.Id == "pdf-jpg") { RefreshJpgCard(); return; }
-        // Only merge and organize use the list-and-preview layout. The updatingSources flag also
+        // Merge and organize build their own list and preview. The updatingSources flag also
         // stops a nested call while the items are being rebuilt.
-        if (sourcePreviewHost is null || sourceChoice is null || selected?.Id is not ("merge" or "organize") || updatingSources) return;
+        if (sourcePreviewHost is null || sourceChoice is null || selected?.Id is "merge" or "organize" || updatingSources) return;
         updatingSources = true;
         try
         {

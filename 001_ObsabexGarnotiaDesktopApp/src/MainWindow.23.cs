@@ -189,7 +189,7 @@ internal sealed partial class MainWindow : Window
         // The binding keeps the shown folder in step with the main location text.
         var saveText = Copy("", 12); saveText.SetBinding(TextBlock.TextProperty, new Binding { Source = location, Path = new PropertyPath("Text") });
         saveSettings.Children.Add(saveText);
-        var changeFolder = splitFolderButton = new Button { Content = "Ubah folder hasil" }; changeFolder.Click += Preferences;
+        var changeFolder = splitFolderButton = new Button { Content = "Ubah folder hasil" }; changeFolder.Click += new ToolPageActions { owner = this }.OnPickFolderClicked;
         saveSettings.Children.Add(changeFolder);
         toolOptions.Children.Add(saveSettings);
         splitRun = new Button { Content = "Pisahkan PDF", HorizontalAlignment = HorizontalAlignment.Stretch, MinHeight = 52, Background = Brush(22,93,222), Foreground = Brush(255,255,255), FontSize = 17, CornerRadius = new CornerRadius(8) };

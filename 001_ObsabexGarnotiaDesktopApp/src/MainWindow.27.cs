@@ -361,7 +361,7 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     /// </summary>
     private void BuildSettingsWorkspace()
     {
-        BeginScreen("Pengaturan", "Folder hasil, pembuka PDF, update, dan informasi aplikasi.");
+        BeginScreen("Pengaturan dasar", "Folder hasil, pembuka PDF, update, dan informasi aplikasi.");
         var settings = new SettingsRowsBuilder { owner = this, content = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 12 } };
         settings.AddRow("\uE838", "Folder hasil default", defaultFolder ?? "Belum dipilih. Folder hasil ditentukan saat menyimpan.", ActionButton("Pilih folder", settings.OnChooseDefaultFolder, "Pilih folder hasil default"));
         if (preferenceNotice.Length > 0) settings.content.Children.Add(Copy(preferenceNotice, 12));

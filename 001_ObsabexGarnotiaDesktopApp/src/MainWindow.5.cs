@@ -298,7 +298,7 @@ internal sealed partial class MainWindow : Window
         // The password from the previous source is cleared so it is not tried on the new document.
         password.Password = "";
         files.Clear(); files.Add(accepted[0]);
-        BuildExtractWorkspace((StackPanel)((Border)((ScrollViewer)body.Parent).Parent).Child);
+        BuildExtractWorkspace((StackPanel)sourcePreviewHost!.Parent);
         await LoadExtractPreviewAsync();
     }
 }

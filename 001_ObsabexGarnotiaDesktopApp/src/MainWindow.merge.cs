@@ -348,7 +348,7 @@ internal sealed partial class MainWindow : Window
     private HyperlinkButton BuildMergeOrganizerLink()
     {
         var link = new HyperlinkButton { Content = "Atur halaman di Atur halaman PDF" };
-        link.Click += async (_, _) => { if (active is null && files.Count > 0) await OpenOrganizerFilesAsync(files.ToArray()); };
+        link.Click += async (_, _) => await ReimportFromOrganizerHistoryAsync();
         return link;
     }
     /// <summary>
