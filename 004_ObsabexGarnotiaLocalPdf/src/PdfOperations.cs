@@ -421,6 +421,10 @@ internal static partial class PdfOperations
                             new XRect(20, numbered ? page.Height.Point - 30 : page.Height.Point / 2 - 30, page.Width.Point - 40, 40), XStringFormats.Center);
                     }
                     break;
+                case "compress":
+                    // PDFsharp compresses only the content streams it has read in as a page's contents.
+                    _ = page.Contents;
+                    break;
             }
         }
         document.Options.CompressContentStreams = true;

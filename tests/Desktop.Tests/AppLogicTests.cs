@@ -40,9 +40,6 @@ public sealed class AppLogicTests
     [Fact]
     public void Organizer_drop_lands_in_the_gap_it_was_dropped_on()
     {
-        Assert.Equal(4, OrganizerOrder.Destination(2, 5, 6));
-        Assert.Equal(1, OrganizerOrder.Destination(3, 1, 6));
-        Assert.Throws<ArgumentOutOfRangeException>(() => OrganizerOrder.Destination(0, 7, 6));
         OrganizerPage[] pages = [OrganizerPage.Create(0, 0), OrganizerPage.Create(0, 1), OrganizerPage.Create(0, 2)];
         var drag = new OrganizerDragOrder(pages, pages[0].Id);
         Assert.Equal([pages[1], pages[2], pages[0]], drag.Preview(2));

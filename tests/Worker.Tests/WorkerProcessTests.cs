@@ -52,20 +52,24 @@ public sealed class WorkerProcessTests : IDisposable
         return P(name);
     }
 
-    /// <summary>One A4 page that shows the text in the standard Helvetica font, /WinAnsiEncoding, no embedded program.</summary>
-    string TextPdf(string name, string text)
+    /// <summary>One A4 page per text, each line of it shown in the standard Helvetica font, /WinAnsiEncoding, no embedded program, in an uncompressed content stream.</summary>
+    string TextPdf(string name, params string[] texts)
     {
-        string content = $"BT /F1 24 Tf 72 700 Td ({text}) Tj ET";
-        string[] objects = ["<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
-            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
-            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream"];
+        var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>",
+            $"<< /Type /Pages /Kids [{string.Join(" ", texts.Select((_, i) => $"{4 + 2 * i} 0 R"))}] /Count {texts.Length} >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>" };
+        foreach (var text in texts)
+        {
+            string content = string.Join("\n", text.Split('\n').Select((line, i) => $"BT /F1 24 Tf 72 {700 - 28 * i} Td ({line}) Tj ET"));
+            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R >> >> /Contents {objects.Count + 2} 0 R >>");
+            objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
+        }
         var pdf = new StringBuilder("%PDF-1.4\n"); var offsets = new List<int>();
         foreach (var item in objects) { offsets.Add(pdf.Length); pdf.Append($"{offsets.Count} 0 obj\n{item}\nendobj\n"); }
         int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
         foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
         File.WriteAllText(P(name), pdf.ToString(), Encoding.Latin1);
         return P(name);
     }
@@ -159,9 +163,17 @@ public sealed class WorkerProcessTests : IDisposable
     }
 
     [Fact]
-    public void Compress_keeps_every_page()
+    public void Compress_compresses_content_streams_and_keeps_every_page_and_its_text()
     {
-        Assert.Equal([200, 210, 220], Widths(Done(new { Tool = "compress", Inputs = new[] { Pdf("a.pdf", 3) }, Output = P("out.pdf") })));
+        var source = TextPdf("plain.pdf", [.. Enumerable.Range(1, 3).Select(page => string.Join("\n", Enumerable.Range(1, 25).Select(line => $"Halaman {page} baris {line} garnotia")))]);
+        var output = Done(new { Tool = "compress", Inputs = new[] { source }, Output = P("out.pdf") });
+        Assert.True(new FileInfo(output).Length < new FileInfo(source).Length);
+        using (var document = PdfReader.Open(output, PdfDocumentOpenMode.Import))
+        {
+            Assert.Equal(3, document.PageCount);
+            Assert.All(document.Pages.Cast<PdfPage>(), page => Assert.Equal("/FlateDecode", page.Elements.GetDictionary("/Contents")!.Elements.GetName("/Filter")));
+        }
+        Assert.Equal(Text(source), Text(output));
     }
 
     [Fact]
