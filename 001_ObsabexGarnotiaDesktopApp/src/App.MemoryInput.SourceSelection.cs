@@ -198,7 +198,12 @@ internal sealed partial class MainWindow
         }
     }
 
-    private async Task PickExtractFileAsync()
+    private Task PickExtractFileAsync() => PickSinglePdfAsync(AcceptExtractFileAsync);
+
+    /// <summary>
+    /// Picks one PDF and hands it to the tool's accept step (extract and remove).
+    /// </summary>
+    private async Task PickSinglePdfAsync(Func<IEnumerable<IStorageItem>, Task> accept)
     {
         if (active != null)
         {
@@ -213,7 +218,7 @@ internal sealed partial class MainWindow
             StorageFile? file = await picker.PickSingleFileAsync();
             if (file is not null)
             {
-                await AcceptExtractFileAsync([file]);
+                await accept([file]);
             }
         }
         catch (Exception)

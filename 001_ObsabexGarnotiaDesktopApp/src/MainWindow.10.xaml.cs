@@ -150,11 +150,12 @@ internal sealed partial class MainWindow : Window
 
     /// <summary>
     /// The output-folder card under a tool's options: the chosen folder's name and full path. It
-    /// follows location.Text, which every folder change sets, and a click picks another folder.
+    /// follows location.Text, which every folder change sets, and a click picks another folder,
+    /// then runs picked (merge rechecks its readiness there).
     /// </summary>
-    private Border BuildOutputLocation()
+    private Border BuildOutputLocation(Action? picked = null)
     {
-        var state = new LocationCard { window = this, name = HistoryText("", 14, true), path = HistoryText("", 12, muted: true) };
+        var state = new LocationCard { window = this, picked = picked, name = HistoryText("", 14, true), path = HistoryText("", 12, muted: true) };
         var text = new StackPanel { Spacing = 2 };
         text.Children.Add(state.name); text.Children.Add(state.path);
         var pick = new Button { Content = text, MinHeight = 44, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
@@ -173,6 +174,7 @@ internal sealed partial class MainWindow : Window
         public TextBlock path;
         public Border card;
         public long token;
+        public Action? picked;
         public LocationCard()
         {
         }
@@ -194,6 +196,7 @@ internal sealed partial class MainWindow : Window
         internal async void PickFolder()
         {
             await window.PickFolderAsync();
+            picked?.Invoke();
         }
     }
 

@@ -272,7 +272,7 @@ internal sealed partial class MainWindow : Window
         picker.FileTypeFilter.Add("*");
         InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
         var folder = await picker.PickSingleFolderAsync();
-        if (folder is not null) { this.folder = folder.Path; location.Text = "Folder hasil: " + folder.Path; if (selected?.Id == "merge") UpdateMergeReady(); }
+        if (folder is not null) { this.folder = folder.Path; location.Text = "Folder hasil: " + folder.Path; }
     }
 
     void ShowHistory()

@@ -361,12 +361,12 @@ sealed partial class MainWindow : Window
         libraryTestPath = Path.Combine(output, "isolated-library.json");
         libraryUnreadable = false;
         var report = new List<string>();
-        void CheckAudit(List<string> log, bool ok, string label) { log.Add((ok ? "PASS " : "FAIL ") + label); if (!ok) Environment.ExitCode = 1; }
+        void CheckAudit(List<string> log, bool ok, string label) => Check(ok, label, ref log);
         // The tree walk, invoke and capture of this audit are the shared ones.
         IEnumerable<DependencyObject> AuditDescendants(DependencyObject start) => Descendants(start);
         void PressAuditButton(Button button) => InvokeButton(button);
         Task CaptureAuditAsync(string directory, string name) => CapturePngAsync(directory, name);
-        Button[] AuditButtons(string name) => Descendants(root).OfType<Button>().Where(b => AutomationProperties.GetName(b) == name).ToArray();
+        Button[] AuditButtons(string name) => ButtonsNamed(name);
         async Task ShowAuditResultsAsync(string[] paths) { ShowUnifiedResult(paths, "Hasil sintetis", ShowHome); await SettleAsync(); }
         // The open action must show exactly that result in the reader; waits up to 15 s for it.
         async Task VerifyOpenResultAsync(List<string> log, Button open, string path)

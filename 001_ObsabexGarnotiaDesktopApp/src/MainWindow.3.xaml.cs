@@ -218,7 +218,8 @@ internal sealed partial class MainWindow
         // Starts empty as a polite live region. It is passed on only for a single PDF shown on the
         // main page.
         var notice = Copy("", 13); AutomationProperties.SetLiveSetting(notice, AutomationLiveSetting.Polite);
-        var results = new ResultActions(this, notice, paths, detail + Environment.NewLine + string.Join(Environment.NewLine, paths));
+        string summary = detail + Environment.NewLine + string.Join(Environment.NewLine, paths);
+        var results = new ResultActions(this, notice, paths, summary);
         var list = new StackPanel { Spacing = 8 };
         foreach (var path in paths)
         {
@@ -239,9 +240,9 @@ internal sealed partial class MainWindow
         bool singlePdf = paths.Length == 1 && Path.GetExtension(paths[0]).Equals(".pdf", StringComparison.OrdinalIgnoreCase);
         // For a single file, a PDF opens in the app. Any other file uses the preview callback when
         // one is given and otherwise opens externally.
-        if (paths.Length == 1) actions.Children.Add(ActionButton(singlePdf || preview is not null ? "Buka hasil" : "↗  Buka file", singlePdf ? () => results.Read(paths[0]) : preview ?? (() => results.Open(paths[0])), primary: true));
-        if (singlePdf) actions.Children.Add(ActionButton("Cetak hasil", () => results.Print(paths[0])));
-        if (paths.Length == 1) actions.Children.Add(ActionButton("Tampilkan di folder", () => results.Reveal(paths[0])));
+        if (paths.Length == 1) actions.Children.Add(ActionButton(singlePdf || preview is not null ? "Buka hasil" : "↗  Buka file", singlePdf ? results.ReadFirst : preview ?? results.OpenFirst, primary: true));
+        if (singlePdf) actions.Children.Add(ActionButton("Cetak hasil", results.PrintFirst));
+        if (paths.Length == 1) actions.Children.Add(ActionButton("Tampilkan di folder", results.RevealFirst));
         card.Children.Add(actions);
         // Print layout and viewport fitting apply only to a single PDF on the main page.
         // resultActions is non-null whenever restartPrint holds, because both require singlePdf.
@@ -250,7 +251,7 @@ internal sealed partial class MainWindow
         card.Children.Add(new Border { Height = 1, Background = Brush(221, 229, 241) });
         var footer = new ResponsiveWrapPanel { Spacing = 16 }; footer.Children.Add(ActionButton("←  Kembali edit", back)); footer.Children.Add(restart is null ? DocumentCloseButton("Tutup dokumen") : ActionButton("Tutup dokumen", restart)); card.Children.Add(footer);
         if (!singlePdf) { var location = Copy("Lokasi penyimpanan: " + directory, 13); location.IsTextSelectionEnabled = true; card.Children.Add(location); }
-        string summary = detail + Environment.NewLine + string.Join(Environment.NewLine, paths); var details = new StackPanel { Spacing = 10 };
+        var details = new StackPanel { Spacing = 10 };
         var detailText = Copy(summary, 12); detailText.IsTextSelectionEnabled = true; details.Children.Add(detailText);
         details.Children.Add(ActionButton("Salin ringkasan", results.CopySummary));
         card.Children.Add(new Expander { Header = "Detail hasil", Content = details, HorizontalAlignment = HorizontalAlignment.Stretch });

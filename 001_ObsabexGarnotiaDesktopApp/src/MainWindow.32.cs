@@ -88,29 +88,6 @@ internal sealed partial class MainWindow : Window
             chosen = -1;
             await RenderAsync(page, true, false); BuildProperties(); Refresh(false);
         }
-        private async System.Threading.Tasks.Task<bool> BuildOriginalPreviewAsync(Obsabex.Garnotia.LocalPdf.EditorMark[] draft)
-        {
-            // A fresh GUID name per build keeps a new preview from clashing with the file the
-            // previous preview still holds.
-            var preview = Path.Combine(Path.GetTempPath(), "editor-preview-" + Guid.NewGuid().ToString("N") + ".pdf");
-            try
-            {
-                var reply = await WorkerClient.RunAsync(new Obsabex.Garnotia.LocalPdf.PdfRequest("edit", [path!], preview, "", "", 90, 20, "", "", null, null, draft, "original"), CancellationToken.None);
-                if (!reply.Success) throw new IOException(reply.Message);
-                // The old preview file is deleted only once the new one exists, so a failed build
-                // never loses the last good preview.
-                DeletePreview(originalPreviewFile); originalPreviewFile = preview;
-                return true;
-            }
-            catch (Exception e)
-            {
-                DeletePreview(preview);
-                // The inner exception's message is preferred, falling back to the outer one when
-                // there is none.
-                notice.Text = e.InnerException?.Message ?? e.Message;
-                return false;
-            }
-        }
         private static void DeletePreview(string? file)
         {
             if (file == null) return;

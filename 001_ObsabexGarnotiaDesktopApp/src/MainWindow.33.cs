@@ -68,19 +68,7 @@ sealed partial class MainWindow
 			var currentDrag = dragging;
 			if (currentDrag is not null && chosen >= 0)
 			{
-				var committed = marks[chosen];
-				dragging = null;
-				resizeHandle = null;
-				// A press with no net change adds nothing to the undo history.
-				if (committed != currentDrag)
-				{
-					lastTextTarget = null;
-					// The pre-drag value is put back briefly so Snapshot records the state before
-					// the gesture, and then the committed value is restored.
-					marks[chosen] = currentDrag;
-					Snapshot();
-					marks[chosen] = committed;
-				}
+				CommitDrag(currentDrag);
 				sheet.ReleasePointerCapture(args.Pointer);
 				BuildProperties();
 				Refresh();

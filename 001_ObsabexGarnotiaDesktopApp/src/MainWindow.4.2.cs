@@ -21,7 +21,7 @@ internal sealed partial class MainWindow
     private async Task AuditOrganizerCardsAsync(string output) {
         var log = new List<string>();
         void Check(bool condition, string name) { if (!condition) throw new InvalidOperationException(name); log.Add("PASS " + name); }
-        await SettleAsync();
+        await Settle(this);
         await WaitFor(() => organizerCards.Count == 4 && organizerThumbnails.Count == 4);
 
         OrganizerCard Card(OrganizerPage p) => organizerCards[p.Id];
@@ -29,7 +29,7 @@ internal sealed partial class MainWindow
         // Tab stops step by 5 per card, so page 0 is 1 and page 2 is 11.
         bool Tab(OrganizerPage p, int i) => organizerCards[p.Id].Root.TabIndex == i * 5 + 1;
 
-        ActOnOrganizerCard(pageLayout[0].Id, "rotate");
+        await RotateOrganizerPagesAsync(new[] { pageLayout[0] }, 90, true);
         // The rotated page adds a fifth thumbnail, keyed by id and angle.
         await WaitFor(() => organizerThumbnails.Count == 5);
         pageLayout.Reverse();
@@ -39,9 +39,9 @@ internal sealed partial class MainWindow
         organizerThumbnails.Clear();
         ShowOrganizerDialog();
         await WaitFor(() => organizerCards.Count == 5 && organizerThumbnails.Count == 5);
-        pageGrid.ChangeView(null, 420, null, true);
+        organizerScroll.ChangeView(null, 420, null, true);
         CloseOrganizerDialog();
-        await SettleAsync();
+        await Settle(this);
         Rect boardBounds = pageGrid.TransformToVisual(organizerBoard).TransformBounds(new Rect(0, 0, pageGrid.ActualWidth, pageGrid.ActualHeight));
         Check(boardBounds.Left >= -.5 && boardBounds.Top >= -.5 && boardBounds.Right <= organizerBoard.Width + .5 && boardBounds.Bottom <= organizerBoard.Height + .5, "page board bounds");
         Check(Label(pageLayout[0], 0) && Tab(pageLayout[0], 0), "rotation card and order accessibility");
@@ -95,7 +95,7 @@ internal sealed partial class MainWindow
         // Clearing every cache and bumping the revision forces a full rebuild, which must render
         // all four remaining thumbnails again.
         organizerThumbnails.Clear(); organizerPreviewCache.Clear(); organizerCards.Clear(); organizerRevision++;
-        RenderOrganizerCards();
+        RefreshOrganizerGrid(false);
         await WaitFor(() => organizerCards.Count == 4 && organizerThumbnails.Count == 4);
         Close();
         File.WriteAllLines(Path.Combine(output, "organizer-card-interaction-results.txt"), log);

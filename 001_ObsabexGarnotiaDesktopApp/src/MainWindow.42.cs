@@ -199,8 +199,8 @@ internal sealed partial class MainWindow : Window
             // picker, in the desktop and the compact layout alike.
             void CheckSearchClearOfSession(string layout)
             {
-                var session = sessionPicker.TransformToVisual(View).TransformBounds(new Windows.Foundation.Rect(0, 0, sessionPicker.ActualWidth, sessionPicker.ActualHeight));
-                var results = searchPanel.TransformToVisual(View).TransformBounds(new Windows.Foundation.Rect(0, 0, searchPanel.ActualWidth, searchPanel.ActualHeight));
+                var session = BoundsIn(sessionPicker, View);
+                var results = BoundsIn(searchPanel, View);
                 check(!(session.Top < results.Bottom && results.Top < session.Bottom), layout + " search results clear of session picker");
             }
             await capture("20-search-one-page-two-hits");

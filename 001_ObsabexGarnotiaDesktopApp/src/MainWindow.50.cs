@@ -134,7 +134,7 @@ internal sealed partial class MainWindow : Window
             // selection as a user submission.
             syncing = true; Percent.SelectedItem = Percent.Items.Cast<string>().FirstOrDefault(item => item == text); Percent.Text = text; syncing = false;
         }
-        private static bool IsWithin(DependencyObject node, DependencyObject ancestor)
+        internal static bool IsWithin(DependencyObject node, DependencyObject ancestor)
         {
             for (DependencyObject? current = node; current is not null; current = VisualTreeHelper.GetParent(current)) if (current == ancestor) return true;
             return false;

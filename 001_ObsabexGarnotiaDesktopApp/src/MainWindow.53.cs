@@ -343,9 +343,9 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Renders each row's first page once, one row after another. A row is Loading while its
-    /// render runs and Attempted afterwards, whatever the result; a render started before the
-    /// page was left is dropped.
+    /// Renders each row's first page once. Each call walks the rows in order, one render at a
+    /// time, and skips a row that another call is rendering (Loading) or has finished (Attempted,
+    /// whatever the result); a render started before the page was left is dropped.
     /// </summary>
     private async void QueueHistoryThumbnails()
     {

@@ -97,9 +97,7 @@ internal sealed partial class MainWindow : Window
     /// </summary>
     private void RevealOrganizerActions(OrganizerCard card)
     {
-        bool focused = false;
-        if (card.Root.XamlRoot is not null)
-            for (var element = FocusManager.GetFocusedElement(card.Root.XamlRoot) as DependencyObject; element is not null && !focused; element = VisualTreeHelper.GetParent(element)) focused = element == card.Root;
+        bool focused = card.Root.XamlRoot is not null && FocusManager.GetFocusedElement(card.Root.XamlRoot) is DependencyObject focus && ZoomController.IsWithin(focus, card.Root);
         bool shown = organizerHeld is null && (card.Hover || focused);
         card.Actions.Opacity = shown ? 1 : 0;
         card.Actions.IsHitTestVisible = shown;

@@ -129,7 +129,15 @@ internal sealed partial class MainWindow : Window
         {
             if (drawingShape) FinishShape();
             FinishFreehand();
-            if (dragging is not { } before) return;
+            if (dragging is { } before) CommitDrag(before);
+        }
+        /// <summary>
+        /// Ends a drag that started from before. A press with no net change adds nothing to the
+        /// undo history; otherwise the pre-drag value is put back briefly so Snapshot records the
+        /// state before the gesture, and then the committed value is restored.
+        /// </summary>
+        void CommitDrag(EditorMark before)
+        {
             dragging = null; resizeHandle = null;
             if (chosen < 0 || marks[chosen] == before) return;
             var committed = marks[chosen]; lastTextTarget = null; marks[chosen] = before; Snapshot(); marks[chosen] = committed;

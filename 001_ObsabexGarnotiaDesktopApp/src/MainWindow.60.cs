@@ -109,13 +109,6 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    /// <summary>
-    /// Both sides list the stack from its top, as Stack enumeration and the snapshots taken from it
-    /// do.
-    /// </summary>
-    private static bool HistoryEquals(Stack<OrganizerPage[]> history, OrganizerPage[][] snapshot) =>
-        history.Count == snapshot.Length && history.Zip(snapshot, (entry, saved) => entry.SequenceEqual(saved)).All(same => same);
-
     private sealed class MergeCloseAudit
     {
         public Action<bool, string> check;
@@ -205,7 +198,7 @@ internal sealed partial class MainWindow : Window
             MainWindow window = log.audit.window;
             // SequenceEqual is order-sensitive, so any reorder, rotation or source change fails.
             log.Check(window.pageLayout.SequenceEqual(layout) && window.organizerSources.SequenceEqual(sources), prefix + " " + stage + " layout IDs sources pages order rotation retained");
-            log.Check(HistoryEquals(window.layoutUndo, undo) && HistoryEquals(window.layoutRedo, redo), prefix + " " + stage + " both complete history stacks retained");
+            log.Check(StackMatches(window.layoutUndo, undo) && StackMatches(window.layoutRedo, redo), prefix + " " + stage + " both complete history stacks retained");
             log.Check(window.password.Password == secret && window.selected == tool && window.organizerVisible && window.outputName.Text == name && window.folder == destination && window.resultPath == result && window.restartSavedLayout == checkpoint, prefix + " " + stage + " secret tool output and saved checkpoint retained");
             Dictionary<string, string> now = log.audit.HashPdfs();
             // Matching count plus matching hashes means any added, removed or altered PDF fails

@@ -92,22 +92,7 @@ internal sealed partial class MainWindow : Window
         dialog?.Hide();
     }
 
-    private async Task PickRemoveFileAsync()
-    {
-        if (active != null) return;
-        try
-        {
-            FileOpenPicker picker = new();
-            picker.FileTypeFilter.Add(".pdf");
-            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
-            StorageFile? file = await picker.PickSingleFileAsync();
-            if (file is not null) await AcceptRemoveDropAsync([file]);
-        }
-        catch (Exception)
-        {
-            status.Text = "Pemilih file tidak dapat dibuka.";
-        }
-    }
+    private Task PickRemoveFileAsync() => PickSinglePdfAsync(AcceptRemoveDropAsync);
 
     /// <summary>
     /// The remove tool's paste is PasteRemoveFiles (App.MemoryInput.SourceSelection.cs).

@@ -24,7 +24,7 @@ sealed partial class MainWindow : Window
         Directory.CreateDirectory(output);
         var report = new List<string>();
         // A failed check throws; the loop below closes the open dialog before rethrowing it.
-        void Check(bool ok, string label) { report.Add((ok ? "PASS " : "FAIL ") + label); if (!ok) throw new InvalidOperationException(label); }
+        void Check(bool ok, string label) => MainWindow.Check(ok, label, report);
         // Snapshot close permission, files and draft count, so line 87 can prove no choice changed
         // the session.
         var allowClose = this.allowClose;

@@ -289,11 +289,7 @@ internal sealed partial class MainWindow : Window
         public HashSet<int> initialWord = [];
 
         // The first failed check throws, so the catch reports it and the exit code stays 1.
-        internal void Check(bool ok, string label)
-        {
-            report.Add((ok ? "PASS " : "FAIL ") + label);
-            if (!ok) throw new InvalidOperationException(label);
-        }
+        internal void Check(bool ok, string label) => MainWindow.Check(ok, label, report);
 
         internal Task CaptureAsync(string name) => Owner.CapturePngAsync(directory, name);
     }

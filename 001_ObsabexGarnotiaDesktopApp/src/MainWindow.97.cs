@@ -13,6 +13,7 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
+using Obsabex.Garnotia.Desktop.App.Interop;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Data.Pdf;
 using WinRTStorage = Windows.Storage;

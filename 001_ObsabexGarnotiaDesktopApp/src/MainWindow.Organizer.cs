@@ -160,20 +160,11 @@ internal sealed partial class MainWindow
             }
             // Password, undo/redo stacks and the page grid are restored whatever the outcome.
             password.Password = originalSecret;
-            ReplaceStack(layoutUndo, originalUndo); ReplaceStack(layoutRedo, originalRedo);
+            RestoreStack(layoutUndo, originalUndo); RestoreStack(layoutRedo, originalRedo);
             RefreshPageGrid();
             // The trace is written last, so it is saved even when a case throws.
             File.WriteAllLines(tracePath, trace);
         }
-    }
-
-    /// <summary>
-    /// Refills a history stack from a copy listed from its top, as Stack enumeration gives it.
-    /// </summary>
-    private static void ReplaceStack(Stack<OrganizerPage[]> stack, OrganizerPage[][] entries)
-    {
-        stack.Clear();
-        for (var index = entries.Length - 1; index >= 0; index--) stack.Push(entries[index]);
     }
 
     private void AttachOrganizerDrag(OrganizerCard card)

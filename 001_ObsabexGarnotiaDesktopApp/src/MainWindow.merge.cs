@@ -159,7 +159,7 @@ internal sealed partial class MainWindow : Window
         foreach (var item in new UIElement[] { outputName, password, run, cancel, openResult, progress, status }) DetachOwned(toolOptions, item);
         toolOptions.Children.Clear();
         toolOptions.Children.Add(BuildMergeNameInput());
-        toolOptions.Children.Add(BuildOutputLocation());
+        toolOptions.Children.Add(BuildOutputLocation(UpdateMergeReady));
         password.Visibility = Visibility.Visible;
         toolOptions.Children.Add(new Microsoft.UI.Xaml.Controls.Expander { Header = MergeLabel("\uE72E", "PDF dengan kata sandi", false), Content = password, HorizontalAlignment = HorizontalAlignment.Stretch });
         toolOptions.Children.Add(new Microsoft.UI.Xaml.Controls.Border { Height = 1, Background = Brush(191,216,248) });
