@@ -186,6 +186,7 @@ sealed partial class MainWindow : Window
         optionsGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         optionsGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         optionsGrid.Children.Add(save);
+        Grid.SetColumn(discard, 1);
         optionsGrid.Children.Add(discard);
         content.Children.Add(optionsGrid);
         content.Children.Add(new Border
