@@ -175,7 +175,7 @@ internal sealed partial class MainWindow : Window
             // The scope is the named element, then the descendants of it and of every later
             // sibling. A First() search over it therefore picks the earliest matching button from
             // the element onward.
-            if (!followingSiblings.Any(sibling => Descendants(sibling).Contains(item))) throw new InvalidOperationException("Invoke could not disambiguate a repeated statement action");
+            if (!followingSiblings.Any(sibling => Descendants(sibling).Prepend(sibling).Contains(item))) throw new InvalidOperationException("Invoke could not disambiguate a repeated statement action");
             foreach (var sibling in followingSiblings) foreach (var node in Descendants(sibling)) yield return node;
             yield break;
         }
