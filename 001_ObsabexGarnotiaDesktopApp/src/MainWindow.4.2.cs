@@ -44,8 +44,8 @@ internal sealed partial class MainWindow
         await Settle(this);
         Rect boardBounds = pageGrid.TransformToVisual(organizerBoard).TransformBounds(new Rect(0, 0, pageGrid.ActualWidth, pageGrid.ActualHeight));
         Check(boardBounds.Left >= -.5 && boardBounds.Top >= -.5 && boardBounds.Right <= organizerBoard.Width + .5 && boardBounds.Bottom <= organizerBoard.Height + .5, "page board bounds");
-        Check(Label(pageLayout[0], 0) && Tab(pageLayout[0], 0), "rotation card and order accessibility");
-        Check(Math.Abs(organizerThumbnails.Single(kv => kv.Key.StartsWith(pageLayout[0].Id + "-90-", StringComparison.Ordinal)).Value - 90) < .5, "thumbnail matches rendered rotation");
+        Check(Label(pageLayout[^1], pageLayout.Count - 1) && Tab(pageLayout[^1], pageLayout.Count - 1), "rotation card and order accessibility");
+        Check(Math.Abs(organizerThumbnails.Single(kv => kv.Key.StartsWith(pageLayout[^1].Id + "-90-", StringComparison.Ordinal)).Value - 90) < .5, "thumbnail matches rendered rotation");
 
         // Snapshot of the card controls and image sources. Later steps must reuse these objects,
         // not rebuild them.
