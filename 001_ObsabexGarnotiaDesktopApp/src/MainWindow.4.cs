@@ -456,6 +456,18 @@ internal sealed partial class MainWindow : Window
             var load = await OpenPreviewStorageAsync(path);
             Windows.Storage.StorageFile file = load.File;
             bool encryptedPdf = Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase);
+            if (!encryptedPdf)
+            {
+                if (index >= 1) return 1;
+                using var imageStream = await file.OpenReadAsync();
+                if (stillCurrent?.Invoke() == false) return 0;
+                var bitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
+                await bitmap.SetSourceAsync(imageStream);
+                if (stillCurrent?.Invoke() == false) return 0;
+                picture.Source = bitmap;
+                info.Text = "Preview gambar · Mode lokal";
+                return 1;
+            }
             Windows.Data.Pdf.PdfDocument pdf = await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file, encryptedPdf ? previewPassword : null);
             // Checked again after each await, because the preview may have been replaced in the
             // meantime.
