@@ -169,6 +169,7 @@ sealed unsafe partial class MainWindow : Window
                     Grid.SetRow(defaultActionRef,0);Grid.SetColumn(defaultActionRef,1);
                     defaultText.SizeChanged+=DefaultTextSized;
                 }
+                defaultLayoutRef.Children.Add(defaultText);defaultLayoutRef.Children.Add(defaultActionRef);
                 defaultLayoutRef.Visibility=Visibility.Visible;
             };
             void DefaultTextSized(object? s,SizeChangedEventArgs e)
