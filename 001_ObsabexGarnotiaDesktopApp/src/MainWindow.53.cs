@@ -248,7 +248,7 @@ internal sealed partial class MainWindow : Window
         var items = savedJobs.Where(j => j.Paths.Any(p => Path.GetFileName(p).Contains(search.Text, StringComparison.OrdinalIgnoreCase)) && (filter.SelectedIndex <= 0 || ToolCatalog.All.Any(t => t.Id == j.Tool && CatalogName(t) == filter.SelectedItem as string)));
         // Index 1 sorts oldest first, index 2 by the first path's name, and anything else newest
         // first.
-        items = sort.SelectedIndex == 1 ? items.OrderBy(j => j.When) : sort.SelectedIndex == 2 ? items.OrderBy(j => j.Paths.FirstOrDefault() ?? string.Empty, StringComparer.CurrentCultureIgnoreCase) : items.OrderByDescending(j => j.When);
+        items = sort.SelectedIndex == 1 ? items.OrderBy(j => j.When) : sort.SelectedIndex == 2 ? items.OrderBy(j => Path.GetFileName(j.Paths.FirstOrDefault() ?? string.Empty), StringComparer.CurrentCultureIgnoreCase) : items.OrderByDescending(j => j.When);
         string? heading = null;
         foreach (var job in items)
         {
