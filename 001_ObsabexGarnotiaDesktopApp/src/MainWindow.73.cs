@@ -32,6 +32,8 @@ internal sealed partial class MainWindow : Window
             if (!file.FileType.Equals(".pdf", StringComparison.OrdinalIgnoreCase) || string.IsNullOrEmpty(file.Path) || file.Path.StartsWith(@"\\", StringComparison.Ordinal) || files.Contains(file.Path, StringComparer.OrdinalIgnoreCase) || loaded.Contains(file.Path, StringComparer.OrdinalIgnoreCase)) continue;
             long nextBytes = loadedBytes;
             var props = await file.GetBasicPropertiesAsync();
+            if (active != null || selected?.Id != "merge") return;
+            if (files.Contains(file.Path, StringComparer.OrdinalIgnoreCase)) continue;
             // The running total is only committed after the size check. The checked cast throws
             // instead of wrapping when a size does not fit in a long.
             nextBytes = nextBytes + checked((long)props.Size);
