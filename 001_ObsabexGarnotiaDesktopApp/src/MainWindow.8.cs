@@ -186,7 +186,7 @@ internal sealed partial class MainWindow : Window
             await OpenInternalPdfAsync(missing); Assert(historyNotice.Text.Contains("tidak dapat dibuka", StringComparison.Ordinal), "missing file open reports error without closing application");
             // This .jpg path is never created, so the message about the format only appears
             // because the extension is checked before existence.
-            await OpenInternalPdfAsync(Path.ChangeExtension(sources[0], ".jpg")); Assert(historyNotice.Text.Contains("format", StringComparison.Ordinal), "non-PDF result directs user to folder");
+            await OpenInternalPdfAsync(Path.ChangeExtension(sources[0], ".jpg")); Assert(historyNotice.Text.Contains("bukan PDF", StringComparison.Ordinal), "non-PDF result directs user to folder");
             savedJobs.Clear(); drawHistory?.Invoke(); await UiIdle(); Assert(historyRows.Count == 0 && historyCanvas.Children.OfType<TextBlock>().Any(t => t.Text.Contains("Belum ada riwayat", StringComparison.Ordinal)), "empty history offers clear next action");
             // The close happens before the pending open is awaited, so the late result must not
             // reopen the preview.
