@@ -68,7 +68,8 @@ internal sealed partial class MainWindow : Window
                 var height = (uint)Math.Max(1, Math.Round(decoder.PixelHeight * scale));
                 var transform = new BitmapTransform { ScaledWidth = width, ScaledHeight = height, InterpolationMode = BitmapInterpolationMode.Fant };
                 // Straight (unpremultiplied) alpha is what the white blend below expects.
-                var pixels = (await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight, transform, ExifOrientationMode.IgnoreExifOrientation, ColorManagementMode.ColorManageToSRgb).AsTask(token)).DetachPixelData();
+                var pixels = (await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight, transform, ExifOrientationMode.RespectExifOrientation, ColorManagementMode.ColorManageToSRgb).AsTask(token)).DetachPixelData();
+                var swapped = decoder.OrientedPixelWidth != decoder.PixelWidth;
                 // Encode JPEG with a white background explicitly.
                 for (var offset = 0; offset < pixels.Length; offset += 4)
                 {
@@ -84,7 +85,7 @@ internal sealed partial class MainWindow : Window
                 using (var stream2 = file.AsRandomAccessStream())
                 {
                     var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream2, JpegOptions(profile.JpegQuality)).AsTask(token);
-                    encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, width, height, 96, 96, pixels);
+                    encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, swapped ? height : width, swapped ? width : height, 96, 96, pixels);
                     await encoder.FlushAsync().AsTask(token);
                 }
                 bytes += new FileInfo(output).Length;
