@@ -269,9 +269,9 @@ internal sealed partial class MainWindow : Window
                     RefreshSelectedDimensions();
                     InvalidateRender();
                 }
-                // The image, counter and paging buttons are updated only for a plain render, not
-                // when refreshAfter or moveAfter is set.
-                if (refreshAfter || moveAfter) return;
+                // The image, counter and paging buttons are updated for a plain render or a page
+                // move, not when refreshAfter is set.
+                if (refreshAfter) return;
                 // The ratio is height over width, and 0 when the bitmap has no pixels. A 1400 ×
                 // 1000 bitmap gives 1000 / 1400 ≈ 0.714.
                 paperRatio = bitmap.PixelWidth <= 0 || bitmap.PixelHeight <= 0 ? 0 : (double)bitmap.PixelHeight / bitmap.PixelWidth;
@@ -356,6 +356,7 @@ internal sealed partial class MainWindow : Window
         async void SubmitClicked(object sender, RoutedEventArgs e)
         {
             if (sending || device is null || snapshot is null || pages.Length == 0) return;
+            if ((long)pages.Length * Math.Round(copies.Value) > ((app.HasOrganizationPolicy ? app.ActivePolicy : EntryAppPolicy.Fallback).MaxPagesPerPrintJob)) return;
             sending = true;
             submit.IsEnabled = false;
             RefreshSummary();
