@@ -29,8 +29,8 @@ internal sealed partial class MainWindow : Window
             await Task.Delay(250);
             root.UpdateLayout();
         }
-        ContentDialog Dialog() => VisualTreeHelper.GetOpenPopupsForXamlRoot(root.XamlRoot)
-            .SelectMany(p => Descendants(p.Child).Prepend(p.Child)).OfType<ContentDialog>().First();
+        ContentDialog? Dialog() => VisualTreeHelper.GetOpenPopupsForXamlRoot(root.XamlRoot)
+            .SelectMany(p => Descendants(p.Child).Prepend(p.Child)).OfType<ContentDialog>().FirstOrDefault();
         async Task Until(string id)
         {
             // Gives up after 100 tries of 120 ms, about 12 seconds, with a TimeoutException.
