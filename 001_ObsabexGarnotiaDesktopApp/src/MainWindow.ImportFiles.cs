@@ -101,7 +101,7 @@ sealed partial class MainWindow : Window
             if (properties.Size > 104857600UL) return null;
             if (!PreviewDocuments.TryGetValue(path, out var cached) || cached.Modified != properties.DateModified || cached.Size != properties.Size)
             {
-                var document = await PdfDocument.LoadFromFileAsync(file);
+                var document = password.Password.Length == 0 ? await PdfDocument.LoadFromFileAsync(file) : await PdfDocument.LoadFromFileAsync(file, password.Password);
                 // The cache holds at most two documents and is emptied completely when full.
                 if (PreviewDocuments.Count >= 2) PreviewDocuments.Clear();
                 cached = (properties.DateModified, properties.Size, document);
