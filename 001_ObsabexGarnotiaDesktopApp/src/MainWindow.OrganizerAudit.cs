@@ -13,6 +13,8 @@ internal sealed partial class MainWindow
         var oldSummary = sourceSummary.Text;
         var oldFiles = organizerSources.ToArray();
         var oldOutputName = outputName.Text;
+        try
+        {
         organizerSources.Clear();
         organizerSources.Add(Path.Combine(AppContext.BaseDirectory, "Assets", "Product", "LogoObsabex.png"));
         organizerSources.Add(Path.Combine(AppContext.BaseDirectory, "Assets", "Product", "LogoGARNOTIA-D.pdf"));
@@ -51,10 +53,10 @@ internal sealed partial class MainWindow
             if (!busyTask.IsCompletedSuccessfully || mergeResult is null || mergeError is not null || hasInvisibleLayoutChanges || activeDocument != activeBefore) throw new InvalidOperationException("Simpan PDF baru gagal.");
             var preserved = await mergeResult.Properties.GetImagePropertiesAsync();
             RequireScaledBytes(previewWidth, previewHeight, preserved.Width, preserved.Height);
-            if (NormalizedFilePath(sourceFile.Path) != output || server.ActiveSources.Contains(sourceFile.Path) || !string.IsNullOrEmpty((server.ParseApiResponse(fileOwnershipProbe.UpdateResponse(sourceFile, false), false) as IReadOnlyDictionary<string, object?>)?["error"] as string) || activationBefore != documentActivation) throw new InvalidOperationException("Sumber/kepemilikan berubah.");
+            if (NormalizedFilePath(mergeResult.Path) != NormalizedFilePath(output) || server.ActiveSources.Contains(sourceFile.Path) || !string.IsNullOrEmpty((server.ParseApiResponse(fileOwnershipProbe.UpdateResponse(sourceFile, false), false) as IReadOnlyDictionary<string, object?>)?["error"] as string) || activationBefore != documentActivation) throw new InvalidOperationException("Sumber/kepemilikan berubah.");
             // The test result is reloaded alone, with empty history, so later captures show just
             // that file.
-            organizerSources.Clear(); organizerSources.Add(sourceFile.Path); organizerHistory.Clear(); organizerFuture.Clear(); droppedSources.Clear(); droppedSources.Add(sourceFile.Path); selectedPageId = null;
+            organizerSources.Clear(); organizerSources.Add(mergeResult.Path); organizerHistory.Clear(); organizerFuture.Clear(); droppedSources.Clear(); droppedSources.Add(mergeResult.Path); selectedPageId = null;
             await BuildMergePreviewsAsync(); await RenderMergePreviewsAsync();
             sourceSummary.Text = SourceSelectionSummary(SelectedOrganizerSources()); outputName.Text = Path.GetFileNameWithoutExtension(output);
             result.Text = "Hasil telah disimpan dengan aman di " + output;
@@ -65,8 +67,12 @@ internal sealed partial class MainWindow
         }
         await ActivateToolAsync(Tool.Home); await CaptureAsync("Obsabex.jpg", 940);
         await ActivateToolAsync(Tool.Organize);
+        }
+        finally
+        {
         // Restores the sources, summary and output name captured at the start, then rebuilds
         // previews for them.
         sourceSummary.Text = oldSummary; organizerSources.Clear(); foreach (var file in oldFiles) organizerSources.Add(file); outputName.Text = oldOutputName; selectedPageId = null; hasInvisibleLayoutChanges = false; activeMergeRun = null; await BuildMergePreviewsAsync(); await RenderMergePreviewsAsync(); sourceSummary.Text = SourceSelectionSummary(SelectedOrganizerSources()); pagesLoaded = false;
+        }
     }
 }
