@@ -150,7 +150,7 @@ internal static class PrintWorker
 				var state = ((string Directory, CancellationTokenSource Source))o!;
 				if (File.Exists(Path.Combine(state.Directory, "cancel"))) state.Source.Cancel();
 			}, (directory, cancellation), 0, 100);
-			int job = await PrintPlan.SendAsync(pdf, device, request.Pages, request.Copies, request.Actual, p => File.WriteAllText(Path.Combine(directory, "progress"), p.ToString(CultureInfo.InvariantCulture)), request.Output, cancellation.Token, queued => File.WriteAllText(Path.Combine(directory, "job"), queued.ToString(CultureInfo.InvariantCulture)));
+			int job = await PrintPlan.SendAsync(pdf, device, request.Pages, request.Copies, request.Actual, p => { try { File.WriteAllText(Path.Combine(directory, "progress"), p.ToString(CultureInfo.InvariantCulture)); } catch (IOException) { } }, request.Output, cancellation.Token, queued => File.WriteAllText(Path.Combine(directory, "job"), queued.ToString(CultureInfo.InvariantCulture)));
 			File.WriteAllText(Path.Combine(directory, "reply.json"), JsonSerializer.Serialize(new Reply(true, job, "queued")));
 			return 0;
 		}
