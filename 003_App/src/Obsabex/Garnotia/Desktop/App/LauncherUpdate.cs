@@ -76,7 +76,7 @@ internal static class LauncherUpdate
 
         var target = LocalAppUpdate.SafePath(root, Files[0]);
         // Only a running process whose main module is the installed executable blocks the update;
-        // processes whose module cannot be read are skipped.
+        // processes whose module cannot be read (Win32Exception) or that exit mid-check are skipped.
         foreach (var running in Process.GetProcessesByName("OBSABEX-GARNOTIA"))
             using (running)
             {
@@ -86,6 +86,7 @@ internal static class LauncherUpdate
                         throw new IOException("Launcher masih digunakan; coba kembali setelah selesai.");
                 }
                 catch (InvalidOperationException) { }
+                catch (System.ComponentModel.Win32Exception) { }
             }
         cancellation.ThrowIfCancellationRequested();
 

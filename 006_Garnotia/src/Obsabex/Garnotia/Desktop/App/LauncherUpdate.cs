@@ -117,11 +117,12 @@ internal static class LauncherUpdate
                 {
                     // A running launcher is refused only when its main module is this root's
                     // executable. Processes whose module cannot be read, or that exit mid-check,
-                    // raise InvalidOperationException and are skipped.
+                    // raise Win32Exception or InvalidOperationException and are skipped.
                     if (!process.HasExited && string.Equals(process.MainModule?.FileName, mainPath, StringComparison.OrdinalIgnoreCase))
                         throw new IOException("Launcher masih digunakan; coba kembali setelah selesai.");
                 }
                 catch (InvalidOperationException) { }
+                catch (System.ComponentModel.Win32Exception) { }
             }
         }
 
