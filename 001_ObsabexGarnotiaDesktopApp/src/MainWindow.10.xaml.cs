@@ -237,12 +237,12 @@ internal sealed partial class MainWindow : Window
         internal void OnTextChanged(DependencyObject a,DependencyProperty b)=>Update();
         internal void OnUnloaded(object a,RoutedEventArgs b)=>window.status.UnregisterPropertyChangedCallback(TextBlock.TextProperty, token);
     }
-    private sealed partial class fx
+    private sealed partial class SnapshotAuditScope
     {
         public System.Collections.Generic.List<string> report;
         public string output;
         public MainWindow window;
-        public fx()
+        public SnapshotAuditScope()
         {
         }
 

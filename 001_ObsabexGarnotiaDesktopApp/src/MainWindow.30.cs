@@ -31,7 +31,7 @@ internal sealed partial class MainWindow : Window
     /// Lays out, waits for pending asynchronous work to land, then lays out again so measurements
     /// reflect it.
     /// </summary>
-    private async Task bay()
+    private async Task SettlePendingWorkAsync()
     {
         root.UpdateLayout();
         await Task.Delay(600);

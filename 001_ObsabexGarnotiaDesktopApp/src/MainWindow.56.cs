@@ -31,8 +31,8 @@ internal sealed partial class MainWindow : Window
                 await Task.Delay(25);
                 // Forces pending layout first, so a dialog opened since the last tick shows up in
                 // the popup tree.
-                dqa.root.UpdateLayout();
-                ContentDialog? found = VisualTreeHelper.GetOpenPopupsForXamlRoot(dqa.root.XamlRoot)
+                window.root.UpdateLayout();
+                ContentDialog? found = VisualTreeHelper.GetOpenPopupsForXamlRoot(window.root.XamlRoot)
                     .SelectMany(popup => Descendants(popup.Child))
                     .OfType<ContentDialog>()
                     .FirstOrDefault(dialog => match(dialog) &&
@@ -49,7 +49,7 @@ internal sealed partial class MainWindow : Window
             // frame.
             await SettleAsync();
             var bitmap = new RenderTargetBitmap();
-            await bitmap.RenderAsync(dqa.Content);
+            await bitmap.RenderAsync(window.Content);
             IBuffer pixels = await bitmap.GetPixelsAsync();
             StorageFolder folder = await StorageFolder.GetFolderFromPathAsync(output);
             StorageFile file = await folder.CreateFileAsync(name + ".png", CreationCollisionOption.ReplaceExisting);
@@ -66,10 +66,10 @@ internal sealed partial class MainWindow : Window
         {
             var scope = new ManualFixtureScope { fixture = fixture, expected = expected };
             using var client = new HttpClient(new OnlineAuditHandler(scope.RespondAsync));
-            dqa.manualUpdateFixtureClient = client;
+            window.manualUpdateFixtureClient = client;
             // Started but not awaited, so this method can find and close the dialog the check
             // opens before awaiting it.
-            Task check = dqa.CheckManualOnlineUpdateAsync();
+            Task check = window.CheckManualOnlineUpdateAsync();
             ContentDialog dialog = await WaitForDialogAsync(scope.IsExpectedDialog);
             Check(dialog.Title as string == scope.expected, "native manual state: " + scope.expected);
             if (scope.expected == "Update tersedia")
@@ -98,8 +98,8 @@ internal sealed partial class MainWindow : Window
             await check;
             // Closing the dialog must leave the fixture build at its root and clear both busy
             // flags.
-            Check(LocalAppUpdate.VersionAt(dqa.manualUpdateFixtureRoot) == dqa.manualUpdateFixtureBuild &&
-                    !dqa.checkingUpdate && !dqa.messageOpen,
+            Check(LocalAppUpdate.VersionAt(window.manualUpdateFixtureRoot) == window.manualUpdateFixtureBuild &&
+                    !window.checkingUpdate && !window.messageOpen,
                 "dismissal preserves active fixture and resets busy state");
         }
     }

@@ -106,14 +106,14 @@ internal sealed partial class MainWindow : Window
                         {
                             goto L1;
                         }
-                        mcs.driver.dqa.manualUpdateFixtureClient = mcu;
+                        mcs.driver.window.manualUpdateFixtureClient = mcu;
                         // Snapshot of the pointer bytes, compared byte for byte at L16 for the
                         // non-success modes.
-                        mcv = File.ReadAllBytes(Path.Combine(mcs.driver.dqa.manualUpdateFixtureRoot, "current.json"));
+                        mcv = File.ReadAllBytes(Path.Combine(mcs.driver.window.manualUpdateFixtureRoot, "current.json"));
                         // In "lock" mode the lock file is held with FileShare.None for the whole
                         // run, so any other open of it fails until the inner finally disposes the
                         // stream.
-                        mcw = mct.mode == "lock" ? new FileStream(Path.Combine(mcs.driver.dqa.manualUpdateFixtureRoot, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None) : null;
+                        mcw = mct.mode == "lock" ? new FileStream(Path.Combine(mcs.driver.window.manualUpdateFixtureRoot, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None) : null;
                     L1:;
                         try
                         {
@@ -143,7 +143,7 @@ internal sealed partial class MainWindow : Window
                                     // The check is started but not awaited here. Its dialogs have
                                     // to be driven first, and the task is awaited later at L9/L10
                                     // or L17/L18.
-                                    mcx = mcs.driver.dqa.CheckManualOnlineUpdateAsync();
+                                    mcx = mcs.driver.window.CheckManualOnlineUpdateAsync();
                                     offerAwaiter = mcs.driver.WaitForDialogAsync(d => d.Title as string == "Update tersedia").GetAwaiter();
                                     if (offerAwaiter.IsCompleted)
                                     {
@@ -221,12 +221,12 @@ internal sealed partial class MainWindow : Window
                             {
                                 goto L16;
                             }
-                            mcs.driver.Check(LocalAppUpdate.VersionAt(mcs.driver.dqa.manualUpdateFixtureRoot) == "20261002-180000-bbbbbbbb", "native consent activates verified inert B");
-                            mcs.driver.Check(LocalAppUpdate.Read<LocalAppUpdate.Release>(Path.Combine(mcs.driver.dqa.manualUpdateFixtureRoot, "previous.json")).Version == mcs.driver.dqa.manualUpdateFixtureBuild, "native install retains previous A pointer");
+                            mcs.driver.Check(LocalAppUpdate.VersionAt(mcs.driver.window.manualUpdateFixtureRoot) == "20261002-180000-bbbbbbbb", "native consent activates verified inert B");
+                            mcs.driver.Check(LocalAppUpdate.Read<LocalAppUpdate.Release>(Path.Combine(mcs.driver.window.manualUpdateFixtureRoot, "previous.json")).Version == mcs.driver.window.manualUpdateFixtureBuild, "native install retains previous A pointer");
                             mcs.driver.Check(mcs.nativeStatuses.Contains("Memverifikasi isi paket…") && mcs.nativeStatuses.Contains("Memasang update…"), "native validation and installation status reported");
                             // Seeds an unsaved draft with text "UNSAVED", so restarting from the
                             // completion dialog must stop at the save review.
-                            mcs.driver.dqa.toolDrafts["watermark"] = new ToolDraft([mcs.document], "", "UNSAVED", "hasil-watermark.pdf", 0, 20d, "medium");
+                            mcs.driver.window.toolDrafts["watermark"] = new ToolDraft([mcs.document], "", "UNSAVED", "hasil-watermark.pdf", 0, 20d, "medium");
                             InvokeButton(Descendants(mdb).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
                             var reviewAwaiter = mcs.driver.WaitForDialogAsync(d => Descendants(d).OfType<TextBlock>().Any(t => t.Text == "Simpan perubahan dahulu")).GetAwaiter();
                             if (reviewAwaiter.IsCompleted)
@@ -248,7 +248,7 @@ internal sealed partial class MainWindow : Window
                             mdj = null;
                             // The review must keep the session open and must not set allowClose
                             // while the draft is unsaved.
-                            mcs.driver.Check(mcs.driver.dqa.RestartHasSession && mcs.driver.dqa.allowClose is false, "native online completion restart protects unsaved synthetic draft");
+                            mcs.driver.Check(mcs.driver.window.RestartHasSession && mcs.driver.window.allowClose is false, "native online completion restart protects unsaved synthetic draft");
                             InvokeDialogButton(mdf, "CloseButton");
                             var checkAwaiter = mcx.GetAwaiter();
                             if (checkAwaiter.IsCompleted)
@@ -267,13 +267,13 @@ internal sealed partial class MainWindow : Window
                         L10:;
                             checkAwaiter.GetResult();
                             // The draft text must come through the cancelled review unchanged.
-                            mcs.driver.Check(mcs.driver.dqa.toolDrafts["watermark"].Text == "UNSAVED", "cancel restart review preserves exact draft");
+                            mcs.driver.Check(mcs.driver.window.toolDrafts["watermark"].Text == "UNSAVED", "cancel restart review preserves exact draft");
                             // With no drafts left, the next restart is not held by review. It is
                             // expected to reach the "Aplikasi tetap terbuka" fallback instead.
-                            mcs.driver.dqa.toolDrafts.Clear();
+                            mcs.driver.window.toolDrafts.Clear();
                             // Like the check at L1, the restart task is awaited only after its
                             // fallback dialog has been handled.
-                            mdg = mcs.driver.dqa.RestartApplication("20261002-180000-bbbbbbbb");
+                            mdg = mcs.driver.window.RestartApplication("20261002-180000-bbbbbbbb");
                             var fallbackAwaiter = mcs.driver.WaitForDialogAsync(d => d.Title as string == "Aplikasi tetap terbuka").GetAwaiter();
                             if (fallbackAwaiter.IsCompleted)
                             {
@@ -292,7 +292,7 @@ internal sealed partial class MainWindow : Window
                             mdk = fallbackAwaiter.GetResult();
                             mdh = mdk;
                             mdk = null;
-                            mcs.driver.Check(mcs.driver.dqa.allowClose is false && mdh.Content is string { } text2 && text2.Contains("shortcut", StringComparison.Ordinal), "missing launcher gives safe save/normal close/reopen fallback");
+                            mcs.driver.Check(mcs.driver.window.allowClose is false && mdh.Content is string { } text2 && text2.Contains("shortcut", StringComparison.Ordinal), "missing launcher gives safe save/normal close/reopen fallback");
                             InvokeDialogButton(mdh, "CloseButton");
                             var restartAwaiter = mdg.GetAwaiter();
                             if (restartAwaiter.IsCompleted)
@@ -317,8 +317,8 @@ internal sealed partial class MainWindow : Window
                         L16:;
                             // A failed or cancelled transfer must leave the pointer file
                             // byte-identical to the snapshot taken before the check.
-                            mcs.driver.Check(mcv.SequenceEqual(File.ReadAllBytes(Path.Combine(mcs.driver.dqa.manualUpdateFixtureRoot, "current.json"))), "native failure/cancel preserves byte-exact pointer: " + mct.mode);
-                            mcs.driver.Check(!File.Exists(Path.Combine(mcs.driver.dqa.manualUpdateFixtureRoot, "previous.json")), "failed native transfer does not fabricate previous pointer: " + mct.mode);
+                            mcs.driver.Check(mcv.SequenceEqual(File.ReadAllBytes(Path.Combine(mcs.driver.window.manualUpdateFixtureRoot, "current.json"))), "native failure/cancel preserves byte-exact pointer: " + mct.mode);
+                            mcs.driver.Check(!File.Exists(Path.Combine(mcs.driver.window.manualUpdateFixtureRoot, "previous.json")), "failed native transfer does not fabricate previous pointer: " + mct.mode);
                             InvokeDialogButton(mdb, "CloseButton");
                             var failureAwaiter = mcx.GetAwaiter();
                             if (failureAwaiter.IsCompleted)
@@ -340,7 +340,7 @@ internal sealed partial class MainWindow : Window
                             // Runs for every mode. Each preserved path must still hold exactly the
                             // bytes recorded for it.
                             mcs.driver.Check(mcs.preserved.All(p => p.Value.SequenceEqual(File.ReadAllBytes(p.Key))), "native transfer preserves synthetic document/settings/local source: " + mct.mode);
-                            mcs.driver.Check(!mcs.driver.dqa.checkingUpdate && !mcs.driver.dqa.messageOpen && !mcs.driver.dqa.allowClose, "native transfer resets busy state and keeps session: " + mct.mode);
+                            mcs.driver.Check(!mcs.driver.window.checkingUpdate && !mcs.driver.window.messageOpen && !mcs.driver.window.allowClose, "native transfer resets busy state and keeps session: " + mct.mode);
                         }
                         finally
                         {
@@ -441,7 +441,7 @@ internal sealed partial class MainWindow : Window
         /// Success matches the completion dialog by reference. Cancel matches "Update dibatalkan",
         /// and every other mode matches "Update belum berhasil".
         /// </summary>
-        internal bool IsTerminal(ContentDialog d) => mode == "success" ? d == owner.driver.dqa.updateCompletion : d.Title as string == (mode == "cancel" ? "Update dibatalkan" : "Update belum berhasil");
+        internal bool IsTerminal(ContentDialog d) => mode == "success" ? d == owner.driver.window.updateCompletion : d.Title as string == (mode == "cancel" ? "Update dibatalkan" : "Update belum berhasil");
     }
     private sealed class LiveTransitionScope
     {

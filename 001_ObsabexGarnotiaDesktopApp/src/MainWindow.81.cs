@@ -49,7 +49,7 @@ internal sealed partial class MainWindow : Window
         onlineAuditOutput = Path.Combine(AppContext.BaseDirectory, "online-update-audit");
         Directory.CreateDirectory(onlineAuditOutput);
         onlineAuditReport = new List<string>();
-        var driver = new NativeFixtureDriver { dqa = this, output = onlineAuditOutput, report = onlineAuditReport };
+        var driver = new NativeFixtureDriver { window = this, output = onlineAuditOutput, report = onlineAuditReport };
         try
         {
             AppWindow.Resize(new SizeInt32(1280, 900));

@@ -7,12 +7,12 @@ internal sealed partial class MainWindow
 {
     private sealed partial class NativeFixtureDriver {
     public List<string> report;
-    public MainWindow dqa;
+    public MainWindow window;
     public string output;
     /// <summary>
     /// Stops the run at the first failed check. Only passes are recorded.
     /// </summary>
     internal void Check(bool ok,string label){if(!ok) throw new InvalidOperationException(label);report.Add("PASS "+label);}
-    internal async System.Threading.Tasks.Task SettleAsync(){ dqa.root.UpdateLayout(); await System.Threading.Tasks.Task.Delay(300); dqa.root.UpdateLayout(); }
+    internal async System.Threading.Tasks.Task SettleAsync(){ window.root.UpdateLayout(); await System.Threading.Tasks.Task.Delay(300); window.root.UpdateLayout(); }
 }
 }
