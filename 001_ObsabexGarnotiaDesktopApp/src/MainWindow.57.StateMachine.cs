@@ -11,7 +11,7 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window
 {
-    private sealed partial class gv
+    private sealed partial class NativeLiveUpdateScope
     {
         public string expectedB;
         public byte[] oldPointer;
@@ -24,60 +24,60 @@ internal sealed partial class MainWindow : Window
         public string document;
         public LocalAppUpdate.Manifest manifest;
         public string actual;
-        public gs dra;
-        public gv()
+        public LiveTransitionScope scope;
+        public NativeLiveUpdateScope()
         {
         }
-        [AsyncStateMachine(typeof(aek))][DebuggerStepThrough]
-        internal Task<ContentDialog> drb(bool cancel)
+        [AsyncStateMachine(typeof(RunNativeLiveUpdateStateMachine))][DebuggerStepThrough]
+        internal Task<ContentDialog> RunNativeLiveUpdateAsync(bool cancel)
         {
             // -1 is the not-started state, and Start runs the body synchronously up to its first
             // pending await.
-            aek machine = new aek();
-            machine.mdw = AsyncTaskMethodBuilder<ContentDialog>.Create();
-            machine.mdx = this;
+            RunNativeLiveUpdateStateMachine machine = new RunNativeLiveUpdateStateMachine();
+            machine.builder = AsyncTaskMethodBuilder<ContentDialog>.Create();
+            machine.owner = this;
             machine.cancel = cancel;
-            machine.mdv = -1;
-            machine.mdw.Start(ref machine);
-            return machine.mdw.Task;
+            machine.machineState = -1;
+            machine.builder.Start(ref machine);
+            return machine.builder.Task;
         }
         /// <summary>
         /// The downloaded file's length must equal the advertised Size exactly.
         /// </summary>
-        internal bool drc(string p) => new FileInfo(p).Length == offered.Size;
-        internal bool drd(string p)
+        internal bool MatchesOfferedSize(string p) => new FileInfo(p).Length == offered.Size;
+        internal bool MatchesExpectedHash(string p)
         {
             using var stream = File.OpenRead(p);
             // ToHexString yields uppercase hex, so the comparison ignores case to accept a
             // lowercase expected hash.
             return Convert.ToHexString(SHA256.HashData(stream)).Equals(expectedHash, StringComparison.OrdinalIgnoreCase);
         }
-        internal sealed partial class aek : IAsyncStateMachine
+        internal sealed partial class RunNativeLiveUpdateStateMachine : IAsyncStateMachine
         {
-            public int mdv;
-            public AsyncTaskMethodBuilder<ContentDialog> mdw;
+            public int machineState;
+            public AsyncTaskMethodBuilder<ContentDialog> builder;
             public bool cancel;
-            public gv mdx;
-            private Task mdy;
-            private ContentDialog mdz;
-            private string mea;
-            private ContentDialog meb;
-            private string[] mec;
-            private string[] med;
-            private ContentDialog mee;
-            private ContentDialog mef;
-            private ContentDialog meg;
-            private ContentDialog meh;
-            private ContentDialog mei;
-            private ContentDialog mej;
-            private ContentDialog mek;
-            private ContentDialog mel;
-            private LocalAppUpdate.Entry[] mem;
-            private int men;
-            private LocalAppUpdate.Entry meo;
-            private TaskAwaiter<ContentDialog> mep;
-            private TaskAwaiter meq;
-            public aek()
+            public NativeLiveUpdateScope owner;
+            private Task updateTask;
+            private ContentDialog consent;
+            private string displayedAndPlan;
+            private ContentDialog success;
+            private string[] staged;
+            private string[] hashMatches;
+            private ContentDialog restart;
+            private ContentDialog consentResult;
+            private ContentDialog progress;
+            private ContentDialog canceled;
+            private ContentDialog progressResult;
+            private ContentDialog canceledResult;
+            private ContentDialog successResult;
+            private ContentDialog restartResult;
+            private LocalAppUpdate.Entry[] manifestFiles;
+            private int fileIndex;
+            private LocalAppUpdate.Entry item;
+            private TaskAwaiter<ContentDialog> dialogAwaiter;
+            private TaskAwaiter taskAwaiter;
+            public RunNativeLiveUpdateStateMachine()
             {
             }
         }

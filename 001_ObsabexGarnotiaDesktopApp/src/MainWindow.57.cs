@@ -32,35 +32,35 @@ internal sealed partial class MainWindow : Window
         /// Runs one transfer case (cancel, network, hash, payload, lock or success) against the
         /// fixture install.
         /// </summary>
-        [AsyncStateMachine(typeof(aei))][DebuggerStepThrough]
+        [AsyncStateMachine(typeof(TransferStateMachine))][DebuggerStepThrough]
         internal Task TransferAsync(string mode)
         {
-            aei machine = new aei();
-            machine.mcr = AsyncTaskMethodBuilder.Create();
-            machine.mcs = this;
+            TransferStateMachine machine = new TransferStateMachine();
+            machine.builder = AsyncTaskMethodBuilder.Create();
+            machine.owner = this;
             machine.mode = mode;
-            machine.mcq = -1;
-            machine.mcr.Start(ref machine);
-            return machine.mcr.Task;
+            machine.machineState = -1;
+            machine.builder.Start(ref machine);
+            return machine.builder.Task;
         }
-        internal sealed partial class aei : IAsyncStateMachine
+        internal sealed partial class TransferStateMachine : IAsyncStateMachine
         {
-            public int mcq;
-            public AsyncTaskMethodBuilder mcr;
-            public NativeInstallFixture mcs;
+            public int machineState;
+            public AsyncTaskMethodBuilder builder;
+            public NativeInstallFixture owner;
             public string mode;
-            private gr mct;
-            private HttpClient mcu;
-            private byte[] mcv;
-            private FileStream? mcw;
-            private Task mcx;
-            private ContentDialog mcy, mcz, mda, mdb, mdc, mdd, mde, mdf, mdh, mdi, mdj, mdk;
-            private Task mdg;
-            private TaskAwaiter<ContentDialog> mdl;
-            private TaskAwaiter mdm;
+            private NativeTransferScope scope;
+            private HttpClient client;
+            private byte[] oldPointer;
+            private FileStream? lockStream;
+            private Task checkTask;
+            private ContentDialog offerDialog, progressDialog, unusedDialog, terminalDialog, offerResult, progressResult, terminalResult, reviewDialog, fallbackDialog, unusedSuccessDialog, reviewResult, fallbackResult;
+            private Task restartTask;
+            private TaskAwaiter<ContentDialog> dialogAwaiter;
+            private TaskAwaiter taskAwaiter;
             void IAsyncStateMachine.MoveNext()
             {
-                int state = mcq;
+                int state = machineState;
                 try
                 {
                     // (uint) turns -1 (first entry) and -2 (finished) into large values, so only
@@ -73,29 +73,29 @@ internal sealed partial class MainWindow : Window
                     {
                         goto L0;
                     }
-                    mct = new gr();
-                    mct.owner = mcs;
-                    mct.mode = mode;
+                    scope = new NativeTransferScope();
+                    scope.owner = owner;
+                    scope.mode = mode;
                     // Statuses from an earlier mode would satisfy the '%' and install-status
                     // checks below, so each run starts from an empty list.
-                    mcs.nativeStatuses.Clear();
-                    mct.zip = mcs.BuildFeedArchive(mct.mode == "payload");
+                    owner.nativeStatuses.Clear();
+                    scope.zip = owner.BuildFeedArchive(scope.mode == "payload");
                     // Size always equals the zip length. Only "hash" mode swaps the computed
                     // digest for a fixed 64-character string; a hex SHA-256 of 32 bytes is 64
                     // characters, so the length still looks valid.
-                    mct.offered = mcs.release with
+                    scope.offered = owner.release with
                     {
                         Version = "20261002-180000-bbbbbbbb",
                         FileName = "OBSABEX-GARNOTIA-Windows-x64-20261002-180000-bbbbbbbb.zip",
-                        Size = mct.zip.Length,
-                        Sha256 = mct.mode == "hash" ? new string('0', 64) : Convert.ToHexString(SHA256.HashData(mct.zip)),
+                        Size = scope.zip.Length,
+                        Sha256 = scope.mode == "hash" ? new string('0', 64) : Convert.ToHexString(SHA256.HashData(scope.zip)),
                         ProductVersion = ApplicationVersion.Running().ProductVersion,
-                        ReleaseNotesJson = mcs.bundledJson,
-                        ReleaseNotesSha256 = mcs.bundledHash
+                        ReleaseNotesJson = owner.bundledJson,
+                        ReleaseNotesSha256 = owner.bundledHash
                     };
                     // Every request from this client goes to RespondAsync. The client is disposed
                     // in the outer finally only once the run ends, not at a suspension.
-                    mcu = new HttpClient(new OnlineAuditHandler(mct.RespondAsync));
+                    client = new HttpClient(new OnlineAuditHandler(scope.RespondAsync));
                 L0:;
                     try
                     {
@@ -106,19 +106,19 @@ internal sealed partial class MainWindow : Window
                         {
                             goto L1;
                         }
-                        mcs.driver.window.manualUpdateFixtureClient = mcu;
+                        owner.driver.window.manualUpdateFixtureClient = client;
                         // Snapshot of the pointer bytes, compared byte for byte at L16 for the
                         // non-success modes.
-                        mcv = File.ReadAllBytes(Path.Combine(mcs.driver.window.manualUpdateFixtureRoot, "current.json"));
+                        oldPointer = File.ReadAllBytes(Path.Combine(owner.driver.window.manualUpdateFixtureRoot, "current.json"));
                         // In "lock" mode the lock file is held with FileShare.None for the whole
                         // run, so any other open of it fails until the inner finally disposes the
                         // stream.
-                        mcw = mct.mode == "lock" ? new FileStream(Path.Combine(mcs.driver.window.manualUpdateFixtureRoot, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None) : null;
+                        lockStream = scope.mode == "lock" ? new FileStream(Path.Combine(owner.driver.window.manualUpdateFixtureRoot, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None) : null;
                     L1:;
                         try
                         {
                             TaskAwaiter<ContentDialog> offerAwaiter;
-                            aei machine;
+                            TransferStateMachine machine;
                             // States 0..7 resume after the matching await. Any other value (-1 on
                             // first entry) starts the flow.
                             switch (state)
@@ -143,8 +143,8 @@ internal sealed partial class MainWindow : Window
                                     // The check is started but not awaited here. Its dialogs have
                                     // to be driven first, and the task is awaited later at L9/L10
                                     // or L17/L18.
-                                    mcx = mcs.driver.window.CheckManualOnlineUpdateAsync();
-                                    offerAwaiter = mcs.driver.WaitForDialogAsync(d => d.Title as string == "Update tersedia").GetAwaiter();
+                                    checkTask = owner.driver.window.CheckManualOnlineUpdateAsync();
+                                    offerAwaiter = owner.driver.WaitForDialogAsync(d => d.Title as string == "Update tersedia").GetAwaiter();
                                     if (offerAwaiter.IsCompleted)
                                     {
                                         goto L2;
@@ -152,236 +152,236 @@ internal sealed partial class MainWindow : Window
                                     // Suspension pattern: the awaiter is parked in a field and
                                     // state becomes 0..7. The finally blocks test state < 0, so
                                     // the client and lock survive the suspension.
-                                    mcq = state = 0;
-                                    mdl = offerAwaiter;
+                                    machineState = state = 0;
+                                    dialogAwaiter = offerAwaiter;
                                     machine = this;
-                                    mcr.AwaitUnsafeOnCompleted(ref offerAwaiter, ref machine);
+                                    builder.AwaitUnsafeOnCompleted(ref offerAwaiter, ref machine);
                                     return;
                             }
-                            offerAwaiter = mdl;
-                            mdl = default;
-                            mcq = state = -1;
+                            offerAwaiter = dialogAwaiter;
+                            dialogAwaiter = default;
+                            machineState = state = -1;
                         L2:;
-                            mdc = offerAwaiter.GetResult();
-                            mcy = mdc;
-                            mdc = null;
-                            InvokeButton(Descendants(mcy).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
+                            offerResult = offerAwaiter.GetResult();
+                            offerDialog = offerResult;
+                            offerResult = null;
+                            InvokeButton(Descendants(offerDialog).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
                             // Both conditions must hold together. The progress dialog has to be
                             // open and at least one reported status has to already contain '%'.
-                            var progressAwaiter = mcs.driver.WaitForDialogAsync(d => d.Title as string == "Mengunduh dan memasang update" && mcs.nativeStatuses.Any(s => s.Contains('%'))).GetAwaiter();
+                            var progressAwaiter = owner.driver.WaitForDialogAsync(d => d.Title as string == "Mengunduh dan memasang update" && owner.nativeStatuses.Any(s => s.Contains('%'))).GetAwaiter();
                             if (progressAwaiter.IsCompleted)
                             {
                                 goto L4;
                             }
-                            mcq = state = 1;
-                            mdl = progressAwaiter;
+                            machineState = state = 1;
+                            dialogAwaiter = progressAwaiter;
                             machine = this;
-                            mcr.AwaitUnsafeOnCompleted(ref progressAwaiter, ref machine);
+                            builder.AwaitUnsafeOnCompleted(ref progressAwaiter, ref machine);
                             return;
                         L3:;
-                            progressAwaiter = mdl;
-                            mdl = default;
-                            mcq = state = -1;
+                            progressAwaiter = dialogAwaiter;
+                            dialogAwaiter = default;
+                            machineState = state = -1;
                         L4:;
-                            mdd = progressAwaiter.GetResult();
-                            mcz = mdd;
-                            mdd = null;
+                            progressResult = progressAwaiter.GetResult();
+                            progressDialog = progressResult;
+                            progressResult = null;
                             // The percentage must also be in the dialog's own TextBlock, not only
                             // in the status list.
-                            mcs.driver.Check(mcz.Content is TextBlock { Text: { } text } && text.Contains('%'), "native streamed percentage visible: " + mct.mode);
+                            owner.driver.Check(progressDialog.Content is TextBlock { Text: { } text } && text.Contains('%'), "native streamed percentage visible: " + scope.mode);
                             // In cancel mode the progress dialog's close button is invoked before the terminal
                             // wait. For this mode IsTerminal expects "Update dibatalkan".
-                            if (mct.mode == "cancel")
+                            if (scope.mode == "cancel")
                             {
-                                InvokeDialogButton(mcz, "CloseButton");
+                                InvokeDialogButton(progressDialog, "CloseButton");
                             }
-                            var terminalAwaiter = mcs.driver.WaitForDialogAsync(mct.IsTerminal).GetAwaiter();
+                            var terminalAwaiter = owner.driver.WaitForDialogAsync(scope.IsTerminal).GetAwaiter();
                             if (terminalAwaiter.IsCompleted)
                             {
                                 goto L6;
                             }
-                            mcq = state = 2;
-                            mdl = terminalAwaiter;
+                            machineState = state = 2;
+                            dialogAwaiter = terminalAwaiter;
                             machine = this;
-                            mcr.AwaitUnsafeOnCompleted(ref terminalAwaiter, ref machine);
+                            builder.AwaitUnsafeOnCompleted(ref terminalAwaiter, ref machine);
                             return;
                         L5:;
-                            terminalAwaiter = mdl;
-                            mdl = default;
-                            mcq = state = -1;
+                            terminalAwaiter = dialogAwaiter;
+                            dialogAwaiter = default;
+                            machineState = state = -1;
                         L6:;
-                            mde = terminalAwaiter.GetResult();
-                            mdb = mde;
-                            mde = null;
+                            terminalResult = terminalAwaiter.GetResult();
+                            terminalDialog = terminalResult;
+                            terminalResult = null;
                             // Reaching this line is the evidence, so the check is recorded with a
                             // constant true.
-                            mcs.driver.Check(true, "native terminal state reached: " + mct.mode);
+                            owner.driver.Check(true, "native terminal state reached: " + scope.mode);
                             // Every mode except "success" goes to the failure checks at L16.
-                            if (mct.mode != "success")
+                            if (scope.mode != "success")
                             {
                                 goto L16;
                             }
-                            mcs.driver.Check(LocalAppUpdate.VersionAt(mcs.driver.window.manualUpdateFixtureRoot) == "20261002-180000-bbbbbbbb", "native consent activates verified inert B");
-                            mcs.driver.Check(LocalAppUpdate.Read<LocalAppUpdate.Release>(Path.Combine(mcs.driver.window.manualUpdateFixtureRoot, "previous.json")).Version == mcs.driver.window.manualUpdateFixtureBuild, "native install retains previous A pointer");
-                            mcs.driver.Check(mcs.nativeStatuses.Contains("Memverifikasi isi paket…") && mcs.nativeStatuses.Contains("Memasang update…"), "native validation and installation status reported");
+                            owner.driver.Check(LocalAppUpdate.VersionAt(owner.driver.window.manualUpdateFixtureRoot) == "20261002-180000-bbbbbbbb", "native consent activates verified inert B");
+                            owner.driver.Check(LocalAppUpdate.Read<LocalAppUpdate.Release>(Path.Combine(owner.driver.window.manualUpdateFixtureRoot, "previous.json")).Version == owner.driver.window.manualUpdateFixtureBuild, "native install retains previous A pointer");
+                            owner.driver.Check(owner.nativeStatuses.Contains("Memverifikasi isi paket…") && owner.nativeStatuses.Contains("Memasang update…"), "native validation and installation status reported");
                             // Seeds an unsaved draft with text "UNSAVED", so restarting from the
                             // completion dialog must stop at the save review.
-                            mcs.driver.window.toolDrafts["watermark"] = new ToolDraft([mcs.document], "", "UNSAVED", "hasil-watermark.pdf", 0, 20d, "medium");
-                            InvokeButton(Descendants(mdb).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
-                            var reviewAwaiter = mcs.driver.WaitForDialogAsync(d => Descendants(d).OfType<TextBlock>().Any(t => t.Text == "Simpan perubahan dahulu")).GetAwaiter();
+                            owner.driver.window.toolDrafts["watermark"] = new ToolDraft([owner.document], "", "UNSAVED", "hasil-watermark.pdf", 0, 20d, "medium");
+                            InvokeButton(Descendants(terminalDialog).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
+                            var reviewAwaiter = owner.driver.WaitForDialogAsync(d => Descendants(d).OfType<TextBlock>().Any(t => t.Text == "Simpan perubahan dahulu")).GetAwaiter();
                             if (reviewAwaiter.IsCompleted)
                             {
                                 goto L8;
                             }
-                            mcq = state = 3;
-                            mdl = reviewAwaiter;
+                            machineState = state = 3;
+                            dialogAwaiter = reviewAwaiter;
                             machine = this;
-                            mcr.AwaitUnsafeOnCompleted(ref reviewAwaiter, ref machine);
+                            builder.AwaitUnsafeOnCompleted(ref reviewAwaiter, ref machine);
                             return;
                         L7:;
-                            reviewAwaiter = mdl;
-                            mdl = default;
-                            mcq = state = -1;
+                            reviewAwaiter = dialogAwaiter;
+                            dialogAwaiter = default;
+                            machineState = state = -1;
                         L8:;
-                            mdj = reviewAwaiter.GetResult();
-                            mdf = mdj;
-                            mdj = null;
+                            reviewResult = reviewAwaiter.GetResult();
+                            reviewDialog = reviewResult;
+                            reviewResult = null;
                             // The review must keep the session open and must not set allowClose
                             // while the draft is unsaved.
-                            mcs.driver.Check(mcs.driver.window.RestartHasSession && mcs.driver.window.allowClose is false, "native online completion restart protects unsaved synthetic draft");
-                            InvokeDialogButton(mdf, "CloseButton");
-                            var checkAwaiter = mcx.GetAwaiter();
+                            owner.driver.Check(owner.driver.window.RestartHasSession && owner.driver.window.allowClose is false, "native online completion restart protects unsaved synthetic draft");
+                            InvokeDialogButton(reviewDialog, "CloseButton");
+                            var checkAwaiter = checkTask.GetAwaiter();
                             if (checkAwaiter.IsCompleted)
                             {
                                 goto L10;
                             }
-                            mcq = state = 4;
-                            mdm = checkAwaiter;
+                            machineState = state = 4;
+                            taskAwaiter = checkAwaiter;
                             machine = this;
-                            mcr.AwaitUnsafeOnCompleted(ref checkAwaiter, ref machine);
+                            builder.AwaitUnsafeOnCompleted(ref checkAwaiter, ref machine);
                             return;
                         L9:;
-                            checkAwaiter = mdm;
-                            mdm = default;
-                            mcq = state = -1;
+                            checkAwaiter = taskAwaiter;
+                            taskAwaiter = default;
+                            machineState = state = -1;
                         L10:;
                             checkAwaiter.GetResult();
                             // The draft text must come through the cancelled review unchanged.
-                            mcs.driver.Check(mcs.driver.window.toolDrafts["watermark"].Text == "UNSAVED", "cancel restart review preserves exact draft");
+                            owner.driver.Check(owner.driver.window.toolDrafts["watermark"].Text == "UNSAVED", "cancel restart review preserves exact draft");
                             // With no drafts left, the next restart is not held by review. It is
                             // expected to reach the "Aplikasi tetap terbuka" fallback instead.
-                            mcs.driver.window.toolDrafts.Clear();
+                            owner.driver.window.toolDrafts.Clear();
                             // Like the check at L1, the restart task is awaited only after its
                             // fallback dialog has been handled.
-                            mdg = mcs.driver.window.RestartApplication("20261002-180000-bbbbbbbb");
-                            var fallbackAwaiter = mcs.driver.WaitForDialogAsync(d => d.Title as string == "Aplikasi tetap terbuka").GetAwaiter();
+                            restartTask = owner.driver.window.RestartApplication("20261002-180000-bbbbbbbb");
+                            var fallbackAwaiter = owner.driver.WaitForDialogAsync(d => d.Title as string == "Aplikasi tetap terbuka").GetAwaiter();
                             if (fallbackAwaiter.IsCompleted)
                             {
                                 goto L12;
                             }
-                            mcq = state = 5;
-                            mdl = fallbackAwaiter;
+                            machineState = state = 5;
+                            dialogAwaiter = fallbackAwaiter;
                             machine = this;
-                            mcr.AwaitUnsafeOnCompleted(ref fallbackAwaiter, ref machine);
+                            builder.AwaitUnsafeOnCompleted(ref fallbackAwaiter, ref machine);
                             return;
                         L11:;
-                            fallbackAwaiter = mdl;
-                            mdl = default;
-                            mcq = state = -1;
+                            fallbackAwaiter = dialogAwaiter;
+                            dialogAwaiter = default;
+                            machineState = state = -1;
                         L12:;
-                            mdk = fallbackAwaiter.GetResult();
-                            mdh = mdk;
-                            mdk = null;
-                            mcs.driver.Check(mcs.driver.window.allowClose is false && mdh.Content is string { } text2 && text2.Contains("shortcut", StringComparison.Ordinal), "missing launcher gives safe save/normal close/reopen fallback");
-                            InvokeDialogButton(mdh, "CloseButton");
-                            var restartAwaiter = mdg.GetAwaiter();
+                            fallbackResult = fallbackAwaiter.GetResult();
+                            fallbackDialog = fallbackResult;
+                            fallbackResult = null;
+                            owner.driver.Check(owner.driver.window.allowClose is false && fallbackDialog.Content is string { } text2 && text2.Contains("shortcut", StringComparison.Ordinal), "missing launcher gives safe save/normal close/reopen fallback");
+                            InvokeDialogButton(fallbackDialog, "CloseButton");
+                            var restartAwaiter = restartTask.GetAwaiter();
                             if (restartAwaiter.IsCompleted)
                             {
                                 goto L15;
                             }
-                            mcq = state = 6;
-                            mdm = restartAwaiter;
+                            machineState = state = 6;
+                            taskAwaiter = restartAwaiter;
                             machine = this;
-                            mcr.AwaitUnsafeOnCompleted(ref restartAwaiter, ref machine);
+                            builder.AwaitUnsafeOnCompleted(ref restartAwaiter, ref machine);
                             return;
                         L14:;
-                            restartAwaiter = mdm;
-                            mdm = default;
-                            mcq = state = -1;
+                            restartAwaiter = taskAwaiter;
+                            taskAwaiter = default;
+                            machineState = state = -1;
                         L15:;
                             restartAwaiter.GetResult();
-                            mdf = mdh = null;
-                            mdg = null;
-                            mdi = null;
+                            reviewDialog = fallbackDialog = null;
+                            restartTask = null;
+                            unusedSuccessDialog = null;
                             goto L19;
                         L16:;
                             // A failed or cancelled transfer must leave the pointer file
                             // byte-identical to the snapshot taken before the check.
-                            mcs.driver.Check(mcv.SequenceEqual(File.ReadAllBytes(Path.Combine(mcs.driver.window.manualUpdateFixtureRoot, "current.json"))), "native failure/cancel preserves byte-exact pointer: " + mct.mode);
-                            mcs.driver.Check(!File.Exists(Path.Combine(mcs.driver.window.manualUpdateFixtureRoot, "previous.json")), "failed native transfer does not fabricate previous pointer: " + mct.mode);
-                            InvokeDialogButton(mdb, "CloseButton");
-                            var failureAwaiter = mcx.GetAwaiter();
+                            owner.driver.Check(oldPointer.SequenceEqual(File.ReadAllBytes(Path.Combine(owner.driver.window.manualUpdateFixtureRoot, "current.json"))), "native failure/cancel preserves byte-exact pointer: " + scope.mode);
+                            owner.driver.Check(!File.Exists(Path.Combine(owner.driver.window.manualUpdateFixtureRoot, "previous.json")), "failed native transfer does not fabricate previous pointer: " + scope.mode);
+                            InvokeDialogButton(terminalDialog, "CloseButton");
+                            var failureAwaiter = checkTask.GetAwaiter();
                             if (failureAwaiter.IsCompleted)
                             {
                                 goto L18;
                             }
-                            mcq = state = 7;
-                            mdm = failureAwaiter;
+                            machineState = state = 7;
+                            taskAwaiter = failureAwaiter;
                             machine = this;
-                            mcr.AwaitUnsafeOnCompleted(ref failureAwaiter, ref machine);
+                            builder.AwaitUnsafeOnCompleted(ref failureAwaiter, ref machine);
                             return;
                         L17:;
-                            failureAwaiter = mdm;
-                            mdm = default;
-                            mcq = state = -1;
+                            failureAwaiter = taskAwaiter;
+                            taskAwaiter = default;
+                            machineState = state = -1;
                         L18:;
                             failureAwaiter.GetResult();
                         L19:;
                             // Runs for every mode. Each preserved path must still hold exactly the
                             // bytes recorded for it.
-                            mcs.driver.Check(mcs.preserved.All(p => p.Value.SequenceEqual(File.ReadAllBytes(p.Key))), "native transfer preserves synthetic document/settings/local source: " + mct.mode);
-                            mcs.driver.Check(!mcs.driver.window.checkingUpdate && !mcs.driver.window.messageOpen && !mcs.driver.window.allowClose, "native transfer resets busy state and keeps session: " + mct.mode);
+                            owner.driver.Check(owner.preserved.All(p => p.Value.SequenceEqual(File.ReadAllBytes(p.Key))), "native transfer preserves synthetic document/settings/local source: " + scope.mode);
+                            owner.driver.Check(!owner.driver.window.checkingUpdate && !owner.driver.window.messageOpen && !owner.driver.window.allowClose, "native transfer resets busy state and keeps session: " + scope.mode);
                         }
                         finally
                         {
                             // At a suspension state is 0..7, so the lock is released only when the
                             // run completes or faults.
-                            if (state < 0 && mcw is not null) mcw.Dispose();
+                            if (state < 0 && lockStream is not null) lockStream.Dispose();
                         }
                     }
                     finally
                     {
-                        if (state < 0 && mcu is not null) mcu.Dispose();
+                        if (state < 0 && client is not null) client.Dispose();
                     }
                 }
                 catch (Exception exception)
                 {
                     // -2 marks the machine finished. The fields are nulled so the finished machine
                     // holds no dialogs, client or buffers.
-                    mcq = -2;
-                    mct = null;
-                    mcu = null;
-                    mcv = null;
-                    mcw = null;
-                    mcx = null;
-                    mcy = null;
-                    mcz = null;
-                    mda = null;
-                    mdb = null;
-                    mcr.SetException(exception);
+                    machineState = -2;
+                    scope = null;
+                    client = null;
+                    oldPointer = null;
+                    lockStream = null;
+                    checkTask = null;
+                    offerDialog = null;
+                    progressDialog = null;
+                    unusedDialog = null;
+                    terminalDialog = null;
+                    builder.SetException(exception);
                     return;
                 }
-                mcq = -2;
-                mct = null;
-                mcu = null;
-                mcv = null;
-                mcw = null;
-                mcx = null;
-                mcy = null;
-                mcz = null;
-                mda = null;
-                mdb = null;
-                mcr.SetResult();
+                machineState = -2;
+                scope = null;
+                client = null;
+                oldPointer = null;
+                lockStream = null;
+                checkTask = null;
+                offerDialog = null;
+                progressDialog = null;
+                unusedDialog = null;
+                terminalDialog = null;
+                builder.SetResult();
             }
 
             [DebuggerHidden]
@@ -411,13 +411,13 @@ internal sealed partial class MainWindow : Window
         }
         internal bool ShowsLine(string s) => consentText.Contains(s, StringComparison.Ordinal);
     }
-    private sealed class gr
+    private sealed class NativeTransferScope
     {
         public ReleaseInfo? offered;
         public byte[] zip;
         public string mode;
         public NativeInstallFixture owner;
-        public gr()
+        public NativeTransferScope()
         {
         }
         internal Task<HttpResponseMessage> RespondAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -497,10 +497,10 @@ internal sealed partial class MainWindow : Window
         /// <summary>
         /// Mid-transfer only: a status like "42%" matches, but a status containing "100%" does not.
         /// </summary>
-        internal bool dqv(ContentDialog d) => d.Title as string == "Mengunduh dan memasang update" && statuses.Any(s => s.Contains('%') && !s.Contains("100%", StringComparison.Ordinal));
+        internal bool IsMidTransferProgress(ContentDialog d) => d.Title as string == "Mengunduh dan memasang update" && statuses.Any(s => s.Contains('%') && !s.Contains("100%", StringComparison.Ordinal));
         /// <summary>
         /// Reference equality with the window's completion dialog, not a title match.
         /// </summary>
-        internal bool dqw(ContentDialog d) => d == owner.updateCompletion;
+        internal bool IsUpdateCompletion(ContentDialog d) => d == owner.updateCompletion;
     }
 }
