@@ -59,8 +59,8 @@ internal sealed partial class MainWindow : Window
             // ShowReadPreviewDialogAsync calls this hook from the dialog's Opened event, and each
             // call adds one to checkedDialogs. The expected totals are 1 after the home preview, 2
             // after the result preview and 5 after the three editor drafts.
-            var previews=new kf{edi=new kd{report=report,output=output,ede=this}};
-            auditReadDialog=previews.edj;
+            var previews=new ReadPreviewHookScope{audit=new ReadPreviewAuditScope{report=report,output=output,owner=this}};
+            auditReadDialog=previews.CheckReadDialogAsync;
             homeFiles.Add(source); chosenFiles.Add(source); BuildDocumentHome(); root.UpdateLayout(); await Task.Delay(1500);
             InvokeNamedButton("Perluas preview",root);
             // Wait up to 150 × 100 ms = 15 s for the hook, and stop early on a recorded failure.
@@ -86,7 +86,7 @@ internal sealed partial class MainWindow : Window
             // that as a FAIL.
             ScrollViewer scroll=Descendants(sourcePanel).OfType<ScrollViewer>().First(v=>v.ZoomMode==ZoomMode.Enabled);
             Check(scroll.Content is Canvas && scroll.ScrollableHeight>0,"tool source PreviewPanel uses continuous document surface");
-            await previews.edi.edg("tool-source-preview");
+            await previews.audit.CaptureAsync("tool-source-preview");
             body.Children.Clear(); await Task.Delay(200);
             // The ScrollViewer reference is kept after the panel is removed, so this shows that
             // removal empties the canvas of page frames.

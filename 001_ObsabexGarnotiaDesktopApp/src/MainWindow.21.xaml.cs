@@ -64,9 +64,9 @@ internal sealed partial class MainWindow
                     DefaultButton = ContentDialogButton.Close
                 };
                 ResponsiveLayout.BoundDialog(dialog, (ScrollViewer)dialog.Content, root);
-                // Opened loads the document (kh.edm, 66.cs): from its path with an empty password,
+                // Opened loads the document (ReadPreviewDialogScope.LoadReaderAsync, 66.cs): from its path with an empty password,
                 // or the passed-in document at its page, then runs the audit hook if one is set.
-                dialog.Opened += new kh { reader = reader, dialog = dialog, secret = secret, edl = new kg { loaded = loaded, input = input, page = page, edk = this } }.edo;
+                dialog.Opened += new ReadPreviewDialogScope { reader = reader, dialog = dialog, secret = secret, source = new ReadPreviewSourceScope { loaded = loaded, input = input, page = page, owner = this } }.OnDialogOpened;
                 await dialog.ShowAsync();
             }
             catch (Exception error) { LocalDiagnostics.Record("read-preview-dialog", error); }

@@ -465,7 +465,7 @@ internal sealed partial class MainWindow
         }
     }
 
-    private sealed partial class jy
+    private sealed partial class ResultChipsScope
     {
         public ResponsiveWrapPanel chips;
         public ResultPreview preview;

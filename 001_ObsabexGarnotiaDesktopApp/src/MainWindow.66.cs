@@ -23,9 +23,9 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window
 {
-    private sealed partial class jy
+    private sealed partial class ResultChipsScope
     {
-        internal void ecs()
+        internal void RebuildChips()
         {
             // Rebuilding starts from an empty panel so repeated calls don't stack duplicate chips.
             this.chips.Children.Clear();
@@ -52,15 +52,15 @@ internal sealed partial class MainWindow : Window
         /// This fits the property-changed callback shape, so any change to the watched property
         /// rebuilds every chip.
         /// </summary>
-        internal void ect(DependencyObject a, DependencyProperty b) => this.ecs();
+        internal void OnMetadataChanged(DependencyObject a, DependencyProperty b) => this.RebuildChips();
     }
 
-    private sealed class jz
+    private sealed class AuditProgressScope
     {
         public List<string> report;
         public string output;
-        public MainWindow ecu;
-        internal void ecv(string name)
+        public MainWindow owner;
+        internal void Step(string name)
         {
             this.report.Add("STEP " + name);
             // The whole report is rewritten on every step, so progress.txt stays complete up to
@@ -68,7 +68,7 @@ internal sealed partial class MainWindow : Window
             File.WriteAllLines(Path.Combine(this.output, "progress.txt"), (IEnumerable<string>)this.report);
         }
 
-        internal void ecw(bool ok, string name)
+        internal void Check(bool ok, string name)
         {
             this.report.Add((ok ? "PASS " : "FAIL ") + name);
             // Any FAIL sets exit code 1. A later PASS never resets it.
@@ -77,45 +77,45 @@ internal sealed partial class MainWindow : Window
             File.WriteAllLines(Path.Combine(this.output, "progress.txt"), (IEnumerable<string>)this.report);
         }
 
-        internal async Task ecx(int milliseconds = 50)
+        internal async Task SettleLayoutAsync(int milliseconds = 50)
         {
-            ((UIElement)this.ecu.root).UpdateLayout();
+            ((UIElement)this.owner.root).UpdateLayout();
             // Layout runs both before and after the pause, so work queued during the delay is
             // measured before the next check.
             await Task.Delay(milliseconds);
-            ((UIElement)this.ecu.root).UpdateLayout();
+            ((UIElement)this.owner.root).UpdateLayout();
         }
 
-        internal async Task<PdfDocument> ecy() => await PdfDocument.LoadFromFileAsync(await StorageFile.GetFileFromPathAsync(this.ecu.resultPath));
+        internal async Task<PdfDocument> LoadResultAsync() => await PdfDocument.LoadFromFileAsync(await StorageFile.GetFileFromPathAsync(this.owner.resultPath));
 
-        internal async Task<PdfDocument> ecz() => await PdfDocument.LoadFromFileAsync(await StorageFile.GetFileFromPathAsync(this.ecu.resultPath));
+        internal async Task<PdfDocument> ReloadResultAsync() => await PdfDocument.LoadFromFileAsync(await StorageFile.GetFileFromPathAsync(this.owner.resultPath));
     }
 
-    private sealed class ka
+    private sealed class SecondFileScope
     {
         public string second;
-        public Func<Task<StorageFile>>? eda;
-        internal async Task<StorageFile> edb() => await StorageFile.GetFileFromPathAsync(this.second);
+        public Func<Task<StorageFile>>? secondLoader;
+        internal async Task<StorageFile> GetSecondFileAsync() => await StorageFile.GetFileFromPathAsync(this.second);
     }
 
-    private sealed class kb
+    private sealed class AcceleratorKeyScope
     {
         public int key;
-        internal bool edc(KeyboardAccelerator k) => (int)k.Key == this.key;
+        internal bool MatchesKey(KeyboardAccelerator k) => (int)k.Key == this.key;
     }
 
-    private sealed class kc
+    private sealed class ReadableFileScope
     {
         public string readable;
-        internal async Task<StorageFile> edd() => await StorageFile.GetFileFromPathAsync(this.readable);
+        internal async Task<StorageFile> GetReadableFileAsync() => await StorageFile.GetFileFromPathAsync(this.readable);
     }
 
-    private sealed class kd
+    private sealed class ReadPreviewAuditScope
     {
         public List<string> report;
         public string output;
-        public MainWindow ede;
-        internal void edf(bool pass, string label)
+        public MainWindow owner;
+        internal void Require(bool pass, string label)
         {
             // A failed check is never added to the report here. It only travels out as the
             // exception message.
@@ -124,10 +124,10 @@ internal sealed partial class MainWindow : Window
             this.report.Add("PASS " + label);
         }
 
-        internal async Task edg(string name, UIElement? target = null)
+        internal async Task CaptureAsync(string name, UIElement? target = null)
         {
             RenderTargetBitmap bitmap = new RenderTargetBitmap();
-            await bitmap.RenderAsync(target ?? this.ede.root);
+            await bitmap.RenderAsync(target ?? this.owner.root);
             IBuffer pixels = await bitmap.GetPixelsAsync();
             // ReplaceExisting makes a rerun overwrite a screenshot that has the same name.
             StorageFile storageFile = await (await StorageFolder.GetFolderFromPathAsync(this.output)).CreateFileAsync(name + ".png", CreationCollisionOption.ReplaceExisting);
@@ -140,20 +140,20 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class kf
+    private sealed class ReadPreviewHookScope
     {
         public bool dialogChecked;
         public int checkedDialogs;
         public string? dialogFailure;
-        public MainWindow.kd edi;
-        internal async Task edj(MainWindow.PdfReaderView reader)
+        public MainWindow.ReadPreviewAuditScope audit;
+        internal async Task CheckReadDialogAsync(MainWindow.PdfReaderView reader)
         {
             try
             {
-                // edf throws on the first failed check. That skips the screenshot, leaves
+                // Require throws on the first failed check. That skips the screenshot, leaves
                 // dialogChecked false and puts the label into dialogFailure.
-                await reader.AuditEmbeddingAsync(new Action<bool, string>(this.edi.edf), null);
-                await this.edi.edg("expanded-read-preview", (UIElement?)reader.View);
+                await reader.AuditEmbeddingAsync(new Action<bool, string>(this.audit.Require), null);
+                await this.audit.CaptureAsync("expanded-read-preview", (UIElement?)reader.View);
                 this.dialogChecked = true;
                 this.checkedDialogs++;
             }
@@ -164,21 +164,21 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class kg
+    private sealed class ReadPreviewSourceScope
     {
         public PdfDocument? loaded;
         public string input;
         public int page;
-        public MainWindow edk;
+        public MainWindow owner;
     }
 
-    private sealed partial class kh
+    private sealed partial class ReadPreviewDialogScope
     {
         public PdfReaderView reader;
         public ContentDialog? dialog;
         public PasswordBox secret;
-        public MainWindow.kg edl;
-        internal async Task edm()
+        public MainWindow.ReadPreviewSourceScope source;
+        internal async Task LoadReaderAsync()
         {
             try
             {
@@ -187,15 +187,15 @@ internal sealed partial class MainWindow : Window
                 // With no preloaded document, the file is opened from its path with an empty
                 // password. Otherwise the loaded document is attached along with its file size and
                 // page.
-                if (this.edl.loaded == null)
-                    await this.reader.OpenAsync(this.edl.input, "");
+                if (this.source.loaded == null)
+                    await this.reader.OpenAsync(this.source.input, "");
                 else
-                    await this.reader.AttachAsync(this.edl.loaded, this.edl.input, new FileInfo(this.edl.input).Length, this.edl.page);
-                if (this.edl.edk.auditReadDialog != null)
+                    await this.reader.AttachAsync(this.source.loaded, this.source.input, new FileInfo(this.source.input).Length, this.source.page);
+                if (this.source.owner.auditReadDialog != null)
                 {
                     try
                     {
-                        await this.edl.edk.auditReadDialog(this.reader);
+                        await this.source.owner.auditReadDialog(this.reader);
                     }
                     finally
                     {
@@ -206,12 +206,12 @@ internal sealed partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                // The failure is logged, not rethrown, because edo is async void and an escaping
+                // The failure is logged, not rethrown, because OnDialogOpened is async void and an escaping
                 // exception would go to the UI thread.
                 LocalDiagnostics.Record("read-preview", ex);
             }
         }
 
-        internal async void edo(ContentDialog _, ContentDialogOpenedEventArgs a) => await this.edm();
+        internal async void OnDialogOpened(ContentDialog _, ContentDialogOpenedEventArgs a) => await this.LoadReaderAsync();
     }
 }
