@@ -26,7 +26,7 @@ internal sealed partial class MainWindow : Window
     private sealed class BusyStatusCheck
     {
         public bool closeSave;
-        public fp scope;
+        public MergeProcessingAuditScope scope;
         public System.Func<TextBlock, bool> match;
         public BusyStatusCheck()
         {

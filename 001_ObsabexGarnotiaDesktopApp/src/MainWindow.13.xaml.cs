@@ -28,7 +28,7 @@ internal sealed partial class MainWindow : Window
 {
     private FrameworkElement shell = default!;
 
-    private sealed partial class nh
+    private sealed partial class WindowSizeAuditScope
     {
         internal async Task RecordStageAsync(string stage)
         {

@@ -19,8 +19,8 @@ sealed partial class MainWindow
         var shell = (FrameworkElement)Content;
         var observations = new List<object>();
         var checks = new List<string>();
-        // The audit's steps are members of nh, this audit's display class (72.cs, 13.xaml.cs).
-        var audit = new nh { checks = checks, output = output, observations = observations, shell = shell, owner = this };
+        // The audit's steps are members of WindowSizeAuditScope, this audit's display class (72.cs, 13.xaml.cs).
+        var audit = new WindowSizeAuditScope { checks = checks, output = output, observations = observations, shell = shell, owner = this };
         Func<Task> RenderedAtAsync = audit.settle;
         Func<string, FrameworkElement?, FrameworkElement?, Task> SnapshotAsync = audit.SaveProbeSurfaceAsync;
         Func<string, Task> AuditCandidateStateAsync = audit.RecordStageAsync;

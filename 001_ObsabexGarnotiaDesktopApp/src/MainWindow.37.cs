@@ -23,7 +23,7 @@ internal sealed partial class MainWindow : Window
 {
     private sealed partial class LiveEditor
     {
-        internal sealed partial class xf
+        internal sealed partial class HistoryWaitScope
         {
             public LiveEditor editor;
             public Action<bool, string> check;
@@ -79,13 +79,13 @@ internal sealed partial class MainWindow : Window
         internal sealed class MarkScale
         {
             public double width;
-            public EditorMark m;
+            public EditorMark mark;
             public double height;
             /// <summary>
             /// Rescales from the mark's own size to the target size; e.g. mark width 200, width
             /// 400, X 50 gives 100. A zero mark width or height yields infinity or NaN.
             /// </summary>
-            internal EditorPoint Scale(EditorPoint p) => new(p.X * width / m.Width, p.Y * height / m.Height);
+            internal EditorPoint Scale(EditorPoint p) => new(p.X * width / mark.Width, p.Y * height / mark.Height);
         }
 
         internal sealed class OriginalInspector

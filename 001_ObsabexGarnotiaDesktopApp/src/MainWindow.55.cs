@@ -292,7 +292,7 @@ sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class fl
+    private sealed partial class MergeCloseAuditScope
     {
         public List<string> report;
         public string output;

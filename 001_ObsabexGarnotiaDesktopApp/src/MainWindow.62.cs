@@ -190,9 +190,9 @@ sealed partial class MainWindow
             => this.preview.ShowPage(this.number);
     }
 
-    sealed partial class ix
+    sealed partial class HomeToolCardScope
     {
-        public MainWindow dyi = null!;
+        public MainWindow owner = null!;
         public ToolCard tool = null!;
         public ToggleButton favorite = null!;
         public (string Label, string Description) copy;
@@ -200,37 +200,37 @@ sealed partial class MainWindow
             tile = null!;
         public FrameworkElement icon = null!;
 
-        public ix()
+        public HomeToolCardScope()
         {
         }
 
         internal void
             OpenTool_Click(object a, RoutedEventArgs b)
-            => this.dyi.OpenHomeTool(this.tool);
+            => this.owner.OpenHomeTool(this.tool);
 
         internal void
             Favorite_Click(object sender, RoutedEventArgs args)
         {
             // Click fires after the toggle has flipped, so IsChecked is already the new state.
             if (this.favorite.IsChecked.GetValueOrDefault())
-                this.dyi.favorites.Add(this.tool.Id);
+                this.owner.favorites.Add(this.tool.Id);
             else
-                this.dyi.favorites.Remove(this.tool.Id);
-            this.dyi.SaveLibrary();
+                this.owner.favorites.Remove(this.tool.Id);
+            this.owner.SaveLibrary();
             this.favorite.Content = this.favorite.IsChecked.GetValueOrDefault() ? "★" : "☆";
             this.favorite.Foreground = this.favorite.IsChecked.GetValueOrDefault() ? MainWindow.Brush(169, 102, 0) : MainWindow.Brush(88, 106, 128);
-            if (this.dyi.centeredCategory == "favorites")
+            if (this.owner.centeredCategory == "favorites")
             {
                 // Rebuilding the cards may replace this card's elements, so focus is placed on the
                 // favourites filter to avoid losing it.
-                this.dyi.RefreshCenteredCards();
-                this.dyi.centeredFilters["favorites"].Focus(FocusState.Programmatic);
+                this.owner.RefreshCenteredCards();
+                this.owner.centeredFilters["favorites"].Focus(FocusState.Programmatic);
             }
             else
             {
-                this.dyi.centeredFilters["favorites"].Content = $"☆ Favorit ({this.dyi.favorites.Count})";
+                this.owner.centeredFilters["favorites"].Content = $"☆ Favorit ({this.owner.favorites.Count})";
                 // A non-empty libraryNotice takes precedence over the added or removed message.
-                this.dyi.centeredCount.Text = this.dyi.libraryNotice.Length > 0 ? this.dyi.libraryNotice : $"{this.copy.Label}{(this.favorite.IsChecked.GetValueOrDefault() ? " ditambahkan ke favorit" : " dihapus dari favorit")}";
+                this.owner.centeredCount.Text = this.owner.libraryNotice.Length > 0 ? this.owner.libraryNotice : $"{this.copy.Label}{(this.favorite.IsChecked.GetValueOrDefault() ? " ditambahkan ke favorit" : " dihapus dari favorit")}";
             }
         }
     }

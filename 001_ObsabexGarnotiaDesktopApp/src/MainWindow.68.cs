@@ -15,7 +15,7 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window
 {
-    private sealed partial class lc
+    private sealed partial class DocumentCloseAuditScope
     {
         public string directory;
         public MainWindow owner;

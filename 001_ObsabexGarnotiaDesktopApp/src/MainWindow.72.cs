@@ -42,9 +42,9 @@ namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window
 {
-    private sealed partial class nf
+    private sealed partial class SimulatedPrintAuditScope
     {
-        public nh audit;
+        public WindowSizeAuditScope audit;
         public int calls;
         public TaskCompletionSource<int> completion;
 
@@ -118,7 +118,7 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class nh
+    private sealed partial class WindowSizeAuditScope
     {
         public List<string> checks;
         public string output;

@@ -37,7 +37,7 @@ using WinRT.Interop;
 namespace Obsabex.Garnotia.Desktop.App;
 internal sealed partial class MainWindow : Window {
 internal async Task RunMergeCloseAuditAsync(string output) {
-var audit = new fl(); audit.output = output; audit.owner = this; Directory.CreateDirectory(audit.output); audit.report = new List<string>(); audit.tool = ToolCatalog.All.Single(t => t.Id == "merge"); audit.firstPath = Path.Combine(audit.output, "synthetic-first.pdf"); audit.secondPath = Path.Combine(audit.output, "synthetic-second.pdf");
+var audit = new MergeCloseAuditScope(); audit.output = output; audit.owner = this; Directory.CreateDirectory(audit.output); audit.report = new List<string>(); audit.tool = ToolCatalog.All.Single(t => t.Id == "merge"); audit.firstPath = Path.Combine(audit.output, "synthetic-first.pdf"); audit.secondPath = Path.Combine(audit.output, "synthetic-second.pdf");
 // File hashes are FileHash's (29.cs): SHA-256 of the whole file, uppercase hex.
 static string ComputeFileHash(string path) => FileHash(path);
 try { try {
@@ -153,7 +153,7 @@ finally { auditReadDialog = null; AppWindow.Resize(size); File.WriteAllLines(Pat
 /// <summary>
 /// The two synthetic sources RunMergeCloseAuditAsync writes and OpenMergeAsync loads.
 /// </summary>
-private sealed partial class fl {
+private sealed partial class MergeCloseAuditScope {
     public string firstPath = null!; public string secondPath = null!;
     // The names RunMergeCloseAuditAsync uses for OpenMergeAsync, CaptureElementAsync and SettleLayoutAsync (9.xaml.cs).
     internal Task LoadSessionAsync(string name, bool missing) => OpenMergeAsync(name, missing);

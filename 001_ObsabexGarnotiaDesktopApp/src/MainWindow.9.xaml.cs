@@ -12,7 +12,7 @@ using Windows.Storage.Streams;
 namespace Obsabex.Garnotia.Desktop.App;
 
 internal sealed partial class MainWindow : Window {
-  private sealed partial class fl {
+  private sealed partial class MergeCloseAuditScope {
     /// <summary>
     /// Layout runs twice with a pause between so that deferred changes are in place before
     /// rendering.
@@ -80,7 +80,7 @@ internal sealed partial class MainWindow : Window {
   private sealed class ReaderOpenState {
     public bool openedSource;
     public bool previewOpened;
-    public fl scenario = null!;
+    public MergeCloseAuditScope scenario = null!;
 
     internal Task MarkSourceOpened(PdfReaderView view) {
       openedSource = true;
@@ -106,7 +106,7 @@ internal sealed partial class MainWindow : Window {
     }
   }
 
-  private sealed partial class fp {
+  private sealed partial class MergeProcessingAuditScope {
     public List<string> report = null!;
     public string output = null!;
     public MainWindow window = null!;
