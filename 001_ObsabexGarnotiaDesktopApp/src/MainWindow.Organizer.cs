@@ -27,7 +27,7 @@ internal sealed partial class MainWindow
     {
         var trace = new List<string> { "CLASS native programmatic event-sequence integration; not physical hold/OS routing" }; var tracePath = Path.Combine(output, "organizer-return-keys.txt");
         // The trace log, the dispatcher drain and the PDF hashes live in the MergeClose* scopes
-        // (60.cs); each case gets its own MergeCloseDialogProbe.
+        // (MainWindow.MergeOrganizerAuditProbes.cs); each case gets its own MergeCloseDialogProbe.
         var log = new MergeCloseTrace { trace = trace, tracePath = tracePath, audit = new MergeCloseAudit { check = check, window = this, output = output } };
         var originalSecret = password.Password;
         // Each undo and redo entry is copied, so the audit's rotate and saves can be rolled back

@@ -1,4 +1,4 @@
-// Older copy of AcceptEmptyInputsAsync; AcceptEmptyInputsAsync (MainWindow.73.cs) is the one built.
+// Older copy of AcceptEmptyInputsAsync; AcceptEmptyInputsAsync (MainWindow.DroppedItemsAcceptance.cs) is the one built.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Older copy of AcceptExtractFileAsync; AcceptExtractFileAsync (MainWindow.5.cs) is the one built.
+// Older copy of AcceptExtractFileAsync; AcceptExtractFileAsync (MainWindow.EmptyToolAndExtractWorkspace.cs) is the one built.
 using System;
 using System.Collections.Generic;
 using System.Linq;

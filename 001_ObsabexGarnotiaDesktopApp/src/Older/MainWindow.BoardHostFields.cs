@@ -1,4 +1,4 @@
-// Fields of MainWindow (MainWindow.10.cs) that nothing reads or writes, typed with StandaloneBoardHost / LayoutLedgerScope, which exist in no file; kept here out of the build.
+// Fields of MainWindow (MainWindow.ConstructorAndSessionFields.cs) that nothing reads or writes, typed with StandaloneBoardHost / LayoutLedgerScope, which exist in no file; kept here out of the build.
 
 namespace Obsabex.Garnotia.Desktop.App;
 

@@ -1,4 +1,4 @@
-// Older copy of BuildOriginalPreviewAsync (the live editor's preview of original-text edits); Reload (MainWindow.38.cs) is the one built.
+// Older copy of BuildOriginalPreviewAsync (the live editor's preview of original-text edits); Reload (MainWindow.LiveEditorScrollRenderAndReload.cs) is the one built.
 using System;
 using System.IO;
 using Microsoft.UI.Xaml;

@@ -1,4 +1,4 @@
-// Older copy of ConfirmNotesUpdateAsync; PromptAppUpdateAsync (MainWindow.19.xaml.cs) is the one built.
+// Older copy of ConfirmNotesUpdateAsync; PromptAppUpdateAsync (MainWindow.CloseDocumentAndUpdatePrompts.cs) is the one built.
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;

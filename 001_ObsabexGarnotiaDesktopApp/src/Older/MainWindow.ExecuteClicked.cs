@@ -1,4 +1,4 @@
-// Older copy of ExecuteClicked (the run button handler of the constructor in MainWindow.10.cs); ExecuteClicked (MainWindow.50.cs) is the one built.
+// Older copy of ExecuteClicked (the run button handler of the constructor in MainWindow.ConstructorAndSessionFields.cs); ExecuteClicked (MainWindow.ZoomController.cs) is the one built.
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Dispatching;

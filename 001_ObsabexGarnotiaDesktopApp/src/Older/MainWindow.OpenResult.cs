@@ -1,4 +1,4 @@
-// Older copy of OpenResult (the open-result button handler of the constructor in MainWindow.10.cs); OpenResult (MainWindow.50.cs) is the one built.
+// Older copy of OpenResult (the open-result button handler of the constructor in MainWindow.ConstructorAndSessionFields.cs); OpenResult (MainWindow.ZoomController.cs) is the one built.
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Dispatching;

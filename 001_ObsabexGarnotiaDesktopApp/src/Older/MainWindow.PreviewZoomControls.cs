@@ -1,4 +1,4 @@
-// Older copy of PreviewZoomControls; the PreviewZoomControls in MainWindow.18.cs (over its closure ZoomViewport, MainWindow.63.cs) is the one built.
+// Older copy of PreviewZoomControls; the PreviewZoomControls in MainWindow.PreviewZoomAndPrintResultLayout.cs (over its closure ZoomViewport, MainWindow.PreviewZoomAndTileHover.cs) is the one built.
 using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Text.Encodings.Web;

@@ -1,4 +1,4 @@
-// Older copy of ShowReadPreviewDialogAsync; ShowReadPreviewAsync (MainWindow.21.xaml.cs) is the one built.
+// Older copy of ShowReadPreviewDialogAsync; ShowReadPreviewAsync (MainWindow.ReadPreviewAndJpgSelfTestMode.cs) is the one built.
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;

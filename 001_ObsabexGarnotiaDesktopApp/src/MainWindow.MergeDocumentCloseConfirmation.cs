@@ -159,7 +159,7 @@ sealed partial class MainWindow : Window
         dialog.Resources["ContentDialogCornerRadius"] = new CornerRadius(14);
         var content = new StackPanel { Spacing = 16 };
         var scope = new MergeCloseDialogScope { owner = this, organizer = organizer, foreground = foreground, content = content, dialog = dialog };
-        // Texts and the two choice cards come from the dialog's scope (55.cs), in its foreground.
+        // Texts and the two choice cards come from the dialog's scope (MainWindow.PackageInstallAndMergeCloseScope.cs), in its foreground.
         TextBlock Text(string value, double size, bool emphasis = false) => scope.Text(value, size, emphasis);
         Button Choice(string name, string label, string detail, string glyph, SolidColorBrush color, SolidColorBrush fill) => scope.Card(name, label, detail, glyph, color, fill);
         var header = new Grid { ColumnSpacing = 12 };

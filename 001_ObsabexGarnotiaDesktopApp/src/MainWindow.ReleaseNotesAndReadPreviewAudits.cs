@@ -107,7 +107,7 @@ internal sealed partial class MainWindow : Window
         finally{auditReadDialog=null;libraryTestPath=null;await File.WriteAllLinesAsync(Path.Combine(output,"audit.txt"),report);}
     }
     /// <summary>
-    /// The dialog itself is ShowReadPreviewAsync (21.xaml.cs); this keeps the name and defaults
+    /// The dialog itself is ShowReadPreviewAsync (MainWindow.ReadPreviewAndJpgSelfTestMode.cs); this keeps the name and defaults
     /// its callers use.
     /// </summary>
     Task ShowReadPreviewDialogAsync(string input,PdfDocument? loaded=null,int page=0,string? explanation=null)=>ShowReadPreviewAsync(input,loaded,page,explanation);
@@ -195,7 +195,7 @@ internal sealed partial class MainWindow : Window
     /// </summary>
     async Task<ContentDialogResult> ShowNotesDialogAsync(string title,StackPanel content,string close,string? primary=null,Action? displayed=null){var item=new ContentDialog{XamlRoot=Content.XamlRoot,Title=title,CloseButtonText=close,PrimaryButtonText=primary??"",DefaultButton=ContentDialogButton.Close,MaxWidth=720,MinWidth=560,MaxHeight=760,Content=new ScrollViewer{HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Padding=new Thickness(0,0,12,0),Content=content}};AutomationProperties.SetName(item,title);if(displayed!=null)item.Opened+=(_,_)=>displayed();var previousFocus=FocusManager.GetFocusedElement(root.XamlRoot) as Control;messageOpen=true;try{return await item.ShowAsync();}finally{messageOpen=false;previousFocus?.Focus(FocusState.Programmatic);}}
     /// <summary>
-    /// The prompt itself is PromptAppUpdateAsync (19.xaml.cs); this keeps the name its callers use.
+    /// The prompt itself is PromptAppUpdateAsync (MainWindow.CloseDocumentAndUpdatePrompts.cs); this keeps the name its callers use.
     /// </summary>
     Task<bool> ConfirmNotesUpdateAsync(string title,ApplicationVersion.Identity next,ReleaseNotes.Catalog? notes,string action,string explanation)=>PromptAppUpdateAsync(title,next,notes,action,explanation);
 }

@@ -38,7 +38,7 @@ namespace Obsabex.Garnotia.Desktop.App;
 internal sealed partial class MainWindow : Window {
 internal async Task RunMergeCloseAuditAsync(string output) {
 var audit = new MergeCloseAuditScope(); audit.output = output; audit.owner = this; Directory.CreateDirectory(audit.output); audit.report = new List<string>(); audit.tool = ToolCatalog.All.Single(t => t.Id == "merge"); audit.firstPath = Path.Combine(audit.output, "synthetic-first.pdf"); audit.secondPath = Path.Combine(audit.output, "synthetic-second.pdf");
-// File hashes are FileHash's (29.cs): SHA-256 of the whole file, uppercase hex.
+// File hashes are FileHash's (MainWindow.ButtonInvokeAndCheckHelpers.cs): SHA-256 of the whole file, uppercase hex.
 static string ComputeFileHash(string path) => FileHash(path);
 try { try {
                 // Hashes are taken before any close flow so the final check can show sources were
@@ -155,7 +155,7 @@ finally { auditReadDialog = null; AppWindow.Resize(size); File.WriteAllLines(Pat
 /// </summary>
 private sealed partial class MergeCloseAuditScope {
     public string firstPath = null!; public string secondPath = null!;
-    // The names RunMergeCloseAuditAsync uses for OpenMergeAsync, CaptureElementAsync and SettleLayoutAsync (9.xaml.cs).
+    // The names RunMergeCloseAuditAsync uses for OpenMergeAsync, CaptureElementAsync and SettleLayoutAsync (MainWindow.MergeCloseAuditScenarioHelpers.cs).
     internal Task LoadSessionAsync(string name, bool missing) => OpenMergeAsync(name, missing);
     internal Task CaptureAsync(UIElement element, string name) => CaptureElementAsync(element, name);
     internal Task SettleAsync() => SettleLayoutAsync();

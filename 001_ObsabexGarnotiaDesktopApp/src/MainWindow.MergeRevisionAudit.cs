@@ -8,7 +8,7 @@ async Task<string[]> AuditMergeRevision(){
 if(selected?.Id!="merge"||files.Count<2||active!=null||mergeTiles is null)throw new InvalidOperationException("Revision audit requires idle loaded Merge with two synthetic inputs.");
 // Layout is forced first so the descendant walks see the current visual tree.
 root.UpdateLayout();var report=new List<string>();
-// Each check goes through Check (28.cs): a PASS or FAIL line, and exit code 1 on a failure.
+// Each check goes through Check (MainWindow.StaticTablesAndWindowHandlers.cs): a PASS or FAIL line, and exit code 1 on a failure.
 void Expect(bool ok,string label,List<string> lines)=>Check(ok,label,ref lines);
 var titleRow=body.Children[0] as Grid;
 Expect(titleRow!=null&&Descendants(titleRow).OfType<ToggleButton>().Count()==1,"compact title and favorite share first row",report);

@@ -210,7 +210,7 @@ internal sealed partial class MainWindow
         /// navigation, zoom, search), session picker, search results, the workspace (thumbnail
         /// rail beside the continuous page surface) and a footer. The full reader also gets its
         /// landing page; a preview (previewOnly) is the same reader embedded in another screen.
-        /// The handlers are those of ReaderHandlers (45.cs), ReaderScope and LayoutScope (46.cs).
+        /// The handlers are those of ReaderHandlers (MainWindow.PdfReaderViewReaderHandlers.cs), ReaderScope and LayoutScope (MainWindow.PdfReaderViewHandlerScopes.cs).
         /// </summary>
         internal PdfReaderView(MainWindow owner, bool previewOnly)
         {

@@ -64,7 +64,7 @@ internal sealed partial class MainWindow
                     DefaultButton = ContentDialogButton.Close
                 };
                 ResponsiveLayout.BoundDialog(dialog, (ScrollViewer)dialog.Content, root);
-                // Opened loads the document (ReadPreviewDialogScope.LoadReaderAsync, 66.cs): from its path with an empty password,
+                // Opened loads the document (ReadPreviewDialogScope.LoadReaderAsync, MainWindow.ReadPreviewLoadAndAudit.cs): from its path with an empty password,
                 // or the passed-in document at its page, then runs the audit hook if one is set.
                 dialog.Opened += new ReadPreviewDialogScope { reader = reader, dialog = dialog, secret = secret, source = new ReadPreviewSourceScope { loaded = loaded, input = input, page = page, owner = this } }.OnDialogOpened;
                 await dialog.ShowAsync();

@@ -356,7 +356,7 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     }
 
     /// <summary>
-    /// One row per setting, built through SettingsRowsBuilder (69.cs): default output folder,
+    /// One row per setting, built through SettingsRowsBuilder (MainWindow.ResultPageLayoutAndSettingsRows.cs): default output folder,
     /// default PDF opener, local update check, online update notifications, and About.
     /// </summary>
     private void BuildSettingsWorkspace()

@@ -1,5 +1,5 @@
 // The compiler's state machine of an async method whose MoveNext half is not in the files;
-// RunNativeLiveUpdateAsync (MainWindow.58.cs) is its readable twin. Kept out of the build (see the project file).
+// RunNativeLiveUpdateAsync (MainWindow.NativeLiveUpdateAndOrganizerCardEvents.cs) is its readable twin. Kept out of the build (see the project file).
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;

@@ -9,7 +9,7 @@ namespace Obsabex.Garnotia.Desktop.App;
 internal sealed partial class MainWindow : Window
 {
     // The gallery's controls and gesture state, built anew by BuildHistoryGallery and read by the
-    // history handlers (MainWindow.53.cs).
+    // history handlers (MainWindow.HistoryGalleryZoomAndRows.cs).
     private Grid toolbar = default!, searchHost = default!, columnHeadings = default!;
     private TextBox search = default!;
     private ComboBox filter = default!, sort = default!;

@@ -32,7 +32,7 @@ internal sealed partial class MainWindow : Window
         // when an exception escaped.
         var report = new List<string>(); var failures = 0;
         var layout = new LayoutAudit { owner = this, output = output, report = report };
-        // The checks of this audit are LayoutAudit's (Updater.cs, 54.cs) over this report.
+        // The checks of this audit are LayoutAudit's (Updater.cs, MainWindow.ExitDialogSessionAndHelperClasses.cs) over this report.
         Task Settle() => layout.Settle();
         void Expect(bool ok, string label) => layout.Check(ok, label);
         void Audit(string label) => layout.CheckReachable(label);

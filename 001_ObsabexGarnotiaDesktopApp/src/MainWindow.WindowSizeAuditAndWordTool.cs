@@ -19,7 +19,7 @@ sealed partial class MainWindow
         var shell = (FrameworkElement)Content;
         var observations = new List<object>();
         var checks = new List<string>();
-        // The audit's steps are members of WindowSizeAuditScope, this audit's display class (72.cs, 13.xaml.cs).
+        // The audit's steps are members of WindowSizeAuditScope, this audit's display class (MainWindow.WindowSizeAuditPrintSimulation.cs, MainWindow.NativeWindowAuditProbes.cs).
         var audit = new WindowSizeAuditScope { checks = checks, output = output, observations = observations, shell = shell, owner = this };
         Func<Task> RenderedAtAsync = audit.settle;
         Func<string, FrameworkElement?, FrameworkElement?, Task> SnapshotAsync = audit.SaveProbeSurfaceAsync;

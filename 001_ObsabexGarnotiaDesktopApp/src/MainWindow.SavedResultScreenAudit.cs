@@ -198,7 +198,7 @@ internal sealed partial class MainWindow : Window
         }
         finally { auditPrintPrinters = null; auditPrintDialog = null; }
         // The layout checks, the saved-preview wait, the result buttons and the captures are the
-        // audit's display classes in 69.cs.
+        // audit's display classes in MainWindow.ResultPageLayoutAndSettingsRows.cs.
         Task WaitForLoadedProfileAsync() => context.SettleLayoutAsync();
         Task FinalProfileGateAsync() => audit.WaitForSavedPreviewAsync();
         void CheckResultLayout(string label) => audit.CheckResultLayout(label);

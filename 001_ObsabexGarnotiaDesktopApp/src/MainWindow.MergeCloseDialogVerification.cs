@@ -30,7 +30,7 @@ internal sealed partial class MainWindow : Window
     {
         List<string> checks;
         checks = new List<string>();
-        // Each check adds a PASS or FAIL line through Verify (28.cs); nothing throws.
+        // Each check adds a PASS or FAIL line through Verify (MainWindow.StaticTablesAndWindowHandlers.cs); nothing throws.
         void RecordCheck(bool ok, string label, ref List<string> lines) => Verify(ok, label, ref lines);
         ContentDialogResult[] outcomes = new ContentDialogResult[3]
         {

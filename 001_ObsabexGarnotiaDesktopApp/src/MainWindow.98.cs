@@ -1,7 +1,0 @@
-using Microsoft.UI.Xaml;
-
-namespace Obsabex.Garnotia.Desktop.App;
-
-internal sealed partial class MainWindow : Window
-{
-}
