@@ -95,7 +95,7 @@ internal sealed partial class MainWindow : Window
     private Task PickRemoveFileAsync() => PickSinglePdfAsync(AcceptRemoveDropAsync);
 
     /// <summary>
-    /// The remove tool's paste is PasteRemoveFiles (App.MemoryInput.SourceSelection.cs).
+    /// The remove tool's paste is PasteRemoveFiles (MainWindow.SourcePasteAndPick.cs).
     /// </summary>
     private Task PasteRemoveFileAsync() => PasteRemoveFiles();
 

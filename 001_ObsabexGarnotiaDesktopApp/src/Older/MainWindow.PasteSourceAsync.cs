@@ -1,4 +1,4 @@
-// Older copy of PasteSourceAsync; PasteFiles (App.MemoryInput.SourceSelection.cs) is the one built.
+// Older copy of PasteSourceAsync; PasteFiles (MainWindow.SourcePasteAndPick.cs) is the one built.
 using System;
 using System.Diagnostics;
 using System.IO;
