@@ -41,7 +41,7 @@ namespace Obsabex.Garnotia.Desktop.App;internal sealed partial class MainWindow:
             await CloseWithAsync("SecondaryButton"); await FreshAsync("watermark"); files.Add(source); watermark.Text="KEEP OTHER"; ShowEmptyTool(ToolCatalog.All.First(t=>t.Id=="compress")); ShowSettings(); Check(RestartPendingWork().Count==1 && !toolDrafts.ContainsKey("compress"),"empty tool cannot capture detached options from another tool");
             RestartPendingWork()[0].Review(); await SettleAsync();
             using(var cancelBusy=new CancellationTokenSource()){active=cancelBusy;var closeWhileBusy=CloseDocumentsAsync();await SettleAsync();InvokeDialogButton(GetCloseDialog(),"CloseButton");await closeWhileBusy;active=null;Check(files.Count==1 && watermark.Text=="KEEP OTHER" && RestartHasSession,"busy close refusal preserves active tool work");}
-            await FreshAsync("rotate"); files.Add(source); ((Selector)rotation).SelectedIndex=1; Check(RestartPendingWork().Count==2 && RestartPendingWork().All(w=>w.Name=="source.pdf"),"two actual tool sessions identified independently by filename");
+            await FreshAsync("rotate"); files.Add(source); rotation.SelectedIndex=1; Check(RestartPendingWork().Count==2 && RestartPendingWork().All(w=>w.Name=="source.pdf"),"two actual tool sessions identified independently by filename");
             var restartWork=RestartPendingWork();
             var restartRows=BuildRestartWorkDialog(restartWork,_=>{});
             var restartPending=restartRows.ShowAsync(); await SettleAsync();
@@ -79,7 +79,7 @@ namespace Obsabex.Garnotia.Desktop.App;internal sealed partial class MainWindow:
             await FreshAsync("pdf-jpg"); files.Add(source); await SettleAsync();
             var nativeInputRemove=Descendants(body).OfType<Button>().First(b=>AutomationProperties.GetName(b)=="Keluarkan PDF dari daftar, bukan hapus file");
             ((IInvokeProvider)new ButtonAutomationPeer(nativeInputRemove).GetPattern(PatternInterface.Invoke)).Invoke(); await SettleAsync(); Check(files.Count==0 && RestartHasSession,"native JPG input remove action retains draft"); await CloseWithAsync("SecondaryButton");
-            await FreshAsync("unlock"); files.Add(source); password.Password="synthetic-only-secret"; await FreshAsync("rotate"); files.Add(second); ((Selector)rotation).SelectedIndex=1; await CloseWithAsync("SecondaryButton");
+            await FreshAsync("unlock"); files.Add(source); password.Password="synthetic-only-secret"; await FreshAsync("rotate"); files.Add(second); rotation.SelectedIndex=1; await CloseWithAsync("SecondaryButton");
             Check(RestartPendingWork().Count==1 && toolSessionSecrets.ContainsKey("unlock"),"password-only tool draft stays guarded across tools and other session close");
             RestartPendingWork()[0].Review(); await SettleAsync();
             Check(password.Password.Length>0 && !RestartToolState("unlock",CurrentToolDraft()).Contains(password.Password,StringComparison.Ordinal),"review retains session credential without serializing it");

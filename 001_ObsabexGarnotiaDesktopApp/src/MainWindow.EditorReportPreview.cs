@@ -78,14 +78,14 @@ sealed partial class MainWindow
         /// </summary>
         internal void
             ZoomOut_Click(object a, RoutedEventArgs b)
-            => this.viewport.ChangeView((double?)default, (double?)default, new Nullable<float>(Math.Max(0.4f, this.viewport.ZoomFactor - .1f)));
+            => this.viewport.ChangeView(default, default, new Nullable<float>(Math.Max(0.4f, this.viewport.ZoomFactor - .1f)));
 
         /// <summary>
         /// Zoom moves in steps of 0.1 and never goes above 3.
         /// </summary>
         internal void
             ZoomIn_Click(object a, RoutedEventArgs b)
-            => this.viewport.ChangeView((double?)default, (double?)default, new Nullable<float>(Math.Min(3f, this.viewport.ZoomFactor + .1f)));
+            => this.viewport.ChangeView(default, default, new Nullable<float>(Math.Min(3f, this.viewport.ZoomFactor + .1f)));
 
         /// <summary>
         /// Fits a 500-wide page plus 40 of margin. A 540-wide viewport gives 1.0 and a 340-wide one
@@ -94,7 +94,7 @@ sealed partial class MainWindow
         /// </summary>
         internal void
             FitWidth_Click(object a, RoutedEventArgs b)
-            => this.viewport.ChangeView((double?)0d, (double?)0d, new Nullable<float>((float)Math.Clamp((this.viewport.ActualWidth - 40d) / 500d, 0.4d, 1.0d)));
+            => this.viewport.ChangeView(0d, 0d, new Nullable<float>((float)Math.Clamp((this.viewport.ActualWidth - 40d) / 500d, 0.4d, 1.0d)));
 
         /// <summary>
         /// P0 shows the factor as a whole percentage in the user's culture, for example 1.25 as
@@ -133,7 +133,7 @@ sealed partial class MainWindow
                     // The flyout is hidden and emptied before the panel goes back into the grid,
                     // for the same single-parent reason.
                     this.propertyFlyout.Hide();
-                    this.propertyFlyout.Content = null as UIElement;
+                    this.propertyFlyout.Content = null;
                     // NaN restores automatic width, and infinity lifts the height cap that was set
                     // for the flyout.
                     this.propertiesScroll.Width = double.NaN;

@@ -22,7 +22,7 @@ internal sealed partial class MainWindow : Window
         if (!ExtractPageSelection.TryParse(input, extractCount, out int[] requested))
         {
             PaintExtractSelection();
-            ((Control)extractRun!).IsEnabled = false;
+            extractRun!.IsEnabled = false;
             extractSummary!.Text = "Nomor halaman tidak valid. Gunakan nomor/rentang dalam dokumen, misalnya 3,1,4-6. Nomor tidak boleh berulang.";
             return;
         }
@@ -53,7 +53,7 @@ internal sealed partial class MainWindow : Window
             tile.button.IsChecked = selected;
             tile.thumbnail.Opacity = selected ? 1 : .65;
             tile.number.Visibility = selected ? Visibility.Visible : Visibility.Collapsed;
-            ((Control)tile.button).BorderBrush = selected ? Brush(23, 104, 212) : Brush(223, 229, 238);
+            tile.button.BorderBrush = selected ? Brush(23, 104, 212) : Brush(223, 229, 238);
             AutomationProperties.SetName(tile.button,
                 $"Halaman {index + 1}, {(selected ? "akan diambil; klik untuk batal" : "tidak dipilih; klik untuk ambil")}");
         }
@@ -65,7 +65,7 @@ internal sealed partial class MainWindow : Window
         // followed by "…".
         extractSummary!.Text = $"Sumber: {extractCount} halaman\nHasil: {extractSelection.Count} halaman\nUrutan: {string.Join(", ", extractSelection.Take(20))}{(extractSelection.Count > 20 ? "…" : "")}";
         if (extractSelection.Count == 0) extractSummary.Text += "\nPilih halaman yang akan diambil.";
-        ((Control)extractRun!).IsEnabled = active == null && !extractLoading && extractSelection.Count > 0 && extractCount > 0;
+        extractRun!.IsEnabled = active == null && !extractLoading && extractSelection.Count > 0 && extractCount > 0;
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ internal sealed partial class MainWindow : Window
     {
         if (active is not null || selected?.Id != "extract" || extractLoading) return;
         ApplyExtractText();
-        if (!((Control)extractRun!).IsEnabled || files.Count != 1) return;
+        if (!extractRun!.IsEnabled || files.Count != 1) return;
         if (folder is null) { status.Text = "Pilih folder hasil terlebih dahulu."; return; }
         UpdateAutomaticOutputName();
         string name = outputName.Text.Trim();
@@ -96,7 +96,7 @@ internal sealed partial class MainWindow : Window
         {
             // A non-null active marks a running job. The guard at the top of this method and
             // UpdateExtractSummary both check it.
-            active = cancellation; foreach (var item in navigation) ((Control)item).IsEnabled = false;
+            active = cancellation; foreach (var item in navigation) item.IsEnabled = false;
             globalSearch.IsEnabled = false;
             body.Children.Clear();
             var processing = new StackPanel { Spacing = 20, Padding = new Thickness(24) };
@@ -113,7 +113,7 @@ internal sealed partial class MainWindow : Window
             finally
             {
                 active = null; password.Password = "";
-                foreach (var item in navigation) ((Control)item).IsEnabled = true;
+                foreach (var item in navigation) item.IsEnabled = true;
                 globalSearch.IsEnabled = true;
                 body.Children.Clear(); foreach (var child in editor) body.Children.Add(child);
                 // Called after active is reset, so Run can become enabled again.

@@ -202,7 +202,7 @@ internal sealed partial class MainWindow
 
         internal async Task<bool> Reload(EditorMark[] draft)
         {
-            if ((string?)path is null) return false;
+            if (path is null) return false;
             busy = true;
             Refresh(false);
             string? previewPath = null;

@@ -47,7 +47,7 @@ internal sealed partial class MainWindow : Window {
     /// </summary>
     internal ContentDialog OpenDialog() =>
       VisualTreeHelper.GetOpenPopupsForXamlRoot(owner.root.XamlRoot)
-        .SelectMany(popup => Descendants(popup.Child).Prepend((DependencyObject)popup.Child))
+        .SelectMany(popup => Descendants(popup.Child).Prepend(popup.Child))
         .OfType<ContentDialog>()
         .First();
 

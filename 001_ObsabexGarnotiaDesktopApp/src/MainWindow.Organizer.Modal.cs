@@ -34,9 +34,9 @@ internal sealed partial class MainWindow
 
         async Task OrganizerCloseModalLoadedAsync()
         {
-            ((UIElement)root).UpdateLayout();
+            root.UpdateLayout();
             await Task.Delay(250);
-            ((UIElement)root).UpdateLayout();
+            root.UpdateLayout();
         }
     }
 
@@ -45,7 +45,7 @@ internal sealed partial class MainWindow
         // Single throws unless exactly one button has this name.
         Button button = Descendants(await OrganizerCloseModalAsync())
             .OfType<Button>()
-            .Single(b => ((FrameworkElement)b).Name == name);
+            .Single(b => b.Name == name);
         InvokeButton(button);
     }
 

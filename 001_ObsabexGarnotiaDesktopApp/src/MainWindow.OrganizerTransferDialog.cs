@@ -20,7 +20,7 @@ internal sealed partial class MainWindow
         // The report is rewritten after every check, so a failing check still leaves its FAIL line
         // on disk before it throws.
         void Check(bool ok, string label) { report.Add((ok ? "PASS " : "FAIL ") + label); File.WriteAllLines(Path.Combine(output, "audit.txt"), report); if (!ok) throw new InvalidOperationException(label); }
-        async Task Settle() { ((UIElement)root).UpdateLayout(); await Task.Delay(200); ((UIElement)root).UpdateLayout(); }
+        async Task Settle() { root.UpdateLayout(); await Task.Delay(200); root.UpdateLayout(); }
         async Task<ContentDialog> WaitDialog() {
             // Polls 100 times at 25 ms, about 2.5 s plus layout time, before giving up.
             for (int i = 0; i < 100; i++) {

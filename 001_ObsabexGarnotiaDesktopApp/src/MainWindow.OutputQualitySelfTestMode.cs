@@ -88,7 +88,7 @@ internal sealed partial class MainWindow : Window
             first[1].IsChecked = true;
             // This throws unless exactly one ToggleButton sits directly in options, so a missing
             // or duplicated original toggle ends the run in the catch.
-            report.Add(((ContentControl)options.Children.OfType<ToggleButton>().Single()).Content.ToString().StartsWith("Asli", StringComparison.Ordinal)
+            report.Add(options.Children.OfType<ToggleButton>().Single().Content.ToString().StartsWith("Asli", StringComparison.Ordinal)
                 ? "PASS original encoding bypass available"
                 : "FAIL original encoding bypass available");
             // Passing false builds the JPG variant, which must have no direct original toggle.

@@ -51,7 +51,7 @@ internal sealed partial class MainWindow
                             await settle();
                             check(searchHits.Length==2&&searchHits.All(h=>h.Boxes?.Length==1),
                                 "opaque-state native search has two positioned labels");
-                            var markers=((Panel)pageSlots[0].SearchOverlay).Children.OfType<Border>().ToArray();
+                            var markers=pageSlots[0].SearchOverlay.Children.OfType<Border>().ToArray();
                             check(markers.Length==2&&markers[0].BorderThickness.Left==1&&markers[1].BorderThickness.Left==0,
                                 "opaque-state first active orange and other yellow marker");
                             // Screenshots are taken only of the fixture, never of the private
@@ -78,7 +78,7 @@ internal sealed partial class MainWindow
                             searchResults.SelectedIndex=1;
                             await searchNavigation!;
                             await settle();
-                            check(markers[1].BorderThickness.Left==1&&markers.SequenceEqual(((Panel)pageSlots[0].SearchOverlay).Children.OfType<Border>())
+                            check(markers[1].BorderThickness.Left==1&&markers.SequenceEqual(pageSlots[0].SearchOverlay.Children.OfType<Border>())
                                 &&Math.Abs(viewport.ZoomFactor-zoom)<0.005,
                                 "opaque-state click retains overlay cache and zoom");
                             foreach(var pair in markers.Zip(searchHits.Select(h=>h.Boxes![0])))
@@ -161,7 +161,7 @@ internal sealed partial class MainWindow
       {
        SetMarkerActive(activeMarker,false);activeMarker=searchResults.SelectedIndex;SetMarkerActive(activeMarker,true);return;
       }
-      foreach(var slot in pageSlots)((Panel)slot.SearchOverlay).Children.Clear();
+      foreach(var slot in pageSlots)slot.SearchOverlay.Children.Clear();
       overlayHits=searchHits;overlayPages=pageSlots;activeMarker=searchResults.SelectedIndex;
       // There is one list per hit, even for hits that are skipped below, so marker lists stay
       // aligned with result indexes.
@@ -183,7 +183,7 @@ internal sealed partial class MainWindow
          BorderBrush=active?Brush(163,77,0):null,BorderThickness=new(active?1:0),IsHitTestVisible=false};
         Microsoft.UI.Xaml.Controls.Canvas.SetLeft(marker,box.X*slot.Image.Width);
         Microsoft.UI.Xaml.Controls.Canvas.SetTop(marker,box.Y*slot.Image.Height);
-        ((Panel)slot.SearchOverlay).Children.Add(marker);searchMarkers[index].Add(marker);
+        slot.SearchOverlay.Children.Add(marker);searchMarkers[index].Add(marker);
        }
       }
      }

@@ -257,5 +257,5 @@ sealed partial class MainWindow:Window{
     /// Passing false skips auto-open so that the given path is opened instead. The yield and layout
     /// pass come before waiting for the reader to load.
     /// </summary>
-    internal async Task OpenPdfReaderAsync(string path,bool processed=false){ShowPdfReader(false);await Task.Yield();((UIElement)root).UpdateLayout();if(pdfReader!=null)await pdfReader.WaitLoadedAsync();if(pdfReader?.Visible==true)await pdfReader.OpenAsync(path,"");pdfReader?.SetIdentity(path,processed);}
+    internal async Task OpenPdfReaderAsync(string path,bool processed=false){ShowPdfReader(false);await Task.Yield();root.UpdateLayout();if(pdfReader!=null)await pdfReader.WaitLoadedAsync();if(pdfReader?.Visible==true)await pdfReader.OpenAsync(path,"");pdfReader?.SetIdentity(path,processed);}
 }

@@ -32,7 +32,7 @@ internal sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             // The delay runs before the dialog's text blocks are searched.
             await System.Threading.Tasks.Task.Delay(200);
             MainWindow.SelfTest audit = test;
-            System.Collections.Generic.IEnumerable<Microsoft.UI.Xaml.Controls.TextBlock> textBlocks = System.Linq.Enumerable.OfType<Microsoft.UI.Xaml.Controls.TextBlock>((System.Collections.IEnumerable)MainWindow.Descendants(dialog));
+            System.Collections.Generic.IEnumerable<Microsoft.UI.Xaml.Controls.TextBlock> textBlocks = System.Linq.Enumerable.OfType<Microsoft.UI.Xaml.Controls.TextBlock>(MainWindow.Descendants(dialog));
             // The match compares against the file name alone, not the full path.
             System.Func<Microsoft.UI.Xaml.Controls.TextBlock, bool> matchesSource = (Microsoft.UI.Xaml.Controls.TextBlock t) => t.Text == System.IO.Path.GetFileName(source);
             audit.Check(System.Linq.Enumerable.Any<Microsoft.UI.Xaml.Controls.TextBlock>(textBlocks, matchesSource), "menu/keyboard route targets active reader identity");

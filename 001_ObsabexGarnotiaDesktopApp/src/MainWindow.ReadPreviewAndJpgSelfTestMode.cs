@@ -32,7 +32,7 @@ internal sealed partial class MainWindow
         using var reader = new PdfReaderView(this, true);
         ContentDialog? dialog = null;
         var secret = new PasswordBox { Header = "Kata sandi PDF", MaxLength = 127 };
-        ((FrameworkElement)reader.View).Height = Math.Clamp(((FrameworkElement)root).ActualHeight - 260, 100, 600);
+        reader.View.Height = Math.Clamp(root.ActualHeight - 260, 100, 600);
         try
         {
             try

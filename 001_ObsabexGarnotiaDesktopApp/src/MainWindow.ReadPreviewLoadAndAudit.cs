@@ -32,18 +32,18 @@ internal sealed partial class MainWindow : Window
             // Splits the metadata line on '·', trims each piece, and drops empty pieces and the
             // bare "PDF" entry. For example, "PDF · 12 pages · 2 MB" gives two chips: "12 pages"
             // and "2 MB".
-            foreach (string b in Enumerable.Where<string>((IEnumerable<string>)((IEnumerable<string>)this.preview.metadata.Text.Split('·', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)), (Func<string, bool>)(v => v != "PDF")))
+            foreach (string b in Enumerable.Where<string>((IEnumerable<string>)this.preview.metadata.Text.Split('·', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), v => v != "PDF"))
             {
                 TextBlock c = MainWindow.HistoryText(b, 13.0, false, true);
                 c.MaxLines = 2;
                 c.TextTrimming = TextTrimming.CharacterEllipsis;
-                ToolTipService.SetToolTip((DependencyObject)c, (object)b);
-                this.chips.Children.Add((UIElement)new Border()
+                ToolTipService.SetToolTip(c, b);
+                this.chips.Children.Add(new Border()
                 {
-                    Background = (Microsoft.UI.Xaml.Media.Brush)MainWindow.Brush((byte)237, (byte)243, (byte)249),
+                    Background = MainWindow.Brush(237, 243, 249),
                     CornerRadius = new CornerRadius(18.0),
                     Padding = new Thickness(12.0, 6.0, 12.0, 6.0),
-                    Child = (UIElement)c
+                    Child = c
                 });
             }
         }
@@ -65,7 +65,7 @@ internal sealed partial class MainWindow : Window
             this.report.Add("STEP " + name);
             // The whole report is rewritten on every step, so progress.txt stays complete up to
             // the last step even if the run stops early.
-            File.WriteAllLines(Path.Combine(this.output, "progress.txt"), (IEnumerable<string>)this.report);
+            File.WriteAllLines(Path.Combine(this.output, "progress.txt"), this.report);
         }
 
         internal void Check(bool ok, string name)
@@ -74,16 +74,16 @@ internal sealed partial class MainWindow : Window
             // Any FAIL sets exit code 1. A later PASS never resets it.
             if (!ok)
                 Environment.ExitCode = 1;
-            File.WriteAllLines(Path.Combine(this.output, "progress.txt"), (IEnumerable<string>)this.report);
+            File.WriteAllLines(Path.Combine(this.output, "progress.txt"), this.report);
         }
 
         internal async Task SettleLayoutAsync(int milliseconds = 50)
         {
-            ((UIElement)this.owner.root).UpdateLayout();
+            this.owner.root.UpdateLayout();
             // Layout runs both before and after the pause, so work queued during the delay is
             // measured before the next check.
             await Task.Delay(milliseconds);
-            ((UIElement)this.owner.root).UpdateLayout();
+            this.owner.root.UpdateLayout();
         }
 
         internal async Task<PdfDocument> LoadResultAsync() => await PdfDocument.LoadFromFileAsync(await StorageFile.GetFileFromPathAsync(this.owner.resultPath));
@@ -183,7 +183,7 @@ internal sealed partial class MainWindow : Window
             try
             {
                 await this.reader.WaitLoadedAsync();
-                ((UIElement)this.reader.View).UpdateLayout();
+                this.reader.View.UpdateLayout();
                 // With no preloaded document, the file is opened from its path with an empty
                 // password. Otherwise the loaded document is attached along with its file size and
                 // page.

@@ -132,7 +132,7 @@ internal sealed partial class MainWindow : Window
                 root.Width=root.Height=double.NaN;var scale=root.XamlRoot.RasterizationScale;AppWindow.Resize(new SizeInt32((int)((size.Item1+16)*scale),(int)((size.Item2+79)*scale)));await Settle();
                 // The button gets focus before the drawer opens, so the check after closing can
                 // confirm that focus returned to it.
-                ShowSettings();await Settle();((UIElement)aboutSettingsButton!).Focus(Microsoft.UI.Xaml.FocusState.Programmatic);ShowAboutDrawer(aboutSettingsButton!);await Settle();
+                ShowSettings();await Settle();aboutSettingsButton!.Focus(Microsoft.UI.Xaml.FocusState.Programmatic);ShowAboutDrawer(aboutSettingsButton!);await Settle();
                 Expect(aboutPanel!=null&&aboutPanel.ActualWidth<=root.ActualWidth+1&&aboutPanel.ActualHeight<=root.ActualHeight+1,$"about native bounds {size}");
                 // Each expected name must appear exactly once and the counts must match, so both
                 // extra and duplicate actions fail.

@@ -53,8 +53,8 @@ internal sealed partial class MainWindow : Window
                 {
                     // A ContentDialog is hosted in a popup rather than in the window's tree, so
                     // each popup's child is searched as well as its descendants.
-                    dialog = VisualTreeHelper.GetOpenPopupsForXamlRoot(((UIElement)this.owner.root).XamlRoot)
-                        .SelectMany(p => MainWindow.Descendants(p.Child).Prepend((DependencyObject)p.Child))
+                    dialog = VisualTreeHelper.GetOpenPopupsForXamlRoot(this.owner.root.XamlRoot)
+                        .SelectMany(p => MainWindow.Descendants(p.Child).Prepend(p.Child))
                         .OfType<ContentDialog>()
                         .FirstOrDefault();
                     if (dialog == null) await Task.Delay(100);
@@ -108,7 +108,7 @@ internal sealed partial class MainWindow : Window
         internal async Task SnapshotAsync(string name)
         {
             var bitmap = new RenderTargetBitmap();
-            await bitmap.RenderAsync((UIElement)this.window.root);
+            await bitmap.RenderAsync(this.window.root);
             var pixels = await bitmap.GetPixelsAsync();
             var folder = await StorageFolder.GetFolderFromPathAsync(this.output);
             var file = await folder.CreateFileAsync(name + ".png", CreationCollisionOption.ReplaceExisting);

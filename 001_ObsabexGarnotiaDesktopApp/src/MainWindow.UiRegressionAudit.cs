@@ -134,7 +134,7 @@ var content=(StackPanel)card.Child;
 // Relies on the button stack being child 3 of the card content, with open before paste.
 var stack=(StackPanel)content.Children[3];var open=(Button)stack.Children[0];var paste=(Button)stack.Children[1];
 expectedCardHeight??=card.ActualHeight;expectedActionWidth??=open.ActualWidth;
-Check(((TextBlock)((Panel)body).Children[0]).Text==entry.Item2,stage+" correct heading");
+Check(((TextBlock)body.Children[0]).Text==entry.Item2,stage+" correct heading");
 Check(content.Children.Count==5&&content.Children[0] is Border{Child:Viewbox},stage+" same icon/title/hint/actions/status structure");
 Check(((TextBlock)content.Children[1]).Text=="Mulai dengan dokumen Anda"&&((TextBlock)content.Children[2]).Text=="Seret file ke sini",stage+" shared copy");
 Check(AutomationProperties.GetName(open)==entry.Item3&&AutomationProperties.GetName(paste)=="Tempel file",stage+" correct format and accessible names");
@@ -286,7 +286,7 @@ Check(!string.IsNullOrWhiteSpace(selector.Text)&&value is not null&&value.Text==
 if(orderedTool.Id is "compress"or"rotate"or"numbers"or"watermark"or"crop"or"unlock"or"protect")Check(!Descendants(toolWorkspace).OfType<ComboBox>().Any(c=>AutomationProperties.GetName(c)=="Dokumen sesi · pilih untuk membaca"),hash+" embedded preview has no empty session selector");
 if(orderedTool.Id=="split")
 {
-var options=(ScrollViewer)((Panel)toolOptions).Children[0];
+var options=(ScrollViewer)toolOptions.Children[0];
 // Below 780 DIP the option column may grow and the outer scroll
 // view owns vertical access.
 Check(toolWorkspace.ActualWidth>=780||double.IsPositiveInfinity(options.MaxHeight),hash+" stacked range options use outer page scrolling");
@@ -328,7 +328,7 @@ ShowEmptyTool(orderedTool);await Wait(180);
 Capture($"empty {width} {orderedTool.Id}");
 await Screenshot($"{width}-empty-{orderedTool.Id}");
 }
-var destinations=new[]{("catalog",(Action)ShowCatalog),("favorites",ShowFavorites),("secured",ShowSecured),("assistant",ShowAssistant),("admin",ShowAdmin),("help",ShowHelp),("settings",ShowSettings),("reader-landing",(Action)(()=>ShowPdfReader(false))),("history",ShowHistory)};
+var destinations=new[]{("catalog", ShowCatalog),("favorites",ShowFavorites),("secured",ShowSecured),("assistant",ShowAssistant),("admin",ShowAdmin),("help",ShowHelp),("settings",ShowSettings),("reader-landing",(Action)(()=>ShowPdfReader(false))),("history",ShowHistory)};
 foreach(var destination in destinations)
 {
 File.WriteAllText(Path.Combine(output,"stage.txt"),$"open {width} {destination.Item1}");

@@ -84,7 +84,7 @@ internal static class WordPdfClient
             staged = null;
             // The reopened page count must equal the worker's count and stay within 1 to 1000,
             // bounding the render loop below.
-            if (document.PageCount < 1 || document.PageCount > 1000 || (long)document.PageCount != reply.Pages) return new PdfReply(false, "Jumlah halaman hasil tidak valid.", 0, 0, null, null, null, null);
+            if (document.PageCount < 1 || document.PageCount > 1000 || document.PageCount != reply.Pages) return new PdfReply(false, "Jumlah halaman hasil tidak valid.", 0, 0, null, null, null, null);
             for (uint i = 0; i < document.PageCount; i++)
             {
                 token.ThrowIfCancellationRequested();

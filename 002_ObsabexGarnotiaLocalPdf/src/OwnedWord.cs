@@ -56,7 +56,7 @@ static class OwnedWord
             native = GetNativeWindow(owned);
             Console.Error.WriteLine("WORD_STAGE_READY");
             uint nativePid;
-            var nativeThread = GetWindowThreadProcessId((nint)(int)((dynamic)native).Hwnd, out nativePid);
+            var nativeThread = GetWindowThreadProcessId((int)((dynamic)native).Hwnd, out nativePid);
             // The object found through the window must live in the launched process; a zero thread
             // id means the window handle is no longer valid.
             if (nativeThread == 0 || nativePid != owned.Id) throw new WordInputException("Instance Word tidak terisolasi. Proses dibatalkan.");

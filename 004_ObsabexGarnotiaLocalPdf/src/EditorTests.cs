@@ -179,7 +179,7 @@ static class EditorTests
                 var page = modified.Pages[0];
                 if (variant == "missing-cmap")
                 {
-                    var fonts = ((PdfSharp.Pdf.PdfDictionary)page.Resources).Elements.GetDictionary("/Font");
+                    var fonts = page.Resources.Elements.GetDictionary("/Font");
                     foreach (var fontName in fonts.Elements.Keys)
                         fonts.Elements.GetDictionary(fontName).Elements.Remove("/ToUnicode");
                 }
@@ -190,7 +190,7 @@ static class EditorTests
                     // BMC/EMC pair wraps it in marked content. Any of these must stop all runs
                     // from being offered for editing.
                     string insertion = variant == "hidden" ? "3 Tr\n" : variant == "skew" ? "1 0.2 0 1 0 0 cm\n" : "/Span BMC\n";
-                    byte[] oldContent = ((PdfSharp.Pdf.PdfDictionary)page.Contents.CreateSingleContent()).Stream.UnfilteredValue;
+                    byte[] oldContent = page.Contents.CreateSingleContent().Stream.UnfilteredValue;
                     // The prefix goes before the old content and the closing suffix after it, so
                     // the whole stream falls under the change; the tagged case needs the closing
                     // EMC.

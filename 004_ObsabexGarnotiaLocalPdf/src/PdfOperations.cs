@@ -519,7 +519,7 @@ internal static partial class PdfOperations
                     var start = candidates.Count;
                     CObject[] items = args.Count == 1 ? args[0] is CString s ? [s] : args[0] is CArray a ? a.ToArray() : [] : [];
                     var chunks = items.OfType<CString>().ToArray(); var raw = string.Concat(chunks.Select(s => s.Value));
-                    var explicitAmount = items.Sum(p => p is CInteger i ? (double)i.Value : p is CReal r ? r.Value : 0);
+                    var explicitAmount = items.Sum(p => p is CInteger i ? i.Value : p is CReal r ? r.Value : 0);
                     var independentPosition = textObjectStarted && emittedAtPosition && state.Safe && state.Render == 0 && double.IsFinite(state.Spacing) && Math.Abs(state.Spacing) <= 1 && state.WordSpacing == 0 && state.Horizontal == 100 && state.Rise == 0;
                     if (independentPosition)
                     {
@@ -585,7 +585,7 @@ internal static partial class PdfOperations
                 else candidate.Operator.Operands.Add(encoded);
             }
             var rewritten = new CSequence();
-            foreach (var value in original) if (value is COperator op && replacementsByOperator.TryGetValue(op, out var replacement)) rewritten.Add(replacement); else rewritten.Add((CObject)value);
+            foreach (var value in original) if (value is COperator op && replacementsByOperator.TryGetValue(op, out var replacement)) rewritten.Add(replacement); else rewritten.Add(value);
             page.Contents.ReplaceContent(rewritten);
         }
     }

@@ -51,11 +51,11 @@ internal static class ReaderSearch {
         try {
             var singleContent = (PdfDictionary)page.Contents.CreateSingleContent(); var rawContent = singleContent.Stream;
             if (rawContent.Value.Length > 4_194_304 || rawContent.UnfilteredValue.Length > 8_388_608) return ("", true, []);
-            var resources = page.Resources; var fonts = ((PdfDictionary)resources).Elements.GetDictionary("/Font"); Dictionary<string, FontMap?> maps = [];
+            var resources = page.Resources; var fonts = resources.Elements.GetDictionary("/Font"); Dictionary<string, FontMap?> maps = [];
             var content = ContentReader.ReadContent(page); if (content.Count > 100_000) return ("", true, []);
             string font = "";
             Stack<string> state = []; bool inside = false;
-            var annotations = ((PdfDictionary)page).Elements.GetArray("/Annots"); if (annotations?.Elements is { Count: > 0 }) partial = true;
+            var annotations = page.Elements.GetArray("/Annots"); if (annotations?.Elements is { Count: > 0 }) partial = true;
             foreach (var item in content) {
                 if (text.Length >= MaxPageCharacters) { partial = true; break; }
                 if (item is not COperator op) { Unknown(); continue; }

@@ -307,13 +307,13 @@ internal static class ReaderSearchTests
         StringBuilder sb = new("%PDF-1.4\n"); List<int> offsets = [];
         // Xref offsets must be byte positions. Latin1 keeps one byte per char, so every count here
         // matches the bytes written at the end.
-        for (int i = 0; i < o.Count; i++) { offsets.Add(Encoding.Latin1.GetByteCount(sb.ToString())); sb.Append((System.IFormatProvider)System.Globalization.CultureInfo.InvariantCulture, $"{i + 1} 0 obj\n{o[i]}\nendobj\n"); }
+        for (int i = 0; i < o.Count; i++) { offsets.Add(Encoding.Latin1.GetByteCount(sb.ToString())); sb.Append(System.Globalization.CultureInfo.InvariantCulture, $"{i + 1} 0 obj\n{o[i]}\nendobj\n"); }
         int xref = Encoding.Latin1.GetByteCount(sb.ToString());
-        sb.Append((System.IFormatProvider)System.Globalization.CultureInfo.InvariantCulture, $"xref\n0 {o.Count + 1}\n0000000000 65535 f \n");
+        sb.Append(System.Globalization.CultureInfo.InvariantCulture, $"xref\n0 {o.Count + 1}\n0000000000 65535 f \n");
         // Each entry is "nnnnnnnnnn 00000 n \n", a 20-byte line. Entry 0 above is the usual
         // free-list head, which is why Size is o.Count + 1.
         foreach (int offset in offsets) sb.Append(offset.ToString("D10", System.Globalization.CultureInfo.InvariantCulture) + " 00000 n \n");
-        sb.Append((System.IFormatProvider)System.Globalization.CultureInfo.InvariantCulture, $"trailer\n<< /Size {o.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        sb.Append(System.Globalization.CultureInfo.InvariantCulture, $"trailer\n<< /Size {o.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
         File.WriteAllBytes(path, Encoding.Latin1.GetBytes(sb.ToString()));
     }
 
