@@ -138,7 +138,6 @@ internal sealed partial class MainWindow : Window
         shell.Children.Add(workspace);
 
         StackPanel pageControls = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
-        int currentPage = 1;
         TextBlock pageStatus = HistoryText("1 / 3", 13, true, false);
         Button previousPage = HistoryButton("chevron-left", "Halaman sebelumnya", false, false);
         Button nextPage = HistoryButton("chevron-right", "Halaman berikutnya", false, false);

@@ -148,8 +148,6 @@ sealed unsafe partial class MainWindow : Window
                 // Detaching first and reattaching only in wide mode means the handler is never
                 // attached twice.
                 defaultText.SizeChanged-=DefaultTextSized;
-                var textIndex=defaultLayoutRef.Children.IndexOf(defaultText);
-                var actionIndex=defaultLayoutRef.Children.IndexOf(defaultActionRef);
                 defaultLayoutRef.Children.Remove(defaultText);
                 defaultLayoutRef.Children.Remove(defaultActionRef);
                 if(compact)
