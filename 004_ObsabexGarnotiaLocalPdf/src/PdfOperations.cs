@@ -465,7 +465,7 @@ internal static partial class PdfOperations
         if (request.Inputs.Length != 1 || new FileInfo(request.Inputs[0]).Length > MaxBytes) throw new InputException("Pilih satu PDF maksimal 100 MB.");
         using var document = Open(request.Inputs[0], "", PdfDocumentOpenMode.Modify);
         ValidateEditorDocument(document);
-        if (request.Rotation is < 0 or >= 1000 || request.Rotation >= document.PageCount) throw new InputException("Halaman tidak valid.");
+        if (request.Rotation is < 0 or >= MaxPages || request.Rotation >= document.PageCount) throw new InputException("Halaman tidak valid.");
         var (_, candidates, warning) = ReadOriginalText(document.Pages[request.Rotation]);
         var runs = candidates.Select(c => c.Run).ToArray();
         return new PdfReply(true, runs.Length > 0 ? "Pilih teks berbingkai pada halaman atau dari daftar. Font dan posisi asli dipertahankan." + warning : warning, 0, 0, null, runs, LocalEditorFonts.Available());
