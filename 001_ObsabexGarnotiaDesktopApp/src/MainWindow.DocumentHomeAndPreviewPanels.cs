@@ -455,8 +455,8 @@ internal sealed partial class MainWindow : Window
         {
             var load = await OpenPreviewStorageAsync(path);
             Windows.Storage.StorageFile file = load.File;
-            bool encryptedPdf = Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase);
-            if (!encryptedPdf)
+            bool isPdf = Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase);
+            if (!isPdf)
             {
                 if (index >= 1) return 1;
                 using var imageStream = await file.OpenReadAsync();
@@ -468,7 +468,7 @@ internal sealed partial class MainWindow : Window
                 info.Text = "Preview gambar · Mode lokal";
                 return 1;
             }
-            Windows.Data.Pdf.PdfDocument pdf = await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file, encryptedPdf ? previewPassword : null);
+            Windows.Data.Pdf.PdfDocument pdf = await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file, isPdf ? previewPassword : null);
             // Checked again after each await, because the preview may have been replaced in the
             // meantime.
             if (stillCurrent?.Invoke() == false) return 0;
