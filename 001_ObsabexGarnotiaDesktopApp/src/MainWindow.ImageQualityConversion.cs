@@ -82,9 +82,9 @@ internal sealed partial class MainWindow : Window
                 // existing file.
                 var output = Path.Combine(temp, normalized.Count + ".jpg");
                 using (var file = new FileStream(output, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
-                using (var stream2 = file.AsRandomAccessStream())
+                using (var jpegStream = file.AsRandomAccessStream())
                 {
-                    var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream2, JpegOptions(profile.JpegQuality)).AsTask(token);
+                    var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, jpegStream, JpegOptions(profile.JpegQuality)).AsTask(token);
                     encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, swapped ? height : width, swapped ? width : height, 96, 96, pixels);
                     await encoder.FlushAsync().AsTask(token);
                 }

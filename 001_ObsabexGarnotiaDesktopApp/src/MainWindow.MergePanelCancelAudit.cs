@@ -116,11 +116,11 @@ internal sealed partial class MainWindow : Window
             // expected to supply pages 0 to 2.
             audit.Check(saved.PageCount==6,"saved merge output reopens with all six fixture pages");
             var expected=await PdfDocument.LoadFromFileAsync(await StorageFile.GetFileFromPathAsync(first));
-            var second2=await PdfDocument.LoadFromFileAsync(await StorageFile.GetFileFromPathAsync(second));
+            var secondDocument=await PdfDocument.LoadFromFileAsync(await StorageFile.GetFileFromPathAsync(second));
             using(var output0=saved.GetPage(0))
             using(var output3=saved.GetPage(3))
             using(var input1=expected.GetPage(0))
-            using(var input2=second2.GetPage(0))
+            using(var input2=secondDocument.GetPage(0))
             {
                 audit.Check(output0.Size==input1.Size && output3.Size==input2.Size,"output follows document order");
             }

@@ -292,7 +292,7 @@ internal sealed partial class MainWindow : Window
                             fallbackResult = fallbackAwaiter.GetResult();
                             fallbackDialog = fallbackResult;
                             fallbackResult = null;
-                            owner.driver.Check(owner.driver.window.allowClose is false && fallbackDialog.Content is string { } text2 && text2.Contains("shortcut", StringComparison.Ordinal), "missing launcher gives safe save/normal close/reopen fallback");
+                            owner.driver.Check(owner.driver.window.allowClose is false && fallbackDialog.Content is string { } fallbackText && fallbackText.Contains("shortcut", StringComparison.Ordinal), "missing launcher gives safe save/normal close/reopen fallback");
                             InvokeDialogButton(fallbackDialog, "CloseButton");
                             var restartAwaiter = restartTask.GetAwaiter();
                             if (restartAwaiter.IsCompleted)

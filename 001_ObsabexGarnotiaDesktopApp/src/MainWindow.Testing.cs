@@ -25,9 +25,9 @@ internal sealed partial class MainWindow
         var originalQuery = centeredQuery;
         try
         {
-            if (AppWindow.Presenter is OverlappedPresenter normal1)
+            if (AppWindow.Presenter is OverlappedPresenter presenter)
             {
-                normal1.Restore();
+                presenter.Restore();
             }
 
             centeredCategory = "all";

@@ -539,7 +539,7 @@ internal static partial class PdfOperations
                     }
                     if (candidates.Count == start)
                     {
-                        if (!fontsByName.TryGetValue(state.Font, out var source2) || source2 is null || source2.Read(raw) is null) unsupportedText++; else unavailableBoxes++;
+                        if (!fontsByName.TryGetValue(state.Font, out var mappedFont) || mappedFont is null || mappedFont.Read(raw) is null) unsupportedText++; else unavailableBoxes++;
                     }
                     emittedAtPosition = false; break;
             }

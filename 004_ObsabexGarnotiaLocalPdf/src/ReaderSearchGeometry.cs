@@ -149,8 +149,8 @@ sealed class ReaderSearchGeometry(PdfPage page)
             state.Bounds is { } bounds && (left < bounds.Left || w > bounds.Right || bottom < bounds.Bottom || top > bounds.Top)) return null;
         // An empty crop box falls back to the media box.
         var p = page.CropBox.Width <= 0 || page.CropBox.Height <= 0 ? page.MediaBox : page.CropBox;
-        double width2 = p.Width, height = p.Height;
-        if (width2 <= 0 || height <= 0) return null;
+        double pageWidth = p.Width, height = p.Height;
+        if (pageWidth <= 0 || height <= 0) return null;
         // Coordinates are made relative to the visible box origin before scaling.
         left -= p.X1; w -= p.X1; bottom -= p.Y1; top -= p.Y1;
         // PDF 1.7 ISO 32000-1:2008, section 7.7.3.3, defines page rotation as a
@@ -161,10 +161,10 @@ sealed class ReaderSearchGeometry(PdfPage page)
         // = (0.125, 0.5).
         var points = new[] { (left, bottom), (left, top), (w, bottom), (w, top) }.Select(p => r switch
         {
-            0 => (p.Item1 / width2, 1 - p.Item2 / height),
-            90 => (p.Item2 / height, p.Item1 / width2),
-            180 => (1 - p.Item1 / width2, p.Item2 / height),
-            270 => (1 - p.Item2 / height, 1 - p.Item1 / width2),
+            0 => (p.Item1 / pageWidth, 1 - p.Item2 / height),
+            90 => (p.Item2 / height, p.Item1 / pageWidth),
+            180 => (1 - p.Item1 / pageWidth, p.Item2 / height),
+            270 => (1 - p.Item2 / height, 1 - p.Item1 / pageWidth),
             _ => (double.NaN, double.NaN)
         }).ToArray();
         double minX = points.Min(p => p.Item1), maxX = points.Max(p => p.Item1), minY = points.Min(p => p.Item2), maxY = points.Max(p => p.Item2);
@@ -198,11 +198,11 @@ sealed class ReaderSearchGeometry(PdfPage page)
                 }
             return Valid(descendant.Elements.ContainsKey("/DW") ? descendant.Elements.GetReal("/DW") : 1000);
         }
-        var array2 = font.Elements.GetArray("/Widths");
+        var simpleWidths = font.Elements.GetArray("/Widths");
         int code = key - font.Elements.GetInteger("/FirstChar");
         // A simple font with a descriptor but no Widths has no standard metrics to fall back on,
         // so only a bare base font uses the built-in width table.
-        return array2 != null ? code < 0 || code >= array2.Elements.Count ? null : Valid(array2.Elements.GetReal(code)) : font.Elements.ContainsKey("/FontDescriptor") ? null : PdfOperations.SearchStandardWidth(font.Elements.GetName("/BaseFont").TrimStart('/'), key);
+        return simpleWidths != null ? code < 0 || code >= simpleWidths.Elements.Count ? null : Valid(simpleWidths.Elements.GetReal(code)) : font.Elements.ContainsKey("/FontDescriptor") ? null : PdfOperations.SearchStandardWidth(font.Elements.GetName("/BaseFont").TrimStart('/'), key);
     }
 
     /// <summary>
