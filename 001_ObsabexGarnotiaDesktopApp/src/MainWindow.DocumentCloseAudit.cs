@@ -51,7 +51,7 @@ namespace Obsabex.Garnotia.Desktop.App;internal sealed partial class MainWindow:
             await CloseWithAsync("SecondaryButton");
             Check(RestartPendingWork().Count==1 && RestartPendingWork()[0].Tool=="Watermark", "closing one tool preserves other tool draft");
             ShowSettings(); RestartPendingWork()[0].Review(); await SettleAsync(); Check(watermark.Text=="KEEP OTHER", "pending dialog review restores other tool exactly"); await CloseWithAsync("SecondaryButton");
-            await FreshAsync("merge"); files.Add(source); var second=Path.Combine(directory,"second.pdf"); File.Copy(source,second); files.Add(second); await SettleAsync(); mergeAngles[source]=90;
+            await FreshAsync("merge"); files.Add(source); var second=Path.Combine(directory,"second.pdf"); File.Copy(source,second,true); files.Add(second); await SettleAsync(); mergeAngles[source]=90;
             RemoveToolInput(source); Check(RestartHasSession && files.Count==1,"remove one input retains composition guard");
             RemoveToolInput(second); Check(RestartHasSession && files.Count==0,"remove last input retains valid sourceless composition");
             ShowSettings(); Check(RestartHasSession,"sourceless composition remains guarded offscreen");

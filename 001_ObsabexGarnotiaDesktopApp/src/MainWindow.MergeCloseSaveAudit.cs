@@ -57,7 +57,7 @@ try { try {
                 limits.IsExpanded = false;
                 foreach (string line in AuditMergeCloseButton()) { audit.Check(line.StartsWith("PASS ", StringComparison.Ordinal), $"{width}: {line}"); }
                 await audit.CaptureAsync(root, "loaded-" + width);
-                foreach (string line in await VerifyMergeCloseDialogAsync(pass.CaptureDialogAsync)) { if (line.StartsWith("PASS ", StringComparison.Ordinal)) audit.Check(true, $"{width}: {line}"); } }
+                foreach (string line in await VerifyMergeCloseDialogAsync(pass.CaptureDialogAsync)) { if (!line.StartsWith("LIMIT ", StringComparison.Ordinal)) audit.Check(line.StartsWith("PASS ", StringComparison.Ordinal), $"{width}: {line}"); } }
                 AppWindow.Resize(new SizeInt32(1400, 1100));
                 await audit.LoadSessionAsync("retained.pdf", false);
                 await AuditAppExitRetentionAsync(audit.Check);
